@@ -1,0 +1,3 @@
+namespace TabsBannerlord.Core.Persistence;
+
+using TabsBannerlord.Core.Serialization;

@@ -1,0 +1,1 @@
+namespace TabsBannerlord.Core.Serialization;

@@ -1,0 +1,31 @@
+namespace TabsBannerlord.Core.State;
+
+/// <summary>
+/// Multipliers default to 1, meaning no change; bonuses and ease default to 0.
+/// </summary>
+public sealed class CampaignSettings
+{
+    public string Difficulty = "Hard";
+    public double PersuasionEase;
+    public double PlayerMapSpeedBonus;
+    public double PlayerDamageTaken = 1;
+    public double TroopDamageTaken = 1;
+    public double DisguiseDetection = 1;
+    public double AiLordStrength = 1;
+    public bool FullInformation;
+    public bool HeroesCanDie;
+    public bool Ironman;
+    public bool AiGarrisonsImprove;
+    /// <summary>
+    /// Upper bound on simultaneously active units.
+    /// </summary>
+    public int ActiveUnitBudget = 120;
+    public bool PeopleAge = true;
+    public bool OldAgeDeaths = true;
+    public bool Births = true;
+    public bool LordsMarry = true;
+    public bool Rebellions = true;
+    public bool RandomEvents = true;
+    public int AutosaveSlots = 3;
+    public double AutosaveIntervalDays = 1;
+}

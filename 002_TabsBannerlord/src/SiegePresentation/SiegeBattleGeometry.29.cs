@@ -1,0 +1,764 @@
+using System;
+using UnityEngine;
+
+namespace TabsBannerlord.SiegePresentation
+{
+    public sealed partial class SiegeBattleGeometry: IDisposable
+    {
+        /// <summary>
+        /// The structural frame of one tower: the corner posts, the sills and
+        /// rails, the board walls and hides, the iron studs, the ladder and the flag.
+        /// </summary>
+        private void TabsTowerFrame(Batch b, Batch flag)
+        {
+            const float e = 3.5f;
+            const float c = 3.5f;
+            const float bd = 12.2f;
+            const float bc = 8f;
+            // This is the top of the side walls and the −z wall, 1.6 below the post tops; the
+            // merlons stand on it.
+            const float bj = bd - 1.6f;
+            // Deck boards start 1.6 in from the −z face, leaving the opening that the ladder at z
+            // = −c + 0.35 climbs into.
+            float num = -c + 1.6f;
+            Vector2 vector = Pal(SiegeBattleGeometry.FrameTone);
+            Vector2 vector2 = Pal(SiegeBattleGeometry.FrameToneDark);
+            Vector2 v = Pal(IronDark);
+            Vector2 v2 = Pal(IronLight);
+            Vector3 up = Vector3.up;
+            Vector3 right = Vector3.right;
+            Vector3 forward = Vector3.forward;
+            foreach (float num2 in new float[]
+                     {
+                         -1f,
+                         1f,
+                     })
+            {
+                foreach (float num3 in new float[]
+                         {
+                             -1f,
+                             1f,
+                         })
+                {
+                    // Posts are inset by half their 0.56 width, so their outer faces sit flush
+                    // with ±e and ±c.
+                    Vector3 vector3 = V(num2 * (e - 0.28f), 0f, num3 * (c - 0.28f));
+                    TabsTimber(b, vector, vector3 + V(0f, 0.3f, 0f), vector3 + V(0f, bd - 0.1f, 0f), 0.56f, 0.56f, forward, 0.07f);
+                    BevelBox(b, vector2, vector3 + V(0f, bd - 0.02f, 0f), right, up, forward, V(0.35f, 0.09f, 0.35f), 0.05f);
+                }
+            }
+            foreach (float num4 in new float[]
+                     {
+                         -1f,
+                         1f,
+                     })
+            {
+                Vector3 vector4 = V(num4, 0f, 0f);
+                float num5 = num4 * (e - 0.12f);
+                TabsTimber(b, vector, V(num4 * (e - 0.25f), 0.72f, -c + 0.06f), V(num4 * (e - 0.25f), 0.72f, c - 0.06f), 0.46f, 0.42f, up, 0.06f);
+                TabsBoardWall(b, V(num5, (0.9f + bj) * 0.5f, 0f), forward, vector4, 6.1f, bj - 0.9f, 0.1f, (num4 < 0f) ? 831 : 833);
+                foreach (float num6 in new float[]
+                         {
+                             1.15f,
+                             4.4f,
+                             bc,
+                         })
+                {
+                    TabsTimber(b, vector, V(num4 * (e - 0.02f), num6, -c + 0.4f), V(num4 * (e - 0.02f), num6, c - 0.4f), 0.28f, 0.26f, vector4, 0.06f);
+                }
+                TabsTimber(b, vector2, V(num5, bj + 0.02f, -c + 0.4f), V(num5, bj + 0.02f, c - 0.4f), 0.36f, 0.18f, up, 0.05f);
+                // Two braces zig-zag between the rails: up from 1.3 to 4.25, then back from 4.55
+                // to 7.85.
+                TabsTimber(b, vector2, V(num4 * (e - 0.03f), 1.3f, -c + 0.6f), V(num4 * (e - 0.03f), 4.25f, c - 0.6f), 0.26f, 0.18f, vector4, 0.05f);
+                TabsTimber(b, vector2, V(num4 * (e - 0.03f), 4.55f, c - 0.6f), V(num4 * (e - 0.03f), bc - 0.15f, -c + 0.6f), 0.26f, 0.18f, vector4, 0.05f);
+                foreach (float num7 in new float[]
+                         {
+                             -2.35f,
+                             -0.05f,
+                             1.35f,
+                             2.55f,
+                         })
+                {
+                    BevelBox(b, vector, V(num5, bj + 0.5f, num7), right, up, forward, V(0.16f, 0.4f, 0.475f), 0.07f);
+                }
+                foreach (float num8 in new float[]
+                         {
+                             -2.4f,
+                             2.4f,
+                         })
+                {
+                    TabsTimber(b, v, V(num4 * (e - 0.3f), 1.15f, num8), V(num4 * (e + 0.5f), 1.15f, num8), 0.18f, 0.18f, up, 0.03f);
+                }
+            }
+            TabsTimber(b, vector, V(-e + 0.06f, 0.82f, c - 0.3f), V(e - 0.06f, 0.82f, c - 0.3f), 0.4f, 0.36f, up, 0.06f);
+            foreach (float num9 in new float[]
+                     {
+                         -1f,
+                         1f,
+                     })
+            {
+                // The −z sill is split and stops at ±0.75, so the ladder legs at ±0.42 stand clear
+                // of it.
+                TabsTimber(b, vector, V(num9 * (e - 0.06f), 0.82f, -c + 0.3f), V(num9 * 0.75f, 0.82f, -c + 0.3f), 0.4f, 0.36f, up, 0.06f);
+            }
+            // Hides cover the +z face from 0.9 to just under the deck: centre (0.9 + 7.98)/2 =
+            // 4.44, height 7.08, width 6.1.
+            TabsHides(b, V(0f, (0.9f + bc - 0.02f) * 0.5f, c - 0.12f), right, up, forward, e * 2f - 0.9f, bc - 0.02f - 0.9f, 4, 0.1f);
+            foreach (float num10 in new float[]
+                     {
+                         2.3f,
+                         3.4f,
+                         5.5f,
+                         6.7f,
+                     })
+            {
+                for (int k = 0; k < 4; k++)
+                {
+                    // Four studs per row sit 1.3 apart, at the same x positions as the bridge's
+                    // studs.
+                    BevelBox(b, v2, V(-1.95f + (float)k * 1.3f, num10, c - 0.03f), right, up, forward, V(0.075f, 0.075f, 0.04f), 0.025f);
+                }
+            }
+            foreach (float num11 in new float[]
+                     {
+                         1.2f,
+                         4.4f,
+                         bc - 0.2f,
+                     })
+            {
+                TabsTimber(b, vector, V(-e + 0.4f, num11, c - 0.03f), V(e - 0.4f, num11, c - 0.03f), 0.28f, 0.22f, forward, 0.06f);
+            }
+            // On −z, boards are built only between the deck and the wall top, from 8 to 10.6.
+            TabsBoardWall(b, V(0f, (bc + bj) * 0.5f, -c + 0.12f), right, Vector3.back, e * 2f - 0.9f, bj - bc, 0.1f, 835);
+            TabsTimber(b, vector2, V(-e + 0.4f, bj + 0.02f, -c + 0.12f), V(e - 0.4f, bj + 0.02f, -c + 0.12f), 0.36f, 0.18f, up, 0.05f);
+            foreach (float num12 in new float[]
+                     {
+                         -1.6f,
+                         0f,
+                         1.6f,
+                     })
+            {
+                BevelBox(b, vector, V(num12, bj + 0.5f, -c + 0.12f), right, up, forward, V(0.475f, 0.4f, 0.16f), 0.07f);
+            }
+            float bp = c - 0.03f;
+            float z = e * 2f - 0.24f;
+            // Thirteen boards span 6.76, each 0.52 wide with 0.03 between them. Tones step by 3
+            // and odd boards rise 0.008.
+            float num13 = z / 13f;
+            for (int l = 0; l < 13; l++)
+            {
+                BevelBox(b, Pal(SiegeBattleGeometry.BoardTones[(l * 3 + 1) % SiegeBattleGeometry.BoardTones.Length]), V(-z * 0.5f + ((float)l + 0.5f) * num13, bc - 0.075f + (float)(l % 2) * 0.008f, (num + bp) * 0.5f), right, up, forward, V(num13 * 0.5f - 0.015f, 0.075f, (bp - num) * 0.5f), 0.025f);
+            }
+            foreach (float num14 in new float[]
+                     {
+                         -1f,
+                         1f,
+                     })
+            {
+                // Canopy posts at z = −0.95 carry a hide roof over z −3.65..−0.75. It is 7.5 wide,
+                // so it hangs 0.25 past each side.
+                TabsTimber(b, vector, V(num14 * (e - 0.12f), bj + 0.1f, -c + 2.55f), V(num14 * (e - 0.12f), bd - 0.05f, -c + 2.55f), 0.28f, 0.28f, forward, 0.05f);
+            }
+            TabsTimber(b, vector2, V(-e - 0.05f, bd - 0.02f, -c + 2.55f), V(e + 0.05f, bd - 0.02f, -c + 2.55f), 0.26f, 0.2f, up, 0.05f);
+            TabsHides(b, V(0f, bd + 0.14f, -c + 1.3f), right, forward, up, e * 2f + 0.5f, 2.9f, 3, 0.12f);
+            if (_options.Snow)
+            {
+                // The snow sits 0.13 above the hides and is a little smaller (7.2 × 2.6), so the
+                // hide edges still show.
+                BevelBox(b, Pal(SiegeBattleGeometry.SnowTone), V(0f, bd + 0.27f, -c + 1.3f), right, forward, up, V(e + 0.1f, 1.3f, 0.04f), 0.03f);
+            }
+            float size = -c + 0.35f;
+            foreach (float num15 in new float[]
+                     {
+                         -0.42f,
+                         0.42f,
+                     })
+            {
+                BevelLeg(b, vector, V(num15, 0f, size), V(num15, bc + 0.3f, size), 0.12f, forward, 0.02f);
+            }
+            // A rung goes every 0.36 from 0.35 while below 8.2, giving 22 rungs with the last near
+            // 7.91, under the deck.
+            for (float num16 = 0.35f; num16 < bc + 0.2f; num16 += 0.36f)
+            {
+                TabsTimber(b, vector2, V(-0.42f, num16, size), V(0.42f, num16, size), 0.08f, 0.08f, up, 0.015f);
+            }
+            // The flag stands over the (−x, −z) corner post and goes into its own batch.
+            FlagPole(flag, V(-e + 0.28f, bd + 0.2f, -c + 0.28f), 2.8f, 1.1f, Vector3.back);
+        }
+
+        /// <summary>
+        /// <para>The tower's drop bridge: a backing plank and a row of boards, three
+        /// posts and two rails behind them, hides over the face and iron studs.</para>
+        /// </summary>
+        private void TabsTowerBridge(Batch b)
+        {
+            // e is the bridge's length along y. Nine boards of 5/9 span x from −2.5 to 2.5.
+            const float e = 2.6f;
+            Vector2 vector = Pal(FrameTone);
+            Vector2 vector2 = Pal(FrameToneDark);
+            Vector2 tone = Pal(IronLight);
+            Vector3 up = Vector3.up;
+            Vector3 right = Vector3.right;
+            Vector3 forward = Vector3.forward;
+            Vector3 vector3 = Vector3.back;
+            // The backing lies within the boards' depth (0.025..0.225 against 0..0.25), so it
+            // shows only through the 0.028 gaps.
+            BevelBox(b, vector2, V(0f, e * 0.5f, 0.125f), right, up, forward, V(2.48f, e * 0.5f - 0.02f, 0.1f), 0.02f);
+            float num = 0.5555556f;
+            for (int i = 0; i < 9; i++)
+            {
+                // Odd boards step 0.01 toward −z. The modulo keeps the index in range even if the
+                // hash reaches 1.
+                BevelBox(b, Pal(SiegeBattleGeometry.BoardTones[(int)(Hash(i, 841) * (float)SiegeBattleGeometry.BoardTones.Length) % SiegeBattleGeometry.BoardTones.Length]), V(-2.5f + ((float)i + 0.5f) * num, e * 0.5f, 0.125f - (float)(i % 2) * 0.01f), right, up, forward, V(num * 0.5f - 0.014f, e * 0.5f, 0.125f), 0.025f);
+            }
+            foreach (float num2 in new float[]
+                     {
+                         -2.1f,
+                         0f,
+                         2.1f,
+                     })
+            {
+                // Posts and rails lie on the −z side. The hides go on the +z face at 0.26, just
+                // past the boards, with the studs over them.
+                TabsTimber(b, vector, V(num2, 0.06f, -0.06f), V(num2, e - 0.06f, -0.06f), 0.24f, 0.16f, vector3, 0.03f);
+            }
+            foreach (float num3 in new float[]
+                     {
+                         0.5f,
+                         e - 0.5f,
+                     })
+            {
+                TabsTimber(b, vector2, V(-2.35f, num3, -0.035f), V(2.35f, num3, -0.035f), 0.2f, 0.17f, vector3, 0.03f);
+            }
+            TabsHides(b, V(0f, (0.3f + e - 0.1f) * 0.5f, 0.26f), right, up, forward, 5.2f, e - 0.4f, 4, 0.08f);
+            for (int j = 0; j < 4; j++)
+            {
+                foreach (float num4 in new float[]
+                         {
+                             0.75f,
+                             e - 0.55f,
+                         })
+                {
+                    BevelBox(b, tone, V(-1.95f + (float)j * 1.3f, num4, 0.33f), right, up, forward, V(0.07f, 0.07f, 0.04f), 0.025f);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The caps, by climate: the slate tones, and the snow tones as well in a
+        /// snow map.
+        /// </summary>
+        private void RoofColours(bool snow)
+        {
+            // The returned coordinates are dropped; only Pal's own effect of each call is wanted.
+            Pal(SiegeBattleGeometry.RoofUnder);
+            Pal(SiegeBattleGeometry.RoofCap);
+            Color[] roofTones = SiegeBattleGeometry.RoofTones;
+            foreach (Color baseColour in roofTones)
+            {
+                Pal(baseColour);
+            }
+            if (snow)
+            {
+                roofTones = SiegeBattleGeometry.RoofSnowTones;
+                foreach (Color baseColour2 in roofTones)
+                {
+                    Pal(baseColour2);
+                }
+            }
+        }
+
+        /// <summary>
+        /// <para>A conical course roof on a round house: slate, red tile, or a snow
+        /// roof in a snow map. <paramref name="size"/> scales the courses and the
+        /// tiles, so a small cap still shows its gaps.</para>
+        /// </summary>
+        private void TabsConeRoof(Batch b, Vector3 foot, float radius, float height, int seed, bool snow, Color[] tones = null, Color? under = null, Color? cap = null, float size = 1f)
+        {
+            Vector3 At(float a, float ch)
+            {
+                // ch is the fraction of the height from the foot (0) to the apex (1), and the
+                // radius shrinks with it. A negative ch lands just outside and below the foot.
+                return foot + V(Mathf.Cos(a) * radius * (1f - ch), ch * height, Mathf.Sin(a) * radius * (1f - ch));
+            }
+
+            Vector3 Out(float a)
+            {
+                // This is the normal to the slant. In the radial–up plane the slant runs (−radius,
+                // height), so (height, radius) is square to it. Example: radius 3 and height 4
+                // give (4, 3)/5.
+                return V(Mathf.Cos(a) * height, radius, Mathf.Sin(a) * height).normalized;
+            }
+
+            Vector3 Round(float a)
+            {
+                return V(-Mathf.Sin(a), 0f, Mathf.Cos(a));
+            }
+
+            Color[] foundRoofTones = tones ?? SiegeBattleGeometry.RoofTones;
+            Lathe(b, Pal(under ?? SiegeBattleGeometry.RoofUnder), foot, Vector3.up, new Vector2[]
+            {
+                new Vector2(radius, 0f),
+                new Vector2(0f, height),
+            }, 18);
+            float num = 0.62f * size;
+            float num2 = 0.11f * size;
+            float num3 = 0.035f * size;
+            float num4 = 0.07f * size;
+            float num5 = Mathf.Sqrt(radius * radius + height * height);
+            // The courses cover 0.88 of the slant, one per 0.6 × size, with at least six. Example:
+            // radius 3, height 4 and size 1 give a slant of 5, and 5 × 0.88 / 0.6 ≈ 7.3, so 7
+            // courses.
+            int num6 = Mathf.Max(6, Mathf.RoundToInt(num5 * 0.88f / (0.6f * size)));
+            int num7 = 0;
+            for (int i = 0; i < num6; i++)
+            {
+                float num8 = 0.88f * (float)i / (float)num6;
+                float num9 = 0.88f * (float)(i + 1) / (float)num6;
+                // Each course reaches down 35% of its own height over the course below, so no
+                // underlayer shows between courses. The eave course instead starts a little below
+                // the cone's foot.
+                float num10 = ((i == 0) ? -0.025f : (num8 - (num9 - num8) * 0.35f));
+                float num11 = radius * (1f - (num8 + num9) * 0.5f);
+                int num12 = Mathf.Max(6, Mathf.RoundToInt(2f * 3.1415927f * num11 / num));
+                float num13 = 2f * 3.1415927f / (float)num12;
+                float num14 = (float)(i % 2) * num13 * 0.5f;
+                // This is the gap each side of a tile, in radians: about 0.035 units of arc,
+                // capped at 12% of a tile so short courses keep their tiles. The 0.3 floor on the
+                // radius stops it growing without bound near the apex.
+                float num15 = Mathf.Min(num13 * 0.12f, 0.035f / Mathf.Max(0.3f, num11));
+                // Snow odds rise with height: none below 0.2 of the cone, certain from 0.5.
+                float num16 = Mathf.Clamp01(((num8 + num9) * 0.5f - 0.2f) / 0.3f);
+                for (int j = 0; j < num12; j++)
+                {
+                    float num17 = num14 + (float)j * num13 + num15;
+                    float num18 = num14 + (float)(j + 1) * num13 - num15;
+                    float a = (num17 + num18) * 0.5f;
+                    // num7 counts tiles across all courses, so each tile draws its own hash. Salts
+                    // 117 and 118 keep the snow draw and the tone draw apart.
+                    Color[] array = ((snow && SiegeTextures.Hash(num7, seed, 117) < num16) ? SiegeBattleGeometry.RoofSnowTones : foundRoofTones);
+                    Vector2 tone = Pal(array[(int)(SiegeTextures.Hash(num7, seed, 118) * (float)array.Length) % array.Length]);
+                    // The lower edge stands num2 off the surface and the upper edge num3, so each
+                    // tile tilts out at its butt, and the inner points give it thickness. Only the
+                    // face, the butt and the two sides are built; the back lies against the
+                    // underlayer.
+                    Vector3 vector = At(num17, num10) + Out(num17) * num2;
+                    Vector3 vector2 = At(num18, num10) + Out(num18) * num2;
+                    Vector3 vector3 = At(num17, num9) + Out(num17) * num3;
+                    Vector3 vector4 = At(num18, num9) + Out(num18) * num3;
+                    Vector3 vector5 = vector - Out(num17) * num4;
+                    Vector3 vector6 = vector2 - Out(num18) * num4;
+                    Vector3 vector7 = vector3 - Out(num17) * num3;
+                    Vector3 vector8 = vector4 - Out(num18) * num3;
+                    Vector3 vector9 = (At(a, num8) - At(a, num9)).normalized;
+                    Facing(b, tone, vector, vector2, vector4, Out(a));
+                    Facing(b, tone, vector, vector4, vector3, Out(a));
+                    Facing(b, tone, vector5, vector6, vector2, vector9);
+                    Facing(b, tone, vector5, vector2, vector, vector9);
+                    Facing(b, tone, vector, vector3, vector7, -Round(num17));
+                    Facing(b, tone, vector, vector7, vector5, -Round(num17));
+                    Facing(b, tone, vector2, vector6, vector8, Round(num18));
+                    Facing(b, tone, vector2, vector8, vector4, Round(num18));
+                    num7++;
+                }
+            }
+            // The cap starts at 0.85 of the height, under the top course, which ends at 0.88. It
+            // is 0.13 × size wider than the cone there so it covers that course's upper edge.
+            float num19 = 0.85f;
+            float num20 = radius * (1f - num19) + 0.13f * size;
+            // In snow the cap always takes the first snow tone, over any cap passed in.
+            Lathe(b, Pal(snow ? SiegeBattleGeometry.RoofSnowTones[0] : (cap ?? SiegeBattleGeometry.RoofCap)), foot + Vector3.up * (height * num19 - 0.05f * size), Vector3.up, new Vector2[]
+            {
+                new Vector2(num20 + 0.05f * size, 0f),
+                new Vector2(num20, 0.12f * size),
+                new Vector2(0f, height * (1f - num19) + 0.2f * size),
+            }, 12);
+        }
+
+        /// <summary>
+        /// <para>One face of a pitched roof: courses of slate or red tile hung from
+        /// the ridge down to the eaves and, in snow, snow-toned tiles that grow
+        /// more frequent towards the ridge.</para>
+        /// </summary>
+        private void TabsRoofTiles(Batch b, Vector3 ridge, Vector3 u, Vector3 v, Vector3 n, float z0, float z1, float down, bool red, bool small, int seed)
+        {
+            Vector3 P(float by, float bz, float lift)
+            {
+                return ridge + u * by + v * bz + n * lift;
+            }
+
+            Color[] array = ((!red) ? SiegeBattleGeometry.RoofTones : SiegeBattleGeometry.TileTones);
+            Vector2 under = Pal(red ? SiegeBattleGeometry.TileUnder : SiegeBattleGeometry.RoofUnder);
+            Facing(b, under, P(z0, 0f, 0f), P(z1, 0f, 0f), P(z1, down, 0f), n);
+            Facing(b, under, P(z0, 0f, 0f), P(z1, down, 0f), P(z0, down, 0f), n);
+            float num = (small ? 0.4f : 0.55f);
+            float num2 = (small ? 0.38f : 0.52f);
+            float num3 = (small ? 0.06f : 0.085f);
+            float num4 = (small ? 0.045f : 0.06f);
+            // Snow here follows RoofSnow having a value, not the snow option that the thatch
+            // reads.
+            bool flag = RoofSnow.HasValue;
+            // Courses stop 0.12 short of the ridge, with at least two. Example: down 3 with large
+            // tiles gives (3 − 0.12)/0.55 ≈ 5.2, so 5 courses of 0.576.
+            int num5 = Mathf.Max(2, Mathf.RoundToInt((down - 0.12f) / num));
+            float num6 = (down - 0.12f) / (float)num5;
+            float num7 = z0 + 0.02f;
+            float num8 = z1 - 0.02f;
+            int num9 = Mathf.Max(1, Mathf.RoundToInt((num8 - num7) / num2));
+            float num10 = (num8 - num7) / (float)num9;
+            int num11 = 0;
+            for (int i = 0; i < num5; i++)
+            {
+                float num12 = down - (float)i * num6;
+                float num13 = num12 - num6;
+                // Rows run from the eaves up. The eave row hangs 0.06 past the eave, and each
+                // later row laps 30% of a course over the row below.
+                float num14 = ((i != 0) ? (num12 + num6 * 0.3f) : (down + 0.06f));
+                // Snow odds are zero from the eaves to 0.2 of the way up and full from 0.55.
+                float num15 = Mathf.Clamp01((1f - (num12 + num13) * 0.5f / down - 0.2f) / 0.35f);
+                float num16 = (float)(i % 2) * num10 * 0.5f;
+                // 0.0175 each side leaves a 0.035 gap between neighbouring tiles.
+                float num17 = 0.0175f;
+                // j starts at −1 so the half-tile shift of odd rows still covers the start of the
+                // face. Pieces clipped at the ends to under 0.08 are dropped.
+                for (int j = -1; j < num9; j++)
+                {
+                    float num18 = Mathf.Max(num7, num7 + num16 + (float)j * num10 + num17);
+                    float num19 = Mathf.Min(num8, num7 + num16 + (float)(j + 1) * num10 - num17);
+                    if (!(num19 - num18 < 0.08f))
+                    {
+                        Color[] array2 = ((flag && SiegeTextures.Hash(num11, seed, 131) < num15) ? SiegeBattleGeometry.RoofSnowTones : array);
+                        Vector2 tone = Pal(array2[(int)(SiegeTextures.Hash(num11, seed, 132) * (float)array2.Length) % array2.Length]);
+                        Vector3 vector = P(num18, num14, num3);
+                        Vector3 vector2 = P(num19, num14, num3);
+                        Vector3 vector3 = P(num18, num13, 0.025f);
+                        Vector3 vector4 = P(num19, num13, 0.025f);
+                        Vector3 vector5 = vector - n * num4;
+                        Vector3 vector6 = vector2 - n * num4;
+                        Facing(b, tone, vector, vector2, vector4, n);
+                        Facing(b, tone, vector, vector4, vector3, n);
+                        Facing(b, tone, vector5, vector6, vector2, v);
+                        Facing(b, tone, vector5, vector2, vector, v);
+                    }
+                    // The counter also advances for dropped tiles, so a tile's hash depends only
+                    // on its place.
+                    num11++;
+                }
+            }
+        }
+
+        /// <summary>
+        /// <para>A round turret's roof: a timber collar on the wall top, a conical
+        /// cap over it and a finial at the peak.</para>
+        /// </summary>
+        private void TabsTurretRoof(Batch b, Vector3 foot, float radius, float top, bool red, int seed)
+        {
+            Lathe(b, Pal(SiegeBattleGeometry.FrameToneDark), foot + V(0f, top, 0f), Vector3.up, new Vector2[]
+            {
+                new Vector2(radius * 1.36f, 0f),
+                new Vector2(radius * 1.36f, 0.2f),
+                new Vector2(radius * 1.3f, 0.26f),
+            }, 16);
+            // The cone is 2.3 × radius high and sits on the collar's top edge at 1.3 × radius, so
+            // the two meet. Size 0.72 shrinks the courses and tiles.
+            float num = radius * 2.3f;
+            Vector3 foot2 = foot + V(0f, top + 0.26f, 0f);
+            if (red)
+            {
+                TabsConeRoof(b, foot2, radius * 1.3f, num, seed, _options.Snow, SiegeBattleGeometry.TileTones, SiegeBattleGeometry.TileUnder, SiegeBattleGeometry.TileTones[1], 0.72f);
+            }
+            else
+            {
+                TabsConeRoof(b, foot2, radius * 1.3f, num, seed, _options.Snow, null, null, null, 0.72f);
+            }
+            // The finial starts 0.12 below the apex, so its foot sinks into the cap.
+            Lathe(b, Pal(SiegeBattleGeometry.FinialGold), foot2 + V(0f, num - 0.12f, 0f), Vector3.up, new Vector2[]
+            {
+                new Vector2(0.07f, 0f),
+                new Vector2(0.07f, 0.25f),
+                new Vector2(0.17f, 0.32f),
+                new Vector2(0.19f, 0.42f),
+                new Vector2(0.12f, 0.52f),
+                new Vector2(0.04f, 0.58f),
+                new Vector2(0.04f, 0.7f),
+                new Vector2(0f, 0.95f),
+            }, 8);
+        }
+
+        /// <summary>A seeded tone for one log of the fort.</summary>
+        private Vector2 FortLog(int seed)
+        {
+            return Pal(SiegeBattleGeometry.FortLogTones[(int)(Hash(seed, 41) * (float)SiegeBattleGeometry.FortLogTones.Length) % SiegeBattleGeometry.FortLogTones.Length]);
+        }
+
+        private static Vector3[] LogRing(Vector3 dir, int sides, float spin)
+        {
+            // A cross with up degenerates when dir is near vertical, so forward is used once |y|
+            // passes 0.95. dir must be unit length, or the second axis is not unit and the ring
+            // becomes an ellipse.
+            Vector3 normalized = Vector3.Cross(dir, Mathf.Abs(dir.y) > 0.95f ? Vector3.forward : Vector3.up).normalized;
+            Vector3 normalized2 = Vector3.Cross(normalized, dir);
+            Vector3[] array = new Vector3[sides];
+            for (int i = 0; i < sides; i++)
+            {
+                float num = spin + (float)i * 2f * 3.1415927f / (float)sides;
+                array[i] = normalized * Mathf.Cos(num) + normalized2 * Mathf.Sin(num);
+            }
+            return array;
+        }
+
+        /// <summary>
+        /// A log as a many-sided prism between two points, turned by its seed,
+        /// with an optional cut end at either side.
+        /// </summary>
+        private void TabsLog(Batch b, Vector3 from, Vector3 to, float radius, int seed, int sides = 8, bool capFrom = false, bool capTo = false, Vector2? tone = null)
+        {
+            Vector3 vector = to - from;
+            float magnitude = vector.magnitude;
+            // Logs shorter than 0.001 produce nothing, since their direction could not be
+            // normalised.
+            if (!(magnitude < 0.001f))
+            {
+                Vector3 vector2 = vector / magnitude;
+                Vector2 vector3 = tone ?? FortLog(seed);
+                // The spin is at most one side's angle, so logs differ in facet placement while
+                // keeping the same outline.
+                Vector3[] array = LogRing(vector2, sides, Hash(seed, 43) * 2f * 3.1415927f / (float)sides);
+                for (int i = 0; i < sides; i++)
+                {
+                    Vector3 vector4 = array[i];
+                    Vector3 vector5 = array[(i + 1) % sides];
+                    // Each side's normal is the mid-direction of its two ring vectors, so the
+                    // sides shade flat.
+                    Vector3 normalized = (vector4 + vector5).normalized;
+                    Facing(b, vector3, from + vector4 * radius, to + vector4 * radius, to + vector5 * radius, normalized);
+                    Facing(b, vector3, from + vector4 * radius, to + vector5 * radius, from + vector5 * radius, normalized);
+                }
+                if (capFrom)
+                {
+                    CutLogEnd(b, from, -vector2, array, radius, vector3);
+                }
+                if (capTo)
+                {
+                    CutLogEnd(b, to, vector2, array, radius, vector3);
+                }
+            }
+        }
+
+        /// <summary>One cut surface: the bark disc sitting in the plane, and a
+        /// paler disc of the heart just proud of it.</summary>
+        private void CutLogEnd(Batch b, Vector3 at, Vector3 outward, Vector3[] ring, float radius, Vector2 bark)
+        {
+            Vector2 tone = Pal(SiegeBattleGeometry.LogEnd);
+            int num = ring.Length;
+            for (int i = 0; i < num; i++)
+            {
+                Facing(b, bark, at, at + ring[i] * radius, at + ring[(i + 1) % num] * radius, outward);
+            }
+            // The heart disc sits 0.015 outward at 0.74 of the radius, so it does not fight the
+            // bark disc for depth and a bark rim shows.
+            Vector3 vector = at + outward * 0.015f;
+            float num2 = radius * 0.74f;
+            for (int j = 0; j < num; j++)
+            {
+                Facing(b, tone, vector, vector + ring[j] * num2, vector + ring[(j + 1) % num] * num2, outward);
+            }
+        }
+
+        /// <summary>A sharpened stake: an eight-sided post up to its top, then a
+        /// point whose tip the seed and <paramref name="split"/> push off centre.</summary>
+        private void TabsStake(Batch b, Vector3 foot, float top, float radius, float point, int seed, float split = 0f)
+        {
+            Vector2 barkTone = FortLog(seed);
+            Vector2 secondColour = Pal(SiegeBattleGeometry.LogEnd);
+            // π/4 is one side of eight, so the spin turns the facets without changing the outline.
+            Vector3[] array = LogRing(Vector3.up, 8, Hash(seed, 43) * 3.1415927f / 4f);
+            Vector3 vector = V(foot.x, top, foot.z);
+            // The tip moves off centre by up to radius × (0.15 + split) in x and in z, from hashes
+            // mapped to −1..1. Example: radius 0.2 with split 0 keeps it within ±0.03.
+            float num = radius * (0.15f + split);
+            Vector3 vector2 = vector + V((Hash(seed, 44) - 0.5f) * 2f * num, point, (Hash(seed, 45) - 0.5f) * 2f * num);
+            for (int i = 0; i < 8; i++)
+            {
+                Vector3 vector3 = array[i];
+                Vector3 vector4 = array[(i + 1) % 8];
+                Vector3 normalized = (vector3 + vector4).normalized;
+                Facing(b, barkTone, foot + vector3 * radius, vector + vector3 * radius, vector + vector4 * radius, normalized);
+                Facing(b, barkTone, foot + vector3 * radius, vector + vector4 * radius, foot + vector4 * radius, normalized);
+                // The point's normal is left unnormalised as point outward plus radius up. That is
+                // the same ratio as a cone's slant normal, so each facet leans by the point's
+                // steepness.
+                Facing(b, secondColour, vector + vector3 * radius, vector + vector4 * radius, vector2, normalized * point + Vector3.up * radius);
+            }
+        }
+
+        /// <summary>
+        /// <para>A flat deck: a dark frame under boards in seeded tones, laid
+        /// along z or along x.</para>
+        /// </summary>
+        private void TabsDeck(Batch b, float x0, float x1, float z0, float z1, float y, bool alongZ, int seed, float board = 0.5f, float thick = 0.1f)
+        {
+            Vector3 right = Vector3.right;
+            Vector3 up = Vector3.up;
+            Vector3 forward = Vector3.forward;
+            // The frame is inset 0.03 and tops out 0.02 below the boards.
+            BevelBox(b, Pal(SiegeBattleGeometry.FrameToneDark), V((x0 + x1) * 0.5f, y - thick * 0.5f - 0.02f, (z0 + z1) * 0.5f), right, up, forward, V((x1 - x0) * 0.5f - 0.03f, thick * 0.5f, (z1 - z0) * 0.5f - 0.03f), 0.02f);
+            float num = (alongZ ? (x1 - x0) : (z1 - z0));
+            // Boards laid along z are counted across x, and the other way round, with at least
+            // one. Example: a 3.2 span with board 0.5 gives 6 boards of 0.533, 0.024 apart.
+            int num2 = Mathf.Max(1, Mathf.RoundToInt(num / board));
+            float num3 = num / (float)num2;
+            for (int i = 0; i < num2; i++)
+            {
+                Vector2 tone = Pal(SiegeBattleGeometry.BoardTones[(int)(Hash(i, seed) * (float)SiegeBattleGeometry.BoardTones.Length) % SiegeBattleGeometry.BoardTones.Length]);
+                float num4 = (float)(i % 2) * 0.008f;
+                if (alongZ)
+                {
+                    BevelBox(b, tone, V(x0 + ((float)i + 0.5f) * num3, y - thick * 0.5f + num4, (z0 + z1) * 0.5f), right, up, forward, V(num3 * 0.5f - 0.012f, thick * 0.5f, (z1 - z0) * 0.5f), 0.025f);
+                }
+                else
+                {
+                    BevelBox(b, tone, V((x0 + x1) * 0.5f, y - thick * 0.5f + num4, z0 + ((float)i + 0.5f) * num3), right, up, forward, V((x1 - x0) * 0.5f, thick * 0.5f, num3 * 0.5f - 0.012f), 0.025f);
+                }
+            }
+        }
+
+        /// <summary>
+        /// <para>The vantage platform's log crib: two sill logs, a solid core, and
+        /// courses of logs laid alternately along x and z, their ends running
+        /// past the corners.</para>
+        /// </summary>
+        private void TabsLogCrib(Batch b, float x, float z, float half, float top, float radius, int seed)
+        {
+            foreach (float num in new float[]
+                     {
+                         -1f,
+                         1f,
+                     })
+            {
+                // The sills take seed + 997 and seed + 998, set apart from the courses' seed + 4n
+                // + k.
+                TabsLog(b, V(x + num * half, 0.01f, z - half - 0.35f), V(x + num * half, 0.01f, z + half + 0.35f), radius, seed + 997 + ((!(num < 0f)) ? 1 : 0), 8, true, true);
+            }
+            LogCore(b, new Vector3[]
+            {
+                V(x - half, 0f, z - half),
+                V(x + half, 0f, z - half),
+                V(x + half, 0f, z + half),
+                V(x - half, 0f, z + half),
+            }, top - 0.05f);
+            int num2 = 0;
+            // A course goes every 0.58 from 0.3 while below top. The z logs sit 0.29 above the x
+            // logs, so the two alternate at the corners. Example: top 3 gives courses at 0.3 to
+            // 2.62, five in all.
+            for (float num3 = 0.3f; num3 < top; num3 += 0.58f)
+            {
+                float num4 = 0.35f;
+                // Odd courses shift the x logs by 0.2, front and back in opposite directions, and
+                // every end runs 0.35 past the corners.
+                float num5 = (float)(num2 % 2) * 0.2f;
+                int num6 = seed + num2 * 4;
+                TabsLog(b, V(x - half - num4 + num5, num3, z - half), V(x + half + num4 + num5, num3, z - half), radius, num6, 8, true, true);
+                TabsLog(b, V(x - half - num4 - num5, num3, z + half), V(x + half + num4 - num5, num3, z + half), radius, num6 + 1, 8, true, true);
+                TabsLog(b, V(x - half, num3 + 0.29f, z - half - num4), V(x - half, num3 + 0.29f, z + half + num4), radius, num6 + 2, 8, true, true);
+                TabsLog(b, V(x + half, num3 + 0.29f, z - half - num4), V(x + half, num3 + 0.29f, z + half + num4), radius, num6 + 3, 8, true, true);
+                num2++;
+            }
+        }
+
+        /// <summary>
+        /// <para>A window in the panelling: a dark opening with a sill timber
+        /// under it.</para>
+        /// </summary>
+        private void FortWindow(Batch b, Vector3 centre, Vector3 outward, float width, float height)
+        {
+            // outward must not be vertical, or its cross with up vanishes and the right axis
+            // becomes zero.
+            Vector3 right = Vector3.Cross(Vector3.up, outward).normalized;
+            BevelBox(b, Pal(SiegeBattleGeometry.FortShadow), centre, right, Vector3.up, outward, V(width * 0.5f, height * 0.5f, 0.05f), 0.03f);
+            // The sill sits 0.06 below the opening and 0.03 proud of it, overhanging 0.12 each
+            // side.
+            Vector3 from = centre - Vector3.up * (height * 0.5f + 0.06f) + outward * 0.03f;
+            TabsTimber(b, Pal(SiegeBattleGeometry.FrameTone), from - right * (width * 0.5f + 0.12f), from + right * (width * 0.5f + 0.12f), 0.12f, 0.12f, Vector3.up, 0.02f);
+        }
+
+        /// <summary>
+        /// <para>One face of a thatched roof. Courses run along the face, laid
+        /// from the eaves up, and every course is a row of bundles over a brown
+        /// undercoat, in a few straw tones, their upper edges jittered by the seed.
+        /// In snow, snow-toned bundles grow more frequent towards the ridge.</para>
+        /// </summary>
+        private void TabsThatchFace(Batch b, Vector3 top, Vector3 u, Vector3 v, Vector3 n, float hwTop, float hwFoot, float down, int seed)
+        {
+            float Hw(float bb)
+            {
+                // The half width runs linearly from hwTop at bp 0 to hwFoot at bp = down, and bk
+                // spans −1..1 across it. down must not be zero.
+                return hwTop + (hwFoot - hwTop) * bb / down;
+            }
+
+            Vector3 P(float bk, float bp, float lift)
+            {
+                return top + u * (bk * Hw(bp)) + v * bp + n * lift;
+            }
+
+            Vector2 vector = Pal(SiegeBattleGeometry.ThatchUnder);
+            // With a pointed top the upper triangle would be degenerate, so only the lower one is
+            // drawn.
+            if (hwTop > 0.01f)
+            {
+                Facing(b, vector, P(-1f, 0f, 0f), P(1f, 0f, 0f), P(1f, down, 0f), n);
+            }
+            Facing(b, vector, P(-1f, 0f, 0f), P(1f, down, 0f), P(-1f, down, 0f), n);
+
+            var snow = _options.Snow;
+            int num = Mathf.Max(2, Mathf.RoundToInt((down - 0.25f) / 0.55f));
+            float num2 = (down - 0.25f) / (float)num;
+            int num3 = 0;
+            for (int i = 0; i < num; i++)
+            {
+                float num4 = down - (float)i * num2;
+                float num5 = num4 - num2;
+                float num6 = ((i != 0) ? (num4 + num2 * 0.35f) : (down + 0.12f));
+                // This is the half width at mid-course, floored at 0.05 so the gap below never
+                // divides by nearly zero.
+                float num7 = Mathf.Max(0.05f, Hw((num4 + num5) * 0.5f));
+                // There is one bundle per about 1.15 units of width, and num9 is a bundle's width
+                // on the −1..1 scale. Example: half width 2.3 gives 4 bundles with num9 = 0.5.
+                int num8 = Mathf.Max(1, Mathf.RoundToInt(2f * num7 / 1.15f));
+                float num9 = 2f / (float)num8;
+                float num10 = (float)(i % 2) * num9 * 0.5f;
+                // This turns a 0.015-unit gap into the −1..1 scale.
+                float num11 = 0.015f / num7;
+                // Snow odds are zero up to 0.15 of the way from eaves to top and full from 0.5.
+                float num12 = Mathf.Clamp01((1f - (num4 + num5) * 0.5f / down - 0.15f) / 0.35f);
+                for (int j = -1; j < num8; j++)
+                {
+                    float num13 = Mathf.Max(-1f, -1f + num10 + (float)j * num9 + num11 * 0.5f);
+                    float num14 = Mathf.Min(1f, -1f + num10 + (float)(j + 1) * num9 - num11 * 0.5f);
+                    // Bundles clipped to under 0.12 units wide are dropped, but the counter still
+                    // advances.
+                    if (!((num14 - num13) * num7 < 0.12f))
+                    {
+                        Color[] array = ((snow && SiegeTextures.Hash(num3, seed, 141) < num12) ? SiegeBattleGeometry.RoofSnowTones : SiegeBattleGeometry.ThatchTones);
+                        Vector2 tone = Pal(array[(int)(SiegeTextures.Hash(num3, seed, 142) * (float)array.Length) % array.Length]);
+                        // The upper edge is jittered by ±0.08, or ±0.04 on the eave course. Salts
+                        // 141–143 keep the snow, tone and jitter draws apart.
+                        float num15 = num6 + (SiegeTextures.Hash(num3, seed, 143) - 0.5f) * ((i == 0) ? 0.08f : 0.16f);
+                        Vector3 vector2 = P(num13, num15, 0.23f);
+                        Vector3 vector3 = P(num14, num15, 0.23f);
+                        Vector3 vector4 = P(num13, num5, 0.05f);
+                        Vector3 vector5 = P(num14, num5, 0.05f);
+                        Vector3 vector6 = vector2 - n * 0.2f;
+                        Vector3 vector7 = vector3 - n * 0.2f;
+                        Facing(b, tone, vector2, vector3, vector5, n);
+                        Facing(b, tone, vector2, vector5, vector4, n);
+                        Facing(b, tone, vector6, vector7, vector3, v);
+                        Facing(b, tone, vector6, vector3, vector2, v);
+                    }
+                    num3++;
+                }
+            }
+        }
+    }
+}
