@@ -68,7 +68,7 @@ namespace TabsBannerlord.Core.Battle
         // Keeps a kind this world does not field from being handed the field map.
         public static bool Supports(EncounterKind kind)
         {
-            return kind == EncounterKind.PatrolContact || kind == EncounterKind.BanditAmbush
+            return kind == EncounterKind.FieldBattle || kind == EncounterKind.BanditAmbush
                 || kind == EncounterKind.SettlementDefense || kind == EncounterKind.HideoutRaid;
         }
 

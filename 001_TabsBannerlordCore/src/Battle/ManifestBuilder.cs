@@ -56,7 +56,7 @@ namespace TabsBannerlord.Core.Battle
                         // sieges.
                         m.Combatants.Add(new Combatant
                         {
-                            Id = next++, Side = side, PartyId = pid, UnitId = hero.UnitId, HeroId = h, Loadout = Campaign.Campaign.CopyHeroLoadout(hero.Loadout), EquipmentStats = hero.Loadout == null ? null : campaign.HeroEquipmentStats(hero), Mount = enc.Kind == EncounterKind.Siege ? null : campaign.MountForBattle(hero), Role = u == null ? TroopRole.EliteInfantry : u.Role, Tier = Math.Max(u == null ? 3 : u.Tier, 3), Slots = u == null ? 1 : u.Slots, Workload = u == null ? 1.0 : u.Workload, Group = GroupFor(u == null ? TroopRole.EliteInfantry : u.Role)
+                            Id = next++, Side = side, PartyId = pid, UnitId = hero.UnitId, HeroId = h, Loadout = Campaign.Campaign.CopyHeroLoadout(hero.Loadout), EquipmentStats = hero.Loadout == null ? null : campaign.HeroEquipmentStats(hero), Mount = enc.Kind == EncounterKind.Siege ? null : campaign.MountForBattle(hero), Role = u == null ? TroopRole.Infantry : u.Role, Tier = Math.Max(u == null ? 3 : u.Tier, 3), Slots = u == null ? 1 : u.Slots, Workload = u == null ? 1.0 : u.Workload, Group = GroupFor(u == null ? TroopRole.Infantry : u.Role)
                         });
                     }
                     foreach (var s in p.Troops.Stacks)
@@ -71,7 +71,7 @@ namespace TabsBannerlord.Core.Battle
                         for (int i = 0; i < n; i++)
                             m.Combatants.Add(new Combatant
                             {
-                                Id = next++, Side = side, PartyId = pid, UnitId = s.UnitId, Role = u == null ? TroopRole.EliteInfantry : u.Role, Tier = u == null ? 1 : u.Tier, Slots = u == null ? 1 : u.Slots, Workload = u == null ? 1.0 : u.Workload, Group = GroupFor(u == null ? TroopRole.EliteInfantry : u.Role)
+                                Id = next++, Side = side, PartyId = pid, UnitId = s.UnitId, Role = u == null ? TroopRole.Infantry : u.Role, Tier = u == null ? 1 : u.Tier, Slots = u == null ? 1 : u.Slots, Workload = u == null ? 1.0 : u.Workload, Group = GroupFor(u == null ? TroopRole.Infantry : u.Role)
                             });
                     }
                 }

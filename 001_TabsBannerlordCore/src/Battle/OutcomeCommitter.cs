@@ -47,7 +47,7 @@ namespace TabsBannerlord.Core.Battle
             {
                 if (manifest.Get(o.Id) == null) { report.Error = "Outcome for unknown combatant " + o.Id; return report; }
                 if (!seen.Add(o.Id)) { report.Error = "Duplicate outcome for combatant " + o.Id; return report; }
-                if (o.Outcome == CombatOutcome.Unset) { report.Error = "Unresolved outcome for combatant " + o.Id; return report; }
+                if (o.Outcome == CombatOutcome.Pending) { report.Error = "Unresolved outcome for combatant " + o.Id; return report; }
             }
             // Together with the unknown and duplicate checks above, equal counts mean every
             // manifest combatant has exactly one resolved outcome, so Commit can index
@@ -270,7 +270,7 @@ namespace TabsBannerlord.Core.Battle
                             int removeWounded = stack.Wounded;
                             int removeHealthy = surrender ? stack.Healthy : 0;
                             if (removeWounded + removeHealthy == 0) continue;
-                            enemy.Troops.Remove(stack.UnitId, removeWounded + removeHealthy, includeWounded: true);
+                            enemy.Troops.Remove(stack.UnitId, removeWounded + removeHealthy, woundedFirst: true);
                             downedPrisonerUnits.Add((stack.UnitId, removeHealthy, removeWounded));
                             epr.Captured += removeWounded + removeHealthy;
                         }
@@ -321,7 +321,7 @@ namespace TabsBannerlord.Core.Battle
                 var hero = state.Heroes.Get(c.HeroId);
                 if (hero == null) continue;
                 campaign.ApplyHorseBattleOutcome(c, outcomes[c.Id],
-                    mountOutcome.TryGetValue(c.Id, out var fallen) ? fallen : CombatOutcome.Unset,
+                    mountOutcome.TryGetValue(c.Id, out var fallen) ? fallen : CombatOutcome.Pending,
                     capturedHeroes.Contains(hero), hero.State == HeroState.Dead,
                     decided && c.Side == winnerSide, result.Simulated, horseRng, report.Lines, winParty);
             }

@@ -250,8 +250,8 @@ namespace TabsBannerlord.Core.Battle
             int a = SlotsInUse(BattleSide.Attacker) + ReserveSlots(BattleSide.Attacker);
             int d = SlotsInUse(BattleSide.Defender) + ReserveSlots(BattleSide.Defender);
             var allocation = SlotAllocator.Allocate(Config.Budget, a, d, Config.MinSideShare);
-            _quota[BattleSide.Attacker] = allocation.Attacker;
-            _quota[BattleSide.Defender] = allocation.Defender;
+            _quota[BattleSide.Attacker] = allocation.attackerSlots;
+            _quota[BattleSide.Defender] = allocation.defenderSlots;
 
             var desired = new Dictionary<BattleSide, int>();
             foreach (BattleSide s in Sides)
@@ -486,9 +486,9 @@ namespace TabsBannerlord.Core.Battle
             foreach (Combatant c in Manifest.Combatants)
             {
                 // Combatants that never exited, including those still active, in reserve or
-                // withdrawn, are reported as Routed. On a retreat, the losing side's active troops
+                // withdrawn, are reported as Unhurt. On a retreat, the losing side's active troops
                 // count as Fled instead.
-                CombatOutcome o = c.State == DeploymentState.Exited ? c.Outcome : CombatOutcome.Routed;
+                CombatOutcome o = c.State == DeploymentState.Exited ? c.Outcome : CombatOutcome.Unhurt;
                 if (eval.EndKind == BattleEndKind.Retreat && c.Side == eval.LosingSide && c.State == DeploymentState.Active)
                     o = CombatOutcome.Fled;
                 r.Outcomes.Add(new CombatantResult { Id = c.Id, Outcome = o });

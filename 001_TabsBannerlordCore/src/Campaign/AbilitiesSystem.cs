@@ -114,7 +114,7 @@ namespace TabsBannerlord.Core.Campaign
             // ownership, then an open encounter, then presence, then archetype.
             if (hero == null || hero.ClanId != State.PlayerClanId || (hero.Id != State.PlayerHeroId && !C.IsOwnedCompanion(hero))) return "Pick yourself or a companion.";
             if (!string.IsNullOrEmpty(State.Player.PendingEncounterId) || State.Player.Activity == PlayerActivity.InBattle) return "Deal with the encounter first.";
-            if (hero.State != HeroState.Alive || !Campaign.IsPresentPartyHero(State.PlayerParty, hero)) return "They have to be in your party for that.";
+            if (hero.State != HeroState.Active || !Campaign.IsPresentPartyHero(State.PlayerParty, hero)) return "They have to be in your party for that.";
             if (!Campaign.SupportsWardrobe(C.UnitDef(hero.UnitId))) return "This archetype can't use special abilities.";
             return "";
         }

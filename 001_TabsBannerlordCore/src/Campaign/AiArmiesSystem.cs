@@ -72,7 +72,7 @@ internal sealed class AiArmiesSystem
         var leader = State.Heroes.Get(p.LeaderHeroId);
         return clan != null && !clan.IsEliminated && clan.KingdomId == kingdomId
                && leader != null && leader.CanFight && leader.ClanId == clan.Id
-               && (p.State == PartyState.Idle || p.State == PartyState.InSettlement)
+               && (p.State == PartyState.Active || p.State == PartyState.InSettlement)
                && string.IsNullOrEmpty(p.EncounterId)
                && C.MilitaryPartyFor(p) == null
                && !C.ClanArmyContains(p.Id)
@@ -367,7 +367,7 @@ internal sealed class AiArmiesSystem
         if (!why.Ok) return why.Message;
         var clan = State.PlayerClan;
         var service = State.ClanService;
-        if (clan?.KingdomId != army.KingdomId || service == null || service.Kind == ServiceKind.None)
+        if (clan?.KingdomId != army.KingdomId || service == null || service.Kind == ClanServiceKind.Independent)
             return $"Only vassals and mercenaries of {State.Kingdoms.Get(army.KingdomId)?.Name ?? "its realm"} may march with this army.";
         if (State.PlayerHero?.CanFight != true) return "You're not fit to lead right now.";
         if (State.ClanArmy?.Active == true) return "Disband your own army first.";
@@ -425,7 +425,7 @@ internal sealed class AiArmiesSystem
         { army.PlayerJoined = false; army.PlayerJoinedDay = -1; State.Touch(); return; }
         // The player keeps any order given while moving, in a settlement or in an encounter;
         // following resumes once the warband is idle.
-        if (pp.State != PartyState.Idle || !string.IsNullOrEmpty(pp.EncounterId)) return;
+        if (pp.State != PartyState.Active || !string.IsNullOrEmpty(pp.EncounterId)) return;
         // While the marshal is in a settlement or engaged, the follow order is dropped so the
         // warband waits outside instead of trailing him in.
         if (leader.State == PartyState.InSettlement || leader.State == PartyState.Engaged)

@@ -170,7 +170,7 @@ namespace TabsBannerlord.Core.Campaign
                         Detail = string.Format("threat {0} ratio {1:0.00} at {2:0.0}", target.Name, r, d),
                         Apply = () =>
                         {
-                            C.CancelRaid(p, "withdrawing from a threat", silent: false);
+                            C.CancelRaid(p, "withdrawing from a threat", notify: true);
                             // IssuedAtMinute is backdated by 60 minutes. Any logic that measures
                             // how old the order is will see it as already an hour old.
                             p.Order = new MovementOrder { Kind = OrderKind.Flee, ThreatId = target.Id, IssuedAtMinute = State.Clock.Minute - 60 };
@@ -325,6 +325,7 @@ namespace TabsBannerlord.Core.Campaign
             }
             C.LordRaidOptions(p, clan, myStrength, hostiles, options);
             C.LordSiegeOptions(p, clan, myStrength, hostiles, options);
+            C.FeastsSystem.FeastAiOptions(p, options);
         }
 
         internal void GoToSettlementAi(Party p, Settlement s)
@@ -405,6 +406,8 @@ namespace TabsBannerlord.Core.Campaign
                 // The rest lasts a random 2 to 6 hours. The upper bound of RandomInt is used as
                 // exclusive, matching its use as a list index.
                 p.WaitUntilMinute = State.Clock.Minute + C.RandomInt("ai", 2, 7) * 60;
+                // The host or a guest of a feast here stays on until it is over.
+                C.FeastsSystem.FeastArrival(p, s);
             }
             else if (p.Kind == PartyKind.Caravan) C.CaravanTradeArrival(p, s);
             else if (p.Kind == PartyKind.Villager)

@@ -26,7 +26,7 @@ namespace TabsBannerlord.Core.Campaign
             // A 60 km/h leader with 10-minute steps gives 60 * 10 / 60 * 1.15 = 11.5; parties not
             // mobile use the contact radius.
             return Math.Max(Rules.ContactRadius,
-                leader == null || leader.State != PartyState.Mobile ? 0
+                leader == null || leader.State != PartyState.Active ? 0
                 : C.ComputeUnaccompaniedSpeed(leader).Speed * Rules.StepMinutes / 60.0 * 1.15);
         }
 
@@ -141,7 +141,7 @@ namespace TabsBannerlord.Core.Campaign
             foreach (var m in State.Parties)
             {
                 // Parties in an encounter or already attached are not merged.
-                if (attached.ContainsKey(m.Id) || m.State != PartyState.Mobile || !string.IsNullOrEmpty(m.EncounterId)) continue;
+                if (attached.ContainsKey(m.Id) || m.State != PartyState.Active || !string.IsNullOrEmpty(m.EncounterId)) continue;
                 var leader = ArmyLeaderOf(m);
                 // A leader that is itself attached is skipped, so attachments never chain.
                 if (leader == null || leader.Id == m.Id || attached.ContainsKey(leader.Id) || !string.IsNullOrEmpty(leader.EncounterId) || leader.State == PartyState.Destroyed || leader.State == PartyState.Disbanded) continue;
@@ -157,7 +157,7 @@ namespace TabsBannerlord.Core.Campaign
                 if (leader.State == PartyState.InSettlement)
                 {
                     var settlement = State.Settlements.Get(leader.CurrentSettlementId);
-                    if (member.State == PartyState.Mobile && settlement != null && member.CurrentSettlementId != settlement.Id)
+                    if (member.State == PartyState.Active && settlement != null && member.CurrentSettlementId != settlement.Id)
                     {
                         // The player's order is kept; AI followers lose theirs so they do not walk
                         // away from the head.
@@ -165,10 +165,10 @@ namespace TabsBannerlord.Core.Campaign
                         member.Position = settlement.Position; C.TryEnterSettlement(member, settlement); changed = true;
                     }
                 }
-                else if (leader.State == PartyState.Mobile)
+                else if (leader.State == PartyState.Active)
                 {
                     if (member.State == PartyState.InSettlement) { C.LeaveSettlementInternal(member); member.Position = leader.Position; changed = true; }
-                    else if (member.State == PartyState.Mobile && (member.Position.X != leader.Position.X || member.Position.Y != leader.Position.Y)) { member.Position = leader.Position; changed = true; }
+                    else if (member.State == PartyState.Active && (member.Position.X != leader.Position.X || member.Position.Y != leader.Position.Y)) { member.Position = leader.Position; changed = true; }
                 }
             }
             // Each distinct head once, even with many followers.
@@ -196,7 +196,7 @@ namespace TabsBannerlord.Core.Campaign
 
         internal void Separate(Party member, Party leader)
         {
-            if (member.State != PartyState.Mobile || leader == null) return;
+            if (member.State != PartyState.Active || leader == null) return;
             // A stable hash of the id gives each member a fixed direction, so repeated separations
             // place it the same way.
             double angle = StableHash.Fnv1a64("separate|" + member.Id) % 360 * Math.PI / 180.0;

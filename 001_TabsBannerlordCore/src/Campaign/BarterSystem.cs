@@ -73,8 +73,8 @@ namespace TabsBannerlord.Core.Campaign
                 case BarterKind.Tribute:
                 {
                     var enc = C.PendingPlayerEncounter;
-                    if (enc == null || enc.Phase != EncounterPhase.Joining) return "There is no fight to bargain over.";
-                    if (enc.Kind != EncounterKind.LordMeeting && enc.Kind != EncounterKind.BanditAmbush)
+                    if (enc == null || enc.Phase != EncounterPhase.AwaitingDecision) return "There is no fight to bargain over.";
+                    if (enc.Kind != EncounterKind.FieldBattle && enc.Kind != EncounterKind.BanditAmbush)
                         return "This is no place for bargaining.";
                     // A battle that must be settled leaves no room for buying a way out.
                     if (enc.MustFight) return "Ironman: you've started this battle, so it has to be settled — fight, auto-resolve or surrender.";
@@ -460,7 +460,7 @@ namespace TabsBannerlord.Core.Campaign
             var e = C.PendingPlayerEncounter;
             // The encounter counts only while it is still the same pending one and still in the
             // joining phase. Any other state means the moment is gone.
-            return e != null && e.Id == s.EncounterId && e.Phase == EncounterPhase.Joining ? e : null;
+            return e != null && e.Id == s.EncounterId && e.Phase == EncounterPhase.AwaitingDecision ? e : null;
         }
 
         /// <summary>
@@ -585,7 +585,7 @@ namespace TabsBannerlord.Core.Campaign
             s.Finished = s.Accepted = true;
             C.TrainDiplomacy(4.0);
             C.GrantSkillExperience(State.PlayerHero, "trade", 10.0, true);
-            State.AddLog(s.Kind == BarterKind.Trade ? LogCategory.Trade : LogCategory.Diplomacy, s.Result, s.HeroId);
+            State.AddLog(s.Kind == BarterKind.Trade ? LogCategory.Economy : LogCategory.Politics, s.Result, s.HeroId);
             State.Touch();
             return CommandResult.Success(s.Result);
         }

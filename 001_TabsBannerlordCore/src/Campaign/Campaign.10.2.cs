@@ -16,7 +16,7 @@ namespace TabsBannerlord.Core.Campaign
     {
         internal abstract partial class QuestTemplate
         {
-            protected static string GoodName(string goodId) => TradeGoods.Get(goodId)?.Name ?? goodId;
+            protected static string GoodName(string goodId) => global::TabsBannerlord.Core.Content.TradeGoods.Get(goodId)?.Name ?? goodId;
         }
 
         // An escort: wagons of goods brought from one town to another.
@@ -123,7 +123,7 @@ namespace TabsBannerlord.Core.Campaign
                 var to = c.State.Settlements.Get(q.TargetSettlementId);
                 // No ambush while the party is in an encounter or any non-normal state, so a band
                 // is never spawned into a fight already under way.
-                if (party == null || from == null || to == null || party.State != PartyState.Normal || !string.IsNullOrEmpty(party.EncounterId)) return;
+                if (party == null || from == null || to == null || party.State != PartyState.Active || !string.IsNullOrEmpty(party.EncounterId)) return;
                 double span = Math.Max(1e-6, Vec2.Distance(from.Position, to.Position));
                 double frac = Vec2.Distance(from.Position, party.Position) / span;
                 // The ambush only fires on the middle stretch of the route, measured as the

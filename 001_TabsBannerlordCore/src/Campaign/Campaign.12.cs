@@ -49,8 +49,8 @@ namespace TabsBannerlord.Core.Campaign
                 // tie-break on the id keeps the pick the same on every call, so the prompt and
                 // Choose agree on which good it is. The long cast keeps the product from
                 // overflowing int.
-                return s.Market?.Stock?.Where(kv => kv.Value > 0 && TradeGoods.Get(kv.Key) != null)
-                    .OrderByDescending(kv => (long)kv.Value * TradeGoods.Get(kv.Key).BasePrice).ThenBy(kv => kv.Key, System.StringComparer.Ordinal)
+                return s.Market?.Stock?.Where(kv => kv.Value > 0 && global::TabsBannerlord.Core.Content.TradeGoods.Get(kv.Key) != null)
+                    .OrderByDescending(kv => (long)kv.Value * global::TabsBannerlord.Core.Content.TradeGoods.Get(kv.Key).BasePrice).ThenBy(kv => kv.Key, System.StringComparer.Ordinal)
                     .Select(kv => kv.Key).FirstOrDefault() ?? "";
             }
 
@@ -61,7 +61,7 @@ namespace TabsBannerlord.Core.Campaign
                 // TradeGoods.Get from being asked about it, and the "goods" option is refused in
                 // that case anyway.
                 if (good.Length == 0) return 0;
-                long price = TradeGoods.Get(good).BasePrice;
+                long price = global::TabsBannerlord.Core.Content.TradeGoods.Get(good).BasePrice;
                 // Rounds up, so the goods always cover the debt at base price when stock allows: a
                 // 500-denar debt in a good priced 30 gives ceil(16.67) = 17 units. The stock caps
                 // it, and the floor of 1 keeps at least one unit even when stock is zero. A price
@@ -98,7 +98,7 @@ namespace TabsBannerlord.Core.Campaign
                     // at 0.1 so a weightless good can't divide by zero, and an unknown good is
                     // taken to weigh 1. Example: 30 weight free and a good weighing 4 gives room
                     // for 7 units.
-                    int spare = (int)Math.Floor((c.CargoCapacity(c.State.PlayerParty) - c.CargoWeight(c.State.PlayerParty)) / Math.Max(0.1, TradeGoods.Get(good)?.Weight ?? 1.0));
+                    int spare = (int)Math.Floor((c.CargoCapacity(c.State.PlayerParty) - c.CargoWeight(c.State.PlayerParty)) / Math.Max(0.1, global::TabsBannerlord.Core.Content.TradeGoods.Get(good)?.Weight ?? 1.0));
                     var prompt = Prompt(q, q.TargetName, "", new[] { "Ah. The guild. Yes. About that money...", "Times are hard, you understand. Very hard." });
                     prompt.Options.Add(Option("demand", "Pay what you owe. All " + q.Needed + " denars.", debtor.Market.Gold < q.Needed ? q.TargetName + " truly cannot pay just now." : "", "You carry the money back to the guild. " + q.TargetName + " will resent it (relation −8)."));
                     prompt.Options.Add(Option("goods", "Pay in goods, then: " + goods + " " + GoodName(good) + ".",

@@ -13,11 +13,9 @@ namespace TabsBannerlord.Core.Campaign
     /// </summary>
     public sealed partial class Campaign
     {
-        private sealed class MortarQuest : QuestTemplate
+        private sealed partial class MortarQuest : QuestTemplate
         {
             private const int MaterialCount = 4;
-
-            public override string Id => "quest.thalassos.provide_mortar";
 
             /// <summary>
             /// Runs every hour, but progress is only counted in the "supervise" stage.

@@ -342,6 +342,23 @@ namespace TabsBannerlord.Core.Campaign
 
         #endregion Marriage and courtship
 
+        #region Feasts
+
+        public FeastState FeastAt(string settlementId) => FeastsSystem.FeastAt(settlementId);
+        public bool FeastHeld(FeastState f) => FeastsSystem.Held(f);
+        public List<Hero> FeastGuestsHere(FeastState f) => FeastsSystem.GuestsHere(f);
+        public List<Hero> FeastCandidates(Settlement s, Clan hostClan) => FeastsSystem.Candidates(s, hostClan);
+        public double FeastCourtshipBonusFor(Hero noble) => FeastsSystem.CourtshipBonus(noble);
+        public string HostFeastReason() => FeastsSystem.HostFeastReason();
+        public CommandResult HostFeast() => FeastsSystem.HostFeast();
+        public static long FeastCost(int invited) => FeastsSystem.FeastCost(invited);
+        public static double FeastFoodPerDay(int guests) => FeastsSystem.FeastFoodPerDay(guests);
+        internal void DailyFeasts() => FeastsSystem.DailyFeasts();
+        internal void FeastAiOptions(Party p, List<AiOption> options) => FeastsSystem.FeastAiOptions(p, options);
+        internal void FeastArrival(Party p, Settlement s) => FeastsSystem.FeastArrival(p, s);
+
+        #endregion Feasts
+
         #region Lord quests
 
         internal void AddQuestTalkOptions(Conversation c, Hero h) => QuestsLordSystem.AddQuestTalkOptions(c, h);

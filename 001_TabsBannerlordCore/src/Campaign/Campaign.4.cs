@@ -10,40 +10,6 @@ namespace TabsBannerlord.Core.Campaign
 {
     public sealed partial class Campaign
     {
-        /// <summary>
-        /// Backs BarterSystem, which is created on first access and then reused for the life of
-        /// this campaign.
-        /// </summary>
-        private BarterSystem _barterSystem;
-        /// <summary>
-        /// Weapon experience per point of credited battle damage: 20 damage earns 1 experience.
-        /// </summary>
-        public const double WeaponXpPerDamage = 0.05;
-        /// <summary>
-        /// The cap on credited weapon experience a hero can earn from one battle, however much
-        /// damage and how many kills they are credited with.
-        /// </summary>
-        public const double CreditXpBattleCap = 400;
-        /// <summary>
-        /// Backs GarrisonsSystem, which is created on first access and then reused for the life of
-        /// this campaign.
-        /// </summary>
-        private GarrisonsSystem _garrisonsSystem;
-
-        public readonly ContentDatabase Content;
-
-        internal SettlementBudgetsSystem SettlementBudgetsSystem { get; }
-        internal AbilitiesSystem AbilitiesSystem { get; }
-        internal CouncilDiplomacySystem CouncilDiplomacySystem { get; }
-        internal EconomySystem EconomySystem { get; }
-        internal HideoutsSystem HideoutsSystem { get; }
-        internal HorseLifeSystem HorseLifeSystem { get; }
-        internal HorsesSystem HorsesSystem { get; }
-        internal PrisonerRansomsSystem PrisonerRansomsSystem { get; }
-        internal RescuedTroopsSystem RescuedTroopsSystem { get; }
-        internal SkillTrainingSystem SkillTrainingSystem { get; }
-        internal TutorialSystem TutorialSystem { get; }
-
         // Horse campaign life — system implementation lives in HorseLifeSystem; forwarders
         // keep the Campaign method surface.
 
@@ -105,7 +71,8 @@ namespace TabsBannerlord.Core.Campaign
         public CommandResult RansomPrisoners(string unitId, int count) => PrisonerRansomsSystem.RansomPrisoners(unitId, count);
         public CommandResult RansomAllOrdinaryPrisoners() => PrisonerRansomsSystem.RansomAllOrdinaryPrisoners();
 
-        public TradeQuote HeroRansomQuote(string heroId, bool buyback, bool inDungeon = false) => PrisonerRansomsSystem.HeroRansomQuote(heroId, buyback, inDungeon);
+        /// <summary>Without buyback given, the quote is for buying back one's own captive (RansomClanHero).</summary>
+        public TradeQuote HeroRansomQuote(string heroId, bool buyback = true, bool inDungeon = false) => PrisonerRansomsSystem.HeroRansomQuote(heroId, buyback, inDungeon);
         public CommandResult RansomPrisonerHero(string heroId, bool inDungeon = false) => PrisonerRansomsSystem.RansomPrisonerHero(heroId, inDungeon);
         public CommandResult RansomClanHero(string heroId) => PrisonerRansomsSystem.RansomClanHero(heroId);
 
@@ -296,7 +263,7 @@ namespace TabsBannerlord.Core.Campaign
         {
             // Only the player clan's main party, or one of its military parties, trains on the
             // march. No distance, or a negative distance, trains nothing.
-            if (p == null || travelled <= 0 || p.ClanId != State.PlayerClanId || ((p.Kind != PartyKind.MainParty) && !IsPlayerMilitaryParty(p)))
+            if (p == null || travelled <= 0 || p.ClanId != State.PlayerClanId || ((p.Kind != PartyKind.Player) && !IsPlayerMilitaryParty(p)))
                 return;
             // Only present heroes on foot train athletics.
             foreach (var h in p.Troops.Heroes.Select(id => State.Heroes.Get(id)).Where(h => h != null && h.State == HeroState.Active && IsPresentPartyHero(p, h)).ToList())
@@ -413,6 +380,26 @@ namespace TabsBannerlord.Core.Campaign
         public CommandResult SetGarrisonRecruitPrisoners(bool on) => GarrisonsSystem.SetFlag("prisoners", on);
         public CommandResult SetGarrisonTierCap(int tier) => GarrisonsSystem.SetTierCap(tier);
         public CommandResult SetGarrisonTarget(int size) => GarrisonsSystem.SetTarget(size);
+
+        /// <summary>
+        /// The tier cap one step up or down. Tiers 1 to 6 run upwards and 0 (any tier) sits above
+        /// tier 6; the ends hold.
+        /// </summary>
+        public int NextTierCap(int current, int step)
+        {
+            int rank = current <= 0 ? 7 : current;
+            rank = Math.Max(1, Math.Min(7, rank + step));
+            return rank == 7 ? 0 : rank;
+        }
+
+        /// <summary>The neighbouring entry of GarrisonTargetSteps above or below the current size.</summary>
+        public int NextGarrisonTarget(int current, int step)
+        {
+            int i = step > 0
+                ? Array.FindIndex(GarrisonTargetSteps, t => t > current)
+                : Array.FindLastIndex(GarrisonTargetSteps, t => t < current);
+            return i < 0 ? current : GarrisonTargetSteps[i];
+        }
         public CommandResult SetGarrisonUpgradePath(string unitId, string toUnitId)
             => GarrisonsSystem.SetUpgradePath(unitId, toUnitId);
 

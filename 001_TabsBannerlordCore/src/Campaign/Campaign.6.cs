@@ -216,7 +216,7 @@ public sealed partial class Campaign
     /// <summary>
     /// The bool reports whether the escrow was held; callers branch on it.
     /// </summary>
-    internal bool HoldQuestEscrow(QuestState q, long amount, Clan clan, Settlement market) { return QuestsSystem.HoldQuestEscrow(q, amount, clan, market); }
+    internal bool HoldQuestEscrow(QuestState q, long amount, Clan clan, Settlement market = null) { return QuestsSystem.HoldQuestEscrow(q, amount, clan, market); }
 
     internal void RefundQuestEscrow(QuestState q) { QuestsSystem.RefundQuestEscrow(q); }
 
@@ -254,7 +254,7 @@ public sealed partial class Campaign
 
     internal int HandableTroops(int minTier) { return QuestsSystem.HandableTroops(minTier); }
 
-    internal List<string> TakeTroops(int count, int minTier, TroopRoster into) { return QuestsSystem.TakeTroops(count, minTier, into); }
+    internal List<string> TakeTroops(int count, int minTier, TroopRoster into = null) { return QuestsSystem.TakeTroops(count, minTier, into); }
 
     internal int JoinPlayer(string unitId, int count) { return QuestsSystem.JoinPlayer(unitId, count); }
 
@@ -538,8 +538,6 @@ public sealed partial class Campaign
     #region Hero bonds
 
     public void RememberHero(Hero h, string kind, string detail = "") { HeroBondsSystem.RememberHero(h, kind, detail); }
-
-    internal void CheckCompanionVisits() { HeroBondsSystem.CheckVisitRequests(); }
 
     public IReadOnlyList<HeroMemoryState> MemoriesOf(string heroId) { return HeroBondsSystem.MemoriesOf(heroId); }
 

@@ -546,6 +546,11 @@ namespace TabsBannerlord.Core.Campaign
             get { return _familiesSystem ?? (_familiesSystem = new FamiliesSystem(this)); }
         }
 
+        internal FeastsSystem FeastsSystem
+        {
+            get { return _feastsSystem ?? (_feastsSystem = new FeastsSystem(this)); }
+        }
+
         internal GovernanceSystem GovernanceSystem
         {
             get { return _governanceSystem ?? (_governanceSystem = new GovernanceSystem(this)); }

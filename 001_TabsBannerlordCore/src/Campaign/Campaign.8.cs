@@ -149,6 +149,7 @@ namespace TabsBannerlord.Core.Campaign
             DailyTournaments();
             DailyWanderers();
             DailyFamilies();
+            DailyFeasts();
             DailyCrime();
             DailyHeroBonds();
             // HourPassed always fires before this in any step that crosses both marks.
@@ -254,7 +255,7 @@ namespace TabsBannerlord.Core.Campaign
                 var h = State.Heroes.Get(hid);
                 // Only active companions who belong to both this party and its clan are paid.
                 // Negative wages count as 0.
-                if (h != null && h.Occupation == HeroOccupation.Companion && h.State == HeroLifeState.Active
+                if (h != null && h.Occupation == HeroOccupation.Companion && h.State == HeroState.Active
                     && h.PartyId == p.Id && h.ClanId == p.ClanId) w += Math.Max(0, h.DailyWage);
             }
             return w * (HasRolePerk(p, PartyRole.Quartermaster, "perk.quartermaster.paymaster") ? 0.9 : 1.0)

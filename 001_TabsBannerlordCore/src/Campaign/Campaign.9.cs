@@ -83,7 +83,7 @@ namespace TabsBannerlord.Core.Campaign
         /// TradeGoods.All nor on the current culture. It is built once, when the type is
         /// initialised.
         /// </summary>
-        public static readonly string[] FoodGoods = TradeGoods.All
+        public static readonly string[] FoodGoods = global::TabsBannerlord.Core.Content.TradeGoods.All
             .Where(g => g.Category == GoodCategory.Food)
             .Select(g => g.Id)
             .OrderBy(id => id, StringComparer.Ordinal)

@@ -161,9 +161,9 @@ namespace TabsBannerlord.Core.Campaign
                 default:
                 {
                     var enc = C.PendingPlayerEncounter;
-                    if (enc == null || enc.Phase != EncounterPhase.Pending) return "There is no fight to talk your way out of.";
+                    if (enc == null || enc.Phase != EncounterPhase.AwaitingDecision) return "There is no fight to talk your way out of.";
                     // Only ordinary encounters and bandit ambushes can be talked out of.
-                    if (enc.Kind != EncounterKind.Encounter && enc.Kind != EncounterKind.BanditAmbush) return "This is no place for talking.";
+                    if (enc.Kind != EncounterKind.FieldBattle && enc.Kind != EncounterKind.BanditAmbush) return "This is no place for talking.";
                     if (enc.MustFight) return "Ironman: you've started this battle, so it has to be settled — fight, auto-resolve or surrender.";
                     if (enc.InitiatorPartyId == State.PlayerPartyId) return "You started this. You can simply ride away.";
                     var them = EnemyLeaderParty(enc);
@@ -269,7 +269,7 @@ namespace TabsBannerlord.Core.Campaign
                     // = 0.28.
                     return 0.42 - (q.HoldingIds.Count > 0 ? 0.06 : 0) - (q.StartsWar ? 0.08 : 0);
                 case PersuasionGoal.Courtship:
-                    return 0.45;
+                    return 0.45 + C.FeastCourtshipBonusFor(hero);
                 case PersuasionGoal.FreePrisoner:
                 {
                     var prisoner = State.Heroes.Get(s.TargetId);
@@ -408,7 +408,7 @@ namespace TabsBannerlord.Core.Campaign
         private bool PendingEncounterStillTalkable(PersuasionSession s)
         {
             var enc = C.PendingPlayerEncounter;
-            return enc != null && enc.Id == s.EncounterId && enc.Phase == EncounterPhase.Pending;
+            return enc != null && enc.Id == s.EncounterId && enc.Phase == EncounterPhase.AwaitingDecision;
         }
 
         /// <summary>Apply the outcome. With <c>consequences=false</c> the session is only closed,

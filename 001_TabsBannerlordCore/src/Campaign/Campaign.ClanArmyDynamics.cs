@@ -24,13 +24,13 @@ namespace TabsBannerlord.Core.Campaign
         {
             if (party == null
                 || (party.ClanId != State.PlayerClanId && !C.IsKingdomArmyParty(party))
-                || (party.State != PartyState.Mobile && party.State != PartyState.InSettlement)
+                || (party.State != PartyState.Active && party.State != PartyState.InSettlement)
                 || C.MilitaryPartyReserved(party.Id) || !string.IsNullOrEmpty(party.EncounterId))
             {
                 return false;
             }
             var leader = State.Heroes.Get(party.LeaderHeroId);
-            return leader != null && leader.State == HeroState.Alive && leader.ClanId == party.ClanId
+            return leader != null && leader.State == HeroState.Active && leader.ClanId == party.ClanId
                 && Campaign.IsPresentPartyHero(party, leader);
         }
         /// <summary>
@@ -39,9 +39,9 @@ namespace TabsBannerlord.Core.Campaign
         /// </summary>
         internal Settlement ArmyRestingPlace(TabsBannerlord.Core.State.Party party)
         {
-            // Only a party that has settled in and is holding its position counts as resting.
+            // Only a party that has settled in with no order left (entering clears it) counts as resting.
             if (!ArmyPartyAvailable(party)
-                || party.State != PartyState.InSettlement || party.Order.Kind != MovementOrderKind.Stay) { return null; }
+                || party.State != PartyState.InSettlement || party.Order.Kind != OrderKind.None) { return null; }
             var settlement = State.Settlements.Get(party.CurrentSettlementId);
             if (settlement == null || (settlement.Type != SettlementType.Town && settlement.Type != SettlementType.Castle)
                 || !(State.Clans.Get(settlement.OwnerClanId)?.IsEliminated == false)
@@ -76,7 +76,7 @@ namespace TabsBannerlord.Core.Campaign
                     && Nav.IsPassable(town.Position)
                     && Vec2.Distance(leader.Position, town.Position) <= 0.01 && Vec2.Distance(party.Position, town.Position) <= 0.01;
             }
-            return leader.State == PartyState.Mobile && party.State == PartyState.Mobile
+            return leader.State == PartyState.Active && party.State == PartyState.Active
                 && Vec2.Distance(leader.Position, party.Position) <= 1.25 && Nav.LineWalkable(leader.Position, party.Position);
         }
 
@@ -166,7 +166,7 @@ namespace TabsBannerlord.Core.Campaign
             foreach (var p in State.Parties)
             {
                 if (!supporting.Contains(p.ClanId) || p.Kind == PartyKind.Caravan || !C.UsesLogistics(p)
-                    || (p.State != PartyState.Mobile && p.State != PartyState.InSettlement)) { continue; }
+                    || (p.State != PartyState.Active && p.State != PartyState.InSettlement)) { continue; }
                 // Wages are rounded up to whole gold, so a wage of 10.2 reserves 11.
                 var rawOwed = Math.Ceiling(C.DailyWages(p));
                 // A wage that is not finite or does not fit in a long marks the party unpaid and

@@ -88,7 +88,7 @@ namespace TabsBannerlord.Core.Campaign
 		}
 		public IEnumerable<ContractState> CurrentContractOffers()
 		{
-			Settlement town = C.CompanionMeetingSettlement(allowHomeTown: false);
+			Settlement town = C.CompanionMeetingSettlement(false);
 			if (town == null) return Enumerable.Empty<ContractState>();
 			return State.Contracts.Where(x => x.Status == ContractStatus.Offered && x.IssuerSettlementId == town.Id && x.DeadlineMinute > State.Clock.Minute).OrderBy(x => x.Kind).ThenBy(x => x.Id, StringComparer.Ordinal).ToList();
 		}
@@ -132,7 +132,7 @@ namespace TabsBannerlord.Core.Campaign
 			string cargoReason = C.CargoCommandReason(); if (cargoReason.Length > 0) return cargoReason;
 			ContractState contract = State.Contracts.FirstOrDefault(x => x.Id == id);
 			if (contract == null || contract.Status != ContractStatus.Offered) return "That offer's gone.";
-			Settlement town = C.CompanionMeetingSettlement(allowHomeTown: false);
+			Settlement town = C.CompanionMeetingSettlement(false);
 			if (town == null || town.Id != contract.IssuerSettlementId) return "Accept it where it was offered.";
 			cargoReason = ContractValidityReason(contract); if (cargoReason.Length > 0) return cargoReason;
 			if (State.Contracts.Count(x => x.Status == ContractStatus.Active) >= 3) return "Three contracts at a time. Finish one first.";
@@ -165,7 +165,7 @@ namespace TabsBannerlord.Core.Campaign
 			ContractState contract = State.Contracts.FirstOrDefault(x => x.Id == id);
 			if (contract == null || contract.Status != ContractStatus.Active) return "That contract isn't active.";
 			cargoReason = ContractValidityReason(contract); if (cargoReason.Length > 0) return cargoReason;
-			Settlement here = C.CompanionMeetingSettlement(allowHomeTown: false);
+			Settlement here = C.CompanionMeetingSettlement(false);
 			string required = IsCargoContract(contract) ? contract.TargetSettlementId : contract.IssuerSettlementId;
 			if (here == null || here.Id != required) return "Visit " + State.Settlements.Get(required)?.Name + " to complete this contract.";
 			// Payout needs escrow equal to the promised reward, so a partial or already cleared

@@ -73,7 +73,7 @@ namespace TabsBannerlord.Core.Campaign
             GarrisonPartyState r = RecordFor(p);
             // Guards that have been called home don't answer a siege.
             if (r == null || r.Role != GarrisonPartyRole.Guards || r.Order == GarrisonPartyOrder.Return || s == null) return "";
-            if (p.State != PartyState.Idle || !string.IsNullOrEmpty(p.EncounterId)) return "";
+            if (p.State != PartyState.Active || !string.IsNullOrEmpty(p.EncounterId)) return "";
             // A party that is reserved, still in its disengage window or has no combatants stays
             // out.
             if (C.MilitaryPartyReserved(p.Id) || p.DisengagedUntilMinute > State.Clock.Minute || C.PartyCombatants(p) == 0) return "";

@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TabsBannerlord.Core.Content;
-using TabsBannerlord.Core.Progression;
 using TabsBannerlord.Core.State;
 using TabsBannerlord.Core.World;
-using TabsBannerlord.Core.WorldSimulation;
 
 namespace TabsBannerlord.Core.Campaign {
 /// <summary>PEACE TALKS, ALLIANCES, TRIBUTE AND CALLS TO WAR.

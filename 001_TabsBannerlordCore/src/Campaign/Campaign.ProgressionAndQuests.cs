@@ -163,7 +163,7 @@ namespace TabsBannerlord.Core.Campaign
             string companion = C.CompanionCommandReason();
             if (!string.IsNullOrEmpty(companion)) return companion;
             Party party = State.PlayerParty;
-            if (party.State != PartyState.Free && party.State != PartyState.InSettlement)
+            if (party.State != PartyState.Active && party.State != PartyState.InSettlement)
                 return "Can't choose perks right now.";
             Hero hero = State.Heroes.Get(heroId ?? "");
             if (hero == null || hero.ClanId != State.PlayerClanId || (hero.Id != State.PlayerHeroId && !C.IsOwnedCompanion(hero)))

@@ -232,7 +232,7 @@ namespace TabsBannerlord.Core.Campaign
             if (companion == null || companion.State != HeroState.Active || companion.ClanId != State.PlayerClanId)
             {
                 // Nobody to come back is as good as going badly.
-                C.EndQuest(q, QuestStatus.Failed, "Nobody came back to finish the task.", relationshipLoss: 3);
+                C.EndQuest(q, QuestStatus.Failed, "Nobody came back to finish the task.", relationPenalty: 3);
                 return;
             }
 
@@ -274,7 +274,7 @@ namespace TabsBannerlord.Core.Campaign
                 companion.Health = Math.Min(companion.Health, 0.6);
                 C.EndQuest(q, QuestStatus.Failed,
                     companion.Name + " could not see it through and came back hurt"
-                    + (sent > returned ? ", with " + (sent - returned) + " fewer soldiers" : "") + ".", relationshipLoss: 3);
+                    + (sent > returned ? ", with " + (sent - returned) + " fewer soldiers" : "") + ".", relationPenalty: 3);
             }
         }
 

@@ -157,7 +157,7 @@ namespace TabsBannerlord.Core.Campaign
                 return p;
             }
 
-            protected static QuestObjective Goal(string text, bool done) { return new QuestObjective { Text = text, Done = done }; }
+            protected static QuestObjective Goal(string text, bool done = false) { return new QuestObjective { Text = text, Done = done }; }
 
             /// <summary>
             /// Returns false when there is no context or the player is not in a settlement.

@@ -27,9 +27,9 @@ namespace TabsBannerlord.Core.Campaign
                 return;
             }
             QuestState open = C.OpenQuestFrom(h.Id);
-            // An expired quest still from this lord gets the ask option again, worded as a
-            // follow-up.
-            if (open == null || open.Status == QuestStatus.Expired)
+            // A task this lord has offered but the player has not yet taken up gets the ask
+            // option again, worded as a follow-up.
+            if (open == null || open.Status == QuestStatus.Offered)
             {
                 string reason = C.QuestWorkReason(h.Id);
                 c.Options.Add(new ConversationOption

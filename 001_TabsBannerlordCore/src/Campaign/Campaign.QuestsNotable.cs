@@ -1,7 +1,6 @@
 using System;
 using TabsBannerlord.Core.Common;
 using TabsBannerlord.Core.Content;
-using TabsBannerlord.Core.Factions;
 using TabsBannerlord.Core.State;
 
 namespace TabsBannerlord.Core.Campaign

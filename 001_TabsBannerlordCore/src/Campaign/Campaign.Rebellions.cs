@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TabsBannerlord.Core.Common;
-using TabsBannerlord.Core.Combat;
 using TabsBannerlord.Core.Content;
 using TabsBannerlord.Core.State;
 
@@ -333,7 +332,7 @@ namespace TabsBannerlord.Core.Campaign
             // The event is important when the player's clan or realm loses the settlement; the
             // last flag is true only when the player's own clan was the owner.
             bool PlayersRealm = Owner.Id == State.PlayerClanId || OldFaction == State.FactionOf(State.PlayerClan);
-            C.Raise(PlayersRealm ? CampaignEventKind.PlayerImportant : CampaignEventKind.Delayed, Message, Owner.Id == State.PlayerClanId, s.Id, RebelClan.Id);
+            C.Raise(PlayersRealm ? CampaignEventKind.Warning : CampaignEventKind.Info, Message, Owner.Id == State.PlayerClanId, s.Id, RebelClan.Id);
             C.OnDiplomacyChanged();
             State.Touch();
             return Record;

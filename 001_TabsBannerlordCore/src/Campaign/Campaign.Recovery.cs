@@ -26,7 +26,7 @@ internal sealed class CompanionRecoverySystem
         if (player == null || (player.State != PartyState.Disbanded && player.State != PartyState.Destroyed)) return;
         // Companions are matched by either their PartyId or a place in the troop roster, so one
         // listed in only one of them is still sheltered.
-        foreach (var hero in State.Heroes.Where(h => h.Occupation == HeroOccupation.Companion && h.State == HeroState.Alive && (h.PartyId == player.Id || player.Troops.Heroes.Contains(h.Id))).ToList())
+        foreach (var hero in State.Heroes.Where(h => h.Occupation == HeroOccupation.Companion && h.State == HeroState.Active && (h.PartyId == player.Id || player.Troops.Heroes.Contains(h.Id))).ToList())
             ShelterCompanion(hero, player.Position, "separated when your party scattered");
         // ToList copies the prisoner list before release, so the loop does not iterate a
         // collection that ReleaseHero may change.
@@ -44,7 +44,7 @@ internal sealed class CompanionRecoverySystem
     /// the player when the companion is theirs.</summary>
     internal void ShelterCompanion(Hero hero, Vec2 from, string reason)
     {
-        if (hero == null || hero.Occupation != HeroOccupation.Companion || hero.State != HeroState.Alive) return;
+        if (hero == null || hero.Occupation != HeroOccupation.Companion || hero.State != HeroState.Active) return;
         var clan = State.Clans.Get(hero.ClanId);
         var candidates = State.Settlements.Where(s => s.Type != SettlementType.Hideout && Nav.IsPassable(s.Position)).ToList();
         var safe = candidates.Where(s => !State.AreHostile(clan, State.Clans.Get(s.OwnerClanId))).ToList();

@@ -170,7 +170,7 @@ internal sealed class SiegesSystem
         // join-battle radius of the besieger.
         return State.ActiveParties
             .Where(p => p.Kind != PartyKind.SiegeDefender
-                        && p.State == PartyState.Normal
+                        && p.State == PartyState.Active
                         && (p.Id == besieger.Id
                             || (State.AreAllied(p, besieger)
                                 && !C.MilitaryPartyReserved(p.Id)
@@ -185,12 +185,12 @@ internal sealed class SiegesSystem
     {
         if (party == null
             || State.Parties.Get(party.Id) != party
-            || party.Kind is not (PartyKind.MainParty or PartyKind.Lord))
+            || party.Kind is not (PartyKind.Player or PartyKind.Lord))
         {
             return "Only a field warband can lay siege.";
         }
 
-        if (party.State is not (PartyState.Normal or PartyState.InSettlement)
+        if (party.State is not (PartyState.Active or PartyState.InSettlement)
             || C.MilitaryPartyReserved(party.Id) || !string.IsNullOrEmpty(party.EncounterId))
         {
             return "Deal with this warband's encounter first.";
@@ -364,7 +364,7 @@ internal sealed class SiegesSystem
             return "Deal with the fighting outside the walls first.";
         }
 
-        if (besieger.State != PartyState.Normal
+        if (besieger.State != PartyState.Active
             || besieger.Order.Kind != OrderKind.Besiege || besieger.Order.TargetId != settlement.Id
             || Vec2.Distance(besieger.Position, settlement.Position) > 0.01)
         {
@@ -563,7 +563,7 @@ internal sealed class SiegesSystem
         C.UpdatePlayerTimeStates();
         if (siege.BesiegerPartyId == State.PlayerPartyId)
         {
-            C.Raise(CampaignEventKind.Info, reason, false, siege.SettlementId);
+            C.Raise(CampaignEventKind.SiegeEnded, reason, false, siege.SettlementId);
         }
 
         State.Touch();

@@ -531,7 +531,7 @@ namespace TabsBannerlord.Core.Campaign
                 // Several parties may be raiding at once. Ordering by id with an ordinal
                 // comparison picks the same one every time, whatever the list order or culture.
                 other = State.Parties
-                    .Where(p => p.State == PartyState.Engaging && p.ActiveRaid?.SettlementId == settlement.Id)
+                    .Where(p => p.State == PartyState.Active && p.ActiveRaid?.SettlementId == settlement.Id)
                     .OrderBy(p => p.Id, StringComparer.Ordinal)
                     .FirstOrDefault();
             }
@@ -886,7 +886,7 @@ namespace TabsBannerlord.Core.Campaign
             double food = System.Math.Max(0d, (raider.Food - foodBefore) * share);
             // Goods are floored to whole units: 7 gained at 0.25 is 1.75, which gives 1 unit.
             int takenGoods = System.Math.Max(0, (int)System.Math.Floor((CargoCount(raider, goodBefore) - giftsBefore) * share));
-            TradeGoodDef good = TradeGoods.Get(goodBefore);
+            TradeGoodDef good = global::TabsBannerlord.Core.Content.TradeGoods.Get(goodBefore);
             // Goods that have a weight are limited to what fits in the player's free cargo weight.
             // Capacity 100, load 70 and a weight of 4 allow floor(30/4) = 7 units. A load over
             // capacity allows 0. Weightless goods and unknown goods skip this cap.
@@ -901,9 +901,9 @@ namespace TabsBannerlord.Core.Campaign
             if (gold > 0)
             {
                 State.Transact(holder, -gold, LedgerAccount.Loot,
-                    "Shared the spoils of " + village.Name, important: false);
+                    "Shared the spoils of " + village.Name);
                 State.Transact(State.PlayerClan, gold, LedgerAccount.Loot,
-                    "Your share of the raid on " + village.Name, important: false);
+                    "Your share of the raid on " + village.Name);
             }
             if (food > 0)
             {
@@ -972,5 +972,24 @@ namespace TabsBannerlord.Core.Campaign
         }
 
         public IReadOnlyList<ScoutMissionState> ScoutMissions => State.Scouting.Missions;
+    }
+
+    /// <summary>The side of a siege or raid that the player lends a sword to.</summary>
+    public enum AidSide
+    {
+        Attackers,
+        Defenders
+    }
+
+    /// <summary>A raid or siege at a settlement, as AidSituationAt finds it.</summary>
+    public sealed class AidSituation
+    {
+        public Settlement Settlement;
+        public bool IsSiege;
+        public Party Attacker;
+        public string AttackerFaction;
+        public string DefenderFaction;
+        public string AttackerName;
+        public string DefenderName;
     }
 }

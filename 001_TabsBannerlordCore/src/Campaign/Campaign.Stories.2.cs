@@ -79,7 +79,7 @@ namespace TabsBannerlord.Core.Campaign
                 QuestState q = new QuestState { Title = _l.QuestTitle, UnitId = _l.Unit, TargetSettlementId = giver.Settlement.Id, Quantity = _l.QuestJoin, Note = _l.Story };
                 if (Deliver)
                 {
-                    TradeGoodDef g = TradeGoods.Get(_l.QuestGood);
+                    TradeGoodDef g = global::TabsBannerlord.Core.Content.TradeGoods.Get(_l.QuestGood);
                     if (g == null)
                     {
                         return null;
@@ -103,7 +103,7 @@ namespace TabsBannerlord.Core.Campaign
 
             private long PayCost(QuestState q)
             {
-                TradeGoodDef g = TradeGoods.Get(q.GoodId);
+                TradeGoodDef g = global::TabsBannerlord.Core.Content.TradeGoods.Get(q.GoodId);
                 // When GoodId is not a known good (as on hunt quests), MercenaryRetainer stands in
                 // as the unit price. The result is rounded by Round10, so the shown price and the
                 // charged price are computed identically in both places.

@@ -571,6 +571,7 @@ namespace TabsBannerlord.Core.Campaign
         private EquipmentBattlesSystem _equipmentBattlesSystem;
 
         private FamiliesSystem _familiesSystem;
+        private FeastsSystem _feastsSystem;
 
         private GovernanceSystem _governanceSystem;
 
@@ -795,7 +796,7 @@ namespace TabsBannerlord.Core.Campaign
 
         internal void DailyCrime() => CrimeSystem.DailyCrime();
 
-        public long CrimeFine(string faction, bool inDisguise) => CrimeSystem.CrimeFine(faction, inDisguise);
+        public long CrimeFine(string faction, bool inDisguise = false) => CrimeSystem.CrimeFine(faction, inDisguise);
 
         public string PayCrimeFineReason(Settlement s) => CrimeSystem.PayCrimeFineReason(s);
 
@@ -901,12 +902,6 @@ namespace TabsBannerlord.Core.Campaign
             WardrobeSystem.SetClothingColors(heroId, slot, colors, layer);
 
         public double HeroSize(Hero hero) => WardrobeSystem.HeroSize(hero);
-
-        public double HeroNaturalSize(Hero hero) => WardrobeSystem.HeroNaturalSize(hero);
-
-        public double HeroGrowth(Hero hero) => WardrobeSystem.HeroGrowth(hero);
-
-        public double HeroBodySize(Hero hero) => WardrobeSystem.HeroBodySize(hero);
 
         public string HeroSizeReason(string heroId, double size) => WardrobeSystem.HeroSizeReason(heroId, size);
 

@@ -1,16 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TabsBannerlord.Core.ChargeableBattle;
-using TabsBannerlord.Core.Combat;
-using TabsBannerlord.Core.Commands;
 using TabsBannerlord.Core.Content;
-using TabsBannerlord.Core.Diplomacy;
-using TabsBannerlord.Core.Economy;
-using TabsBannerlord.Core.Intel;
-using TabsBannerlord.Core.Party;
 using TabsBannerlord.Core.State;
-using TabsBannerlord.Core.Training;
 
 namespace TabsBannerlord.Core.Campaign;
 

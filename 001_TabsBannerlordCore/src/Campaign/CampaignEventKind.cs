@@ -24,5 +24,6 @@ public enum CampaignEventKind
     Warning,
     AiBattle,
     Autosave,
-    Family
+    Family,
+    SiegeEnded
 }

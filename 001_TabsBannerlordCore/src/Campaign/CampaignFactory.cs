@@ -43,7 +43,7 @@ namespace TabsBannerlord.Core.Campaign
 			if (ProceduralWorld.IsDefaultSet(plan.Realms)) return null;
 			// Custom cultures and units are registered before the scenario is built, because
 			// CreateScenario reads from content and has to see them.
-			CustomFactions.Register(content, plan.Custom);
+			CustomFactions.Register(content, plan.Custom, true);
 			plan.Scenario = ProceduralWorld.CreateScenario(content, plan.Realms);
 			return plan;
 		}
@@ -91,7 +91,7 @@ namespace TabsBannerlord.Core.Campaign
 			}
 			if (!string.IsNullOrEmpty(o.StartSettlementId) && start != null)
 			{
-				if (!string.IsNullOrEmpty(start.Kingdom) || start.Kind != StartKind.Independent) errors.Add("Only an independent start can choose where to begin.");
+				if (!string.IsNullOrEmpty(start.Kingdom) || start.Kind != StartKind.SmallWarband) errors.Add("Only an independent start can choose where to begin.");
 				// With a plan, settlement ids come from the generated realms; otherwise the fixed
 				// world has to exist and the id must name a location that is not a hideout.
 				bool valid = plan != null ? ProceduralWorld.SettlementIds(plan.Realms).Contains(o.StartSettlementId) : content.Worlds.ContainsKey(scenarioDef.World) && content.World(scenarioDef.World).Locations.Any(l => l.Id == o.StartSettlementId && l.Type != SettlementType.Hideout);
@@ -157,7 +157,7 @@ namespace TabsBannerlord.Core.Campaign
 
 		private static CampaignSettings CopySettings(CampaignSettings settings)
 		{
-			return new CampaignSettings { Difficulty = settings.Difficulty, ActiveUnitBudget = settings.ActiveUnitBudget, PlayerDamageTaken = settings.PlayerDamageTaken, TroopDamageTaken = settings.TroopDamageTaken, PersuasionEase = settings.PersuasionEase, PlayerMapSpeedBonus = settings.PlayerMapSpeedBonus, DisguiseDetection = settings.DisguiseDetection, AiLordStrength = settings.AiLordStrength, FullInformation = settings.FullInformation, HeroesCanDie = settings.HeroesCanDie, Ironman = settings.Ironman, AutosaveSlots = settings.AutosaveSlots, AutosaveIntervalDays = settings.AutosaveIntervalDays, PeopleAge = settings.PeopleAge, OldAgeDeaths = settings.OldAgeDeaths, Births = settings.Births, LordsMarry = settings.LordsMarry, Rebellions = settings.Rebellions, RandomEvents = settings.RandomEvents, AiGarrisonsImprove = settings.AiGarrisonsImprove };
+			return new CampaignSettings { Difficulty = settings.Difficulty, ActiveUnitBudget = settings.ActiveUnitBudget, PlayerDamageTaken = settings.PlayerDamageTaken, TroopDamageTaken = settings.TroopDamageTaken, PersuasionEase = settings.PersuasionEase, PlayerMapSpeedBonus = settings.PlayerMapSpeedBonus, DisguiseDetection = settings.DisguiseDetection, AiLordStrength = settings.AiLordStrength, FullInformation = settings.FullInformation, HeroesCanDie = settings.HeroesCanDie, Ironman = settings.Ironman, AutosaveSlots = settings.AutosaveSlots, AutosaveIntervalDays = settings.AutosaveIntervalDays, PeopleAge = settings.PeopleAge, OldAgeDeaths = settings.OldAgeDeaths, Births = settings.Births, LordsMarry = settings.LordsMarry, Rebellions = settings.Rebellions, RandomEvents = settings.RandomEvents, AiGarrisonsImprove = settings.AiGarrisonsImprove, AiAggression = settings.AiAggression, EconomyPace = settings.EconomyPace, Bandits = settings.Bandits, WorldAge = settings.WorldAge, StartYear = settings.StartYear, MapsOn = new List<string>(settings.MapsOn ?? new List<string>()), MapsOff = new List<string>(settings.MapsOff ?? new List<string>()), HeroNames = new SortedDictionary<string, HeroNameLists>(settings.HeroNames ?? new SortedDictionary<string, HeroNameLists>(), StringComparer.Ordinal), TroopNaming = settings.TroopNaming?.Copy(), CutScenes = settings.CutScenes, FireArrows = settings.FireArrows };
 		}
 
 		public static Campaign Create(ContentDatabase content, NewCampaignOptions o)

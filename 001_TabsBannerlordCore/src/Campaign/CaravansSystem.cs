@@ -48,7 +48,7 @@ namespace TabsBannerlord.Core.Campaign
         {
             if (p == null || p.Kind != PartyKind.Caravan || C.IsMerchantCaravan(p)) return 0;
             Hero leader = State.Heroes.Get(p.LeaderHeroId ?? "");
-            if (leader == null || leader.State != HeroState.Alive || !Campaign.IsPresentPartyHero(p, leader)) return 0;
+            if (leader == null || leader.State != HeroState.Active || !Campaign.IsPresentPartyHero(p, leader)) return 0;
             double perk = p.ClanId == State.PlayerClanId ? C.ClanPerk(State.PlayerClan, PerkEffect.CaravanTrade) : 0;
             // Skill plus any positive clan perk, clamped to 0 to 300; merchant caravans and
             // caravans without their leader get no skill.
@@ -113,7 +113,7 @@ namespace TabsBannerlord.Core.Campaign
             string cargoReason = CaravanCommandReason(); if (cargoReason.Length > 0) return cargoReason;
             CaravanState caravan = State.Caravans.FirstOrDefault(x => x.Id == id); Party party = State.Parties.Get(caravan == null ? "" : caravan.PartyId);
             if (caravan == null || !caravan.IsActive || caravan.Merchant || caravan.OwnerClanId != State.PlayerClanId || party == null || party.ClanId != caravan.OwnerClanId || party.Kind != PartyKind.Caravan || party.State == PartyState.Destroyed || party.State == PartyState.Disbanded) return "That caravan is gone.";
-            Hero leader = State.Heroes.Get(party.LeaderHeroId); if (leader == null || leader.State != HeroState.Alive || !Campaign.IsPresentPartyHero(party, leader)) return "This caravan has lost its leader.";
+            Hero leader = State.Heroes.Get(party.LeaderHeroId); if (leader == null || leader.State != HeroState.Active || !Campaign.IsPresentPartyHero(party, leader)) return "This caravan has lost its leader.";
             if (action == "recall") return caravan.RecallRequested ? "It's already heading back." : "";
             if (action != "fund" && action != "withdraw" && action != "disband") return "Unknown caravan action.";
             Settlement town = CaravanMeetingTown(); if (town == null || party.State != PartyState.InSettlement || party.CurrentSettlementId != town.Id || Vec2.Distance(party.Position, town.Position) > 0.01 || !C.CanEnter(party, town)) return "Meet the caravan at a friendly town first.";
@@ -489,7 +489,7 @@ namespace TabsBannerlord.Core.Campaign
                 // Cost records for goods no longer in the cargo are dropped; this runs before the
                 // lost check, so a null party loses all its records.
                 foreach (string id in c.CargoCosts.Keys.Where(id => C.CargoCount(p, id) == 0).ToList()) { c.CargoCosts.Remove(id); changed = true; }
-                if (p == null || p.Kind != PartyKind.Caravan || p.ClanId != c.OwnerClanId || p.State == PartyState.Destroyed || p.State == PartyState.Disbanded || leader == null || leader.State != HeroState.Alive || !Campaign.IsPresentPartyHero(p, leader))
+                if (p == null || p.Kind != PartyKind.Caravan || p.ClanId != c.OwnerClanId || p.State == PartyState.Destroyed || p.State == PartyState.Disbanded || leader == null || leader.State != HeroState.Active || !Campaign.IsPresentPartyHero(p, leader))
                 {
                     if (p != null && p.State != PartyState.Destroyed && p.State != PartyState.Disbanded)
                     {

@@ -100,7 +100,7 @@ internal sealed class ClanArmySystem
         var hero = State.PlayerHero;
         return ClanArmyLiveParty(party, State.PlayerClanId)
                && party.LeaderHeroId == State.PlayerHeroId
-               && hero != null && hero.State == HeroState.Alive
+               && hero != null && hero.State == HeroState.Active
                && hero.ClanId == State.PlayerClanId
                && Campaign.IsPresentPartyHero(party, hero)
                && State.Player.Activity != PlayerActivity.Captive
@@ -116,7 +116,7 @@ internal sealed class ClanArmySystem
             || party.LeaderHeroId != record.LeaderHeroId)
             return false;
         var hero = State.Heroes.Get(record.LeaderHeroId);
-        return C.IsOwnedCompanion(hero) && hero.State == HeroState.Alive
+        return C.IsOwnedCompanion(hero) && hero.State == HeroState.Active
                && Campaign.IsPresentPartyHero(party, hero);
     }
 

@@ -309,7 +309,7 @@ namespace TabsBannerlord.Core.Campaign
             var free = C.RequireFree();
             if (!free.Ok) return free.Message;
             if (State.PlayerClan == null) return "You have no clan.";
-            if (State.PlayerParty.State != PartyState.TravelingOnMap &&
+            if (State.PlayerParty.State != PartyState.Active &&
                 State.PlayerParty.State != PartyState.InSettlement)
                 return "Can't manage companions right now.";
             if (State.PlayerHero == null || State.PlayerHero.State != HeroState.Active)

@@ -101,10 +101,10 @@ namespace TabsBannerlord.Core.Campaign
             if (h.State == HeroState.Dead) return h.Name + " is dead.";
             if (C.AwaitingHeir) return "Choose your heir first.";
             Hero me = State.PlayerHero;
-            if (me == null || me.State != HeroState.Alive) return "You're not free to talk.";
+            if (me == null || me.State != HeroState.Active) return "You're not free to talk.";
 
             // Someone in a party other than yours can be hailed whenever that party can be met.
-            Party theyAre = h.State == HeroState.Alive ? C.PartyOfHero(h.Id) : null;
+            Party theyAre = h.State == HeroState.Active ? C.PartyOfHero(h.Id) : null;
             // A hero in another party can be talked to wherever that party can be met, before any
             // clan or settlement check. The player's own party is left out here so companions
             // riding with you go through the clan branch.
@@ -115,12 +115,12 @@ namespace TabsBannerlord.Core.Campaign
             if (h.ClanId == State.PlayerClanId && h.ClanId.Length > 0)
             {
                 // with you?
-                if (h.State == HeroState.Alive && h.PartyId == State.PlayerPartyId) return "";
+                if (h.State == HeroState.Active && h.PartyId == State.PlayerPartyId) return "";
                 // holding the same place
                 Settlement here = C.CurrentSettlement();
                 // A clan member with no party who sits in the current settlement counts as being
                 // with you.
-                if (here != null && h.State == HeroState.Alive && string.IsNullOrEmpty(h.PartyId) && h.SettlementId == here.Id)
+                if (here != null && h.State == HeroState.Active && string.IsNullOrEmpty(h.PartyId) && h.SettlementId == here.Id)
                     return "";
                 return h.Name + " is not with you.";
             }
@@ -980,7 +980,7 @@ namespace TabsBannerlord.Core.Campaign
                 else if (afterStart && days <= 10)
                     news.Add(a + " and " + b + " have made peace" + (days <= 1 ? " just now" : "") + ".");
             }
-            foreach (SiegeState siege in (State.Sieges ?? new List<SiegeState>()).Where(x => x.Stage != SiegeStage.Ended && x.Stage != SiegeStage.None))
+            foreach (SiegeState siege in (State.Sieges ?? new List<SiegeState>()).Where(x => x.Stage != SiegeStage.Ended))
             {
                 Settlement town = State.Settlements.Get(siege.SettlementId);
                 Party besiegers = State.Parties.Get(siege.BesiegerPartyId);
@@ -1659,8 +1659,8 @@ namespace TabsBannerlord.Core.Campaign
         {
             Encounter e = C.PendingPlayerEncounter;
             // Talk is possible only in the fight phase of a meeting or a bandit ambush.
-            if (e == null || e.Phase != EncounterPhase.Fight) return "There is nobody to talk to.";
-            if (e.Kind != EncounterKind.Meeting && e.Kind != EncounterKind.BanditAmbush) return "This is no place for talking.";
+            if (e == null || e.Phase != EncounterPhase.AwaitingDecision) return "There is nobody to talk to.";
+            if (e.Kind != EncounterKind.FieldBattle && e.Kind != EncounterKind.BanditAmbush) return "This is no place for talking.";
             if (e.MustFight) return "Ironman: you've started this battle, so it has to be settled — fight, auto-resolve or surrender.";
             return C.PersuasionSystem.EnemyLeaderParty(e) != null ? "" : "There is nobody to talk to.";
         }

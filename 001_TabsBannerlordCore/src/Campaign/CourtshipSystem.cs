@@ -129,10 +129,12 @@ namespace TabsBannerlord.Core.Campaign
                 return noble.Name + " isn't interested in you for now (try again on day " + (state.RefusedUntilDay + 1) + ").";
             if (state != null && state.Won) return "You have won " + noble.Name + "'s favour: ask for their hand.";
             // A LastTalkDay below zero marks a courtship never talked in yet; otherwise two days
-            // must pass, e.g. talked on day 10 means wait until day 12.
-            if (state != null && state.LastTalkDay >= 0 && State.Clock.Day - state.LastTalkDay < 2)
+            // must pass, e.g. talked on day 10 means wait until day 12. At a feast it can be tried
+            // every day.
+            int wait = C.FeastsSystem.CourtshipBonus(noble) > 0 ? 1 : 2;
+            if (state != null && state.LastTalkDay >= 0 && State.Clock.Day - state.LastTalkDay < wait)
                 return "You spoke with " + noble.Name + " recently. Give it "
-                    + (2 - (State.Clock.Day - state.LastTalkDay)) + " day(s).";
+                    + (wait - (State.Clock.Day - state.LastTalkDay)) + " day(s).";
             return "";
         }
 
@@ -150,8 +152,9 @@ namespace TabsBannerlord.Core.Campaign
                 state = new CourtshipState { HeroId = heroId, SuitorId = State.PlayerHeroId, StartedDay = State.Clock.Day };
                 State.Families.Courtships.Add(state);
             }
-            double chance = Families.CourtshipChance(State.PlayerHero.Skill("charm"),
-                C.ClanRelation(State.PlayerClanId, noble.ClanId));
+            // A feast at the meeting place makes it likelier, up to 0.95.
+            double chance = Math.Min(0.95, Families.CourtshipChance(State.PlayerHero.Skill("charm"),
+                C.ClanRelation(State.PlayerClanId, noble.ClanId)) + C.FeastsSystem.CourtshipBonus(noble));
             // Rolls come from the named "families" stream, so courtship outcomes do not shift
             // other random draws.
             return CourtResult(heroId, State.Random.Get("families").Chance(chance));
@@ -349,7 +352,7 @@ namespace TabsBannerlord.Core.Campaign
 
         public CommandResult SetPlayerSex(HeroSex sex)
         {
-            if (sex == HeroSex.Unknown) return CommandResult.Fail("Choose a man or a woman.");
+            if (sex == HeroSex.Unspecified) return CommandResult.Fail("Choose a man or a woman.");
             if (!PlayerSexChoiceNeeded) return CommandResult.Fail("Your character's sex is already decided.");
             Hero player = State.PlayerHero;
             // Once the player has a spouse or a child the sex is fixed, so family ties never

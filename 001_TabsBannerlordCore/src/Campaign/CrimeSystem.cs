@@ -328,7 +328,7 @@ internal sealed class CrimeSystem
         // The gate holds only while the player stands idle within 0.6 of the town, with no order,
         // and is not in an encounter or captive. Otherwise the stored id is cleared here as a side
         // effect, so even a read can change state.
-        if (s == null || p == null || p.State != PartyState.Idle || p.Order.Kind != OrderKind.None ||
+        if (s == null || p == null || p.State != PartyState.Active || p.Order.Kind != OrderKind.None ||
             Vec2.Distance(p.Position, s.Position) > 0.6 ||
             State.Player!.Activity == PlayerActivity.InEncounter || State.Player.Activity == PlayerActivity.Captive)
         {
@@ -421,7 +421,7 @@ internal sealed class CrimeSystem
             return "The guards at " + here.Name + " are still watching for you. Try again later.";
         }
         var hero = State.PlayerHero;
-        if (hero == null || hero.State != HeroState.Alive || !hero.CanFight)
+        if (hero == null || hero.State != HeroState.Active || !hero.CanFight)
         {
             return "You're in no state to sneak anywhere.";
         }

@@ -93,7 +93,7 @@ namespace TabsBannerlord.Core.Campaign
             var leader = State.Clans.Get(town.OwnerClanId) is Clan owner ? State.Heroes.Get(owner.LeaderHeroId) : null;
             // The presenter is dropped if dead or if it is the player, so the player never hands
             // the prize to themselves. The text then falls back to the plain prize line.
-            if (leader != null && (leader.State != HeroState.Alive || leader.IsPlayer || leader.Id == me?.Id)) leader = null;
+            if (leader != null && (leader.State != HeroState.Active || leader.IsPlayer || leader.Id == me?.Id)) leader = null;
             Queue(CutSceneKind.ChampionCrowned, town, leader,
                 "Champion of " + town.Name,
                 "The crowd roars for " + (me?.Name ?? "you") + ", champion of the tournament of " + town.Name + ".",
@@ -105,7 +105,7 @@ namespace TabsBannerlord.Core.Campaign
         {
             if (kingdom == null) return;
             var ruler = State.Clans.Get(kingdom.RulerClanId) is Clan c ? State.Heroes.Get(c.LeaderHeroId) : null;
-            if (ruler != null && (ruler.State != HeroState.Alive || ruler.IsPlayer)) ruler = null;
+            if (ruler != null && (ruler.State != HeroState.Active || ruler.IsPlayer)) ruler = null;
             // Both lookups can return null, for example with no seat and no player party. Queue
             // then does nothing.
             var place = Seat(State.Clans.Get(kingdom.RulerClanId)) ?? Nearest();
@@ -163,7 +163,7 @@ namespace TabsBannerlord.Core.Campaign
             var at = State.Settlements.Get(request.SettlementId);
             if (at == null || (at.Type != SettlementType.Town && at.Type != SettlementType.Castle)) return "The place is gone.";
             var hero = State.PlayerHero;
-            if (hero == null || hero.State != HeroState.Alive) return "You are not there to see it.";
+            if (hero == null || hero.State != HeroState.Active) return "You are not there to see it.";
             if (!Campaign.WalksTheStreets(C.UnitDef(hero.UnitId))) return "Your hero cannot walk the streets.";
             // A pending encounter on the player or an active one on the party both block the
             // ceremony.

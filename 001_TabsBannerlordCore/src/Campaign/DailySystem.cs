@@ -22,7 +22,7 @@ namespace TabsBannerlord.Core.Campaign
         /// Only these kinds eat food and draw wages in the daily logistics pass. Every other kind
         /// skips straight to healing.
         /// </summary>
-        internal bool UsesLogistics(Party p) => p.Kind == PartyKind.Main || p.Kind == PartyKind.Lord || p.Kind == PartyKind.Caravan;
+        internal bool UsesLogistics(Party p) => p.Kind == PartyKind.Player || p.Kind == PartyKind.Lord || p.Kind == PartyKind.Caravan;
 
         // ---- Economy -------------------------------------------------------
 
@@ -279,7 +279,7 @@ namespace TabsBannerlord.Core.Campaign
             {
                 if (s.Type == SettlementType.Hideout) continue;
                 // A settlement under assault gets no recruits, taxes, wages or healing today.
-                SiegeOperation liveSiege = C.SiegeForSettlement(s.Id);
+                SiegeState liveSiege = C.SiegeForSettlement(s.Id);
                 bool underAssault = liveSiege?.Stage == SiegeStage.Assault;
                 // A settlement under assault is skipped entirely: no recruits, tax, garrison wages
                 // or healing.

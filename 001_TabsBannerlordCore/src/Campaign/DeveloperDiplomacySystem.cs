@@ -101,7 +101,7 @@ namespace TabsBannerlord.Core.Campaign
             State.Diplomacy.Truces.RemoveAll(t => (t.A == me && t.B == third.Id) || (t.A == third.Id && t.B == me));
             // Pending calls addressed to the player are dropped, leaving this call as the only
             // open one.
-            State.Diplomacy.Calls.RemoveAll(c => c.Status == DiplomaticRequestStatus.Pending && c.AllyFactionId == me);
+            State.Diplomacy.Calls.RemoveAll(c => c.Status == CallToWarStatus.Pending && c.AllyFactionId == me);
             C.NewCall(kingdom.Id, me, third.Id, 1000);
             C.OnDiplomacyChanged(); State.Touch();
             return CommandResult.Success("Developer: " + kingdom.Name + " calls you to war against " + third.Name + " (offering 1,000). Answer in Realm → Diplomacy.");

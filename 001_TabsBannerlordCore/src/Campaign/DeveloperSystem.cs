@@ -82,7 +82,7 @@ namespace TabsBannerlord.Core.Campaign
             if (blocked.Length > 0) return CommandResult.Fail(blocked);
             var hero = State.Heroes.Require(heroId);
             // A hero with no sex has no age, and that is checked before the birth day is touched.
-            if (hero.Sex == Sex.None) return CommandResult.Fail(hero.Name + " has no age yet.");
+            if (hero.Sex == HeroSex.Unspecified) return CommandResult.Fail(hero.Name + " has no age yet.");
             // One year is counted as 84 days here, so adding years moves the birth day earlier.
             // Example: 2 years moves BornDay back by 168. Negative years make the hero younger.
             var bornDay = hero.BornDay - years * 84L;
@@ -273,7 +273,7 @@ namespace TabsBannerlord.Core.Campaign
             {
                 var hero = State.Heroes.Get(heroId);
                 // The negated comparison also catches a NaN health, because NaN >= 1 is false.
-                if (hero != null && hero.State == HeroState.Alive && !(hero.Health >= 1))
+                if (hero != null && hero.State == HeroState.Active && !(hero.Health >= 1))
                 {
                     hero.Health = 1; heroes++;
                 }
@@ -570,7 +570,7 @@ namespace TabsBannerlord.Core.Campaign
             if (party == null || party.State == PartyState.Destroyed || party.State == PartyState.Disbanded)
                 return CommandResult.Fail("You have no party.");
             var lord = State.Heroes.Where(h =>
-                h.Occupation == HeroOccupation.Lord && h.State == HeroState.Alive &&
+                h.Occupation == HeroOccupation.Lord && h.State == HeroState.Active &&
                 h.ClanId != State.PlayerClanId && C.IsGrown(h) &&
                 State.Clans.Get(h.ClanId)?.IsBandit == false &&
                 !State.Parties.Any(p => p.LeaderHeroId == h.Id &&
@@ -600,7 +600,7 @@ namespace TabsBannerlord.Core.Campaign
             if (settlement == null || settlement.Type != SettlementType.Town && settlement.Type != SettlementType.Castle)
                 return CommandResult.Fail("Choose a town or castle.");
             var lord = State.Heroes.Where(h =>
-                h.Occupation == HeroOccupation.Lord && h.State == HeroState.Alive &&
+                h.Occupation == HeroOccupation.Lord && h.State == HeroState.Active &&
                 h.ClanId != State.PlayerClanId && h.ClanId != settlement.OwnerClanId && C.IsGrown(h) &&
                 State.Clans.Get(h.ClanId)?.IsBandit == false &&
                 !State.Parties.Any(p => p.LeaderHeroId == h.Id &&

@@ -264,11 +264,9 @@ namespace TabsBannerlord.Core.Campaign
             State.AddLog(LogCategory.Politics, message, a, b);
             C.OnDiplomacyChanged();
             string own = State.FactionOf(State.PlayerClan);
-            // Changes that involve the player's own faction raise DiplomacyChanged and are flagged
-            // for the player. All other changes are raised as WorldChanged.
-            C.Raise(own == a || own == b ? CampaignEventKind.DiplomacyChanged
-                                         : CampaignEventKind.WorldChanged,
-                    message, own == a || own == b, new[] { a, b });
+            // Changes that involve the player's own faction are flagged for the player (they pause
+            // the clock). All other changes are raised as plain news.
+            C.Raise(CampaignEventKind.Info, message, own == a || own == b, new[] { a, b });
             State.Touch();
         }
 

@@ -67,7 +67,7 @@ internal sealed class DiscoveriesSystem { // sites & discoveries - found on the 
         var seen = State.Quests.Sites.Where(s => !s.Found && string.IsNullOrEmpty(s.QuestId)).ToList(); if (seen.Count == 0) return;
         // Spotting reach is 60% of sight range but never under 2; skill is the better of the
         // player's and the party scout's.
-        double reach = Math.Max(2, C.SightRange(party) * 0.6); int skill = Math.Max(C.Skill("scouting"), (int)Math.Round(C.RoleSkill(party, PartyRole.Scout)));
+        double reach = Math.Max(2, C.SightRange(party) * 0.6); int skill = Math.Max(C.Skill("scouting"), C.RoleSkill(party, PartyRole.Scout));
         foreach (var s in seen.Where(x => Vec2.Distance(x.Position, party.Position) <= reach).OrderBy(x => x.Id, StringComparer.Ordinal)) {
             // Chance grows with skill and caps at 0.9; skill 90 gives 0.6, skill 180 or more gives
             // 0.9.
@@ -80,7 +80,7 @@ internal sealed class DiscoveriesSystem { // sites & discoveries - found on the 
             State.Touch();
         }
     }
-    internal int BestScout() { return Math.Max(C.Skill("scouting"), (int)Math.Round(C.RoleSkill(State.PlayerParty, PartyRole.Scout))); }
+    internal int BestScout() { return Math.Max(C.Skill("scouting"), C.RoleSkill(State.PlayerParty, PartyRole.Scout)); }
     public StoryPrompt SitePrompt(string siteId) {
         var s = Site(siteId); if (s == null || !s.Found) return null;
         if (!string.IsNullOrEmpty(s.LegendPlace)) return C.LegendSitePrompt(s); // a legend place has its own prompt

@@ -184,7 +184,7 @@ internal sealed class EconomySystem
         if (!war.Ok) return war.Message;
         Party party = State.PlayerParty;
         Hero player = State.PlayerHero;
-        if (party.State != PartyState.Free && party.State != PartyState.InSettlement)
+        if (party.State != PartyState.Active && party.State != PartyState.InSettlement)
             return "Can't manage cargo right now.";
         if (State.PlayerClan == null || party.ClanId != State.PlayerClanId)
             return "Your party has no valid clan.";
@@ -258,7 +258,7 @@ internal sealed class EconomySystem
         var message = $"{(buying ? "Bought" : "Sold")} {count} {goodName} for {quote.Total} denars at {ss.Name}.";
         State.Transact(State.PlayerClan, buying ? -quote.Total : quote.Total, LedgerAccount.Trade, message);
         State.AddLog(LogCategory.Economy, message, ss.Id);
-        if (profit > 0) C.GrantDailySkillExperience(State.PlayerHero, "trade", profit * 0.1);
+        if (profit > 0) C.GrantDailySkillExperience(State.PlayerHero, "trade", profit * 0.1, 100);
         State.Touch();
         return CommandResult.Success(message);
     }

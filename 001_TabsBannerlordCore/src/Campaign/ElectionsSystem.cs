@@ -274,8 +274,7 @@ namespace TabsBannerlord.Core.Campaign
             string msg = winner.Name + " takes the crown of " + k.Name
                 + (string.IsNullOrEmpty(oldRuler) ? "." : " from " + (State.Clans.Get(oldRuler)?.Name ?? "its last rulers") + ".");
             State.AddLog(LogCategory.Politics, msg, kingdomId, winner.Id);
-            C.Raise(winner.Id == State.PlayerClanId || oldRuler == State.PlayerClanId
-                ? CampaignEventKind.PlayerAllianceChanged : CampaignEventKind.Diplomacy, msg,
+            C.Raise(CampaignEventKind.Info, msg,
                 winner.Id == State.PlayerClanId || oldRuler == State.PlayerClanId, kingdomId, winner.Id);
             C.OnDiplomacyChanged();
             State.Touch();

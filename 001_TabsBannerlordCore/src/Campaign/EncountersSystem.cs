@@ -121,7 +121,7 @@ namespace TabsBannerlord.Core.Campaign
             // player.
             bool banditHunt = (State.Clans.Get(initiator.ClanId)?.IsBandit ?? false)
                 || (State.Clans.Get(target.ClanId)?.IsBandit ?? false);
-            enc.Kind = banditHunt ? EncounterKind.BanditHunt : EncounterKind.Field;
+            enc.Kind = banditHunt ? EncounterKind.BanditAmbush : EncounterKind.FieldBattle;
             if (initiator.Id == State.PlayerPartyId && !banditHunt)
             {
                 if (target.Kind == PartyKind.Villager || target.Kind == PartyKind.Caravan)
@@ -198,7 +198,7 @@ namespace TabsBannerlord.Core.Campaign
         /// committing the outcome.</summary>
         internal void ResolveAiEncounter(Encounter enc)
         {
-            var m = ManifestBuilder.Build(C, enc, BattleSide.Attacker);
+            var m = ManifestBuilder.Build(C, enc, 0);
             enc.AttemptCounter++;
             // A fresh attempt id each time, so results from earlier attempts can be told apart.
             enc.CurrentAttemptId = enc.Id + "#" + enc.AttemptCounter.ToString();

@@ -161,7 +161,7 @@ namespace TabsBannerlord.Core.Campaign
             entry.Numbers["Level"] = h.Level;
             // Only heroes with a sex have an age; the rest have no Age number and sort as the
             // lowest.
-            if (h.Sex != HeroSex.None) entry.Numbers["Age"] = C.HeroYears(h);
+            if (h.Sex != HeroSex.Unspecified) entry.Numbers["Age"] = C.HeroYears(h);
             // Skill numbers only exist for heroes the player knows, so sorting by a skill pushes
             // unknown heroes to the end as missing values.
             if (KnowsHero(h)) foreach (string skill in SkillIds.All) entry.Numbers[Campaign.SkillName(skill)] = h.Skill(skill);
@@ -313,7 +313,7 @@ namespace TabsBannerlord.Core.Campaign
             if (clan != null) info.Row("Clan", clan.Name, ClanLink(clan));
             if (clan != null && !clan.IsBandit) info.Row("Kingdom", kingdom != null ? kingdom.Name : "Independent", kingdom == null ? "" : KingdomLink(kingdom));
             info.Row("Culture", CultureName(h.CultureId));
-            if (h.Sex != HeroSex.None)
+            if (h.Sex != HeroSex.Unspecified)
                 info.Row("Age", h.State == HeroState.Dead ? "Died at " + C.HeroYears(h) + (string.IsNullOrEmpty(h.DeathCause) ? "" : " (" + h.DeathCause + ")") + (h.DeathDay >= 0 ? ", day " + (h.DeathDay + 1).ToString(Inv) : "") :
                     C.HeroYears(h).ToString(Inv) + (C.IsChild(h) ? " (a child)" : ""),
                     "", "A year is " + 84 + " days; children come of age at " + 18 + ".");

@@ -57,7 +57,7 @@ namespace TabsBannerlord.Core.Campaign
             if (State.EquipmentIntroduced.Count == 0)
             {
                 foreach (var item in EquipmentCatalog.All.Where(i =>
-                             EquipmentCatalog.FirstStock.Contains(i.Id) || (State.EquipmentPiecesStocked && i.Hand != EquipmentHand.None)))
+                             EquipmentCatalog.FirstStock.Contains(i.Id) || (State.EquipmentPiecesStocked && i.Hand != EquipmentHand.Both)))
                 {
                     State.EquipmentIntroduced.Add(item.Id);
                 }
@@ -123,7 +123,7 @@ namespace TabsBannerlord.Core.Campaign
             if (gate.Length > 0) return gate;
             var hero = State.Heroes.Get(heroId ?? "");
             if (hero == null || hero.ClanId != State.PlayerClanId || (hero.Id != State.PlayerHeroId && !C.IsOwnedCompanion(hero))) return "Pick yourself or a companion.";
-            if (hero.State != HeroNodeState.Alive || !Campaign.IsPresentPartyHero(State.PlayerParty, hero)) return "They have to be in your party for that.";
+            if (hero.State != HeroState.Active || !Campaign.IsPresentPartyHero(State.PlayerParty, hero)) return "They have to be in your party for that.";
             if (!EquipmentCatalog.SupportsArchetype(C.UnitDef(hero.UnitId))) return "This archetype can't use modular gear yet.";
             var loadoutErrors = new List<string>();
             Diagnostics.EquipmentValidation.CheckLoadout(State, hero.Loadout, "This hero", loadoutErrors);
@@ -144,13 +144,13 @@ namespace TabsBannerlord.Core.Campaign
         {
             var info = ItemInfo(itemId);
             if (info is { Kind: OwnedItemKind.CraftedWeapon }) return Smithing.ClassDef(info.Crafted!.Class).Role;
-            return info is { Kind: OwnedItemKind.Gear } ? C.UnitDef(info.Kit!.SourceUnitId)?.Role : null;
+            return info is { Kind: OwnedItemKind.WeaponKit } ? C.UnitDef(info.Kit!.SourceUnitId)?.Role : null;
         }
 
         internal static EquipmentSlot? SlotOf(OwnedItemInfo? info) => info?.Kind switch
         {
             OwnedItemKind.CraftedWeapon => Smithing.ClassDef(info.Crafted!.Class).Slot,
-            OwnedItemKind.Gear => EquipmentSlot.Weapon,
+            OwnedItemKind.WeaponKit => EquipmentSlot.Weapon,
             OwnedItemKind.Shield => EquipmentSlot.Shield,
             OwnedItemKind.Outfit => EquipmentSlot.Outfit,
             _ => null
@@ -164,7 +164,7 @@ namespace TabsBannerlord.Core.Campaign
         {
             var info = ItemInfo(itemId);
             return info is { Kind: OwnedItemKind.CraftedWeapon } ? Smithing.ClassDef(info.Crafted!.Class).OffHand
-                : info is { Kind: OwnedItemKind.Gear } && EquipmentCatalog.OffHandKit(info.Kit!)
+                : info is { Kind: OwnedItemKind.WeaponKit } && EquipmentCatalog.OffHandKit(info.Kit!)
                   && C.UnitDef(info.Kit!.SourceUnitId)?.Role == TroopRole.Infantry;
         }
 
@@ -263,7 +263,7 @@ namespace TabsBannerlord.Core.Campaign
             if (tournament.Length > 0) return tournament;
             var hero = State.Heroes.Get(heroId ?? "");
             if (hero == null || hero.Id != State.PlayerHeroId) return "Only your own character can change how they fight.";
-            if (hero.State != HeroNodeState.Alive) return "You can't do that now.";
+            if (hero.State != HeroState.Active) return "You can't do that now.";
             var unit = C.UnitDef(unitId ?? "");
             if (unit == null || !HeroArchetypes(hero.Id).Any(u => u.Id == unit.Id)) return "Choose one of your culture's foot troops.";
             if (unit.Id == hero.UnitId) return "You already fight as " + unit.Name + ".";

@@ -34,7 +34,7 @@ namespace TabsBannerlord.Core.Campaign
         /// A hero with no sex yet has not been given an identity, so is never counted as a child
         /// even when their birth day would make them one.
         /// </summary>
-        public bool IsChild(Hero h) { return h != null && h.Sex != HeroSex.Unknown && HeroAge(h) < 18; }
+        public bool IsChild(Hero h) { return h != null && h.Sex != HeroSex.Unspecified && HeroAge(h) < 18; }
         public bool IsGrown(Hero h) { return h != null && !IsChild(h); }
         public bool IsAlive(Hero h) { return h != null && h.State != HeroState.Dead; }
 
@@ -105,7 +105,6 @@ namespace TabsBannerlord.Core.Campaign
             // Companions count as noble only once they are family, as in-laws or kin in the
             // player's clan are.
             return h != null && (h.Occupation == HeroOccupation.Lord
-                || h.Occupation == HeroOccupation.Wanderer
                 || (h.Occupation == HeroOccupation.Companion && h.IsFamily));
         }
 
@@ -121,7 +120,7 @@ namespace TabsBannerlord.Core.Campaign
                 if (h.State != HeroState.Active) return h.Name + " is not free to marry.";
                 if (!IsNoble(h)) return h.Name + " is not of a noble family.";
                 if (SpouseOf(h) != null) return h.Name + " is already married.";
-                if (h.Sex == HeroSex.Unknown) return h.Name + "'s family is not yet known.";
+                if (h.Sex == HeroSex.Unspecified) return h.Name + "'s family is not yet known.";
             }
             // This is compared only after both sexes are known to be set, so Unknown never matches
             // Unknown here.
@@ -221,7 +220,7 @@ namespace TabsBannerlord.Core.Campaign
                     Hero player = State.PlayerHero;
                     // An unset player sex marks the choice as still pending, so it can be asked
                     // instead of being taken from the random identity.
-                    if (player != null && player.Sex == HeroSex.Unknown) f.PlayerSexChosen = false;
+                    if (player != null && player.Sex == HeroSex.Unspecified) f.PlayerSexChosen = false;
                     StartFamilies();
                     changed = true;
                 }
@@ -267,10 +266,10 @@ namespace TabsBannerlord.Core.Campaign
         {
             // Heroes that already have a sex are left alone, so this is idempotent and safe to
             // call each day on everyone.
-            if (h == null || h.Sex != HeroSex.Unknown) return false;
+            if (h == null || h.Sex != HeroSex.Unspecified) return false;
             ulong key = StableHash.Fnv1a64("identity|" + h.Id);
             HeroSex sex = Families.SexOfName(h.Name);
-            if (sex == HeroSex.Unknown)
+            if (sex == HeroSex.Unspecified)
                 sex = key % 100 < (h.Occupation == HeroOccupation.Lord ? 60UL : 50UL) ? HeroSex.Male : HeroSex.Female;
             h.Sex = sex;
 
@@ -320,7 +319,7 @@ namespace TabsBannerlord.Core.Campaign
             }
             // No spouse is invented for a head who is already married, younger than 22, or of
             // unknown sex.
-            if (SpouseOf(head) != null || headAge < 22 || head.Sex == HeroSex.Unknown) return;
+            if (SpouseOf(head) != null || headAge < 22 || head.Sex == HeroSex.Unspecified) return;
 
             Settlement home = ClanHome(clan);
             HeroSex spouseSex = head.Sex == HeroSex.Male ? HeroSex.Female : HeroSex.Male;
@@ -434,7 +433,7 @@ namespace TabsBannerlord.Core.Campaign
             {
                 // Nobody ages: every living hero's birth day moves forward with the day.
                 foreach (Hero h in State.Heroes)
-                    if (h.State != HeroState.Dead && h.Sex != HeroSex.Unknown) h.BornDay += 1;
+                    if (h.State != HeroState.Dead && h.Sex != HeroSex.Unspecified) h.BornDay += 1;
             }
 
             // Delivery comes before conception, so a mother who delivers today is free to conceive
@@ -462,7 +461,7 @@ namespace TabsBannerlord.Core.Campaign
             // Stages are assumed sorted by age, because the next stage's age is used as the upper
             // bound of this one.
             EducationStageDef[] stages = Families.EducationStages;   // ordered by age
-            foreach (Hero child in State.Heroes.Where(h => h.State == HeroState.Inactive && h.Sex != HeroSex.Unknown).ToList())
+            foreach (Hero child in State.Heroes.Where(h => h.State == HeroState.Inactive && h.Sex != HeroSex.Unspecified).ToList())
             {
                 double age = HeroAge(child);
                 bool player = child.ClanId == State.PlayerClanId;
@@ -480,7 +479,7 @@ namespace TabsBannerlord.Core.Campaign
                         // Announced on the day they reach the stage; the choice then
                         // waits in the family screen.
                         if (age - stage.Age < 1.0 / 84) C.Raise(CampaignEventKind.Family,
-                            string.Format("{0} is {1}: choose their upbringing in the family screen.", child.Name, stage.Age), toast: false, child.Id);
+                            string.Format("{0} is {1}: choose their upbringing in the family screen.", child.Name, stage.Age), forcePause: false, child.Id);
                     }
                     else child.Education[stage.StageId] = rng.Pick(Families.EducationStage(stage.StageId).Choices).Id;
                 }
@@ -515,7 +514,7 @@ namespace TabsBannerlord.Core.Campaign
                 string msg = child.Name + " has come of age" + (home != null
                     ? " and waits for you at " + home.Name + ": meet them there to bring them into your party." : ".");
                 State.AddLog(LogCategory.Info, msg, child.Id, home?.Id ?? "");
-                C.Raise(CampaignEventKind.Family, msg, toast: false, new[] { child.Id, home?.Id ?? "" });
+                C.Raise(CampaignEventKind.Family, msg, forcePause: false, new[] { child.Id, home?.Id ?? "" });
             }
             else State.AddLog(LogCategory.Politics, child.Name + " of " + (clan?.Name ?? "no clan") + " has come of age.", child.Id, clan?.Id ?? "");
         }
@@ -554,7 +553,7 @@ namespace TabsBannerlord.Core.Campaign
         public List<(Hero child, EducationStageDef stage)> EducationDue()
         {
             return State.Heroes
-                .Where(h => h.ClanId == State.PlayerClanId && h.State == HeroState.Inactive && h.Sex != HeroSex.Unknown)
+                .Where(h => h.ClanId == State.PlayerClanId && h.State == HeroState.Inactive && h.Sex != HeroSex.Unspecified)
                 .SelectMany(h => Families.EducationStages.Where(s => HeroAge(h) >= s.Age && !h.Education.ContainsKey(s.StageId))
                                                          .Select(s => (child: h, stage: s)))
                 .ToList();
@@ -614,7 +613,7 @@ namespace TabsBannerlord.Core.Campaign
                     {
                         string msg = string.Format("{0} is expecting a child, due in {1} days.", mother.Name, 36);
                         State.AddLog(LogCategory.Info, msg, mother.Id);
-                        C.Raise(CampaignEventKind.Family, msg, toast: false, mother.Id);
+                        C.Raise(CampaignEventKind.Family, msg, forcePause: false, mother.Id);
                     }
                 }
             }
@@ -665,7 +664,7 @@ namespace TabsBannerlord.Core.Campaign
             string msg = mother.Name + (father != null ? " and " + father.Name + " have" : " has") + " a "
                          + (sex == HeroSex.Female ? "daughter" : "son") + ", " + child.Name + (place.Length > 0 ? "," + place : "") + ".";
             if (clan.Id == State.PlayerClanId) { State.AddLog(LogCategory.Info, msg, child.Id, where?.Id ?? "");
-                C.Raise(CampaignEventKind.Family, msg, toast: false, child.Id, where?.Id ?? ""); }
+                C.Raise(CampaignEventKind.Family, msg, forcePause: false, child.Id, where?.Id ?? ""); }
             else State.AddLog(LogCategory.Politics, msg, child.Id, clan.Id);
             return child;
         }
@@ -726,7 +725,7 @@ namespace TabsBannerlord.Core.Campaign
 
         internal void MatchLords(RandomStream rng)
         {
-            var bachelors = State.Heroes.Where(h => AiNoble(h) && h.State == HeroState.Active && h.Sex != HeroSex.Unknown
+            var bachelors = State.Heroes.Where(h => AiNoble(h) && h.State == HeroState.Active && h.Sex != HeroSex.Unspecified
                                                       && IsGrown(h) && HeroAge(h) <= 55 && SpouseOf(h) == null).ToList();
             foreach (Hero seeker in bachelors)
             {
@@ -778,8 +777,8 @@ namespace TabsBannerlord.Core.Campaign
             // The old clan is checked as well, because after the move neither spouse may be in the
             // player's clan anymore.
             bool involvesPlayer = a.ClanId == State.PlayerClanId || b.ClanId == State.PlayerClanId || from?.Id == State.PlayerClanId;
-            State.AddLog(involvesPlayer ? LogCategory.General : LogCategory.Politics, msg, a.Id, b.Id);
-            if (involvesPlayer) C.Raise(CampaignEventKind.Family, msg, toast: false, a.Id, b.Id);
+            State.AddLog(involvesPlayer ? LogCategory.Info : LogCategory.Politics, msg, a.Id, b.Id);
+            if (involvesPlayer) C.Raise(CampaignEventKind.Family, msg, forcePause: false, a.Id, b.Id);
         }
 
         /// <summary>Move a person into another clan: out of their party, to a new
@@ -904,7 +903,7 @@ namespace TabsBannerlord.Core.Campaign
 
         internal void DeathsOfOldAge(RandomStream rng)
         {
-            foreach (Hero h in State.Heroes.Where(x => x.State != HeroState.Dead && x.Sex != HeroSex.Unknown && x.Occupation != HeroOccupation.Notable).ToList())
+            foreach (Hero h in State.Heroes.Where(x => x.State != HeroState.Dead && x.Sex != HeroSex.Unspecified && x.Occupation != HeroOccupation.Notable).ToList())
             {
                 double age = HeroAge(h);
                 if (age < 50) continue;
@@ -972,7 +971,7 @@ namespace TabsBannerlord.Core.Campaign
             if (!player)
             {
                 State.AddLog(ofPlayersFamily ? LogCategory.Info : LogCategory.Politics, msg, h.Id);
-                if (ofPlayersFamily) C.Raise(CampaignEventKind.Family, msg, toast: false, h.Id);
+                if (ofPlayersFamily) C.Raise(CampaignEventKind.Family, msg, forcePause: false, h.Id);
             }
 
             AfterHeroDeath(h, cause);

@@ -175,7 +175,7 @@ internal sealed class FamilyLawSystem
         string text = "The line of " + clan.Name + " has ended" + (last is not null ? " with " + last.Name : "") + ". "
                       + heir.Name + (toPlayer && heir.IsPlayer ? ", you, " : " of " + to.Name + ", ")
                       + "the nearest kin, inherits " + what + ".";
-        State.AddLog(toPlayer ? LogCategory.Family : LogCategory.Diplomacy, text, [clan.Id, to.Id, heir.Id]);
+        State.AddLog(toPlayer ? LogCategory.Info : LogCategory.Politics, text, [clan.Id, to.Id, heir.Id]);
         if (toPlayer)
             Host.Raise(CampaignEventKind.Family, (heir.IsPlayer ? "You inherit" : to.Name + " inherits") + " from " + clan.Name + ": " + what + ".", true, [clan.Id, heir.Id]);
         // Fief owners and clans have changed, so diplomacy is recomputed once after everything has

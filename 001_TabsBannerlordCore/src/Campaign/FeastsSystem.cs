@@ -64,7 +64,7 @@ namespace TabsBannerlord.Core.Campaign
         /// his party, or, without a party, staying there.</summary>
         internal bool HeroAt(Hero h, Settlement s)
         {
-            if (h == null || s == null || h.State != HeroState.Alive) return false;
+            if (h == null || s == null || h.State != HeroState.Active) return false;
             if (h.IsPlayer)
                 return State.PlayerParty != null
                     && State.PlayerParty.State == PartyState.InSettlement
@@ -138,7 +138,7 @@ namespace TabsBannerlord.Core.Campaign
                 var h = State.Heroes.Get(p.LeaderHeroId);
                 var c = State.Clans.Get(p.ClanId);
                 // A leader who belongs to another clan than his party's is skipped.
-                if (h == null || h.State != HeroState.Alive || h.ClanId != p.ClanId) continue;
+                if (h == null || h.State != HeroState.Active || h.ClanId != p.ClanId) continue;
                 if (c == null || c.IsBandit || c.IsEliminated) continue;
                 if (c.Id == hostClan.Id || c.Id == State.PlayerClanId) continue;
                 if (alreadyInvited.Contains(h.Id)) continue;
@@ -249,7 +249,7 @@ namespace TabsBannerlord.Core.Campaign
                     + ". The next can be on day "
                     + (last.AnnouncedDay + HostCooldownDays + 1).ToString(CultureInfo.InvariantCulture) + ".";
             var host = State.PlayerHero;
-            if (host == null || host.State != HeroState.Alive)
+            if (host == null || host.State != HeroState.Active)
                 return "You need to be there to host.";
             var lords = Candidates(s, State.PlayerClan);
             if (lords.Count == 0)
@@ -274,7 +274,7 @@ namespace TabsBannerlord.Core.Campaign
             var s = C.CurrentSettlement();
             var lords = Candidates(s, State.PlayerClan);
             long cost = FeastCost(lords.Count);
-            State.Transact(State.PlayerClan, -cost, LedgerAccount.Feasts, "Feast at " + s.Name);
+            State.Transact(State.PlayerClan, -cost, LedgerAccount.Other, "Feast at " + s.Name);
             var f = Announce(s, State.PlayerHero, State.PlayerClan, lords);
             f.GoldSpent = cost;
             string names = f.Guests.Count == 0 ? "nobody"
@@ -304,7 +304,7 @@ namespace TabsBannerlord.Core.Campaign
                 if (clan.IsBandit || clan.IsEliminated || clan.IsPlayerClan || clan.Id == State.PlayerClanId) continue;
                 if (clan.Gold < 3000) continue;
                 var leader = State.Heroes.Get(clan.LeaderHeroId);
-                if (leader == null || leader.State != HeroState.Alive || leader.ClanId != clan.Id) continue;
+                if (leader == null || leader.State != HeroState.Active || leader.ClanId != clan.Id) continue;
                 // One feast a clan at a time, and not again too soon.
                 if (State.Feasts.Any(x => x.HostClanId == clan.Id
                     && (Live(x) || State.Clock.Day - x.AnnouncedDay < AiCooldownDays)))
@@ -331,7 +331,7 @@ namespace TabsBannerlord.Core.Campaign
                 long cost = FeastCost(lords.Count + (welcome ? 1 : 0));
                 // The clan must keep at least 1500 gold after paying.
                 if (clan.Gold < cost + 1500) continue;
-                State.Transact(clan, -cost, LedgerAccount.Feasts, "Feast at " + seat.Name);
+                State.Transact(clan, -cost, LedgerAccount.Other, "Feast at " + seat.Name);
                 var f = Announce(seat, leader, clan, lords);
                 f.GoldSpent = cost;
                 f.PlayerInvited = welcome;
@@ -353,7 +353,7 @@ namespace TabsBannerlord.Core.Campaign
         {
             var pc = State.PlayerClan;
             var ph = State.PlayerHero;
-            if (pc == null || ph == null || ph.State != HeroState.Alive
+            if (pc == null || ph == null || ph.State != HeroState.Active
                 || State.AreHostile(pc, host)) return false;
             if (State.PlayerParty == null) return false;
             if (Vec2.Distance(State.PlayerParty.Position, seat.Position) > C.StrategicRange(40.0))
@@ -380,7 +380,7 @@ namespace TabsBannerlord.Core.Campaign
                     End(f, "cancelled", "the keep changed hands");
                 else if (C.IsSettlementBesieged(s))
                     End(f, "cancelled", s.Name + " came under siege");
-                else if (host == null || host.State != HeroState.Alive)
+                else if (host == null || host.State != HeroState.Active)
                     End(f, "cancelled", "the host can't be there");
                 else
                 {
@@ -389,7 +389,7 @@ namespace TabsBannerlord.Core.Campaign
                     f.Guests.RemoveAll(id =>
                     {
                         var g = State.Heroes.Get(id);
-                        return g == null || g.State != HeroState.Alive
+                        return g == null || g.State != HeroState.Active
                             || State.AreHostile(State.Clans.Get(g.ClanId), hostClan);
                     });
                     // Before StartDay nothing else happens. On EndDay the feast ends instead of

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using TabsBannerlord.Core.Content;
 using TabsBannerlord.Core.State;
-using TabsBannerlord.Core.Util;
 
 namespace TabsBannerlord.Core.Campaign
 {

@@ -33,7 +33,7 @@ namespace TabsBannerlord.Core.Campaign
         {
             // Any one of these failures makes the governor unpaid and bonus-free, and
             // CleanupGovernors will release them.
-            if (!C.IsGovernedSettlement(settlement) || hero == null || hero.Occupation != HeroOccupation.Companion || hero.State != LivingState.Active || hero.ClanId != settlement.OwnerClanId || string.IsNullOrEmpty(hero.ClanId) || hero.SettlementId != settlement.Id || !string.IsNullOrEmpty(hero.PartyId) || !string.IsNullOrEmpty(hero.CaptorPartyId) || !string.IsNullOrEmpty(hero.CaptorSettlementId)) return false;
+            if (!C.IsGovernedSettlement(settlement) || hero == null || hero.Occupation != HeroOccupation.Companion || hero.State != HeroState.Active || hero.ClanId != settlement.OwnerClanId || string.IsNullOrEmpty(hero.ClanId) || hero.SettlementId != settlement.Id || !string.IsNullOrEmpty(hero.PartyId) || !string.IsNullOrEmpty(hero.CaptorPartyId) || !string.IsNullOrEmpty(hero.CaptorSettlementId)) return false;
             // One governor, one place.
             if (State.Settlements.Count(s => s.Management?.GovernorHeroId == hero.Id) != 1) return false;
             // Being counted in any party's troops or prisoners, or leading a live party,
@@ -167,7 +167,7 @@ namespace TabsBannerlord.Core.Campaign
             // The governor is only sheltered when still physically at the settlement, free and
             // held nowhere, and now belongs to another clan than the owner, which is the case of a
             // fief changing hands; any other release just logs.
-            if (governor != null && governor.State == LivingState.Active && governor.SettlementId == settlement.Id && string.IsNullOrEmpty(governor.PartyId) && string.IsNullOrEmpty(governor.CaptorPartyId) && string.IsNullOrEmpty(governor.CaptorSettlementId) && !State.Parties.Any(p => p.Troops.Heroes.Contains(governor.Id) || p.Prisoners.Heroes.Contains(governor.Id)) && !State.Settlements.Any(s => s.Garrison.Heroes.Contains(governor.Id) || s.Prisoners.Heroes.Contains(governor.Id)) && governor.ClanId != settlement.OwnerClanId)
+            if (governor != null && governor.State == HeroState.Active && governor.SettlementId == settlement.Id && string.IsNullOrEmpty(governor.PartyId) && string.IsNullOrEmpty(governor.CaptorPartyId) && string.IsNullOrEmpty(governor.CaptorSettlementId) && !State.Parties.Any(p => p.Troops.Heroes.Contains(governor.Id) || p.Prisoners.Heroes.Contains(governor.Id)) && !State.Settlements.Any(s => s.Garrison.Heroes.Contains(governor.Id) || s.Prisoners.Heroes.Contains(governor.Id)) && governor.ClanId != settlement.OwnerClanId)
             {
                 C.ShelterCompanion(governor, settlement.Position, reason);
             }

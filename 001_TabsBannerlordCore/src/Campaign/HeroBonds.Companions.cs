@@ -28,6 +28,30 @@ namespace TabsBannerlord.Core.Campaign
         /// </summary>
         internal void SetApproval(Hero h, int value) => Bonds.Approval[h.Id] = Math.Max(-100, Math.Min(100, value));
 
+        /// <summary>
+        /// Each companion present weighs a deed by their nature: <paramref name="delta"/> gives the
+        /// approval change, and whoever is moved says a line from <c>DeedRemarks</c> (approving or
+        /// disapproving), kept as their last remark.
+        /// </summary>
+        internal void CompanionsReact(string deed, Func<TabsBannerlord.Core.Campaign.Campaign.Personality, int> delta, string subject)
+        {
+            RandomStream r = State.Random.Get("herobonds");
+            bool changed = false;
+            foreach (Hero h in PresentCompanions().ToList())
+            {
+                int d = delta(TabsBannerlord.Core.Campaign.Campaign.PersonalityOf(h));
+                if (d == 0) continue;
+                SetApproval(h, Approval(h) + d);
+                changed = true;
+                if (!DeedRemarks.TryGetValue(deed, out string[][] remarks)) continue;
+                string[] pool = remarks[d > 0 ? 0 : 1];
+                string remark = pool[r.Range(0, pool.Length)];
+                Bonds.LastRemark[h.Id] = remark;
+                State.AddLog(LogCategory.Info, h.Name + (string.IsNullOrEmpty(subject) ? "" : " (" + subject + ")") + ": \"" + remark + "\"", h.Id);
+            }
+            if (changed) State.Touch();
+        }
+
         /// <summary>Companions present react to a battle the player won or lost; the brave take a defeat worst.</summary>
         internal void CompanionsReactToBattle(bool won) => CompanionsReact(won ? "victory" : "defeat",
             p => won ? 1 + (p.Valor > 0 ? 1 : 0)

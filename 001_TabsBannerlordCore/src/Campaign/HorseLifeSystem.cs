@@ -94,7 +94,7 @@ namespace TabsBannerlord.Core.Campaign
 
         public double HorseCargoCapacity(Party p) { return p != null && State.Horses?.Horses != null && C.PartyHorses(p).Any() ? Herd(p).PackCapacity : 0; }
 
-        internal bool PartyMarching(Party p) { return p != null && p.State == PartyState.Free && string.IsNullOrEmpty(p.EncounterId) && p.Order.Kind != OrderKind.None && p.Order.Kind != OrderKind.Hold && p.Order.HasPath && p.WaitUntilMinute <= State.Clock.Minute; }
+        internal bool PartyMarching(Party p) { return p != null && p.State == PartyState.Active && string.IsNullOrEmpty(p.EncounterId) && p.Order.Kind != OrderKind.None && p.Order.Kind != OrderKind.Hold && p.Order.HasPath && p.WaitUntilMinute <= State.Clock.Minute; }
 
         internal IEnumerable<Party> PartiesWithHorses()
         {
@@ -274,7 +274,7 @@ namespace TabsBannerlord.Core.Campaign
                 var cost = 15L + 2L * size;
                 // If the clan could pay less than the full cost, every horse at that farm loses
                 // 0.1 condition, floored at 0.2.
-                if (-State.Transact(State.PlayerClan, -cost, LedgerAccount.Maintenance, "Stud farm upkeep at " + (village?.Name ?? farm.SettlementId), true) < cost)
+                if (-State.Transact(State.PlayerClan, -cost, LedgerAccount.Horses, "Stud farm upkeep at " + (village?.Name ?? farm.SettlementId), true) < cost)
                     foreach (var h in C.StudHorses(farm.SettlementId)) h.Condition = Math.Max(0.2, h.Condition - 0.1);
             }
         }
@@ -384,7 +384,7 @@ namespace TabsBannerlord.Core.Campaign
             // A mount downed in the scene counts as killed outright; in simulated battles a dead
             // mount only counts as killed on a roll, far likelier (35%) when the rider was also
             // downed than otherwise (5%).
-            var killed = mountOutcome == CombatOutcome.Downed || simulated && mountOutcome == CombatOutcome.Dead && rng.Chance(heroOutcome == CombatOutcome.Downed ? 0.35 : 0.05);
+            var killed = mountOutcome == CombatOutcome.Downed || simulated && mountOutcome == CombatOutcome.Downed && rng.Chance(heroOutcome == CombatOutcome.Downed ? 0.35 : 0.05);
             if (!heroDied && !heroCaptured)
             {
                 C.GrantSkillExperience(hero, "riding", (30 + (won ? 15 : 0)) * (C.HasHeroPerk(hero, "perk.riding.rough_rider") ? 2 : 1), true);

@@ -264,7 +264,7 @@ namespace TabsBannerlord.Core.Campaign
             // point over the breed's temperament costs 0.5%, so 40 points over gives 0.8.
             double temper = breed.Kind == HorseKind.War ? 1 : 1 - Math.Max(0, horse.Temperament - breed.Temperament) / 200.0;
             double sex = horse.Sex == HorseSex.Stallion ? 1.1 : horse.Sex == HorseSex.Mare ? 1.05 : 1;
-            double injury = horse.Injury == HorseInjury.Sound ? 1 : horse.Injury == HorseInjury.Bruised ? 0.9 : horse.Injury == HorseInjury.Lame ? 0.6 : 0.35;
+            double injury = horse.Injury == HorseInjury.None ? 1 : horse.Injury == HorseInjury.Bruised ? 0.9 : horse.Injury == HorseInjury.Lame ? 0.6 : 0.35;
             double condition = 0.8 + 0.2 * Math.Max(0, Math.Min(1, horse.Condition));
             // Example: base 1000 × quality 1 × age 1 × level 2 (1.24) × mare 1.05 × sound × full
             // condition gives 1302. The price never goes below 10.

@@ -156,7 +156,7 @@ namespace TabsBannerlord.Core.Campaign
                 clan.IsPlayerClan || clan.IsBandit || clan.IsEliminated || clan.KingdomId != quote.KingdomId ||
                 C.MilitaryPartyFor(party) != null)
                 quote.Reason = "Pick another clan's lord party from your kingdom.";
-            else if ((party.State != PartyState.Ready && party.State != PartyState.InSettlement) ||
+            else if ((party.State != PartyState.Active && party.State != PartyState.InSettlement) ||
                 party.AiFrozen || leader == null || !leader.CanFight || leader.ClanId != clan.Id ||
                 !Campaign.IsPresentPartyHero(party, leader))
                 quote.Reason = "Its captain has to be fit, free and there.";

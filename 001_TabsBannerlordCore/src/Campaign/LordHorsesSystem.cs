@@ -235,10 +235,10 @@ internal sealed class LordHorsesSystem
         if (!c.EverDeployed && heroOutcome != CombatOutcome.Downed) { return true; }
         horse.Battles++;
         horse.Experience += 25;
-        // Going down always counts as a hit; in a simulated fight a wounded mount is hit with a
-        // 35% chance if its rider was downed and 5% otherwise.
+        // Going down always counts as a hit; in a simulated fight, which records no outcome of
+        // the mount's own, it is hit with a 35% chance if its rider was downed and 5% otherwise.
         bool mountHit = mountOutcome == CombatOutcome.Downed
-            || (simulated && mountOutcome == CombatOutcome.Wounded && rng.Chance(heroOutcome == CombatOutcome.Downed ? 0.35 : 0.05));
+            || (simulated && mountOutcome == CombatOutcome.Pending && rng.Chance(heroOutcome == CombatOutcome.Downed ? 0.35 : 0.05));
         if (mountHit)
         {
             // A hit horse dies 35% of the time; of the rest, 40% are gravely hurt for 20 to 40

@@ -94,7 +94,7 @@ namespace TabsBannerlord.Core.Campaign
             // The party may seek a fight only on FreeMarch, only when not outmatched, and only
             // with a captain who can fight and at least two combatants.
             C.AddFleeOrFight(party, strength, hostiles, options,
-                !outmatched && record.Directive == MilitaryPartyDirective.FreeMarch &&
+                !outmatched && record.Directive == MilitaryPartyDirective.Patrol &&
                 captain.CanFight && C.PartyCombatants(party) >= 2);
             // An outmatched party gets no option other than flee or fight, so supply, recovery,
             // follow and patrol are all skipped.

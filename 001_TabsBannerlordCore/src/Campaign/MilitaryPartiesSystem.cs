@@ -162,7 +162,7 @@ namespace TabsBannerlord.Core.Campaign {
             // needs it released first.
             if (action != "transfer" && C.ClanArmyContains(party.Id)) return "Release it from your army before giving it its own orders.";
             Hero hero = State.Heroes.Get(military.LeaderHeroId);
-            if (!C.IsOwnedCompanion(hero) || hero.State != HeroState.Alive || party.LeaderHeroId != hero.Id || !Campaign.IsPresentPartyHero(party, hero)) return "This warband has lost its commander.";
+            if (!C.IsOwnedCompanion(hero) || hero.State != HeroState.Active || party.LeaderHeroId != hero.Id || !Campaign.IsPresentPartyHero(party, hero)) return "This warband has lost its commander.";
             // Disband and transfer both need the warband parked in the same friendly town or
             // castle the player is standing in, within the same 0.01 distance used by
             // MilitaryMeetingPlace.
@@ -190,7 +190,7 @@ namespace TabsBannerlord.Core.Campaign {
                     // A companion must be alive, owned, present, not a governor, and not already
                     // listed in either home roster or as a prisoner, so joining cannot record one
                     // hero in two places.
-                    if (!C.IsOwnedCompanion(companion) || companion.State != HeroState.Alive || !Campaign.IsPresentPartyHero(party, companion) || home.Troops.Heroes.Contains(companionId) || home.Prisoners.Heroes.Contains(companionId) || party.Prisoners.Heroes.Contains(companionId) || C.GovernorAssignedSettlement(companionId) != null) return "A travelling companion has an incompatible location.";
+                    if (!C.IsOwnedCompanion(companion) || companion.State != HeroState.Active || !Campaign.IsPresentPartyHero(party, companion) || home.Troops.Heroes.Contains(companionId) || home.Prisoners.Heroes.Contains(companionId) || party.Prisoners.Heroes.Contains(companionId) || C.GovernorAssignedSettlement(companionId) != null) return "A travelling companion has an incompatible location.";
                 }
                 foreach (string prisonerId in party.Prisoners.Heroes) {
                     Hero prisoner = State.Heroes.Get(prisonerId);

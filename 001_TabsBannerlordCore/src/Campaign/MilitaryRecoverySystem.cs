@@ -40,7 +40,7 @@ namespace TabsBannerlord.Core.Campaign
                 if (party != null && party.Kind == PartyKind.Lord && party.ClanId == record.OwnerClanId
                     && party.LeaderHeroId == record.LeaderHeroId
                     && party.State != PartyState.Destroyed && party.State != PartyState.Disbanded
-                    && leader != null && leader.State == HeroState.Alive && leader.ClanId == record.OwnerClanId
+                    && leader != null && leader.State == HeroState.Active && leader.ClanId == record.OwnerClanId
                     && Campaign.IsPresentPartyHero(party, leader))
                     continue;
                 // A living party whose captain is gone is recovered. An already destroyed or
@@ -57,7 +57,7 @@ namespace TabsBannerlord.Core.Campaign
                     foreach (var heroId in party.Troops.Heroes.ToList())
                     {
                         var companion = State.Heroes.Get(heroId);
-                        if (companion != null && companion.State == HeroState.Alive
+                        if (companion != null && companion.State == HeroState.Active
                             && companion.PartyId == party.Id
                             && companion.Occupation == HeroOccupation.Companion)
                             C.ShelterCompanion(companion, party.Position, "their military party was lost");
@@ -80,13 +80,13 @@ namespace TabsBannerlord.Core.Campaign
                     // who has moved on is not touched.
                     if (leader != null && leader.PartyId == party.Id)
                     {
-                        if (leader.State == HeroState.Alive && leader.Occupation == HeroOccupation.Companion)
+                        if (leader.State == HeroState.Active && leader.Occupation == HeroOccupation.Companion)
                             C.ShelterCompanion(leader, party.Position, "their military party lost its captain");
                         else
                             leader.PartyId = "";
                     }
                 }
-                else if (leader != null && leader.State == HeroState.Alive && leader.PartyId == record.PartyId)
+                else if (leader != null && leader.State == HeroState.Active && leader.PartyId == record.PartyId)
                     C.ShelterCompanion(leader, State.Settlements.Get(record.HomeSettlementId)?.Position ?? State.PlayerParty?.Position ?? Common.Vec2.Zero, "their military party was lost");
                 record.Status = "Lost";
                 var message = (party?.Name ?? "Military party") + " was lost."

@@ -203,7 +203,7 @@ namespace TabsBannerlord.Core.Campaign
      && C.BesiegedAgainst(p, State.Settlements.Get(p.CurrentSettlementId)))
    {
     C.Raise(CampaignEventKind.Warning,
-     "The besiegers have " + State.Settlements.Get(p.CurrentSettlementId).Name + " surrounded. Break out through their lines first.");
+     "The besiegers have " + State.Settlements.Get(p.CurrentSettlementId).Name + " surrounded. Break out through their lines first.", false);
     return false;
    }
 
@@ -223,7 +223,7 @@ namespace TabsBannerlord.Core.Campaign
    if (!result.Success)
    {
     if (p.Id == C.State.PlayerPartyId)
-     C.Raise(CampaignEventKind.Unreachable, result.Message);
+     C.Raise(CampaignEventKind.Unreachable, result.Message, false);
     return false;
    }
    // The raid and siege end only once the path has succeeded. A failed order leaves what the party
@@ -235,7 +235,7 @@ namespace TabsBannerlord.Core.Campaign
    order.PathGoal = result.Goal;
    p.Order = order;
    if (result.GoalAdjusted && p.Id == State.PlayerPartyId)
-    C.Raise(CampaignEventKind.PathAdjusted, result.Message);
+    C.Raise(CampaignEventKind.PathAdjusted, result.Message, false);
    return true;
   }
 
@@ -482,7 +482,7 @@ namespace TabsBannerlord.Core.Campaign
     case OrderKind.MoveToPoint:
      ClearOrder(p);
      if (p.Id == State.PlayerPartyId)
-      C.Raise(CampaignEventKind.ArrivedAtDestination, "Arrived at destination.");
+      C.Raise(CampaignEventKind.ArrivedAtDestination, "Arrived at destination.", false);
      break;
     case OrderKind.Raid:
      break;

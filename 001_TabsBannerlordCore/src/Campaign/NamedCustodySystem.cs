@@ -38,7 +38,7 @@ namespace TabsBannerlord.Core.Campaign
                 var party = State.Parties.Get(hero.CaptorPartyId);
                 // A captor party counts only while its clan still exists and it is mobile, in a
                 // settlement or engaged; any other party state fails.
-                if (party == null || !State.Clans.Contains(party.ClanId) || (party.State != PartyState.Mobile && party.State !=
+                if (party == null || !State.Clans.Contains(party.ClanId) || (party.State != PartyState.Active && party.State !=
                     PartyState.InSettlement && party.State != PartyState.Engaged))
                     return "The prisoner's captor party is no longer available.";
                 roster = party.Prisoners;

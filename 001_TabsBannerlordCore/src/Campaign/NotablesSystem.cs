@@ -174,7 +174,7 @@ namespace TabsBannerlord.Core.Campaign
             var party = State.PlayerParty;
             var hero = State.PlayerHero;
             if (party.ClanId != State.PlayerClanId || !string.IsNullOrEmpty(party.EncounterId)) return "Can't recruit right now.";
-            if (hero == null || hero.State != HeroState.Alive || !Campaign.IsPresentPartyHero(party, hero)) return "You have to be with the party to recruit.";
+            if (hero == null || hero.State != HeroState.Active || !Campaign.IsPresentPartyHero(party, hero)) return "You have to be with the party to recruit.";
             var settlement = C.CurrentSettlement();
             // The party must be inside the settlement and at its position, within 0.01.
             if (settlement == null || party.State != PartyState.InSettlement || Vec2.Distance(party.Position, settlement.Position) > 0.01)

@@ -1,5 +1,4 @@
 using TabsBannerlord.Core.State;
-using TabsBannerlord.Core.Util;
 
 namespace TabsBannerlord.Core.Campaign
 {

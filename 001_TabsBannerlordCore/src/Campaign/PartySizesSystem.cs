@@ -109,7 +109,7 @@ namespace TabsBannerlord.Core.Campaign
                 if (ms.OwnerClanId == clan.Id) holdings += C.GarrisonDailyWages(ms) + C.GovernorDailyWages(ms);
             foreach (Party mp in State.Parties)
                 if (mp.ClanId == clan.Id && mp.Kind == PartyKind.Lord && mp.Id != State.PlayerPartyId
-                    && (mp.State == PartyState.MobileDefault || mp.State == PartyState.InSettlement || mp.State == PartyState.Engaged))
+                    && (mp.State == PartyState.Active || mp.State == PartyState.InSettlement || mp.State == PartyState.Engaged))
                     muster += LordBudgetWeight(mp);
             if (muster <= 0) return 0;
             // The 1.15 lets the shares add up to 15% more than the net budget. Example: a net of

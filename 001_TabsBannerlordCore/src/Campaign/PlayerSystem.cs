@@ -66,7 +66,7 @@ namespace TabsBannerlord.Core.Campaign
             {
                 // In a settlement, a pending wait shows as Waiting. Otherwise the player is shown
                 // as staying.
-                p.Activity = p.WaitUntilMinute > State.Clock.Minute ? PlayerActivity.Waiting : PlayerActivity.StayingInSettlement;
+                p.Activity = p.WaitUntilMinute > State.Clock.Minute ? PlayerActivity.Waiting : PlayerActivity.InSettlement;
                 return;
             }
 
@@ -302,12 +302,12 @@ namespace TabsBannerlord.Core.Campaign
             Party me = State.PlayerParty;
             Party other = State.Parties.Get(partyId);
             if (me == null || other == null || other.Id == me.Id ||
-                other.State != PartyState.Free)
+                other.State != PartyState.Active)
             {
                 return "That party isn't out on the road.";
             }
 
-            if (me.State != PartyState.Free || State.Player.Activity == PlayerActivity.Captive)
+            if (me.State != PartyState.Active || State.Player.Activity == PlayerActivity.Captive)
             {
                 return "You're not free to meet anyone.";
             }

@@ -93,7 +93,7 @@ namespace TabsBannerlord.Core.Campaign
             // Awards only for a completed battle with a winner, where result, report and the live
             // committed encounter all agree on id, winner and end kind; any mismatch or missing
             // manifest or outcomes awards nothing.
-            if (encounter == null || result == null || report == null || State.Encounters.Get(encounter.Id) != encounter || encounter.Phase != EncounterPhase.Committed || !State.CommittedEncounters.Contains(encounter.Id) || result.EncounterId != encounter.Id || report.EncounterId != encounter.Id || result.EndKind != BattleEndKind.Completed || result.Winner == WinnerSide.None || report.Winner != result.Winner || report.EndKind != result.EndKind || encounter.Manifest == null || result.Outcomes == null) return;
+            if (encounter == null || result == null || report == null || State.Encounters.Get(encounter.Id) != encounter || encounter.Phase != EncounterPhase.Committed || !State.CommittedEncounters.Contains(encounter.Id) || result.EncounterId != encounter.Id || report.EncounterId != encounter.Id || result.EndKind != BattleEndKind.Victory || result.Winner == WinnerSide.None || report.Winner != result.Winner || report.EndKind != result.EndKind || encounter.Manifest == null || result.Outcomes == null) return;
             BattleSide winner = result.Winner == WinnerSide.Attacker ? BattleSide.Attacker : BattleSide.Defender;
             // Counts only downed combatants found in the manifest on the losing side; unknown ids
             // are ignored.
@@ -101,7 +101,7 @@ namespace TabsBannerlord.Core.Campaign
             // Winning-side credit goes per clan, summing Fought over its main, lord and
             // siege-defender parties, and only for clans currently sitting on their kingdom's
             // council.
-            var fought = report.Parties.Where(p => p.Side == winner && p.Fought > 0).Select(p => new { Report = p, Party = State.Parties.Get(p.PartyId) }).Where(p => p.Party != null && (p.Party.Kind == PartyKind.MainParty || p.Party.Kind == PartyKind.Lord || p.Party.Kind == PartyKind.SiegeDefender)).GroupBy(p => p.Party.ClanId).Select(g => new { Clan = State.Clans.Get(g.Key), Fought = g.Sum(p => (double)p.Report.Fought) }).Where(g => g.Clan != null && CouncilMembers(g.Clan.KingdomId).Any(c => c.Id == g.Clan.Id)).ToList();
+            var fought = report.Parties.Where(p => p.Side == winner && p.Fought > 0).Select(p => new { Report = p, Party = State.Parties.Get(p.PartyId) }).Where(p => p.Party != null && (p.Party.Kind == PartyKind.Player || p.Party.Kind == PartyKind.Lord || p.Party.Kind == PartyKind.SiegeDefender)).GroupBy(p => p.Party.ClanId).Select(g => new { Clan = State.Clans.Get(g.Key), Fought = g.Sum(p => (double)p.Report.Fought) }).Where(g => g.Clan != null && CouncilMembers(g.Clan.KingdomId).Any(c => c.Id == g.Clan.Id)).ToList();
             double totalFought = fought.Sum(g => g.Fought);
             // The event id is added last, so a battle with no downed enemies or no eligible clan
             // can still be scored by a later call; once added, the same encounter never pays

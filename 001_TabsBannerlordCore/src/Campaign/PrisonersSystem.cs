@@ -4,7 +4,6 @@ using System.Linq;
 using TabsBannerlord.Core.Battle;
 using TabsBannerlord.Core.Common;
 using TabsBannerlord.Core.Content;
-using TabsBannerlord.Core.Lifecycle;
 using TabsBannerlord.Core.State;
 
 namespace TabsBannerlord.Core.Campaign
@@ -55,7 +54,7 @@ namespace TabsBannerlord.Core.Campaign
             var hero = State.PlayerHero;
             if (State.PlayerClan == null || party.ClanId != State.PlayerClanId)
                 return "Your party has no valid clan.";
-            if (party.State != PartyState.Normal && party.State != PartyState.InSettlement)
+            if (party.State != PartyState.Active && party.State != PartyState.InSettlement)
                 return "Can't manage prisoners right now.";
             if (C.MilitaryPartyReserved(party.Id) || !string.IsNullOrEmpty(party.EncounterId))
                 return "Deal with the encounter first.";
@@ -151,12 +150,12 @@ namespace TabsBannerlord.Core.Campaign
 
         public string PrisonerHeroReleaseReason(string heroId)
         {
-            return C.NamedPrisonerActionReason(heroId);
+            return C.NamedPrisonerActionReason(heroId, false);
         }
 
         public CommandResult ReleasePrisonerHero(string heroId)
         {
-            return C.ReleasePrisonerHero(heroId);
+            return C.ReleasePrisonerHero(heroId, false);
         }
 
         /** The player's own settlement when roster transfers are available. */
@@ -255,7 +254,7 @@ namespace TabsBannerlord.Core.Campaign
             foreach (var p in State.Parties)
             {
                 // Parties in other states, such as in battle or captured, get no healing that day.
-                if (p.State != PartyState.Normal && p.State != PartyState.InSettlement) continue;
+                if (p.State != PartyState.Active && p.State != PartyState.InSettlement) continue;
                 // Willingness grows only for the player's own party while it is fed, the player is
                 // not captive, and the hero is present and active.
                 var playerHere = p.Id == State.PlayerPartyId && p.StarvingDays == 0 &&

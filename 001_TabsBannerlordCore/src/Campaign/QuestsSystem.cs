@@ -107,7 +107,7 @@ namespace TabsBannerlord.Core.Campaign
             }
             var lord = State.Heroes.Get(giverId);
             // A lord of the player's own clan never gives work.
-            if (lord == null || lord.State != HeroState.Alive || lord.Occupation != HeroOccupation.Lord ||
+            if (lord == null || lord.State != HeroState.Active || lord.Occupation != HeroOccupation.Lord ||
                 lord.ClanId == State.PlayerClanId) return null;
             var c = State.Clans.Get(lord.ClanId);
             if (c == null || c.IsEliminated || c.IsBandit) return null;
@@ -281,7 +281,7 @@ namespace TabsBannerlord.Core.Campaign
             if (C.AwaitingHeir || C.LineEnded) return "Choose your heir first.";
             var party = State.PlayerParty;
             var hero = State.PlayerHero;
-            if (party == null || hero == null || hero.State != HeroState.Alive) return "Your character is not free.";
+            if (party == null || hero == null || hero.State != HeroState.Active) return "Your character is not free.";
             var activity = State.Player.Activity;
             if (activity == PlayerActivity.Captive) return "You are a prisoner.";
             if (activity == PlayerActivity.InBattle || activity == PlayerActivity.InEncounter) return "Finish the encounter first.";
@@ -535,7 +535,7 @@ namespace TabsBannerlord.Core.Campaign
                     .ThenBy(x => x.Id, StringComparer.Ordinal).FirstOrDefault()?.Id ?? "";
             var verdict = status == QuestStatus.Failed ? "Quest failed" : status == QuestStatus.Succeeded ? "Quest done" : "Quest closed";
             var line = verdict + ": " + q.Title + ". " + result;
-            State.AddLog(status == QuestStatus.Succeeded ? LogCategory.Achievement : LogCategory.Warning, line, QuestLinks(q));
+            State.AddLog(status == QuestStatus.Succeeded ? LogCategory.Info : LogCategory.Warning, line, QuestLinks(q));
             C.Raise(CampaignEventKind.Info, line, false, QuestLinks(q));
             // Pruning runs after the status change, so this quest counts as closed. It stays if it
             // still holds escrow.
@@ -792,7 +792,7 @@ namespace TabsBannerlord.Core.Campaign
                     Open = isOpen,
                     Succeeded = q.Status == QuestStatus.Succeeded,
                     SourceLabel = q.Source == QuestSource.Lord ? "Lord's task"
-                        : q.Source == QuestSource.Local ? "Local task"
+                        : q.Source == QuestSource.Notable ? "Local task"
                         : q.Source == QuestSource.Chain ? "Story"
                         : "Discovery",
                     GiverLink = !string.IsNullOrEmpty(q.GiverHeroId) ? "hero:" + q.GiverHeroId
@@ -963,7 +963,7 @@ namespace TabsBannerlord.Core.Campaign
             var party = C.SpawnBanditParty(hideout, clan, rng);
             party.Troops.Stacks.Clear();
             if (units != null && units.Count > 0)
-                for (var i = 0; i < size; i++) party.Troops.Add(units[i % units.Count]);
+                for (var i = 0; i < size; i++) party.Troops.Add(units[i % units.Count], 1);
             else
             {
                 var weights = clan.BanditTroops.Select(w => w.Weight).ToList();
@@ -972,7 +972,7 @@ namespace TabsBannerlord.Core.Campaign
                     var pick = rng.PickWeighted(weights);
                     // A failed weighted pick adds nothing, so the band can come out smaller than
                     // size.
-                    if (pick >= 0) party.Troops.Add(clan.BanditTroops[pick].Unit);
+                    if (pick >= 0) party.Troops.Add(clan.BanditTroops[pick].Unit, 1);
                 }
             }
             party.Name = name;

@@ -29,7 +29,7 @@ internal sealed class RescuedTroopsSystem
             || !State.CommittedEncounters.Contains(encounterId)) return "That offer's gone.";
         // Only a win that ended by completion or surrender carries an offer. A captured player has
         // no offer even after a win.
-        if (!b.PlayerWon || b.PlayerCaptured || b.EndKind != BattleEndKind.Completed
+        if (!b.PlayerWon || b.PlayerCaptured || b.EndKind != BattleEndKind.Victory
             && b.EndKind != BattleEndKind.Surrender) return "This battle has no rescue offer.";
         // Any rescue validation error blocks every rescue action, whichever troop type is asked
         // for.
@@ -40,8 +40,8 @@ internal sealed class RescuedTroopsSystem
         var hero = State.PlayerHero;
         // The player hero must appear exactly once among the party's heroes. A duplicate entry
         // also fails here.
-        if (party.State != PartyState.OnMap || party.ClanId != State.PlayerClanId || State.PlayerClan == null
-            || hero == null || hero.State != HeroState.Alive || !Campaign.IsPresentPartyHero(party, hero)
+        if (party.State != PartyState.Active || party.ClanId != State.PlayerClanId || State.PlayerClan == null
+            || hero == null || hero.State != HeroState.Active || !Campaign.IsPresentPartyHero(party, hero)
             || party.Troops.Heroes.Count(id => id == hero.Id) != 1)
             return "You have to be with your warband to decide.";
         if (!string.IsNullOrEmpty(State.Player.PendingEncounterId) || !string.IsNullOrEmpty(party.EncounterId) || C.MilitaryPartyReserved(party.Id))
@@ -103,7 +103,7 @@ internal sealed class RescuedTroopsSystem
         // Unique units, and units reachable by none of the listed access kinds, can only be
         // released.
         if (def.Rarity == UnitRarity.Unique || def.Access == null
-            || !def.Access.Any(a => a == AccessKind.Default || a == AccessKind.TownRecruit
+            || !def.Access.Any(a => a == AccessKind.VillageRecruit || a == AccessKind.TownRecruit
             || a == AccessKind.Upgrade || a == AccessKind.Mercenary || a == AccessKind.Bandit))
             return "These troops can't join an ordinary warband.";
         var party = State.PlayerParty;

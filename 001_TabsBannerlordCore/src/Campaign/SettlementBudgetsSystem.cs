@@ -305,7 +305,7 @@ namespace TabsBannerlord.Core.Campaign
         // What one head of a troop costs a day at this settlement.
         internal double GarrisonWagePerHead(Settlement s, string unitId)
         {
-            UnitDefinition def = C.UnitDef(unitId);
+            UnitDef def = C.UnitDef(unitId);
             return (def?.DailyWage ?? 0d) * Rules.GarrisonWageFactor * C.LawGarrisonWageFactor(s);
         }
 
@@ -334,7 +334,7 @@ namespace TabsBannerlord.Core.Campaign
                     // each pass, so the loop ends even when rounding leaves a fraction over.
                     int needed = (int)Math.Ceiling((C.GarrisonDailyWages(s) - management.GarrisonWageLimit) / wage);
                     int count = Math.Max(1, Math.Min(stack.Total, needed));
-                    sent += s.Garrison.Remove(stack.UnitId, count, fillWithRecruits: true);
+                    sent += s.Garrison.Remove(stack.UnitId, count, true);
                 }
                 if (C.GarrisonDailyWages(s) <= management.GarrisonWageLimit) break;
             }
@@ -399,7 +399,7 @@ namespace TabsBannerlord.Core.Campaign
             State.Transact(owner, -spent, LedgerAccount.Other, "Governor's relief at " + s.Name);
             management.GovernorSpentToday += spent;
             Hero governor = C.SettlementGovernor(s);
-            if (governor != null) C.GrantSkillExperience(governor, "stewardship", Math.Min(40d, spent / 10d), inAction: true);
+            if (governor != null) C.GrantSkillExperience(governor, "stewardship", Math.Min(40d, spent / 10d), true);
             State.AddLog(LogCategory.Economy, (governor?.Name ?? "The governor") + " spent " + spent + " denars at " + s.Name + " on " + (foodNote.Length > 0 ? foodNote + (alms > 0L ? " and alms" : "") : "alms and public works") + ".", s.Id);
             return spent;
         }
@@ -563,7 +563,7 @@ namespace TabsBannerlord.Core.Campaign
         internal void DailyBudgets(Settlement s)
         {
             var management = s?.Management;
-            if (management == null || s.Type == SettlementType.Hideout || s.Type == SettlementType.None) return;
+            if (management == null || s.Type == SettlementType.Hideout) return;
             // The day is marked as done before any step runs, so a second call on the same day
             // does nothing.
             if (management.LastGarrisonBudgetDay >= State.Clock.Day) return;

@@ -60,7 +60,7 @@ namespace TabsBannerlord.Core.Campaign
 
             State.Clan ownerClan = State.Clans.Get(siege.OwnerClanId);
             State.Clan besiegerClan = besieger == null ? null : State.Clans.Get(besieger.ClanId);
-            if (besieger == null || besieger.State != global::TabsBannerlord.Core.State.PartyState.Normal ||
+            if (besieger == null || besieger.State != global::TabsBannerlord.Core.State.PartyState.Active ||
                 C.MilitaryPartyReserved(besieger.Id) || !string.IsNullOrEmpty(besieger.EncounterId) ||
                 C.PartyCombatants(besieger) == 0 ||
                 Common.Vec2.Distance(besieger.Position, settlement.Position) > Rules.ContactRadius ||
@@ -94,7 +94,7 @@ namespace TabsBannerlord.Core.Campaign
                 State.AreHostile(player, besieger) &&
                 ((player.State == global::TabsBannerlord.Core.State.PartyState.InSettlement &&
                   player.CurrentSettlementId == settlement.Id) ||
-                 (player.State == global::TabsBannerlord.Core.State.PartyState.Normal &&
+                 (player.State == global::TabsBannerlord.Core.State.PartyState.Active &&
                   Common.Vec2.Distance(player.Position, settlement.Position) <= Rules.JoinBattleRadius)))
             {
                 return CommandResult.Fail("The player must decide whether to surrender their defense.");
@@ -400,11 +400,11 @@ namespace TabsBannerlord.Core.Campaign
             // still be a free party with combatants, led by its living leader. Anything else
             // counts as the defenders holding.
             bool captured = (result.Winner == Battle.WinnerSide.Attacker &&
-                (result.EndKind == Battle.BattleEndKind.Decisive ||
+                (result.EndKind == Battle.BattleEndKind.Victory ||
                  result.EndKind == Battle.BattleEndKind.Surrender) &&
-                besieger != null && besieger.State == global::TabsBannerlord.Core.State.PartyState.Normal &&
+                besieger != null && besieger.State == global::TabsBannerlord.Core.State.PartyState.Active &&
                 C.PartyCombatants(besieger) > 0 && leader != null &&
-                leader.State == global::TabsBannerlord.Core.State.HeroState.Alive && leader.PartyId == besieger.Id);
+                leader.State == global::TabsBannerlord.Core.State.HeroState.Active && leader.PartyId == besieger.Id);
             // A surrender, or an empty keep guard, skips the keep stage and goes straight to
             // capture or end. Only a decisive wall victory with healthy keepers leaves a keep
             // battle pending.
@@ -468,7 +468,7 @@ namespace TabsBannerlord.Core.Campaign
                 // Residents still free after a failed assault go back inside. On capture, or if
                 // still engaged, they are detached from the settlement. The player's settlement
                 // menu is closed only on capture.
-                if (party.State == global::TabsBannerlord.Core.State.PartyState.Normal && !captured)
+                if (party.State == global::TabsBannerlord.Core.State.PartyState.Active && !captured)
                 {
                     party.State = global::TabsBannerlord.Core.State.PartyState.InSettlement;
                 }

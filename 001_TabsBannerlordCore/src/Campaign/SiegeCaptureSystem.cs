@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using TabsBannerlord.Core.Battle;
+using TabsBannerlord.Core.Content;
 using TabsBannerlord.Core.State;
 
 namespace TabsBannerlord.Core.Campaign
@@ -29,7 +30,7 @@ namespace TabsBannerlord.Core.Campaign
                 || !string.IsNullOrEmpty(siege.MilitiaPartyId)
                 || report == null || !State.CommittedEncounters.Contains(report.EncounterId)
                 || report.Winner != WinnerSide.Attacker
-                || (report.EndKind != BattleEndKind.Elimination
+                || (report.EndKind != BattleEndKind.Victory
                     && report.EndKind != BattleEndKind.Surrender))
             {
                 return;
@@ -51,7 +52,7 @@ namespace TabsBannerlord.Core.Campaign
             // combatants. Otherwise the siege ends without a capture.
             if (settlement == null || settlement.OwnerClanId != siege.OwnerClanId
                 || besiegerClan == null || besiegerClan.IsEliminated || besiegerClan.IsBandit
-                || besiegerParty.State != PartyState.Normal
+                || besiegerParty.State != PartyState.Active
                 || C.PartyCombatants(besiegerParty) <= 0)
             {
                 C.EndSiege(siege, "Nobody left alive could take the place.");

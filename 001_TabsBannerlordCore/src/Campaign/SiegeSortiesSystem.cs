@@ -45,7 +45,7 @@ namespace TabsBannerlord.Core.Campaign
             SiegeState siege = s == null ? null : C.SiegeForSettlement(s.Id);
             // No sortie opens during an assault or once the siege has ended. Only one sortie may
             // run at a time.
-            if (siege == null || siege.Stage == SiegeStage.None || siege.Stage == SiegeStage.Assault || siege.Stage == SiegeStage.Ended) return null;
+            if (siege == null || siege.Stage == SiegeStage.Assault || siege.Stage == SiegeStage.Ended) return null;
             return string.IsNullOrEmpty(siege.SortieEncounterId) ? siege : null;
         }
 
@@ -58,7 +58,7 @@ namespace TabsBannerlord.Core.Campaign
         internal bool ShutOut(Party p, Settlement s)
         {
             SiegeState siege = s == null ? null : C.SiegeForSettlement(s.Id);
-            if (siege == null || siege.Stage == SiegeStage.None || siege.Stage == SiegeStage.Ended) return false;
+            if (siege == null || siege.Stage == SiegeStage.Ended) return false;
             Party besieger = Besieger(siege);
             return besieger != null && State.AreHostile(p, besieger);
         }
@@ -73,7 +73,7 @@ namespace TabsBannerlord.Core.Campaign
             Settlement s = party != null && party.State == PartyState.InSettlement ? State.Settlements.Get(party.CurrentSettlementId) : null;
             if (s == null) return "You have to be inside a besieged town or castle.";
             SiegeState siege = C.SiegeForSettlement(s.Id);
-            if (siege == null || siege.Stage == SiegeStage.None || siege.Stage == SiegeStage.Ended) return s.Name + " isn't under siege.";
+            if (siege == null || siege.Stage == SiegeStage.Ended) return s.Name + " isn't under siege.";
             if (siege.Stage == SiegeStage.Assault) return "The assault is under way.";
             if (!string.IsNullOrEmpty(siege.SortieEncounterId)) return "Someone is already fighting outside the walls.";
             Party besieger = Besieger(siege);
@@ -270,7 +270,7 @@ namespace TabsBannerlord.Core.Campaign
             State.Player.Activity = PlayerActivity.InEncounter;
             State.Player.WaitUntilMinute = 0;
             C.NoteHeroesMet();
-            C.Raise(CampaignEventKind.EncounterStarted, text, important: true, refs);
+            C.Raise(CampaignEventKind.EncounterStarted, text, true, refs);
         }
 
         internal Encounter StartSally(SiegeState siege, Party leader)
@@ -498,7 +498,7 @@ namespace TabsBannerlord.Core.Campaign
                 State.Player.MenuSettlementId = s.Id;
                 // Only a free or in-encounter player is switched to the settlement screen. Other
                 // activities are kept.
-                if (State.Player.Activity == PlayerActivity.Free || State.Player.Activity == PlayerActivity.InEncounter)
+                if (State.Player.Activity == PlayerActivity.Idle || State.Player.Activity == PlayerActivity.InEncounter)
                     State.Player.Activity = PlayerActivity.InSettlement;
             }
         }
@@ -716,7 +716,7 @@ namespace TabsBannerlord.Core.Campaign
                     && C.PartyCombatants(attacker) > 0 && leader != null && leader.State == HeroState.Active && leader.PartyId == attacker.Id
                     && s.OwnerClanId == siege.OwnerClanId && State.AreHostile(State.Clans.Get(attacker.ClanId), ownerClan)
                     && siege.KeepTroops.TotalHealthy > 0;
-                if (!keepOk) { C.SiegeBattlesSystem.RestoreSiegeDefenders(siege, resting: false, note: null); C.EndSiege(siege, "The defenders held the keep."); continue; }
+                if (!keepOk) { C.SiegeBattlesSystem.RestoreSiegeDefenders(siege, false, null); C.EndSiege(siege, "The defenders held the keep."); continue; }
 
                 Party keep = Proxy(s, s.OwnerClanId, s.Name + " keep guard", siege.KeepTroops);
                 // The roster object now belongs to the proxy. The siege gets a fresh one so the

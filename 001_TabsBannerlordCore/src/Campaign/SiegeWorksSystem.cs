@@ -186,8 +186,8 @@ internal void PlanAiSiegeWorks(SiegeState siege)
                 return;
             }
 
-            // The AI builds slot 6 first with a belfry. Only once that is built does it also fill
-            // slots 0 and 1 with mantlets.
+            // The AI builds slot 6 first with a battering ram. Only once that is built does it also fill
+            // slots 0 and 1 with catapults.
             IEnumerable<int> order = siege.Works.Attackers[6].IsBuilt ? new[] { 6, 0, 1 } : new[] { 6 };
             foreach (int slot in order)
             {
@@ -196,13 +196,13 @@ internal void PlanAiSiegeWorks(SiegeState siege)
                 // is left alone.
                 if (current.Kind == SiegeEngineKind.None || (current.IsBuilt && !current.IsOperational))
                 {
-                    SetSiegeEngine(siege, slot, slot == 6 ? SiegeEngineKind.BelfryAssault : SiegeEngineKind.Mantlets);
+                    SetSiegeEngine(siege, slot, slot == 6 ? SiegeEngineKind.BatteringRam : SiegeEngineKind.Catapult);
                     State.Touch();
                 }
             }
         }
 /// <summary>
-/// The AI is ready once either wall is down, the belfry in slot 6 is operational, or 3240 minutes
+/// The AI is ready once either wall is down, the ram in slot 6 is operational, or 3240 minutes
 /// (54 hours) have passed since the siege started.
 /// </summary>
 internal bool AiSiegeWorksReady(SiegeState siege) => siege.Works == null || siege.Works.LeftWallHealth <= 0 || siege.Works.RightWallHealth <= 0 || siege.Works.Attackers[6].IsOperational || State.Clock.Minute - siege.StartedMinute >= 3240;

@@ -104,7 +104,7 @@ namespace TabsBannerlord.Core.Campaign
             foreach (string heroId in party.Troops.Heroes)
             {
                 Hero hero = State.Heroes.Get(heroId);
-                if (hero == null || hero.State != HeroState.Alive || !Campaign.IsPresentPartyHero(party, hero)) continue;
+                if (hero == null || hero.State != HeroState.Active || !Campaign.IsPresentPartyHero(party, hero)) continue;
                 if (hero.Id == State.PlayerHeroId || C.IsOwnedCompanion(hero)) yield return hero;
             }
         }
@@ -148,7 +148,7 @@ namespace TabsBannerlord.Core.Campaign
 
         internal bool InSettlement(Hero hero)
         {
-            if (hero == null || hero.State != HeroState.Alive) return false;
+            if (hero == null || hero.State != HeroState.Active) return false;
             if (!string.IsNullOrEmpty(hero.PartyId))
             {
                 Party party = State.Parties.Get(hero.PartyId);
@@ -333,7 +333,7 @@ namespace TabsBannerlord.Core.Campaign
                 value = item.Crafted.Value;
                 return true;
             }
-            if (item != null && (item.Kind == OwnedItemKind.Equipment || item.Kind == OwnedItemKind.Shield)
+            if (item != null && (item.Kind == OwnedItemKind.WeaponKit || item.Kind == OwnedItemKind.Shield)
                 && Smithing.KitSmelting(itemId, out taught, out yield))
             {
                 // Kit items use their price as the value, which drives the XP and research gained
@@ -646,7 +646,7 @@ namespace TabsBannerlord.Core.Campaign
                 Clan clan = State.Clans.Get(leader?.ClanId ?? "");
                 // Lords of bandit clans, lords of the player's clan and heroes who aren't alive
                 // never post orders.
-                if (leader != null && leader.State == HeroState.Alive && clan != null && !clan.IsBandit && clan.Id != State.PlayerClanId)
+                if (leader != null && leader.State == HeroState.Active && clan != null && !clan.IsBandit && clan.Id != State.PlayerClanId)
                     pool.Add(("lord", leader.Id, leader.Name));
             }
             if (pool.Count == 0) return null;
@@ -671,7 +671,7 @@ namespace TabsBannerlord.Core.Campaign
             {
                 // Range(-1, 2) gives -1, 0 or +1, so parts other than the grip move by at most one
                 // tier, still clamped to 1 to 5.
-                int partTier = slotKind == PartSlot.Grip ? tier : Math.Max(1, Math.Min(5, tier + rng.Range(-1, 2)));
+                int partTier = slotKind == PartSlot.Handle ? tier : Math.Max(1, Math.Min(5, tier + rng.Range(-1, 2)));
                 List<SmithingPartDef> options = Smithing.PartsFor(weaponClass, slotKind).Where(p => p.Tier == partTier).OrderBy(p => p.Id, StringComparer.Ordinal).ToList();
                 // If a slot has no part at the chosen tier, options is empty and this throws.
                 design[(int)slotKind] = options[rng.Range(0, options.Count)].Id;
@@ -753,9 +753,9 @@ namespace TabsBannerlord.Core.Campaign
                 evaluation.DeliveredSum += delivered0[i];
             }
             // An attack kind of None means no requirement. Any other kind has to match exactly.
-            bool kinds = (required.SwingKind == SwingKind.None || required.SwingKind == delivered.SwingKind)
-                && (required.ThrustKind == ThrustKind.None || required.ThrustKind == delivered.ThrustKind)
-                && (required.MissileKind == MissileKind.None || required.MissileKind == delivered.MissileKind);
+            bool kinds = (required.SwingKind == DamageKind.None || required.SwingKind == delivered.SwingKind)
+                && (required.ThrustKind == DamageKind.None || required.ThrustKind == delivered.ThrustKind)
+                && (required.MissileKind == DamageKind.None || required.MissileKind == delivered.MissileKind);
             evaluation.Success = kinds && evaluation.DeliveredSum + 1e-9 >= evaluation.RequiredSum;
             double reward = evaluation.Success
                 ? order.BaseReward * (1 + 0.1 * (evaluation.DeliveredSum - evaluation.RequiredSum) / Math.Max(1, evaluation.RequiredSum))

@@ -324,7 +324,7 @@ namespace TabsBannerlord.Core.Campaign
             foreach (var slot in classDef.Slots) {
                 // Grips come from tiers 4..5, other parts from 3..5, assuming Range excludes its
                 // upper bound.
-                var tier = slot == PartSlot.Grip ? rng.Range(4, 6) : rng.Range(3, 6);
+                var tier = slot == PartSlot.Handle ? rng.Range(4, 6) : rng.Range(3, 6);
                 // Sorted by id, so the same roll picks the same part regardless of catalogue
                 // order. This relies on every slot having at least one part at each of these
                 // tiers.
@@ -333,8 +333,8 @@ namespace TabsBannerlord.Core.Campaign
             }
             // Well made at the least.
             double roll = rng.NextDouble();
-            // The quality odds are 60% Superior, 35% Masterwork and 5% LegendaryMasterwork.
-            var quality = roll < 0.6 ? WeaponQuality.Superior : roll < 0.95 ? WeaponQuality.Masterwork : WeaponQuality.LegendaryMasterwork;
+            // The quality odds are 60% Fine, 35% Masterwork and 5% Legendary.
+            var quality = roll < 0.6 ? WeaponQuality.Fine : roll < 0.95 ? WeaponQuality.Masterwork : WeaponQuality.Legendary;
             var rawStats = Smithing.Stats(cls, parts);
             var score = Smithing.TierScore(cls, rawStats, parts);
             var weapon = new CraftedWeaponState {

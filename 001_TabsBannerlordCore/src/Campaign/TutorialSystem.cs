@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using TabsBannerlord.Core.Common;
 using TabsBannerlord.Core.Content;
-using TabsBannerlord.Core.Sieges;
 using TabsBannerlord.Core.State;
 
 namespace TabsBannerlord.Core.Campaign

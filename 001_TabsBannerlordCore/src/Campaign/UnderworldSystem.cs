@@ -142,7 +142,7 @@ namespace TabsBannerlord.Core.Campaign
                 long take = AlleyIncome(a);
                 if (take > 0)
                 {
-                    State.Transact(State.PlayerClan, take, LedgerAccount.Other, "Takings from " + a.Name + " in " + s.Name, toClan: false);
+                    State.Transact(State.PlayerClan, take, LedgerAccount.Other, "Takings from " + a.Name + " in " + s.Name, false);
                     a.IncomeTotal += take;
                 }
                 // No challenge can come before ChallengeDay. After that, a guarded alley is
@@ -160,7 +160,7 @@ namespace TabsBannerlord.Core.Campaign
                 {
                     // A win buys six quiet days before the next challenge can come.
                     a.ChallengeDay = day + 6;
-                    C.GrantSkillExperience(over, "leadership", 30.0, commitPath: true);
+                    C.GrantSkillExperience(over, "leadership", 30.0, true);
                     State.AddLog(LogCategory.Info, over.Name + " saw " + rival + " off from " + a.Name + " in " + s.Name + ".", over.Id, s.Id);
                 }
                 else
@@ -183,7 +183,7 @@ namespace TabsBannerlord.Core.Campaign
                     string msg = rival.Substring(0, 1).ToUpperInvariant() + rival.Substring(1) + " took " + a.Name + " in " + s.Name + " from you" +
                         (over != null ? "; " + over.Name + " was beaten and is recovering there." : ": nobody was running it.");
                     State.AddLog(LogCategory.Warning, msg, s.Id);
-                    C.Raise(CampaignEventKind.Warning, msg, headline: false, s.Id);
+                    C.Raise(CampaignEventKind.Warning, msg, false, s.Id);
                 }
             }
         }
@@ -387,8 +387,8 @@ namespace TabsBannerlord.Core.Campaign
             UnitDef pLead = Campaign.WalksTheStreets(C.UnitDef(prisoner.UnitId)) ? C.UnitDef(prisoner.UnitId) : towner;
             mine.Add(ValueTuple.Create(TownVisitRoles.Named("visit.prisoner", prisoner.Id), pLead, prisoner));
             UnitDef gaol = CrimeGuardUnit(s);
-            bool hot = C.CrimeTierWith(s) >= CrimeTier.SoughtIn;
-            // For example, a castle where the player is at least SoughtIn gets 7 gaolers and 6
+            bool hot = C.CrimeTierWith(s) >= CrimeTier.Wanted;
+            // For example, a castle where the player is at least Wanted gets 7 gaolers and 6
             // watchmen. With the hidden local that CrimePlan adds, that is 14 defenders against
             // the player and the prisoner.
             int gaolers = (s.Type == SettlementType.Castle ? 5 : 4) + (hot ? 2 : 0);
@@ -456,7 +456,7 @@ namespace TabsBannerlord.Core.Campaign
         internal UnitDef CrimeGuardUnit(Settlement s)
         {
             List<UnitDef> caste = Content.Units
-                .Where(u => u.Culture == s.CultureId && Campaign.WalksTheStreets(u) && u.Role == AgentRole.None && !OddGuards.Contains(u.Id))
+                .Where(u => u.Culture == s.CultureId && Campaign.WalksTheStreets(u) && u.Role == TroopRole.Infantry && !OddGuards.Contains(u.Id))
                 .OrderBy(u => u.Tier).ThenBy(u => u.Id, StringComparer.Ordinal).ToList();
             // The highest tier in 2 to 4 is preferred; failing that, the highest of any tier. Ties
             // in tier go to the last id in ordinal order.
@@ -719,7 +719,7 @@ namespace TabsBannerlord.Core.Campaign
                     long taken = Math.Min(500, Math.Max(0, purse / 10));
                     if (taken > 0)
                     {
-                        State.Transact(State.PlayerClan, -taken, LedgerAccount.Other, "Robbed by " + a.GangName + " in " + s.Name, toClan: false);
+                        State.Transact(State.PlayerClan, -taken, LedgerAccount.Other, "Robbed by " + a.GangName + " in " + s.Name, false);
                     }
                     // Health is capped at 0.30 and never raised.
                     State.PlayerHero.Health = Math.Min(State.PlayerHero.Health, 0.30);
@@ -796,7 +796,7 @@ namespace TabsBannerlord.Core.Campaign
                 C.ClearOrder(p);
             }
             State.AddLog(LogCategory.Captivity, "You were thrown into the dungeon of " + s.Name + ".", s.Id);
-            C.Raise(CampaignEventKind.Captured, "You have been thrown into the dungeon of " + s.Name + ".", headline: true, s.Id);
+            C.Raise(CampaignEventKind.Captured, "You have been thrown into the dungeon of " + s.Name + ".", true, s.Id);
             // This runs after the disbanding, once the companions have no party left to follow.
             C.RecoverSeparatedCompanions();
             State.Touch();

@@ -216,7 +216,7 @@ internal sealed class WardrobeSystem
     var hero = State.Heroes.Get(heroId ?? "");
     // Only the player hero or a companion the player owns, in the player clan, may be dressed.
     if (hero == null || hero.ClanId != State.PlayerClanId || (hero.Id != State.PlayerHeroId && !C.IsOwnedCompanion(hero))) return "Pick yourself or a companion.";
-    if (hero.State != HeroLifeState.Active || !Campaign.IsPresentPartyHero(State.PlayerParty, hero)) return "They have to be in your party to change clothes.";
+    if (hero.State != HeroState.Active || !Campaign.IsPresentPartyHero(State.PlayerParty, hero)) return "They have to be in your party to change clothes.";
     if (!SupportsWardrobe(C.UnitDef(hero.UnitId))) return "This archetype can't change clothes.";
     var errors = new List<string>();
     // A loadout that already fails equipment validation blocks every wardrobe change, and its

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using TabsBannerlord.Core.Content;
 using TabsBannerlord.Core.State;
-using TabsBannerlord.Core.Util;
 
 namespace TabsBannerlord.Core.Campaign
 {

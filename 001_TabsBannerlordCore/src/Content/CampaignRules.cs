@@ -185,5 +185,8 @@ namespace TabsBannerlord.Core.Content
         public double PrisonerRecruitmentMoraleCost = 2.0;
         public double PrisonerRecruitmentMinMorale = 20.0;
         public int DungeonPrisonerLimit = 100;
+
+        /// <summary>A copy to change; every member is a plain value.</summary>
+        public CampaignRules Copy() => (CampaignRules)MemberwiseClone();
     }
 }

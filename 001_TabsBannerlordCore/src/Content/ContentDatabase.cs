@@ -30,6 +30,9 @@ namespace TabsBannerlord.Core.Content
         /// <summary>What the loaded files add up to — hashed into a campaign (PLAN.md part 7).</summary>
         public ContentManifest Manifest = new ContentManifest();
 
+        /// <summary>The troop naming applied to Units; null when names are TABS's own.</summary>
+        public TroopNaming TroopNaming;
+
         public UnitDef Unit(string id) { return Units.Require(id); }
         public CultureDef Culture(string id) { return Cultures.Require(id); }
 

@@ -102,9 +102,9 @@ namespace TabsBannerlord.Core.Content
                 bool ranged = src.Range >= RangedReach;
                 bool heavy = !src.Mounted && size >= 1.8;
                 TroopRole role = src.Mounted ? TroopRole.Cavalry
-                    : heavy ? TroopRole.Elite
+                    : heavy ? TroopRole.Monster
                     : ranged ? TroopRole.Ranged
-                    : TroopRole.Line;
+                    : TroopRole.Infantry;
                 string baseId = id + "." + Slug(src.Name);
                 // A name that slugs to nothing would otherwise end the id in a bare dot.
                 if (baseId == id + ".") baseId = id + ".unit";
@@ -168,7 +168,7 @@ namespace TabsBannerlord.Core.Content
             // The basic troop is the cheapest tier-one foot unit; heroes take a tier two or three foot unit, line troops first.
             var basic = units.Where(u => u.Tier == 1).OrderBy(u => IsFoot(u) ? 0 : 1).ThenBy(u => u.TabsCost).First();
             var hero = units.Where(u => IsFoot(u) && u.Tier >= 2 && u.Tier <= 3)
-                .OrderBy(u => u.Role == TroopRole.Line ? 0 : 1).ThenBy(u => u.TabsCost).FirstOrDefault()
+                .OrderBy(u => u.Role == TroopRole.Infantry ? 0 : 1).ThenBy(u => u.TabsCost).FirstOrDefault()
                 ?? units.Where(IsFoot).OrderByDescending(u => u.Tier).ThenBy(u => u.TabsCost).FirstOrDefault() ?? basic;
             culture = new CultureDef
             {

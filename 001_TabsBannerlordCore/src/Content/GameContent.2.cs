@@ -5,7 +5,6 @@ using TabsBannerlord.Core.Serialization;
 
 namespace TabsBannerlord.Core.Content
 {
-    public enum SettlementType { Village, Castle, Town }
     public sealed class UnitDef : IEntity
     {
         public string Id { get; set; } = "";
@@ -41,6 +40,13 @@ namespace TabsBannerlord.Core.Content
         /// </summary>
         public List<UpgradeDef> Upgrades = new List<UpgradeDef>();
         public string Notes = "";
+        /// <summary>
+        /// The name before troop naming renamed the unit; null while it shows its own name.
+        /// </summary>
+        [NotSaved] public string BaseName;
+        public string OriginalName => BaseName ?? Name;
+
+        public UnitDef ShallowCopy() => (UnitDef)MemberwiseClone();
     }
 
     public sealed class UpgradeDef
@@ -74,6 +80,8 @@ namespace TabsBannerlord.Core.Content
         /// </summary>
         public string Color = "#888888";
         public string Symbol = "?";
+        /// <summary>The word for {culture} in troop names; empty uses the name.</summary>
+        public string Adjective = "";
         /// <summary>Default troop for the culture.</summary>
         public string BasicTroop = "";
         public List<WeightedUnit> VillageRecruits = new List<WeightedUnit>();

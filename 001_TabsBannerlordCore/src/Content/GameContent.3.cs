@@ -81,6 +81,10 @@ namespace TabsBannerlord.Core.Content
         public List<EntryZoneDef> EntryZones = new List<EntryZoneDef>();
         public string Restrictions = "";
         public string Prefab = "";
+        /// <summary>The group the map is listed under; empty lets BattleMapChoice decide.</summary>
+        public string Group = "";
+        /// <summary>Listed maps start switched off unless the player turns them on.</summary>
+        public bool OffByDefault;
     }
 
     /// <summary>Content pack manifest.</summary>

@@ -7,7 +7,7 @@ namespace TabsBannerlord.Core.Content
     /// <summary>One kind of weapon: how it is held, the damage it deals, and the part slots it is built from.</summary>
     public sealed class WeaponClassDef
     {
-        public Tabs.WeaponClass Class;
+        public WeaponClass Class;
         public string Name = "";
 
         public bool TwoHanded;
@@ -42,7 +42,7 @@ namespace TabsBannerlord.Core.Content
         public bool BothHands => TwoHanded || Launcher;
 
         /// <summary>Wielded in the off hand.</summary>
-        public bool OffHand => Family == WeaponFamily.OneHanded && !TwoHanded;
+        public bool OffHand => Family == WeaponFamily.Melee && !TwoHanded;
 
         /// <summary>
         /// Bows and crossbows count as launchers, which makes BothHands true even when TwoHanded is
@@ -70,7 +70,7 @@ namespace TabsBannerlord.Core.Content
     /// <summary>One smithing part: the slot it fills, its shape, its stats and the materials it takes.</summary>
     public sealed class SmithingPartDef
     {
-        public Tabs.WeaponClass Class;
+        public WeaponClass Class;
         public PartSlot Slot;
         public int ShapeIndex;
         public double Length;

@@ -210,7 +210,7 @@ namespace TabsBannerlord.Core.Content
         public static double ConditionFactor(double condition, HorseInjury injury)
         {
             // A bruised horse keeps 0.9 of its price, and a lame or gravely hurt one keeps 0.6.
-            var soundness = injury == HorseInjury.Sound ? 1.0 : injury == HorseInjury.Bruised
+            var soundness = injury == HorseInjury.None ? 1.0 : injury == HorseInjury.Bruised
                 ? HorseTraderDiscount : StableTownGrazing;
             // The condition part is clamped, so it runs from 0.7 (exhausted) to 1.0 (fresh) before
             // soundness applies. For example, condition 0.5 with lameness gives 0.85 × 0.6 = 0.51.
@@ -221,7 +221,7 @@ namespace TabsBannerlord.Core.Content
         public static bool Rideable(HorseInjury injury)
         {
             // Only Sound and Bruised horses can carry a rider. Lame and Grave cannot.
-            return injury == HorseInjury.Sound || injury == HorseInjury.Bruised;
+            return injury == HorseInjury.None || injury == HorseInjury.Bruised;
         }
 
         /// <summary>The display name of a horse injury.</summary>

@@ -66,9 +66,9 @@ namespace TabsBannerlord.Core.Content
     {
         /// <summary>
         /// What the smithing model gives this class at this tier when it is assembled with its own pieces.
-        /// Parts are chosen by tier and, for the bottom slot, by the requested shape.
+        /// Parts are chosen by tier and, for the blade slot, by the requested shape.
         /// </summary>
-        /// <param name="shape">The bottom profile to ask for, or "" for any.</param>
+        /// <param name="shape">The blade slot's profile to ask for, or "" for any.</param>
         public static WeaponStats TypicalStats(WeaponClass c, int tier, string shape = "")
         {
             // Tier is clamped before the key is built, so out-of-range tiers share the tier 1 or
@@ -92,10 +92,10 @@ namespace TabsBannerlord.Core.Content
                 {
                     var candidates = Smithing.PartsFor(c, slot).ToList();
                     SmithingPartDef pick = null;
-                    if (slot == PartSlot.Bottom && !string.IsNullOrEmpty(shape))
+                    if (slot == PartSlot.Blade && !string.IsNullOrEmpty(shape))
                     {
-                        // A shape request only steers the bottom slot; other slots always take the
-                        // nearest tier.
+                        // A shape request only steers the blade slot (a shield's board, a bow's
+                        // stave); other slots always take the nearest tier.
                         pick = candidates
                             .Where(p => string.Equals(p.Shape, shape, StringComparison.OrdinalIgnoreCase))
                             .OrderBy(p => Math.Abs(p.Tier - tier))
@@ -219,7 +219,7 @@ namespace TabsBannerlord.Core.Content
             // Length is left off for ammunition and shields; polearms call it reach.
             if (s.Length > 0 && def.Family != WeaponFamily.Ammo && def.Family != WeaponFamily.Shield)
             {
-                lines.Add(L(def.Family == WeaponFamily.Polearm ? "Reach" : "Length", s.Length.ToString("0") + " cm", s.Length / 300.0));
+                lines.Add(L(def.Class == WeaponClass.Pike || def.Class == WeaponClass.TwoHandedPolearm ? "Reach" : "Length", s.Length.ToString("0") + " cm", s.Length / 300.0));
             }
             // Weight has no fixed range, so its bar is -1 and it stays out of the summary.
             lines.Add(L("Weight", s.Weight.ToString("0.##") + " kg", -1));

@@ -162,7 +162,7 @@ namespace TabsBannerlord.Core.Diagnostics
             var theirs = scenario.Clans.First(c => c.Id == setup.Enemy.ClanId);
             // The culture's own start is used only when it is an independent clan start; otherwise
             // the plain warband start is used.
-            var start = scenario.PlayerStarts.Any(s => s.Id == "start." + ours.Culture && s.Kind == PlayerStartKind.Clan && string.IsNullOrEmpty(s.Kingdom))
+            var start = scenario.PlayerStarts.Any(s => s.Id == "start." + ours.Culture && s.Kind == StartKind.SmallWarband && string.IsNullOrEmpty(s.Kingdom))
                 ? "start." + ours.Culture : "start.warband";
             var campaign = CampaignFactory.Create(content, new NewCampaignOptions
             {

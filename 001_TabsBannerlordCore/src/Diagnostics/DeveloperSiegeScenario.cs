@@ -209,7 +209,7 @@ namespace TabsBannerlord.Core.Diagnostics
             ClanStartDef enemy = scenario.Clans.First(c => c.Id == setup.Enemy.ClanId);
             // Uses the culture's own independent clan start when the scenario has one, otherwise
             // the generic warband start.
-            string start = scenario.PlayerStarts.Any(s => s.Id == "start." + player.Culture && s.Kind == StartKind.Clan
+            string start = scenario.PlayerStarts.Any(s => s.Id == "start." + player.Culture && s.Kind == StartKind.SmallWarband
                 && string.IsNullOrEmpty(s.Kingdom)) ? "start." + player.Culture : "start.warband";
             Campaign.Campaign campaign = CampaignFactory.Create(content, new NewCampaignOptions
             {
@@ -270,7 +270,7 @@ namespace TabsBannerlord.Core.Diagnostics
             if (setup.Defend)
             {
                 foreach (var place in state.Settlements.Where(s => s.Id == fort.Id
-                    || (s.Type == LocationType.Town && s.BoundTo == fort.Id)))
+                    || (s.Type == SettlementType.Town && s.BoundTo == fort.Id)))
                 {
                     place.OwnerClanId = playerClan.Id;
                 }
@@ -338,7 +338,7 @@ namespace TabsBannerlord.Core.Diagnostics
             foreach (int slot in new[] { 5, 6 })
             {
                 SiegeEngineState engine = siege.Works.Attackers[slot];
-                engine.Kind = slot == 6 ? SiegeEngineKind.Tower : SiegeEngineKind.Ram;
+                engine.Kind = slot == 6 ? SiegeEngineKind.SiegeTower : SiegeEngineKind.BatteringRam;
                 // Setting progress to the full build time marks the engine finished, so the
                 // assault can start at once.
                 engine.BuildProgress = SiegeWorksRules.BuildMinutes(engine.Kind);

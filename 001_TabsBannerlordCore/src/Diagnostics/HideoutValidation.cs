@@ -99,7 +99,7 @@ namespace TabsBannerlord.Core.Diagnostics
 							problems.Add(what + "'s gang is somewhere else");
 						}
 
-						if (gang.State == PartyState.OnMap)
+						if (gang.State == PartyState.Active)
 						{
 							problems.Add(what + "'s gang has left the camp");
 						}

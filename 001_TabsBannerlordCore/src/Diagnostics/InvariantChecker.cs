@@ -477,7 +477,7 @@ namespace TabsBannerlord.Core.Diagnostics
                 }
                 // Only these two contract kinds carry a trade good. Other kinds may hold any
                 // GoodId.
-                if ((contract.Kind == ContractKind.CommodityPurchase ||
+                if ((contract.Kind == ContractKind.Delivery ||
                      contract.Kind == ContractKind.SettlementSupply) && checkContent &&
                     !knownGoods.Contains(contract.GoodId))
                 {
@@ -798,7 +798,7 @@ namespace TabsBannerlord.Core.Diagnostics
                         location.Type == Content.SettlementType.Castle;
                     // Only towns and castles may hold buildings or a tax policy other than normal.
                     if (!urban && (management.GranaryLevel != 0 ||
-                        management.WatchtowerLevel != 0 || management.Policy != TaxPolicy.Normal))
+                        management.WatchtowerLevel != 0 || management.Policy != TaxPolicy.Balanced))
                     {
                         bad.Add("settlement " + location.Id + " cannot hold buildings or a tax policy");
                     }
@@ -889,7 +889,7 @@ namespace TabsBannerlord.Core.Diagnostics
             // failed ones are skipped.
             foreach (ContractState contract in state.Contracts ?? new List<ContractState>())
             {
-                if (contract == null || (contract.Status != ContractStatus.Available &&
+                if (contract == null || (contract.Status != ContractStatus.Offered &&
                     contract.Status != ContractStatus.Active))
                 {
                     continue;

@@ -144,7 +144,7 @@ namespace TabsBannerlord.Core.Diagnostics
                 // A law proposal must name a law and no policy; any other kind must name no law
                 // and cannot be a repeal.
                 if (decision.Kind == KingdomDecisionKind.Law
-                        ? decision.Law == KingdomLaw.None || decision.Policy != RealmPolicy.None
+                        ? decision.Law == KingdomLaw.None || decision.Policy != RealmPolicy.Balanced
                         : decision.Law != KingdomLaw.None || decision.Repeal)
                     errors.Add(where + " terms don't match its kind");
                 if (!state.Kingdoms.Contains(decision.KingdomId) || !state.Clans.Contains(decision.ProposerClanId) ||
@@ -153,7 +153,7 @@ namespace TabsBannerlord.Core.Diagnostics
                 if (decision.CreatedMinute < 0 || decision.CreatedMinute > state.Clock.Minute)
                     errors.Add(where + " has a bad creation date");
                 bool openStarted = decision.OpenedMinute != -1;
-                if (decision.Kind == KingdomDecisionKind.FiefTransfer)
+                if (decision.Kind == KingdomDecisionKind.FiefGrant)
                 {
                     Settlement settlement = state.Settlements.Get(decision.SettlementId);
                     if (settlement == null || (settlement.Type != SettlementType.Town &&
@@ -169,7 +169,7 @@ namespace TabsBannerlord.Core.Diagnostics
                     if (!state.Clans.Contains(decision.TargetClanId) ||
                         state.Clans.Get(decision.TargetClanId)?.IsBandit == true ||
                         decision.TargetClanId == decision.RulerClanId || decision.TargetClanId == decision.ProposerClanId ||
-                        decision.ProposerClanId != decision.RulerClanId || decision.Policy != RealmPolicy.None)
+                        decision.ProposerClanId != decision.RulerClanId || decision.Policy != RealmPolicy.Balanced)
                         errors.Add(where + " has a bad expulsion target or proposer");
                 }
                 else if (!string.IsNullOrEmpty(decision.TargetClanId))
@@ -184,7 +184,7 @@ namespace TabsBannerlord.Core.Diagnostics
                         decision.TargetKingdomId == decision.KingdomId ||
                         !state.Clans.Contains(decision.TargetRulerClanId) ||
                         state.Clans.Get(decision.TargetRulerClanId)?.IsBandit == true ||
-                        decision.TargetRulerClanId == decision.RulerClanId || decision.Policy != RealmPolicy.None)
+                        decision.TargetRulerClanId == decision.RulerClanId || decision.Policy != RealmPolicy.Balanced)
                         errors.Add(where + " has a bad diplomatic target or ruler");
                     if (decision.TreatyPayment != terms)
                         errors.Add(where + " has an invalid treaty payment");
@@ -222,7 +222,7 @@ namespace TabsBannerlord.Core.Diagnostics
                     if (!state.Clans.Contains(decision.CandidateClanId) ||
                         !state.Clans.Contains(decision.RivalClanId) ||
                         decision.CandidateClanId == decision.RivalClanId ||
-                        decision.Policy != RealmPolicy.None || decision.Law != KingdomLaw.None)
+                        decision.Policy != RealmPolicy.Balanced || decision.Law != KingdomLaw.None)
                         errors.Add(where + " has invalid claimants");
                 }
                 else if (!string.IsNullOrEmpty(decision.CandidateClanId) ||
@@ -232,7 +232,7 @@ namespace TabsBannerlord.Core.Diagnostics
                 // may wait in the queue.
                 if (decision.Status == KingdomDecisionStatus.Queued &&
                     (openStarted || (decision.Kind != KingdomDecisionKind.RulerElection &&
-                        (decision.Kind != KingdomDecisionKind.FiefTransfer ||
+                        (decision.Kind != KingdomDecisionKind.FiefGrant ||
                             string.IsNullOrEmpty(decision.SourceSiegeId)))))
                     errors.Add(where + " isn't a queued capture");
                 // Each kingdom may have at most one decision in voting at a time.

@@ -93,7 +93,7 @@ namespace TabsBannerlord.Core.Diagnostics
                 // Shared across parties, so two parties may never raid the same village at once.
                 if (!targets.Add(raid.SettlementId ?? ""))
                     errors.Add(where + " duplicates a raid on the same village");
-                if ((party.Kind != PartyKind.Warband && party.Kind != PartyKind.Lord) ||
+                if ((party.Kind != PartyKind.Player && party.Kind != PartyKind.Lord) ||
                     party.State != PartyState.Active || !string.IsNullOrEmpty(party.CurrentSettlementId) ||
                     !string.IsNullOrEmpty(party.EncounterId) || string.IsNullOrEmpty(party.ClanId) ||
                     !state.Clans.Contains(party.ClanId))

@@ -132,10 +132,10 @@ namespace TabsBannerlord.Core.Diagnostics
                 if (string.IsNullOrEmpty(hero.ClanId) || !state.Clans.Contains(hero.ClanId)
                     || (hero.ClanId != settlement.OwnerClanId && hero.ClanId != management.OwnerClanId))
                     errors.Add(here + " has no owning clan affiliation");
-                // Dead and captive governors are exempt; anyone else must be unspawned, sitting at
+                // Dead and captive governors are exempt; anyone else must be active, sitting at
                 // this settlement and held by no party or captor.
                 if (hero.State != HeroState.Dead && hero.State != HeroState.Captive
-                    && (hero.State != HeroState.NotSpawned || hero.SettlementId != settlement.Id
+                    && (hero.State != HeroState.Active || hero.SettlementId != settlement.Id
                         || !string.IsNullOrEmpty(hero.PartyId) || !string.IsNullOrEmpty(hero.CaptorPartyId)
                         || !string.IsNullOrEmpty(hero.CaptorSettlementId)))
                     errors.Add(here + " is not resident and free at the settlement");

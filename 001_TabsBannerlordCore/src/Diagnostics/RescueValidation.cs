@@ -72,10 +72,10 @@ namespace TabsBannerlord.Core.Diagnostics
                 if (string.IsNullOrEmpty(report.EncounterId)
                     || !state.CommittedEncounters.Contains(report.EncounterId))
                     errors.Add("battle rescue has no committed origin");
-                // Only a normal or surrendered end with a clear attacker or defender winner, won
+                // Only a victory or surrendered end with a clear attacker or defender winner, won
                 // by a player who was not captured, may leave a rescue.
                 if (!report.PlayerWon || report.PlayerCaptured
-                    || (report.EndKind != BattleEndKind.Normal && report.EndKind != BattleEndKind.Surrender)
+                    || (report.EndKind != BattleEndKind.Victory && report.EndKind != BattleEndKind.Surrender)
                     || (report.Winner != WinnerSide.Attacker && report.Winner != WinnerSide.Defender))
                     errors.Add("battle rescue has a result that isn't allowed");
                 // The player's forces played on the winning side, and survived it.

@@ -124,13 +124,13 @@ namespace TabsBannerlord.Core.Diagnostics
                                " duplicates a live settlement or besieger");
                 var party = state.Parties.Get(siege.BesiegerPartyId);
                 if (party == null ||
-                    (party.Kind != PartyKind.MainParty &&
+                    (party.Kind != PartyKind.Player &&
                      party.Kind != PartyKind.Lord) ||
                     !state.Clans.Contains(party.ClanId))
                     errors.Add(context + " has no valid field warband");
                 // Preparation runs from 0 to 360 minutes: it stays 0 while approaching, is below
                 // 360 while preparing, and is exactly 360 once ready or assaulting.
-                if ((siege.Stage == SiegeStage.Approaching &&
+                if ((siege.Stage == SiegeStage.Marching &&
                      siege.PreparationMinutes != 0) ||
                     (siege.Stage == SiegeStage.Preparing &&
                      siege.PreparationMinutes >= 360) ||
@@ -141,7 +141,7 @@ namespace TabsBannerlord.Core.Diagnostics
                                " progress doesn't match its stage");
                 // Preparation can't exceed the campaign time that has passed since the start, e.g.
                 // 120 minutes processed allows at most 120 minutes of preparation.
-                if (siege.Stage != SiegeStage.Approaching &&
+                if (siege.Stage != SiegeStage.Marching &&
                     siege.StartedMinute >= 0 &&
                     siege.LastProcessedMinute >= siege.StartedMinute &&
                     siege.PreparationMinutes >
@@ -269,7 +269,7 @@ namespace TabsBannerlord.Core.Diagnostics
                     party.State == PartyState.Disbanded)
                     continue;
                 var order = party.Order;
-                if (party.State != PartyState.Idle ||
+                if (party.State != PartyState.Active ||
                     !string.IsNullOrEmpty(party.CurrentSettlementId) ||
                     order == null ||
                     order.Kind != OrderKind.Besiege ||
@@ -287,7 +287,7 @@ namespace TabsBannerlord.Core.Diagnostics
                 // Once past approaching, the besieger must have no path left and be within 0.01 of
                 // the walls; while approaching, only its position must be finite.
                 if (!Finite(party.Position.X) || !Finite(party.Position.Y) ||
-                    (siege.Stage != SiegeStage.Approaching &&
+                    (siege.Stage != SiegeStage.Marching &&
                      (order?.HasPath == true ||
                       (wallTown != null &&
                        Common.Vec2.Distance(party.Position,

@@ -1,5 +1,9 @@
 namespace TabsBannerlord.Core.State;
 
+using System;
+using System.Collections.Generic;
+using TabsBannerlord.Core.Content;
+
 /// <summary>
 /// Multipliers default to 1, meaning no change; bonuses and ease default to 0.
 /// </summary>
@@ -28,4 +32,20 @@ public sealed class CampaignSettings
     public bool RandomEvents = true;
     public int AutosaveSlots = 3;
     public double AutosaveIntervalDays = 1;
+    /// <summary>
+    /// World settings, each -1, 0 or 1 (see WorldSettings); StartYear 0 means no year is set.
+    /// </summary>
+    public int AiAggression;
+    public int EconomyPace;
+    public int Bandits;
+    public int WorldAge;
+    public int StartYear;
+    /// <summary>Battle maps switched on or off against their default.</summary>
+    public List<string> MapsOn = new();
+    public List<string> MapsOff = new();
+    /// <summary>The player's own hero names, by culture id.</summary>
+    public SortedDictionary<string, HeroNameLists> HeroNames = new(StringComparer.Ordinal);
+    public TroopNaming? TroopNaming;
+    public bool CutScenes = true;
+    public bool FireArrows;
 }

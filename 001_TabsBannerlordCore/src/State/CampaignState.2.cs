@@ -259,8 +259,6 @@ public sealed class Sighting
         public bool Training = true;
         public SortedDictionary<string, string> UpgradePaths = new SortedDictionary<string, string>(StringComparer.Ordinal);
     }
-    public enum GarrisonPartyRole { Raid, Escort, Delegation }
-    public enum GarrisonPartyOrder { Idle, Raid, Escort, ReturnHome }
     public sealed class GarrisonPartyState
     {
         public string Id = "";
@@ -496,25 +494,6 @@ public sealed class Sighting
         /// </summary>
         public long LastRecruitRefillDay = -1;
     }
-    /// <summary>
-    /// What kind of thing an owned item is, which decides how it is equipped and sold.
-    /// </summary>
-    public enum OwnedItemKind
-    {
-        /// <summary>
-        /// Values are explicit so a saved kind reads back as the same kind when members are added
-        /// or reordered.
-        /// </summary>
-        Weapon = 0, Outfit = 1, CraftedWeapon = 2, Material = 3,
-        /// <summary>A weapon bought rather than forged.</summary>
-        WeaponKit = 4,
-        Shield = 5,
-        Tool = 6,
-        Clothing = 7,
-        Armor = 8,
-        TradeGood = 9,
-    }
-
     public sealed class OwnedItemInfo
     {
         public string Id = "";
@@ -528,12 +507,12 @@ public sealed class Sighting
         public CraftedWeaponState Crafted;
         public SmithingMaterial Material;
         /// <summary>
-        /// Only catalogue weapons, outfits and shields, plus wardrobe clothing, can be bought or
-        /// sold in shops; crafted weapons, kits and materials cannot.
+        /// Only catalogue weapons (kits), outfits and shields, plus wardrobe clothing, can be bought
+        /// or sold in shops; crafted weapons and materials cannot.
         /// </summary>
-        public bool Shoppable { get { return Kind == OwnedItemKind.Weapon || Kind == OwnedItemKind.Outfit || Kind == OwnedItemKind.Clothing || Kind == OwnedItemKind.Shield; } }
+        public bool Shoppable { get { return Kind == OwnedItemKind.WeaponKit || Kind == OwnedItemKind.Outfit || Kind == OwnedItemKind.Clothing || Kind == OwnedItemKind.Shield; } }
         /// <summary>
-        /// Catalogue weapons (Kind Weapon) are not counted here; only crafted weapons and kits are.
+        /// Crafted weapons and catalogue weapon kits.
         /// </summary>
         public bool IsWeapon { get { return Kind == OwnedItemKind.CraftedWeapon || Kind == OwnedItemKind.WeaponKit; } }
     }
@@ -553,7 +532,7 @@ public sealed class Sighting
                 {
                     Id = id,
                     Name = kit.Name,
-                    Kind = kit.Slot == EquipmentSlot.Weapon ? OwnedItemKind.Weapon
+                    Kind = kit.Slot == EquipmentSlot.Weapon ? OwnedItemKind.WeaponKit
                         : kit.Slot == EquipmentSlot.Shield ? OwnedItemKind.Shield : OwnedItemKind.Outfit,
                     Weight = kit.Weight,
                     Price = kit.Price,

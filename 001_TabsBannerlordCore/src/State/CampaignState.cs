@@ -108,6 +108,9 @@ public sealed class CampaignState
     public HideoutsState Hideouts=new();
     public LegendsState Legends=new();
     public ScoutingState Scouting=new();
+    public List<FeastState> Feasts = new();
+    /// <summary>Cultures the player added to this campaign, built-in or custom.</summary>
+    public List<string> AddedCultureIds = new();
     public WorldGenerationState? WorldGeneration;
     public CustomContentState? CustomContent;
     public long Revision;
@@ -201,7 +204,7 @@ public sealed class CampaignState
     public bool FactionsAllied(string? a, string? b) =>
         a != b
         && Diplomacy?.Agreements != null && Diplomacy.Agreements.Any(
-            x => x != null && x.Kind == AgreementKind.MilitaryAlliance && x.EndsDay > Clock.Day
+            x => x != null && x.Kind == AgreementKind.Alliance && x.EndsDay > Clock.Day
                  && ((x.A == a && x.B == b) || (x.A == b && x.B == a)));
 
     public void SetStance(string a, string b, Stance stance)
@@ -229,7 +232,7 @@ public sealed class CampaignState
     /// Parties in any other state are left out.
     /// </summary>
     public IEnumerable<Party> ActiveParties =>
-        Parties.Where(p => p.State == PartyState.Moving || p.State == PartyState.InSettlement
+        Parties.Where(p => p.State == PartyState.Active || p.State == PartyState.InSettlement
                            || p.State == PartyState.Engaged);
 
     public LogEntry AddLog(LogCategory category, string text, params string[] links)

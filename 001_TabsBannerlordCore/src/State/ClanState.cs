@@ -45,7 +45,7 @@ public sealed class ClanArmyMember
     /// <summary>
     /// Stored so the member's earlier directive can be put back when it leaves the army.
     /// </summary>
-    public MilitaryPartyDirective PreviousDirective=MilitaryPartyDirective.Manual;
+    public MilitaryPartyDirective PreviousDirective=MilitaryPartyDirective.Patrol;
     public bool KingdomCall;
     public string PartyId="";
     public string OwnerClanId="";

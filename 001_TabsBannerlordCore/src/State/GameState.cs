@@ -250,7 +250,7 @@ namespace TabsBannerlord.Core.State {
 		public string SortiePartyId = "";
 	}
 	public sealed class SiegeEngineState {
-		public SiegeEngineKind Kind = SiegeEngineKind.Empty;
+		public SiegeEngineKind Kind = SiegeEngineKind.None;
 		public int Slot;
 		public double Health;
 		public double BuildProgress;
@@ -259,7 +259,7 @@ namespace TabsBannerlord.Core.State {
 		/// An engine counts as built once progress reaches its build time. Empty slots are never
 		/// built.
 		/// </summary>
-		public bool IsBuilt => Kind != SiegeEngineKind.Empty && BuildProgress >= SiegeWorksRules.BuildMinutes(Kind);
+		public bool IsBuilt => Kind != SiegeEngineKind.None && BuildProgress >= SiegeWorksRules.BuildMinutes(Kind);
 		public bool IsOperational => IsBuilt && Health > 0;
 	}
 	public sealed class SiegeWorksState {
@@ -333,7 +333,7 @@ namespace TabsBannerlord.Core.State {
 				// A destroyed defender engine has its build progress reset, so it becomes unbuilt
 				// and is rebuilt in place.
 				foreach (SiegeEngineState e in works.Defenders.Where(e => e.IsBuilt && e.Health <= 0)) e.BuildProgress = 0;
-				SiegeEngineState attacker = works.Attackers.Where(e => e.Kind != SiegeEngineKind.Empty && !e.IsBuilt).OrderBy(e => e.Slot).FirstOrDefault(), defender = works.Defenders.Where(e => !e.IsBuilt).OrderBy(e => e.Slot).FirstOrDefault();
+				SiegeEngineState attacker = works.Attackers.Where(e => e.Kind != SiegeEngineKind.None && !e.IsBuilt).OrderBy(e => e.Slot).FirstOrDefault(), defender = works.Defenders.Where(e => !e.IsBuilt).OrderBy(e => e.Slot).FirstOrDefault();
 				// BombardmentMinutes carries the partial volley timer across calls, so splitting
 				// time into several Advance calls gives the same volleys.
 				double dt = Math.Min(minutes, VolleyMinutes - works.BombardmentMinutes), attackerWork = attacker == null ? 0 : attackerRate * AttackerBuildSpeed(attacker.Kind);

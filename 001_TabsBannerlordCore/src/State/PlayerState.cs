@@ -25,6 +25,9 @@ public sealed class PlayerState
     /// Defaults to true so a fresh state shows no unread report.
     /// </summary>
     public bool LastReportSeen = true;
+    /// <summary>The siege the player has sided with, and the side: "attackers" or "defenders".</summary>
+    public string AidSiegeId = "";
+    public string AidSide = "";
 }
 
 public sealed class PendingConsequence

@@ -21,6 +21,11 @@ public sealed class Settlement : IEntity
     public string Name = "";
     public SettlementType Type;
     public string CultureId = "";
+    /// <summary>
+    /// A second culture drifting in under its owner, and its share of recruits (0 to 0.25).
+    /// </summary>
+    public string MixedCultureId = "";
+    public double MixedCultureShare;
     public string OwnerClanId = "";
     /// <summary>
     /// Id of the settlement this one is bound to.
