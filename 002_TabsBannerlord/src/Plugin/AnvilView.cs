@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using TabsBannerlord.Core.Content;
-using TabsBannerlord.Plugin.Engine;
 using UnityEngine;
 
 namespace TabsBannerlord.Plugin

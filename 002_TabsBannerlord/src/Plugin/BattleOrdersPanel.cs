@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using TabsBannerlord.Core.Battle;
 using UnityEngine;
-using GroupOrder = TabsBannerlord.Core.Battle.GroupOrder;
 
 namespace TabsBannerlord.Plugin
 {

@@ -7,7 +7,6 @@ using Landfall.TABS.GameState;
 using TabsBannerlord.Core;
 using TabsBannerlord.Core.Battle;
 using TabsBannerlord.Core.Common;
-using TabsBannerlord.Core.Items;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 

@@ -7,7 +7,6 @@ using Landfall.TABS.AI.Components;
 using TabsBannerlord.Core.Battle;
 using TabsBannerlord.Core.Campaign;
 using TabsBannerlord.Core.Content;
-using TabsBannerlord.Core.Items;
 using Unity.Mathematics;
 using UnityEngine;
 

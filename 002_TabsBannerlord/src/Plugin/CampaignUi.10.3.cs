@@ -3,14 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Landfall.TABS;
-using TabsBannerlord.Core.Ai;
-using TabsBannerlord.Core.Audit;
 using TabsBannerlord.Core.Battle;
 using TabsBannerlord.Core.Campaign;
 using TabsBannerlord.Core.Common;
-using TabsBannerlord.Core.Events;
-using TabsBannerlord.Core.Planning;
-using TabsBannerlord.Core.Rng;
 using TabsBannerlord.Core.State;
 
 namespace TabsBannerlord.Plugin

@@ -7,13 +7,6 @@ using TabsBannerlord.MapPresentation;
 using Campaign = TabsBannerlord.Core.Campaign.Campaign;
 using CampaignEvent = TabsBannerlord.Core.Campaign.CampaignEvent;
 using CampaignEventKind = TabsBannerlord.Core.Campaign.CampaignEventKind;
-using DiplomacyOptions = TabsBannerlord.Core.Campaign.DiplomacyOptions;
-using DialogueKind = TabsBannerlord.Core.Campaign.DialogueKind;
-using PartyScope = TabsBannerlord.Core.Campaign.PartyScope;
-using PartyTeam = TabsBannerlord.Core.Campaign.PartyTeam;
-using SandboxMapOptions = TabsBannerlord.Core.Campaign.SandboxMapOptions;
-using Upkeep = TabsBannerlord.Core.Economy.Upkeep;
-using YieldKind = TabsBannerlord.Core.Economy.YieldKind;
 using TabsBannerlord.Modding;
 
 namespace TabsBannerlord.Plugin

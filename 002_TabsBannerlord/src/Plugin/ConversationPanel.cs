@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using TabsBannerlord.Core.Audio;
 using TabsBannerlord.Core.Campaign;
-using TabsBannerlord.Core.Map;
 using TabsBannerlord.Core.State;
-using TabsBannerlord.Core.Tactics;
 using UnityEngine;
 
 namespace TabsBannerlord.Plugin;

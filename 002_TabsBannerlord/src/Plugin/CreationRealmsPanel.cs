@@ -4,7 +4,6 @@ using System.Linq;
 using TabsBannerlord.Core;
 using TabsBannerlord.Core.Campaign;
 using TabsBannerlord.Core.Content;
-using TabsBannerlord.Core.Sources;
 using TabsBannerlord.Core.World;
 using UnityEngine;
 

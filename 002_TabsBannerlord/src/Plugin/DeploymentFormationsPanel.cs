@@ -6,12 +6,9 @@ using Content = TabsBannerlord.Core.Content;
 using Math = System.Math;
 using S = TabsBannerlord.Core.State;
 using TabsBannerlord.Core.Common;
-using LandfallBattle = Landfall.TABS.Battle.Battle;
 using Placement = Landfall.TABS.UnitPlacement;
 using TabsCamera = Landfall.TABS.SandboxPlacementCamera;
-using TimeService = Landfall.TABS.Service.TimeService;
 using UnityEngine;
-using UnityEngine.AI;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using TabsBannerlord.Core.Campaign;
 using TabsBannerlord.Core.Content;
-using TabsBannerlord.Core.Runtime;
 using TabsBannerlord.Core.State;
 using UnityEngine;
 

@@ -2,7 +2,6 @@ namespace TabsBannerlord.Plugin
 {
     using System;
     using System.Linq;
-    using Landfall.TABS.UI.AreaMap;
     using GamepadUI.StateManager.Core;
     using UnityEngine;
     using UnityEngine.SceneManagement;

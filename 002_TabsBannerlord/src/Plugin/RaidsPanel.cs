@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using UiIcon = global::TabsBannerlord.Plugin.CampaignUi.UiIcon;
 using Campaign = TabsBannerlord.Core.Campaign.Campaign;
 using PartyState = TabsBannerlord.Core.State.PartyState;
 using Common = TabsBannerlord.Core.Common;

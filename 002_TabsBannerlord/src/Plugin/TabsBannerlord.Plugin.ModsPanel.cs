@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
-using TabsBannerlord.Plugin.UiData;
 using UnityEngine;
-using UiIcon = TabsBannerlord.Plugin.UnityImguiBackend.UiAtlas.UiIcon;
 
 namespace TabsBannerlord.Plugin
 {

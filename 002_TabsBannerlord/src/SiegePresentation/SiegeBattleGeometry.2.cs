@@ -2,7 +2,6 @@ using System;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using TabsBannerlord.Siege;
 
 namespace TabsBannerlord.SiegePresentation
 {

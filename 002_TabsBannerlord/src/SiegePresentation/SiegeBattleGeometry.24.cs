@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using TabsBannerlord.TacticalCore;
 using UnityEngine;
 using UnityEngine.Rendering;
 

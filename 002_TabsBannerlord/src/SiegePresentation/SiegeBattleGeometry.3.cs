@@ -1,6 +1,5 @@
 namespace TabsBannerlord.SiegePresentation {
     using System;
-    using TabsBannerlord.RuntimeBridge;
     using UnityEngine;
     using static ArenaLayout;
     using static SiegeLayout;
