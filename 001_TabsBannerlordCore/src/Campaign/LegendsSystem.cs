@@ -67,8 +67,8 @@ namespace TabsBannerlord.Core.Campaign
             int Ordinal = 0;
             foreach (string Place in Legends.Places)
             {
-                // First throws unless every place has a quest-route legend.
-                var Def = global::System.Linq.Enumerable.First(Legends.All, l => l.Route == LegendRoute.Quest && l.Place == Place);
+                // First throws unless every place has a site-route legend.
+                var Def = global::System.Linq.Enumerable.First(Legends.All, l => l.Route == LegendRoute.Site && l.Place == Place);
                 var Near = global::System.Linq.Enumerable.ToList(global::System.Linq.Enumerable.Where(Towns, s => Def.Culture.Length > 0 && s.CultureId == Def.Culture)); // unit clusters where they're from
                 if (Near.Count == 0) Near = Towns;
                 Vec2? Spot = null;
@@ -107,7 +107,7 @@ namespace TabsBannerlord.Core.Campaign
         // list whoever's there.
         internal static System.Collections.Generic.IEnumerable<LegendDef> LegendsAt(string place)
         {
-            return global::System.Linq.Enumerable.Where(Legends.All, l => l.Route == LegendRoute.Quest && l.Place == place);
+            return global::System.Linq.Enumerable.Where(Legends.All, l => l.Route == LegendRoute.Site && l.Place == place);
         }
 
         internal void DailyLegendSites()
