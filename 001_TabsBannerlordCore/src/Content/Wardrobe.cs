@@ -20,6 +20,7 @@ namespace TabsBannerlord.Core.Content
         /// </summary>
         public const double MinimumSize = 0.8;
         public const double MaximumSize = 1.25;
+        public const double DefaultSize = 1.0;
         /// <summary>Sizes round to the hundredth.</summary>
         public const double SizeStep = 0.01;
         public const int MaximumColorChannels = 12;

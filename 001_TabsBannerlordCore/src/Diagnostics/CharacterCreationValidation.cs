@@ -32,9 +32,9 @@ namespace TabsBannerlord.Core.Diagnostics
                 string label = "character origin " + hero.Id;
                 // Only two owners pass: the current player hero as a player lord, or a dead
                 // non-player lord who is no longer the player hero.
-                if (!(hero.State == HeroState.Dead && !hero.IsPlayer && hero.Occupation == HeroOccupation.Lord
+                if (!(hero.State == HeroState.Dead && !hero.IsPlayer && hero.Occupation == HeroOccupation.Player
                         && hero.Id != state.PlayerHeroId)
-                    && (hero.Id != state.PlayerHeroId || !hero.IsPlayer || hero.Occupation != HeroOccupation.Lord))
+                    && (hero.Id != state.PlayerHeroId || !hero.IsPlayer || hero.Occupation != HeroOccupation.Player))
                     errors.Add(label + " belongs to a non-player hero");
 
                 // Life stages and the older background, training and trait picks are exclusive

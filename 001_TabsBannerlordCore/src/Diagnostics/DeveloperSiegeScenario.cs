@@ -333,12 +333,12 @@ namespace TabsBannerlord.Core.Diagnostics
 
             // Straight to the assault: the left wall down, a ram and a siege tower built.
             siege.Works.LeftWallHealth = 0;
-            // Slots 5 and 6 are the attacker engine positions filled here; 6 becomes the tower and
-            // 5 the ram.
+            // Slots 5 and 6 are the attacker engine positions filled here; 6 becomes the ram and
+            // 5 the tower.
             foreach (int slot in new[] { 5, 6 })
             {
                 SiegeEngineState engine = siege.Works.Attackers[slot];
-                engine.Kind = slot == 6 ? SiegeEngineKind.SiegeTower : SiegeEngineKind.BatteringRam;
+                engine.Kind = slot == 6 ? SiegeEngineKind.BatteringRam : SiegeEngineKind.SiegeTower;
                 // Setting progress to the full build time marks the engine finished, so the
                 // assault can start at once.
                 engine.BuildProgress = SiegeWorksRules.BuildMinutes(engine.Kind);

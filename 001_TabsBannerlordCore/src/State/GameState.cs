@@ -276,6 +276,9 @@ namespace TabsBannerlord.Core.State {
 		public const int ArtillerySlots = 4;
 		public const int AttackerSlots = 7;
 		public const int DefenderSlots = 4;
+		/// <summary>The attacker slot layout FitsSlot follows: towers after the artillery, the ram last. Making camp takes 360 minutes.</summary>
+		public const int AttackerVehicleSlot = ArtillerySlots, LeftTowerSlot = ArtillerySlots, RightTowerSlot = ArtillerySlots + 1, RamSlot = AttackerSlots - 1;
+		public const double PreparationMinutes = 360;
 		public const double ConstructionSlowdown = 4;
 		public const double DefenderVolleyDamage = 25;
 		public const double AttackerCatapultTimeFactor = 0.953;
