@@ -347,6 +347,15 @@ namespace TabsBannerlord.Intro
             var capR = 0.16f * a.Height;
             var floor = found ? axis.y - 0.15f * a.Height : 0.6f * a.Height;
             var top = float.NaN;
+            // A world point counts, in the actor's root space, when it lies above the floor and
+            // within capR of the head's vertical axis (anywhere when no head bone was found).
+            void Point(Vector3 world)
+            {
+                var p = root.InverseTransformPoint(world);
+                if (p.y < floor || found && (p.x - axis.x) * (p.x - axis.x) + (p.z - axis.z) * (p.z - axis.z) > capR * capR) return;
+                kept.Add(p);
+                if (float.IsNaN(top) || p.y > top) top = p.y;
+            }
             // Both active flags are saved and forced on so skinning and renderer bounds are live.
             // They are put back in finally even when a bake throws.
             var activeSelf = Root.activeSelf;

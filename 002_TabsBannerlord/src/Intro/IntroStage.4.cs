@@ -159,8 +159,8 @@ namespace TabsBannerlord.Intro
         private static Vector3 Space(Vector3 v) { return SpaceAt + v; }
         private static Vector3 OnMap(Vector3 v) { return MapAt + v; }
         private Vector2 MapSize => Options.World == null ? new Vector2(300, 200)
-            : new Vector2(Options.World.Rows[0].Length * Options.World.CellSize,
-                Options.World.Rows.Count * Options.World.CellSize);
+            : new Vector2((float)(Options.World.Rows[0].Length * Options.World.CellSize),
+                (float)(Options.World.Rows.Count * Options.World.CellSize));
 
         // =====================================================================
         public IntroLook Evaluate(float time)

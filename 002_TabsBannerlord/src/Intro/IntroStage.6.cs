@@ -118,7 +118,7 @@ public sealed partial class IntroStage : System.IDisposable
             new Vector3(0, -0.06f * ear, -0.22f * thud),
             new Vector3(38 * thud + (t < 58.9f && t > 58.2f ? 16f * Mathf.Sin(leap * Mathf.PI) : 0), 0f, 0f), .15f);
         boy?.Pose(pose);
-        InHand(_p.Bundle, boy, -1, Quaternion.Euler(0, 0, 4 * Mathf.Sin(t * 5)));
+        InHand(_p.Bundle, boy, -1, Quaternion.Euler(0, 0, 4 * Mathf.Sin(t * 5)), Vector3.zero);
         // Once the bump is more than halfway in, the bundle is hidden for good for the rest of the
         // shot.
         if (bump > 0.5f) On(_p.Bundle, false);
@@ -183,7 +183,7 @@ public sealed partial class IntroStage : System.IDisposable
         }
         Shoot(lamp, target, 42);
         // Noon, overexposed up top: the porch goes white where the sun hits the wall.
-        Light(new Vector3(28, -32, 0), new Color(1f, 0.9f, 0.75f), 1.1f, new Color(0.6f, 0.55f, 0.48f), new Color(0.75f, 0.68f, 0.55f), 0, sky: null);
+        Light(new Vector3(28, -32, 0), new Color(1f, 0.9f, 0.75f), 1.1f, new Color(0.6f, 0.55f, 0.48f), new Color(0.75f, 0.68f, 0.55f), 0, fog: null);
         look.Multiply = new Color(1f, 0.8f, 0.55f); look.MultiplyAmount = 0.85f;
         look.Wash = new Color(0.45f, 0.34f, 0.22f); look.WashAmount = 0.12f;
         look.Vignette = 0.7f;
@@ -285,7 +285,7 @@ public sealed partial class IntroStage : System.IDisposable
                 // horizontal.
                 float c = Mathf.Abs(Mathf.Cos(swing * Mathf.Deg2Rad));
                 float h = Mathf.Lerp(0.2f, 0.9f, c) + slump;
-                rags.Place(Steps(feet + Vector3.up * (h - 0.9f)));
+                rags.Place(Steps(feet + Vector3.up * (h - 0.9f)), 0f);
                 rags.Lean(Vector3.zero, new Vector3(swing, 0, rag * 8 * Mathf.Sin(t * 7)), 0.9f);
                 if (rag > 0) rags.Pose(Flail(t, 1));
                 else rags.Pose(Bp(Lp(-150, 25, 10), Lp(-20, 50, 30), Lp(-5, 12, 20), Lp(8, 16, 5), new Vector3(0, 50, 0)));
@@ -343,7 +343,7 @@ public sealed partial class IntroStage : System.IDisposable
         Vector3 target = Vector3.Lerp(at + new Vector3(0, .35f, -1.8f), eyes + Vector3.down * .2f, Smooth(Seg(t, 80.0f, 84.6f)));
         Shoot(lamp, target, 42);
         Fill(at + new Vector3(0.4f, 1.3f, -2.6f), new Color(0.75f, 0.82f, 1f), 1.1f, 5f);
-        Light(new Vector3(40, 150, 0), new Color(0.6f, 0.7f, 1.0f), 0.55f, new Color(0.20f, 0.24f, 0.34f), new Color(0.07f, 0.09f, 0.13f), 0.03f, sky: new Color(0.09f, 0.11f, 0.16f));
+        Light(new Vector3(40, 150, 0), new Color(0.6f, 0.7f, 1.0f), 0.55f, new Color(0.20f, 0.24f, 0.34f), new Color(0.07f, 0.09f, 0.13f), 0.03f, fog: new Color(0.09f, 0.11f, 0.16f));
         look.Multiply = new Color(0.62f, 0.72f, 0.95f); look.MultiplyAmount = 0.55f;
         look.Rain = 0.85f; look.RainSpeed = 0.35f;
         look.Vignette = 0.6f;
@@ -381,7 +381,7 @@ public sealed partial class IntroStage : System.IDisposable
         bolt *= 0.75f + 0.25f * Mathf.Sin(t * 90f);
         float clear = Smooth(Seg(t, 92f, 94f));
         Color ground = Color.Lerp(Color.Lerp(new Color(0.08f, 0.1f, 0.14f), new Color(0.75f, 0.8f, 0.95f), bolt * 0.7f), new Color(0.4f, 0.38f, 0.42f), clear * 0.5f);
-        Light(new Vector3(24, 165, 0), new Color(0.8f, 0.87f, 1f), 0.8f + 2.2f * bolt, new Color(0.3f, 0.34f, 0.46f) + new Color(0.3f, 0.32f, 0.4f) * bolt, ground, 0.02f, sky: new Color(0.09f, 0.11f, 0.16f));
+        Light(new Vector3(24, 165, 0), new Color(0.8f, 0.87f, 1f), 0.8f + 2.2f * bolt, new Color(0.3f, 0.34f, 0.46f) + new Color(0.3f, 0.32f, 0.4f) * bolt, ground, 0.02f, fog: new Color(0.09f, 0.11f, 0.16f));
         look.Multiply = new Color(0.62f, 0.72f, 0.95f); look.MultiplyAmount = 0.45f * (1 - clear * 0.5f);
         look.Rain = 0.95f * (1 - clear * 0.6f); look.RainSpeed = 1f;
         look.Vignette = 0.5f;

@@ -475,7 +475,7 @@ namespace TabsBannerlord.Intro
         //passes clear of every flank tower.
         private Vector3 ClearOfStoneTowers(Vector3 from, Vector3 to, float clearance)
         {
-            if (Options.Style != SiegeStyle.GraniteCitadel)
+            if (Options.Style != SiegeStyle.StoneCastle)
             {
                 return from;
             }

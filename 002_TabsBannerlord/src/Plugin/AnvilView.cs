@@ -71,7 +71,7 @@ namespace TabsBannerlord.Plugin
         {
             // Layout runs on every draw, so the rects follow the window as it is resized.
             Layout(r);
-            Ui.Board(r, windows: true);
+            Ui.Board(r);
             DrawHeader();
             DrawTicket();
             Ui.OnWood();
@@ -824,7 +824,7 @@ namespace TabsBannerlord.Plugin
                     "Put the work down. Nothing is spent until the quench. [Escape]");
             }
 
-            return Ui.IconButton(action_, UiIcon.Check, "Back to the smithy", "Return to the design.", primary: true);
+            return Ui.IconButton(action_, UiIcon.Check, "Back to the smithy", "Return to the design.", accent: true);
         }
 
         /// <summary>Draws a key for the prompt line and returns the x it ends at.</summary>

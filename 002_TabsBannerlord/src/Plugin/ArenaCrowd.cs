@@ -122,20 +122,27 @@ namespace TabsBannerlord.Plugin
         public static ArenaCrowd Create(GameObject host, SiegeBattleGeometry geometry, Campaign campaign, Settlement town, ICollection<string> busyHeroes, Action<string> log)
         {
             var self = host.AddComponent<ArenaCrowd>();
-            self.Plan(geometry, campaign, town, busyHeroes, log);
+            self.Plan(geometry, campaign.Content, town?.CultureId ?? "medieval", campaign, town, busyHeroes, log);
             return self;
         }
 
-        private void Plan(SiegeBattleGeometry geometry, Campaign campaign, Settlement town, ICollection<string> busyHeroes, Action<string> log)
+        // An arena with no campaign behind it (the sandbox): the culture's townsfolk fill the terraces and the throne.
+        public static ArenaCrowd Create(GameObject host, SiegeBattleGeometry geometry, ContentDatabase content, string culture, Action<string> log)
+        {
+            var self = host.AddComponent<ArenaCrowd>();
+            self.Plan(geometry, content, culture, null, null, null, log);
+            return self;
+        }
+
+        private void Plan(SiegeBattleGeometry geometry, ContentDatabase content, string culture, Campaign campaign, Settlement town, ICollection<string> busyHeroes, Action<string> log)
         {
             _geometry = geometry;
             _log = log;
-            string culture = town?.CultureId ?? "medieval";
-            var townsfolk = Townsfolk(campaign, culture);
+            var townsfolk = Townsfolk(content, culture);
             foreach (var unit in townsfolk)
                 foreach (var team in new[] { Landfall.TABS.Team.Red, Landfall.TABS.Team.Blue })
                 {
-                    var bp = Blueprint(campaign, unit);
+                    var bp = Blueprint(content, unit);
                     _bodies.Add(new Body { Label = unit + (team == Landfall.TABS.Team.Red ? "" : " (blue)"), Make = (p, r) => HeroBodyBuilder.Build(bp, bp.m_props, bp.m_propData, team, p, r, r.layer, "Spectator " + unit) });
                 }
 
@@ -148,12 +155,12 @@ namespace TabsBannerlord.Plugin
             for (int which = 0; which < 2; which++)
             {
                 var hero = candidates[which];
-                bool absent = hero == null || hero.State != HeroState.Alive || hero.IsPlayer || busyHeroes.Contains(hero.Id);
+                bool absent = hero == null || hero.State != HeroState.Active || hero.IsPlayer || busyHeroes.Contains(hero.Id);
                 if (!absent)
                     _bodies.Add(new Body { Label = hero.Name, Throne = which, Make = (p, r) => HeroBodyBuilder.Build(campaign, hero, p, r, r.layer, "Throne " + hero.Name) });
                 else if (townsfolk.Count > 0)
                 {
-                    var bp = Blueprint(campaign, townsfolk[(townsfolk.Count - 1 + which) % townsfolk.Count]);
+                    var bp = Blueprint(content, townsfolk[(townsfolk.Count - 1 + which) % townsfolk.Count]);
                     _bodies.Add(new Body { Label = "throne " + which, Throne = which, Make = (p, r) => HeroBodyBuilder.Build(bp, bp.m_props, bp.m_propData, Landfall.TABS.Team.Red, p, r, r.layer, "Throne") });
                 }
             }
@@ -168,32 +175,32 @@ namespace TabsBannerlord.Plugin
 
         // A handful of the culture's tier one to three foot units that take one slot, spread across the tiers; a few stock ones
         // when the culture has too few.
-        private static List<string> Townsfolk(Campaign campaign, string culture)
+        private static List<string> Townsfolk(ContentDatabase content, string culture)
         {
-            var list = campaign.Content.Units
+            var list = content.Units
                 .Where(u => u.Culture == culture && u.Tier >= 1 && u.Tier <= 3 && !u.Mounted && u.Slots == 1 && u.Workload <= 2d)
                 .OrderBy(u => u.Tier)
                 .ThenBy(u => u.Id, StringComparer.Ordinal)
                 .Select(u => u.Id)
-                .Where(id => Humanoid(campaign, id))
+                .Where(id => Humanoid(content, id))
                 .ToList();
             if (list.Count < 2)
-                list.AddRange(new[] { "medieval.peasant", "medieval.bard", "medieval.squire", "medieval.archer" }.Where(id => !list.Contains(id) && Humanoid(campaign, id)));
+                list.AddRange(new[] { "medieval.peasant", "medieval.bard", "medieval.squire", "medieval.archer" }.Where(id => !list.Contains(id) && Humanoid(content, id)));
             if (list.Count <= 5) return list;
             // Five units are picked at even spacing through the list sorted by tier, from first to
             // last; Distinct covers short lists picking one twice.
             return Enumerable.Range(0, 5).Select(i => list[i * (list.Count - 1) / 4]).Distinct().ToList();
         }
 
-        private static Landfall.TABS.UnitBlueprint Blueprint(Campaign campaign, string unitId)
+        private static Landfall.TABS.UnitBlueprint Blueprint(ContentDatabase content, string unitId)
         {
-            UnitDef def = campaign.UnitDef(unitId ?? "");
+            UnitDef def = content.Units.Get(unitId ?? "");
             return def != null ? TabsAdapter.Blueprint(def.TabsUnitId) : null;
         }
 
-        private static bool Humanoid(Campaign campaign, string unitId)
+        private static bool Humanoid(ContentDatabase content, string unitId)
         {
-            var bp = Blueprint(campaign, unitId);
+            var bp = Blueprint(content, unitId);
             if (bp == null || bp.UnitBase == null) return false;
             var unit = bp.UnitBase.GetComponent<Landfall.TABS.Unit>();
             // A blueprint without a Unit component is taken as humanoid.

@@ -303,6 +303,8 @@ namespace TabsBannerlord.Plugin
             CfgSlowMotion = cfg.Bind("Battles", "SlowMotionKey", KeyCode.T, "Toggle slow motion during campaign battles (there is no tactical pause).");
             CfgRetreatAll = cfg.Bind("Battles", "RetreatAllKey", KeyCode.Backspace, "Order your whole side to retreat.");
             CfgFarCountry = Config.Bind("Battles", "FarCountry", true, "Distant mountains, hills, castles and villages round field battles and sieges.");
+            CfgNightVisibility = cfg.Bind("Battles", "NightVisibility", 0f,
+                new ConfigDescription("How much brighter battles are at dusk and night (0 = the mod's own night, 1 = as light as it goes: a strong moon, lighter shadows and brighter torches). Takes effect from the next battle.", new AcceptableValueRange<float>(0f, 1f)));
             CfgReturnToHero = cfg.Bind("Battles", "ReturnToHeroKey", KeyCode.H, "Take control of your own hero again after controlling another soldier.");
             CfgFastPhysics = cfg.Bind("Battles", "FastPhysicsQueries", true, "While a campaign battle is fought, turn off Unity's per-query transform sync (TABS leaves it on). Much faster with fliers (vampires, Valkyries) and spinning weapons; turn off if physics ever looks wrong in battles.");
             CfgHudCache = cfg.Bind("Battles", "CacheBattleHud", true, "Draw the battle HUD's boards from an image refreshed twice a second instead of every frame (much faster). Turn off if the HUD ever looks wrong.");
@@ -330,7 +332,7 @@ namespace TabsBannerlord.Plugin
                     // If patching throws, every patch under this id is removed again, so TABS
                     // never runs with half the patches applied.
                     try { _harmony.PatchAll(typeof(BannerlordPlugin).Assembly); Enabled = Content is not null; }
-                    catch (System.Exception e) { CompatibilityProblems.Add("Harmony patching failed: " + e.Message); _harmony.UnpatchSelf(); Enabled = false; }
+                    catch (System.Exception e) { CompatibilityProblems.Add("Harmony patching failed: " + e.Message); _harmony.UnpatchAll(_harmony.Id); Enabled = false; }
                 }
                 // The audit is written whether or not the mode is enabled, so the compatibility
                 // problems and plugin list are on disk either way.
@@ -568,31 +570,31 @@ namespace TabsBannerlord.Plugin
             try
             {
                 if (_music is null) _music = new MusicPlayer(this, Path.Combine(PluginDir, "music"));
-                TabsBannerlord.Core.Audio.MusicScene scene = TabsBannerlord.Core.Audio.MusicScene.None;
+                TabsBannerlord.Core.Audio.MusicScene scene = TabsBannerlord.Core.Audio.MusicScene.Outside;
                 bool critical = false; bool won = false;
                 BattleSession battle = ActiveBattle;
-                if (!ModeEntered) scene = TabsBannerlord.Core.Audio.MusicScene.None;
-                else if (battle is null) scene = TabsBannerlord.Core.Audio.MusicScene.Campaign;
+                if (!ModeEntered) scene = TabsBannerlord.Core.Audio.MusicScene.Outside;
+                else if (battle is null) scene = TabsBannerlord.Core.Audio.MusicScene.CampaignMap;
                 else if (battle.IsTownVisit)
-                    scene = battle.Phase == BattlePhase.Loading ? TabsBannerlord.Core.Audio.MusicScene.BattlePrep : TabsBannerlord.Core.Audio.MusicScene.CampaignBattle;
+                    scene = battle.Phase == BattlePhase.Loading ? TabsBannerlord.Core.Audio.MusicScene.BattleLoading : TabsBannerlord.Core.Audio.MusicScene.TownVisit;
                 else
                 {
                     // Siege and keep battles pick the critical cue set.
                     critical = battle.IsSiegeBattle || battle.IsKeepBattle;
                     switch (battle.Phase)
                     {
-                        case BattlePhase.Loading: scene = TabsBannerlord.Core.Audio.MusicScene.BattlePrep; break;
+                        case BattlePhase.Loading: scene = TabsBannerlord.Core.Audio.MusicScene.BattleLoading; break;
                         case BattlePhase.Placing:
                         case BattlePhase.Deploying:
-                        case BattlePhase.Fighting: scene = battle.IsTournament ? TabsBannerlord.Core.Audio.MusicScene.Tournament : TabsBannerlord.Core.Audio.MusicScene.Battle; break;
+                        case BattlePhase.Fighting: scene = battle.IsTournament ? TabsBannerlord.Core.Audio.MusicScene.ArenaField : TabsBannerlord.Core.Audio.MusicScene.BattleField; break;
                         // won comes from the committed report. A Results phase with no commit
                         // plays Defeat.
-                        case BattlePhase.Results: scene = battle.Commit is not null && battle.Commit.Success ? TabsBannerlord.Core.Audio.MusicScene.Victory : TabsBannerlord.Core.Audio.MusicScene.Defeat; won = battle.Commit?.Report is not null && battle.Commit.Report.PlayerWon; break;
-                        default: scene = TabsBannerlord.Core.Audio.MusicScene.Defeat; break; // a battle that never finished: the mod's own music, not the game's
+                        case BattlePhase.Results: scene = TabsBannerlord.Core.Audio.MusicScene.BattleResults; won = battle.Commit is not null && battle.Commit.Success && battle.Commit.Report is not null && battle.Commit.Report.PlayerWon; break;
+                        default: scene = TabsBannerlord.Core.Audio.MusicScene.BattleResults; break; // won stays false: a battle that never finished: the mod's own music, not the game's
                     }
                 }
                 // While an intro plays the mod's music is stopped.
-                var cue = Intro is null ? TabsBannerlord.Core.Audio.MusicCues.Choose(scene, critical, won) : TabsBannerlord.Core.Audio.MusicCue.Stop;
+                var cue = Intro is null ? TabsBannerlord.Core.Audio.MusicCues.Choose(scene, critical, won) : TabsBannerlord.Core.Audio.MusicCue.None;
                 _music.Update(cue, ModeEntered, CfgMusicVolume.Value);
                 if (UiAudio is null) UiAudio = new UiSoundPlayer(this, Path.Combine(PluginDir, "sounds"));
                 UiAudio.Update(ModeEntered, CfgUiSoundVolume.Value, _music.MusicGroup);
@@ -609,7 +611,7 @@ namespace TabsBannerlord.Plugin
             if (Intro != null) { Intro.OnGUI(); return; }
             if (!ModeEntered) return;
             // While a frame capture hides the interface, nothing this mod draws is shown.
-            if (FrameCapture.Active && Capture.HideInterface && Ui.Screen != UiScreen.None) return;
+            if (FrameCapture.Active && Capture.HideInterface && Ui.Screen != UiScreen.Start) return;
             long t = PerfMonitor.Start();
             long bt = BattlePerf.Start();
             // The event type is read before Ui.Draw, which may use or change the current event.
@@ -628,7 +630,7 @@ namespace TabsBannerlord.Plugin
             FastPhysics.Update(false); // leave the physics settings as TABS expects them
             // The exit autosave happens only for a real campaign outside battle. Tests and battles
             // are never saved here.
-            try { if (!IsDeveloperSiege && Campaign is not null && ActiveBattle is null) SaveCampaign(ActiveSlot, SaveKind.Auto, "game closed"); } catch (System.Exception) { }
+            try { if (!IsDeveloperSiege && Campaign is not null && ActiveBattle is null) SaveCampaign(ActiveSlot, SaveKind.Autosave, "game closed"); } catch (System.Exception) { }
             // Each cleanup has its own try, so one failure does not stop the input, menu and
             // Harmony restores after it.
             try { ActiveBattle?.ReleaseEquipment(); } catch (System.Exception e) { Logger.LogWarning("[battle] equipment cleanup: " + e.Message); }
@@ -641,7 +643,7 @@ namespace TabsBannerlord.Plugin
             if (_mapsButton != null) Object.Destroy(_mapsButton);
             // Patches are removed last, after every restore that might still run patched game
             // code.
-            if (_harmony is not null) _harmony.UnpatchSelf();
+            if (_harmony is not null) _harmony.UnpatchAll(_harmony.Id);
             Instance = null;
         }
 
@@ -651,6 +653,7 @@ namespace TabsBannerlord.Plugin
         private MusicPlayer _music;
         internal UiSoundPlayer UiAudio;
         internal ConfigEntry<float> CfgMusicVolume;
+        internal ConfigEntry<float> CfgNightVisibility;
         internal ConfigEntry<float> CfgUiSoundVolume;
         internal ConfigEntry<bool> CfgTutorialNeverAsk;
         private CampaignUi _ui;
@@ -731,7 +734,7 @@ namespace TabsBannerlord.Plugin
             if (ActiveBattle is not null) return;
             if (IsDeveloperSiege) { ReturnFromDeveloperSiege(); return; }
             // The real campaign is autosaved before it is dropped from memory.
-            if (Campaign is not null) SaveCampaign(ActiveSlot, SaveKind.Auto, "left the campaign");
+            if (Campaign is not null) SaveCampaign(ActiveSlot, SaveKind.Autosave, "left the campaign");
             _ui?.DisposeSandboxPreview();
             _ui?.SuspendMap();
             ModeEntered = false; Campaign = null; RestoreInput(); RestoreMainMenu();
@@ -890,7 +893,7 @@ namespace TabsBannerlord.Plugin
             // else is loaded. No choice can discard the record in between.
             if (Campaign is not null && Campaign.IsIronman)
             {
-                var kept = SaveCampaign(ActiveSlot, SaveKind.Auto, "before loading");
+                var kept = SaveCampaign(ActiveSlot, SaveKind.Autosave, "before loading");
                 if (!kept.Success) { Notice = "Ironman: this campaign could not be saved, so nothing was loaded. " + kept.Error; return false; }
             }
             var read = Saves.Load(slot, Content);
@@ -937,7 +940,7 @@ namespace TabsBannerlord.Plugin
                 state.Player.LastAutosaveDay = day;
                 // Ironman always writes its own slot. Other campaigns rotate through autosave
                 // slots.
-                SaveCampaign(Campaign.IsIronman ? ActiveSlot : Saves.NextAutosaveSlot(state.Settings.AutosaveSlots, ActiveSlot), SaveKind.Auto, "daily autosave");
+                SaveCampaign(Campaign.IsIronman ? ActiveSlot : Saves.NextAutosaveSlot(state.Settings.AutosaveSlots, ActiveSlot), SaveKind.Autosave, "daily autosave");
             }
             // Ironman also saves the moment an encounter is put in front of the
             // player, before it is answered.
@@ -946,10 +949,10 @@ namespace TabsBannerlord.Plugin
             if (pendingEncounter is not null && pendingEncounter.Id != _ironmanEncounterSaved)
             {
                 _ironmanEncounterSaved = pendingEncounter.Id;
-                SaveCampaign(ActiveSlot, SaveKind.Auto, "encounter");
+                SaveCampaign(ActiveSlot, SaveKind.Autosave, "encounter");
             }
         }
-        internal void SaveAfterBattle() { if (IsDeveloperSiege) return; SaveCampaign(ActiveSlot, SaveKind.ReturnToCampaign, "after battle"); }
+        internal void SaveAfterBattle() { if (IsDeveloperSiege) return; SaveCampaign(ActiveSlot, SaveKind.PostBattle, "after battle"); }
 
         private void HandleCampaignEvents()
         {
@@ -968,7 +971,7 @@ namespace TabsBannerlord.Plugin
                 // The battle attempt begins before the pre-battle save, so the saved record
                 // already shows the battle under way.
                 string attempt = Campaign.BeginBattle();
-                if (!IsDeveloperSiege) SaveCampaign(ActiveSlot, SaveKind.Battle, "before battle");
+                if (!IsDeveloperSiege) SaveCampaign(ActiveSlot, SaveKind.PreBattle, "before battle");
                 RestoreMainMenu();
                 ActiveBattle = new BattleSession(this, Campaign, plan, attempt, playerInitial);
                 Ui.OpenBattleHud();
@@ -1004,7 +1007,7 @@ namespace TabsBannerlord.Plugin
                 var plan = Campaign.PrepareTournamentMatch();
                 Log.LogInfo($"[tournament] launching {plan.Encounter.Id}: {plan.PlayerSideAllowance} vs {plan.EnemySideAllowance}.");
                 string attempt = Campaign.BeginTournamentMatch(plan);
-                SaveCampaign(ActiveSlot, SaveKind.Battle, "before a tournament match");
+                SaveCampaign(ActiveSlot, SaveKind.PreBattle, "before a tournament match");
                 RestoreMainMenu();
                 ActiveBattle = new BattleSession(this, Campaign, plan, attempt, plan.SuggestedInitial);
                 Ui.OpenBattleHud();
@@ -1161,7 +1164,7 @@ namespace TabsBannerlord.Plugin
             // A player still marked in battle after closing gets an autosave of that state.
             // LoadCampaign resolves it on the next load.
             if (Campaign is not null && Campaign.State.Player.Activity == TabsBannerlord.Core.State.PlayerActivity.InBattle)
-                SaveCampaign(ActiveSlot, SaveKind.Auto, "battle interrupted");
+                SaveCampaign(ActiveSlot, SaveKind.Autosave, "battle interrupted");
             Ui.OpenMap(); if (crimeMessage.Length > 0) Ui.Announce(crimeMessage);
         }
 

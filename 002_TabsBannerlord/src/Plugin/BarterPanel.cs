@@ -76,7 +76,7 @@ namespace TabsBannerlord.Plugin
                 // The offer is made even when the evaluation says they would refuse. The button
                 // stays enabled, and the tooltip gives the reason instead.
                 var result = C.OfferBarter(s);
-                Ui.PlayUi(result.Ok ? UiSound.Accept : UiSound.Refuse);
+                Ui.PlayUi(result.Ok ? UiSound.Confirm : UiSound.Deny);
                 Ui.CommandFeedback(result);
                 // The window also closes after a refusal if that refusal ended the session.
                 if (result.Ok || s.Finished)

@@ -49,7 +49,7 @@ namespace TabsBannerlord.Plugin
         /// BattleSide.Player.
         /// </summary>
         internal static bool DeploymentSiegeOrders(BattleSession battle) =>
-            battle.IsSiegeBattle && battle.Plan.PlayerSide == BattleSide.Player;
+            battle.IsSiegeBattle && battle.Plan.PlayerSide == BattleSide.Attacker;
 
         internal static Rect DeploymentPanelRect(BattleSession battle, float w, float h) =>
             new Rect(w / 2f - 630f, h - 124f, 1260f, 114f);
@@ -115,7 +115,7 @@ namespace TabsBannerlord.Plugin
                                      : "");
                     if (Ui.IconButton(badge, troop.IsHero ? UiIcon.Hero : Ui.UnitIcon(troop.UnitId), "",
                             tip, true, selected)) {
-                        battle.SelectDeploymentUnit(troop.Id, extend: Event.current.shift);
+                        battle.SelectDeploymentUnit(troop.Id, additive: Event.current.shift);
                     }
                     if (selected)
                         Ui.Outline(new Rect(badge.x - 2, badge.y - 2, badge.width + 4, badge.height + 4), Ui.Brass, 1f);
@@ -125,7 +125,7 @@ namespace TabsBannerlord.Plugin
             // Only selected ids that belong to current deployable troops are counted.
             int selectedCount = troops.Count(t => battle.DeploymentSelection.Contains(t.Id));
 
-            Ui.Board(header, footer: true); // command bar at the top edge
+            Ui.Board(header); // command bar at the top edge
             Ui.Icon(new Rect(header.x + 12, header.y + 10, 26, 26),
                 battle.IsSiegeBattle ? UiIcon.Siege : UiIcon.Battle);
             Ui.Title(new Rect(header.x + 48, header.y + 9, 150, 28), "Deployment");
@@ -137,7 +137,7 @@ namespace TabsBannerlord.Plugin
                 Ui.IconValue(new Rect(header.x + 506, header.y + 10, 88, 26), UiIcon.Clock,
                     battle.QueuedDeploymentOrderCount.ToString(),
                     "Troops with an order waiting for Begin battle. " + battle.DeploymentOrderSummary);
-            Ui.Icon(new Rect(header.xMax - 38, header.y + 11, 24, 24), UiIcon.Help, color: Ui.Muted,
+            Ui.Icon(new Rect(header.xMax - 38, header.y + 11, 24, 24), UiIcon.Help, tint: Ui.Muted,
                 tooltip: "Click a troop or its badge to select it; Shift adds or removes.\n" +
                          "1–6 select a formation; 0 selects all. Shift adds another formation.\n" +
                          "Pick a layout from the formation symbols. Frontage sets men per rank, spacing the gaps.\n" +
@@ -184,7 +184,7 @@ namespace TabsBannerlord.Plugin
                 _stripLabel);
 
             // Commands read top to bottom: who you're issuing them to, how they stand, with what, then what kind of fight.
-            Ui.Board(panel, footer: true);
+            Ui.Board(panel);
             float x = panel.x + 12, row = panel.y + 8;
             // An empty force never counts as all selected.
             bool allSelected = troops.Count > 0 && troops.All(t => battle.DeploymentSelection.Contains(t.Id));
@@ -204,7 +204,7 @@ namespace TabsBannerlord.Plugin
                 // as OrderSystem.Groups.
                 if (Ui.IconButton(new Rect(x + 96 + g * 96, row, 92, 30), DeploymentGroupIcons[g],
                     (g + 1) + " · " + members.Count, title, members.Count > 0, groupSelected))
-                    battle.SelectDeploymentGroup(group, extend: Event.current.shift);
+                    battle.SelectDeploymentGroup(group, additive: Event.current.shift);
             }
             // This offset skips "All" plus six group buttons, which assumes six groups.
             Ui.DrawDeploymentFormations(battle, x + 96 * 7 + 12, row, selectedCount);

@@ -66,6 +66,13 @@ namespace TabsBannerlord.Plugin
             return lighting;
         }
 
+        /// <summary>
+        /// A scene's own lift combined with the player's night visibility (both 0 to 1): each
+        /// brightens what the other leaves dark, and the sum never passes 1.
+        /// </summary>
+        public static float Lift(float scene, float nightVisibility) =>
+            1f - (1f - Mathf.Clamp01(scene)) * (1f - Mathf.Clamp01(nightVisibility));
+
         private static Color Mul(Color a, Color b) =>
             new Color(a.r * b.r, a.g * b.g, a.b * b.b, a.a);
 

@@ -186,12 +186,12 @@ internal sealed partial class BattleSession
             row.Flies = body.Flies;
             // Archers whose shot is shorter than MinimumSiegeShotRange are counted as infantry. A
             // range of 0 (never measured) does not disqualify them.
-            row.Ranged = (combatant.Role == TroopRole.Archer || (unit.api != null && unit.api.IsRangedUnit))
+            row.Ranged = (combatant.Role == TroopRole.Ranged || (unit.api != null && unit.api.IsRangedUnit))
                 && !ShortRange(body.ShotRange);
             // Only soldiers with no player possession and no order override are left to the siege
             // AI.
             row.Ai = unit.api != null && !unit.api.IsPossessed && !Orders.HasOverride(unit.api);
-            (combatant.Side == SiegeRole.Attacker ? _siegeAttackers : _siegeDefenders).Add(row);
+            (combatant.Side == BattleSide.Attacker ? _siegeAttackers : _siegeDefenders).Add(row);
             _siegeInfoByCombatant[combatant.Id] = row;
         }
     }
@@ -277,7 +277,7 @@ internal sealed partial class BattleSession
                     "; flight " + (wings.useWings ? "on" : "off") + ".");
         }
         Combatant? combatant = combatantId != 0 ? Manifest.Get(combatantId) : null;
-        if ((combatant != null && combatant.Role == TroopRole.Archer)
+        if ((combatant != null && combatant.Role == TroopRole.Ranged)
             || (unit.api != null && unit.api.IsRangedUnit))
         {
             scan.ShotRange = unit.m_AttackDistance;

@@ -137,7 +137,7 @@ namespace TabsBannerlord.Plugin
         private static float MobileOpeningX(int opening) => opening == 3 ? 42f : opening == 2 ? -42f : 0f;
 
         // Spots over an x/z grid
-        private List<Vector3> Grid(float x0, float x1, float dx, float z0, float z1, float dz, float y)
+        private List<Vector3> Grid(float x0, float x1, float dx, float z0, float z1, float dz, float y = 0f)
         {
             List<Vector3> list = new List<Vector3>();
             // The 0.01 tolerance keeps the last row and column even when float steps add up to
@@ -193,6 +193,31 @@ namespace TabsBannerlord.Plugin
             foreach (SiegeUnitInfo u in _siegeAttackers)
                 if ((TaskOf(u.C).Job == SiegeJob.GateCrew || !u.Ai) && Near(u.P, spot, TalkReach)) n++;
             return n;
+        }
+
+        // Tell the engines who is at them: the crews on their ram and tower slots, and who stands
+        // at each ladder's foot and landing
+        private void ReportEnginePresence()
+        {
+            int ram = 0;
+            int[] towers = new int[2];
+            foreach (SiegeUnitInfo u in _siegeAttackers)
+            {
+                SiegeTask t = TaskOf(u.C);
+                if (t.Job == SiegeJob.RamCrew && _siegeEngines.HasRam
+                    && Near(u.P, _siegeEngines.RamWorld(SiegeLayout.RamCrewSlots[Math.Min(t.Slot, SiegeLayout.RamCrewSlots.Length - 1)]), 2f)) ram++;
+                else if (t.Job == SiegeJob.TowerCrew && _siegeEngines.TowerOn(t.Target).Present
+                    && Near(u.P, _siegeEngines.TowerWorld(t.Target, SiegeLayout.TowerCrewSlots[Math.Min(t.Slot, SiegeLayout.TowerCrewSlots.Length - 1)]), 2f)) towers[t.Target >= 0 ? 1 : 0]++;
+            }
+            _siegeEngines.SetRamCrew(ram);
+            _siegeEngines.SetTowerCrew(-1, towers[0]);
+            _siegeEngines.SetTowerCrew(1, towers[1]);
+            for (int i = 0; i < _siegeEngines.Ladders.Length; i++)
+            {
+                Vector3 foot = _siegeEngines.RouteFootWorld(i), landing = _siegeEngines.RouteLandingWorld(i);
+                _siegeEngines.SetLadderPresence(i, _siegeAttackers.Count(u => Near(u.P, foot, 3f)),
+                    _siegeDefenders.Count(u => Near(u.P, landing, 3f)), _siegeAttackers.Count(u => Near(u.P, landing, 3f)));
+            }
         }
 
         // Count defenders contesting the gate
@@ -318,7 +343,7 @@ namespace TabsBannerlord.Plugin
                 case SiegeJob.Hunt:
                     if (!_siegeInfoByCombatant.TryGetValue(task.Target, out SiegeUnitInfo prey) || info == null) return st;
                     Vector3 gap = prey.P - p;
-                    if (c.Side == BattleSide.Attackers && info.OnWall)
+                    if (c.Side == BattleSide.Attacker && info.OnWall)
                     {
                         Vector3 localWall = SiegeLocal(p);
                         foreach (float ladder in SiegeLayout.LadderXs)
@@ -488,7 +513,7 @@ namespace TabsBannerlord.Plugin
         private bool EngageNearby(SiegeTask task, SiegeUnitInfo info, BattleSide side, float radius)
         {
             if (info == null) return false;
-            List<SiegeUnitInfo> candidates = side == BattleSide.Attackers ? _siegeDefenders : _siegeAttackers;
+            List<SiegeUnitInfo> candidates = side == BattleSide.Attacker ? _siegeDefenders : _siegeAttackers;
             // Once engaged, the radius grows by 3 so the engagement does not flicker at its edge.
             float hysteresis = task.Engaging ? radius + 3f : radius;
             float engageRange = hysteresis * hysteresis;
@@ -586,6 +611,16 @@ namespace TabsBannerlord.Plugin
                 }
             }
             return MoveTo(st, p, spot, task.Job == SiegeJob.WallPost ? 0.7f : 1.1f, large, true);
+        }
+
+        // Whether the combatant has a route from where it stands to the point
+        private bool CanReach(Combatant c, Vector3 point)
+        {
+            if (_siegeNavigation == null || !_siegeInfoByCombatant.TryGetValue(c.Id, out SiegeUnitInfo info)) return false;
+            long perf = BattlePerf.Start();
+            bool reachable = _siegeNavigation.Reachable(info.P, point, c.Workload >= 3);
+            BattlePerf.Stop(BattlePerf.Part.Paths, perf);
+            return reachable;
         }
 
         // Which attackers a defence job may engage

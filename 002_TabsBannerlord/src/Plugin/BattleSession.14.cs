@@ -602,7 +602,7 @@ namespace TabsBannerlord.Plugin
             {
                 Style = culture == "viking"
                         || culture == "tribal"
-                    ? SiegeStyle.Timber : SiegeStyle.Stone,
+                    ? SiegeStyle.TimberFort : SiegeStyle.StoneCastle,
                 Snow = culture == "viking",
             };
 
@@ -652,7 +652,7 @@ namespace TabsBannerlord.Plugin
                 ArenaOrigin, _arenaRoot.transform,
                 Plan.PlayerSide == BattleSide.Attacker);
             MapName = (host?.Name ?? "Town") + " arena";
-            ZoneReport = "Tournament arena (" + (options.Style == SiegeStyle.Stone
+            ZoneReport = "Tournament arena (" + (options.Style == SiegeStyle.StoneCastle
                              ? "stone" : "timber")
                          + (options.Snow ? ", winter" : "") + "). "
                          + _arenaNavigation.Report;

@@ -94,7 +94,7 @@ namespace TabsBannerlord.Plugin
             foreach (Combatant combatant in Manifest.Combatants.Where(x => !x.IsHero).OrderBy(x => x.Id))
             {
                 TownPerson person = new TownPerson { CombatantId = combatant.Id };
-                person.Role = TownVisitRoles.Split(combatant.Group, ref person.HeroId);
+                person.Role = TownVisitRoles.Split(combatant.Group, out person.HeroId);
 
                 // Hidden people are parked in the pen out of sight and are never given a post or a
                 // stroll.
@@ -603,7 +603,7 @@ namespace TabsBannerlord.Plugin
             return true;
         }
 
-        public bool IsTownVisit => Plan.Encounter.Kind == EncounterKind.Town;
+        public bool IsTownVisit => Plan.Encounter.Kind == EncounterKind.TownVisit;
         public bool BlockAttacks => IsTownVisit &&
             (Phase == BattlePhase.Fighting || Phase == BattlePhase.Placing || Phase == BattlePhase.Deploying);
 
@@ -636,7 +636,7 @@ namespace TabsBannerlord.Plugin
             TownBuildOptions options = new TownBuildOptions
             {
                 Castle = _townCastle,
-                Style = culture == "viking" || culture == "tribal" ? SiegeStyle.Timber : SiegeStyle.Stone,
+                Style = culture == "viking" || culture == "tribal" ? SiegeStyle.TimberFort : SiegeStyle.StoneCastle,
                 Snow = culture == "viking",
                 Seed = StableSeed(town.Id),
             };
@@ -648,7 +648,7 @@ namespace TabsBannerlord.Plugin
             _townGeometry.BuildTown(_townRoot.transform, null, options);
             // The keep door is set before the people are placed, so the placing code sees the
             // final layout.
-            _townGeometry.SetKeepDoor(KeepOpenToYou() ? TownKeepDoor.Open : TownKeepDoor.Shut);
+            _townGeometry.SetKeepDoor(KeepOpenToYou() ? 1f : 0f);
             PrepareMission(town);
             AssignTownPeople(options.Seed);
 
@@ -672,7 +672,7 @@ namespace TabsBannerlord.Plugin
             _townSettings = SiegeSceneSettings.Create(TownOrigin, _townRoot.transform, true);
             MapName = town.Name;
             ZoneReport = (_townCastle ? "Castle" : "Town") + " visit (" +
-                (options.Style == SiegeStyle.Stone ? "stone" : "timber") +
+                (options.Style == SiegeStyle.StoneCastle ? "stone" : "timber") +
                 (options.Snow ? ", winter" : "") + "). " + _townNavigation.Report;
 
             return new List<FieldZone>

@@ -38,14 +38,14 @@ namespace TabsBannerlord.Plugin
             {
                 return spawn;
             }
-            if (c.IsHero && zone.Side == BattleSide.Player && MissionHeroStart(out Vector3 missionStart))
+            if (c.IsHero && zone.Side == Plan.PlayerSide && MissionHeroStart(out Vector3 missionStart))
             {
                 // The mission start is relative to the town, so TownOrigin is added. A ground hit
                 // within 2.5 units replaces the point; otherwise the raw point is kept.
                 Vector3 point = TownOrigin + missionStart;
                 return TabsAdapter.GroundBelow(point, 2.5f, out Vector3 ground) ? ground : point;
             }
-            if (c.IsHero && zone.Side == BattleSide.Player && TownStartAt != TownStart.Square && _townGeometry != null && _townGeometry.HasKeepHall)
+            if (c.IsHero && zone.Side == Plan.PlayerSide && TownStartAt != TownStart.Gate && _townGeometry != null && _townGeometry.HasKeepHall)
             {
                 // The hero starts inside the keep only when the start is Keep and the keep is open
                 // to him; otherwise he waits in front of the shut door.
@@ -53,7 +53,7 @@ namespace TabsBannerlord.Plugin
                 return TabsAdapter.GroundBelow(door, 2.5f, out Vector3 ground) ? ground : door;
             }
             // Enemy troops are placed at the zone centre with no ground probe.
-            if (zone.Side == BattleSide.Enemy)
+            if (zone.Side != Plan.PlayerSide)
             {
                 return zone.Center;
             }
@@ -87,7 +87,7 @@ namespace TabsBannerlord.Plugin
                 eye = TownOrigin + heroStart + new Vector3(0f, 5f, -7f);
                 look = TownOrigin + heroStart + new Vector3(0f, 1f, 6f);
             }
-            else if (TownStartAt != TownStart.Square && _townGeometry != null && _townGeometry.HasKeepHall)
+            else if (TownStartAt != TownStart.Gate && _townGeometry != null && _townGeometry.HasKeepHall)
             {
                 bool inside = TownStartAt == TownStart.Keep && KeepOpenToYou();
                 Vector3 door = TownOrigin + (inside ? _townGeometry.KeepEntrance : _townGeometry.KeepDoorFront);

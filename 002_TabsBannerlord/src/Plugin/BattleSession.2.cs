@@ -30,12 +30,12 @@ namespace TabsBannerlord.Plugin
             // Flight time is set per engine rather than derived from a fixed speed. A bolt aimed
             // 140 units away flies 2 seconds, and never less than 0.5 seconds however close the
             // target is.
-            var flight = gun.Kind == SiegeEngineKind.BalistaBolt ? Mathf.Max(0.5f, horizontal / 70f)
-                : gun.Kind == SiegeEngineKind.Mangonel ? LockpickReach + horizontal / 120f
+            var flight = gun.Kind == SiegeEngineKind.Ballista ? Mathf.Max(0.5f, horizontal / 70f)
+                : gun.Kind == SiegeEngineKind.Catapult ? LockpickReach + horizontal / 120f
                 : TalkReach + horizontal / 110f;
             // A defender bolt fired from less than 5 units above the siege origin is held to at
             // least 2.2 seconds of flight, which gives it a higher arc than its range alone would.
-            if (gun.Kind == SiegeEngineKind.BalistaBolt && gun.Side == BattleSide.Defender
+            if (gun.Kind == SiegeEngineKind.Ballista && gun.Side == BattleSide.Defender
                 && gun.Muzzle.y - SiegeOrigin.y < 5f)
             {
                 flight = Mathf.Max(flight, 2.2f);
@@ -60,18 +60,18 @@ namespace TabsBannerlord.Plugin
         /// </summary>
         private GameObject ShotBody(SiegeEngineKind kind, Vector3 at)
         {
-            var body = GameObject.CreatePrimitive(kind == SiegeEngineKind.BalistaBolt
+            var body = GameObject.CreatePrimitive(kind == SiegeEngineKind.Ballista
                 ? PrimitiveType.Cylinder : PrimitiveType.Sphere);
             var col = body.GetComponent<Collider>();
             // The primitive's own collider is removed, so the shot body never collides physically.
             if (col != null) { UnityEngine.Object.Destroy(col); }
             body.name = "Siege shot";
             body.transform.position = at;
-            body.transform.localScale = kind == SiegeEngineKind.BalistaBolt
+            body.transform.localScale = kind == SiegeEngineKind.Ballista
                 ? new Vector3(0.12f, 0.9f, 0.12f)
-                : Vector3.one * (kind == SiegeEngineKind.Boulder ? 1.1f : 0.75f);
-            var mat = _siegeGeometry?.MaterialFor(kind == SiegeEngineKind.BalistaBolt
-                ? SiegeMat.Bolt : SiegeMat.Iron);
+                : Vector3.one * (kind == SiegeEngineKind.Trebuchet ? 1.1f : 0.75f);
+            var mat = _siegeGeometry?.MaterialFor(kind == SiegeEngineKind.Ballista
+                ? SiegeMat.Timber : SiegeMat.Iron);
             var r = body.GetComponent<Renderer>();
             if (r != null && mat != null) { r.sharedMaterial = mat; }
             // Parenting keeps the world position, so the body stays where it was placed.
@@ -87,7 +87,7 @@ namespace TabsBannerlord.Plugin
         {
             var kind = shot.Gun.Kind;
             var impact = shot.P;
-            if (kind == SiegeEngineKind.BalistaBolt)
+            if (kind == SiegeEngineKind.Ballista)
             {
                 var target = struck != null ? struck.GetComponentInParent<Unit>() : null;
                 if (target != null && !TabsAdapter.IsDown(target))
@@ -112,9 +112,9 @@ namespace TabsBannerlord.Plugin
                 // Damage falls off with flat distance: full at the centre, and damage * (1 -
                 // LiftThreshold) at the edge.
                 Hurt(target, damage * (1f - LiftThreshold * flat / radius), lift, shot.Gun.Side,
-                    kind == SiegeEngineKind.Boulder ? 14f : 10f);
+                    kind == SiegeEngineKind.Trebuchet ? 14f : 10f);
             }
-            Debris(impact, kind == SiegeEngineKind.Boulder ? 8 : 5);
+            Debris(impact, kind == SiegeEngineKind.Trebuchet ? 8 : 5);
         }
 
         /// <summary>
@@ -173,9 +173,9 @@ namespace TabsBannerlord.Plugin
         {
             for (var i = 0; i < count; i++)
             {
-                // Debris uses the mangonel body, an iron sphere, and is then rescaled to between
+                // Debris uses the catapult body, an iron sphere, and is then rescaled to between
                 // 0.18 and 0.38.
-                var lump = ShotBody(SiegeEngineKind.Mangonel, at + Vector3.up * 0.2f);
+                var lump = ShotBody(SiegeEngineKind.Catapult, at + Vector3.up * 0.2f);
                 lump.transform.localScale = Vector3.one * (0.18f + (float)_gunRandom.NextDouble() * 0.2f);
                 var direction = _gunRandom.NextDouble() * Math.PI * 2;
                 var speed = 2f + (float)_gunRandom.NextDouble() * 4f;
@@ -537,7 +537,7 @@ namespace TabsBannerlord.Plugin
                 geometry.SetGaolCellDoor(0f);
                 if (geometry.TownWalk != null && geometry.HasGaol)
                 {
-                    var posts = geometry.TownPosts.Where(p => p.Kind == TownPostKind.Soldier
+                    var posts = geometry.TownPosts.Where(p => p.Kind == TownPostKind.Guard
                         || p.Kind == TownPostKind.GaolGuard).Select(p => p.Position).ToList();
                     var door = geometry.GaolDoorFront;
                     // The walk node closest to 26 units from the gaol door, outside the keep and the gaol,

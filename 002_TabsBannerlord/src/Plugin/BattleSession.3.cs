@@ -21,8 +21,8 @@ namespace TabsBannerlord.Plugin
         public bool SuppressNativeVictory => Phase == BattlePhase.Fighting || Phase == default(BattlePhase) || Phase == BattlePhase.Placing || Phase == BattlePhase.Deploying;
         public bool BlockPause => Phase == BattlePhase.Fighting;
         public bool Fighting => Phase == BattlePhase.Fighting;
-        public Team PlayerTeam => Team.Team1;
-        public Team EnemyTeam => Team.Team2;
+        public Team PlayerTeam => Team.Red;
+        public Team EnemyTeam => Team.Blue;
         public BattleManifest Manifest => Plan.Manifest;
         public IReadOnlyDictionary<int, Unit> ActiveUnits => _units;
 
@@ -121,7 +121,7 @@ namespace TabsBannerlord.Plugin
             Unit unit = this.TournamentHeroUnit;
             // While the hero is missing or down, the person's own position stands in for the hero,
             // so sight checks and following see a target at zero distance.
-            Vector3 vector = (unit != null && !this.ActorDown(unit)) ? TabsAdapter.Position(unit) : position;
+            Vector3 vector = (unit != null && !ActorDown(unit)) ? TabsAdapter.Position(unit) : position;
             if (person.Hostile)
             {
                 // Native people are left to the game's own AI; this session no longer steers them.
@@ -286,7 +286,7 @@ namespace TabsBannerlord.Plugin
             if (this.IsExecution) { this.UpdateExecution(); return; }
             Unit unit = this.TournamentHeroUnit;
             SiegeBattleGeometry siegeBattleGeometry = this._townGeometry;
-            if (unit != null && this.ActorDown(unit) && !this.MissionHeroDown)
+            if (unit != null && ActorDown(unit) && !this.MissionHeroDown)
             {
                 this.MissionHeroDown = true;
                 this._heroDownAt = this.BattleSeconds;
@@ -312,7 +312,7 @@ namespace TabsBannerlord.Plugin
                 TownPerson townPerson2 = this._townPeople.Values.FirstOrDefault((TownPerson p) => p.Prisoner);
                 // Only a prisoner who was freed and then falls counts as down, and the message is
                 // logged once.
-                if ((townPerson2 != null ? townPerson2.Unit : null) != null && this.PrisonerFreed && !this.PrisonerDown && this.ActorDown(townPerson2.Unit))
+                if ((townPerson2 != null ? townPerson2.Unit : null) != null && this.PrisonerFreed && !this.PrisonerDown && ActorDown(townPerson2.Unit))
                 { this.PrisonerDown = true; this.Log(this.PrisonerName + " has fallen. Get out while you can."); }
                 // A negative LockpickProgress means no pick is under way. It takes 2.5 seconds of
                 // staying within 2.8 of the cell exit, and walking away resets it.
@@ -370,7 +370,7 @@ namespace TabsBannerlord.Plugin
         public CrimeMissionResult MissionResult()
         {
             // Counts downed guards and watch; the result reports them only for a prison break.
-            int num = this._townPeople.Values.Count((TownPerson p) => (p.Role == "visit.gaolguard" || p.Role == "visit.watch") && p.Unit != null && this.ActorDown(p.Unit));
+            int num = this._townPeople.Values.Count((TownPerson p) => (p.Role == "visit.gaolguard" || p.Role == "visit.watch") && p.Unit != null && ActorDown(p.Unit));
             bool success = this.IsAlleyFight
                 ? (this.GangBeaten && !this.MissionHeroDown)
                 : (this._missionLeftTown && !this.MissionHeroDown);

@@ -100,7 +100,7 @@ internal sealed partial class BattleSession
             foreach (int id in _actors.Keys.Select(id => _actorOwners[id])
                          .Where(c => c.Side == Plan.PlayerSide)
                          .Select(c => c.Id).Distinct().ToList())
-                RemoveGroup(id, CombatOutcome.Withdrawn);
+                RemoveGroup(id, CombatOutcome.Fled);
             Scheduler.CompleteRetreat(Plan.PlayerSide);
         }
 
@@ -169,7 +169,7 @@ internal sealed partial class BattleSession
         // the spawned equipment even when spawning throws.
         try
         {
-            Vector3 pos = NextSlot(zone, c, formed: true);
+            Vector3 pos = NextSlot(zone, c, reinforcement: true);
             unit = TabsAdapter.SpawnInBattle(bp, TeamOf(c.Side), pos,
                 Quaternion.LookRotation(zone.Forward));
         }
@@ -319,7 +319,7 @@ internal sealed partial class BattleSession
         // unfinished phase is aborted first.
         if (!(IsTownVisit && Phase == BattlePhase.Fighting))
         {
-            if (Phase is BattlePhase.Fighting or BattlePhase.Preparing or BattlePhase.Placing or BattlePhase.Deploying)
+            if (Phase is BattlePhase.Fighting or BattlePhase.Loading or BattlePhase.Placing or BattlePhase.Deploying)
                 Interrupt("Left the battle before it ended.");
         }
         Phase = BattlePhase.Closed;
@@ -353,6 +353,8 @@ internal sealed partial class BattleSession
     public bool DeploymentPreviewValid { get; private set; }
     public IReadOnlyDictionary<int, Vector3> DeploymentPreview => _deploymentPreview;
     public IReadOnlyList<Vector3> DeploymentBoundary => _deploymentBoundary;
+    /// <summary>True while the deployment camera is in free look with the pointer held, which locks and hides the cursor.</summary>
+    public bool DeploymentAiming => _deploymentControls != null && _deploymentControls.Looking && !_deploymentControls.PointerFree;
 
     public IEnumerable<Combatant> DeployableTroops => Manifest.Combatants.Where(c =>
         IsCommandable(c) && _units.ContainsKey(c.Id));
@@ -362,7 +364,7 @@ internal sealed partial class BattleSession
         Vector3 forward = rotation * Vector3.forward;
         var placement = new DeploymentPlacement(troop.Id, new Vec2(point.x, point.z),
             DeploymentLayout.NormalizeDegrees(Math.Atan2(forward.x, forward.z) * 180 / Math.PI),
-            unitSpacing: Spacing(troop) * .4);
+            radius: Spacing(troop) * .4);
         _deployment[troop.Id] = placement;
         _openingDeployment[troop.Id] = placement;
         _deploymentFormationHeadings[troop.Id] = placement.YawDegrees;
@@ -494,10 +496,13 @@ internal sealed partial class BattleSession
         _deploymentFormationHeadings.Clear();
     }
 
-    internal void UpdateDeploymentInput(bool pointerOverUi)
+    internal void UpdateDeploymentInput(bool pointerOverUi, bool onHud = true)
     {
         if (Phase != BattlePhase.Deploying) return;
-        _deploymentControls?.Tick(!pointerOverUi);
+        // Off the battle HUD (another screen over the battle) the camera holds still and no
+        // deployment key or click acts.
+        _deploymentControls?.Tick(onHud && !pointerOverUi);
+        if (!onHud) return;
         if (DeploymentMoveTargeting && Input.GetKeyDown(KeyCode.Escape))
         { CancelDeploymentMove(); return; }
         // Shift (either side) adds to whatever is already selected.

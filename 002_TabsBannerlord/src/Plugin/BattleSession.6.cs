@@ -36,7 +36,7 @@ namespace TabsBannerlord.Plugin
         // Commands are queued during deployment and take effect the instant
         // battle begins.
 
-        public bool QueueDeploymentOrder(GroupOrder order, Vector3? point)
+        public bool QueueDeploymentOrder(GroupOrder order, Vector3? point = null)
         {
             if (Phase != BattlePhase.Deploying)
             {
@@ -591,7 +591,7 @@ namespace TabsBannerlord.Plugin
                 Flavor = site.Flavor == "golden" ? FieldFlavor.Golden
                          : site.Flavor == "sakura" ? FieldFlavor.Sakura
                          : site.Flavor == "autumn" ? FieldFlavor.Autumn
-                         : site.Flavor == "volcanic" ? FieldFlavor.Volcanic : FieldFlavor.Wild,
+                         : site.Flavor == "volcanic" ? FieldFlavor.Volcanic : FieldFlavor.None,
                 Relief = (float)site.Relief,
                 Trees = (float)site.Trees,
                 Rocks = (float)site.Rocks,
@@ -606,7 +606,7 @@ namespace TabsBannerlord.Plugin
                 Hill = site.Hill,
                 HillSide = site.HillSide,
                 CoastSide = site.CoastSide,
-                Style = site.StoneBuildings ? SiegeStyle.Fortress : SiegeStyle.Village,
+                Style = site.StoneBuildings ? SiegeStyle.StoneCastle : SiegeStyle.TimberFort,
             };
             // The banner flies in the colour of the defending house.
             Party banner = Plan.Encounter.DefenderParties

@@ -127,7 +127,7 @@ namespace TabsBannerlord.Plugin
             // exists.
             var ground = LayerMask.NameToLayer("Ground"); if (ground >= 0) _townRoot.layer = ground;
             var culture = town.CultureId ?? "";
-            var options = new TownBuildOptions { Castle = _townCastle, Style = culture == "viking" || culture == "tribal" ? SiegeStyle.Wooden : SiegeStyle.Stone,
+            var options = new TownBuildOptions { Castle = _townCastle, Style = culture == "viking" || culture == "tribal" ? SiegeStyle.TimberFort : SiegeStyle.StoneCastle,
                 Snow = culture == "viking", Seed = StableSeed(town.Id) };
             var clan = _campaign.State.Clans.Get(town.OwnerClanId);
             if (clan != null && ColorUtility.TryParseHtmlString(clan.Color, out var c)) options.BannerColor = c;
@@ -154,7 +154,7 @@ namespace TabsBannerlord.Plugin
             // Slots and steering from an earlier keep battle must not block or steer this one.
             _keepSpawnPoints.Clear(); ResetKeepSteering();
             MapName = "The keep of " + town.Name;
-            ZoneReport = "Keep battle in " + town.Name + " (" + (options.Style == SiegeStyle.Stone ? "stone" : "timber") + (options.Snow ? ", winter" : "") + "). " + _townNavigation.Report;
+            ZoneReport = "Keep battle in " + town.Name + " (" + (options.Style == SiegeStyle.StoneCastle ? "stone" : "timber") + (options.Snow ? ", winter" : "") + "). " + _townNavigation.Report;
             var hall = _townGeometry.KeepHallRect;
             var zones = new List<FieldZone>
             {
@@ -288,6 +288,56 @@ namespace TabsBannerlord.Plugin
             _nextKeepScan = 0f;
         }
 
+        /// <summary>Every half second: which unit API belongs to which actor, and where each side's living men stand.</summary>
+        private void UpdateKeepBattle()
+        {
+            if (!IsKeepBattle || !Fighting || BattleSeconds < _nextKeepScan) return;
+            _nextKeepScan = BattleSeconds + 0.5f;
+            _keepSides[0].Clear(); _keepSides[1].Clear();
+            foreach (var actor in _actors)
+            {
+                if (actor.Value == null || TabsAdapter.IsDown(actor.Value) || !_actorOwners.TryGetValue(actor.Key, out var owner)) continue;
+                if (actor.Value.api != null) _keepApiActors[actor.Value.api.GetInstanceID()] = actor.Key;
+                _keepSides[(int)owner.Side].Add(TabsAdapter.Position(actor.Value));
+            }
+        }
+
+        /// <summary>This frame's keep steering of a unit, or null when it is not one of the battle's standing actors. A unit is
+        /// redirected while the keep's walls stand between it and the nearest enemy; it then heads for the next waypoint.</summary>
+        private KeepSteer KeepSteerFor(Landfall.TABS.AI.UnitAPI api)
+        {
+            if (api == null || !_keepApiActors.TryGetValue(api.GetInstanceID(), out var actorId) || !_actors.TryGetValue(actorId, out var unit)
+                || TabsAdapter.IsDown(unit) || !_actorOwners.TryGetValue(actorId, out var c)) return null;
+            // The first target pick is spread over a second so units spawned together do not all search on one frame.
+            if (!_keepSteer.TryGetValue(actorId, out var s)) _keepSteer[actorId] = s = new KeepSteer { NextTarget = BattleSeconds + UnityEngine.Random.value };
+            // Look and speed ask for the same unit in one frame; the second call reuses the first answer.
+            if (s.Frame == Time.frameCount) return s;
+            s.Frame = Time.frameCount;
+            s.Redirected = false;
+            // Possessed units and units under a player order keep their own way.
+            if (api.IsPossessed || Orders.HasOverride(api)) return s;
+            var p = TabsAdapter.Position(unit);
+            if (BattleSeconds >= s.NextTarget || !s.HasTarget)
+            {
+                s.NextTarget = BattleSeconds + 1f;
+                s.HasTarget = false;
+                var best = float.MaxValue;
+                foreach (var e in _keepSides[c.Side == TabsBannerlord.Core.Battle.BattleSide.Attacker ? 1 : 0])
+                {
+                    var d = (e - p).sqrMagnitude;
+                    if (d < best) { best = d; s.Target = e; s.HasTarget = true; }
+                }
+            }
+            if (!s.HasTarget) return s;
+            // Only a detour redirects: where the waypoint is the target itself the game's own AI walks straight there.
+            var waypoint = KeepWaypoint(p, s.Target);
+            var way = waypoint - p; way.y = 0f;
+            var off = waypoint - s.Target; off.y = 0f;
+            s.Redirected = off.sqrMagnitude > 0.01f && way.sqrMagnitude > 0.01f;
+            if (s.Redirected) s.Direction = way.normalized;
+            return s;
+        }
+
         /// <summary>A unit redirected in the keep looks along its steering direction.</summary>
         internal void KeepLook(Landfall.TABS.AI.UnitAPI api, ref Vector3 direction)
         {
@@ -398,7 +448,7 @@ namespace TabsBannerlord.Plugin
 
         /// <summary>Lamp spots in the siege scene's own coordinates: either side of the gate, on the flank towers and
         /// over the wall stairs.</summary>
-        private static IEnumerable<Vector3> SiegeLampSpots()
+        internal static IEnumerable<Vector3> SiegeLampSpots()
         {
             foreach (var sx in new[] { -1f, 1f })
                 yield return new Vector3(sx * 6.2f, SightRange, -4.6f);
@@ -426,7 +476,7 @@ namespace TabsBannerlord.Plugin
 
         private List<FieldZone> BuildModScene()
         {
-            var prefab = ModRegistry.Model(Plan.Map.Prefab);
+            var prefab = ModRegistry.Model(new[] { Plan.Map.Prefab });
             if (prefab == null) throw new InvalidOperationException("The battle scene '" + Plan.Map.Prefab + "' of " + Plan.Map.Name + " is not in any mod that is on.");
             _modSceneRoot = new GameObject("Bannerlord mod battlefield " + Plan.Map.Id);
             _modSceneRoot.transform.position = FieldOrigin;

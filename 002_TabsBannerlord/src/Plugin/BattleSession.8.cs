@@ -15,12 +15,6 @@ namespace TabsBannerlord.Plugin
     /// <summary> Owns a player battle (or voluntary tournament) provision from deployment to result. </summary>
     internal sealed partial class BattleSession
     {
-        private sealed class MountedHero
-        {
-            public Combatant Owner;
-            public Unit Rider, Horse;
-            public bool HorseDown, Ended;
-        }
         public bool IsSiegeBattle => Plan.Encounter.Kind == EncounterKind.Siege && !Plan.Encounter.IsKeepBattle;
         public double SiegeGateIntegrity => _siegeAssault?.GateIntegrity ?? 1;
         public bool SiegeGateOpen => _siegeAssault?.GateOpen ?? false;
@@ -69,7 +63,7 @@ namespace TabsBannerlord.Plugin
                     _actors.Remove(actorId);
                     Orders.UntrackActor(actorId);
                 }
-                Scheduler.OnExited(m.Owner.Id, CombatOutcome.Dead);
+                Scheduler.OnExited(m.Owner.Id, CombatOutcome.Downed);
                 _units.Remove(m.Owner.Id);
                 _lastCasualtyTime = BattleSeconds;
             }
@@ -86,7 +80,7 @@ namespace TabsBannerlord.Plugin
                 bool down = m.HorseDown || (m.Horse != null && !m.Ended && BodyDown(m.Horse));
                 // Without a found horse the outcome stays default, meaning no mount result is
                 // reported.
-                r.MountOutcome = m.Horse == null ? default(CombatOutcome) : down ? CombatOutcome.Dead : CombatOutcome.Alive;
+                r.MountOutcome = m.Horse == null ? default(CombatOutcome) : down ? CombatOutcome.Downed : CombatOutcome.Unhurt;
             }
         }
         private void RefreshEnemies()
@@ -191,7 +185,7 @@ namespace TabsBannerlord.Plugin
             ref DataHandler targetData, ref TargetData target, ref bool canSee, ref bool startAttack)
         {
             if (!Fighting || IsTownVisit || api == null || !api.IsRangedUnit) return;
-            if (!Orders.FireFor(api, out var order, out string focus, out var ownUnit) || order == FireOrder.Free) return;
+            if (!Orders.FireFor(api, out var order, out string focus, out var ownUnit) || order == FireOrder.AtWill) return;
 
             if (order == FireOrder.HoldFire)
             {

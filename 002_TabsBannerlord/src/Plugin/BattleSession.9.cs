@@ -47,10 +47,10 @@ internal sealed partial class BattleSession
         {
             LeftBreach = works == null || works.LeftWallHealth <= 0,
             RightBreach = works == null || works.RightWallHealth <= 0,
-            LeftTower = works?.Attackers.Any(e => e.Slot == 4 && e.Kind == SiegeEngineKind.Tower && e.IsOperational) == true,
-            RightTower = works?.Attackers.Any(e => e.Slot == 5 && e.Kind == SiegeEngineKind.Tower && e.IsOperational) == true
+            LeftTower = works?.Attackers.Any(e => e.Slot == 4 && e.Kind == SiegeEngineKind.SiegeTower && e.IsOperational) == true,
+            RightTower = works?.Attackers.Any(e => e.Slot == 5 && e.Kind == SiegeEngineKind.SiegeTower && e.IsOperational) == true
         };
-        var ram = works?.Attackers.FirstOrDefault(e => e.Slot == 6 && e.Kind == SiegeEngineKind.Ram && e.IsOperational);
+        var ram = works?.Attackers.FirstOrDefault(e => e.Slot == 6 && e.Kind == SiegeEngineKind.BatteringRam && e.IsOperational);
         // No works record counts as a full-health ram. Works with no operational ram in slot 6
         // count as zero, so no ram is built.
         double ramHealth = works == null ? 1.0 : ram == null ? 0.0 : ram.Health / ram.MaxHealth;
@@ -66,7 +66,7 @@ internal sealed partial class BattleSession
         string culture = town?.CultureId ?? "";
         // Viking and tribal towns get wooden forts, and viking towns also get snow. Any other
         // culture, or no town, gets stone.
-        build.Style = culture is "viking" or "tribal" ? SiegeStyle.Wooden : SiegeStyle.Stone;
+        build.Style = culture is "viking" or "tribal" ? SiegeStyle.TimberFort : SiegeStyle.StoneCastle;
         build.Snow = culture == "viking";
         var liege = town == null ? null : _campaign.State.Clans.Get(town.OwnerClanId);
         if (liege != null && UnityEngine.ColorUtility.TryParseHtmlString(liege.Color, out var liegeColor)) build.BannerColor = liegeColor;
@@ -94,7 +94,7 @@ internal sealed partial class BattleSession
         _siegeAssault = new SiegeAssault(ramHealth);
         MountSiegeGuns(works);
         MapName = Plan.Map.Name;
-        ZoneReport = $"Fortress assault v2 ({(build.Style == SiegeStyle.Stone ? "stone castle" : "log fort")}{(build.Snow ? ", winter" : "")}) · wall-walks, stairs, {SiegeLayout.LadderXs.Length} ladders, {(_siegeLayout.LeftTower ? 1 : 0)}{(_siegeLayout.RightTower ? 1 : 0)} towers, {(build.HasRam ? "ram" : "no ram")}, {_siegeGeometry.TriangleCount / 1000}k triangles. {_siegeNavigation.Report}";
+        ZoneReport = $"Fortress assault v2 ({(build.Style == SiegeStyle.StoneCastle ? "stone castle" : "log fort")}{(build.Snow ? ", winter" : "")}) · wall-walks, stairs, {SiegeLayout.LadderXs.Length} ladders, {(_siegeLayout.LeftTower ? 1 : 0)}{(_siegeLayout.RightTower ? 1 : 0)} towers, {(build.HasRam ? "ram" : "no ram")}, {_siegeGeometry.TriangleCount / 1000}k triangles. {_siegeNavigation.Report}";
 
         var zones = new List<FieldZone>();
         foreach (var side in new[] { BattleSide.Attacker, BattleSide.Defender })

@@ -263,13 +263,13 @@ internal sealed partial class BattleSession
     /// <summary>The shared plan under the selected column, if any.</summary>
     public DeploymentFormation? CurrentDeploymentFormation => SelectedDeploymentFormation?.Formation;
     public int DeploymentFormationColumns => SelectedDeploymentFormation?.Columns
-        ?? (DeploymentSelection.Count == 0 ? 0 : DeploymentLayout.DefaultColumns(DeploymentFormation.ColumnDeep, DeploymentSelection.Count));
+        ?? (DeploymentSelection.Count == 0 ? 0 : DeploymentLayout.DefaultColumns(DeploymentFormation.Column, DeploymentSelection.Count));
     public double DeploymentFormationSpacing => SelectedDeploymentFormation?.Spacing ?? 1;
     public bool DeploymentFormationCanChangeWidth
     {
         get
         {
-            var formation = CurrentDeploymentFormation ?? DeploymentFormation.ColumnDeep;
+            var formation = CurrentDeploymentFormation ?? DeploymentFormation.Column;
             return DeploymentSelection.Count > 0 && formation != DeploymentFormation.Line &&
                    formation != DeploymentFormation.ShieldWall && formation != DeploymentFormation.Circle;
         }
@@ -295,7 +295,7 @@ internal sealed partial class BattleSession
     {
         if (!TryDeploymentFormationSelection(out var selected)) return false;
         if (!DeploymentFormationCanChangeWidth) { DeploymentFeedback = "Use spacing to resize this formation."; return false; }
-        var formation = CurrentDeploymentFormation ?? DeploymentFormation.ColumnDeep;
+        var formation = CurrentDeploymentFormation ?? DeploymentFormation.Column;
         // Clamp to 1..selected count. The sum is done in long, so an extreme delta cannot overflow
         // int. With 5 selected, 4 columns and delta +3, the result is 5.
         var columns = Math.Max(1L, Math.Min(selected.Length, (long)DeploymentFormationColumns + delta));
@@ -314,7 +314,7 @@ internal sealed partial class BattleSession
         // Spacing stays within [0.75, 2]. For example, 1.9 + 0.25 gives 2.
         var spacing = Math.Max(0.75, Math.Min(2d, DeploymentFormationSpacing + delta));
         if (Math.Abs(spacing - DeploymentFormationSpacing) < 1e-8 && CurrentDeploymentFormation != null) return false;
-        return ReformatDeployment(selected, CurrentDeploymentFormation ?? DeploymentFormation.ColumnDeep,
+        return ReformatDeployment(selected, CurrentDeploymentFormation ?? DeploymentFormation.Column,
             DeploymentFormationColumns, spacing);
     }
 

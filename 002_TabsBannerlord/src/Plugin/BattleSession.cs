@@ -382,7 +382,7 @@ internal sealed partial class BattleSession {
             if (group < 0) {
                 Scheduler.ReleaseTemporary(-group);
             } else {
-                Scheduler.OnExited(group, CombatOutcome.Killed);
+                Scheduler.OnExited(group, CombatOutcome.Downed);
                 _units.Remove(group);
             }
             _lastCasualtyTime = BattleSeconds;
@@ -412,7 +412,7 @@ internal sealed partial class BattleSession {
         }
         if (Orders.AnyRetreat) {
             foreach (var group in Orders.RetreatedOut()) {
-                RemoveGroup(group, CombatOutcome.Routed);
+                RemoveGroup(group, CombatOutcome.Fled);
             }
         }
     }
@@ -482,7 +482,7 @@ internal sealed partial class BattleSession {
     /// </summary>
     static float Reload(SiegeEngineKind kind) {
         return kind switch {
-            SiegeEngineKind.Mangonel => 11f,
+            SiegeEngineKind.Catapult => 11f,
             SiegeEngineKind.Ballista => 7f,
             _ => 16f,
         };
@@ -490,7 +490,7 @@ internal sealed partial class BattleSession {
 
     static float ShotDamage(SiegeEngineKind kind) {
         return kind switch {
-            SiegeEngineKind.Mangonel => 450f,
+            SiegeEngineKind.Catapult => 450f,
             SiegeEngineKind.Ballista => 600f,
             _ => 900f,
         };
@@ -498,7 +498,7 @@ internal sealed partial class BattleSession {
 
     static float ShotRadius(SiegeEngineKind kind) {
         return kind switch {
-            SiegeEngineKind.Mangonel => 3f,
+            SiegeEngineKind.Catapult => 3f,
             SiegeEngineKind.Ballista => 0f,
             _ => 4.5f,
         };
@@ -506,7 +506,7 @@ internal sealed partial class BattleSession {
 
     static float ShotSpread(SiegeEngineKind kind) {
         return kind switch {
-            SiegeEngineKind.Mangonel => 2.2f,
+            SiegeEngineKind.Catapult => 2.2f,
             SiegeEngineKind.Ballista => 0.5f,
             _ => 3f,
         };
@@ -514,7 +514,7 @@ internal sealed partial class BattleSession {
 
     static float MuzzleHeight(SiegeEngineKind kind) {
         return kind switch {
-            SiegeEngineKind.Mangonel => 3.2f,
+            SiegeEngineKind.Catapult => 3.2f,
             SiegeEngineKind.Ballista => 1.9f,
             _ => 15f,
         };

@@ -86,9 +86,9 @@ namespace TabsBannerlord.Plugin
         {
             if (world == null || world.Rows.Count == 0)
                 throw new ArgumentException("The campaign has no map geography.");
-            _width = world.Rows[0].Length * world.CellSize;
-            _height = world.Rows.Count * world.CellSize;
-            _cell = world.CellSize;
+            _width = (float)(world.Rows[0].Length * world.CellSize);
+            _height = (float)(world.Rows.Count * world.CellSize);
+            _cell = (float)world.CellSize;
             _root = new GameObject("Bannerlord private campaign map")
             {
                 hideFlags = HideFlags.HideAndDontSave,

@@ -206,7 +206,7 @@ namespace TabsBannerlord.Plugin
         {
             get
             {
-                return C?.PlayerSiege != null && C.PlayerSiege.Stage != SiegeStage.Finished;
+                return C?.PlayerSiege != null && C.PlayerSiege.Stage != SiegeStage.Ended;
             }
         }
 
@@ -248,9 +248,9 @@ namespace TabsBannerlord.Plugin
 
         internal void BeginSiegeReview(CampaignUi.SiegeReviewAction action)
         {
-            // A review can only start from the Camped stage and only when the reason check returns
+            // A review can only start from the Ready stage and only when the reason check returns
             // an empty string. An empty reason means the action is allowed.
-            SiegeState state = C.PlayerSiege; if (state?.Stage != SiegeStage.Camped) return;
+            SiegeState state = C.PlayerSiege; if (state?.Stage != SiegeStage.Ready) return;
             string reason = action == CampaignUi.SiegeReviewAction.Assault ? C.SiegeAssaultReason() : C.SiegeSurrenderReason();
             if (reason.Length > 0) return;
             // Store the siege id, the settlement and its owner at this moment, so the dialog can
@@ -261,10 +261,10 @@ namespace TabsBannerlord.Plugin
         internal void DrawSiegeMapMarker(Settlement settlement, Vector2 position, float settlementSize)
         {
             SiegeState state = C.SiegeForSettlement(settlement.Id);
-            if (state == null || state.Stage == SiegeStage.Finished) return;
+            if (state == null || state.Stage == SiegeStage.Ended) return;
             Rect marker = new Rect(position.x + settlementSize / 2f + 5f, position.y - 12f, 24f, 24f);
             _skin.Token(new Rect(marker.x - 2f, marker.y - 2f, 28f, 28f), UiSkin.Vermilion);
-            Ui.Icon(new Rect(marker.x + 2f, marker.y + 2f, 20f, 20f), UiIcon.Siege, Ui.Brass, _mapPointerOverUi ? null : (state.Stage == SiegeStage.EnRoute ? "Siege army approaching " : "Siege of ") + settlement.Name);
+            Ui.Icon(new Rect(marker.x + 2f, marker.y + 2f, 20f, 20f), UiIcon.Siege, Ui.Brass, _mapPointerOverUi ? null : (state.Stage == SiegeStage.Marching ? "Siege army approaching " : "Siege of ") + settlement.Name);
         }
 
         internal void DrawSiegeHud()
@@ -277,7 +277,7 @@ namespace TabsBannerlord.Plugin
             Settlement settlement = C.State.Settlements.Get(state.SettlementId);
             Party player = C.State.PlayerParty;
             if (settlement == null || player == null) return;
-            bool enRoute = state.Stage == SiegeStage.EnRoute, engaged = state.Stage == SiegeStage.Camped, assault = state.Stage == SiegeStage.Assault;
+            bool enRoute = state.Stage == SiegeStage.Marching, engaged = state.Stage == SiegeStage.Ready, assault = state.Stage == SiegeStage.Assault;
             // A different siege resets the selected build slot to -1, meaning nothing is selected.
             if (_siegeWorksId != state.Id) { Ui._siegeWorksId = state.Id; Ui._siegeBuildSlot = -1; }
             bool works = Ui.SiegeWorksExpanded;
@@ -305,8 +305,8 @@ namespace TabsBannerlord.Plugin
             if (works) Ui.DrawSiegeWorks(right, state, buildSlot);
             string assaultReason = C.SiegeAssaultReason();
             string surrenderReason = C.SiegeSurrenderReason();
-            if (Ui.IconButton(new Rect(right.x + 12f, right.yMax - 33f, cw, 27f), UiIcon.Sword, "Assault", assaultReason.Length > 0 ? assaultReason : "Settle what happens to the place and how you'll go in, then fight.", state.Stage == SiegeStage.Camped && assaultReason.Length == 0)) BeginSiegeReview(CampaignUi.SiegeReviewAction.Assault);
-            if (Ui.IconButton(new Rect(rx, right.yMax - 33f, cw, 27f), UiIcon.Flag, "Surrender", surrenderReason.Length > 0 ? surrenderReason : "Settle what happens to the place, then demand surrender.", state.Stage == SiegeStage.Camped && surrenderReason.Length == 0)) BeginSiegeReview(CampaignUi.SiegeReviewAction.Surrender);
+            if (Ui.IconButton(new Rect(right.x + 12f, right.yMax - 33f, cw, 27f), UiIcon.Sword, "Assault", assaultReason.Length > 0 ? assaultReason : "Settle what happens to the place and how you'll go in, then fight.", state.Stage == SiegeStage.Ready && assaultReason.Length == 0)) BeginSiegeReview(CampaignUi.SiegeReviewAction.Assault);
+            if (Ui.IconButton(new Rect(rx, right.yMax - 33f, cw, 27f), UiIcon.Flag, "Surrender", surrenderReason.Length > 0 ? surrenderReason : "Settle what happens to the place, then demand surrender.", state.Stage == SiegeStage.Ready && surrenderReason.Length == 0)) BeginSiegeReview(CampaignUi.SiegeReviewAction.Surrender);
         }
 
         internal void DrawSiegeConfirmation(float w, float h)

@@ -150,7 +150,7 @@ namespace TabsBannerlord.Plugin
         /// <summary>
         /// Readonly, so it is always the same list; entries are added and removed in place.
         /// </summary>
-        internal readonly List<(string Text, float Until, string Kind)> _toasts = new();
+        internal readonly List<(string text, float expire, string link)> _toasts = new();
         // Styles patched onto the stock BUTTON/LABEL/... skin in Styles().
         internal GUIStyle _box, _panel, _title, _label, _small, _button, _accentButton, _mapLabel, _toast, _bar;
         Texture2D _white;
@@ -287,13 +287,7 @@ namespace TabsBannerlord.Plugin
         /// describes the same formation. Adding, removing or moving an entry in one means doing the
         /// same in the other three, or names, icons and hints drift onto the wrong formation.
         /// </summary>
-        internal static readonly DeploymentFormation[] DeploymentFormations =
-        {
-            DeploymentFormation.Auto, DeploymentFormation.Line, DeploymentFormation.Shield,
-            DeploymentFormation.Spear, DeploymentFormation.Skirmish, DeploymentFormation.Archer,
-            DeploymentFormation.HorseArcher, DeploymentFormation.Cavalry, DeploymentFormation.HorseSkirmish,
-            DeploymentFormation.LightCavalry, DeploymentFormation.Healer
-        };
+        internal static readonly DeploymentFormation[] DeploymentFormations;  // the table is assigned in the static constructor (CampaignUi.10.2.cs)
         /// <summary>
         /// Icons repeat: Bow stands for Skirmish, Archer and Horse archer, and Cavalry for both
         /// Cavalry and Horse skirmish. An icon therefore doesn't identify a formation; go from the
@@ -511,23 +505,11 @@ namespace TabsBannerlord.Plugin
         /// The widths add up to 572 before spacing. The labels differ from the order names: Retreat
         /// shows "Fall back" and Attack shows "Pick target".
         /// </summary>
-        internal static readonly (GroupOrder Order, UiIcon Icon, string Label, float W, string Hint)[] BattleMovementOrders =
-        {
-            (GroupOrder.Follow,  UiIcon.Follow, "Follow", 104f, "Follow the player's orders"),
-            (GroupOrder.Hold,    UiIcon.Block,  "Hold",   96f,  "Hold the current position"),
-            (GroupOrder.Charge,  UiIcon.Charge, "Charge", 114f, "Charge the enemy's main body"),
-            (GroupOrder.Retreat, UiIcon.Run,    "Fall back", 118f, "Fall back to the starting line"),
-            (GroupOrder.Attack,  UiIcon.Order,  "Pick target", 140f, "Pick a target: click it in the field (right-click cancels)")
-        };
+        internal static readonly (GroupOrder Order, UiIcon Icon, string Label, float W, string Hint)[] BattleMovementOrders;  // the table is assigned in the static constructor (CampaignUi.10.2.cs)
         /// <summary>
         /// The widths add up to 500 before spacing. Assailant and Defender share the 184 width.
         /// </summary>
-        internal static readonly (SiegeRoutes Route, UiIcon Icon, string Label, float W, string Hint)[] BattleSiegeRoutes =
-        {
-            (SiegeRoutes.Any,      UiIcon.Siege,   "Any sector",  132f, "Either sector passage fights, the assailant's choice"),
-            (SiegeRoutes.Assailant, UiIcon.Charge,  "Assaulting troops", 184f, "Inside breach only: one facing you, the other fighting NPCs"),
-            (SiegeRoutes.Defender,  UiIcon.Block,   "Defending troops",  184f, "Inside breach only: your troops holding both ends")
-        };
+        internal static readonly (SiegeRoutes Route, UiIcon Icon, string Label, float W, string Hint)[] BattleSiegeRoutes;  // the table is assigned in the static constructor (CampaignUi.10.2.cs)
 
         // Wrapped-text heights; several panels ask for them every frame, so wrap once.
         internal readonly Dictionary<string, float> _feedHeights = new();
@@ -551,7 +533,7 @@ namespace TabsBannerlord.Plugin
 
 
         // ---- Hero equipment screen ---------------------------------------------------
-        internal EquipmentSlot _equipmentSlot = EquipmentSlot.Head;
+        internal EquipmentSlot _equipmentSlot = EquipmentSlot.Weapon;
         internal bool _equipmentShop;
         internal bool _gearAbilities, _gearRole;
         internal string _equipmentPreviewId;
@@ -579,7 +561,7 @@ namespace TabsBannerlord.Plugin
         internal bool _shopSortDown, _bagSortDown;
 
         // ---- In-game developer tools -------------------------------------
-        internal DeveloperTab _developerTab = DeveloperTab.Campaign;
+        internal DeveloperTab _developerTab = DeveloperTab.Clan;
         /// <summary>
         /// Starts non-null, like _siegeSetup.
         /// </summary>
@@ -595,22 +577,7 @@ namespace TabsBannerlord.Plugin
         internal string _selectedRecruitId;
         internal Vector2 _characterListScroll, _characterProfileScroll;
         internal Vector2 _companionRecruitScroll, _companionProfileScroll;
-        internal static readonly PartyRole[] CharacterRoles =
-        {
-            PartyRole.Eagle,
-            PartyRole.OneHandedWeaponMaster,
-            PartyRole.PolearmWeaponMaster,
-            PartyRole.ShieldMaster,
-            PartyRole.TwoHandedWeaponMaster,
-            PartyRole.Captain,
-            PartyRole.Quartermaster,
-            PartyRole.Armorer,
-            PartyRole.Scout,
-            PartyRole.Treasurer,
-            PartyRole.Medic,
-            PartyRole.Engineer,
-            PartyRole.Bard
-        };
+        internal static readonly PartyRole[] CharacterRoles;  // the table is assigned in the static constructor (CampaignUi.10.2.cs)
         internal string _characterPerkSkill;
         internal bool _tournamentOpen;
         internal bool _tournamentWithdrawConfirm;
@@ -759,21 +726,13 @@ namespace TabsBannerlord.Plugin
 
         // Sandbox options for starting a new campaign on the main menu.
         internal SandboxMapOptions _sandboxOptions = new SandboxMapOptions();
-        static readonly (SandboxMapKind Kind, UiIcon Icon, string Label)[] SandboxKinds =
-        {
-            (SandboxMapKind.Left, UiIcon.Left, "Left Coast"),
-            (SandboxMapKind.Right, UiIcon.Right, "Right Coast"),
-            (SandboxMapKind.Continental, UiIcon.Continent, "Continental"),
-            (SandboxMapKind.Island, UiIcon.Island, "Island Kingdoms"),
-            (SandboxMapKind.Highlands, UiIcon.Highland, "Highlands"),
-            (SandboxMapKind.Frontier, UiIcon.Frontier, "Frontier Cities")
-        };
+        static readonly (SandboxMapKind Kind, UiIcon Icon, string Label)[] SandboxKinds;  // the table is assigned in the static constructor (CampaignUi.10.2.cs)
         SandboxMapPreview _sandboxPreview;
 
         // ---- Options menu --------------------------------------------------
         // The Settings page's tabbed body lives in BannerlordPlugin.cs (SettingsPage);
         // the fields it edits do too.
-        internal UiScreen _settingsReturn = UiScreen.Main;
+        internal UiScreen _settingsReturn = UiScreen.Start;
 
         // ---- What's new note ------------------------------------------------
         List<WhatsNew.Release> _whatsNew;
@@ -793,17 +752,7 @@ namespace TabsBannerlord.Plugin
         internal Vector2 _realmDiplomacyScroll;
         // What the deployment queue buttons set: an order, an optional movement target, and lines
         // for the toast.
-        internal static readonly (GroupOrder Order, UiIcon Icon, string Label, float W, string Hint)[] DeploymentQueueOrders =
-        {
-            (GroupOrder.Hold,    UiIcon.Block,   "Hold",    96f,  "F1 · Hold the starting line"),
-            (GroupOrder.Charge,  UiIcon.Charge,  "Charge",  114f, "F2 · Attack the enemy's strongest group"),
-            (GroupOrder.Follow,  UiIcon.Follow,  "Move",    104f, "F3 · Pick a ground target for this troop and their group"),
-            (GroupOrder.Retreat, UiIcon.Run,     "Retreat", 118f, "F4 · Fall back to the starting line"),
-            // F5 sets Attack with no position (the engine's attack: charge, or shoot at a ranged
-            // group); in battle the backdrop's Attack button picks ground to run to and shoot at.
-            (GroupOrder.Attack,  UiIcon.Order,   "Attack",  128f, "F5 · Charge or shoot the nearest enemy"),
-            (GroupOrder.Follow,  UiIcon.Follow,  "Follow",  120f, "F8 · Follow the player's orders")
-        };
+        internal static readonly (GroupOrder Order, UiIcon Icon, string Label, float W, string Hint)[] DeploymentQueueOrders;  // the table is assigned in the static constructor (CampaignUi.10.2.cs)
         /// <summary>
         /// The F-keys named here match the Hint prefixes in DeploymentQueueOrders; change both
         /// together.

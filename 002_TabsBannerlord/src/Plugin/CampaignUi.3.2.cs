@@ -159,7 +159,7 @@ namespace TabsBannerlord.Plugin
             // Restores the parent's state so the caller's later controls aren't disabled by this
             // one.
             GUI.enabled = parentEnabled;
-            if (clicked) PlayUi(accent ? TabsBannerlord.Core.Audio.UiSound.ButtonMain : TabsBannerlord.Core.Audio.UiSound.ButtonNav);
+            if (clicked) PlayUi(accent ? TabsBannerlord.Core.Audio.UiSound.Confirm : TabsBannerlord.Core.Audio.UiSound.Click);
             return clicked;
         }
 
@@ -168,7 +168,7 @@ namespace TabsBannerlord.Plugin
         internal bool UiButton(Rect r, GUIContent content, GUIStyle style)
         {
             bool clicked = GUI.Button(r, content, style);
-            if (clicked) PlayUi(TabsBannerlord.Core.Audio.UiSound.ButtonNav);
+            if (clicked) PlayUi(TabsBannerlord.Core.Audio.UiSound.Click);
             return clicked;
         }
 
@@ -176,7 +176,7 @@ namespace TabsBannerlord.Plugin
         {
             var e = Event.current;
             if (parentEnabled && !enabled && e != null && e.type == EventType.MouseDown && e.button == 0 && r.Contains(e.mousePosition))
-                PlayUi(TabsBannerlord.Core.Audio.UiSound.ButtonDeny);
+                PlayUi(TabsBannerlord.Core.Audio.UiSound.Deny);
         }
 
         private int PanelMask()
@@ -428,7 +428,7 @@ namespace TabsBannerlord.Plugin
             else if (!C.State.Player.LastReportSeen && C.State.Player.LastReport != null) DrawReport(w, h);
             else if (C.State.Player.Activity == TabsBannerlord.Core.State.PlayerActivity.Captive)
             {
-                if (_talk != null && _talk.EncounterId.Length > 0) DrawConversation(w, h);
+                if (_talk != null && _talk.EncounterId.Length > 0) DrawConversation(w, h, false);
                 else DrawEncounter(w, h);
             }
             else if (C.EventPending || _storyKind == "event") { ShowPendingEvent(); DrawStory(w, h); }
@@ -439,7 +439,7 @@ namespace TabsBannerlord.Plugin
             else if (_tutorialChooserOpen) DrawTutorialChooser(w, h);
             else if (_saveOpen) DrawSaveDialog(w, h);
             else if (PlayerSexPromptOpen) DrawPlayerSexPrompt(w, h);
-            else if (_talk != null) DrawConversation(w, h);
+            else if (_talk != null) DrawConversation(w, h, false);
             else if (StoryOpen) DrawStory(w, h);
             else if (MeetingOpen) DrawMeeting(w, h);
             else if (_journalOpen) DrawJournal(w, h);
@@ -522,7 +522,7 @@ namespace TabsBannerlord.Plugin
                 else if (e.keyCode == KeyCode.Alpha1) ChooseSpeed(TabsBannerlord.Core.State.TimeSpeed.Normal);
                 else if (e.keyCode == KeyCode.Alpha2) ChooseSpeed(TabsBannerlord.Core.State.TimeSpeed.Fast);
                 else if (e.keyCode == KeyCode.Alpha3 && C.State.Player.Activity == TabsBannerlord.Core.State.PlayerActivity.Waiting)
-                    C.SetSpeed(TabsBannerlord.Core.State.TimeSpeed.Wait);
+                    C.SetSpeed(TabsBannerlord.Core.State.TimeSpeed.Rapid);
                 else handled = false;
                 if (handled) e.Use();
             }
@@ -592,7 +592,7 @@ namespace TabsBannerlord.Plugin
         {
             // In a settlement, choosing a speed first waits there (which dismisses the menu), so the
             // speed change runs the world — exactly what pressing a speed key is asking for.
-            if (C.State.Player.Activity == TabsBannerlord.Core.State.PlayerActivity.Settlement)
+            if (C.State.Player.Activity == TabsBannerlord.Core.State.PlayerActivity.InSettlement)
             {
                 var r = C.WaitInSettlement();
                 if (!r.Ok) { NotifyCommand(r); return; }
@@ -638,11 +638,10 @@ namespace TabsBannerlord.Plugin
             float bestDistance = 12f;
             foreach (var p in C.State.Parties)
             {
-                // Villages, parties in battle, siege or questing, unknown parties and hidden
+                // Parties in battle, parties gone from the map, unknown parties and hidden
                 // parties can't be picked.
-                if (p.Kind == TabsBannerlord.Core.State.PartyKind.Village) continue;
-                if (p.State == TabsBannerlord.Core.State.PartyState.InBattle || p.State == TabsBannerlord.Core.State.PartyState.InSiege) continue;
-                if (p.State == TabsBannerlord.Core.State.PartyState.Questing) continue;
+                if (p.State == TabsBannerlord.Core.State.PartyState.Engaged) continue;
+                if (p.State == TabsBannerlord.Core.State.PartyState.Destroyed || p.State == TabsBannerlord.Core.State.PartyState.Disbanded) continue;
                 if (!C.IsKnownToPlayer(p)) continue;
                 if (C.HiddenOnMap(p)) continue;
                 var pos = PartyDisplayPosition(p);

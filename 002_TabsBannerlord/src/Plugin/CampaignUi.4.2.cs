@@ -39,13 +39,13 @@ internal sealed partial class CampaignUi
         {
             // This filter matches the one in DrawParties, so figures and markers cover the same
             // parties.
-            if (p.Kind == PartyKind.Hero || p.State == PartyState.Disbanded || p.State == PartyState.Captured ||
-                p.State == PartyState.InArmy || !C.IsKnownToPlayer(p) || C.HiddenOnMap(p)) continue;
+            if (p.State == PartyState.Disbanded || p.State == PartyState.Destroyed ||
+                !C.IsKnownToPlayer(p) || C.HiddenOnMap(p)) continue;
             bool player = p.Id == C.State.PlayerPartyId;
             if (player && C.State.PlayerHero is { } me)
             {
                 _mapHero ??= new MapHeroFigure();
-                bool walking = C.IsTimeFlowing && p.State == PartyState.Resting && p.Order.HasPath;
+                bool walking = C.IsTimeFlowing && p.State == PartyState.Active && p.Order.HasPath;
                 SiegeState siege = C.PlayerSiege;
                 Settlement siegeSite = siege == null ? null : C.State.Settlements.Get(siege.SettlementId);
                 Vec2 displayPos = PartyDisplayPosition(p);
@@ -168,8 +168,8 @@ internal sealed partial class CampaignUi
     {
         foreach (var p in C.State.Parties)
         {
-            if (p.Kind == PartyKind.Hero || p.State == PartyState.Disbanded || p.State == PartyState.Captured ||
-                p.State == PartyState.InArmy || !C.IsKnownToPlayer(p) || C.HiddenOnMap(p))
+            if (p.State == PartyState.Disbanded || p.State == PartyState.Destroyed ||
+                !C.IsKnownToPlayer(p) || C.HiddenOnMap(p))
                 continue;
             bool player = p.Id == C.State.PlayerPartyId;
             bool army = C.ShownAsArmy(p);
@@ -191,13 +191,14 @@ internal sealed partial class CampaignUi
             }
             // When a party figure has a head on screen, the marker sits 12 px above it instead of
             // at the party's position.
-            bool faceFigure = !player && PartyFigureHead(p, out Vector2 head);
+            Vector2 head = default;
+            bool faceFigure = !player && PartyFigureHead(p, out head);
             if (faceFigure) w = head - new Vector2(0, 12);
             float size = player ? 26 : faceFigure ? 18 : 22;
             if (_selected == p.Id || player) _skin.Ring(new Rect(w.x - 19, w.y - 19, 38, 38), player ? Brass : Paper);
             _skin.Token(new Rect(w.x - size / 2 - 3, w.y - size / 2 - 3, size + 6, size + 6),
                 hostile ? new UColor(0.85f, 0.3f, 0.2f) : flag);
-            UiIcon icon = player ? UiIcon.Player : p.Kind == PartyKind.Lord ? UiIcon.Lord : p.Kind == PartyKind.Garrison || p.Kind == PartyKind.Militia ? UiIcon.Garrison : UiIcon.Caravan;
+            UiIcon icon = player ? UiIcon.Player : p.Kind == PartyKind.Lord ? UiIcon.Lord : p.Kind == PartyKind.Garrison || p.Kind == PartyKind.SiegeDefender ? UiIcon.Garrison : UiIcon.Caravan;
             Rect marker = new(w.x - size / 2, w.y - size / 2, size, size);
             if (clan != null && clan.IsPlayerClan && C.State.PlayerHero.Creation != null)
                 DrawCreationBanner(marker, clan.Color, clan.Symbol, clan.EmblemColor);
@@ -421,10 +422,10 @@ internal sealed partial class CampaignUi
         TimeSpeed speed = C.State.Clock.Speed;
         float top = r.y + 92;
         float x0 = r.x + r.width / 2 - 306;
-        if (Button(new Rect(x0, top, 196, 30), "Wait", sel: speed == TimeSpeed.Normal)) C.SetSpeed(TimeSpeed.Normal);
-        if (Button(new Rect(x0 + 206, top, 196, 30), "Wait (fast)", sel: speed == TimeSpeed.Fast)) C.SetSpeed(TimeSpeed.Fast);
-        if (Button(new Rect(x0 + 412, top, 196, 30), "Pass the days (3)", sel: speed == TimeSpeed.VeryFast)) C.SetSpeed(TimeSpeed.VeryFast);
-        string reason = C.BarterReason(BarterKind.RansomSelf);
+        if (Button(new Rect(x0, top, 196, 30), "Wait", accent: speed == TimeSpeed.Normal)) C.SetSpeed(TimeSpeed.Normal);
+        if (Button(new Rect(x0 + 206, top, 196, 30), "Wait (fast)", accent: speed == TimeSpeed.Fast)) C.SetSpeed(TimeSpeed.Fast);
+        if (Button(new Rect(x0 + 412, top, 196, 30), "Pass the days (3)", accent: speed == TimeSpeed.Rapid)) C.SetSpeed(TimeSpeed.Rapid);
+        string reason = C.BarterReason(BarterKind.Ransom, "");
         Rect ransom = new(r.x + r.width / 2 - 160, top + 40, 320, 32);
         // An empty reason means the ransom is allowed. The check is repeated so a click on the
         // disabled button never starts the talk.

@@ -18,7 +18,7 @@ internal sealed partial class CampaignUi
     /// the garrison's parties on the roads, and the campaign rule for other lords' garrisons.</summary>
     internal void DrawSettlementGarrisonOrders(Rect r, Settlement s)
     {
-        GarrisonOrdersView o = C.GarrisonOrders(s);
+        GarrisonOrdersState o = C.GarrisonOrders(s);
         SettlementManagementState knobs = s.Management;
         string reason = C.GarrisonOrdersReason();
         // An empty reason means the player may give garrison orders. Any other text is shown as
@@ -47,6 +47,9 @@ internal sealed partial class CampaignUi
         // Four equal columns across the orders surface. For example, w = 976 gives col = 238.
         float col = (w - 24f) / 4f;
         float x0 = 12f;
+        // Two rows of cells, 52 high on a 64 pitch; the second row starts at 76, as the summary
+        // label beside it does.
+        Rect Cell(int c, int row) => new Rect(x0 + c * col, 12f + row * 64f, col - 10f, 52f);
         Rect r0 = Cell(0, 0);
         // The tip treats a drill value above 5 as including the watchtower's extra point.
         string drillTip = !owned
@@ -105,7 +108,7 @@ internal sealed partial class CampaignUi
             CommandFeedback(C.SetGarrisonAutoRecruit(!autoRecruit));
 
         int incoming = C.GarrisonIncoming(s);
-        int freshened = s.Prisoners.Stacks.Sum(z => z.Freshened);
+        int freshened = s.Prisoners.Stacks.Sum(z => (int)z.PrisonerRecruitment);
         // For example: "32 of 60 soldiers, 5 on the way · 48 of 100 denars a day", then "Dungeon:
         // 12 prisoners, 3 ready to serve". A target or wage limit of 0 drops its "of" part.
         string forty = "" + s.Garrison.TotalTroops +
@@ -306,9 +309,9 @@ internal sealed partial class CampaignUi
         {
             (GarrisonPartyOrder.Patrol, UiIcon.Map, "Patrol",
                 "Patrol round their garrison, attacking enemies and outlaws who come near."),
-            (GarrisonPartyOrder.GuardLord, UiIcon.Flag, "Follow",
+            (GarrisonPartyOrder.Follow, UiIcon.Flag, "Follow",
                 "Follow you, and fight beside you in battles on the map."),
-            (GarrisonPartyOrder.ReturnHome, UiIcon.Castle, "Return", "Go back into the garrison."),
+            (GarrisonPartyOrder.Return, UiIcon.Castle, "Return", "Go back into the garrison."),
         };
         // Three buttons with two 6-px gaps. For example, a 460 width gives about 149 each.
         float width = (r.width - 12f) / 3f;

@@ -172,7 +172,7 @@ namespace TabsBannerlord.Plugin
             {
                 if (party.Id == C.State.PlayerPartyId || party.Kind == PartyKind.Garrison)
                     continue;
-                if (party.State != PartyState.Active && party.State != PartyState.Besieging)
+                if (party.State != PartyState.Active)
                     continue;
                 if (!C.IsKnownToPlayer(party) || C.HiddenOnMap(party))
                     continue;

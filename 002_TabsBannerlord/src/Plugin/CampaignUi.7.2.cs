@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using BepInEx;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using TabsBannerlord.Core.Battle;
 using TabsBannerlord.Core.Campaign;
 using TabsBannerlord.Core.Content;
 using TabsBannerlord.Core.Persistence;
@@ -20,11 +21,11 @@ namespace TabsBannerlord.Plugin
         /// </summary>
         internal void OnWood() => ThemePanel.OnWood();
         internal void OnPaper() => ThemePanel.OnPaper();
-        internal void Document(Rect r, PaperKind kind, Color? ribbon = null) => ThemePanel.Document(r, kind, ribbon);
+        internal void Document(Rect r, PaperKind kind = PaperKind.Charter, Color? ribbon = null) => ThemePanel.Document(r, kind, ribbon);
         internal void Board(Rect r, bool brackets = true) => ThemePanel.Board(r, brackets);
         internal void Surface(Rect r, bool elevated = false) => ThemePanel.Surface(r, elevated);
         internal void Divider(float x, float y, float width) => ThemePanel.Divider(x, y, width);
-        internal void Outline(Rect r, Color color, float weight) => ThemePanel.Outline(r, color, weight);
+        internal void Outline(Rect r, Color color, float weight = 1f) => ThemePanel.Outline(r, color, weight);
         internal void SectionLabel(Rect r, string text) => ThemePanel.SectionLabel(r, text);
         internal void DocTitle(Rect r, string title, UiIcon? icon = null, string tooltip = null, float lead = 48f) => ThemePanel.DocTitle(r, title, icon, tooltip, lead);
         internal void Title(Rect r, string text, bool tight = false) => ThemePanel.Title(r, text, tight);
@@ -114,9 +115,9 @@ namespace TabsBannerlord.Plugin
         internal void HandleDeveloperShortcut() => DeveloperPanel.HandleDeveloperShortcut();
         internal void DrawDeveloperTools(float w, float h) => DeveloperPanel.DrawDeveloperTools(w, h);
         /// <summary>
-        /// Only the Time and Field developer tabs count as test tabs.
+        /// Only the Siege and Field developer tabs count as test tabs.
         /// </summary>
-        internal static bool IsTestTab(DeveloperTab tab) => tab == DeveloperTab.Time || tab == DeveloperTab.Field;
+        internal static bool IsTestTab(DeveloperTab tab) => tab == DeveloperTab.Siege || tab == DeveloperTab.Field;
         /// <summary>
         /// The panel is created on first use and cached, so every later call shares one instance.
         /// </summary>
@@ -324,8 +325,8 @@ namespace TabsBannerlord.Plugin
                 o.Camp = Toggle(UiIcon.Flag, "Camp", "An army's camp of tents.", o.Camp);
                 bool autumn = o.Flavor == FieldFlavor.Autumn;
                 // Autumn is shown through the on/off toggle. After this line Flavor is only ever
-                // Autumn or Normal, and any other flavour is written back as Normal on every pass.
-                o.Flavor = Toggle(UiIcon.GoodGrapes, "Autumn", "Autumn woods.", autumn) ? FieldFlavor.Autumn : FieldFlavor.Normal;
+                // Autumn or None, and any other flavour is written back as None on every pass.
+                o.Flavor = Toggle(UiIcon.GoodGrapes, "Autumn", "Autumn woods.", autumn) ? FieldFlavor.Autumn : FieldFlavor.None;
                 if (TabButton(NextCell(), UiIcon.Play, "New layout", "Lay the woods, rocks and features out afresh.", true, false))
                     o.Seed = o.Seed * 7919 + 13 & 0x7fff;
             }

@@ -225,7 +225,7 @@ internal sealed partial class CampaignUi
         {
             _tutorialDoneSeen = -1f;
             // A step just completed plays the sound and starts the done timer.
-            if (C.UpdateTutorial()) { PlayUi(UiSound.Sortie); _tutorialDoneSeen = now; }
+            if (C.UpdateTutorial()) { PlayUi(UiSound.Confirm); _tutorialDoneSeen = now; }
         }
         else if (_tutorialDoneSeen < 0f)
             _tutorialDoneSeen = now;
@@ -333,7 +333,7 @@ internal sealed partial class CampaignUi
                 + (done ? "\nYou have done this part." : "")
                 + (picked ? "\nClick to leave it out." : "\nClick to choose it.")), GUIStyle.none))
             {
-                PlayUi(UiSound.Choose);
+                PlayUi(UiSound.Click);
                 if (picked) _tutorialPicks.Remove(chapter.Id);
                 else _tutorialPicks.Add(chapter.Id);
             }

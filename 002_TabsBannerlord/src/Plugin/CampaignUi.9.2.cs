@@ -182,7 +182,7 @@ namespace TabsBannerlord.Plugin
             float x = panel.x + 40;
             float y = panel.y + 128;
             float width = panel.width - 80;
-            IconValue(new Rect(x, y, width * 0.42f, 26), sheet.Family == WeaponFamily.Bow || sheet.Family == WeaponFamily.Crossbow ? UiIcon.Bow : sheet.Family == WeaponFamily.Cannon ? UiIcon.Cannon : UiIcon.Weapons, sheet.ClassName, "The kind of weapon: forged weapons of the same class are made the same way.");
+            IconValue(new Rect(x, y, width * 0.42f, 26), sheet.Family == WeaponFamily.Bow || sheet.Family == WeaponFamily.Crossbow ? UiIcon.Bow : UiIcon.Weapons, sheet.ClassName, "The kind of weapon: forged weapons of the same class are made the same way.");
             IconValue(new Rect(x + width * 0.42f, y, width * 0.38f, 26), UiIcon.Hero, sheet.Hands, "How it is held.");
             // A tier of 0 leaves the last fifth of the row empty.
             if (sheet.Tier > 0) IconValue(new Rect(x + width * 0.8f, y, width * 0.2f, 26), UiIcon.Upgrade, "Tier " + sheet.Tier, "1 is plain, 5 the finest work.");

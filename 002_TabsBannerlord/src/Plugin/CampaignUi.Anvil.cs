@@ -215,7 +215,7 @@ namespace TabsBannerlord.Plugin
                 a.FlashTime = 0.7f;
                 a.BurstTime = 0.55f;
                 a.BurstPower = hit >= 1d ? 1f : hit > 0d ? 0.5f : 0f;
-                Ui.PlayUi(hit >= 1d ? UiSound.Perfect : hit > 0d ? UiSound.Good : UiSound.Miss);
+                Ui.PlayUi(hit >= 1d ? UiSound.Confirm : hit > 0d ? UiSound.Click : UiSound.Deny);
                 a.Pause = 0.35f;
 
                 // The quench starts once the strike count reaches Setup.Strikes; otherwise a fresh

@@ -173,14 +173,10 @@ namespace TabsBannerlord.Plugin
                 case TerrainType.Hills: return new Color32(118, 124, 76, 255);
                 case TerrainType.Mountains: return new Color32(112, 104, 96, 255);
                 case TerrainType.Water: return new Color32(38, 66, 92, 255);
-                case TerrainType.Marsh: return new Color32(58, 98, 128, 255);
+                case TerrainType.Swamp: return new Color32(58, 98, 128, 255);
                 case TerrainType.Snow: return new Color32(84, 120, 136, 255);
                 case TerrainType.Desert: return new Color32(156, 136, 96, 255);
-                case TerrainType.Coast: return new Color32(140, 118, 84, 255);
-                case TerrainType.Taiga: return new Color32(72, 88, 64, 255);
-                case TerrainType.Tundra: return new Color32(214, 220, 222, 255);
-                case TerrainType.Savanna: return new Color32(198, 172, 112, 255);
-                case TerrainType.Steppe: return new Color32(206, 192, 142, 255);
+                case TerrainType.Beach: return new Color32(140, 118, 84, 255);
                 default: return new Color32(98, 132, 72, 255);
             }
         }
@@ -294,8 +290,7 @@ namespace TabsBannerlord.Plugin
         {
             bool loading;
             WorldDef world = CreationWorld(scenario, out loading);
-            // Armies are never offered as starting places.
-            List<LocationDef> places = world == null ? new List<LocationDef>() : world.Locations.Where(l => l.Type != SettlementType.Army).ToList();
+            List<LocationDef> places = world == null ? new List<LocationDef>() : world.Locations.ToList();
             string chosenId;
             LocationDef chosen;
 
@@ -428,7 +423,7 @@ namespace TabsBannerlord.Plugin
                 CultureDef culture = Ui._p.Content.Cultures.Get(location.Culture);
                 Color mark = culture == null ? CampaignUi.Daylight : Ui.CachedHex(culture.Color);
 
-                if (location.Type == SettlementType.Lair)
+                if (location.Type == SettlementType.Hideout)
                 {
                     Ui.Fill(new Rect(at.x - 3f, at.y - 3f, 6f, 6f), CampaignUi.Night);
                     Ui.Fill(new Rect(at.x - 2f, at.y - 2f, 4f, 4f), mark);

@@ -62,20 +62,20 @@ namespace TabsBannerlord.Plugin
             string f = C.CrimeFactionOf(s);
             var tier = C.CrimeTierWith(s);
             // War comes first: an enemy holder shuts the gates whatever the record says, then an
-            // Outlawed or worse tier does; only below that does a fine buy entry.
+            // Outlaw or worse tier does; only below that does a fine buy entry.
             string what = C.State.AtWar(f, C.State.FactionOf(C.State.PlayerClan))
                 ? s.Name + " is held by " + C.CrimeFactionName(f) + ", your enemy. Its gates are shut to you."
-                : tier >= CrimeTier.Outlawed
+                : tier >= CrimeTier.Outlaw
                     ? C.CrimeFactionName(f) + " holds you " + Campaign.CrimeTierName(tier).ToLowerInvariant() + ": the gates are shut to you."
                     : "The guards know your face. " + C.CrimeFactionName(f) + " wants "
-                        + C.CrimeFine(f).ToString("N0") + " denars for your crimes before you may come in.";
+                        + C.CrimeFine(f, false).ToString("N0") + " denars for your crimes before you may come in.";
             GUI.Label(new Rect(rect.x + 24f, rect.y + 70f, rect.width - 48f, 64f), what, _label);
             GUI.Label(new Rect(rect.x + 24f, rect.y + 132f, rect.width - 48f, 22f),
                 "Criminal rating with " + C.CrimeFactionName(f) + ": " + C.CrimeRating(f).ToString("0")
                 + " (" + Campaign.CrimeTierName(tier) + ")", _small);
 
             float y = rect.y + 170f;
-            long fine = C.CrimeFine(f);
+            long fine = C.CrimeFine(f, false);
             string payWhy = C.PayCrimeFineReason(s);
             // No pay button when there is no fine.
             if (fine > 0)
@@ -128,8 +128,8 @@ namespace TabsBannerlord.Plugin
             var tier = C.CrimeTierWith(s);
             Rect rec = new Rect(0f, y, w, 128f);
             Ui.Surface(rec);
-            Ui.Icon(new Rect(rec.x + 16f, rec.y + 16f, 28f, 28f), tier >= CrimeTier.Outlawed ? UiIcon.Skull : UiIcon.Relation,
-                tier == CrimeTier.Clean ? Ui.Muted : Ui.Brass);
+            Ui.Icon(new Rect(rec.x + 16f, rec.y + 16f, 28f, 28f), tier >= CrimeTier.Outlaw ? UiIcon.Skull : UiIcon.Relation,
+                tier == CrimeTier.None ? Ui.Muted : Ui.Brass);
             GUI.Label(new Rect(rec.x + 56f, rec.y + 12f, 640f, 28f),
                 "Your record with " + C.CrimeFactionName(f) + ": " + Campaign.CrimeTierName(tier)
                 + " (" + C.CrimeRating(f).ToString("0") + ")", _heading);
@@ -198,7 +198,7 @@ namespace TabsBannerlord.Plugin
                 // Only active wanderers of the player's own clan who travel in the party can run
                 // an alley or join an alley fight.
                 var spare = C.State.PlayerParty.Troops.Heroes.Select(id => C.State.Heroes.Get(id))
-                    .Where(x => x != null && x.Occupation == HeroOccupation.Wanderer && x.ClanId == C.State.PlayerClanId && x.State == HeroState.Active).ToList();
+                    .Where(x => x != null && x.Occupation == HeroOccupation.Companion && x.ClanId == C.State.PlayerClanId && x.State == HeroState.Active).ToList();
                 foreach (AlleyState a in alleys)
                 {
                     Rect dr = new Rect(0f, y, w, 84f);

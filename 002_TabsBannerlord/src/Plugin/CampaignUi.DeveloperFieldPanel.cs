@@ -141,7 +141,7 @@ namespace TabsBannerlord.Plugin
                 fight.Site = site;
                 // Returning true only when the battle really started lets the caller stop drawing
                 // this frame; a refused start leaves the page drawn as usual.
-                if (_p.StartDeveloperField(fight, Ui._fieldHour, requireBothArmies: false))
+                if (_p.StartDeveloperField(fight, Ui._fieldHour))
                 {
                     return true;
                 }
@@ -251,7 +251,7 @@ namespace TabsBannerlord.Plugin
                     // encounter kind, so the rolled site keeps that kind of battle.
                     setup.Site = DeveloperFieldScenario.SiteFromMap(_p.Content, DeveloperFieldScenario.MapGrounds[Ui._fieldMapGround],
                         UnityEngine.Random.Range(0, 100000),
-                        s.Village ? EncounterKind.Village : s.Camp ? EncounterKind.Hideout : EncounterKind.Battle);
+                        s.Village ? EncounterKind.SettlementDefense : s.Camp ? EncounterKind.HideoutRaid : EncounterKind.FieldBattle);
                     _p.Notice = "Read from the map: " + setup.Site.Name + ".";
                 }
                 catch (Exception e)

@@ -84,7 +84,7 @@ namespace TabsBannerlord.Plugin
             // F8 opens from the menu only when developer tools are enabled, and from the map only
             // when no modal takes input, unless a developer siege is running.
             if (current.keyCode == KeyCode.F8
-                && ((Screen == UiScreen.Menu && _p.CfgDeveloperTools.Value) || (Screen == UiScreen.Map && Ui.CampaignDevTools && (_p.IsDeveloperSiege || !Ui.IsModalOpenForInput()))))
+                && ((Screen == UiScreen.Start && _p.CfgDeveloperTools.Value) || (Screen == UiScreen.Map && Ui.CampaignDevTools && (_p.IsDeveloperSiege || !Ui.IsModalOpenForInput()))))
             {
                 OpenDeveloperTools();
                 current.Use();

@@ -50,7 +50,7 @@ internal sealed class NavigationPanel
             // any menu closes or Save opens.
             if (!C.State.Player.LastReportSeen && C.State.Player.LastReport != null) return;
             // While disguised, Escape does nothing at all, and the event is left unused.
-            if (C.State.Player.Activity == PlayerActivity.Disguised) return;
+            if (C.InDisguise) return;
             // The Escape chain closes only the topmost layer per key press, checked in priority
             // order: conversation, story, meeting and other prompts first, and plain map panels
             // last. Reordering the branches changes which window closes first when several are
@@ -155,12 +155,12 @@ internal sealed class NavigationPanel
         Ui.IconValue(new Rect(timebar.x + 14, timebar.y + 8, 178, 28), Ui.ClockIcon(), C.FormatTime(clock.Minute), speedTip + "\n" + Ui.DayNightLine());
         if (Ui.IconButton(new Rect(timebar.x + 202, timebar.y + 6, 36, 32), UiIcon.Pause, "", "Pause (Space)", true, !speedEnabled)) C.ForcePause("Paused");
         // Speed buttons explain that the party is idle: the player is staying put.
-        string staying = C.State.Player.Activity == PlayerActivity.Resting ? "\nYou stay here while time passes." : "";
+        string staying = C.State.Player.Activity == PlayerActivity.InSettlement ? "\nYou stay here while time passes." : "";
         if (Ui.IconButton(new Rect(timebar.x + 242, timebar.y + 6, 36, 32), UiIcon.Play, "", "Normal speed (1)" + staying, true, speedEnabled && clock.Speed == TimeSpeed.Normal)) Ui.ChooseSpeed(TimeSpeed.Normal);
         if (Ui.IconButton(new Rect(timebar.x + 282, timebar.y + 6, 36, 32), UiIcon.Fast, "", "Fast speed (2)" + staying, true, speedEnabled && clock.Speed == TimeSpeed.Fast)) Ui.ChooseSpeed(TimeSpeed.Fast);
         // The very fast button is offered only to a captive, and it sets the speed directly on the
         // campaign instead of going through ChooseSpeed.
-        if (C.State.Player.Activity == PlayerActivity.Captive && Ui.IconButton(new Rect(timebar.x + 322, timebar.y + 6, 36, 32), UiIcon.Clock, "", "Pass the days of captivity quickly: a day a second (3)", true, speedEnabled && clock.Speed == TimeSpeed.VeryFast)) C.SetSpeed(TimeSpeed.VeryFast);
+        if (C.State.Player.Activity == PlayerActivity.Captive && Ui.IconButton(new Rect(timebar.x + 322, timebar.y + 6, 36, 32), UiIcon.Clock, "", "Pass the days of captivity quickly: a day a second (3)", true, speedEnabled && clock.Speed == TimeSpeed.Rapid)) C.SetSpeed(TimeSpeed.Rapid);
     }
 
     internal void DrawMapTools(float w, float h)
@@ -187,7 +187,7 @@ internal sealed class NavigationPanel
         if (Ui.IconButton(new Rect(toolX + 40, toolY, 36, 32), UiIcon.Hero, "", "Characters and companions (H)")) Ui.OpenCharacters();
         if (Ui.IconButton(new Rect(toolX + 80, toolY, 36, 32), UiIcon.Chronicle, "", "Campaign chronicle")) Ui._historyOpen = true;
         if (Ui.IconButton(new Rect(toolX + 120, toolY, 36, 32), UiIcon.Save, "", "Save / load (Escape)")) { Ui._saveName = _p.ActiveSlot; Ui._saveOpen = true; }
-        bool canEnter = C.State.Player.Activity == PlayerActivity.Resting || C.WaitingInSettlement;
+        bool canEnter = C.State.Player.Activity == PlayerActivity.InSettlement || C.WaitingInSettlement;
         // This one button has two roles. When resting or waiting in a settlement it reopens the
         // settlement menu, and ending a wait first calls Stop. Otherwise it orders a six-hour
         // wait. It is disabled in captivity.

@@ -18,12 +18,12 @@ internal sealed class ObjectivesPanel
     {
         if (C == null || string.IsNullOrEmpty(id)) return false;
         PlayerState player = C.State.Player;
-        if (player.Activity == PlayerActivity.Captive || player.Activity == PlayerActivity.Disguised || player.Activity == PlayerActivity.Contesting) return false;
+        if (player.Activity == PlayerActivity.Captive || C.InDisguise || player.Activity == PlayerActivity.InBattle) return false;
         if (!player.LastReportSeen && player.LastReport != null) return false;
         // Settlements are always focusable once the player is free.
         if (C.State.Settlements.Contains(id)) return true;
         Party target = C.State.Parties.Get(id);
-        if (target == null || target.State == PartyState.Absorbed || target.State == PartyState.Retired) return false;
+        if (target == null || target.State == PartyState.Destroyed || target.State == PartyState.Disbanded) return false;
         if (target.Id == C.State.PlayerPartyId) return true; // your own band
         if (C.IsPlayerCaravan(target) || C.IsPlayerMilitaryParty(target)) return true;
         // The sighting stays valid while visible or within the expiry window. For example, with a

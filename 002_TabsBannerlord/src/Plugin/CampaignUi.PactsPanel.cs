@@ -81,7 +81,7 @@ internal sealed class PactsPanel
             switch (x.Kind)
             {
                 case AgreementKind.Alliance: return "Allies" + with + " · " + until + "d";
-                case AgreementKind.Trade: return "Trade" + with + " · " + until + "d";
+                case AgreementKind.TradeAgreement: return "Trade" + with + " · " + until + "d";
                 // Any kind that is neither alliance nor trade is treated as tribute; the payer id
                 // decides whether the text reads "You pay" or "They pay".
                 default:

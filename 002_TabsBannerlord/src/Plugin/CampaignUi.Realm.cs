@@ -177,7 +177,7 @@ internal sealed class DiplomacyPanel
                         // Calling an ally is only enabled when some war involving the player's
                         // faction exists; the enemy is picked on the next screen, starting from a
                         // 500 payment.
-                        bool fighting = C.State.Stances.Any(st => st.Stance == Core.State.Stance.AtWar && (st.A == faction || st.B == faction));
+                        bool fighting = C.State.Stances.Any(st => st.Stance == Core.State.Stance.War && (st.A == faction || st.B == faction));
                         if (Ui.IconButton(new Rect(x + 22f + width, buttonY, width, 34f), UiIcon.Flag, "Call to war", fighting ? $"Ask {other.Name} to join one of your wars, for a payment you choose." : "You have no war to call them into.", fighting)) { Ui._callAlly = other.Id; Ui._callEnemy = ""; Ui._callPayment = 500; }
                     }
                     else

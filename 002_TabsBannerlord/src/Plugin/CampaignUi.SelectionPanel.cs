@@ -30,7 +30,7 @@ internal sealed class SelectionPanel
         // A settlement id always stays selected. A party drops out of the selection once it is
         // missing, taken prisoner, disbanded or no longer known to the player.
         bool vanished = settlement == null
-            && (party == null || party.State == PartyState.Prisoner || party.State == PartyState.Disbanded || !C.IsKnownToPlayer(party));
+            && (party == null || party.State == PartyState.Destroyed || party.State == PartyState.Disbanded || !C.IsKnownToPlayer(party));
         if (vanished) { Ui._selected = ""; return; }
 
         var rect = Ui.MapSelectionRect;
@@ -332,9 +332,8 @@ internal sealed class SelectionPanel
         }
 
         y += 50f;
-        // Escort is offered for the player's other clan parties that are not prisoners, excluding
-        // home-role garrison parties.
-        if (!isMine && p.ClanId == C.State.PlayerClanId && p.State != PartyState.Prisoner && (garrisonParty == null || garrisonParty.Role != GarrisonPartyRole.Home))
+        // Escort is offered for the player's other clan parties that are not prisoners.
+        if (!isMine && p.ClanId == C.State.PlayerClanId && p.State != PartyState.Destroyed)
         {
             var (pickedGuard, guardGroup) = Ui.NearestGuards(p.Position, GarrisonPartyOrder.Escort, p.Id);
             // The button sits at y - 4 because y has already moved 50 past the row above.

@@ -18,7 +18,7 @@ internal sealed class WarPanel(CampaignUi host)
     {
         // Bandit settlements and bandit clans never get the war marker, even when hostile; only a
         // clan hostile to the player's own clan counts, and with no player clan nothing is at war.
-        if (s == null || owner == null || s.Type == Core.Content.SettlementType.Bandit || owner.IsBandit)
+        if (s == null || owner == null || s.Type == Core.Content.SettlementType.Hideout || owner.IsBandit)
             return false;
         var player = C.State.PlayerClan;
         return player != null && C.State.AreHostile(player, owner);

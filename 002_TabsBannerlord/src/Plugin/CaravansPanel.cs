@@ -137,7 +137,7 @@ namespace TabsBannerlord.Plugin
                 var home = C.State.Settlements.Get(caravan.HomeSettlementId);
                 var current = C.State.Settlements.Get(caravanParty?.CurrentSettlementId ?? "");
                 // Only the target of a Trade order counts as the destination.
-                var guidedTarget = C.State.Settlements.Get(caravanParty?.Order?.Kind == OrderKind.Trade
+                var guidedTarget = C.State.Settlements.Get(caravanParty?.Order?.Kind == OrderKind.GoToSettlement
                     ? caravanParty.Order.TargetId : "");
                 float y = index * 170;
                 Ui.Surface(new Rect(0, y, width, 158), false);
@@ -164,8 +164,8 @@ namespace TabsBannerlord.Plugin
                 // Route text in order of precedence: trade target, battle, a Recruit order shown
                 // as evading, the Recalled or Waiting status, then "Choosing route".
                 string route = caravan.IsActive
-                    ? guidedTarget?.Name ?? (caravanParty?.State == PartyState.BattleLocked
-                        ? "In battle" : caravanParty?.Order?.Kind == OrderKind.Recruit ? "Evading danger"
+                    ? guidedTarget?.Name ?? (caravanParty?.State == PartyState.Engaged
+                        ? "In battle" : caravanParty?.Order?.Kind == OrderKind.Flee ? "Evading danger"
                         : caravan.Status == "Recalled" ? "Waiting for you" + (current != null ? " at " + current.Name : "")
                         : caravan.Status == "Waiting" ? "Awaiting trade" : "Choosing route")
                     : caravan.Status;

@@ -77,7 +77,7 @@ internal sealed class CharacterCreationPanel
 
     /// <summary>A start the player begins from as an independent clan, with no kingdom of its own.</summary>
     internal static bool IndependentStart(PlayerStartDef start)
-        => start != null && start.Kind == StartKind.Independent && string.IsNullOrEmpty(start.Kingdom);
+        => start != null && start.Kind == StartKind.SmallWarband && string.IsNullOrEmpty(start.Kingdom);
 
     /// <summary>
     /// Only scenarios that offer at least one independent start qualify; the one whose id is
@@ -688,10 +688,10 @@ internal sealed class CharacterCreationPanel
     internal static UiIcon CreationUnitIcon(UnitDef unit) => unit?.Role switch
     {
         null => UiIcon.Hero,
-        TroopRole.Archer => UiIcon.Bow,
+        TroopRole.Ranged => UiIcon.Bow,
         TroopRole.Cavalry => UiIcon.Horse,
-        TroopRole.Healer => UiIcon.Surgeon,
-        TroopRole.Mount => UiIcon.Monster,
+        TroopRole.Support => UiIcon.Surgeon,
+        TroopRole.Monster => UiIcon.Monster,
         TroopRole.Siege => UiIcon.Siege,
         _ => UiIcon.Sword,
     };

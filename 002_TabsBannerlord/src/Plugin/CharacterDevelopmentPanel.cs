@@ -113,7 +113,7 @@ namespace TabsBannerlord.Plugin
                 + $"Learning limit {limit}: past it the skill learns ever more slowly. Focus and its attribute raise the limit.\n"
                 + "Daily training limits are counted before the learning rate.";
             var tooltip = $"{CampaignUi.CharacterSkillName(skill)} {value}\n{(value >= 300 ? "Maximum skill reached." : $"{awarded:0.#} / {50 + value * 10:N0} XP to the next level.")}\n{learningTooltip}\n{CampaignUi.CharacterSkillEffect(skill)}";
-            Ui.Surface(row, selected: false);
+            Ui.Surface(row);
             Ui.Icon(new Rect(row.x + 8f, row.y + 7f, 22f, 22f), CampaignUi.CharacterSkillIcon(skill), Ui.Brass);
             GUI.Label(new Rect(row.x + 36f, row.y + 6f, row.width - 80f, 23f), CampaignUi.CharacterSkillName(skill), _label);
             GUI.Label(new Rect(row.xMax - 40f, row.y + 5f, 36f, 24f), value.ToString(), _heading);

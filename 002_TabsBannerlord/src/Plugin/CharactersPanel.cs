@@ -268,7 +268,7 @@ internal sealed class CharactersPanel
         Ui.Icon(new Rect(contentWidth - 26, 5, 24, 24), UiIcon.Info, Ui.Muted, description);
         var culture = C.Content.Cultures.Get(hero.CultureId)?.Name ?? "Unknown culture";
         var archetype = C.UnitDef(hero.UnitId)?.Name ?? "Unknown archetype";
-        var sex = hero.Sex == HeroSex.Unknown
+        var sex = hero.Sex == HeroSex.Unspecified
             ? ""
             : $" · {(hero.Sex == HeroSex.Female ? "woman" : "man")}, {C.HeroYears(hero)}";
         GUI.Label(new Rect(0, 44, contentWidth, 24), culture + " · " + archetype + sex, _small);
@@ -560,36 +560,34 @@ internal sealed class CharactersPanel
         // Only the first mod decides the icon. A perk with no mods gets the upgrade icon.
         return mod == null ? UiIcon.Upgrade : mod.Effect switch
         {
-            PerkEffect.PartySkillAdd => mod.Target.Length > 0 ? CharacterSkillIcon(mod.Target) : UiIcon.Sword,
-            PerkEffect.PartyCombatMod => mod.Target == "Ranged" ? UiIcon.Bow : mod.Target == "Cavalry" ? UiIcon.Horse : UiIcon.Sword,
-            var effect when effect is PerkEffect.HeroHealthAdd or PerkEffect.HealerSkillMul or PerkEffect.PartyHeal
+            var effect when effect is PerkEffect.TroopDamage or PerkEffect.HeroDamage
+                => mod.Target == "Ranged" ? UiIcon.Bow : mod.Target == "Cavalry" ? UiIcon.Horse : UiIcon.Sword,
+            var effect when effect is PerkEffect.HeroHealth or PerkEffect.TroopHealth or PerkEffect.Healing
                 => UiIcon.Health,
-            PerkEffect.HeroSurvivalAdd or PerkEffect.PartySurvivalAdd => UiIcon.Shield,
-            PerkEffect.LessonGainMul => UiIcon.Book,
-            var effect when effect is PerkEffect.PartyWagePct or PerkEffect.PartyWageMul or PerkEffect.HeroWagePct
-                or PerkEffect.HeroWageMul or PerkEffect.HeroInfluence or PerkEffect.PartyInfluenceMul or PerkEffect.PartyRansomPct
-                or PerkEffect.CompanionInfluenceMul
+            PerkEffect.HeroDamageTaken or PerkEffect.WoundSurvival => UiIcon.Shield,
+            PerkEffect.Learning => UiIcon.Book,
+            var effect when effect is PerkEffect.Wages or PerkEffect.GarrisonWages or PerkEffect.Influence or PerkEffect.Ransom
+                or PerkEffect.Tax
                 => UiIcon.Gold,
-            var effect when effect is PerkEffect.AccountGainAdd
-                or PerkEffect.HeroRelationMul => UiIcon.Heart,
-            var effect when effect is PerkEffect.HideMul or PerkEffect.AleMul or PerkEffect.CommonerGoldPct => UiIcon.Mask,
-            var effect when effect is PerkEffect.SmithyForgeMul or PerkEffect.SmithyMonthlyOreMul => UiIcon.Anvil,
-            var effect when effect is PerkEffect.PartySpeedPct or PerkEffect.PartyMoraleAdd or PerkEffect.TroopMoraleAdd => UiIcon.Speed,
-            PerkEffect.PartySightPct => UiIcon.Scout,
-            PerkEffect.PartyFoodPct => UiIcon.Food,
-            PerkEffect.PartyCapacityPct => UiIcon.Party,
-            PerkEffect.PartyCaptiveCapPct => UiIcon.Prisoners,
-            PerkEffect.PartyCapPct => UiIcon.Quartermaster,
-            PerkEffect.HeroMoraleAdd => UiIcon.Morale,
-            var effect when effect is PerkEffect.PartyGainPct or PerkEffect.TroopUpgradeMul or PerkEffect.PartyTroopReserve
-                or PerkEffect.SmithyNoStaminaCost => UiIcon.Upgrade,
-            var effect when effect is PerkEffect.DailyXpAdd or PerkEffect.PartyTroopXpAdd => UiIcon.Crown,
-            PerkEffect.PartyTacticsMul => UiIcon.Tactics,
-            PerkEffect.PartySiegeMul or PerkEffect.GarrisonSortieAdd => UiIcon.Siege,
-            PerkEffect.EngineerSkillMul => UiIcon.Engineering,
-            var effect when effect is PerkEffect.SettlementRelationAdd or PerkEffect.SettlementProsperityPct
-                or PerkEffect.ClanSettlementImpactAdd or PerkEffect.ClanSettlementRelationMul => UiIcon.Town,
-            PerkEffect.CaravanQuestGoldMul => UiIcon.Trade,
+            var effect when effect is PerkEffect.Persuasion
+                or PerkEffect.RelationBonus => UiIcon.Heart,
+            var effect when effect is PerkEffect.CrimeDecay or PerkEffect.SneakChance or PerkEffect.EscapeChance => UiIcon.Mask,
+            var effect when effect is PerkEffect.SmithStamina or PerkEffect.SmithRecovery => UiIcon.Anvil,
+            var effect when effect is PerkEffect.PartySpeed or PerkEffect.FootSpeed or PerkEffect.TerrainSpeed => UiIcon.Speed,
+            PerkEffect.Sight => UiIcon.Scout,
+            PerkEffect.FoodUse => UiIcon.Food,
+            PerkEffect.PartySize => UiIcon.Party,
+            PerkEffect.PrisonerLimit => UiIcon.Prisoners,
+            PerkEffect.Cargo => UiIcon.Quartermaster,
+            PerkEffect.Morale => UiIcon.Morale,
+            var effect when effect is PerkEffect.UpgradeCost or PerkEffect.RecruitCost => UiIcon.Upgrade,
+            var effect when effect is PerkEffect.TroopDailyXp or PerkEffect.TroopBattleXp or PerkEffect.GarrisonXp => UiIcon.Crown,
+            PerkEffect.AutoResolve => UiIcon.Tactics,
+            PerkEffect.SiegeBuild or PerkEffect.DefenderSiegeBuild => UiIcon.Siege,
+            PerkEffect.BuildSpeed => UiIcon.Engineering,
+            var effect when effect is PerkEffect.Prosperity or PerkEffect.Loyalty
+                or PerkEffect.Security or PerkEffect.Militia => UiIcon.Town,
+            PerkEffect.CaravanTrade or PerkEffect.TradePrices => UiIcon.Trade,
             _ => UiIcon.Upgrade,
         };
     }
@@ -756,12 +754,12 @@ internal sealed class CharactersPanel
                 // 1.155, shown as +15.5%.
                 double speed = (1 + effective / 1000.0)
                                * (C.HasRolePerk(party, role, "perk.scout.pathfinder") ? 1.05 : 1)
-                               * (1 + C.PartyPerkFrom(party, role, PerkEffect.PartySpeedPct));
+                               * (1 + C.PartyPerkFrom(party, role, PerkEffect.PartySpeed));
                 // Sight grows ten times faster than speed per point. Skill 100 gives 2.00, and
                 // keen eye lifts that to 2.40, so the tooltip reads +140.0%.
                 double sight = (1 + effective / 100.0)
                                * (C.HasRolePerk(party, role, "perk.scout.keen_eye") ? 1.20 : 1)
-                               * (1 + C.PartyPerkFrom(party, role, PerkEffect.PartySightPct));
+                               * (1 + C.PartyPerkFrom(party, role, PerkEffect.Sight));
                 effect = $"+{speed - 1:P1}";
                 effectTip = $"Map speed +{speed - 1:P1}; sight range +{sight - 1:P1}. Includes the scout's perks.\n" + CharacterSkillEffect(skillId);
             }
@@ -769,13 +767,13 @@ internal sealed class CharactersPanel
             {
                 double healing = (1 + effective / 100.0)
                                  * (C.HasRolePerk(party, role, "perk.surgeon.field_medic") ? 1.20 : 1)
-                                 * (1 + C.PartyPerkFrom(party, role, PerkEffect.HealerSkillMul));
+                                 * (1 + C.PartyPerkFrom(party, role, PerkEffect.Healing));
                 // Survival adds up rather than multiplies: the base rate, the skill share and the
                 // perk bonuses are summed. The total is capped at 95%, so more skill stops helping
                 // once the sum reaches 0.95.
                 double survival = Math.Min(0.95, C.Rules.BaseWoundSurvival + effective / 300.0
                                                  + (C.HasRolePerk(party, role, "perk.surgeon.survivor") ? 0.05 : 0)
-                                                 + C.PartyPerkFrom(party, role, PerkEffect.PartySurvivalAdd));
+                                                 + C.PartyPerkFrom(party, role, PerkEffect.WoundSurvival));
                 effect = $"+{healing - 1:P0}";
                 effectTip = $"Daily healing +{healing - 1:P0}; troop wound survival {survival:P1}. Includes the surgeon's perks.\n" + CharacterSkillEffect(skillId);
             }
@@ -784,7 +782,7 @@ internal sealed class CharactersPanel
                 // The build rate relative to skill 0, with the engineer's perks on top.
                 double speedup = SiegeWorksRules.AttackerConstructionRate(effective)
                                  / Math.Max(1e-9, SiegeWorksRules.AttackerConstructionRate(0))
-                                 * (1 + C.PartyPerkFrom(party, role, PerkEffect.PartySiegeMul));
+                                 * (1 + C.PartyPerkFrom(party, role, PerkEffect.SiegeBuild));
                 effect = $"+{speedup - 1:P0}";
                 effectTip = $"Siege engines build {speedup:0.00}× as fast as with no engineer. Includes the engineer's perks.\n" + CharacterSkillEffect(skillId);
             }
@@ -794,9 +792,9 @@ internal sealed class CharactersPanel
                 // Frugal then multiplies on top: 0.75 × 0.9 = 0.675, shown as -32.5%.
                 double upkeep = (1 - Math.Min(0.25, effective / 1000.0))
                                 * (C.HasRolePerk(party, role, "perk.quartermaster.frugal") ? 0.9 : 1)
-                                * (1 - C.PartyPerkFrom(party, role, PerkEffect.PartyFoodPct));
+                                * (1 - C.PartyPerkFrom(party, role, PerkEffect.FoodUse));
                 double wage = 1 - (C.HasRolePerk(party, role, "perk.quartermaster.paymaster") ? 0.9 : 1)
-                              * (1 - C.PartyPerkFrom(party, role, PerkEffect.PartyWagePct));
+                              * (1 - C.PartyPerkFrom(party, role, PerkEffect.Wages));
                 effect = $"-{1 - upkeep:P1}";
                 effectTip = $"Food use -{1 - upkeep:P1}; party wages -{wage:P0}. Includes the quartermaster's perks.\n" + CharacterSkillEffect(skillId);
             }

@@ -178,7 +178,7 @@ internal sealed class ClanArmyPanel
         bool gathered = party != null && C.ArmyPartyGathered(party);
         // A party with an open encounter counts as in battle even when its state hasn't become
         // InBattle yet.
-        bool inBattle = party != null && (party.State == PartyState.InBattle || !string.IsNullOrEmpty(party.EncounterId));
+        bool inBattle = party != null && (party.State == PartyState.Engaged || !string.IsNullOrEmpty(party.EncounterId));
         Ui.Surface(r);
         if (in_) Ui.Outline(r, Ui.Brass);
         Ui.Icon(new Rect(r.x + 14f, r.y + 10f, 30f, 30f), in_ ? UiIcon.War : UiIcon.Party, in_ ? Ui.Brass : Ui.Muted);
@@ -223,7 +223,7 @@ internal sealed class ClanArmyPanel
         // An empty id stands in when the party, its settlement or a march order is absent, so both
         // lookups are always called.
         Settlement at = C.State.Settlements.Get(party?.CurrentSettlementId ?? "");
-        Settlement destination = C.State.Settlements.Get(party?.Order?.Kind == OrderKind.March ? party.Order.TargetId : "");
+        Settlement destination = C.State.Settlements.Get(party?.Order?.Kind == OrderKind.GoToSettlement ? party.Order.TargetId : "");
         string gather = "";
         string travel = party == null ? "" : Ui.ArmyDistanceLabel(party, out gather);
         // Prefers the current settlement, then the march target, then a label built from army

@@ -24,7 +24,7 @@ internal static class ContentInventory
     /// </summary>
     public static void Export(BannerlordPlugin plugin)
     {
-        LandfallContentDatabase game = ContentDatabase.Instance().LandfallContentDatabase;
+        LandfallContentDatabase game = DM.ContentDatabase.Instance().LandfallContentDatabase;
         JsonObject report = new JsonObject();
         report["gameVersion"] = TabsAdapter.GameVersion;
         report["exportedUtc"] = DateTime.UtcNow.ToString("o");

@@ -39,15 +39,15 @@ namespace TabsBannerlord.Plugin
         internal bool CouncilDiplomacyDecision(KingdomDecision decision)
         {
             return decision != null && (decision.Kind == KingdomDecisionKind.DeclareWar ||
-                                        decision.Kind == KingdomDecisionKind.ProposePeace);
+                                        decision.Kind == KingdomDecisionKind.MakePeace);
         }
 
         internal UiIcon CouncilDecisionIcon(KingdomDecision decision)
         {
             if (decision.Kind == KingdomDecisionKind.DeclareWar) return UiIcon.Sword;
-            if (decision.Kind == KingdomDecisionKind.ProposePeace) return UiIcon.Diplomacy;
+            if (decision.Kind == KingdomDecisionKind.MakePeace) return UiIcon.Diplomacy;
             if (decision.Kind == KingdomDecisionKind.Policy) return UiIcon.Castle;
-            if (decision.Kind == KingdomDecisionKind.ExpelClan) return UiIcon.Party;
+            if (decision.Kind == KingdomDecisionKind.ClanExpulsion) return UiIcon.Party;
             return UiIcon.Flag;
         }
 
@@ -162,7 +162,7 @@ namespace TabsBannerlord.Plugin
         internal void DrawCouncilDiplomacyConfirmation(Rect r, KingdomDecision decision)
         {
             bool existing = _councilAction == CampaignUi.CouncilAction.Vote;
-            bool peace = existing ? decision != null && decision.Kind == KingdomDecisionKind.ProposePeace
+            bool peace = existing ? decision != null && decision.Kind == KingdomDecisionKind.MakePeace
                                   : _councilAction == CampaignUi.CouncilAction.ProposePeace;
             // A ballot takes its kingdom and target from the decision, falling back to the
             // reviewed kingdom or an empty target if the decision is null. A new proposal uses the

@@ -105,18 +105,18 @@ namespace TabsBannerlord.Plugin
     }
 
     internal string CouncilPolicyName(RealmPolicy policy) => policy switch
-    { RealmPolicy.StrictTaxes => "War levy", RealmPolicy.LocalCharters => "Local charters", _ => "Balanced rule" };
+    { RealmPolicy.WarLevy => "War levy", RealmPolicy.LocalCharters => "Local charters", _ => "Balanced rule" };
 
     internal string CouncilPolicyEffects(RealmPolicy policy) => policy switch
-    { RealmPolicy.StrictTaxes => "Settlement taxes +15%; loyalty −0.5 per day.", RealmPolicy.LocalCharters => "Settlement taxes −10%; loyalty +0.5 per day.", _ => "Normal taxes; no effect on loyalty." };
+    { RealmPolicy.WarLevy => "Settlement taxes +15%; loyalty −0.5 per day.", RealmPolicy.LocalCharters => "Settlement taxes −10%; loyalty +0.5 per day.", _ => "Normal taxes; no effect on loyalty." };
 
     internal string CouncilDecisionTitle(KingdomDecision decision)
     {
         if (Ui.CouncilDiplomacyDecision(decision)) return (decision.Kind == KingdomDecisionKind.MakePeace ? "Peace with " : "War with ") + (C.State.Kingdoms.Get(decision.TargetKingdomId)?.Name ?? "Unavailable kingdom");
-        if (decision.Kind == KingdomDecisionKind.ExpelClan) return "Expel " + (C.State.Clans.Get(decision.TargetClanId)?.Name ?? "Unavailable clan");
-        if (decision.Kind == KingdomDecisionKind.ReplaceRuler) return (decision.Abdication ? "Abdication · " : "The crown · ") + (C.State.Clans.Get(decision.CandidateClanId)?.Name ?? "?") + " or " + (C.State.Clans.Get(decision.RivalClanId)?.Name ?? "?");
-        if (decision.Kind == KingdomDecisionKind.TransferFief) return (C.State.Settlements.Get(decision.SettlementId)?.Name ?? "Unavailable fief") + " → " + (C.State.Clans.Get(decision.RecipientClanId)?.Name ?? "Unavailable clan");
-        if (decision.Kind == KingdomDecisionKind.SetLaw) return (decision.Repeal ? "Repeal " : "Enact ") + KingdomLaws.Name(decision.Law);
+        if (decision.Kind == KingdomDecisionKind.ClanExpulsion) return "Expel " + (C.State.Clans.Get(decision.TargetClanId)?.Name ?? "Unavailable clan");
+        if (decision.Kind == KingdomDecisionKind.RulerElection) return (decision.Abdication ? "Abdication · " : "The crown · ") + (C.State.Clans.Get(decision.CandidateClanId)?.Name ?? "?") + " or " + (C.State.Clans.Get(decision.RivalClanId)?.Name ?? "?");
+        if (decision.Kind == KingdomDecisionKind.FiefGrant) return (C.State.Settlements.Get(decision.SettlementId)?.Name ?? "Unavailable fief") + " → " + (C.State.Clans.Get(decision.RecipientClanId)?.Name ?? "Unavailable clan");
+        if (decision.Kind == KingdomDecisionKind.Law) return (decision.Repeal ? "Repeal " : "Enact ") + KingdomLaws.Name(decision.Law);
         return CouncilPolicyName(decision.Policy);
     }
 
@@ -178,7 +178,7 @@ namespace TabsBannerlord.Plugin
         // Open ballots first, then queued ones oldest first (they open in that order), then closed
         // ones newest first; Id breaks ties so rows don't reorder between frames.
         List<KingdomDecision> rows = C.State.Politics.Decisions
-            .Where(d => d.KingdomId == kingdomId).OrderBy(d => d.Status == KingdomDecisionStatus.Open ? 0 : d.Status == KingdomDecisionStatus.Queued ? 1 : 2).ThenBy(d => d.Status == KingdomDecisionStatus.Queued ? d.CreatedMinute : -d.CreatedMinute).ThenBy(d => d.Id).ToList();
+            .Where(d => d.KingdomId == kingdomId).OrderBy(d => d.Status == KingdomDecisionStatus.Voting ? 0 : d.Status == KingdomDecisionStatus.Queued ? 1 : 2).ThenBy(d => d.Status == KingdomDecisionStatus.Queued ? d.CreatedMinute : -d.CreatedMinute).ThenBy(d => d.Id).ToList();
         Rect list = new Rect(r.x, r.y + 44, r.width, r.height - 44);
         float width = r.width - 24;
         // Content height never drops below the view, so an empty list still fills the area; each
@@ -191,7 +191,7 @@ namespace TabsBannerlord.Plugin
             Ui.Surface(new Rect(0, y, width, 152));
             // Only open decisions get the outline and vote buttons; queued and closed ones show a
             // status line instead.
-            bool selected = decision.Status == KingdomDecisionStatus.Open;
+            bool selected = decision.Status == KingdomDecisionStatus.Voting;
             if (selected) Ui.Outline(new Rect(0, y, width, 152), Ui.Brass);
             Ui.IconValue(new Rect(14, y + 12, width - 228, 30), Ui.CouncilDecisionIcon(decision), CampaignUi.Trim(CouncilDecisionTitle(decision), 74), CouncilDecisionTitle(decision));
             Ui.IconValue(new Rect(width - 208, y + 14, 194, 26), selected || decision.Status == KingdomDecisionStatus.Queued ? UiIcon.Clock : decision.Passed ? UiIcon.Check : UiIcon.Close, CouncilTimeLeft(decision), decision.Result.Length > 0 ? decision.Result : "The council decides at the deadline.", Ui.Muted);
@@ -211,14 +211,14 @@ namespace TabsBannerlord.Plugin
             if (selected && playerBallot == null)
             {
                 string supportReason = C.CouncilVoteReason(decision.Id, true, _councilVoteInfluence), opposeReason = C.CouncilVoteReason(decision.Id, false, _councilVoteInfluence);
-                bool clanVote = decision.Kind == KingdomDecisionKind.ReplaceRuler;
+                bool clanVote = decision.Kind == KingdomDecisionKind.RulerElection;
                 string supportLabel = clanVote ? "For " + CampaignUi.Trim(C.State.Clans.Get(decision.CandidateClanId)?.Name ?? "", 20) : "Support", opposeLabel = clanVote ? "For " + CampaignUi.Trim(C.State.Clans.Get(decision.RivalClanId)?.Name ?? "", 20) : "Oppose";
                 if (Ui.IconButton(new Rect(14, y + 104, 230, 34), clanVote ? UiIcon.Crown : UiIcon.Check, supportLabel, supportReason.Length > 0 ? supportReason : "Review a supporting ballot for " + _councilVoteInfluence + " influence.", supportReason.Length == 0)) BeginCouncilVote(decision, true);
                 if (Ui.IconButton(new Rect(256, y + 104, 230, 34), clanVote ? UiIcon.Crown : UiIcon.Close, opposeLabel, opposeReason.Length > 0 ? opposeReason : "Review an opposing ballot for " + _councilVoteInfluence + " influence.", opposeReason.Length == 0)) BeginCouncilVote(decision, false);
             }
             else Ui.IconValue(new Rect(16, y + 108, 470, 26), playerBallot == null ? UiIcon.Info : playerBallot.Support ? UiIcon.Check : UiIcon.Close, playerBallot == null ? (decision.Status == KingdomDecisionStatus.Queued ? "Awaiting a council opening" : "Ballot closed") : "Your ballot: " + (playerBallot.Support ? "support" : "oppose") + " · " + playerBallot.InfluenceSpent, playerBallot == null ? decision.Result : "Your vote is final. " + playerBallot.InfluenceSpent + " influence was spent.", Ui.Muted);
             Clan proposer = C.State.Clans.Get(decision.ProposerClanId);
-            Ui.IconValueLink(new Rect(510, y + 108, width - 526, 26), UiIcon.Hero, CampaignUi.Trim(proposer?.Name ?? "Council", 42), Ui.CouncilDiplomacyDecision(decision) ? Ui.CouncilDiplomacyConsequenceTooltip(decision) : decision.Kind == KingdomDecisionKind.ExpelClan ? "Proposed by the ruler. If expelled, the clan keeps everything, and a landed one goes to war with the kingdom." : "Proposed by this clan. A captured fief stays with whoever took it until a grant passes.", Ui.Muted, proposer?.Name ?? "", NameLinksPanel.ClanLink(proposer?.Id));
+            Ui.IconValueLink(new Rect(510, y + 108, width - 526, 26), UiIcon.Hero, CampaignUi.Trim(proposer?.Name ?? "Council", 42), Ui.CouncilDiplomacyDecision(decision) ? Ui.CouncilDiplomacyConsequenceTooltip(decision) : decision.Kind == KingdomDecisionKind.ClanExpulsion ? "Proposed by the ruler. If expelled, the clan keeps everything, and a landed one goes to war with the kingdom." : "Proposed by this clan. A captured fief stays with whoever took it until a grant passes.", Ui.Muted, proposer?.Name ?? "", NameLinksPanel.ClanLink(proposer?.Id));
         }
         GUI.EndScrollView();
     }
@@ -226,7 +226,7 @@ namespace TabsBannerlord.Plugin
     internal void DrawCouncilPolicies(Rect r, string kingdomId)
     {
         RealmPolicy current = C.RealmPolicyFor(kingdomId);
-        RealmPolicy[] policies = { RealmPolicy.Balanced, RealmPolicy.LocalCharters, RealmPolicy.StrictTaxes };
+        RealmPolicy[] policies = { RealmPolicy.Balanced, RealmPolicy.LocalCharters, RealmPolicy.WarLevy };
         List<System.Linq.IGrouping<string, KingdomLawDef>> groups = KingdomLaws.All.GroupBy(d => d.Group).ToList();
         float width = r.width - 24;
         // Height is 236 for the policy cards and header, plus per group a 34-pixel heading step
@@ -242,9 +242,9 @@ namespace TabsBannerlord.Plugin
             Rect card = new Rect(i * (cardWidth + gap), 28, cardWidth, 156);
             Ui.Surface(card);
             if (selected) Ui.Outline(card, Ui.Brass);
-            Ui.Icon(new Rect(card.x + 16, card.y + 14, 28, 28), policy == RealmPolicy.StrictTaxes ? UiIcon.War : policy == RealmPolicy.LocalCharters ? UiIcon.Star : UiIcon.Flag, Ui.Brass);
+            Ui.Icon(new Rect(card.x + 16, card.y + 14, 28, 28), policy == RealmPolicy.WarLevy ? UiIcon.War : policy == RealmPolicy.LocalCharters ? UiIcon.Star : UiIcon.Flag, Ui.Brass);
             GUI.Label(new Rect(card.x + 56, card.y + 12, cardWidth - 72, 30), CouncilPolicyName(policy), _heading);
-            Ui.IconValue(new Rect(card.x + 16, card.y + 54, cardWidth - 32, 26), UiIcon.Gold, policy == RealmPolicy.StrictTaxes ? "+15% taxes · −0.5 loyalty" : policy == RealmPolicy.LocalCharters ? "−10% taxes · +0.5 loyalty" : "Standard taxes", CouncilPolicyEffects(policy));
+            Ui.IconValue(new Rect(card.x + 16, card.y + 54, cardWidth - 32, 26), UiIcon.Gold, policy == RealmPolicy.WarLevy ? "+15% taxes · −0.5 loyalty" : policy == RealmPolicy.LocalCharters ? "−10% taxes · +0.5 loyalty" : "Standard taxes", CouncilPolicyEffects(policy));
             string reason = C.ProposePolicyReason(policy);
             // The button is disabled for the current policy, so the policy in force can't be
             // proposed again.
@@ -383,7 +383,7 @@ namespace TabsBannerlord.Plugin
         // Influence is copied from the current vote-weight choice so changing it after review
         // doesn't alter the ballot.
         BeginCouncilAction(CampaignUi.CouncilAction.Vote, decision.Id); Ui._councilReviewSupport = support; Ui._councilReviewInfluence = _councilVoteInfluence; Ui._councilReviewDecision = CouncilDecisionSnapshot(decision);
-        if (decision.Kind == KingdomDecisionKind.ExpelClan) Ui._clanAllegianceReview = Ui.ClanAllegianceSnapshot(decision.TargetClanId);
+        if (decision.Kind == KingdomDecisionKind.ClanExpulsion) Ui._clanAllegianceReview = Ui.ClanAllegianceSnapshot(decision.TargetClanId);
         if (Ui.CouncilDiplomacyDecision(decision)) Ui._councilDiplomacyReview = Ui.CouncilDiplomacySnapshot(decision.KingdomId, decision.TargetKingdomId, decision.TreatyPayment);
     }
 
@@ -414,7 +414,7 @@ namespace TabsBannerlord.Plugin
         // Expulsion votes also compare the target clan's allegiance snapshot, because the
         // consequence text shown depends on its holdings and kingdom, which the decision snapshot
         // does not cover.
-        if (_councilAction == CampaignUi.CouncilAction.Vote && decision != null && decision.Kind == KingdomDecisionKind.ExpelClan && Ui.ClanAllegianceSnapshot(decision.TargetClanId) != _clanAllegianceReview) reason = "The clan's allegiance or holdings changed. Go back and check the ballot again.";
+        if (_councilAction == CampaignUi.CouncilAction.Vote && decision != null && decision.Kind == KingdomDecisionKind.ClanExpulsion && Ui.ClanAllegianceSnapshot(decision.TargetClanId) != _clanAllegianceReview) reason = "The clan's allegiance or holdings changed. Go back and check the ballot again.";
         // A grant is bound to the owner seen at review time. A null settlement or a different
         // owner blocks submission, and the bound-village list below is filtered by that same
         // stored owner.
@@ -427,11 +427,11 @@ namespace TabsBannerlord.Plugin
             Ui.RealmConfirmationFact(r, 52, _councilReviewSupport ? UiIcon.Check : UiIcon.Close, weight + " vote weight · " + _councilReviewInfluence + " influence", "The influence goes at once. No changing or withdrawing the ballot.");
             Ui.RealmConfirmationFact(r, 96, UiIcon.Clock, decision == null ? "Unavailable ballot" : CouncilTimeLeft(decision), "The other clans vote at the deadline. A tie fails.");
             Ui.RealmConfirmationFact(r, 140, UiIcon.Warning, "Final ballot · influence is not refunded", "You lose the influence even if the proposal fails or falls through.");
-            if (decision != null && decision.Kind == KingdomDecisionKind.TransferFief)
+            if (decision != null && decision.Kind == KingdomDecisionKind.FiefGrant)
                 Ui.RealmConfirmationFact(r, 184, UiIcon.Castle, decision.OwnerClanId == decision.RecipientClanId ? "Confirms the captor's ownership" : "Bound villages follow a passed grant",
                     decision.OwnerClanId == decision.RecipientClanId ? "Whoever took it keeps it, with its garrison, prisoners, governors and projects." : "Only villages the owner still holds go with it. Garrisons and dungeons stay; governors leave and unfinished projects are lost, unrefunded.");
-            else if (decision != null && decision.Kind == KingdomDecisionKind.ExpelClan) Ui.DrawClanExpulsionConsequence(r, 184, decision.TargetClanId);
-            else if (decision != null && decision.Kind == KingdomDecisionKind.SetLaw) Ui.RealmConfirmationFact(r, 184, UiIcon.Flag, CampaignUi.Trim(KingdomLaws.Get(decision.Law)?.Effects ?? "", 90), (decision.Repeal ? "A passed vote repeals this policy: " : "A passed vote puts this policy in force: ") + CouncilLawEffects(decision.Law));
+            else if (decision != null && decision.Kind == KingdomDecisionKind.ClanExpulsion) Ui.DrawClanExpulsionConsequence(r, 184, decision.TargetClanId);
+            else if (decision != null && decision.Kind == KingdomDecisionKind.Law) Ui.RealmConfirmationFact(r, 184, UiIcon.Flag, CampaignUi.Trim(KingdomLaws.Get(decision.Law)?.Effects ?? "", 90), (decision.Repeal ? "A passed vote repeals this policy: " : "A passed vote puts this policy in force: ") + CouncilLawEffects(decision.Law));
             else if (decision != null) Ui.RealmConfirmationFact(r, 184, UiIcon.Flag, CouncilPolicyEffects(decision.Policy), "If it passes, it replaces the current policy across the realm.");
         }
         else if (_councilAction == CampaignUi.CouncilAction.Policy)

@@ -375,22 +375,22 @@ namespace TabsBannerlord.Plugin
                 case WeaponFamily.Crossbow: BuildCrossbow(g, p[0], p[1], p[2], p[3]); break;
                 // Every family not matched above is built as a missile; only the Bolt class gets
                 // bolt proportions.
-                default: BuildMissile(g, c == WeaponClass.Bolt, p[0], p[1], p[2], p[3]); break;
+                default: BuildMissile(g, c == WeaponClass.Bolts, p[0], p[1], p[2], p[3]); break;
             }
             return g;
         }
 
         /// <summary>
-        /// Precedence is metal, then leather, then cord or linen, then wood. A part with any metal
+        /// Precedence is metal, then hides, then flax cord or wool, then hardwood. A part with any metal
         /// in it is always drawn as metal.
         /// </summary>
         private static int MaterialRole(SmithingPartDef part, int fallback)
         {
             var materials = part.Materials.Keys.ToList();
             if (materials.Any(Smithing.IsMetal)) return Metal;
-            if (materials.Contains(SmithingMaterial.Leather)) return Leather;
-            if (materials.Contains(SmithingMaterial.Rope_Cord) || materials.Contains(SmithingMaterial.Linen)) return Cord;
-            if (materials.Contains(SmithingMaterial.Wood)) return Wood;
+            if (materials.Contains(SmithingMaterial.Hides)) return Leather;
+            if (materials.Contains(SmithingMaterial.Flax) || materials.Contains(SmithingMaterial.Wool)) return Cord;
+            if (materials.Contains(SmithingMaterial.Hardwood)) return Wood;
             return fallback;
         }
 
@@ -533,7 +533,7 @@ namespace TabsBannerlord.Plugin
             }
             CurvedPlate(g, outline, centre, thickness, bend, w / 2,
                 buckler ? Metal : Wood);
-            int plate = facing.Materials.ContainsKey(SmithingMaterial.Leather)
+            int plate = facing.Materials.ContainsKey(SmithingMaterial.Hides)
                 ? Leather : Paint;
             if (!buckler)
                 CurvedPlate(g, outline, centre + new Vector3(0, 0, thickness / 2 + 0.002f),
@@ -1476,13 +1476,12 @@ namespace TabsBannerlord.Plugin
             float pommelLength = (float)pommel.Length / 100f;
             bool twoHanded = cls.TwoHanded;
             bool slender = c == WeaponClass.Dagger || c == WeaponClass.Javelin;
-            bool polearm = c == WeaponClass.Polearm || c == WeaponClass.LongPolearm
-                || c == WeaponClass.OneHandedPolearm;
+            bool polearm = c == WeaponClass.TwoHandedPolearm || c == WeaponClass.Pike;
             bool headed = c == WeaponClass.OneHandedAxe || c == WeaponClass.TwoHandedAxe
-                || c == WeaponClass.Sledgehammer || c == WeaponClass.Mace || c == WeaponClass.HeavyMace;
+                || c == WeaponClass.Mace || c == WeaponClass.TwoHandedMace;
             // Radius of the grip and shaft, sized to the class.
             float shaftR = slender ? 0.011f
-                : polearm ? (c == WeaponClass.OneHandedPolearm ? 0.011f : 0.018f)
+                : polearm ? 0.018f
                 : twoHanded ? 0.019f
                 : headed ? 0.017f
                 : 0.015f;
@@ -1490,7 +1489,7 @@ namespace TabsBannerlord.Plugin
             BuildPommel(g, pommel, pommelLength, shaftR, slender, polearm);
             // A club head on a heavy mace gets a swelled collar over the
             // top of the haft.
-            bool crook = c == WeaponClass.HeavyMace
+            bool crook = c == WeaponClass.TwoHandedMace
                 && Has(blade.Shape, "Club");
             // Grip.
             g.Cylinder(new Vector3(0, pommelLength * 0.6f, 0), new Vector3(0, pommelLength + gripLength, 0), shaftR,
@@ -1884,11 +1883,9 @@ namespace TabsBannerlord.Plugin
             float top, float length, bool big)
         {
             var shape = head.Shape;
-            bool hafted = c == WeaponClass.Mace || c == WeaponClass.HeavyMace;
-            // The head scale is 0.8 for a sledgehammer, 1.35 for other two-handed heads, and 1
-            // otherwise.
-            float scale = c == WeaponClass.Sledgehammer ? 0.8f
-                : big ? 1.35f : 1f;
+            bool hafted = c == WeaponClass.Mace || c == WeaponClass.TwoHandedMace;
+            // The head scale is 1.35 for two-handed heads, and 1 otherwise.
+            float scale = big ? 1.35f : 1f;
             float L = Mathf.Max(length, 0.06f);
             // The axe head's centre is 45% of the head length below the top of the haft. The head
             // length is at least 6 cm.
@@ -2030,8 +2027,7 @@ namespace TabsBannerlord.Plugin
         {
             // A collared ferrule socket seats the head over the shaft.
             string shape = head.Shape;
-            float w = (c == WeaponClass.OneHandedPolearm ? 0.028f
-                : c == WeaponClass.Polearm ? 0.034f : 0.06f)
+            float w = (c == WeaponClass.Pike ? 0.034f : 0.06f)
                 * (float)Math.Max(0.5, head.Width);
             g.Cylinder(new Vector3(0, top - 0.04f, 0),
                 new Vector3(0, top + length * 0.12f, 0),

@@ -30,12 +30,12 @@ namespace TabsBannerlord.Plugin
         {
             [WeaponClass.OneHandedSword] = new[] { "medieval.squire", "medieval.knight" },
             [WeaponClass.TwoHandedSword] = new[] { "dynasty.samurai", "medieval.king" },
-            [WeaponClass.Rapier] = new[] { "renaissance.fencer" },
+            [WeaponClass.Dagger] = new[] { "renaissance.fencer" },
             [WeaponClass.OneHandedAxe] = new[] { "viking.brawler", "viking.berserker" },
             [WeaponClass.TwoHandedAxe] = new[] { "viking.jarl", "viking.berserker", "viking.brawler" },
-            [WeaponClass.OneHandedMace] = new[] { "tribal.clubber" },
+            [WeaponClass.Mace] = new[] { "tribal.clubber" },
             [WeaponClass.TwoHandedMace] = new[] { "tribal.chieftain", "tribal.clubber" },
-            [WeaponClass.OneHandedPolearm] = new[] { "ancient.sarissa", "renaissance.halberd" },
+            [WeaponClass.Pike] = new[] { "ancient.sarissa", "renaissance.halberd" },
             [WeaponClass.TwoHandedPolearm] = new[] { "renaissance.halberd", "ancient.sarissa" },
             [WeaponClass.Javelin] = new[] { "tribal.spearthrower" },
             [WeaponClass.ThrowingAxe] = new[] { "tribal.spearthrower" },
@@ -67,9 +67,9 @@ namespace TabsBannerlord.Plugin
         private static WeaponFamily DonorFamily(WeaponClass c)
         {
             WeaponFamily family = Smithing.ClassDef(c).Family;
-            // Ammunition classes borrow their launcher's look: ThrowingAddon maps to the crossbow
-            // donors and every other throwing class to the bow donors.
-            return family != WeaponFamily.ThrowingWeapon ? family : c == WeaponClass.ThrowingAddon ? WeaponFamily.Crossbow : WeaponFamily.Bow;
+            // Ammunition classes borrow their launcher's look: Bolts map to the crossbow donors
+            // and every other ammunition class to the bow donors.
+            return family != WeaponFamily.Ammo ? family : c == WeaponClass.Bolts ? WeaponFamily.Crossbow : WeaponFamily.Bow;
         }
 
         private static bool FindArmsDonor(Campaign campaign, WeaponFamily family, out UnitBlueprint unit, out GameObject item)
@@ -114,7 +114,7 @@ namespace TabsBannerlord.Plugin
         private static Material[] ArmsPreviewMaterials(Campaign campaign, WeaponClass c)
         {
             if (!FindArmsDonor(campaign, DonorFamily(c), out _, out GameObject item)) return null;
-            if (Smithing.ClassDef(c).Family == WeaponFamily.ThrowingWeapon)
+            if (Smithing.ClassDef(c).Family == WeaponFamily.Ammo)
             {
                 GameObject projectile = Projectile(item.GetComponent<RangeWeapon>());
                 MeshFilter source = projectile == null ? null : VisibleFilters(projectile).OrderByDescending(f => f.sharedMesh.bounds.size.magnitude).FirstOrDefault();
@@ -224,11 +224,11 @@ namespace TabsBannerlord.Plugin
 
         /// <summary>
         /// Reference design for shields and launchers: the tier-2 part of each of the four slots,
-        /// with shape index 1 instead of 0 for slot 0 of a TwoHandedBow. First throws if a slot has
+        /// with shape index 1 instead of 0 for slot 0 of a Bow. First throws if a slot has
         /// no matching part.
         /// </summary>
         private static IList<string> ArmsReference(WeaponClass c)
-        { return Enumerable.Range(0, 4).Select(i => Smithing.PartsFor(c, (PartSlot)i).First(p => p.Tier == 2 && p.ShapeIndex == (c == WeaponClass.TwoHandedBow && i == 0 ? 1 : 0)).Id).ToList(); }
+        { return Enumerable.Range(0, 4).Select(i => Smithing.PartsFor(c, (PartSlot)i).First(p => p.Tier == 2 && p.ShapeIndex == (c == WeaponClass.Bow && i == 0 ? 1 : 0)).Id).ToList(); }
 
         /// <summary>Builds the appearance role of a shield/bow/crossbow. Range stats stay intrinsic to the crafted stock and shot materials.</summary>
         private static Template BuildArms(Campaign campaign, CraftedWeaponState crafted, CraftedWeaponState ammo)
@@ -237,7 +237,7 @@ namespace TabsBannerlord.Plugin
             // The design is checked before any donor is looked up or copied.
             if (Smithing.DesignReason(crafted.Class, crafted.Parts).Length > 0) throw new InvalidOperationException(crafted.Name + " has an invalid design.");
             // Ammunition has no template of its own; it is built through its launcher.
-            if (classDef.Family == WeaponFamily.ThrowingWeapon) throw new InvalidOperationException("Arrows and bolts are carried with a forged bow or crossbow.");
+            if (classDef.Family == WeaponFamily.Ammo) throw new InvalidOperationException("Arrows and bolts are carried with a forged bow or crossbow.");
             if (!FindArmsDonor(campaign, classDef.Family, out UnitBlueprint unit, out GameObject donor))
                 throw new InvalidOperationException(ArmsAvailabilityReason(campaign, crafted.Class));
             Template template = new() { Donor = unit, DonorClass = crafted.Class };
@@ -668,14 +668,14 @@ namespace TabsBannerlord.Plugin
         private static float Ratio(double value, double reference, float lo, float hi) { return reference <= 0 || value <= 0 ? 1 : Mathf.Clamp((float)(value / reference), lo, hi); }
 
         /// <summary>
-        /// DamageKind.Invalid marks a melee weapon, which uses the larger of its swing and thrust
+        /// DamageKind.None marks a melee weapon, which uses the larger of its swing and thrust
         /// damage.
         /// </summary>
-        private static double MainDamage(WeaponStats s) { return s.MissileKind == DamageKind.Invalid ? Math.Max(s.SwingDamage, s.ThrustDamage) : s.MissileDamage; }
+        private static double MainDamage(WeaponStats s) { return s.MissileKind == DamageKind.None ? Math.Max(s.SwingDamage, s.ThrustDamage) : s.MissileDamage; }
         /// <summary>
         /// Swing speed is preferred, with thrust speed used only when swing speed is zero.
         /// </summary>
-        private static double MainSpeed(WeaponStats s) { return s.MissileKind == DamageKind.Invalid ? (s.SwingSpeed > 0 ? s.SwingSpeed : s.ThrustSpeed) : s.MissileSpeed; }
+        private static double MainSpeed(WeaponStats s) { return s.MissileKind == DamageKind.None ? (s.SwingSpeed > 0 ? s.SwingSpeed : s.ThrustSpeed) : s.MissileSpeed; }
 
         private static void Scale(GameObject weapon, WeaponStats stats, WeaponStats reference)
         {

@@ -296,7 +296,7 @@ namespace TabsBannerlord.Plugin
             int remaining = freePool - placed.Values.Sum();
 
             Rect panel = new Rect(r.x, r.y + 178f, r.width, r.yMax - r.y - 178f);
-            Ui.Surface(panel, isCard: false);
+            Ui.Surface(panel);
             Ui.SectionLabel(new Rect(panel.x + 16f, panel.y + 12f, 400f, 20f), "Place your focus");
             GUI.Label(new Rect(panel.xMax - 316f, panel.y + 6f, 300f, 30f), remaining + " of " + freePool + " left to place", _heading);
             // The text splits the pool into the level-1 share and the age's share, which assumes

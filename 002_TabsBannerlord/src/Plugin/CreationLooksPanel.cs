@@ -34,7 +34,7 @@ namespace TabsBannerlord.Plugin
         internal void ResetCreationLooks()
         {
             Ui._creationLooks = new HeroEquipmentState();
-            Ui._creationLooksSlot = ClothingSlot.Body;
+            Ui._creationLooksSlot = ClothingSlot.Torso;
             Ui._creationLooksChannel = -1;
             Ui._creationSizeDrag = -1;
             Ui._creationLooksScroll = Ui._creationPaletteScroll = Vector2.zero;
@@ -162,7 +162,7 @@ namespace TabsBannerlord.Plugin
                 // Rows are placed by the slot's numeric value, not by its position in the loop.
                 var row = new Rect(r.x, r.y + (int)slot * rowHeight, r.width, rowHeight - 6);
                 Ui.Surface(row);
-                if (Ui.UiButton(row))
+                if (Ui.UiButton(row, GUIContent.none, GUIStyle.none))
                 {
                     // Re-clicking the current slot keeps the channel and scroll positions.
                     if (_creationLooksSlot != slot)
@@ -227,7 +227,7 @@ namespace TabsBannerlord.Plugin
                 bool selected = worn != null && !worn.Bare && worn.PieceId == piece.Id;
                 Ui.Surface(row);
                 // Choosing a different piece starts it with no colour overrides.
-                if (Ui.UiButton(row) && !selected)
+                if (Ui.UiButton(row, GUIContent.none, GUIStyle.none) && !selected)
                 {
                     _creationLooks.Clothing[Wardrobe.SlotKey(slot)] = new WornClothingState { PieceId = piece.Id };
                     Ui._creationLooksChannel = -1;
@@ -304,7 +304,7 @@ namespace TabsBannerlord.Plugin
                 Color? shown = index >= 0 && index < palette.Length ? palette[index] : WardrobeCatalogueReader.OwnColor(piece.Id, i);
                 Ui.DrawSwatch(swatch, shown, index < 0);
                 if (_creationLooksChannel == i) Ui.Outline(swatch, Ui.Brass, 2);
-                if (Ui.UiButton(swatch))
+                if (Ui.UiButton(swatch, GUIContent.none, GUIStyle.none))
                 {
                     Ui._creationLooksChannel = _creationLooksChannel == i ? -1 : i; Ui._creationPaletteScroll = Vector2.zero;
                 }
@@ -339,7 +339,7 @@ namespace TabsBannerlord.Plugin
                 Ui.DrawSwatch(swatch, index < 0 ? WardrobeCatalogueReader.OwnColor(piece.Id, channel) : palette[index], index < 0);
                 if (index == current) Ui.Outline(swatch, Ui.Paper, 2);
                 // The current choice is not a button, so clicking it does nothing.
-                if (index != current && Ui.UiButton(swatch, new GUIContent("", index < 0 ? "Keep this channel's own colour." : "Palette colour " + index)))
+                if (index != current && Ui.UiButton(swatch, new GUIContent("", index < 0 ? "Keep this channel's own colour." : "Palette colour " + index), GUIStyle.none))
                 {
                     var edited = colors.ToList();
                     while (edited.Count <= channel) edited.Add(-1);

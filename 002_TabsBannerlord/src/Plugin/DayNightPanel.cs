@@ -80,8 +80,8 @@ namespace TabsBannerlord.Plugin
             // Below 0.01 of night the veil would be invisible, so nothing is drawn.
             if (ReferenceEquals(C, null) || _mapView == null || _mapNight < 0.01f) return;
             Party player = C.State.PlayerParty;
-            if (ReferenceEquals(player, null) || player.State == PartyState.Fled || player.State == PartyState.Disbanded
-                || C.State.Player.Activity == PlayerActivity.Fighting) return;   // the battle is let show
+            if (ReferenceEquals(player, null) || player.State == PartyState.Destroyed || player.State == PartyState.Disbanded
+                || C.State.Player.Activity == PlayerActivity.InBattle) return;   // the battle is let show
 
             Vec2 at = Ui.PartyDisplayPosition(player);
             Vector2 centre = _mapView.Project(at, 0f);

@@ -84,7 +84,7 @@ internal sealed class DeploymentFormationsPanel
         Ui.DenyIfPressed(r, was, enabled);
         GUI.enabled = was && enabled;
         bool clicked = GUI.Button(r, new GUIContent("", tooltip), selected ? _accentButton : _button);
-        if (clicked) Ui.PlayUi(Audio.UiSound.Decline);
+        if (clicked) Ui.PlayUi(Audio.UiSound.Deny);
         Color body = selected ? Ui.Ink : Ui.Paper;
         Ui.Icon(new Rect(r.center.x - 11, r.y + 4f, 22, 22), icon, body);
         // The shared label style is tinted for this one label and restored at once, since other

@@ -528,9 +528,9 @@ namespace TabsBannerlord.Plugin
             DevBox(teleport, "Teleport");
             Ui._devSettlementFilter = DevFilter(new Rect(teleport.x + 14f, teleport.y + 34f, teleport.width - 28f, 34f), _devSettlementFilter, "Filter by name, type or owner.");
             Party party = C.State.PlayerParty;
-            // Ruins are never offered. Sorting by name and then id keeps the order fixed between
+            // Hideouts are never offered. Sorting by name and then id keeps the order fixed between
             // frames.
-            List<Settlement> places = C.State.Settlements.Where(s => s.Type != SettlementType.Ruin)
+            List<Settlement> places = C.State.Settlements.Where(s => s.Type != SettlementType.Hideout)
                 .Where(s => Matches(s.Name, _devSettlementFilter) || Matches(s.Type.ToString(), _devSettlementFilter)
                         || Matches(C.State.Clans.Get(s.OwnerClanId)?.Name, _devSettlementFilter))
                 .OrderBy(s => s.Name, StringComparer.Ordinal).ThenBy(s => s.Id, StringComparer.Ordinal).ToList();

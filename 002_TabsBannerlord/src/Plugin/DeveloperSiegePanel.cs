@@ -85,11 +85,11 @@ internal sealed class DeveloperSiegePanel
             "Defend fortress",
             "Construction camp"
         };
-        CampaignUi.UiIcon[] icons =
+        UiIcon[] icons =
         {
-            CampaignUi.UiIcon.Sword,
-            CampaignUi.UiIcon.Shield,
-            CampaignUi.UiIcon.Engineering
+            UiIcon.Sword,
+            UiIcon.Shield,
+            UiIcon.Engineering
         };
         string[] notes =
         {
@@ -186,7 +186,7 @@ internal sealed class DeveloperSiegePanel
         string culture = string.IsNullOrEmpty(fort.Culture) ? holder.Culture : fort.Culture;
         string kind = ((culture == "viking") ? "log fort in snow" : ((culture == "tribal") ? "log fort" : "stone castle"));
         string label = fort.Name + " · " + kind;
-        this.Ui.IconValue(r, fort.Type == SettlementType.Castle ? CampaignUi.UiIcon.Castle : CampaignUi.UiIcon.Fort, label, (setup.Defend ? "Your clan holds " : holder.Name + " holds ") + fort.Name + " (" + fort.Type.ToString().ToLowerInvariant() + ").\nThe fortress's culture sets the battle's fortress: Viking and Tribal clans hold log forts, Viking in snow; everyone else holds a stone castle.", this.Ui.Muted);
+        this.Ui.IconValue(r, fort.Type == SettlementType.Castle ? UiIcon.Castle : UiIcon.Fort, label, (setup.Defend ? "Your clan holds " : holder.Name + " holds ") + fort.Name + " (" + fort.Type.ToString().ToLowerInvariant() + ").\nThe fortress's culture sets the battle's fortress: Viking and Tribal clans hold log forts, Viking in snow; everyone else holds a stone castle.", this.Ui.Muted);
     }
 
     internal void DrawSiegeTestSide(Rect r, int index, DeveloperSiegeSide side, List<ClanStartDef> clans, bool field = false)
@@ -253,13 +253,13 @@ internal sealed class DeveloperSiegePanel
         // disabled in that case.
         string culId = clan?.Culture ?? "";
         string capName = ((culture == null) ? "the faction" : DeveloperSiegePanel.SiegeCultureLabel(culture));
-        if (this.Ui.IconButton(new Rect(r.xMax - 12f - 140f, rosterTop - 2f, 80f, 28f), CampaignUi.UiIcon.Recruit, "Mix", "Fill this side with " + capName + "'s usual mix of " + this._developerTroops + " troops (three quarters infantry, a quarter archers), replacing the list.", clan != null))
+        if (this.Ui.IconButton(new Rect(r.xMax - 12f - 140f, rosterTop - 2f, 80f, 28f), UiIcon.Recruit, "Mix", "Fill this side with " + capName + "'s usual mix of " + this._developerTroops + " troops (three quarters infantry, a quarter archers), replacing the list.", clan != null))
         {
             // Mix replaces the whole roster, and its size comes from the footer's Mix size
             // buttons.
             side.Troops = DeveloperSiegeScenario.FactionMix(this._p.Content, culId, this._developerTroops);
         }
-        if (this.Ui.IconButton(new Rect(r.xMax - 12f - 54f, rosterTop - 2f, 54f, 28f), CampaignUi.UiIcon.Close, "", "Remove every troop from this side.", side.Troops.Count > 0))
+        if (this.Ui.IconButton(new Rect(r.xMax - 12f - 54f, rosterTop - 2f, 54f, 28f), UiIcon.Close, "", "Remove every troop from this side.", side.Troops.Count > 0))
         {
             side.Troops.Clear();
         }
@@ -281,7 +281,7 @@ internal sealed class DeveloperSiegePanel
             UnitDef unit = this._p.Content.Units.Get(unitId);
             Rect rowRect2 = new Rect(0f, (float)(i * 34), rosterWidth, 30f);
             this.Ui.Fill(rowRect2, new Color(this.Ui.Edge.r, this.Ui.Edge.g, this.Ui.Edge.b, ((i % 2 == 0) ? 0.07f : 0f)));
-            this.Ui.Icon(new Rect(4f, rowRect2.y + 6f, 18f, 18f), (unit == null) ? CampaignUi.UiIcon.Party : CampaignUi.CreationUnitIcon(unit), this.Ui.Muted);
+            this.Ui.Icon(new Rect(4f, rowRect2.y + 6f, 18f, 18f), (unit == null) ? UiIcon.Party : CampaignUi.CreationUnitIcon(unit), this.Ui.Muted);
             this.Ui.EnsureIconStyles();
             float countX = rosterWidth - 172f;
             GUI.Label(new Rect(28f, rowRect2.y + 4f, countX - 32f, 22f), unit?.Name ?? unitId, this._iconText);
@@ -316,7 +316,7 @@ internal sealed class DeveloperSiegePanel
             {
                 DeveloperSiegePanel.Adjust(side, unitId, 5);
             }
-            if (this.Ui.IconButton(new Rect(countX + 144f, rowRect2.y + 2f, 26f, 26f), CampaignUi.UiIcon.Close, "", "Remove " + (unit?.Name ?? unitId) + " from this side.", true))
+            if (this.Ui.IconButton(new Rect(countX + 144f, rowRect2.y + 2f, 26f, 26f), UiIcon.Close, "", "Remove " + (unit?.Name ?? unitId) + " from this side.", true))
             {
                 // Removes the row mid-loop. Later rows still read their own keys, which are
                 // unaffected, and the list refreshes next frame.
@@ -353,7 +353,7 @@ internal sealed class DeveloperSiegePanel
     {
         // Climbers must be unmounted, not skirmishers, and have a Workload under 3.0. Everything
         // else is shown as "no ladders".
-        return !unit.Mounted && unit.Role != TroopRole.Skirmisher && unit.Workload < 3.0;
+        return !unit.Mounted && unit.Role != TroopRole.Cavalry && unit.Workload < 3.0;
     }
 
     internal static string SiegeUnitTip(UnitDef? unit, string id)

@@ -44,13 +44,13 @@ namespace TabsBannerlord.Plugin
             Ui._partyOpen = Ui._charactersOpen = Ui._saveOpen = Ui._inspectorOpen = Ui._helpOpen = Ui._historyOpen = Ui._realmOpen = false;
             Ui._panelFeedback = ""; Ui._panelFeedbackUntil = 0f;
             // Offers are not refreshed during dialogue, battle or siege.
-            if (C.State.Player.Activity != PlayerActivity.InDialogue
+            if (C.State.Player.Activity != PlayerActivity.InEncounter
                 && C.State.Player.Activity != PlayerActivity.InBattle
-                && C.State.Player.Activity != PlayerActivity.InSiege)
+                && C.State.Player.Activity != PlayerActivity.Besieging)
                 C.RefreshContractOffers();
             // On opening the Contracts tab, it lands on Active if any contract is accepted,
             // otherwise on Local offers.
-            if (tab == 2) Ui._contractView = C.State.Contracts.Any(contract => contract.Status == ContractStatus.Accepted) ? 0 : 1;
+            if (tab == 2) Ui._contractView = C.State.Contracts.Any(contract => contract.Status == ContractStatus.Active) ? 0 : 1;
         }
 
         internal void DrawEconomy(float w, float h)
@@ -165,7 +165,7 @@ namespace TabsBannerlord.Plugin
                 case OwnedItemKind.Outfit: return UiIcon.Outfit;
                 case OwnedItemKind.Shield: return UiIcon.Shield;
                 case OwnedItemKind.Material: return UiIcon.Anvil;
-                case OwnedItemKind.Crafted:
+                case OwnedItemKind.CraftedWeapon:
                     return C.EquipmentSlotOf(item.Id) == EquipmentSlot.Shield ? UiIcon.Shield : UiIcon.Anvil;
                 default:
                     return C.WeaponRole(item.Id) == TroopRole.Ranged ? UiIcon.Bow : UiIcon.Sword;
@@ -180,11 +180,11 @@ namespace TabsBannerlord.Plugin
         {
             switch (item.Kind)
             {
-                case OwnedItemKind.Weapon: return 3;
+                case OwnedItemKind.WeaponKit: return 3;
                 case OwnedItemKind.Shield: return 4;
                 case OwnedItemKind.Outfit: return 5;
                 case OwnedItemKind.Clothing: return 6;
-                case OwnedItemKind.Crafted: return 7;
+                case OwnedItemKind.CraftedWeapon: return 7;
                 default: return 8;
             }
         }
@@ -222,7 +222,7 @@ namespace TabsBannerlord.Plugin
                 long value = local ? C.CommodityPrice(settlement, good.Id, shop, shop ? stock : stock + 1, skill, C.PlayerHaggle()) : 0L;
                 rows.Add(new TradeRow { Id = good.Id, Name = good.Name, Good = good, Count = count, Value = value,
                     Weight = good.Weight,
-                    Icon = EconomyGoodIcon(good.Id), Group = good.Category == GoodCategory.Food ? 0 : good.Category == GoodCategory.RawMaterial ? 1 : 2,
+                    Icon = EconomyGoodIcon(good.Id), Group = good.Category == GoodCategory.Food ? 0 : good.Category == GoodCategory.Raw ? 1 : 2,
                     Tip = good.Name + "\nWeight " + good.Weight.ToString("0.#") + " each · " + C.CargoCount(party, good.Id) + " in your cargo"
                         + (local ? " · " + stock + " in stock here" : "")
                         + (local ? "\n" + (shop ? "Buy" : "Sell") + " price now: " + value.ToString("N0") + " each (it moves as stock changes)." : "")
@@ -247,7 +247,7 @@ namespace TabsBannerlord.Plugin
                     Group = ItemGroup(item),
                     Tip = item.Name + "\n" + TradeGroups[ItemGroup(item)] + " · weight " + item.Weight.ToString("0.#") + " each · " + C.EquipmentCount(party, item.Id) + " in your bag"
                         + (local && settlement.Type == SettlementType.Town ? " · " + C.EquipmentStock(settlement, item.Id) + " at the outfitter" : "")
-                        + (item.Kind == OwnedItemKind.Crafted ? "\nForged · tier " + item.Crafted.Tier + " · " + Smithing.ClassDef(item.Crafted.Class).Name + EquipmentPanel.ForgedSummary(item.Crafted) : "")
+                        + (item.Kind == OwnedItemKind.CraftedWeapon ? "\nForged · tier " + item.Crafted.Tier + " · " + Smithing.ClassDef(item.Crafted.Class).Name + EquipmentPanel.ForgedSummary(item.Crafted) : "")
                         + (item.Kind == OwnedItemKind.Outfit || item.Kind == OwnedItemKind.Clothing ? "\nLooks only: no stat changes." : "")
                         + (item.Kind == OwnedItemKind.Material ? "\nSmithing stock, for the smithy. A town's outfitter buys it at half its value (" + item.Price.ToString("N0") + ")." : "\nEquip it from a hero's equipment (Characters, H).") });
             }
@@ -255,6 +255,50 @@ namespace TabsBannerlord.Plugin
         }
 
         long EquipmentSalePrice(OwnedItemInfo item) { return EquipmentQuote(item.Id, false).Total; }
+
+        /// <summary>
+        /// One side of the market: the settlement's stock (shop) or the party's cargo and bag,
+        /// under the TradeGroups headings, in its own scroll view. The shop side leaves out the
+        /// weight column to make room for its list and buy buttons.
+        /// </summary>
+        void DrawTradeList(Rect r, bool shop, Party party, Settlement settlement, bool local)
+        {
+            EnsureTradeStyles();
+            Ui.Surface(r);
+            List<TradeRow> rows = TradeRows(shop, party, settlement, local).OrderBy(row => row.Group).ThenBy(row => row.Name, StringComparer.Ordinal).ToList();
+            float w = r.width - 18f;
+            float valueW = 72f, valueX = w - (shop ? 88f : 32f) - valueW;
+            float weightW = shop ? 0f : 56f, weightX = valueX - weightW - (shop ? 0f : 6f);
+            float countW = 52f, countX = weightX - countW - 6f;
+            float nameX = shop ? 36f : 72f;
+            GUI.Label(new Rect(r.x + nameX, r.y + 4f, countX - nameX, 22f), shop ? "For sale here" : "Your cargo and bag", _rowHead);
+            GUI.Label(new Rect(r.x + countX, r.y + 4f, countW, 22f), shop ? "Stock" : "Count", _rowHeadRight);
+            if (weightW > 0f) GUI.Label(new Rect(r.x + weightX, r.y + 4f, weightW, 22f), "Weight", _rowHeadRight);
+            GUI.Label(new Rect(r.x + valueX, r.y + 4f, valueW, 22f), "Value", _rowHeadRight);
+            Rect view = new Rect(r.x, r.y + 30f, r.width, r.height - 30f);
+            if (rows.Count == 0)
+            {
+                GUI.Label(new Rect(view.x + nameX, view.y + 8f, view.width - nameX - 8f, 26f),
+                    shop ? (local ? "The market has nothing for sale." : "Trade in a friendly settlement.") : "Your cargo and bag are empty.", _small);
+                return;
+            }
+            float height = rows.Select(row => row.Group).Distinct().Count() * TradeGroupHeight + rows.Count * TradeRowHeight;
+            Vector2 scroll = GUI.BeginScrollView(view, shop ? Ui._shopScroll : Ui._bagScroll, new Rect(0f, 0f, w, Math.Max(view.height, height)));
+            if (shop) Ui._shopScroll = scroll; else Ui._bagScroll = scroll;
+            float y = 0f; int group = -1;
+            for (int i = 0; i < rows.Count; ++i)
+            {
+                if (rows[i].Group != group)
+                {
+                    group = rows[i].Group;
+                    GUI.Label(new Rect(8f, y, w - 16f, TradeGroupHeight), TradeGroups[group], _rowHead);
+                    y += TradeGroupHeight;
+                }
+                DrawTradeRow(new Rect(0f, y, w, TradeRowHeight), rows[i], shop, local, nameX, countX, countW, weightX, weightW, valueX, valueW, i % 2 == 1);
+                y += TradeRowHeight;
+            }
+            GUI.EndScrollView();
+        }
 
         void DrawTradeRow(Rect r, TradeRow row, bool shop, bool local, float nameX, float countX, float countW, float weightX, float weightW, float valueX, float valueW, bool shade)
         {
@@ -316,7 +360,7 @@ namespace TabsBannerlord.Plugin
             {
                 int won = Math.Min(q, row.Count);
                 string r0 = row.Good != null ? C.CargoDropReason(row.Id, won) : C.EquipmentDropReason(row.Id, won);
-                string loss = row.Item?.Kind == OwnedItemKind.Crafted ? " It's gone for good." : "";
+                string loss = row.Item?.Kind == OwnedItemKind.CraftedWeapon ? " It's gone for good." : "";
                 if (Ui.IconButton(new Rect(ax, r.y, 24f, r.height), UiIcon.Close, "",
                         r0.Length == 0 ? "Throw away " + won + " " + row.Name + ". Nobody pays you for it." + loss : r0, r0.Length == 0))
                 {
@@ -539,11 +583,11 @@ namespace TabsBannerlord.Plugin
         internal void DrawEconomyContracts(Rect r)
         {
             // Active contracts are sorted by deadline, soonest first.
-            var active = C.State.Contracts.Where(contract => contract.Status == ContractStatus.Accepted).OrderBy(contract => contract.DeadlineMinute).ToList();
+            var active = C.State.Contracts.Where(contract => contract.Status == ContractStatus.Active).OrderBy(contract => contract.DeadlineMinute).ToList();
             var local = C.CurrentContractOffers().ToList();
             // Contracts that ran out or were dropped, kept so it's clear what became of an offer.
             var history = C.State.Contracts
-                .Where(contract => contract.WasAccepted && contract.Status != ContractStatus.Accepted && contract.Status != ContractStatus.Unaccepted)
+                .Where(contract => contract.WasAccepted && contract.Status != ContractStatus.Active && contract.Status != ContractStatus.Offered)
                 .OrderByDescending(contract => contract.DeadlineMinute).Take(30).ToList();
             if (Ui.TabButton(new Rect(r.x, r.y, 220f, 36f), UiIcon.Flag, "Active · " + active.Count, "Your accepted contracts.", true, _contractView == 0)) { Ui._contractView = 0; Ui._contractScroll = Vector2.zero; }
             if (Ui.TabButton(new Rect(r.x + 234f, r.y, 220f, 36f), UiIcon.Town, "Local · " + local.Count, "Work on offer here.", true, _contractView == 1)) { Ui._contractView = 1; Ui._contractScroll = Vector2.zero; }
@@ -562,7 +606,7 @@ namespace TabsBannerlord.Plugin
                 TradeGoodDef good = TradeGoods.All.FirstOrDefault(item => item.Id == contract.GoodId);
                 // The quest's title line: the kind of work, how much, and of what.
                 string task = cargo
-                    ? (contract.Kind == ContractKind.Local ? "Local · " : "") + contract.Quantity + " " + (good != null ? good.Name : "goods") + " → " + (C.State.Settlements.Get(contract.TargetSettlementId)?.Name ?? "destination")
+                    ? (contract.Kind == ContractKind.SettlementSupply ? "Local · " : "") + contract.Quantity + " " + (good != null ? good.Name : "goods") + " → " + (C.State.Settlements.Get(contract.TargetSettlementId)?.Name ?? "destination")
                     : "Bounty · " + (C.State.Parties.Get(contract.TargetPartyId)?.Name ?? "Bandit party");
                 Ui.Icon(new Rect(14f, y + 13f, 30f, 30f), cargo ? EconomyGoodIcon(contract.GoodId) : UiIcon.Kingdom, Ui.Brass, contract.Description);
                 GUI.Label(new Rect(58f, y + 10f, 722f, 28f), new GUIContent(CampaignUi.Trim(task, 66), contract.Description), _heading);
@@ -577,7 +621,7 @@ namespace TabsBannerlord.Plugin
                 string effect = who == null ? "" : "\n" + who.Name + ": +5 trust on completion; -2 if abandoned or expired.";
                 // The receiving settlement's notable gets trust only for supply contracts
                 // delivered somewhere other than where they were issued.
-                if (who != null && contract.Kind == ContractKind.SupplyGoods && contract.TargetSettlementId != contract.IssuerSettlementId)
+                if (who != null && contract.Kind == ContractKind.SettlementSupply && contract.TargetSettlementId != contract.IssuerSettlementId)
                 {
                     NotableState buyer = C.SettlementNotable(contract.TargetSettlementId);
                     if (buyer != null) effect += "\n" + buyer.Name + ": +5 trust for receiving these supplies.";
@@ -587,16 +631,16 @@ namespace TabsBannerlord.Plugin
                 // hours it shows rounded-up hours; from then on, rounded-up days: 49.5 h shows
                 // "3d".
                 double hoursLeft = Math.Max(0.0, (contract.DeadlineMinute - C.State.Clock.Minute) / 60.0);
-                string time = contract.Status == ContractStatus.Accepted || contract.Status == ContractStatus.Unaccepted
+                string time = contract.Status == ContractStatus.Active || contract.Status == ContractStatus.Offered
                     ? (hoursLeft >= 48.0 ? Math.Ceiling(hoursLeft / 24.0) + "d" : Math.Ceiling(hoursLeft) + "h")
                     : contract.Status.ToString();
                 Ui.IconValue(new Rect(278f, y + 50f, 216f, 27f), UiIcon.Clock, time,
-                    (contract.Status == ContractStatus.Unaccepted ? "Offer expires: " : "Deadline: ") + EconomyDate(contract.DeadlineMinute)
-                        + (contract.Status == ContractStatus.Unaccepted ? "\nYou get seven days from accepting." : ""));
+                    (contract.Status == ContractStatus.Offered ? "Offer expires: " : "Deadline: ") + EconomyDate(contract.DeadlineMinute)
+                        + (contract.Status == ContractStatus.Offered ? "\nYou get seven days from accepting." : ""));
                 string where = cargo ? C.State.Settlements.Get(contract.TargetSettlementId)?.Name ?? "Destination" : issuer;
                 Ui.IconValue(new Rect(502f, y + 50f, 334f, 27f), UiIcon.Town, where,
                     cargo ? "Bring the goods here before the deadline." : "Beat the named party, then claim the bounty here.");
-                if (contract.Status == ContractStatus.Accepted)
+                if (contract.Status == ContractStatus.Active)
                 {
                     Ui.IconValue(new Rect(58f, y + 82f, 730f, 22f), cargo ? UiIcon.Quartermaster : contract.Progress > 0 ? UiIcon.Gold : UiIcon.Kingdom,
                         cargo ? C.CargoCount(C.State.PlayerParty, contract.GoodId) + " / " + contract.Quantity : contract.Progress > 0 ? "Return for reward" : "Target undefeated",
@@ -606,7 +650,7 @@ namespace TabsBannerlord.Plugin
                 {
                     Ui.IconValue(new Rect(58f, y + 82f, 730f, 22f), UiIcon.Town, issuer, contract.Description, Ui.Muted);
                 }
-                if (contract.Status == ContractStatus.Unaccepted)
+                if (contract.Status == ContractStatus.Offered)
                 {
                     string accept = C.ContractAcceptReason(contract.Id);
                     if (Ui.IconButton(new Rect(870f, y + 34f, 222f, 42f), UiIcon.Check, "Accept", accept.Length > 0 ? accept : contract.Description, accept.Length == 0))
@@ -617,7 +661,7 @@ namespace TabsBannerlord.Plugin
                         Ui._contractView = 0; Ui._contractScroll = Vector2.zero;
                     }
                 }
-                else if (contract.Status == ContractStatus.Accepted)
+                else if (contract.Status == ContractStatus.Active)
                 {
                     string complete = C.ContractCompleteReason(contract.Id);
                     string abandon = C.ContractAbandonReason(contract.Id);

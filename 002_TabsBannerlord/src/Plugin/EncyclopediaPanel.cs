@@ -144,9 +144,9 @@ namespace TabsBannerlord.Plugin
         {
             get
             {
-                var field = GUI.GetNameOfFocusedControl();
+                var focused = GUI.GetNameOfFocusedControl();
                 // These names must match the SetNextControlName calls on the two search fields.
-                return field == "EncSearch" || field == "EncListSearch";
+                return focused == "EncSearch" || focused == "EncListSearch";
             }
         }
 
@@ -177,7 +177,7 @@ namespace TabsBannerlord.Plugin
                 case EncyclopediaCategory.Clans: return UiIcon.Flag;
                 case EncyclopediaCategory.Kingdoms: return UiIcon.Crown;
                 case EncyclopediaCategory.Settlements: return UiIcon.Castle;
-                case EncyclopediaCategory.Troops: return UiIcon.Shield;
+                case EncyclopediaCategory.Units: return UiIcon.Shield;
                 default: return UiIcon.Info;
             }
         }
@@ -190,7 +190,7 @@ namespace TabsBannerlord.Plugin
                 case EncyclopediaCategory.Clans: return "Noble clans and outlaw bands.";
                 case EncyclopediaCategory.Kingdoms: return "The realms, their clans, fiefs and wars.";
                 case EncyclopediaCategory.Settlements: return "Towns, castles, villages and hideouts.";
-                case EncyclopediaCategory.Troops: return "Every troop and its troop tree.";
+                case EncyclopediaCategory.Units: return "Every troop and its troop tree.";
                 default: return "How the campaign works.";
             }
         }
@@ -210,7 +210,7 @@ namespace TabsBannerlord.Plugin
                     default: return UiIcon.Castle;
                 }
             }
-            if (e.Category == EncyclopediaCategory.Troops && e.Facets.TryGetValue("Role", out var role))
+            if (e.Category == EncyclopediaCategory.Units && e.Facets.TryGetValue("Role", out var role))
             {
                 switch (role)
                 {
@@ -268,7 +268,7 @@ namespace TabsBannerlord.Plugin
         internal bool EncLinkButton(Rect r, string text, string tooltip = null)
         {
             bool pressed = GUI.Button(r, new GUIContent(text, tooltip ?? ""), _encLink);
-            if (pressed) Ui.PlayUi(UiSound.Accept);
+            if (pressed) Ui.PlayUi(UiSound.Confirm);
             return pressed;
         }
 
@@ -419,7 +419,7 @@ namespace TabsBannerlord.Plugin
                 var r = new Rect(body.x + (i % 3) * (tileW + 14), body.y + (i / 3) * (tileH + 14), tileW, tileH);
                 if (GUI.Button(r, new GUIContent("", "Open " + CategoryName(cat)), _button))
                 {
-                    Ui.PlayUi(UiSound.Accept);
+                    Ui.PlayUi(UiSound.Confirm);
                     EncyclopediaGo("list:" + cat);
                 }
                 Ui.Icon(new Rect(r.x + 18, r.y + 18, 40, 40), CategoryIcon(cat), Ui.Brass);
@@ -677,7 +677,7 @@ namespace TabsBannerlord.Plugin
             GUI.Label(new Rect(r.x + 32, r.y, r.width - 80, r.height), text, on ? _encCell : _encCellMuted);
             if (note != null)
                 GUI.Label(new Rect(r.xMax - 46, r.y, 44, r.height), note, _encCellMuted);
-            if (pressed) Ui.PlayUi(UiSound.Accept);
+            if (pressed) Ui.PlayUi(UiSound.Confirm);
             return pressed;
         }
 
@@ -705,7 +705,7 @@ namespace TabsBannerlord.Plugin
                 var row = new Rect(0, i * 48f, inner, 44);
                 if (GUI.Button(row, new GUIContent("", "Open " + entry.Title), _button))
                 {
-                    Ui.PlayUi(UiSound.Accept);
+                    Ui.PlayUi(UiSound.Confirm);
                     EncyclopediaGo(entry.Link);
                 }
                 // Entries with a colour tint their icon towards paper, so dark colours still read
@@ -979,7 +979,7 @@ namespace TabsBannerlord.Plugin
                 {
                     if (GUI.Button(valueRect, new GUIContent(row.Value, row.Tip), _encValueLink))
                     {
-                        Ui.PlayUi(UiSound.Accept);
+                        Ui.PlayUi(UiSound.Confirm);
                         EncyclopediaGo(row.Link);
                     }
                 }

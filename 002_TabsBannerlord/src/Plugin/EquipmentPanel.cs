@@ -36,7 +36,7 @@ namespace TabsBannerlord.Plugin
         {
             // Brings the gear view back to the main weapon slot, the bag list and top scroll
             // positions, with no preview selected.
-            Ui._equipmentSlot = EquipmentSlot.Outfit;
+            Ui._equipmentSlot = EquipmentSlot.Weapon;
             Ui._equipmentShop = Ui._gearAbilities = Ui._gearRole = false; Ui._equipmentPreviewId = "";
             Ui._equipmentBagScroll = Ui._equipmentShopScroll = Ui._roleScroll = Vector2.zero;
         }
@@ -120,9 +120,9 @@ namespace TabsBannerlord.Plugin
                 "Skills, hiring and companion actions are on the other character tabs.");
             DrawCharacterTabs(new Rect(x, r.y + 52f, width, 28f), hero);
             var halfW = (width - 10f) / 2f;
-            DrawEquippedSlot(new Rect(x, r.y + 92f, halfW, 54f), hero, EquipmentSlot.Outfit, recruitment);
-            DrawEquippedSlot(new Rect(x + halfW + 10f, r.y + 92f, halfW, 54f), hero, EquipmentSlot.OffHand, recruitment);
-            DrawEquippedSlot(new Rect(x, r.y + 152f, halfW, 54f), hero, EquipmentSlot.Ammunition, recruitment);
+            DrawEquippedSlot(new Rect(x, r.y + 92f, halfW, 54f), hero, EquipmentSlot.Weapon, recruitment);
+            DrawEquippedSlot(new Rect(x + halfW + 10f, r.y + 92f, halfW, 54f), hero, EquipmentSlot.Shield, recruitment);
+            DrawEquippedSlot(new Rect(x, r.y + 152f, halfW, 54f), hero, EquipmentSlot.Ammo, recruitment);
             DrawLooksTile(new Rect(x + halfW + 10f, r.y + 152f, halfW, 54f), hero, recruitment);
             DrawEquipmentComparison(new Rect(x, r.y + 214f, width, 27f), hero);
 
@@ -171,9 +171,9 @@ namespace TabsBannerlord.Plugin
                 return;
             }
             var settlement = C.State.Settlements.Get(party?.CurrentSettlementId);
-            // Trading is local only while the party is moving about and standing in a town;
-            // villages and castles don't count.
-            var local = party?.State == PartyState.Mobile && settlement?.Type == SettlementType.Town;
+            // Trading is local only while the party is standing in a town; villages and castles
+            // don't count.
+            var local = party?.State == PartyState.InSettlement && settlement?.Type == SettlementType.Town;
             if (_equipmentShop)
             {
                 Ui.IconValue(new Rect(x, r.y + 247f, width - 150f, 24f), UiIcon.Town,
@@ -193,7 +193,7 @@ namespace TabsBannerlord.Plugin
                         : reason,
                     Ui.Muted);
             }
-            var offHandList = _equipmentSlot == EquipmentSlot.OffHand;
+            var offHandList = _equipmentSlot == EquipmentSlot.Shield;
             // The list is catalogue items for the selected slot (plus weapons that can go in the
             // off hand when the Off hand slot is picked) and, outside the shop, forged weapons
             // owned by the party. The shop shows every matching catalogue item whatever the bag
@@ -219,17 +219,17 @@ namespace TabsBannerlord.Plugin
             {
                 Ui.Icon(new Rect(viewWidth / 2f - 20f, 26f, 40f, 40f), UiIcon.Quartermaster, Ui.Muted);
                 GUI.Label(new Rect(0, 86f, viewWidth, 24f),
-                    _equipmentSlot == EquipmentSlot.Outfit
+                    _equipmentSlot == EquipmentSlot.Weapon
                         ? "No weapons in the bag"
-                        : _equipmentSlot == EquipmentSlot.OffHand
+                        : _equipmentSlot == EquipmentSlot.Shield
                             ? "No shields or one-handed weapons in the bag"
-                        : _equipmentSlot == EquipmentSlot.Ammunition
+                        : _equipmentSlot == EquipmentSlot.Ammo
                             ? "No forged arrows or bolts in the bag"
                         : "No outfits in the bag", _heading);
                 GUI.Label(new Rect(0, 118f, viewWidth, 24f),
-                    _equipmentSlot == EquipmentSlot.Outfit || _equipmentSlot == EquipmentSlot.OffHand
+                    _equipmentSlot == EquipmentSlot.Weapon || _equipmentSlot == EquipmentSlot.Shield
                         ? "Visit a town equipment shop or forge one at a smithy."
-                        : _equipmentSlot == EquipmentSlot.Looks
+                        : _equipmentSlot == EquipmentSlot.Outfit
                             ? "Visit a town equipment shop."
                             : "Forge them at a town's smithy.", _small);
             }
@@ -347,7 +347,7 @@ namespace TabsBannerlord.Plugin
         {
             // Looks is never a list slot in this panel; if it was left selected, fall back to
             // Outfit so the list below doesn't come up empty.
-            if (_equipmentSlot == EquipmentSlot.Looks) Ui._equipmentSlot = EquipmentSlot.Outfit;
+            if (_equipmentSlot == EquipmentSlot.Outfit) Ui._equipmentSlot = EquipmentSlot.Weapon;
             Ui.Surface(r);
             var outfit = C.ItemInfo(hero.Loadout?.OutfitId)?.Name ?? "Archetype's own";
             var tooltip = recruitment
@@ -374,19 +374,19 @@ namespace TabsBannerlord.Plugin
             if (_equipmentSlot == slot) Ui.Outline(r, Ui.Brass);
             var item = C.ItemInfo(hero.Loadout?.ItemId(slot));
             Ui.Icon(new Rect(r.x + 9f, r.y + 15f, 24f, 24f),
-                slot == EquipmentSlot.Ammunition ? UiIcon.Bow
-                : slot == EquipmentSlot.OffHand ? UiIcon.Shield
-                : slot == EquipmentSlot.Outfit ? UiIcon.Sword : UiIcon.Outfit,
+                slot == EquipmentSlot.Ammo ? UiIcon.Bow
+                : slot == EquipmentSlot.Shield ? UiIcon.Shield
+                : slot == EquipmentSlot.Weapon ? UiIcon.Sword : UiIcon.Outfit,
                 Ui.Brass);
             GUI.Label(new Rect(r.x + 43f, r.y + 4f, r.width - 82f, 20f),
-                slot == EquipmentSlot.Ammunition ? "Arrows or bolts"
-                : slot == EquipmentSlot.OffHand
+                slot == EquipmentSlot.Ammo ? "Arrows or bolts"
+                : slot == EquipmentSlot.Shield
                     ? (C.DualWields(hero) ? "Off hand · second weapon" : "Off hand")
-                : slot != EquipmentSlot.Outfit ? "Outfit" : item is { Kind: OwnedItemKind.Crafted } ? "Forged weapon"
-                    : item?.Kit is { Hand: EquipmentHand.Primary } ? "Weapon" : "Weapon set", _eyebrow);
-            var extra = item != null && (item.IsWeapon || item.Kind == OwnedItemKind.TournamentPrize);
+                : slot != EquipmentSlot.Weapon ? "Outfit" : item is { Kind: OwnedItemKind.CraftedWeapon } ? "Forged weapon"
+                    : item?.Kit is { Hand: EquipmentHand.Main } ? "Weapon" : "Weapon set", _eyebrow);
+            var extra = item != null && (item.IsWeapon || item.Kind == OwnedItemKind.Shield);
             GUI.Label(new Rect(r.x + 43f, r.y + 24f, r.width - (extra ? 116 : 82), 28f), item?.Name ??
-                ((slot == EquipmentSlot.OffHand || slot == EquipmentSlot.Ammunition) ? "Archetype's own" : "Archetype default"), _label);
+                ((slot == EquipmentSlot.Shield || slot == EquipmentSlot.Ammo) ? "Archetype's own" : "Archetype default"), _label);
             if (extra) Ui.WeaponSheetButton(new Rect(r.xMax - 66f, r.y + 13f, 28f, 28f), item.Id, hero.Id);
             var reason = recruitment ? "Recruit this companion to change equipment." : C.EquipmentUnequipReason(hero.Id, slot);
             // The remove button shows only when an owned item fills the slot. An empty slot uses
@@ -397,9 +397,9 @@ namespace TabsBannerlord.Plugin
                 Ui.CommandFeedback(C.UnequipHeroItem(hero.Id, slot));
             Ui.Hint(new Rect(r.x, r.y, r.width - 38f, r.height),
                 (item?.Name ?? "Original " + (C.UnitDef(hero.UnitId)?.Name ?? "archetype") + " equipment") +
-                (slot == EquipmentSlot.Ammunition ? "\nSelect to browse forged arrows (for a forged bow) and bolts (for a forged crossbow)."
-                 : slot == EquipmentSlot.OffHand ? "\nThe off hand holds a shield or a second one-handed weapon. A shield raises defence (forged shields break after enough blows); a second weapon adds " + (0.3).ToString("P0") + " of the weaker weapon's attack. Foot soldiers only, beside a one-handed weapon."
-                 : slot == EquipmentSlot.Outfit ? "\nSelect to browse compatible weapons." : "\nLooks only. No change to health, attack or defence.") +
+                (slot == EquipmentSlot.Ammo ? "\nSelect to browse forged arrows (for a forged bow) and bolts (for a forged crossbow)."
+                 : slot == EquipmentSlot.Shield ? "\nThe off hand holds a shield or a second one-handed weapon. A shield raises defence (forged shields break after enough blows); a second weapon adds " + (0.3).ToString("P0") + " of the weaker weapon's attack. Foot soldiers only, beside a one-handed weapon."
+                 : slot == EquipmentSlot.Weapon ? "\nSelect to browse compatible weapons." : "\nLooks only. No change to health, attack or defence.") +
                 (item == null ? "\nThis intrinsic equipment cannot be removed or sold." : "\nRemove to return this owned item to the party bag."));
         }
 
@@ -409,11 +409,11 @@ namespace TabsBannerlord.Plugin
             var preview = C.ItemInfo(_equipmentPreviewId);
             // A weapon or shield joins the hand its slot says; the wrong-role advisory is
             // primaries-only (a shield has no role).
-            var weapon = preview != null && (preview.IsWeapon || preview.Kind == OwnedItemKind.TournamentPrize);
+            var weapon = preview != null && (preview.IsWeapon || preview.Kind == OwnedItemKind.Shield);
             // A weapon whose role differs from the hero's unit role shows a warning instead of the
             // stat preview, so no comparison is computed for it. Shields and off-hand kits skip
             // this because only the Outfit slot is checked here.
-            if (preview != null && C.EquipmentSlotOf(preview.Id) == EquipmentSlot.Outfit && weapon
+            if (preview != null && C.EquipmentSlotOf(preview.Id) == EquipmentSlot.Weapon && weapon
                 && C.WeaponRole(preview.Id) != C.UnitDef(hero.UnitId)?.Role)
             {
                 Ui.IconValue(r, UiIcon.Warning, "Different combat role", preview.Name + " won't suit this hero: melee heroes take melee weapons, ranged heroes ranged kits. Keep it for someone else.", Ui.Muted);
@@ -426,9 +426,9 @@ namespace TabsBannerlord.Plugin
             // A one-handed weapon selected from the Off hand list is previewed in the off hand
             // rather than replacing the main weapon, matching what the Off hand button would
             // equip.
-            if (weapon && slot == EquipmentSlot.Outfit && _equipmentSlot == EquipmentSlot.OffHand
+            if (weapon && slot == EquipmentSlot.Weapon && _equipmentSlot == EquipmentSlot.Shield
                 && C.IsOffHandWeapon(preview.Id))
-                slot = EquipmentSlot.OffHand;
+                slot = EquipmentSlot.Shield;
             if (weapon && slot != null) loadout.SetItem(slot.Value, preview.Id);
             var stats = C.HeroEquipmentStats(hero, loadout);
             var live = weapon;
@@ -467,13 +467,14 @@ namespace TabsBannerlord.Plugin
                 case WeaponFamily.Melee:
                     return " · " + stats.HitPoints.ToString("0") + " hit points · speed " + stats.Handling.ToString("0")
                            + " · " + stats.Breadth.ToString("0") + " cm wide";
-                case WeaponFamily.Throwing:
-                case WeaponFamily.Ranged:
+                case WeaponFamily.Thrown:
+                case WeaponFamily.Bow:
+                case WeaponFamily.Crossbow:
                     return " · " + stats.MissileDamage.ToString("0.#") + " damage · speed " + stats.MissileSpeed.ToString("0")
                            + " · accuracy " + stats.Accuracy.ToString("0")
-                           + (w.Class == WeaponClass.HeavyCrossbow ? " · reload " : " · draw ") + stats.DrawSpeed.ToString("0")
+                           + (w.Class == WeaponClass.Crossbow ? " · reload " : " · draw ") + stats.DrawSpeed.ToString("0")
                            + " · range " + stats.Range.ToString("0") + " m";
-                case WeaponFamily.Ammunition:
+                case WeaponFamily.Ammo:
                     return " · +" + stats.MissileDamage.ToString("0.#") + " " + stats.MissileKind.ToString().ToLowerInvariant()
                            + " damage · +" + stats.Accuracy.ToString("0") + " accuracy";
                 default:
@@ -501,13 +502,13 @@ namespace TabsBannerlord.Plugin
             if (_equipmentPreviewId == item.Id) Ui.Outline(r, Ui.Brass);
             // Only forged items are looked up for their slot, so a forged shield or off-hand piece
             // gets the shield icon.
-            var itemSlot = item.Kind == OwnedItemKind.Crafted ? C.EquipmentSlotOf(item.Id) : (EquipmentSlot?)null;
+            var itemSlot = item.Kind == OwnedItemKind.CraftedWeapon ? C.EquipmentSlotOf(item.Id) : (EquipmentSlot?)null;
             Ui.Icon(new Rect(r.x + 10f, r.y + 13f, 24f, 24f),
-                item.Kind == OwnedItemKind.Cosmetic ? UiIcon.Outfit
-                : itemSlot == EquipmentSlot.OffHand || item.Kind == OwnedItemKind.TournamentPrize ? UiIcon.Shield
-                : item.Kind == OwnedItemKind.Crafted ? UiIcon.Forge
+                item.Kind == OwnedItemKind.Outfit ? UiIcon.Outfit
+                : itemSlot == EquipmentSlot.Shield || item.Kind == OwnedItemKind.Shield ? UiIcon.Shield
+                : item.Kind == OwnedItemKind.CraftedWeapon ? UiIcon.Forge
                 : C.WeaponRole(item.Id) == TroopRole.Ranged ? UiIcon.Bow : UiIcon.Sword);
-            var extra = item.IsWeapon || item.Kind == OwnedItemKind.TournamentPrize;
+            var extra = item.IsWeapon || item.Kind == OwnedItemKind.Shield;
             GUI.Label(new Rect(r.x + 44f, r.y + 8f, r.width - (extra ? 212 : 174), 36f), item.Name, _label);
             if (extra) Ui.WeaponSheetButton(new Rect(r.xMax - 150f, r.y + 22f, 32f, 32f), item.Id, hero.Id);
             Ui.IconValue(new Rect(r.x + 44f, r.y + 45f, 90f, 23f), _equipmentShop ? UiIcon.Shop : UiIcon.Quartermaster, (_equipmentShop
@@ -519,15 +520,15 @@ namespace TabsBannerlord.Plugin
             var recruitEquip = HeroEquipmentBlueprints.AvailabilityReason(C, item.Id);
             Ui.Hint(buttonRect,
                 item.Name +
-                (item.Kind == OwnedItemKind.Cosmetic ? "\nCosmetic. No stat changes."
-                 : item.Kind == OwnedItemKind.Crafted
+                (item.Kind == OwnedItemKind.Outfit ? "\nCosmetic. No stat changes."
+                 : item.Kind == OwnedItemKind.CraftedWeapon
                      ? "\nForged · tier " + item.Crafted.Tier + " · " + Smithing.ClassDef(item.Crafted.Class).Name
                        + ForgedSummary(item.Crafted) + ". Select to compare with what is equipped."
-                 : item.Kind == OwnedItemKind.TournamentPrize
+                 : item.Kind == OwnedItemKind.Shield
                      ? "\nShield on its own: +" + (item.Kit.ShieldDefense).ToString("P0") + " defence. Needs a free hand. Select to compare."
-                 : item.Kit is { Hand: EquipmentHand.Primary }
+                 : item.Kit is { Hand: EquipmentHand.Main }
                      ? "\nSingle weapon: goes with the hero's own off hand or a shield, or in the off hand as a second weapon. Select to compare."
-                 : item.Kit?.Slot == EquipmentSlot.Outfit
+                 : item.Kit?.Slot == EquipmentSlot.Weapon
                      ? "\nWeapon set: fills both hands as the " + (C.UnitDef(item.Kit.SourceUnitId)?.Name ?? "troop") + " carries it. Select to compare."
                      : "\nSelect to compare with the current kit.") +
                 "\nWeight: " + item.Weight.ToString("0.#") + (string.IsNullOrEmpty(recruitEquip) ? "" : "\n" + recruitEquip) +
@@ -549,8 +550,8 @@ namespace TabsBannerlord.Plugin
             else
             {
                 // A weapon meant for the offhand offers that as its Equip.
-                var offHand = Ui._equipmentSlot == EquipmentSlot.OffHand && item.IsWeapon
-                              && C.EquipmentSlotOf(item.Id) == EquipmentSlot.Outfit;
+                var offHand = Ui._equipmentSlot == EquipmentSlot.Shield && item.IsWeapon
+                              && C.EquipmentSlotOf(item.Id) == EquipmentSlot.Weapon;
                 var equipReason = recruitment ? "Recruit this companion to equip items." : !string.IsNullOrEmpty(recruitEquip) ? recruitEquip : C.EquipmentEquipReason(hero.Id, item.Id, offHand);
                 if (Ui.IconButton(new Rect(x, r.y + 6f, 102f, 29f), UiIcon.Check, offHand ? "Off hand" : "Equip",
                         string.IsNullOrEmpty(equipReason)

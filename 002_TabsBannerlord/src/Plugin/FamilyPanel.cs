@@ -209,9 +209,9 @@ namespace TabsBannerlord.Plugin
                 Rect row = new Rect(0f, i * 72f, list.width - 24f, 66f);
                 Ui.Surface(row);
                 Ui.Icon(new Rect(row.x + 12f, row.y + 18f, 28f, 28f), C.IsChild(k) ? UiIcon.Book : UiIcon.Hero,
-                    k.State == HeroState.Prisoner ? Ui.Muted : (Color?)null);
+                    k.State == HeroState.Captive ? Ui.Muted : (Color?)null);
                 GUI.Label(new Rect(row.x + 52f, row.y + 6f, row.width - 200f, 26f), k.Name, _heading);
-                string where = C.HeroWhereabouts(k, ref placeId);
+                string where = C.HeroWhereabouts(k, out placeId);
                 GUI.Label(new Rect(row.x + 52f, row.y + 34f, row.width - 200f, 26f),
                     KinLabel(me, k) + " · " + AgeLine(k) + " · " + where, _small);
                 Ui.Hint(new Rect(row.x, row.y, row.width - 150f, row.height),
@@ -224,7 +224,7 @@ namespace TabsBannerlord.Plugin
                 {
                     if (Ui.IconButton(new Rect(row.xMax - 140f, row.y + 13f, 128f, 40f), UiIcon.Chronicle,
                         "Upbringing", k.Name + " is " + due.Stage.Age + ": choose how they're raised."
-                        + " Leave it, and it gets decided for them at the next step.", enabled: true, selected: true))
+                        + " Leave it, and it gets decided for them at the next step.", enabled: true, accent: true))
                     {
                         Ui._familyEducationChildId = k.Id;
                         Ui._familyEducationStageId = due.Stage.StageId;
@@ -262,7 +262,7 @@ namespace TabsBannerlord.Plugin
                 : _familyOrigin == CampaignUi.FamilyOrigin.Characters ? "Back to heroes"
                 : "Return to map";
             if (Ui.IconButton(new Rect(r.xMax - 234f, r.yMax - 64f, 210f, 44f), UiIcon.Back, back,
-                "Close the family screen (F or Escape)", enabled: true, selected: true))
+                "Close the family screen (F or Escape)", enabled: true, accent: true))
                 CloseFamily();
         }
 
@@ -320,7 +320,7 @@ namespace TabsBannerlord.Plugin
                     : c.Won ? "You've won them over. Ask for their hand where they're staying."
                     : "Favour " + c.Progress + " of " + 3
                         + (c.Failures > 0 ? " · " + c.Failures + " poor conversation" + (c.Failures == 1 ? "" : "s") : "")
-                        + " · whereabouts: " + C.HeroWhereabouts(h, ref placeId);
+                        + " · whereabouts: " + C.HeroWhereabouts(h, out placeId);
                 GUI.Label(new Rect(row.x + 50f, row.y + 32f, row.width - 60f, 24f), status, _small);
             }
             GUI.EndScrollView();
@@ -384,7 +384,7 @@ namespace TabsBannerlord.Plugin
             if (Ui.IconButton(new Rect(notice.x + 20f, notice.y + 148f, 300f, 44f), UiIcon.Gold,
                 "Bribe the guards · " + cost.ToString("N0"),
                 why.Length > 0 ? why : "Pay " + cost.ToString("N0") + " denars to enter the keep until you leave " + s.Name + ".",
-                enabled: why.Length == 0, selected: true))
+                enabled: why.Length == 0, accent: true))
                 Ui.CommandFeedback(C.BribeKeepGuards());
             if (why.Length > 0)
                 GUI.Label(new Rect(notice.x + 336f, notice.y + 158f, notice.width - 356f, 30f), why, _muted);
@@ -416,7 +416,7 @@ namespace TabsBannerlord.Plugin
                     : candidate.Name + " (" + KinLabel(me, candidate) + ", " + C.HeroYears(candidate) + "). "
                       + "A wife joins her husband's clan: a daughter of your house leaves it, a son's bride joins it.";
                 if (Ui.IconButton(new Rect(bx, body.y + 24f, 200f, 36f), candidate == null ? UiIcon.Crown : UiIcon.Hero,
-                    label, hint, enabled: true, selected: (candidate?.Id ?? "") == _matchFor)) Ui._matchFor = candidate?.Id ?? "";
+                    label, hint, enabled: true, accent: (candidate?.Id ?? "") == _matchFor)) Ui._matchFor = candidate?.Id ?? "";
                 bx += 208f;
             }
 
@@ -474,7 +474,7 @@ namespace TabsBannerlord.Plugin
                     if (Ui.IconButton(new Rect(row.xMax - 172f, row.y + 16f, 160f, 40f), UiIcon.Heart,
                         "Ask for hand", whyPropose.Length > 0 ? whyPropose
                         : "Marry " + n.Name + ". Marriage gift to " + (clan?.Name) + ": " + C.MarriageGiftFor(n).ToString("N0") + " denars. They join your clan and your party.",
-                        enabled: whyPropose.Length == 0, selected: whyPropose.Length == 0))
+                        enabled: whyPropose.Length == 0, accent: whyPropose.Length == 0))
                         Ui.CommandFeedback(C.Propose(n.Id));
                 }
                 else if (subject != null)
@@ -487,7 +487,7 @@ namespace TabsBannerlord.Plugin
                         "Arrange match", why.Length > 0 ? why
                         : "Marry " + subject.Name + " to " + n.Name + ". Marriage gift: " + C.MarriageGiftFor(n).ToString("N0") + " denars. "
                           + (bride ? n.Name + " joins your clan and your party." : subject.Name + " joins " + (clan?.Name) + "."),
-                        enabled: why.Length == 0, selected: why.Length == 0))
+                        enabled: why.Length == 0, accent: why.Length == 0))
                         Ui.CommandFeedback(C.ArrangeMarriage(subject.Id, n.Id));
                 }
             }
@@ -546,7 +546,7 @@ namespace TabsBannerlord.Plugin
                         + cost.ToString("N0") + " denars now and about " + Campaign.FeastFoodPerDay(invited).ToString("0")
                         + " food a day from the stores. Each day you are here, every guest's clan warms to yours (+"
                         + 2 + "), and courting goes better. One feast a month.",
-                    enabled: why.Length == 0, selected: why.Length == 0))
+                    enabled: why.Length == 0, accent: why.Length == 0))
                     Ui.CommandFeedback(C.HostFeast());
                 return;
             }
@@ -558,10 +558,10 @@ namespace TabsBannerlord.Plugin
         // Succession: after the player dies.
         // ------------------------------------------------------------------
 
-        internal void DrawSuccession(float w, float h)
+        internal void DrawSuccession(float w, float height)
         {
-            Ui.Dim(w, h);
-            Rect r = Ui.Center(w, h, 900f, 680f);
+            Ui.Dim(w, height);
+            Rect r = Ui.Center(w, height, 900f, 680f);
             Ui.Document(r, PaperKind.Charter, UiSkin.Lapis);
             // Falls back to the current hero if no deceased player is recorded.
             Hero fallen = C.DeceasedPlayer ?? C.State.PlayerHero;
@@ -598,14 +598,14 @@ namespace TabsBannerlord.Plugin
                 Ui.Icon(new Rect(row.x + 14f, row.y + 26f, 30f, 30f), i == 0 ? UiIcon.Crown : UiIcon.Hero);
                 GUI.Label(new Rect(row.x + 58f, row.y + 8f, row.width - 300f, 28f), h.Name, _heading);
                 GUI.Label(new Rect(row.x + 58f, row.y + 36f, row.width - 300f, 22f),
-                    (fallen == null ? "" : KinLabel(fallen, h)) + " · " + AgeLine(h) + " · " + C.HeroWhereabouts(h, ref placeId), _small);
+                    (fallen == null ? "" : KinLabel(fallen, h)) + " · " + AgeLine(h) + " · " + C.HeroWhereabouts(h, out placeId), _small);
                 // Skills are worth listing: an heir plays different campaigns depending on theirs.
                 string skills = string.Join(" · ", h.Skills.OrderByDescending(x => x.Value).Take(3).Select(x => SkillDisplayName(x.Key) + " " + x.Value).ToArray());
                 GUI.Label(new Rect(row.x + 58f, row.y + 58f, row.width - 300f, 22f), skills, _small);
                 string why = C.HeirReason(h.Id);
                 if (Ui.IconButton(new Rect(row.xMax - 220f, row.y + 20f, 204f, 44f), UiIcon.Crown,
                     "Carry on as " + h.Name.Split(' ')[0], why.Length > 0 ? why : h.Name + " becomes your character and the head of your clan, and takes command of your warband.",
-                    enabled: why.Length == 0, selected: i == 0 && why.Length == 0))
+                    enabled: why.Length == 0, accent: i == 0 && why.Length == 0))
                 {
                     CommandResult result = C.ChooseHeir(h.Id);
                     Ui.CommandFeedback(result);

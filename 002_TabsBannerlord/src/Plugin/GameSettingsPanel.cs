@@ -33,7 +33,7 @@ namespace TabsBannerlord.Plugin
             if (failure.Length > 0) { _p.Notice = failure; _toasts.Add((failure, Time.unscaledTime + 5, null)); return; }
             // Returns to the map only if opened from it with a campaign loaded. Otherwise it
             // returns to the start screen.
-            Ui._settingsReturn = Screen == UiScreen.Map && C != null ? UiScreen.Map : UiScreen.Setup;
+            Ui._settingsReturn = Screen == UiScreen.Map && C != null ? UiScreen.Map : UiScreen.Start;
             Ui._saveOpen = false; Ui.SuspendMap(); Ui.ClearHeroRetrainingReview(); Ui.Screen = UiScreen.GameSettings;
         }
         internal void UpdateGameSettings()

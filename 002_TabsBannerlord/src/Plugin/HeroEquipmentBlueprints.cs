@@ -118,7 +118,7 @@ namespace TabsBannerlord.Plugin {
         // index past the palette's team colours is rejected.
         if (teamColors[i] && colors[i] >= 0) {
           UnitEditorColorPalette palette =
-            ContentDatabase.Instance().GetUnitEditorColorPalette();
+            DM.ContentDatabase.Instance().GetUnitEditorColorPalette();
           if (palette == null || palette.TeamColors == null
               || colors[i] >= palette.TeamColors.Length) {
             return "invalid equipment team colours.";
@@ -232,7 +232,7 @@ namespace TabsBannerlord.Plugin {
       // as a shield otherwise. Exactly one of sidearm and shield can be set.
       var sidearm = forgedShield != null && Smithing.ClassDef(forgedShield.Class).OffHand ? forgedShield : null;
       var shield = sidearm == null ? forgedShield : null;
-      UnitBlueprint overriddenOffHand = ownedShield != null && ownedShield.Kind == OwnedItemKind.Kit
+      UnitBlueprint overriddenOffHand = ownedShield != null && ownedShield.Kind == OwnedItemKind.WeaponKit
         && EquipmentCatalog.OffHandKit(ownedShield.Kit) ? Resolve(loadout.ShieldId, EquipmentSlot.Weapon) : null;
       UnitBlueprint overriddenShield = ownedShield != null && ownedShield.Kind == OwnedItemKind.Shield
         ? Resolve(loadout.ShieldId, EquipmentSlot.Shield) : null;
@@ -242,7 +242,7 @@ namespace TabsBannerlord.Plugin {
       // created.
       if (!string.IsNullOrEmpty(loadout.ShieldId) && overriddenShield == null
           && overriddenOffHand == null && sidearm == null
-          && (shield == null || Smithing.ClassDef(shield.Class).Family != WeaponFamily.OneHanded)) {
+          && (shield == null || Smithing.ClassDef(shield.Class).Family != WeaponFamily.Melee || Smithing.ClassDef(shield.Class).BothHands)) {
         throw new InvalidOperationException(
           "The hero's off hand holds neither a shield nor a one-handed weapon.");
       }

@@ -48,10 +48,10 @@ namespace TabsBannerlord.Plugin
             {
                 if (Ui.IconButton(new Rect(x, y, bw, 38f), UiIcon.Sword, "Attack the hideout",
                     reason.Length > 0 ? reason : "Pick a squad (at most " + C.HideoutSquadLimit() + ") and lead it into the camp.",
-                    reason.Length == 0, primary: true)) OpenHideoutAssault(s.Id);
+                    reason.Length == 0, accent: true)) OpenHideoutAssault(s.Id);
             }
             else if (Ui.IconButton(new Rect(x, y, bw, 38f), UiIcon.Map, "Travel there",
-                "Go to " + s.Name + " to assault it.", true, primary: true)) Ui.NotifyCommand(C.MoveTo(s.Position));
+                "Go to " + s.Name + " to assault it.", true, accent: true)) Ui.NotifyCommand(C.MoveTo(s.Position));
             return y + 50f;
         }
 
@@ -125,7 +125,7 @@ namespace TabsBannerlord.Plugin
                 GUI.Label(new Rect(44, y + 8, innerW - 260, 24), hero.Name + (hero.IsPlayer ? " (you)" : ""), _label);
                 if (Ui.IconButton(new Rect(innerW - 190, y + 3, 180, 32),
                     on ? UiIcon.Check : UiIcon.Muster, on ? "Goes in" : "Stays out",
-                    fit ? "Click to change." : hero.Name + " is too hurt to fight.", fit, selected: on))
+                    fit ? "Click to change." : hero.Name + " is too hurt to fight.", fit, accent: on))
                 {
                     // The button is disabled for an unfit hero, so a hero already in the squad who
                     // is no longer fit stays in until "Nobody" or "Best squad".
@@ -166,7 +166,7 @@ namespace TabsBannerlord.Plugin
             // Return at once, so nothing more is drawn for a panel that is now closed.
             if (Ui.IconButton(new Rect(r.x + 24, r.yMax - 64, 200, 44), UiIcon.Back, "Cancel", "Back to the map. [Escape]", true)) { CloseHideoutAssault(); return; }
             if (Ui.IconButton(new Rect(r.xMax - 264, r.yMax - 64, 240, 44), UiIcon.Sword, "Attack",
-                reason.Length > 0 ? reason : "Lead the squad in.", reason.Length == 0, primary: true))
+                reason.Length > 0 ? reason : "Lead the squad in.", reason.Length == 0, accent: true))
             {
                 var ass = C.StartHideoutAssault(s.Id, _hideoutSquad, _hideoutHeroes);
                 // The panel stays open on failure so the player can change the squad; the reason

@@ -42,8 +42,12 @@ namespace TabsBannerlord.Plugin {
       List<Vector3> rings    = new List<Vector3>();
       // Art is parts split by ';': a part starting with '@' is a circle "x,y,r"; any other is
       // space-separated "x,y" points joined in order into strokes on a 24-unit grid.
-      string[] parts = IconArt[icon].Split(';');
+      // An icon with no line art (and no pack texture) rasterises blank, keeping its place.
+      string art;
+      if (!IconArt.TryGetValue(icon, out art)) { art = ""; }
+      string[] parts = art.Split(';');
       foreach (string part in parts) {
+        if (part.Length == 0) { continue; }
         if (part[0] == '@') {      // a circle: center x, center y, radius
           string[] fields = part.Substring(1).Split(',');
           rings.Add(new Vector3(IconNumber(fields[0]), IconNumber(fields[1]), IconNumber(fields[2])));
@@ -182,7 +186,7 @@ namespace TabsBannerlord.Plugin {
       // The button gets an empty label; the icon and caption are drawn over it so they can be
       // positioned and coloured separately.
       bool clicked = GUI.Button(r, new GUIContent("", tooltip), style ?? (accent ? _accentButton : _button));
-      if (clicked) { Ui.PlayUi(accent ? Core.Audio.UiSound.Accent : Core.Audio.UiSound.Click); }
+      if (clicked) { Ui.PlayUi(accent ? Core.Audio.UiSound.Confirm : Core.Audio.UiSound.Click); }
       // Icon size is capped at 22 and shrinks with short buttons, keeping 6 units of padding above
       // and below.
       float iconSize = Math.Min(22f, r.height - 12f);

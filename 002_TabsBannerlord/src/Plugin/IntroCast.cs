@@ -67,15 +67,15 @@ namespace TabsBannerlord.Plugin {
                     case IntroRole.Hero: return HeroBody(parent, stageRoot);
                     case IntroRole.HeroRags: return Rags(parent, stageRoot, "Hero in rags");
                     case IntroRole.HeroYoung: return Rags(parent, stageRoot, "Hero at eighteen");
-                    case IntroRole.Parent: return Unit(Pick(0, "medieval.peasant", "medieval.bard"), global::Landfall.TABS.Team.Team0, parent, stageRoot, "Parent");
-                    case IntroRole.Thug: return Unit(Pick(index, "viking.brawler", "tribal.clubber", "viking.headbutter", "medieval.squire"), global::Landfall.TABS.Team.Team1, parent, stageRoot, "Thug");
-                    // Fallen bodies alternate sides by index, even on Team1, odd on Team0, so both
+                    case IntroRole.Parent: return Unit(Pick(0, "medieval.peasant", "medieval.bard"), global::Landfall.TABS.Team.Red, parent, stageRoot, "Parent");
+                    case IntroRole.Thug: return Unit(Pick(index, "viking.brawler", "tribal.clubber", "viking.headbutter", "medieval.squire"), global::Landfall.TABS.Team.Blue, parent, stageRoot, "Thug");
+                    // Fallen bodies alternate sides by index, even on Blue, odd on Red, so both
                     // armies lie on the field.
-                    case IntroRole.Fallen: return Unit(Pick(index, "medieval.knight", "viking.headbutter", "tribal.protector", "medieval.squire", "viking.berserker", "tribal.clubber"), index % 2 == 0 ? global::Landfall.TABS.Team.Team1 : global::Landfall.TABS.Team.Team0, parent, stageRoot, "Fallen");
+                    case IntroRole.Fallen: return Unit(Pick(index, "medieval.knight", "viking.headbutter", "tribal.protector", "medieval.squire", "viking.berserker", "tribal.clubber"), index % 2 == 0 ? global::Landfall.TABS.Team.Blue : global::Landfall.TABS.Team.Red, parent, stageRoot, "Fallen");
                     // Index wraps around the roster, so any number of attacker slots can be filled
                     // from a short list.
-                    case IntroRole.Attacker: return Unit(_attackers.Count == 0 ? null : _attackers[index % _attackers.Count], global::Landfall.TABS.Team.Team0, parent, stageRoot, "Attacker");
-                    case IntroRole.Defender: return Unit(_defenders.Count == 0 ? null : _defenders[index % _defenders.Count], global::Landfall.TABS.Team.Team1, parent, stageRoot, "Defender");
+                    case IntroRole.Attacker: return Unit(_attackers.Count == 0 ? null : _attackers[index % _attackers.Count], global::Landfall.TABS.Team.Red, parent, stageRoot, "Attacker");
+                    case IntroRole.Defender: return Unit(_defenders.Count == 0 ? null : _defenders[index % _defenders.Count], global::Landfall.TABS.Team.Blue, parent, stageRoot, "Defender");
                 }
             }
             catch (Exception ex) { Log.Add(role + " " + index + ": " + ex.Message); }
@@ -125,7 +125,7 @@ namespace TabsBannerlord.Plugin {
                     items.Add(props[i]); datas.Add(i < propData.Length ? propData[i] : null);
                 }
             }
-            var built = HeroBodyBuilder.Build(look, items.ToArray(), datas.ToArray(), global::Landfall.TABS.Team.Team0,
+            var built = HeroBodyBuilder.Build(look, items.ToArray(), datas.ToArray(), global::Landfall.TABS.Team.Red,
                 parent, stageRoot, parent.gameObject.layer, "Intro " + name);
             Fade(built.Model);
             return Finish(built);

@@ -127,7 +127,7 @@ internal sealed class IntroPlayer : IDisposable
 
     // ────────────────────────── Start ──────────────────────────
 
-    public static IntroPlayer Play(BannerlordPlugin plugin, Campaign campaign, Action onDone)
+    public static IntroPlayer Play(BannerlordPlugin plugin, Campaign campaign, Action onDone = null)
     {
         Hero hero = campaign?.State.PlayerHero;
         if (hero == null || !TabsAdapter.DatabaseReady)
@@ -172,7 +172,7 @@ internal sealed class IntroPlayer : IDisposable
         {
             World = campaign.World,
             StartPoint = new Vector2((float)at.X, (float)at.Y),
-            Style = culture == "viking" || culture == "tribal" ? SiegeStyle.Field : SiegeStyle.Pavise,
+            Style = culture == "viking" || culture == "tribal" ? SiegeStyle.TimberFort : SiegeStyle.StoneCastle,
             Snow = culture == "viking",
             Castle = near is { Type: SettlementType.Castle },
             TownSeed = near == null ? 7 : StableSeed(near.Id),

@@ -760,7 +760,7 @@ namespace TabsBannerlord.Plugin
         /// The prompt is hidden during combat and while an event is pending, so exploring cannot
         /// start over either of them.
         /// </summary>
-        internal bool ExploreVisible => C != null && C.SiteHereId.Length > 0 && C.State.Player.Activity != PlayerActivity.InCombat && !C.EventPending;
+        internal bool ExploreVisible => C != null && C.SiteHereId.Length > 0 && C.State.Player.Activity != PlayerActivity.InBattle && !C.EventPending;
 
         internal void DrawExploreButton()
         {

@@ -56,8 +56,8 @@ namespace TabsBannerlord.Plugin
             // clan shares a non-empty kingdom id.
             List<Party> rows = C.State.Parties
                 .Where(party => HasKingdomArmyCall(party)
-                    || party.Kind == PartyKind.Clan && party.ClanId != C.State.PlayerClanId
-                        && party.State != PartyState.Dead && party.State != PartyState.Deleted
+                    || party.Kind == PartyKind.Lord && party.ClanId != C.State.PlayerClanId
+                        && party.State != PartyState.Destroyed && party.State != PartyState.Disbanded
                         && !string.IsNullOrEmpty(kingdomId)
                         && C.State.Clans.Get(party.ClanId)?.KingdomId == kingdomId)
                 .OrderByDescending(party => HasKingdomArmyCall(party))
@@ -94,7 +94,7 @@ namespace TabsBannerlord.Plugin
             bool member = HasKingdomArmyCall(party);
             bool gathered = member && C.ArmyPartyGathered(party);
             // A party with an encounter id counts as in battle even when its state says otherwise.
-            bool busy = party.State == PartyState.IssuingOrders || !string.IsNullOrEmpty(party.EncounterId);
+            bool busy = party.State == PartyState.Engaged || !string.IsNullOrEmpty(party.EncounterId);
             // A quote is only fetched for non-members, so offer is null for members; every later
             // read of offer sits behind a !member branch.
             KingdomArmyCallQuote offer = member ? null : C.QuoteKingdomArmyCall(party.Id);

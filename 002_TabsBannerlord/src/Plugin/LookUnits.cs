@@ -49,7 +49,7 @@ namespace TabsBannerlord.Plugin
 
         public static Look For(string unitId, HeroSex sex)
         {
-            if (sex == HeroSex.None || !TabsAdapter.DatabaseReady) return null;
+            if (sex == HeroSex.Unspecified || !TabsAdapter.DatabaseReady) return null;
             Refresh();
             return _looks.TryGetValue(Key(unitId, sex), out Look l) ? l : null;
         }
@@ -131,7 +131,7 @@ namespace TabsBannerlord.Plugin
         /// are matched by id or display name against the content pack.</summary>
         public static bool Parse(string name, ContentDatabase content, out string unitId, out HeroSex sex)
         {
-            unitId = ""; sex = HeroSex.None;
+            unitId = ""; sex = HeroSex.Unspecified;
             name = (name ?? "").Trim();
             string rest;
             // "Female " is tested first; the substring lengths 7 and 5 are the prefix lengths

@@ -86,7 +86,7 @@ namespace TabsBannerlord.Plugin
             {
                 // Engines and wall crews keep working while the village burns around them.
                 Ui._effectClock += Mathf.Min(0.1f, Time.unscaledDeltaTime)
-                    * (C.State.Clock.Speed == TimeSpeed.Fast4 ? 1.6f : 1f);
+                    * (C.State.Clock.Speed == TimeSpeed.Rapid ? 1.6f : 1f);
             }
 
             // The signature folds in everything shown, so an unchanged value with a still clock
@@ -118,7 +118,7 @@ namespace TabsBannerlord.Plugin
 
             foreach (var siege in C.State.Sieges ?? new List<SiegeState>())
             {
-                if (siege.Stage == SiegeStage.Inactive || siege.Stage == SiegeStage.Resolved)
+                if (siege.Stage == SiegeStage.Ended)
                     continue;
 
                 var settlement = C.State.Settlements.Get(siege.SettlementId);
@@ -233,10 +233,7 @@ namespace TabsBannerlord.Plugin
             if (engine == null)
                 return default;
 
-            // Archer towers count against a total of 1, so a progress of 1 shows them built.
-            var total = engine.Kind == SiegeEngineKind.ArcherTower
-                ? 1d
-                : SiegeWorksRules.BuildMinutes(engine.Kind);
+            var total = SiegeWorksRules.BuildMinutes(engine.Kind);
 
             return new SiegeEngineVisual
             {
@@ -259,7 +256,7 @@ namespace TabsBannerlord.Plugin
 
             foreach (var s in C.State.Sieges)
             {
-                if (s.BesiegerPartyId != p.Id || s.Stage == SiegeStage.Inactive || s.Stage == SiegeStage.Resolved)
+                if (s.BesiegerPartyId != p.Id || s.Stage == SiegeStage.Ended)
                     continue;
 
                 var target = C.State.Settlements.Get(s.SettlementId);

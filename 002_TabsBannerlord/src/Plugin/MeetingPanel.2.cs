@@ -33,7 +33,7 @@ namespace TabsBannerlord.Plugin
             Party mine = C.State.PlayerParty;
             // A pending meeting lasts only while the player's own order still targets that party;
             // any other order drops it.
-            if (mine == null || mine.Order.Kind != OrderKind.MeetParty || mine.Order.TargetId != Ui._meetPartyId)
+            if (mine == null || mine.Order.Kind != OrderKind.Follow || mine.Order.TargetId != Ui._meetPartyId)
                 { Ui._meetPartyId = ""; return; }
             // A non-empty reason means the party cannot be met yet, so the chase goes on and the
             // check repeats next update.
@@ -54,12 +54,12 @@ namespace TabsBannerlord.Plugin
         private string Doing(Party p)
         {
             MovementOrder order = p.Order;
-            if (order.Kind == OrderKind.ToSettlement) { Settlement dest = C.State.Settlements.Get(order.TargetId); if (dest != null) return "Heading for " + dest.Name; }
-            if (order.Kind == OrderKind.PatrolSettlement)
+            if (order.Kind == OrderKind.GoToSettlement) { Settlement dest = C.State.Settlements.Get(order.TargetId); if (dest != null) return "Heading for " + dest.Name; }
+            if (order.Kind == OrderKind.Patrol)
                 {
                     return "On patrol";
                 }
-            if (order.Kind == OrderKind.MeetParty) { Party other = C.State.Parties.Get(order.TargetId); if (other != null) return "Riding with " + other.Name; }
+            if (order.Kind == OrderKind.Follow) { Party other = C.State.Parties.Get(order.TargetId); if (other != null) return "Riding with " + other.Name; }
             if (order.Kind == OrderKind.Raid)
                 {
                     return "Out raiding";
@@ -77,7 +77,7 @@ namespace TabsBannerlord.Plugin
             // Exact counts are shown only for the player's own clan; other parties get an estimate
             // marked with "~".
             bool known = target.ClanId == C.State.PlayerClanId;
-            bool official = target.Kind == PartyKind.CaravanMaster || target.Kind == PartyKind.CaravanEscort;
+            bool official = target.Kind == PartyKind.Caravan;
             var speakers = target.Troops.Heroes.Select(id => C.State.Heroes.Get(id))
                 .Where(x => x != null && x.State == HeroState.Active).ToList();
             Hero leader = C.State.Heroes.Get(target.LeaderHeroId);

@@ -149,12 +149,12 @@ namespace TabsBannerlord.Plugin
         {
             // Seeded from the tick count, so each visit to the menu gets a different scene.
             var rng = new System.Random(Environment.TickCount);
-            // One roll picks both: below 0.6 a siege, otherwise a map moment; 0.82 and above adds
-            // snow, so snow falls only on map moments.
+            // One roll picks both: below 0.6 a stone castle, otherwise a timber fort; 0.82 and
+            // above adds snow, so snow falls only on timber forts.
             var kind = rng.NextDouble();
             var options = new Intro.IntroOptions
             {
-                Style = kind < 0.6 ? SiegePresentation.SiegeStyle.Siege : SiegePresentation.SiegeStyle.MapMoment,
+                Style = kind < 0.6 ? SiegePresentation.SiegeStyle.StoneCastle : SiegePresentation.SiegeStyle.TimberFort,
                 Snow = kind >= 0.82,
                 Offset = new Vector3(0f, -15000f, 0f),
                 Layer = 31,

@@ -39,7 +39,7 @@ internal sealed class MilitaryPartiesPanel
         var width = r.width - 24;
         // Companions are sorted by name, then by Id, so cycling with the button below walks a
         // fixed order even when two companions share a name.
-        var heroes = C.State.Heroes.Where(hero => hero.Occupation == HeroOccupation.Wanderer && hero.ClanId == C.State.PlayerClanId
+        var heroes = C.State.Heroes.Where(hero => hero.Occupation == HeroOccupation.Companion && hero.ClanId == C.State.PlayerClanId
             && hero.CanFight && hero.PartyId == player.Id && player.Troops.Heroes.Contains(hero.Id))
             .OrderBy(hero => hero.Name).ThenBy(hero => hero.Id).ToList();
         // Only stacks with at least 10 healthy men are offered, since dispatch always takes 10
@@ -154,7 +154,7 @@ internal sealed class MilitaryPartiesPanel
         var inArmy = C.ClanArmyContains(record.PartyId);
         // Precedence: an ended record shows its stored status, then a party in battle, then clan
         // army membership, and only then the standing directive.
-        var directiveStatus = !record.IsActive ? record.Status : party != null && party.State == PartyState.InBattle ? "In battle"
+        var directiveStatus = !record.IsActive ? record.Status : party != null && party.State == PartyState.Engaged ? "In battle"
             : inArmy ? "Clan army" : record.Directive.ToString();
         if (inArmy)
         {
@@ -174,11 +174,11 @@ internal sealed class MilitaryPartiesPanel
         // Fallback order for the status text: the current settlement, then a move-to target, then
         // the recall rendezvous, then a text based on the directive. Battle and retreat override
         // all of these, and an ended record overrides everything.
-        var status = location?.Name ?? (party?.Order is { Kind: OrderKind.MoveTo } order ? C.State.Settlements.Get(order.TargetId)?.Name : null) ?? recallStop?.Name
+        var status = location?.Name ?? (party?.Order is { Kind: OrderKind.GoToSettlement } order ? C.State.Settlements.Get(order.TargetId)?.Name : null) ?? recallStop?.Name
             ?? (record.Directive == MilitaryPartyDirective.Follow ? "With your warband" : "Patrolling");
-        if (party != null && party.State == PartyState.InBattle) status = "In battle";
-        else if (party?.Order is { Kind: OrderKind.Retreat }) status = "Evading danger";
-        if (!record.IsActive) status = captain is { State: HeroState.Captured } ? "Captain captured" : captain is { State: HeroState.Dead } ? "Captain fallen" : record.Status;
+        if (party != null && party.State == PartyState.Engaged) status = "In battle";
+        else if (party?.Order is { Kind: OrderKind.Flee }) status = "Evading danger";
+        if (!record.IsActive) status = captain is { State: HeroState.Captive } ? "Captain captured" : captain is { State: HeroState.Dead } ? "Captain fallen" : record.Status;
         Ui.IconValue(new Rect(r.x + 534, r.y + 45, r.width - 550, 24), UiIcon.Map, CampaignUi.Trim(status, 44),
             "Current settlement, destination or task.\n" + (party?.Order?.Reason) + (recallStop == null ? "" : "\nRecall rendezvous: " + recallStop.Name), Ui.Muted);
 

@@ -106,7 +106,7 @@ namespace TabsBannerlord.Plugin
             {
                 Switch(wanted);
             }
-            else if (_current == MusicCue.CampaignTrack)
+            else if (_current == MusicCue.CampaignMap)
             {
                 RotateCampaign();
             }
@@ -156,7 +156,7 @@ namespace TabsBannerlord.Plugin
             CancelHandOff();
 
             string file = null;
-            if (wanted == MusicCue.CampaignTrack)
+            if (wanted == MusicCue.CampaignMap)
             {
                 // Keep an earlier pick unless it turned out not to be loadable;
                 // then choose again from what is.
@@ -208,7 +208,7 @@ namespace TabsBannerlord.Plugin
                 FadeTo(from, 0f, LoopFadeSeconds);
                 FadeTo(_stinger, 0f, LoopFadeSeconds);
 
-                if (wanted == MusicCue.CampaignTrack)
+                if (wanted == MusicCue.CampaignMap)
                 {
                     _lastCampaignTrack = _campaignTrack = _pendingCampaignTrack;
                     _pendingCampaignTrack = -1;

@@ -66,7 +66,7 @@ namespace TabsBannerlord.Plugin
         {
             // Input is handled before drawing so a click on this name is consumed in the same
             // event.
-            AskForPage(NameHit(r, name, style), name, EncyclopediaLinks.For(EncyclopediaCategory.Hero, personId));
+            AskForPage(NameHit(r, name, style), name, EncyclopediaLinks.For(EncyclopediaCategory.Heroes, personId));
         }
 
         /// <summary>A name whose page is asked after before leaving the window, so
@@ -82,7 +82,7 @@ namespace TabsBannerlord.Plugin
             // Stored in screen space so the prompt can be placed correctly from a different GUI
             // group.
             Ui._namePromptAt = GUIUtility.GUIToScreenPoint(e.mousePosition);
-            Ui._namePromptFrame = Time.frameCount; Ui.PlayUi(UiSound.Select);
+            Ui._namePromptFrame = Time.frameCount; Ui.PlayUi(UiSound.Click);
             // Consumed so controls beneath the name do not also react to the click.
             e.Use();
         }
@@ -129,12 +129,12 @@ namespace TabsBannerlord.Plugin
         }
 
         /// <summary>A person's page in the encyclopedia.</summary>
-        internal static string HeroLink(string id) { return string.IsNullOrEmpty(id) ? "" : EncyclopediaLinks.For(EncyclopediaCategory.Hero, id); }
+        internal static string HeroLink(string id) { return string.IsNullOrEmpty(id) ? "" : EncyclopediaLinks.For(EncyclopediaCategory.Heroes, id); }
         /// <summary>A clan's own page.</summary>
-        internal static string ClanLink(string id) { return string.IsNullOrEmpty(id) ? "" : EncyclopediaLinks.For(EncyclopediaCategory.Clan, id); }
-        internal static string KingdomLink(string id) { return string.IsNullOrEmpty(id) ? "" : EncyclopediaLinks.For(EncyclopediaCategory.Kingdom, id); }
+        internal static string ClanLink(string id) { return string.IsNullOrEmpty(id) ? "" : EncyclopediaLinks.For(EncyclopediaCategory.Clans, id); }
+        internal static string KingdomLink(string id) { return string.IsNullOrEmpty(id) ? "" : EncyclopediaLinks.For(EncyclopediaCategory.Kingdoms, id); }
         /// <summary>A settlement's own page.</summary>
-        internal static string SettlementLink(string id) { return string.IsNullOrEmpty(id) ? "" : EncyclopediaLinks.For(EncyclopediaCategory.Settlement, id); }
+        internal static string SettlementLink(string id) { return string.IsNullOrEmpty(id) ? "" : EncyclopediaLinks.For(EncyclopediaCategory.Settlements, id); }
 
         internal Rect NamePromptRect(float w, float h)
         {
@@ -159,7 +159,7 @@ namespace TabsBannerlord.Plugin
             {
                 // Despite the variable's name, this holds the link; it is read before
                 // CloseNamePrompt empties it.
-                string name = _namePromptLink; CloseNamePrompt(); Ui.PlayUi(UiSound.Select);
+                string name = _namePromptLink; CloseNamePrompt(); Ui.PlayUi(UiSound.Click);
                 // Let Back lead back to whatever the name had been clicked from.
                 bool fromCharacters = _charactersOpen, fromRecruitment = _characterRecruitment, fromRealm = Ui._realmOpen; int fromRealmTab = Ui._realmTab;
                 Ui.OpenEncyclopedia(name);

@@ -57,7 +57,7 @@ internal sealed class OrderSystem {
 
     // Named as the player thinks of them, instead of the phalanx component they configure.
     public static string FormationName(DeploymentFormation formation) => formation switch {
-        DeploymentFormation.Orderly => "Shield wall",
+        DeploymentFormation.ShieldWall => "Shield wall",
         _ => formation.ToString()
     };
 

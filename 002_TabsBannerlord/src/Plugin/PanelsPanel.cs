@@ -168,20 +168,20 @@ namespace TabsBannerlord.Plugin {
             if (Ui.IconButton(new Rect(bx, by + 108f, 460f, 42f), UiIcon.Load, "Load", "Browse manual saves and automatic checkpoints.", saveList.Count > 0, false)) Ui.Screen = UiScreen.Load;
             // Tutorials start from here too, before any campaign exists; the
             // chooser offers the two things a tutorial attaches to.
-            if (Ui.IconButton(new Rect(bx, by + 162f, 460f, 42f), UiIcon.Help, "Tutorial", "Optional guided parts (the basics, battles, sieges, kingdoms, the arena, horses, smithing and more), in a new campaign or your latest one.", enabled: true, primary: false)) { Ui.OpenTutorialChooser(); return; }
+            if (Ui.IconButton(new Rect(bx, by + 162f, 460f, 42f), UiIcon.Help, "Tutorial", "Optional guided parts (the basics, battles, sieges, kingdoms, the arena, horses, smithing and more), in a new campaign or your latest one.", enabled: true, accent: false)) { Ui.OpenTutorialChooser(); return; }
             by += 54f; // the rows below move down one step
             // When shown, the siege tools button takes the row that spectateH reserved. Every row
             // below is shifted by that same amount.
-            if (CampaignDevTools && Ui.IconButton(new Rect(bx, by + 162f, 460f, 42f), UiIcon.Engineering, "Siege test tools", "Instant attacking and defending siege battles. [F8]", enabled: true, primary: false)) Ui.OpenDeveloperTools();
+            if (CampaignDevTools && Ui.IconButton(new Rect(bx, by + 162f, 460f, 42f), UiIcon.Engineering, "Siege test tools", "Instant attacking and defending siege battles. [F8]", enabled: true, accent: false)) Ui.OpenDeveloperTools();
             string menuFreeze = GameSettings.AvailabilityReason();
             // An empty reason means the settings are available. Otherwise the reason shows as the
             // tooltip and the button is disabled.
-            if (Ui.IconButton(new Rect(bx, by + 174f + spectateH, 460f, 42f), UiIcon.Settings, "Game settings", menuFreeze.Length == 0 ? "TABS's settings: video, audio, gameplay and controls." : menuFreeze, enabled: menuFreeze.Length == 0, primary: false)) { Ui.OpenGameSettings(); return; }
+            if (Ui.IconButton(new Rect(bx, by + 174f + spectateH, 460f, 42f), UiIcon.Settings, "Game settings", menuFreeze.Length == 0 ? "TABS's settings: video, audio, gameplay and controls." : menuFreeze, enabled: menuFreeze.Length == 0, accent: false)) { Ui.OpenGameSettings(); return; }
             // Order or disable mods at the very start, before a campaign exists.
             int menuMods = ModRegistry.Mods.Count;
-            if (Ui.IconButton(new Rect(bx, by + 228f + spectateH, 460f, 42f), UiIcon.Book, menuMods == 0 ? "Mods" : "Mods (" + menuMods + ")", "Turn mods on or off and set their order.", enabled: true, primary: false)) { Ui.ModsPanel.Open(); return; }
+            if (Ui.IconButton(new Rect(bx, by + 228f + spectateH, 460f, 42f), UiIcon.Book, menuMods == 0 ? "Mods" : "Mods (" + menuMods + ")", "Turn mods on or off and set their order.", enabled: true, accent: false)) { Ui.ModsPanel.Open(); return; }
             if (Ui.BlueButton(new Rect(bx, by + 282f + spectateH, 460f, 42f), UiIcon.Chat, "Discord", "Join the TABS: Bannerlord Discord server (opens in your browser).")) Ui.OpenDiscord();
-            if (Ui.IconButton(new Rect(bx, by + 336f + spectateH, 460f, 42f), UiIcon.Back, "Back to TABS", "Leave campaign mode.", enabled: true, primary: false)) _p.ExitMode();
+            if (Ui.IconButton(new Rect(bx, by + 336f + spectateH, 460f, 42f), UiIcon.Back, "Back to TABS", "Leave campaign mode.", enabled: true, accent: false)) _p.ExitMode();
             if (noticeH > 0f) {
                 Ui.Divider(bx, by + 394f + spectateH, 460f);
                 GUI.Label(new Rect(bx, by + 410f + spectateH, 460f, noticeH), notice, _small);
@@ -208,12 +208,12 @@ namespace TabsBannerlord.Plugin {
                 GUI.Label(new Rect(62, y.y + 45, 730, 28), new GUIContent(s.Readable ? (s.Header.Ironman ? "Ironman · " : "") + $"{s.Header.Kind} · {s.Header.Description}" : s.Problem, s.Readable ? s.Slot + "\nSaved " + s.Header.SavedAtUtc : s.Problem), _small);
                 // Unreadable saves still go through LoadCampaign; the button only changes its
                 // label to Recover and its tooltip to the problem.
-                if (Ui.IconButton(new Rect(824, y.y + 22, 148, 44), UiIcon.Load, s.Readable ? "Load" : "Recover", s.Readable ? "Load this campaign." : "Attempt backup recovery: " + s.Problem, enabled: true, primary: s.Readable)) _p.LoadCampaign(s.Slot);
+                if (Ui.IconButton(new Rect(824, y.y + 22, 148, 44), UiIcon.Load, s.Readable ? "Load" : "Recover", s.Readable ? "Load this campaign." : "Attempt backup recovery: " + s.Problem, enabled: true, accent: s.Readable)) _p.LoadCampaign(s.Slot);
             }
             GUI.EndScrollView();
             Ui.PanelFooter(r);
             // Back returns to the campaign when one is loaded, and to the start page otherwise.
-            if (Ui.Button(new Rect(r.x + 24, r.yMax - 64, 180, 44), "Back", true)) Ui.Screen = C != null ? UiScreen.Campaign : UiScreen.Start;
+            if (Ui.Button(new Rect(r.x + 24, r.yMax - 64, 180, 44), "Back", true)) Ui.Screen = C != null ? UiScreen.Map : UiScreen.Start;
             GUI.Label(new Rect(r.x + 230, r.yMax - 64, 800, 54), _p.Notice ?? "", _small);
         }
 
@@ -301,7 +301,7 @@ namespace TabsBannerlord.Plugin {
             if (Ui.IconButton(Next(90), UiIcon.Map, "Map", "Look at the map. You stay here.")) Ui._settlementDismissed = true;
             if (s.Type == SettlementType.Town) {
                 TournamentState tournament = C.TournamentAt(s.Id);
-                if (Ui.IconButton(Next(102), UiIcon.Crown, "Arena", tournament != null ? "A tournament is being held here. Prize: " + tournament.Prize.Name + "." : "The arena. No tournament here now.", enabled: true, primary: tournament != null)) Ui.OpenTournament();
+                if (Ui.IconButton(Next(102), UiIcon.Crown, "Arena", tournament != null ? "A tournament is being held here. Prize: " + tournament.Prize.Name + "." : "The arena. No tournament here now.", enabled: true, accent: tournament != null)) Ui.OpenTournament();
             }
             // Smithing is in every town.
             if (s.Type == SettlementType.Town) {
@@ -318,13 +318,13 @@ namespace TabsBannerlord.Plugin {
             }
             if (shutIn) {
                 string breakOutReason = C.BreakOutReason();
-                if (Ui.IconButton(new Rect(r.xMax - 174, by, 150, 44), UiIcon.Retreat, "Break out", breakOutReason.Length > 0 ? breakOutReason : "Fight your way out through the besiegers' pickets.", enabled: breakOutReason.Length == 0, primary: true)) {
+                if (Ui.IconButton(new Rect(r.xMax - 174, by, 150, 44), UiIcon.Retreat, "Break out", breakOutReason.Length > 0 ? breakOutReason : "Fight your way out through the besiegers' pickets.", enabled: breakOutReason.Length == 0, accent: true)) {
                     var br = C.BreakOutOfSettlement();
                     Ui.CommandFeedback(br);
                     // Once out, reset the arrival card and close the name prompt.
                     if (br.Ok) { Ui._settlementDismissed = false; Ui.CloseNamePrompt(); }
                 }
-            } else if (Ui.IconButton(new Rect(r.xMax - 174, by, 150, 44), UiIcon.Play, "Leave", "Leave and travel on.", enabled: true, primary: true)) { C.LeaveSettlement(); Ui._settlementDismissed = false; Ui.CloseNamePrompt(); }
+            } else if (Ui.IconButton(new Rect(r.xMax - 174, by, 150, 44), UiIcon.Play, "Leave", "Leave and travel on.", enabled: true, accent: true)) { C.LeaveSettlement(); Ui._settlementDismissed = false; Ui.CloseNamePrompt(); }
             Ui.DrawNamePrompt(w, h);
         }
 
@@ -350,7 +350,7 @@ namespace TabsBannerlord.Plugin {
             Ui.Document(r, PaperKind.Muster);
             // Any phase other than Pending means battle preparation was interrupted. The stale
             // plan is dropped and the encounter is recovered, not drawn again.
-            if (encounter.Phase != EncounterPhase.Pending) {
+            if (encounter.Phase != EncounterPhase.AwaitingDecision) {
                 Ui.PanelHeading(r, "Encounter recovery", "Battle preparation interrupted", "The encounter is still waiting on your decision.");
                 GUI.Label(new Rect(r.x + 24, r.y + 150, 952, 80), "The battle didn't start. Go back to the encounter to fight, send troops or leave.", _label);
                 if (Ui.Button(new Rect(r.x + 24, r.yMax - 72, 340, 48), "Return to the decision", true, true)) {
@@ -556,7 +556,7 @@ namespace TabsBannerlord.Plugin {
             if (b.IsTownVisit && b.Phase == BattlePhase.Fighting) { Ui.DrawTownVisitHud(b, w, h); return; }   // the walk round the town, its own HUD
             if (b.IsTournament && (b.Phase == BattlePhase.Fighting || b.Phase == BattlePhase.Results)) { Ui.DrawTournamentHud(b, w, h); return; }  // the staged tournament, its own HUD
             if (b.Phase == BattlePhase.Deploying) { Ui.DrawBattleDeployment(b, w, h); return; }
-            if (b.Phase == BattlePhase.Landing || b.Phase == BattlePhase.Placing) {
+            if (b.Phase == BattlePhase.Loading || b.Phase == BattlePhase.Placing) {
                 TableBackdrop(w, h);  // no paused battle lies under this wait
                 Rect p = Center(w, h, 800, 120);
                 Ui.Document(p, PaperKind.Proclamation);
@@ -573,7 +573,7 @@ namespace TabsBannerlord.Plugin {
                 Ui.Document(p, PaperKind.Note);
                 GUI.Label(new Rect(p.x + 24, p.y + 20, 650, 120), (b.IsTownVisit ? "Your walk round the town could not continue: " : "The battle could not continue: ") + b.FailureReason + (_p.IsPractice ? "\nYour campaign is unchanged." : _p.IsDeveloperSiege ? "\nReturn to the developer test tools. Your campaign is unchanged." : b.IsTournament ? "\nNothing changed; the match will be fought again." : b.IsTownVisit ? "\nNothing in your campaign changed." : "\nNothing happened; you're back at the encounter."), _label);
                 // In a developer siege, the button stays disabled until the siege can be ended.
-                if (Ui.Button(new Rect(p.x + 230, p.y + 150, 240, 44), _p.IsDeveloperSiege ? _p.TestReturnLabel : "Return to the map", enabled: !_p.IsDeveloperSiege || _p.CanEndDeveloperSiege, primary: true)) _p.ReturnFromBattle();
+                if (Ui.Button(new Rect(p.x + 230, p.y + 150, 240, 44), _p.IsDeveloperSiege ? _p.TestReturnLabel : "Return to the map", enabled: !_p.IsDeveloperSiege || _p.CanEndDeveloperSiege, accent: true)) _p.ReturnFromBattle();
                 return;
             }
             if (b.Phase == BattlePhase.Results) {
@@ -581,7 +581,7 @@ namespace TabsBannerlord.Plugin {
                 Rect p = new Rect(w / 2f - 380, h - 260, 760, 120);
                 Ui.Document(p, PaperKind.Note);
                 GUI.Label(new Rect(p.x + 20, p.y + 12, 720, 60), b.Commit != null && b.Commit.Success ? b.Plan.Encounter.ResultSummary : b.Status, _label);
-                if (Ui.IconButton(new Rect(p.x + 250, p.y + 70, 260, 40), _p.IsDeveloperSiege && !_p.IsPractice ? UiIcon.Engineering : UiIcon.Campaign, _p.IsDeveloperSiege && !_p.IsPractice ? "Test tools (Tab)" : "Campaign (Tab)", _p.IsPractice ? "Back to your campaign, just as you left it." : _p.IsDeveloperSiege ? "Discard the test world and set up another siege." : "Back to the campaign to see how it went.", enabled: !_p.IsDeveloperSiege || _p.CanEndDeveloperSiege, primary: true)) _p.ReturnFromBattle();
+                if (Ui.IconButton(new Rect(p.x + 250, p.y + 70, 260, 40), _p.IsDeveloperSiege && !_p.IsPractice ? UiIcon.Engineering : UiIcon.Campaign, _p.IsDeveloperSiege && !_p.IsPractice ? "Test tools (Tab)" : "Campaign (Tab)", _p.IsPractice ? "Back to your campaign, just as you left it." : _p.IsDeveloperSiege ? "Discard the test world and set up another siege." : "Back to the campaign to see how it went.", enabled: !_p.IsDeveloperSiege || _p.CanEndDeveloperSiege, accent: true)) _p.ReturnFromBattle();
                 return;
             }
             if (_p.IsDeveloperSiege && Ui.IconButton(new Rect(10, 130, 236, 36), UiIcon.Close, _p.IsPractice ? "End practice · F9" : "End test · F9", _p.IsPractice ? "Stop the practice and go back to your campaign, unchanged." : "Stop this test immediately and return to the siege tools. Your campaign is unchanged.", enabled: _p.CanEndDeveloperSiege)) { _p.ReturnFromBattle(); return; }
@@ -605,7 +605,7 @@ namespace TabsBannerlord.Plugin {
                 Ui.Document(p, PaperKind.Note);
                 GUI.Label(new Rect(p.x + 20, p.y + 14, 600, 70), b.EntryChoicePending ? "Reinforcements can't find a safe way in." : "The fighting has stalled.", _label);
                 if (Ui.IconButton(new Rect(p.x + 20, p.y + 104, 280, 44), UiIcon.Play, "Keep going", "Keep waiting.")) b.KeepWaiting();
-                if (Ui.IconButton(new Rect(p.x + 340, p.y + 104, 280, 44), UiIcon.Retreat, "Withdraw", "Order your whole side to retreat.", primary: true)) b.RetreatAll();
+                if (Ui.IconButton(new Rect(p.x + 340, p.y + 104, 280, 44), UiIcon.Retreat, "Withdraw", "Order your whole side to retreat.", accent: true)) b.RetreatAll();
             }
         }
 
@@ -642,7 +642,7 @@ namespace TabsBannerlord.Plugin {
         // the defences, and the siege engines at work.
         internal void DrawSiegeBar(BattleSession b) {
             Rect r = CampaignUi.SiegeBarRect;
-            Ui.Board(r, draped: false);  // a report, not a control
+            Ui.Board(r, brackets: false);  // a report, not a control
             Ui.IconValue(new Rect(20f, 83f, 440f, 24f),
                 UiIcon.Castle,
                 (b.SiegeGateOpen ? "Gate broken" : "Gate " + (b.SiegeGateIntegrity * 100).ToString("0") + "%" + (b.SiegeGateWorking ? (b.SiegeHasRam ? " · Ram striking" : " · Battering") : "")) + (string.IsNullOrEmpty(b.SiegeDefenceSummary) ? "" : "  ·  " + b.SiegeDefenceSummary),
@@ -699,7 +699,7 @@ namespace TabsBannerlord.Plugin {
             int rescued = report.RescuedTroops?.TotalTroops ?? 0;
             string cont = rescued > 0 ? $"Continue · {rescued} leave" : report.PlayerCaptured ? "Continue to recovery" : "Campaign";
             string contTip = rescued > 0 ? $"Continue. The {rescued} you didn't recruit will leave for good." : report.PlayerCaptured ? "Close the report and go on to captivity and recovery." : "Close the report and carry on.";
-            if (Ui.IconButton(new Rect(r.xMax - 334, r.yMax - 64, 310, 44), report.PlayerCaptured ? UiIcon.Prisoners : UiIcon.Campaign, cont, contTip, primary: true)) C.AcknowledgeReport();
+            if (Ui.IconButton(new Rect(r.xMax - 334, r.yMax - 64, 310, 44), report.PlayerCaptured ? UiIcon.Prisoners : UiIcon.Campaign, cont, contTip, accent: true)) C.AcknowledgeReport();
         }
 
         /// <summary>
@@ -714,7 +714,7 @@ namespace TabsBannerlord.Plugin {
         /// </summary>
         internal string UpgradeReason(TabsBannerlord.Core.State.TroopStack stack, TabsBannerlord.Core.Content.UpgradeDef upgrade) {
             if (C.State.Player.Activity == PlayerActivity.Captive) return "Unavailable while captive";
-            if (C.State.Player.Activity == PlayerActivity.Encounter || C.State.Player.Activity == PlayerActivity.Battle) return "Resolve the encounter first";
+            if (C.State.Player.Activity == PlayerActivity.InEncounter || C.State.Player.Activity == PlayerActivity.InBattle) return "Resolve the encounter first";
             if (stack.Healthy == 0) return "Needs a healthy troop";
             if (stack.Xp < upgrade.Xp) return $"Needs {upgrade.Xp - stack.Xp} more XP";
             long cost = C.UpgradePrice(C.State.PlayerParty, upgrade.Gold);
@@ -744,8 +744,8 @@ namespace TabsBannerlord.Plugin {
                 Ui.IconStatCard(new Rect(r.x + 598, r.y + 126, 271, 88), UiIcon.Clock, $"{C.DailyWages(party):0}", "Daily wages", "Denars paid from your treasury each day");
                 Ui.IconStatCard(new Rect(r.x + 885, r.y + 126, 271, 88), UiIcon.Gold, $"{C.State.PlayerClan.Gold:N0}", "Treasury", "Denars available for upgrades");
             }
-            if (Ui.TabButton(new Rect(r.x + 24, r.y + 234, 160, 38), UiIcon.Party, "Troops", "Train and upgrade your troops.", enabled: true, primary: !_partyPrisoners)) Ui._partyPrisoners = false;
-            if (Ui.TabButton(new Rect(r.x + 194, r.y + 234, 190, 38), UiIcon.Prisoners, "Prisoners", "Recruit, release or transfer prisoners.", enabled: true, primary: _partyPrisoners)) Ui._partyPrisoners = true;
+            if (Ui.TabButton(new Rect(r.x + 24, r.y + 234, 160, 38), UiIcon.Party, "Troops", "Train and upgrade your troops.", enabled: true, selected: !_partyPrisoners)) Ui._partyPrisoners = false;
+            if (Ui.TabButton(new Rect(r.x + 194, r.y + 234, 190, 38), UiIcon.Prisoners, "Prisoners", "Recruit, release or transfer prisoners.", enabled: true, selected: _partyPrisoners)) Ui._partyPrisoners = true;
             if (_partyPrisoners) { Ui.DrawPrisonerRoster(r, party); }
             else {
                 // Find a troop type by name, the roster counterpart to the
@@ -815,7 +815,7 @@ namespace TabsBannerlord.Plugin {
             Ui.PanelFooter(r);
             if (Ui.IconButton(new Rect(r.x + 24, r.yMax - 64, 280, 44), UiIcon.Hero, "Heroes", "Your skills, companions and party roles.", true)) Ui.OpenCharacters();
             if (Ui.IconButton(new Rect(r.x + 318, r.yMax - 64, 200, 44), UiIcon.Trade, "Cargo", "Trade goods, workshops and contracts. [I]", true)) Ui.OpenEconomy();
-            if (Ui.IconButton(new Rect(r.xMax - 264, r.yMax - 64, 240, 44), UiIcon.Check, "Done", "Close the party roster.", enabled: true, primary: true)) Ui._partyOpen = false;
+            if (Ui.IconButton(new Rect(r.xMax - 264, r.yMax - 64, 240, 44), UiIcon.Check, "Done", "Close the party roster.", enabled: true, accent: true)) Ui._partyOpen = false;
         }
 
         // Save dialog
@@ -841,7 +841,7 @@ namespace TabsBannerlord.Plugin {
             Ui.Document(r, PaperKind.Codex);
             Ui.PanelHeading(r, "Campaign record", "Save your progress", C.IsIronman ? "An Ironman campaign keeps a single record." : "Save by hand, or go back to another campaign.");
             string settingsReason = GameSettings.AvailabilityReason();
-            if (Ui.IconButton(new Rect(r.xMax - 224, r.y + 18, 200, 40), UiIcon.Settings, "Game settings", settingsReason.Length == 0 ? "TABS's settings: video, audio, gameplay and controls." : settingsReason, enabled: settingsReason.Length == 0, primary: false)) { Ui.OpenGameSettings(); return; }
+            if (Ui.IconButton(new Rect(r.xMax - 224, r.y + 18, 200, 40), UiIcon.Settings, "Game settings", settingsReason.Length == 0 ? "TABS's settings: video, audio, gameplay and controls." : settingsReason, enabled: settingsReason.Length == 0, accent: false)) { Ui.OpenGameSettings(); return; }
             if (Ui.IconButton(new Rect(r.xMax - 436, r.y + 18, 200, 40), UiIcon.Shield, "Difficulty", "Now " + C.DifficultyPreset + ". Damage taken, persuasion, map speed, guards and other lords' parties. Change it at any time.", true)) { Ui._difficultyOpen = true; return; }
             if (C.IsIronman) DrawIronmanSaveNote(r);
             else {
@@ -853,7 +853,7 @@ namespace TabsBannerlord.Plugin {
                 bool named = !string.IsNullOrWhiteSpace(_saveName);
                 bool exists = SaveList().Any(s => string.Equals(s.Slot, slot, StringComparison.OrdinalIgnoreCase));
                 GUI.Label(new Rect(r.x + 24, r.y + 218, 712, 42), !named ? "Enter a name for this save." : exists ? "This updates the existing save in “" + slot + "”. The last one is kept as a backup." : "A new save will be created in “" + slot + "”.", _small);
-                if (Ui.IconButton(new Rect(r.x + 24, r.y + 270, 344, 46), UiIcon.Save, exists ? "Update save" : "Create save", exists ? "Overwrite this slot. The last save is kept as a backup." : "Make a new save.", enabled: named, primary: true)) {
+                if (Ui.IconButton(new Rect(r.x + 24, r.y + 270, 344, 46), UiIcon.Save, exists ? "Update save" : "Create save", exists ? "Overwrite this slot. The last save is kept as a backup." : "Make a new save.", enabled: named, accent: true)) {
                     TabsBannerlord.Core.Persistence.WriteResult result = _p.SaveCampaign(_saveName, TabsBannerlord.Core.Persistence.SaveKind.Manual, "manual save");
                     _p.Notice = result.Success ? "Saved to " + slot + "." : result.Error;
                     if (result.Success) {

@@ -29,7 +29,7 @@ namespace TabsBannerlord.Plugin
         internal Settlement RaidHudTarget {
             get {
                 var player = C?.State.PlayerParty;
-                if (player == null || player.State == PartyState.Dead || player.State == PartyState.Captured) return null;
+                if (player == null || player.State == PartyState.Destroyed || player.State == PartyState.Disbanded) return null;
                 string targetId = player.ActiveRaid?.SettlementId;
                 if (string.IsNullOrEmpty(targetId) && player.Order.Kind == OrderKind.Raid) targetId = player.Order.TargetId;
                 return string.IsNullOrEmpty(targetId) ? null : C.State.Settlements.Get(targetId);

@@ -107,7 +107,7 @@ namespace TabsBannerlord.Plugin
         {
             Ui.Surface(r);
             var service = C.State.ClanService; var kingdom = C.State.Kingdoms.Get(service.KingdomId);
-            bool vassal = service.Kind != ClanServiceKind.None;
+            bool vassal = service.Kind != ClanServiceKind.Independent;
             // Dropping out of service while the departure view is open clears the confirmation
             // here. The body would otherwise keep showing the departure list for a clan with no
             // kingdom.

@@ -127,7 +127,7 @@ namespace TabsBannerlord.Plugin
 			Error = "";
 			try
 			{
-				var style = o.Timber ? SiegeStyle.Timber : SiegeStyle.Stone;
+				var style = o.Timber ? SiegeStyle.TimberFort : SiegeStyle.StoneCastle;
 				var geometry = new SiegeBattleGeometry();
 				_kind = o.Kind;
 				switch (o.Kind)

@@ -302,7 +302,7 @@ namespace TabsBannerlord.Plugin
             TabsAdapter.ClearField();
 
             var o = Options;
-            SiegeStyle style = o.Timber ? SiegeStyle.Viking : SiegeStyle.Medieval;
+            SiegeStyle style = o.Timber ? SiegeStyle.TimberFort : SiegeStyle.StoneCastle;
             _root = new GameObject("Bannerlord sandbox: " + o.Label);
             _root.transform.position = Origin;
 
@@ -315,7 +315,7 @@ namespace TabsBannerlord.Plugin
             }
 
             _geometry = new SiegeBattleGeometry();
-            BattleHorizon.Land horizonLand = o.Snow ? BattleHorizon.Land.Snow : BattleHorizon.Land.Plain;
+            BattleHorizon.Land horizonLand = o.Snow ? BattleHorizon.Land.Snow : BattleHorizon.Land.Grass;
             bool needsLighting = false;
             bool flaresNeedFire = false;
             var flareSpots = Enumerable.Empty<Vector3>();
@@ -432,7 +432,7 @@ namespace TabsBannerlord.Plugin
                                 : o.Ground == FieldGround.Sand ? BattleHorizon.Land.Sand
                                 : o.Ground == FieldGround.Swamp ? BattleHorizon.Land.Swamp
                                 : o.Ground == FieldGround.Ash ? BattleHorizon.Land.Ash
-                                : BattleHorizon.Land.Plain;
+                                : BattleHorizon.Land.Grass;
                     flareSpots = _geometry.FieldLampSpots().Select(p => Origin + p).ToList();
                     needsLighting = flaresNeedFire = true;
                     Vector3 zone = Origin + _geometry.FieldZoneCenter(true);
@@ -1043,7 +1043,7 @@ namespace TabsBannerlord.Plugin
                         if (o.WorkingSiege) StartSiege();
                         break;
                     case SandboxMapKind.Field:
-                        _arenaNav = ArenaNavigation.Create(Origin, margin => _geometry.FieldNavMesh(margin, out _), "Field", null);
+                        _arenaNav = ArenaNavigation.Create(Origin, margin => _geometry.FieldNavMesh(margin, out _), "Field");
                         break;
                     case SandboxMapKind.Arena:
                         _arenaNav = ArenaNavigation.Create(Origin, 30f, 40f);
@@ -1056,7 +1056,7 @@ namespace TabsBannerlord.Plugin
                             SiegeBattleGeometry town = _geometry;
                             _arenaNav = ArenaNavigation.Create(Origin, margin => town.TownNavMesh(margin, out _),
                                 o.Kind == SandboxMapKind.Town ? "Town streets"
-                                    : o.Kind == SandboxMapKind.Castle ? "Castle courtyard" : "Keep hall", town.TownSightBlocked);
+                                    : o.Kind == SandboxMapKind.Castle ? "Castle courtyard" : "Keep hall");
                         }
                         catch (Exception e)
                         {

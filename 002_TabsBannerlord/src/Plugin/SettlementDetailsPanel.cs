@@ -292,7 +292,7 @@ namespace TabsBannerlord.Plugin
                     QuestState quest = decisionQuests[questIndex];
                     if (Ui.IconButton(new Rect(0f, badgesTop + 28f + questIndex * 52, 680f, 44f),
                         UiIcon.Warning, CampaignUi.Trim(quest.Title, 60), "Something to decide about this quest, here.",
-                        selected: true))
+                        accent: true))
                     {
                         Ui.OpenStory("quest", quest.Id);
                     }
@@ -383,7 +383,7 @@ namespace TabsBannerlord.Plugin
                     "What the governor spent on relief today, of their daily budget.");
             }
 
-            TaxPolicy[] policies = { TaxPolicy.Normal, TaxPolicy.Relief, TaxPolicy.Burdened };
+            TaxPolicy[] policies = { TaxPolicy.Balanced, TaxPolicy.Relief, TaxPolicy.Levy };
             string[] policyTips =
             {
                 "Normal taxes and loyalty.",
@@ -399,7 +399,7 @@ namespace TabsBannerlord.Plugin
                 if (Ui.IconButton(new Rect(i * 348f, 96, 332f, 40f),
                     i == 1 ? UiIcon.National : UiIcon.Economy, candidate.ToString(), reason.Length == 0
                         ? policyTips[i] : reason, reason.Length == 0,
-                    selected: (currentOwner ? (int)management.Policy : 0) == (int)candidate))
+                    accent: (currentOwner ? (int)management.Policy : 0) == (int)candidate))
                 {
                     Ui.CommandFeedback(C.SetSettlementPolicy(candidate));
                 }

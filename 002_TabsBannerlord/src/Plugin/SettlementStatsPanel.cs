@@ -96,9 +96,9 @@ internal sealed class SettlementStatsPanel
     internal void DrawSettlementStatsPanel(float w, float h)
     {
         var target = C.State.Settlements.Get(_statsSettlementId);
-        // A missing settlement or a hamlet closes the panel, so the next frame does not try to
+        // A missing settlement or a hideout closes the panel, so the next frame does not try to
         // draw it again.
-        if (target == null || target.Type == SettlementType.Hamlet)
+        if (target == null || target.Type == SettlementType.Hideout)
         {
             Ui._statsSettlementId = "";
             return;
@@ -249,10 +249,10 @@ internal sealed class SettlementStatsPanel
             RebellionRecord? held = C.RebellionOf(s.OwnerClanId);
             Ui.IconValue(new Rect(2 * (half + 12f) + 4f, y, 2 * half + 12f, 28f),
                 held != null ? UiIcon.Patrol : risk.Length == 0 ? UiIcon.Warning : UiIcon.Shield,
-                held != null && held.Outcome == RebellionOutcome.Held
+                held != null && held.Outcome == RebellionOutcome.Holding
                     ? "Held by rebels since day " + (held.RoseDay + 1)
                     : risk.Length == 0 ? "May rise at dawn" : CampaignUi.Trim(risk, 34),
-                held != null && held.Outcome == RebellionOutcome.Held
+                held != null && held.Outcome == RebellionOutcome.Holding
                     ? "The rebels rose on day " + (held.RoseDay + 1) + ". Hold out " +
                       30 + " days and they may join a kingdom of their own people; " +
                       60 +

@@ -23,8 +23,8 @@ namespace TabsBannerlord.Plugin
         private GUIStyle _mapLabel => Ui._mapLabel;
         private bool _siegeWorksExpanded => Ui._siegeWorksExpanded;
         internal bool SiegeWorksExpanded => _siegeWorksExpanded &&
-            C?.PlayerSiege != null && (C.PlayerSiege.Stage == SiegeStage.Attacking ||
-                                      C.PlayerSiege.Stage == SiegeStage.Storming);
+            C?.PlayerSiege != null && (C.PlayerSiege.Stage == SiegeStage.Preparing ||
+                                      C.PlayerSiege.Stage == SiegeStage.Ready);
 
         internal void ResetSiegeWorksView()
         {
@@ -454,7 +454,7 @@ namespace TabsBannerlord.Plugin
             };
 
         internal static SiegeEngineKind SiegeVehicleKind(int slot) =>
-            slot == SiegeWorksRules.RamSlot ? SiegeEngineKind.Ram : SiegeEngineKind.SiegeTower;
+            slot == SiegeWorksRules.RamSlot ? SiegeEngineKind.BatteringRam : SiegeEngineKind.SiegeTower;
 
         internal static UiIcon SiegeEngineIcon(SiegeEngineKind kind) => kind switch
         {
@@ -462,7 +462,7 @@ namespace TabsBannerlord.Plugin
             SiegeEngineKind.Catapult => UiIcon.Catapult,
             SiegeEngineKind.Trebuchet => UiIcon.Trebuchet,
             SiegeEngineKind.SiegeTower => UiIcon.SiegeTower,
-            SiegeEngineKind.Ram => UiIcon.BatteringRam,
+            SiegeEngineKind.BatteringRam => UiIcon.BatteringRam,
             _ => UiIcon.Plus,
         };
 

@@ -166,7 +166,7 @@ internal sealed class SiegeCampView : IDisposable
         }
         var culture = settlement?.CultureId ?? "";
         // Any culture other than these two, including a missing settlement, gets the stone style.
-        options.Style = culture == "viking" || culture == "tribal" ? SiegeStyle.Saxon : SiegeStyle.Stone;
+        options.Style = culture == "viking" || culture == "tribal" ? SiegeStyle.TimberFort : SiegeStyle.StoneCastle;
         options.Snow = culture == "viking";
         var owner = settlement == null ? null : campaign.State.Clans.Get(settlement.OwnerClanId);
         // Leaves the default banner colour when the owner is missing or its colour string does not

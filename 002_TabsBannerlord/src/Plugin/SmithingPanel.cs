@@ -85,7 +85,7 @@ namespace TabsBannerlord.Plugin
                     var here = C.State.Settlements.Get(C.State.PlayerParty?.CurrentSettlementId);
                     // The smithy only draws while the player is in a town. If the party leaves
                     // town or is somewhere else, the open flag is cleared and nothing is drawn.
-                    if (C.State.Player.Activity != PlayerActivity.InTown || here == null || here.Type != SettlementType.Town)
+                    if (C.State.Player.Activity != PlayerActivity.InSettlement || here == null || here.Type != SettlementType.Town)
                     {
                         Ui._smithyOpen = false;
                         return;
@@ -109,7 +109,7 @@ namespace TabsBannerlord.Plugin
                     Ui.Document(r);
                     float x = r.x + 20f, w = r.width - 40f;
                     var here = C.State.Settlements.Get(C.State.PlayerParty?.CurrentSettlementId);
-                    Ui.DocTitle(new Rect(x + 40f, r.y + 12f, w - 88f, 40f), "Smithy", UiIcon.Anvil, size: 44f);
+                    Ui.DocTitle(new Rect(x + 40f, r.y + 12f, w - 88f, 40f), "Smithy", UiIcon.Anvil);
                     Ui.Hint(new Rect(x + 40f, r.y + 13f, w - 88f, 38f), here?.Name ?? "Town smithy");
                     var reason = C.SmithyReason();
                     // A non-empty reason from SmithyReason blocks the whole screen. Only the
@@ -290,7 +290,7 @@ namespace TabsBannerlord.Plugin
                 {
                     // Only Thamaskene steel gets a shorter label, so it fits the narrow stock
                     // cells. Every other material uses its full name.
-                    return material == SmithingMaterial.ThamaskeneSteel ? "Thamaskene" : Smithing.MaterialName(material);
+                    return material == SmithingMaterial.Thamaskene ? "Thamaskene" : Smithing.MaterialName(material);
                 }
 
                 /// <summary>
@@ -346,7 +346,7 @@ namespace TabsBannerlord.Plugin
                     // has already chosen the class.
                     if (Ui.IconButton(new Rect(r.x, r.y, r.width, 38f), SmithClassIcon(def), def.Name,
                         order == null ? "Choose what to make." : "This customer requested " + def.Name + ".",
-                        enabled: order == null, selected: _smithChooseClass))
+                        enabled: order == null, accent: _smithChooseClass))
                         Ui._smithChooseClass = !_smithChooseClass;
                     if (_smithChooseClass && order == null)
                     {
@@ -436,7 +436,7 @@ namespace TabsBannerlord.Plugin
                 /// Shields get their own icon, and everything else uses the sword.
                 /// </summary>
                 internal static UiIcon SmithClassIcon(WeaponClassDef def) => def.Family == WeaponFamily.Shield ? UiIcon.Shield :
-                    def.Family == WeaponFamily.Thrown || def.Family == WeaponFamily.Bow || def.Family == WeaponFamily.Crossbow || def.Family == WeaponFamily.Quiver ? UiIcon.Bow : UiIcon.Sword;
+                    def.Family == WeaponFamily.Thrown || def.Family == WeaponFamily.Bow || def.Family == WeaponFamily.Crossbow || def.Family == WeaponFamily.Ammo ? UiIcon.Bow : UiIcon.Sword;
 
                 internal static string SmithClassTip(WeaponClassDef def)
                 {
@@ -446,7 +446,7 @@ namespace TabsBannerlord.Plugin
                         case WeaponFamily.Bow: return "Bow: two-handed, for ranged heroes. Shoots forged arrows if they carry some.";
                         case WeaponFamily.Crossbow: return "Crossbow: two-handed, for ranged heroes. Slow to reload, hits hard; shoots forged bolts.";
                         // A quiver's class decides whether the text names a crossbow or a bow.
-                        case WeaponFamily.Quiver: return def.Name + ": a quiver for a forged " + (def.Class == WeaponClass.Crossbow ? "crossbow" : "bow") + ". Adds damage and accuracy.";
+                        case WeaponFamily.Ammo: return def.Name + ": a quiver for a forged " + (def.Class == WeaponClass.Crossbow ? "crossbow" : "bow") + ". Adds damage and accuracy.";
                         default: return def.Name + (def.TwoHanded ? ". Two-handed: leaves no hand for a shield." : def.Thrown ? ". Thrown." : ".");
                     }
                 }
@@ -478,7 +478,7 @@ namespace TabsBannerlord.Plugin
                             // compare.
                             return stamina + (part.Length > 1 ? part.Length.ToString("0") + " cm  ·  " : "") + weight +
                                 (part.Accuracy != 0 ? "  ·  accuracy " + part.Accuracy.ToString("+0;-0") : "");
-                        case WeaponFamily.Quiver:
+                        case WeaponFamily.Ammo:
                             // A quiver shows only its largest damage bonus.
                             double bonus = Math.Max(part.Cut, Math.Max(part.Pierce, part.Blunt));
                             // On a tie, pierce wins over cut and cut wins over blunt. For example,
@@ -570,7 +570,7 @@ namespace TabsBannerlord.Plugin
                         (reason.Length > 0 ? reason :
                             (order == null ? "Do it yourself: heat, hammer, quench. Better work, better weapon. It goes in the party bag." :
                              "Do it yourself and hand it over. Poor work, poorer pay.") + "\nNothing is spent until the quench."),
-                        enabled: reason.Length == 0, selected: true))
+                        enabled: reason.Length == 0, accent: true))
                     {
                         // The name passed to the anvil follows this priority: the player's typed
                         // name first, then the suggested name, and otherwise the class name.

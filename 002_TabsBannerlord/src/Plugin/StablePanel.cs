@@ -363,8 +363,8 @@ internal sealed class StablePanel
             // Status is chosen by priority: price in the shop, then lameness or grave injury, then
             // pregnancy, then rider, then pack or spare. A lame horse that has a rider therefore
             // shows its injury, not its rider.
-            var status = horse.Place == HorsePlace.Shop ? C.HorseBuyPrice(horse).ToString("N0") + " d" :
-                (horse.Injury == HorseInjury.Lame) || (horse.Injury == HorseInjury.Gravely) ? Horses.InjuryName(
+            var status = horse.Place == HorsePlace.Market ? C.HorseBuyPrice(horse).ToString("N0") + " d" :
+                (horse.Injury == HorseInjury.Lame) || (horse.Injury == HorseInjury.Grave) ? Horses.InjuryName(
                     horse.Injury) :
                 horse.PregnantSinceDay >= 0 ? "In foal" :
                 C.HorseRider(horse) is { } rider
@@ -462,13 +462,13 @@ internal sealed class StablePanel
         var breed = Campaign.BreedOf(horse);
         var innerX = r.x + 18f;
         var innerW = r.width - 36f;
-        var atHere = horse.Place != HorsePlace.Shop;
+        var atHere = horse.Place != HorsePlace.Market;
         var viewport = new Rect(r.x, r.y + 4f, r.width, r.height - 64f);
         // This height estimate must match what is drawn below. It is 640 for the fixed part, plus
         // 34 per rider row and 40 for the Riders header when the horse is in the herd, or 40 per
         // stallion and 40 for the header for a mare at stud. If the estimate is too small, the
         // last rows cannot be scrolled to. With three riders it comes to 640 + 102 + 40 = 782.
-        var needed = 640f + (atHere && (horse.Place == HorsePlace.Herd) ? PresentRiders().Count * 34f + 40f : 0f) +
+        var needed = 640f + (atHere && (horse.Place == HorsePlace.Party) ? PresentRiders().Count * 34f + 40f : 0f) +
                      (horse.Place == HorsePlace.Stud && (horse.Sex == HorseSex.Mare)
                          ? C.StudHorses(horse.PlaceId).Count(h => h.Sex == HorseSex.Stallion) * 40f + 40f
                          : 0f);
@@ -605,7 +605,7 @@ internal sealed class StablePanel
             y += 44f;
         }
 
-        if (atHere && (horse.Place == HorsePlace.Herd))
+        if (atHere && (horse.Place == HorsePlace.Party))
         {
             y = DrawHorseRiders(innerX, y, innerW, horse);
         }
@@ -635,7 +635,7 @@ internal sealed class StablePanel
                 party.Troops.Heroes.Select(id => C.State.Heroes.Get(id)).Where(
                     h => (h != null) && (h.State == HeroState.Active) &&
                          (h.ClanId == C.State.PlayerClanId) &&
-                         (h.IsPlayer || (h.Occupation == HeroOccupation.Wanderer))).ToList();
+                         (h.IsPlayer || (h.Occupation == HeroOccupation.Companion))).ToList();
     }
 
     /// <summary>
@@ -766,7 +766,7 @@ internal sealed class StablePanel
     internal void DrawHorseActions(Rect r, HorseState horse, Settlement? place)
     {
         var x = r.x;
-        if (horse.Place == HorsePlace.Shop)
+        if (horse.Place == HorsePlace.Market)
         {
             // A shop horse only offers purchase. The return skips renaming, gelding and selling,
             // which need an owned horse.
@@ -824,7 +824,7 @@ internal sealed class StablePanel
             x += 104f;
         }
 
-        if (horse.Place == HorsePlace.Herd)
+        if (horse.Place == HorsePlace.Party)
         {
             // Selling checks only that the settlement has a horse market, not the market-open
             // reason used for the tab; QuoteHorseSale's Ok and Reason decide whether selling is

@@ -53,7 +53,7 @@ internal sealed class StoryPanel
         Ui._storyKind = Ui._storyId = Ui._storyResult = Ui._storyResultTitle = "";
         // The settlement panel only comes back when the player is still in town; elsewhere it
         // stays dismissed.
-        if (C != null && C.State.Player.Activity == PlayerActivity.InTown)
+        if (C != null && C.State.Player.Activity == PlayerActivity.InSettlement)
         {
             Ui._settlementDismissed = false;
         }
@@ -152,7 +152,7 @@ internal sealed class StoryPanel
         float height = Mathf.Min(h - 40f, 140f + textHeight + 20f + optionHeight + 30f);
         Rect rect = Ui.Center(w, h, width, height);
         // Hideouts are drawn on the order paper; every other kind uses the letter.
-        Ui.Document(rect, _storyKind == "hideout" ? PaperKind.Order : PaperKind.Letter);
+        Ui.Document(rect, _storyKind == "hideout" ? PaperKind.Proclamation : PaperKind.Missive);
 
         var titleIcon = _storyKind == "event" ? UiIcon.Alert
             : _storyKind == "site" ? UiIcon.Lookaround
@@ -219,7 +219,7 @@ internal sealed class StoryPanel
             Ui.Hint(rectOption, hint);
             if (pressed)
             {
-                Ui.PlayUi(UiSound.Commit);
+                Ui.PlayUi(UiSound.Confirm);
                 ChooseStory(prompt, option);
             }
             y += optionButtonHeight + 8f;

@@ -42,12 +42,12 @@ namespace TabsBannerlord.Plugin
         /// <summary>True while the troop-placing (sandbox) battle is being arranged.</summary>
         public static bool InPlacement
         {
-            get { return Mode is SandboxGameMode && Mode.GameStateManager.GameState == Landfall.TABS.GameState.GameState.Placement; }
+            get { return Mode is SandboxGameMode && Mode.GameStateManager.GameState == Landfall.TABS.GameState.GameState.PlacementState; }
         }
 
         public static bool InBattle
         {
-            get { return Mode is SandboxGameMode && Mode.GameStateManager.GameState == Landfall.TABS.GameState.GameState.Battle; }
+            get { return Mode is SandboxGameMode && Mode.GameStateManager.GameState == Landfall.TABS.GameState.GameState.BattleState; }
         }
 
         /// <summary>

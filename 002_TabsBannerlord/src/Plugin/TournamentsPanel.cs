@@ -68,7 +68,7 @@ internal sealed class TournamentsPanel
     {
         // Adding MinutesPerDay - 1 before dividing is what makes this integer division round up
         // instead of down.
-        long days = Math.Max(0, (minutes + GameCalendar.MinutesPerDay - 1) / GameCalendar.MinutesPerDay);
+        long days = Math.Max(0, (minutes + DayNight.MinutesPerDay - 1) / DayNight.MinutesPerDay);
         return days > 1 ? $"in {days} days" : "today";
     }
 
@@ -366,8 +366,8 @@ internal sealed class TournamentsPanel
             return "Being held now";
         }
 
-        long days = minutes / GameCalendar.MinutesPerDay;
-        long hours = minutes % GameCalendar.MinutesPerDay / 60;
+        long days = minutes / DayNight.MinutesPerDay;
+        long hours = minutes % DayNight.MinutesPerDay / 60;
         if (days == 0)
         {
             // Under an hour, hours is 0, so Math.Max shows it as 1 rather than 0.
@@ -663,7 +663,7 @@ internal sealed class TournamentsPanel
         }
 
         Ui.PanelFooter(r);
-        if (Ui.IconButton(new Rect(r.xMax - 234, r.yMax - 64, 210, 44), UiIcon.Check, "Continue", "Back to the town.", enabled: true, primary: true))
+        if (Ui.IconButton(new Rect(r.xMax - 234, r.yMax - 64, 210, 44), UiIcon.Check, "Continue", "Back to the town.", enabled: true, accent: true))
         {
             CloseTournament();
         }
@@ -678,7 +678,7 @@ internal sealed class TournamentsPanel
             Rect accountRect = new(w / 2 - 380, h - 260, 760, 120);
             Ui.Document(accountRect, PaperKind.Note);
             GUI.Label(new Rect(accountRect.x + 20, accountRect.y + 12, 720, 60), b.TournamentSummary, _label);
-            if (Ui.IconButton(new Rect(accountRect.x + 250, accountRect.y + 70, 260, 40), UiIcon.Map, "Continue (Tab)", "Back to the tournament.", enabled: true, primary: true))
+            if (Ui.IconButton(new Rect(accountRect.x + 250, accountRect.y + 70, 260, 40), UiIcon.Map, "Continue (Tab)", "Back to the tournament.", enabled: true, accent: true))
             {
                 _p.ReturnFromBattle();
             }
@@ -686,11 +686,11 @@ internal sealed class TournamentsPanel
             return;
         }
 
-        BattleSide mine = b.Plan.PlayerSide, theirs = mine == BattleSide.Left ? BattleSide.Right : BattleSide.Left;
+        BattleSide mine = b.Plan.PlayerSide, theirs = mine == BattleSide.Attacker ? BattleSide.Defender : BattleSide.Attacker;
         bool spectating = b.IsSpectatedMatch;
 
         Rect bar = new(w / 2 - 520, 8, 1040, 56);
-        Ui.Board(bar, raised: true);
+        Ui.Board(bar);
         TournamentState hudTournament = C.PlayerTournament;
         // Falls back to a plain label when no player tournament is found, and clamps the round the
         // same way as the bracket view.
@@ -701,7 +701,7 @@ internal sealed class TournamentsPanel
         DrawHudTeam(b.TournamentFighters(theirs), new Rect(bar.x + 520, bar.y + 26, 508, 26));
 
         Rect hint = new(10, h - 64, 760, 54);
-        Ui.Board(hint, raised: true);
+        Ui.Board(hint);
         GUI.Label(new Rect(hint.x + 12, hint.y + 6, 736, 44),
             spectating
                 ? "You are watching from the stands. Move the camera freely; the winners go through to the next round."
@@ -724,7 +724,7 @@ internal sealed class TournamentsPanel
 
             if (Ui.IconButton(new Rect(panel.x + 340, panel.y + 104, 280, 44), UiIcon.Flag,
                     spectating ? "Let the judges decide" : "Yield the match",
-                    spectating ? "The team with more fighters standing wins." : "Your team concedes this match.", enabled: true, primary: true))
+                    spectating ? "The team with more fighters standing wins." : "Your team concedes this match.", enabled: true, accent: true))
             {
                 b.YieldTournamentMatch();
             }

@@ -108,6 +108,26 @@ namespace TabsBannerlord.Plugin
         Javelin,
         Athletics,
         Mask,
-        Chat
+        Chat,
+        // Named by panels but without line art in IconArt: IconsPanel draws them blank (or from an icon pack).
+        Alert, Ally, Apprentice, Approve, Armor, ArrowDown, ArrowUp, Attention, Axe, Backpack,
+        Bandit, Banned, Banner, Battering, Battle, Block, Blood, Body, Bombard, BoxChecked,
+        BoxEmpty, Breach, Bundle, Campaign, Cannon, Cape, Caravan, Cavalry, Charge, City,
+        Civil, Clan, Clay, Coin, Collapse, Commander, Continent, Covenant, Crowns, Decline,
+        Defeat, Defection, Den, Departure, Description, Dice, Divination, Dream, Dungeon, Econ,
+        Economy, Edit, Educator, Ended, Enemy, Engine, Equip, Equipment, Escort, Estate,
+        Expand, Eye, Favor, Feather, Fine, Fire, FireAtWill, Focus, Follow, Forge,
+        Fort, Frontier, Garrison, Gift, Goods, Grain, Group, Guards, Handout, Hands,
+        Happy, Harness, Head, HeadArmor, Header, Heal, Healer, Healthy, Heraldry, Heroes,
+        Highland, HoldFire, HorseArcher, Illness, Influence, Intrigue, Iron, Island, Keep, Kingdom,
+        Last, Left, Locked, Lookaround, Looks, Loot, Lord, Lost, Loyalty, Lumber,
+        Manor, March, Marker, Meat, Merchant, Message, Mount, Move, Muster, National,
+        Navigation, Notables, Official, Order, Orders, Owner, Patrol, Pay, Peace, Pending,
+        PlayDisabled, Player, Prestige, Prisoner, Propose, Purse, Pursue, Raid, Ready, RecentBattle,
+        Relation, Restore, Return, Reward, Right, Road, Rope, Roster, Run, Salt,
+        ShieldRound, Shop, SigilDead, SigilWarrior, Signpost, Simulate, Skill, Surrender, Swords, Take,
+        Target, Tax, Threat, Time, Tools, Tournament, Training, Travel, Treasury, Trust,
+        Unavailable, Underline, Utility, Victory, Villages, Visit, Wage, Wall, Wanted, War,
+        Warlord, Weapon, Weapons, Wheat, Win, Wood, Works, Wounded
     }
 }

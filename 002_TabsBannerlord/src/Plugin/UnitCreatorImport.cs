@@ -3,8 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Logging;
 using HarmonyLib;
+using Landfall.TABS;
 using Landfall.TABS.UnitEditor;
 using TabsBannerlord.Core.Content;
+using TabsBannerlord.Core.State;
 using UnityEngine;
 
 namespace TabsBannerlord.Plugin;

@@ -83,7 +83,7 @@ internal static class WardrobeCatalogueReader
             {
                 Id = id,
                 Name = Tidy(name),
-                Slot = item.GearT,
+                Slot = (ClothingSlot)item.GearT,
                 WearerCost = costs.TryGetValue(id, out var cost) ? cost : 0,
                 ColorChannels = Math.Min(12, Channels(item)),
             });

@@ -866,15 +866,15 @@ namespace TabsBannerlord.Plugin
             double value = _wardrobeSizeDrag >= 0 ? _wardrobeSizeDrag : current;
             Ui.SectionLabel(new Rect(r.x, r.y, r.width - 90, 18), "Size");
             GUI.Label(new Rect(r.xMax - 84, r.y - 6, 84, 30), Math.Round(value * 100) + "%", _heading);
-            string hint = "Body size in battle, " + Math.Round(Wardrobe.MinSize * 100) + "–" + Math.Round(Wardrobe.MaxSize * 100) + "%. Looks only: the hero's weight is compensated, and health, attack, defence and ranged strength stay the same.";
+            string hint = "Body size in battle, " + Math.Round(Wardrobe.MinimumSize * 100) + "–" + Math.Round(Wardrobe.MaximumSize * 100) + "%. Looks only: the hero's weight is compensated, and health, attack, defence and ranged strength stay the same.";
             Ui.Hint(new Rect(r.x, r.y - 6, r.width, 30), hint);
 
             var bar = new Rect(r.x + 8, r.y + 30, r.width - 16, 24);
             bool enabled = GUI.enabled && reason.Length == 0;
             // The position along the track, from 0 at MinSize to 1 at MaxSize. It is clamped where
             // drawn, so a stored size out of range stays on the bar.
-            float x = (float)((value - Wardrobe.MinSize) / (Wardrobe.MaxSize - Wardrobe.MinSize));
-            float mark = (float)((Wardrobe.DefaultSize - Wardrobe.MinSize) / (Wardrobe.MaxSize - Wardrobe.MinSize));
+            float x = (float)((value - Wardrobe.MinimumSize) / (Wardrobe.MaximumSize - Wardrobe.MinimumSize));
+            float mark = (float)((Wardrobe.DefaultSize - Wardrobe.MinimumSize) / (Wardrobe.MaximumSize - Wardrobe.MinimumSize));
             Ui.Fill(new Rect(bar.x, bar.center.y - 2, bar.width, 4), Ui.Edge);
             Ui.Fill(new Rect(bar.x, bar.center.y - 2, bar.width * Mathf.Clamp01(x), 4), enabled ? Ui.Brass : Ui.Muted);
             Ui.Fill(new Rect(bar.x + bar.width * mark - 1, bar.y + 4, 2, bar.height - 8), Ui.Muted);
@@ -917,7 +917,7 @@ namespace TabsBannerlord.Plugin
             {
                 // A step adds to the stored size (not the dragged one), is rounded and clamped to
                 // the range; the 0 step sets DefaultSize directly.
-                double z = steps[i] == 0 ? Wardrobe.DefaultSize : Math.Max(Wardrobe.MinSize, Math.Min(Wardrobe.MaxSize, Wardrobe.RoundSize(current + steps[i])));
+                double z = steps[i] == 0 ? Wardrobe.DefaultSize : Math.Max(Wardrobe.MinimumSize, Math.Min(Wardrobe.MaximumSize, Wardrobe.RoundSize(current + steps[i])));
                 string why = reason.Length > 0 ? reason : C.HeroSizeReason(hero.Id, z);
                 if (Ui.Button(new Rect(r.x + i * (stepW + 6), r.y + 66, stepW, 32), stepName[i],
                     why.Length == 0 && _wardrobeSizeDrag < 0)) QuietFeedback(C.SetHeroSize(hero.Id, z));
@@ -928,7 +928,7 @@ namespace TabsBannerlord.Plugin
 
         /// <summary>Where along the track a drag is, as a rounded size.</summary>
         internal static double SizeAt(Rect bar, float mouseX) =>
-            Math.Max(Wardrobe.MinSize, Math.Min(Wardrobe.MaxSize,
-                Wardrobe.RoundSize(Wardrobe.MinSize + Mathf.Clamp01((mouseX - bar.x) / Math.Max(1f, bar.width)) * (Wardrobe.MaxSize - Wardrobe.MinSize))));
+            Math.Max(Wardrobe.MinimumSize, Math.Min(Wardrobe.MaximumSize,
+                Wardrobe.RoundSize(Wardrobe.MinimumSize + Mathf.Clamp01((mouseX - bar.x) / Math.Max(1f, bar.width)) * (Wardrobe.MaximumSize - Wardrobe.MinimumSize))));
     }
 }

@@ -21,7 +21,10 @@ namespace TabsBannerlord.SiegePresentation
         Beam, BeamEnd, DoorWood, Boards, Fieldstone, Glow, Straw,
         // For the town: wall stone, painted façade colours and paving.
         CastleStone, PlasterCream, PlasterPlum, PlasterLavender, PlasterOchre,
-        PlasterRose, PlasterSage, PlasterSky, PaintedBlue, Paving, WallStone
+        PlasterRose, PlasterSage, PlasterSky, PaintedBlue, Paving, WallStone,
+        // Palette is the slot whose UVs pick a flat tone from the palette texture.
+        Palette, BannerCloth, Heraldry, Green, Teal, Pennant, Bone, Slush, PaintedPlank,
+        OilPaintRed, FlowerRed, FlowerYellow, StepDark, StepMid
     }
 
     public struct TownSpot

@@ -19,7 +19,7 @@ public sealed partial class SiegeBattleGeometry : System.IDisposable
         bool clay = s.Cover == RoofCover.Tiles || s.Cover == RoofCover.Slate;
         float thick = hay ? 0.42f : clay ? 0.2f : 0.12f;
         SiegeMat cov = hay ? SiegeMat.Thatch : s.Cover == RoofCover.Tiles ? SiegeMat.RoofTile :
-            s.Cover == RoofCover.Slate ? SiegeMat.RoofSlate : SiegeMat.Beam, stem = hay ? SiegeMat.Thatch : SiegeMat.Beam, ply = paintedPlanks ? SiegeMat.PaintedPlank : SiegeMat.Beam;
+            s.Cover == RoofCover.Slate ? SiegeMat.Slate : SiegeMat.Beam, stem = hay ? SiegeMat.Thatch : SiegeMat.Beam, ply = paintedPlanks ? SiegeMat.PaintedPlank : SiegeMat.Beam;
         bool tabsRoof = clay && _look != null;
         float dropMin = 0.2f + 0.05f * H(seed, 210);
         // Snow rides higher over planks and logs; thatch gets no lift.

@@ -12,7 +12,7 @@ namespace TabsBannerlord.SiegePresentation
             p.HillTop = 3.4f;
             p.Hill = Piece("Intro hill", b =>
             {
-                Frustum(b, SiegeMat.Dirt, V(0, 0, 0), 9.0f, KeepYard, 1.6f);
+                Frustum(b, SiegeMat.Dirt, V(0, 0, 0), 9.0f, KeepYard, 1.6f, 16);
                 Frustum(b, SiegeMat.Dirt, V(0, 1.6f, 0), KeepYard, StairGuardFootClear, 3.4f - 1.6f, 16, true);
                 for (int i = 0; i < 14; i++)
                 {
@@ -20,7 +20,7 @@ namespace TabsBannerlord.SiegePresentation
                     // into the slope.
                     float bearing = i * Mathf.PI * 2 / 14 + H(i, 3) * 0.3f;
                     float range = 4.5f + 3.5f * H(i, 4);
-                    Pebble(b, SiegeMat.Rock, V(Mathf.Sin(bearing) * range, BreastHeightAlong(WrapBearing(bearing), range) - 0.08f, Mathf.Cos(bearing) * range),
+                    Pebble(b, SiegeMat.Rock, V(Mathf.Sin(bearing) * range, PadStandableHere(WrapRadians(bearing), range) - 0.08f, Mathf.Cos(bearing) * range),
                         V(0.7f, 0.45f, 0.6f) * (0.7f + 0.8f * H(i, 5)), 900 + i);
                 }
                 var sway = new Batch(); SwordModel(sway);
@@ -33,7 +33,7 @@ namespace TabsBannerlord.SiegePresentation
                 {
                     float bearing = i * Mathf.PI * 2 / 12 + 0.2f;
                     float dist = 3f + 4.5f * H(i, 7);
-                    Vector3 foot = V(Mathf.Sin(bearing) * dist, BreastHeightAlong(WrapBearing(bearing), dist) - 0.05f, Mathf.Cos(bearing) * dist);
+                    Vector3 foot = V(Mathf.Sin(bearing) * dist, PadStandableHere(WrapRadians(bearing), dist) - 0.05f, Mathf.Cos(bearing) * dist);
                     // The sideways components are at most ±0.35 against 1 upward, so a weapon
                     // tilts by at most about 26° from vertical.
                     Vector3 lean = V((H(i, 8) - 0.5f) * 0.7f, 1.0f, (H(i, 10) - 0.5f) * 0.7f).normalized;
@@ -47,7 +47,7 @@ namespace TabsBannerlord.SiegePresentation
                     // The ground item sits 0.3 rad further round and 0.2 further out than its
                     // weapon. Even stations get a shield, alternating pavise and roundel by i % 4;
                     // odd stations get a helmet.
-                    float ga = WrapBearing(bearing + 0.3f);
+                    float ga = WrapRadians(bearing + 0.3f);
                     float gd = dist + 0.2f;
                     if (i % 2 == 0)
                     {
@@ -57,10 +57,10 @@ namespace TabsBannerlord.SiegePresentation
                         ga = (Mathf.Floor(ga / (Mathf.PI * 2f / 16f)) + 0.5f) * (Mathf.PI * 2f / 16f);
                         // The distance then either moves into the band 2.9 to 4.8 or is pushed out
                         // to at least 6.2, so it stays out of the range between 4.8 and 6.2.
-                        gd = SelfRange(ga, gd) < 5.5f ? Mathf.Clamp(gd, 2.9f, 4.8f) : Mathf.Max(gd, 6.2f);
+                        gd = PadCover(ga, gd) < 5.5f ? Mathf.Clamp(gd, 2.9f, 4.8f) : Mathf.Max(gd, 6.2f);
                     }
-                    Vector3 gp = V(Mathf.Sin(ga) * gd, BreastHeightAlong(ga, gd), Mathf.Cos(ga) * gd);
-                    Vector3 gn = BreastNormalAlong(ga, gd);
+                    Vector3 gp = V(Mathf.Sin(ga) * gd, PadStandableHere(ga, gd), Mathf.Cos(ga) * gd);
+                    Vector3 gn = PadNormalAt(ga, gd);
                     Vector3 gb = V(Mathf.Sin(ga), 0, Mathf.Cos(ga));
                     if (i % 2 == 0)
                     {
@@ -75,9 +75,9 @@ namespace TabsBannerlord.SiegePresentation
                     float a = -0.9f + 1.8f * H(i, 21);
                     float r = ArchRise + 1.4f * H(i, 22);
                     // Coins lie within ±0.9 rad of -z. The point is x = sin a, z = -cos a, so its
-                    // bearing in the x = sin, z = cos convention used by BreastHeightAlong is
+                    // bearing in the x = sin, z = cos convention used by PadStandableHere is
                     // Atan2(sin a, -cos a).
-                    Vector3 c = V(Mathf.Sin(a) * r, BreastHeightAlong(WrapBearing(Mathf.Atan2(Mathf.Sin(a), -Mathf.Cos(a))), r) + 0.005f, -Mathf.Cos(a) * r);
+                    Vector3 c = V(Mathf.Sin(a) * r, PadStandableHere(WrapRadians(Mathf.Atan2(Mathf.Sin(a), -Mathf.Cos(a))), r) + 0.005f, -Mathf.Cos(a) * r);
                     // The first four are flattened gold lumps. The rest are lathed coins tilted by
                     // up to ±35° about x and z.
                     if (i < 4)
@@ -98,8 +98,8 @@ namespace TabsBannerlord.SiegePresentation
                 BevelBox(b, SiegeMat.Rug, V(0, 0.285f, -0.45f), level, V(0.95f, 0.012f, ArchDepth), 0.004f);
                 BevelBox(b, SiegeMat.Beam, V(0, 0.45f, 0.02f), level, V(1.3f, 0.34f, 1.05f), 0.07f);
                 Ball(b, SiegeMat.Rug, V(0, 0.64f, -0.04f), V(0.56f, StoneGap, 0.44f), 4, 14);
-                Blade(b, SiegeMat.Beam, V(0, 0, 0.5f), Vector3.right, Vector3.up, PolyZ(1.3f, 0.6f, 2.55f), new Vector2(0, StoneDoorHalf), 0.22f, 0.22f);
-                Blade(b, SiegeMat.Rug, V(0, 0, 0.375f), Vector3.right, Vector3.up, PolyZ(ArchDepth, 0.78f, 2.25f), new Vector2(0, StoneDoorHalf), 0.03f, 0.03f);
+                Blade(b, SiegeMat.Beam, V(0, 0, 0.5f), Vector3.right, Vector3.up, FlameProfile(1.3f, 0.6f, 2.55f), new Vector2(0, StoneDoorHalf), 0.22f, 0.22f);
+                Blade(b, SiegeMat.Rug, V(0, 0, 0.375f), Vector3.right, Vector3.up, FlameProfile(ArchDepth, 0.78f, 2.25f), new Vector2(0, StoneDoorHalf), 0.03f, 0.03f);
                 Ring(b, SiegeMat.Gold, V(0, 2.62f, 0.5f), Vector3.forward, 0.17f, 0.045f, 14, 5, 1);
                 Ball(b, SiegeMat.Gold, V(0, 2.62f, 0.5f), V(0.12f, 0.12f, StoneGap), 5, 10);
                 // Eight rays at 45° steps in the xy plane start 0.20 from the medallion centre,

@@ -30,14 +30,15 @@ namespace TabsBannerlord.SiegePresentation
                 // The eight areas tile the street from x -2.6 to 2.6 and z -9 to 16. Four lie
                 // around the outside of the lip square and four form the 0.08 lip band, so only
                 // the opening d ± h is left uncovered.
-                VArea(-2.6f, 2.6f, -9f, fr);
-                VArea(-2.6f, 2.6f, bk, 16f);
-                VArea(-2.6f, l, fr, bk);
-                VArea(r, 2.6f, fr, bk);
-                VArea(l, r, fr, d.z - h);
-                VArea(l, r, d.z + h, bk);
-                VArea(l, d.x - h, d.z - h, d.z + h);
-                VArea(d.x + h, r, d.z - h, d.z + h);
+                var span = new PaveSpan { b = b };
+                PaveRect(-2.6f, 2.6f, -9f, fr, ref span);
+                PaveRect(-2.6f, 2.6f, bk, 16f, ref span);
+                PaveRect(-2.6f, l, fr, bk, ref span);
+                PaveRect(r, 2.6f, fr, bk, ref span);
+                PaveRect(l, r, fr, d.z - h, ref span);
+                PaveRect(l, r, d.z + h, bk, ref span);
+                PaveRect(l, d.x - h, d.z - h, d.z + h, ref span);
+                PaveRect(d.x + h, r, d.z - h, d.z + h, ref span);
                 var sh = SiegeMat.Shadow;
                 // The pit walls are shadow from -0.16 down to the floor at -1.6, each with its
                 // normal pointing into the pit. The top 0.16 is the stone band built below.
@@ -101,10 +102,10 @@ namespace TabsBannerlord.SiegePresentation
                     new Vector2(0, 0), new Vector2(0.08f, 0.01f), new Vector2(0.128f, 0.05f), new Vector2(0.142f, 0.1f),
                     new Vector2(0.128f, 0.16f), new Vector2(0.08f, 0.205f), new Vector2(0.046f, 0.225f),
                     new Vector2(0.05f, 0.245f), new Vector2(0.078f, 0.275f), new Vector2(0.072f, 0.285f)
-                });
+                }, 12);
                 // A dark disc dips 0.025 into the purse mouth, just under the lip that ends at y
                 // 0.035, so the opening reads as hollow.
-                Lathe(b, SiegeMat.Shadow, V(0, 0.03f, 0), Vector3.up, new[] { new Vector2(0.07f, 0), new Vector2(0, -0.025f) });
+                Lathe(b, SiegeMat.Shadow, V(0, 0.03f, 0), Vector3.up, new[] { new Vector2(0.07f, 0), new Vector2(0, -0.025f) }, 12);
                 // At y -0.03 the body profile narrows to about 0.054 radius, which is where this
                 // ring of radius 0.05 sits as the neck cord.
                 Ring(b, SiegeMat.Hide, V(0, -0.03f, 0), Vector3.up, 0.05f, 0.012f, 12);
@@ -123,9 +124,9 @@ namespace TabsBannerlord.SiegePresentation
                 var batch = new Batch();
                 Lathe(batch, SiegeMat.Gold, V(0, -0.012f, 0), Vector3.up,
                     new[] { new Vector2(0, 0), new Vector2(0.049f, 0), new Vector2(0.055f, 0.004f), new Vector2(0.055f, 0.02f), new Vector2(0.049f, 0.024f), new Vector2(0, 0.024f) }, 18);
-                Lathe(batch, SiegeMat.Gold, V(0, 0.012f, 0), Vector3.up, new[] { new Vector2(0.03f, 0), new Vector2(0.026f, 0.003f), new Vector2(0, 0.004f) });
+                Lathe(batch, SiegeMat.Gold, V(0, 0.012f, 0), Vector3.up, new[] { new Vector2(0.03f, 0), new Vector2(0.026f, 0.003f), new Vector2(0, 0.004f) }, 12);
                 // The same boss profile turned about down mirrors the top boss on the lower face.
-                Lathe(batch, SiegeMat.Gold, V(0, -0.012f, 0), Vector3.down, new[] { new Vector2(0.03f, 0), new Vector2(0.026f, 0.003f), new Vector2(0, 0.004f) });
+                Lathe(batch, SiegeMat.Gold, V(0, -0.012f, 0), Vector3.down, new[] { new Vector2(0.03f, 0), new Vector2(0.026f, 0.003f), new Vector2(0, 0.004f) }, 12);
                 // A 90° turn about z lays the coin's axis along x, standing it on its edge.
                 EmitTransformed(b, batch, Vector3.zero, Quaternion.Euler(0, 0, 90f), 1f);
             });
@@ -261,11 +262,11 @@ namespace TabsBannerlord.SiegePresentation
             {
                 // A cloth bundle with a smaller one against it, tied at the top
                 // in a knot with two ears.
-                Ball(b, SiegeMat.Canvas, V(0, -0.25f, 0), new Vector3(0.22f, 0.17f, 0.2f), 6, 12, yaw: 0.09f, seed: 77);
-                Ball(b, SiegeMat.Canvas, V(0.07f, -0.3f, -0.06f), new Vector3(0.13f, 0.1f, 0.12f), 4, 9, seed: 78, yaw: 0.1f);
+                Ball(b, SiegeMat.Canvas, V(0, -0.25f, 0), new Vector3(0.22f, 0.17f, 0.2f), 6, 12, lump: 0.09f, seed: 77);
+                Ball(b, SiegeMat.Canvas, V(0.07f, -0.3f, -0.06f), new Vector3(0.13f, 0.1f, 0.12f), 4, 9, seed: 78, lump: 0.1f);
                 Ball(b, SiegeMat.Rug, V(0, -0.06f, 0), new Vector3(StoneBevel, 0.05f, StoneBevel), 4, 8);
                 foreach (float sx in new[] { -1f, 1f })
-                    Ball(b, SiegeMat.Rug, V(sx * 0.065f, -0.01f, 0), new Vector3(0.07f, 0.025f, 0.04f), 3, 8, rot: Quaternion.Euler(0, 0, sx * 35f));
+                    Ball(b, SiegeMat.Rug, V(sx * 0.065f, -0.01f, 0), new Vector3(0.07f, 0.025f, 0.04f), 3, 8, rotation: Quaternion.Euler(0, 0, sx * 35f));
             });
         }
         void BuildSteps(IntroProps p)

@@ -277,7 +277,7 @@ namespace TabsBannerlord.SiegePresentation
                         {
                             Vector3 bloom = spot + V(Mathf.Cos((float)n * 1.7f) * 0.3f, 0.25f, Mathf.Sin((float)n * 1.7f) * 0.3f);
                             Log(b, SiegeMat.Foliage, bloom - V(0f, 0.26f, 0f), bloom, 0.012f, 4);
-                            Ball(b, ((m + n) % 3 == 0) ? SiegeMat.StepDark : (((m + n) % 3 == 1) ? SiegeMat.StepMid : SiegeMat.FoliageDark), bloom, V(0.06f, 0.035f, 0.06f), 3, 6, null, 0f, 0);
+                            Ball(b, ((m + n) % 3 == 0) ? SiegeMat.StepDark : (((m + n) % 3 == 1) ? SiegeMat.StepMid : SiegeMat.Conifer), bloom, V(0.06f, 0.035f, 0.06f), 3, 6, null, 0f, 0);
                         }
                     }
                 }
@@ -335,7 +335,7 @@ namespace TabsBannerlord.SiegePresentation
         /// </summary>
         public static IEnumerable<string> PrepareGreyTextures()
         {
-            for (int i = 0; i < 51; i++)
+            for (int i = 0; i < SiegeTextures.Count; i++)
             {
                 if (GreyTextures[i] == null)
                 {

@@ -363,8 +363,8 @@ namespace TabsBannerlord.SiegePresentation
                 Beam(b, SiegeMat.Iron, foot + V(Mathf.Cos(a) * 0.34f, 0f, Mathf.Sin(a) * 0.34f),
                     foot + V(Mathf.Cos(a) * 0.2f, 0.86f, Mathf.Sin(a) * 0.2f), 0.05f, 0.05f);
             }
-            Frustum(b, SiegeMat.Iron, foot + V(0f, 0.8f, 0f), 0.2f, 0.42f, 0.3f, 12, cap: true);
-            Frustum(b, SiegeMat.Shadow, foot + V(0f, 1.06f, 0f), 0.38f, 0.36f, 0.03f, 12, flip: true);
+            Frustum(b, SiegeMat.Iron, foot + V(0f, 0.8f, 0f), 0.2f, 0.42f, 0.3f, 12, bottomCap: true);
+            Frustum(b, SiegeMat.Shadow, foot + V(0f, 1.06f, 0f), 0.38f, 0.36f, 0.03f, 12, topCap: true);
             for (int i = 0; i < 5; i++)
             {
                 // 1.9 rad steps scatter the four outer flames unevenly around the centre one.
@@ -384,7 +384,7 @@ namespace TabsBannerlord.SiegePresentation
             Vector3 center = wall + o * 0.3f + V(0f, -0.16f, 0f);
             // The handle leans outward by StoneGap over its 0.55 length.
             Vector3 top = center + V(0f, 0.55f, 0f) + o * StoneGap;
-            Log(b, SiegeMat.Timber, center, top, 0.04f, 6, center: true);
+            Log(b, SiegeMat.Timber, center, top, 0.04f, 6, caps: true);
             Frustum(b, SiegeMat.Shadow, top - V(0f, 0.12f, 0f), 0.065f, 0.075f, 0.12f, 6, true);
             Flame(flames, top, 0.34f, 0.1f);
         }
@@ -464,11 +464,11 @@ namespace TabsBannerlord.SiegePresentation
                 foreach (float s in new[] { -1f, 1f })
                 {
                     var at = centre + axis * along + across * s * 0.3f + V(0f, 0.83f, 0f);
-                    Frustum(b, SiegeMat.Iron, at, 0.15f, 0.19f, 0.025f, 10, flip: true);
+                    Frustum(b, SiegeMat.Iron, at, 0.15f, 0.19f, 0.025f, 10, topCap: true);
                     // spotter * 2 + side gives each plate its own hash input, so goblets vary per
                     // plate.
                     if (Hash(spotter * 2 + (s < 0f ? 0 : 1), seed) > 0.3f)
-                        Frustum(b, SiegeMat.Gold, at + axis * 0.27f + across * s * 0.05f, 0.04f, 0.055f, 0.15f, 8, flip: true);
+                        Frustum(b, SiegeMat.Gold, at + axis * 0.27f + across * s * 0.05f, 0.04f, 0.055f, 0.15f, 8, topCap: true);
                 }
 
                 var stand = centre + axis * along + V(0f, 0.83f, 0f);
@@ -476,15 +476,15 @@ namespace TabsBannerlord.SiegePresentation
                 // hash with seed + 5.
                 if (spotter % 2 == 0)
                 {
-                    Frustum(b, SiegeMat.Iron, stand, 0.08f, 0.05f, 0.05f, 8, flip: true);
-                    Frustum(b, SiegeMat.Plaster, stand + V(0f, 0.05f, 0f), 0.035f, 0.035f, 0.2f, 6, flip: true);
+                    Frustum(b, SiegeMat.Iron, stand, 0.08f, 0.05f, 0.05f, 8, topCap: true);
+                    Frustum(b, SiegeMat.Plaster, stand + V(0f, 0.05f, 0f), 0.035f, 0.035f, 0.2f, 6, topCap: true);
                     Flame(flames, stand + V(0f, 0.25f, 0f), 0.1f, 0.035f);
                 }
                 else if (Hash(spotter, seed + 5) > 0.5f)
                     Rock(b, SiegeMat.Hay, stand + V(0f, 0.06f, 0f), alongZ
                         ? V(0.18f, 0.12f, 0.3f) : V(0.3f, 0.12f, 0.18f), seed + spotter);
                 else
-                    Frustum(b, SiegeMat.Brick, stand, 0.09f, StoneGap, 0.26f, 8, flip: true);
+                    Frustum(b, SiegeMat.Brick, stand, 0.09f, StoneGap, 0.26f, 8, topCap: true);
             }
         }
 
@@ -509,7 +509,7 @@ namespace TabsBannerlord.SiegePresentation
             {
                 float a = (i + 0.5f) * Mathf.PI * 2f / 8f;
                 Vector3 at = centre + V(Mathf.Cos(a) * radius, 0.045f, Mathf.Sin(a) * radius);
-                Frustum(b, SiegeMat.Plaster, at, 0.035f, 0.035f, 0.18f, 6, flip: true);
+                Frustum(b, SiegeMat.Plaster, at, 0.035f, 0.035f, 0.18f, 6, topCap: true);
                 Flame(flames, at + V(0f, 0.18f, 0f), 0.1f, 0.035f);
             }
         }
@@ -517,8 +517,8 @@ namespace TabsBannerlord.SiegePresentation
         private static void HangingLamp(Batch b, Batch flames, Vector3 at, float hookY)
         {
             Beam(b, SiegeMat.Iron, at + V(0f, 0.2f, 0f), V(at.x, hookY, at.z), 0.03f, 0.03f);
-            Frustum(b, SiegeMat.Iron, at, 0.12f, 0.3f, 0.2f, 10, cap: true);
-            Frustum(b, SiegeMat.Shadow, at + V(0f, 0.18f, 0f), 0.28f, 0.27f, 0.02f, 10, flip: true);
+            Frustum(b, SiegeMat.Iron, at, 0.12f, 0.3f, 0.2f, 10, bottomCap: true);
+            Frustum(b, SiegeMat.Shadow, at + V(0f, 0.18f, 0f), 0.28f, 0.27f, 0.02f, 10, topCap: true);
             Flame(flames, at + V(0f, 0.2f, 0f), 0.22f, StoneGap);
         }
     }

@@ -97,7 +97,7 @@ public sealed partial class SiegeBattleGeometry : IDisposable
         float cx = r.CenterX;
         float span = r.MaxX - r.MinX;
         bool redRoof = H(seed, 1) < 0.5f;
-        var slate = redRoof ? SiegeMat.SlateRedTile : SiegeMat.SlateGrey;
+        var slate = redRoof ? SiegeMat.RoofTile : SiegeMat.Slate;
         Block(b, SiegeMat.PlasterCream, V(r.MinX, 0f, r.MinZ), V(r.MaxX, wall, r.MaxZ));
         // The front foot stones break at cx ±2.7, the tower's half-width plus 0.1.
         FootStones(b, V(r.MinX - 0.06f, 0f, r.MinZ), V(cx - 2.6f - 0.1f, 0f, r.MinZ),
@@ -144,7 +144,7 @@ public sealed partial class SiegeBattleGeometry : IDisposable
         // gables at both ends.
         var church = new RoofSpec
         {
-            Cover = redRoof ? RoofCover.TileRed : RoofCover.TileGrey,
+            Cover = redRoof ? RoofCover.Tiles : RoofCover.Slate,
             HalfSpan = span * 0.5f,
             Length = r.MaxZ - r.MinZ,
             Rise = Mathf.Max(KeepYard, span * 0.48f),
@@ -157,7 +157,7 @@ public sealed partial class SiegeBattleGeometry : IDisposable
         };
         // Rise never drops below KeepYard; otherwise it is 0.48 of the span, so span 12 gives
         // 5.76.
-        RoofOn(b, church, V(cx, wall, r.CenterZ), seed: seed);
+        RoofOn(b, church, V(cx, wall, r.CenterZ), false, seed);
         // The tower centre is 2.5 behind the front wall with half-width 2.6. It stands 0.1 proud
         // of the front and reaches MinZ+5.1, which the window bays from MinZ+6.5 stay clear of.
         var tower = V(cx, 0f, r.MinZ + 2.6f - 0.1f);
@@ -258,13 +258,13 @@ public sealed partial class SiegeBattleGeometry : IDisposable
               V(r.MaxX - 0.3f, logTop, r.MaxZ - 0.3f));
         var roof = new RoofSpec
         {
-            Cover = H(seed, 2) < 0.5f ? RoofCover.Thatch : RoofCover.Tile,
+            Cover = H(seed, 2) < 0.5f ? RoofCover.Thatch : RoofCover.Tiles,
             HalfSpan = half, Length = length, Rise = rise,
             Eaves = 0.68f, EndsMin = 1f, EndsMax = 1f,
             Gable = SiegeMat.Boards, WindowRing = SiegeMat.Beam,
             GableMin = true, GableMax = true,
         };
-        RoofOn(b, roof, V(cx, logTop, r.CenterZ), seed: seed);
+        RoofOn(b, roof, V(cx, logTop, r.CenterZ), false, seed);
         // A pair of crossed timbers at each gable.
         foreach (float gate in new float[] { r.MinZ - 0.95f, r.MaxZ + 0.95f })
         {
@@ -298,7 +298,7 @@ public sealed partial class SiegeBattleGeometry : IDisposable
         Frustum(b, SiegeMat.Beam, ruby + V(0f, hangTop, 0f),
                 1.75f, 1.68f, 0.22f, 4, true, true, Mathf.PI * 0.25f);
         // The belfry roof takes the main roof's cover, so thatch stays thatch.
-        Frustum(b, roof.Cover == RoofCover.Thatch ? SiegeMat.Straw : SiegeMat.Tile,
+        Frustum(b, roof.Cover == RoofCover.Thatch ? SiegeMat.Straw : SiegeMat.RoofTile,
                 ruby + V(0f, hangTop + 0.22f, 0f), 1.68f, 0f, 2.6f, 4, false, true,
                 Mathf.PI * 0.25f);
         Finial(b, ruby + V(0f, beltNow + 5f, 0f));

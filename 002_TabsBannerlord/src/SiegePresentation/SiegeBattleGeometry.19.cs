@@ -111,9 +111,9 @@ namespace TabsBannerlord.SiegePresentation {
 
 		public Vector3 DefaultScaffoldSite(bool castle) {
 			if (!castle) {
-				return this.V(0f, 0f, this.KeepFront - 6.5f);
+				return V(0f, 0f, this.KeepFront - 6.5f);
 			}
-			return this.V(0f, 0f, -3.5f);
+			return V(0f, 0f, -3.5f);
 		}
 
 		public void BuildScaffold(Vector3 center, Vector3 facing, bool dais = false) {
@@ -126,7 +126,7 @@ namespace TabsBannerlord.SiegePresentation {
 			// Snaps facing to the dominant horizontal axis, with ties going to z. A zero vector
 			// ends up as +z, so ScaffoldSize and the axis-aligned colliders only ever see one of
 			// four directions.
-			facing = ((!(Mathf.Abs(facing.x) > Mathf.Abs(facing.z))) ? this.V(0f, 0f, (!(facing.z < 0f)) ? 1 : (-1)) : this.V(Mathf.Sign(facing.x), 0f, 0f));
+			facing = ((!(Mathf.Abs(facing.x) > Mathf.Abs(facing.z))) ? V(0f, 0f, (!(facing.z < 0f)) ? 1 : (-1)) : V(Mathf.Sign(facing.x), 0f, 0f));
 			this.ScaffoldCenter = center;
 			this.ScaffoldFacing = facing;
 			this.HasScaffold = true;
@@ -160,7 +160,7 @@ namespace TabsBannerlord.SiegePresentation {
 			if (!dais) {
 				Vector3 p = this.ScaffoldPoint(0f, ScaffoldHeight, 0.55f);
 				SiegeBattleGeometry.Frustum(wood, SiegeMat.Bark, p, 0.3f, 0.28f, 0.42f, 10, false, false, 0f);
-				SiegeBattleGeometry.Frustum(wood, SiegeMat.Timber, p + this.V(0f, 0.42f, 0f), 0.28f, 0.27f, 0.02f, 10, true, false, 0f);
+				SiegeBattleGeometry.Frustum(wood, SiegeMat.Timber, p + V(0f, 0.42f, 0f), 0.28f, 0.27f, 0.02f, 10, true, false, 0f);
 				SiegeBattleGeometry.Frustum(wood, SiegeMat.Hay, this.ScaffoldPoint(0.85f, ScaffoldHeight, 0.9f), 0.22f, 0.26f, 0.3f, 8, true, false, 0f);
 			}
 			foreach (float side in new float[] { -1f, 1f })
@@ -170,7 +170,7 @@ namespace TabsBannerlord.SiegePresentation {
 			SiegeBattleGeometry.Beam(wood, SiegeMat.Timber, this.ScaffoldPoint(-2.25f, 4.25f, -1.65f), this.ScaffoldPoint(2.25f, 4.25f, -1.65f), 0.16f, 0.16f);
 			foreach (float side in new float[] { -1f, 1f })
 			{
-				this.Banner(cloth, this.ScaffoldPoint(side * 1.05f, 4.1f, -1.58f), 1.25f, 2.2f, facing);
+				Banner(cloth, this.ScaffoldPoint(side * 1.05f, 4.1f, -1.58f), 1.25f, 2.2f, facing);
 			}
 			foreach (float side in new float[] { -1f, 1f })
 			{
@@ -187,7 +187,7 @@ namespace TabsBannerlord.SiegePresentation {
 					SiegeBattleGeometry.Beam(wood, SiegeMat.Hide, post + Vector3.up * 0.92f, nextPost + Vector3.up * 0.92f, 0.035f, 0.035f);
 				}
 			}
-			Transform parent = SiegeBattleGeometry.Child(dais ? "Ceremony dais" : "Execution scaffold", this.Root.transform).transform;
+			Transform parent = Child(dais ? "Ceremony dais" : "Execution scaffold", this.Root.transform).transform;
 			this.Emit("Scaffold", wood, parent, true, false);
 			this.Emit("Scaffold banners", cloth, parent, true, true);
 			this.Emit("Scaffold flames", flames, parent, false, false);
@@ -202,9 +202,9 @@ namespace TabsBannerlord.SiegePresentation {
 			// When the scaffold faces along x, the local x and z extents are swapped so the
 			// world-axis collider size still matches the rotated deck.
 			if (!(Mathf.Abs(this.ScaffoldFacing.x) > 0.5f)) {
-				return this.V(x, y, z);
+				return V(x, y, z);
 			}
-			return this.V(z, y, x);
+			return V(z, y, x);
 		}
 
 		private void ScaffoldBlock(SiegeBattleGeometry.Batch b, SiegeMat m, float x0, float y0, float z0, float x1, float y1, float z1) {
@@ -218,7 +218,7 @@ namespace TabsBannerlord.SiegePresentation {
 		private void BuildGround() {
 			// The box is 1 m thick with its centre at y = -0.5, so its top sits at y = 0. It spans
 			// x ±82 and z -96..88, which matches the field tiles.
-			this.GroundColliders.Add(this.BoxCollider("Siege walkable ground", this.V(0f, -0.5f, -4f), this.V(164f, 1f, 184f), null));
+			this.GroundColliders.Add(this.BoxCollider("Siege walkable ground", V(0f, -0.5f, -4f), V(164f, 1f, 184f), null));
 			SiegeBattleGeometry.Batch field = new SiegeBattleGeometry.Batch();
 			SiegeMat ground = this._ground;
 			// The 87.99 and 81.99 bounds stop accumulated float error from adding an extra row or
@@ -227,51 +227,51 @@ namespace TabsBannerlord.SiegePresentation {
 				for (float x0 = -82f; x0 < 81.99f; x0 += 4f) {
 					float x1 = Mathf.Min(82f, x0 + 4f);
 					float z1 = Mathf.Min(88f, z0 + 4f);
-					SiegeBattleGeometry.Face(field, ground, Vector3.up, this.V(x0, 0f, z0), this.V(x0, 0f, z1), this.V(x1, 0f, z1), new Vector3?(this.V(x1, 0f, z0)));
+					SiegeBattleGeometry.Face(field, ground, Vector3.up, V(x0, 0f, z0), V(x0, 0f, z1), V(x1, 0f, z1), new Vector3?(V(x1, 0f, z0)));
 				}
 			}
 			SiegeBattleGeometry.PaintUvs(field, null);
-			this.Retint(this.Emit("Field and courtyard ground", field, this.Root.transform, false, false), field, new Func<SiegeMat, Material>(this.GroundPaint));
+			Retint(this.Emit("Field and courtyard ground", field, this.Root.transform, false, false), field, new Func<SiegeMat, Material>(this.GroundPaint));
 			SiegeBattleGeometry.Batch roads = new SiegeBattleGeometry.Batch();
 			SiegeMat earth = (SiegeMat)(this._options.Snow ? 14 : 13);
-			this.Track(roads, earth, new Vector3[] {
-				this.V(0f, 0f, -96f),
-				this.V(1.5f, 0f, -70f),
-				this.V(-1f, 0f, -40f),
-				this.V(0f, 0f, -12f)
+			Track(roads, earth, new Vector3[] {
+				V(0f, 0f, -96f),
+				V(1.5f, 0f, -70f),
+				V(-1f, 0f, -40f),
+				V(0f, 0f, -12f)
 			}, 7.5f, 11);
-			SiegeBattleGeometry.Patch(roads, SiegeMat.Mud, this.V(0f, 0f, -13f), 13f, 6f, 21);
+			SiegeBattleGeometry.Patch(roads, SiegeMat.Mud, V(0f, 0f, -13f), 13f, 6f, 21);
 			for (int j = 0; j < SiegeLayout.LadderXs.Length; j++) {
-				SiegeBattleGeometry.Patch(roads, SiegeMat.Mud, this.V(SiegeLayout.LadderXs[j], 0f, -8.5f), 4.5f, 3.5f, 30 + j);
+				SiegeBattleGeometry.Patch(roads, SiegeMat.Mud, V(SiegeLayout.LadderXs[j], 0f, -8.5f), 4.5f, 3.5f, 30 + j);
 			}
 			foreach (float side in new float[] { -1f, 1f })
 			{
-				this.Track(roads, earth, new Vector3[] {
-					this.V(side * 6f, 0f, -30f),
-					this.V(side * 24f, 0f, -36f),
-					this.V(side * 42f, 0f, -46f),
-					this.V(side * 42f, 0f, -64f)
+				Track(roads, earth, new Vector3[] {
+					V(side * 6f, 0f, -30f),
+					V(side * 24f, 0f, -36f),
+					V(side * 42f, 0f, -46f),
+					V(side * 42f, 0f, -64f)
 				}, 5f, 40 + (int)side);
-				SiegeBattleGeometry.Patch(roads, earth, this.V(side * 74f, 0f, -50f), 9f, 26f, 50 + (int)side);
+				SiegeBattleGeometry.Patch(roads, earth, V(side * 74f, 0f, -50f), 9f, 26f, 50 + (int)side);
 			}
-			this.Track(roads, earth, new Vector3[] {
-				this.V(0f, 0f, 3f),
-				this.V(0f, 0f, 30f),
-				this.V(-12f, 0f, 48f),
-				this.V(-48f, 0f, 55f)
+			Track(roads, earth, new Vector3[] {
+				V(0f, 0f, 3f),
+				V(0f, 0f, 30f),
+				V(-12f, 0f, 48f),
+				V(-48f, 0f, 55f)
 			}, 5.5f, 60);
-			this.Track(roads, earth, new Vector3[] {
-				this.V(0f, 0f, 30f),
-				this.V(2f, 0f, 60f),
-				this.V(0f, 0f, 88f)
+			Track(roads, earth, new Vector3[] {
+				V(0f, 0f, 30f),
+				V(2f, 0f, 60f),
+				V(0f, 0f, 88f)
 			}, 6f, 61);
 			foreach (float stairX in SiegeLayout.StairXs)
 			{
-				SiegeBattleGeometry.Patch(roads, earth, this.V(stairX, 0f, 23f), 3.5f, 3f, 70 + (int)stairX);
+				SiegeBattleGeometry.Patch(roads, earth, V(stairX, 0f, 23f), 3.5f, 3f, 70 + (int)stairX);
 			}
-			SiegeBattleGeometry.Patch(roads, earth, this.V(30f, 0f, 46f), 6f, 6f, 80);
+			SiegeBattleGeometry.Patch(roads, earth, V(30f, 0f, 46f), 6f, 6f, 80);
 			SiegeBattleGeometry.PaintUvs(roads, null);
-			this.Retint(this.Emit("Roads and trampled earth", roads, this.Root.transform, false, false), roads, new Func<SiegeMat, Material>(this.GroundPaint));
+			Retint(this.Emit("Roads and trampled earth", roads, this.Root.transform, false, false), roads, new Func<SiegeMat, Material>(this.GroundPaint));
 		}
 
 		private static void Track(SiegeBattleGeometry.Batch b, SiegeMat m, Vector3[] points, float width, int seed) {
@@ -355,7 +355,7 @@ namespace TabsBannerlord.SiegePresentation {
 			float[] zs = SiegeBattleGeometry.GridLines(-96f, 88f);
 			float[,] heights = new float[xs.Length, zs.Length];
 			Vector3 P(int xi, int zi) {
-				return this.V(xs[xi], heights[xi, zi], zs[zi]);
+				return V(xs[xi], heights[xi, zi], zs[zi]);
 			}
 			Vector3 N(int xi, int zi) {
 				return SiegeBattleGeometry.TerrainNormal(xs[xi], zs[zi]);
@@ -397,9 +397,9 @@ namespace TabsBannerlord.SiegePresentation {
 					}
 				}
 			}
-			this.Retint(this.Emit("Surrounding hills", near, this.Root.transform, false, false), near, new Func<SiegeMat, Material>(this.GroundPaint));
+			Retint(this.Emit("Surrounding hills", near, this.Root.transform, false, false), near, new Func<SiegeMat, Material>(this.GroundPaint));
 			this.GroundColliders.Add(this.MeshColliderFrom("Surrounding hills collision", near, null));
-			this.Retint(this.Emit("Distant hills", distant, this.Root.transform, false, false), distant, new Func<SiegeMat, Material>(this.GroundPaint));
+			Retint(this.Emit("Distant hills", distant, this.Root.transform, false, false), distant, new Func<SiegeMat, Material>(this.GroundPaint));
 			SiegeBattleGeometry.Batch woods = new SiegeBattleGeometry.Batch();
 			SiegeBattleGeometry.Batch farWoods = new SiegeBattleGeometry.Batch();
 			SiegeBattleGeometry.Batch undergrowth = new SiegeBattleGeometry.Batch();
@@ -423,7 +423,7 @@ namespace TabsBannerlord.SiegePresentation {
 							// planted.
 							if (!(SiegeBattleGeometry.Hash(ix + 7, iz - 3) > density) && trees <= 1500) {
 								trees++;
-								Vector3 p = this.V(tx, SiegeBattleGeometry.BackdropHeight(tx, tz), tz);
+								Vector3 p = V(tx, SiegeBattleGeometry.BackdropHeight(tx, tz), tz);
 								// The last argument drops from 2 to 1 to 0 at 35 m and 90 m.
 								this.TabsTree((dist < 90f) ? woods : farWoods, p, 7f + SiegeBattleGeometry.Hash(ix, iz + 9) * 7f, ix * 31 + iz, (dist < 35f) ? 2 : ((dist < 90f) ? 1 : 0));
 							}
@@ -440,19 +440,19 @@ namespace TabsBannerlord.SiegePresentation {
 				// Undergrowth stays out of the courtyard rectangle, the central strip |x| < 7 and
 				// the band z -14.5..9.5.
 				if (!(sx > -76f && sx < 76f && sz > -11.5f && sz < 83f) && !(Mathf.Abs(sx) < 7f) && !(Mathf.Abs(sz - -2.5f) < 12f)) {
-					Vector3 c = this.V(sx, 0f, sz);
+					Vector3 c = V(sx, 0f, sz);
 					// About 90% of the accepted spots get grass and the rest get boulders.
 					if (SiegeBattleGeometry.Hash(s, 973) < 0.9f) {
-						SiegeBattleGeometry.GrassClump(undergrowth, (SiegeBattleGeometry.Hash(s, 975) < 0.5f) ? tuft : tuftAlt, c + this.V(0f, -0.05f, 0f), 0.75f + SiegeBattleGeometry.Hash(s, 974) * 0.5f, s, 5);
+						SiegeBattleGeometry.GrassClump(undergrowth, (SiegeBattleGeometry.Hash(s, 975) < 0.5f) ? tuft : tuftAlt, c + V(0f, -0.05f, 0f), 0.75f + SiegeBattleGeometry.Hash(s, 974) * 0.5f, s, 5);
 					} else {
-						SiegeBattleGeometry.Boulder(undergrowth, rock, c + this.V(0f, 0.08f, 0f), this.V(0.35f + SiegeBattleGeometry.Hash(s, 977) * 0.5f, 0.22f + SiegeBattleGeometry.Hash(s, 978) * 0.25f, 0.35f + SiegeBattleGeometry.Hash(s, 979) * 0.4f), s);
+						SiegeBattleGeometry.Boulder(undergrowth, rock, c + V(0f, 0.08f, 0f), V(0.35f + SiegeBattleGeometry.Hash(s, 977) * 0.5f, 0.22f + SiegeBattleGeometry.Hash(s, 978) * 0.25f, 0.35f + SiegeBattleGeometry.Hash(s, 979) * 0.4f), s);
 					}
 				}
 			}
 			foreach (float side in new float[] { -1f, 1f })
 			{
 				for (int tree = 0; tree < 4; tree++) {
-					this.TabsTree(woods, this.V(side * (79.5f + (float)(tree % 2)), 0f, (float)(10 + tree * 19)), (float)(7 + tree % 3), tree * 13 + (int)side, 2);
+					this.TabsTree(woods, V(side * (79.5f + (float)(tree % 2)), 0f, (float)(10 + tree * 19)), (float)(7 + tree % 3), tree * 13 + (int)side, 2);
 				}
 			}
 			this.EmitPalette("Woodland", woods, true, 120f);
@@ -511,10 +511,10 @@ namespace TabsBannerlord.SiegePresentation {
 		private void PlantTree(SiegeBattleGeometry.Batch b, Vector3 p, float height, int seed) {
 			// Snow raises the conifer share from 45% to 85%. Conifers are drawn 1.25 times taller.
 			if ((this._options.Snow ? (SiegeBattleGeometry.Hash(seed, 931) < 0.85f) : (SiegeBattleGeometry.Hash(seed, 931) < 0.45f))) {
-				this.ConiferTree(b, p, height * 1.25f, seed, SiegeMat.Conifer, this._options.Snow);
+				ConiferTree(b, p, height * 1.25f, seed, SiegeMat.Conifer, this._options.Snow);
 			}
 			else {
-				this.DeciduousTree(b, p, height, seed, (SiegeMat)(this._options.Snow ? 23 : 22));
+				DeciduousTree(b, p, height, seed, (SiegeMat)(this._options.Snow ? 23 : 22));
 			}
 		}
 
@@ -527,7 +527,7 @@ namespace TabsBannerlord.SiegePresentation {
 				// Only footprints with MinZ ≥ 0 are built. Each one, including the keep and the
 				// well, gets a box collider of its full height.
 				if (!(current.Rect.MinZ < 0f)) {
-					this.BoxCollider(current.Name, this.V(current.Rect.CenterX, current.Height * 0.5f, current.Rect.CenterZ), this.V(current.Rect.MaxX - current.Rect.MinX, current.Height, current.Rect.MaxZ - current.Rect.MinZ), null);
+					this.BoxCollider(current.Name, V(current.Rect.CenterX, current.Height * 0.5f, current.Rect.CenterZ), V(current.Rect.MaxX - current.Rect.MinX, current.Height, current.Rect.MaxZ - current.Rect.MinZ), null);
 					if (current.Name == "Keep") {
 						this.Keep(buildings, current.Rect, current.Height);
 					}

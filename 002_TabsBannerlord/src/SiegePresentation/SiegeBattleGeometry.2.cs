@@ -35,10 +35,10 @@ namespace TabsBannerlord.SiegePresentation
                 float span;
                 if (Stone)
                 {
-                    ArenaWall(wall, _wallMat, a0, a1, stoneOuter, 0, fasciaY);
+                    ArenaWall(wall, _wallMat, a0, a1, stoneOuter, 0, fasciaY, true);
                     ArenaWall(wall, _wallMat, a0, a1, ArenaLayout.CaveaOuter, stoneTop, fasciaY, false);
                     ArenaBand(wall, _trimMat, a0, a1, ArenaLayout.CaveaOuter, stoneOuter + .2f, fasciaY);
-                    ArenaWall(wall, _trimMat, a0, a1, stoneOuter + .2f, fasciaY - .3f, fasciaY);
+                    ArenaWall(wall, _trimMat, a0, a1, stoneOuter + .2f, fasciaY - .3f, fasciaY, true);
                 }
                 else
                 {
@@ -66,7 +66,7 @@ namespace TabsBannerlord.SiegePresentation
                             Quaternion.LookRotation(ArenaLayout.Out(a0, stoneOuter)));
                         // Each course ends in a 0.35-high ledge standing 0.3 proud of the wall,
                         // closed by bands at its top (y1) and its bottom (y1 - .35).
-                        ArenaWall(wall, _trimMat, a0, a1, stoneOuter + .3f, y1 - .35f, y1);
+                        ArenaWall(wall, _trimMat, a0, a1, stoneOuter + .3f, y1 - .35f, y1, true);
                         ArenaBand(wall, _trimMat, a0, a1, stoneOuter, stoneOuter + .3f, y1);
                         ArenaBand(wall, _trimMat, a0, a1, stoneOuter, stoneOuter + .3f, y1 - .35f, false);
                     }
@@ -106,7 +106,7 @@ namespace TabsBannerlord.SiegePresentation
                     float railY = ArenaLayout.RowD(10);
                     Vector3 l0 = A(a0, stoneOuter - .5f, fasciaY + 4.6f), l1 = A(a1, stoneOuter - .5f, fasciaY + 4.6f);
                     Vector3 r0 = A(a0, railY, stoneTop + ScaffoldHeight), r1 = A(a1, railY, stoneTop + ScaffoldHeight);
-                    SiegeMat awning = i % 2 == 0 ? SiegeMat.Red : SiegeMat.Green;
+                    SiegeMat awning = i % 2 == 0 ? SiegeMat.Cloth : SiegeMat.Green;
                     // The awning normal comes from the cross product, which can point down
                     // depending on winding. It is flipped to point up, and the quad is emitted
                     // once for each facing so both its upper side and its underside are drawn.
@@ -195,7 +195,7 @@ namespace TabsBannerlord.SiegePresentation
                 Vector3 tabTop = On(along01 - halfHeight), tabBottom = On(along01 + halfHeight);
                 Vector3 tabMid = (tabTop + tabBottom) * .5f + Vector3.down * 1.05f;
                 // A hash below .2 picks gold; otherwise red and green alternate.
-                SiegeMat panel = Hash(i, seed) < .2f ? SiegeMat.Gold : i % 2 == 0 ? SiegeMat.Red : SiegeMat.Green;
+                SiegeMat panel = Hash(i, seed) < .2f ? SiegeMat.Gold : i % 2 == 0 ? SiegeMat.Cloth : SiegeMat.Green;
                 Face(b, panel, side, tabTop, tabMid, tabBottom);
                 Face(b, panel, -side, tabTop, tabMid, tabBottom);
             }

@@ -306,7 +306,7 @@ namespace TabsBannerlord.SiegePresentation
                     Rock(b, SiegeMat.Rock, V(side * (80.5f + Hash(k, 951)), 0.2f, -88 + k * 15),
                         V(1.6f, 1.1f, StoneKeepWall), k);
             }
-            Emit("Siege camp", b, Root.transform, staticBatching: true, usePalette: true);
+            Emit("Siege camp", b, Root.transform, shadows: true, bannerCloth: true);
 
             // Only slots present in both the layout positions and the options are filled.
             for (int s = 0; s < SiegeLayout.ArtilleryPositions.Length && s < _options.Artillery.Length; s++)
@@ -336,7 +336,7 @@ namespace TabsBannerlord.SiegePresentation
             {
                 Batch b = new Batch();
                 TabsArtillery(b, Vector3.zero, kind);
-                piece = Emit("Attackers' engine " + slot, b, Root.transform, staticBatching: true, usePalette: false);
+                piece = Emit("Attackers' engine " + slot, b, Root.transform, shadows: true, bannerCloth: false);
                 Retint(piece, b, m => PaletteMaterial);
                 piece.transform.localPosition = SiegeLayout.ArtilleryPositions[slot];
                 // Called after Retint, so the palette is finalised once the piece has been
@@ -344,6 +344,53 @@ namespace TabsBannerlord.SiegePresentation
                 FinishPalette();
             }
             _attackerArtillery[slot] = piece;
+        }
+
+        /// <summary>
+        /// Kind 3, kind 2 and any other positive kind each build a different engine. Zero or less
+        /// draws nothing.
+        /// </summary>
+        private static void TabsArtillery(Batch b, Vector3 p, int kind)
+        {
+            if (kind <= 0) return;
+            if (kind == 3)
+            {
+                Block(b, SiegeMat.Timber, p + V(-2.6f, 0f, -3.5f), p + V(-2.1f, 0.5f, 3.5f), false);
+                Block(b, SiegeMat.Timber, p + V(2.1f, 0f, -3.5f), p + V(2.6f, 0.5f, 3.5f), false);
+                foreach (float s in new[] { -1f, 1f })
+                {
+                    Beam(b, SiegeMat.Timber, p + V(s * 2.35f, .4f, -3.2f), p + V(s * 1.6f, 7f, 0), .4f, .4f);
+                    Beam(b, SiegeMat.Timber, p + V(s * 2.35f, .4f, 3.2f), p + V(s * 1.6f, 7f, 0), .4f, .4f);
+                }
+                Log(b, SiegeMat.Iron, p + V(-2, 7, 0), p + V(2, 7, 0), .18f, 8);
+                Vector3 ph = p + V(0, 7, 0);
+                Beam(b, SiegeMat.Timber, ph + V(0, -2.6f, 3.2f), ph + V(0, 8.4f, -7f), .45f, .45f);
+                Block(b, SiegeMat.Planks, ph + V(-1.3f, -4.6f, 2.2f), ph + V(1.3f, -2.2f, 4.6f), false);
+                Beam(b, SiegeMat.Hay, ph + V(0, 8.3f, -6.9f), ph + V(0, 3f, -9f), .05f, .05f);
+                return;
+            }
+            if (kind == 2)
+            {
+                Block(b, SiegeMat.Timber, p + V(-1.6f, .3f, -2.2f), p + V(1.6f, .7f, 2.2f), false);
+                foreach (float s in new[] { -1f, 1f })
+                {
+                    Wheel(b, p + V(s * 1.85f, .7f, -1.4f), .7f, .25f, SiegeMat.Timber);
+                    Wheel(b, p + V(s * 1.85f, .7f, 1.4f), .7f, .25f, SiegeMat.Timber);
+                    Beam(b, SiegeMat.Timber, p + V(s * 1.1f, .7f, -.3f), p + V(s * 1.1f, 3.1f, -.3f), .32f, .32f);
+                }
+                Beam(b, SiegeMat.Timber, p + V(-1.3f, 3, -.3f), p + V(1.3f, 3, -.3f), .3f, .3f);
+                Beam(b, SiegeMat.Timber, p + V(0, .9f, 1.6f), p + V(0, 2.9f, -1.6f), .3f, .3f);
+                Frustum(b, SiegeMat.Planks, p + V(0, 2.9f, -1.8f), .2f, .5f, .35f, 8, false);
+                Log(b, SiegeMat.Hay, p + V(-1.1f, 1, 1), p + V(1.1f, 1, 1), .45f, 8, true);
+                return;
+            }
+            foreach (float s in new[] { -1f, 1f })
+                Beam(b, SiegeMat.Timber, p + V(s * .9f, 0, .8f), p + V(0, 1.6f, 0), .16f, .16f);
+            Beam(b, SiegeMat.Timber, p + V(0, 0, -.9f), p + V(0, 1.6f, 0), .16f, .16f);
+            Beam(b, SiegeMat.Timber, p + V(0, 1.7f, 1.4f), p + V(0, 1.7f, -1.8f), .25f, .25f);
+            foreach (float s in new[] { -1f, 1f })
+                Beam(b, SiegeMat.Timber, p + V(0, 1.75f, 1), p + V(s * 1.6f, 1.75f, .3f), .12f, .12f);
+            Beam(b, SiegeMat.Iron, p + V(0, 1.9f, 1.8f), p + V(0, 1.9f, -1.6f), .05f, .05f);
         }
 
         /// <summary>
@@ -399,7 +446,7 @@ namespace TabsBannerlord.SiegePresentation
                 if (kinds[i] <= 0) continue;
                 Batch b = new Batch();
                 TabsArtillery(b, Vector3.zero, kinds[i]);
-                GameObject obj = Emit("Defenders' engine " + i, b, Root.transform, staticBatching: true, usePalette: false);
+                GameObject obj = Emit("Defenders' engine " + i, b, Root.transform, shadows: true, bannerCloth: false);
                 Retint(obj, b, m => PaletteMaterial);
                 obj.transform.localPosition = DefenderArtilleryPosition(i);
                 obj.transform.localRotation = Quaternion.Euler(0, 180, 0);
@@ -550,6 +597,92 @@ namespace TabsBannerlord.SiegePresentation
             public List<int>[] lists;
             public int[] seen;
             public int stamp;
+
+            // The wall band lies between the inner face and wallOut, measured square to the
+            // nearest wall edge; the gate passage crosses it.
+            private float Across(float x, float z)
+            {
+                float a = Mathf.Repeat(Mathf.Atan2(x, z) + TownLayout.Step * 0.5f, TownLayout.Step) - TownLayout.Step * 0.5f;
+                return Mathf.Sqrt(x * x + z * z) * Mathf.Cos(a);
+            }
+
+            private float Inner => TownLayout.Apothem(Owner.Castle) - TownLayout.WallThickness;
+
+            private SiegeRect Gate(float m) => new SiegeRect(-gateHalf + m, gateHalf - m, gateZ - 1f, gateZ + TownLayout.WallThickness + 1f);
+
+            private static bool Touches(SiegeRect r, float x0, float z0, float x1, float z1) =>
+                x0 < r.MaxX && x1 > r.MinX && z0 < r.MaxZ && z1 > r.MinZ;
+
+            private bool InHall(float x0, float z0, float x1, float z1)
+            {
+                foreach (SiegeRect r in Owner._navHalls) if (Touches(r, x0, z0, x1, z1)) return true;
+                return false;
+            }
+
+            /// <summary>The coarsest level a cell here may stop at: finer at doors, in halls and at the gate.</summary>
+            public int LevelAt(float x0, float z0, float x1, float z1)
+            {
+                foreach (SiegeRect r in Owner._navDoors) if (Touches(r, x0, z0, x1, z1)) return fineLevels - doorLevels;
+                if (InHall(x0, z0, x1, z1)) return fineLevels - hallLevels;
+                if (Touches(Gate(0f).Expanded(2f), x0, z0, x1, z1)) return fineLevels - gateLevels;
+                return fineLevels;
+            }
+
+            /// <summary>Free when the whole cell stands, Blocked when none of it can, Mixed otherwise.</summary>
+            public NavQuad.Cell CellAt(float x0, float z0, float x1, float z1)
+            {
+                if (x0 >= reach || z0 >= reach || x1 <= -reach || z1 <= -reach) return NavQuad.Cell.Blocked;
+                bool hall = InHall(x0, z0, x1, z1);
+                float m = hall ? hallMargin : margin;
+                float cx = (x0 + x1) * 0.5f, cz = (z0 + z1) * 0.5f, r = (x1 - x0) * 0.70710678f;
+                bool mixed = x0 < -reach || z0 < -reach || x1 > reach || z1 > reach;
+                // The wall: the band measure changes by at most the distance moved, so the centre
+                // bounds the whole cell within r.
+                float across = Across(cx, cz);
+                SiegeRect gate = Gate(m);
+                bool inGate = gate.Contains(x0, z0) && gate.Contains(x1, z1);
+                if (!inGate && across - r > Inner - m && across + r < wallOut + m && !Touches(gate, x0, z0, x1, z1)) return NavQuad.Cell.Blocked;
+                if (!inGate && !(across + r <= Inner - m || across - r >= wallOut + m)) mixed = true;
+                // The obstacles in the buckets the cell touches, each tested once.
+                stamp++;
+                int bx0 = Mathf.Max(0, Mathf.FloorToInt((x0 + reach) / 8f)), bx1 = Mathf.Min(buckets - 1, Mathf.FloorToInt((x1 + reach) / 8f));
+                int bz0 = Mathf.Max(0, Mathf.FloorToInt((z0 + reach) / 8f)), bz1 = Mathf.Min(buckets - 1, Mathf.FloorToInt((z1 + reach) / 8f));
+                var c = new Vector2(cx, cz);
+                for (int bz = bz0; bz <= bz1; bz++)
+                    for (int bx = bx0; bx <= bx1; bx++)
+                    {
+                        List<int> list = lists[bz * buckets + bx];
+                        if (list == null) continue;
+                        foreach (int i in list)
+                        {
+                            if (seen[i] == stamp) continue;
+                            seen[i] = stamp;
+                            Footprint f = grown[i];
+                            if (f.Distance(c) > m + r) continue;
+                            // Wholly inside one footprint: no corner stands clear of it.
+                            if (f.Distance(new Vector2(x0, z0)) <= 0f && f.Distance(new Vector2(x1, z0)) <= 0f
+                                && f.Distance(new Vector2(x0, z1)) <= 0f && f.Distance(new Vector2(x1, z1)) <= 0f)
+                                return NavQuad.Cell.Blocked;
+                            mixed = true;
+                        }
+                    }
+                return mixed ? NavQuad.Cell.Mixed : NavQuad.Cell.Free;
+            }
+
+            /// <summary>Whether a unit can stand at the centre of a cell that was split as far as it goes.</summary>
+            public bool Passable(float x, float z, float size, bool forced)
+            {
+                float m = InHall(x, z, x, z) ? hallMargin : margin;
+                float across = Across(x, z);
+                if (across > Inner - m && across < wallOut + m && !Gate(m).Contains(x, z)) return false;
+                // The buckets were filled with each footprint grown by the margin, so the point's
+                // own bucket holds every footprint within m of it.
+                int bx = Mathf.FloorToInt((x + reach) / 8f), bz = Mathf.FloorToInt((z + reach) / 8f);
+                if (bx < 0 || bz < 0 || bx >= buckets || bz >= buckets) return true;
+                var q = new Vector2(x, z);
+                foreach (int i in lists[bz * buckets + bx] ?? new List<int>()) if (grown[i].Distance(q) <= m) return false;
+                return true;
+            }
         }
 
         // ---------------------------------------------------------------- Sight

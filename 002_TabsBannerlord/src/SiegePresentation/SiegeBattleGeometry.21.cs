@@ -92,10 +92,10 @@ namespace TabsBannerlord.SiegePresentation
             _ground = _town.Snow ? SiegeMat.Snow : SiegeMat.Grass;
             bool stone = _town.Style == SiegeStyle.StoneCastle;
             _wallMat = stone ? SiegeMat.WallStone : SiegeMat.Timber;
-            _trimMat = stone ? SiegeMat.WallWoodTrim : SiegeMat.TimberDark;
-            _seatMat = stone ? SiegeMat.WallWoodTrim : SiegeMat.TimberMid;
-            _riserMat = stone ? SiegeMat.Shadow : SiegeMat.TimberDark;
-            _accentMat = stone ? SiegeMat.Shadow : SiegeMat.Stones;
+            _trimMat = stone ? SiegeMat.DoorWood : SiegeMat.Beam;
+            _seatMat = stone ? SiegeMat.DoorWood : SiegeMat.Timber;
+            _riserMat = stone ? SiegeMat.Shadow : SiegeMat.Beam;
+            _accentMat = stone ? SiegeMat.Shadow : SiegeMat.Fieldstone;
             // Lists from an earlier build are emptied so obstacles, posts and spots start fresh.
             _townBlocked.Clear();
             _townSolids.Clear();
@@ -205,7 +205,7 @@ namespace TabsBannerlord.SiegePresentation
             var paving = new Batch();
             float outside = TownLayout.Radius(Castle);
             const int Sides = 28;
-            SiegeMat trampledDirt = Castle || !_options.Snow ? SiegeMat.MudPatch : SiegeMat.Snow;
+            SiegeMat trampledDirt = Castle || !_options.Snow ? SiegeMat.Mud : SiegeMat.Snow;
             // A fan of triangles from the centre out to each side of the ring.
             for (int i = 0; i < Sides; i++)
             {
@@ -215,7 +215,7 @@ namespace TabsBannerlord.SiegePresentation
                     up, o0 + up, o1 + up, null);
             }
             BuildTownCountry(ground);
-            Track(ground, _options.Snow ? SiegeMat.SnowPatch : SiegeMat.MudPatch, new[]
+            Track(ground, _options.Snow ? SiegeMat.Snow : SiegeMat.Mud, new[]
             {
                 V(0f, StoneGap, -outside + 1f), V(2f, StoneGap, -outside - 30f),
                 V(-5f, StoneGap, -outside - 90f), V(4f, StoneGap, -outside - 220f)
@@ -263,7 +263,7 @@ namespace TabsBannerlord.SiegePresentation
                 kept.Add((foot, reach, lane));
                 // Each layer lifts the patch 0.02, from -0.015 on layer 0 to 0.045 on layer 3, so
                 // overlapping patches on different layers do not z-fight.
-                Patch(ground, _options.Snow ? SiegeMat.SnowPatch : i % 3 == 0 ? SiegeMat.MossPatch : SiegeMat.GrassPatch,
+                Patch(ground, _options.Snow ? SiegeMat.Snow : i % 3 == 0 ? SiegeMat.Meadow : SiegeMat.Grass,
                     foot + V(0f, -0.015f + lane * 0.02f, 0f), crown, trunk, TownSeed(30 + i));
             }
             float inside = TownLayout.Apothem(Castle) - 3f + 0.5f;

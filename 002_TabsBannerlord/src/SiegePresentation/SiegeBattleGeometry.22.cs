@@ -33,7 +33,7 @@ public sealed partial class SiegeBattleGeometry : IDisposable
             }
             else
             {
-                TabsLogCourses(body, new[] { V(pier.MinX, 0f, pier.MinZ), V(pier.MaxX, 0f, pier.MinZ), V(pier.MaxX, 0f, pier.MaxZ), V(pier.MinX, 0f, pier.MaxZ) }, top, 0.30f, 9700 + (int)side * 50, 0.62f, 0.30f, surround: false);
+                TabsLogCourses(body, new[] { V(pier.MinX, 0f, pier.MinZ), V(pier.MaxX, 0f, pier.MinZ), V(pier.MaxX, 0f, pier.MaxZ), V(pier.MinX, 0f, pier.MaxZ) }, top, 0.30f, 9700 + (int)side * 50, 0.62f, 0.30f, false);
                 TabsThatchPyramid(body, V(pier.CenterX, top, pier.CenterZ), height * 0.5f + 0.4f, StoneDoorSpring, 9800 + (int)side);
             }
             float off = Stone ? 0.25f : 0.45f;
@@ -78,7 +78,7 @@ public sealed partial class SiegeBattleGeometry : IDisposable
             float wHt = top - 1f - spring;
             TimberBoardWall(body, V(0f, spring + wHt * 0.5f, minZ), Vector3.right, Vector3.back, gw * 2f, wHt, 0.3f, 9850, 0f);
             TimberBoardWall(body, V(0f, spring + wHt * 0.5f, maxZ), Vector3.right, Vector3.forward, gw * 2f, top - 1f - spring, 0.3f, 9851, 0f);
-            TabsDeck(body, -gw, gw, minZ + 0.15f, maxZ - 0.15f, spring + 0.12f, boards: true, 9852, 0.5f, 0.12f);
+            TabsDeck(body, -gw, gw, minZ + 0.15f, maxZ - 0.15f, spring + 0.12f, true, 9852, 0.5f, 0.12f);
             PFace(body, Pal(FrameToneDark), Vector3.up, V(-gw, top - 1.06f, minZ), V(gw, top - 1.06f, minZ), V(gw, top - 1.06f, maxZ), V(-gw, top - 1.06f, maxZ));
             TabsLog(body, V(-gw - 0.4f, spring, minZ - 0.3f), V(gw + 0.4f, spring, minZ - 0.3f), 0.32f, 9853, 8, true, true);
             TabsLog(body, V(-gw - 0.4f, spring, maxZ + 0.3f), V(gw + 0.4f, spring, maxZ + 0.3f), 0.32f, 9854, 8, true, true);
@@ -100,12 +100,12 @@ public sealed partial class SiegeBattleGeometry : IDisposable
             for (float fy = ScaffoldHeight; fy < spring - 0.6f; fy += 2f)
                 Box(details, SiegeMat.Iron, bolt + V(-side * 0.1f, fy, -gw * 0.5f), V(0.06f, 0.14f, gw - 0.4f), false);
         }
-        Emit("Town gatehouse", body, Root.transform, collider: true, pinProps: false);
-        Emit("Town gate details", details, Root.transform, collider: true, pinProps: true);
+        Emit("Town gatehouse", body, Root.transform, shadows: true, bannerCloth: false);
+        Emit("Town gate details", details, Root.transform, shadows: true, bannerCloth: true);
         // The timber retint covers everything emitted from the start of the method up to here, so
         // the torches below keep their own colours.
         _timberRetint = false;
-        Emit("Town gate torches", props, Root.transform, collider: false, pinProps: false);
+        Emit("Town gate torches", props, Root.transform, shadows: false, bannerCloth: false);
         foreach (float side in new[] { -1f, 1f })
         {
             // The inner guards stand on the town side, turned mostly toward the middle of the
@@ -135,7 +135,7 @@ public sealed partial class SiegeBattleGeometry : IDisposable
         SiegeRect temple = new(-13f, 13f, KeepFront, KeepFront + 18f);
         KeepHall(tall, temple, Stone ? 18 : 9);
         SiegeRect gaol = new(15.5f, 23.5f, KeepFront + 6f, KeepFront + 16f);
-        Gaol(tall, gaol, tall: true);
+        Gaol(tall, gaol, true);
         WallOffFromKeep(tall, gaol);
         foreach (float side in new[] { -1f, 1f })
         {
@@ -170,9 +170,9 @@ public sealed partial class SiegeBattleGeometry : IDisposable
         // rows test Blocked.
         BuildTownHouses(tall, props);
         BuildStreetFurniture(props, cloth);
-        Emit("Town buildings", tall, Root.transform, collider: true, pinProps: true);
-        Emit("Town cloth", cloth, Root.transform, collider: true, pinProps: true);
-        Emit("Town props", props, Root.transform, collider: true, pinProps: false);
+        Emit("Town buildings", tall, Root.transform, shadows: true, bannerCloth: true);
+        Emit("Town cloth", cloth, Root.transform, shadows: true, bannerCloth: true);
+        Emit("Town props", props, Root.transform, shadows: true, bannerCloth: false);
     }
 
     void HouseFacing(Batch b, SiegeRect r, float height, Vector3 facing, int seed)
@@ -234,7 +234,7 @@ public sealed partial class SiegeBattleGeometry : IDisposable
         // The chimney rises 3.2 above the shed's wall height, h.
         Block(b, SiegeMat.StoneDark, hearth + V(-0.7f, 1f, -0.7f), hearth + V(0.7f, h + 3.2f, 0.7f), false);
         Vector3 anvil = V(r.MaxX - 2.4f, 0f, r.CenterZ);
-        TabsLog(props, anvil, anvil + V(0f, 0.6f, 0f), 0.38f, 9950, 8, false, trunkRings: true);
+        TabsLog(props, anvil, anvil + V(0f, 0.6f, 0f), 0.38f, 9950, 8, false, true);
         Block(props, SiegeMat.Iron, anvil + V(-0.25f, 0.6f, -0.55f), anvil + V(0.25f, 0.9f, 0.55f), false);
         Frustum(props, SiegeMat.Iron, anvil + V(0f, 0.75f, 0.55f), 0.16f, 0f, 0.01f, 6, false, false, 0f);
         Barrels(props, V(r.CenterX, 0f, r.MaxZ - 1.2f), 5);
@@ -246,7 +246,7 @@ public sealed partial class SiegeBattleGeometry : IDisposable
     /// <summary>Roof over an open-sided shed: tiles on stone sites, thatch elsewhere.</summary>
     void ShedRoof(Batch b, SiegeRect r, float h, float halfSpan, float rise, float eaves, float ends, int seed)
     {
-        RoofCover cover = Stone ? RoofCover.Tile : RoofCover.Thatch;
+        RoofCover cover = Stone ? RoofCover.Tiles : RoofCover.Thatch;
         // Lifts the roof by the cover thickness (0.42 thatch, 0.20 tile) divided by the cosine of
         // the pitch. The smithy has halfSpan 5.2 and rise 2.2, so thatch lifts it by about 0.456.
         float squash = (cover == RoofCover.Thatch ? 0.42f : 0.20f) * Mathf.Sqrt(halfSpan * halfSpan + rise * rise) / halfSpan;

@@ -42,7 +42,7 @@ namespace TabsBannerlord.SiegePresentation
             // derived flags, not the requested options.
             _leftTower = _options.LeftTower && !_options.LeftBreach;
             _rightTower = _options.RightTower && !_options.RightBreach;
-            _ground = _options.Snow ? SiegeMat.SnowGround : SiegeMat.Ground;
+            _ground = _options.Snow ? SiegeMat.Snow : SiegeMat.Grass;
             Root = new GameObject("Bannerlord siege battlefield v" + 2);
             Root.transform.SetParent(parent, false);
             // The layer comes from the parent, or 0 with no parent. PlaceModel copies it onto
@@ -91,12 +91,11 @@ namespace TabsBannerlord.SiegePresentation
                 throw new InvalidOperationException("No compatible siege scenery shader is available.");
             }
 
-            // The count must match the number of SiegeMat values, which must run 0 to 50, and the
-            // sizes of SharedTextures and _materials.
-            for (int i = 0; i < 51; i++)
+            // One material per SiegeMat value; SharedTextures and _materials are sized the same.
+            for (int i = 0; i < SiegeTextures.Count; i++)
             {
                 SiegeMat mat = (SiegeMat)i;
-                // Process-wide: the textures never change, so all 51 are
+                // Process-wide: the textures never change, so all of them are
                 // created once and reused by every rebuild.
                 if (SharedTextures[i] == null)
                 {
@@ -122,7 +121,7 @@ namespace TabsBannerlord.SiegePresentation
             }
             // The banner tint is scaled by 1.25, so a banner colour of (0.8, 0.2, 0.2) becomes
             // (1.0, 0.25, 0.25).
-            _bannerMaterial = NewMaterial(shader, SharedTextures[(int)SiegeMat.UtilityWall], "Siege banner",
+            _bannerMaterial = NewMaterial(shader, SharedTextures[(int)SiegeMat.BannerCloth], "Siege banner",
                 0.05f, 0f, _options.BannerColor * 1.25f);
         }
 

@@ -55,11 +55,11 @@ namespace TabsBannerlord.SiegePresentation
                 float baseY = height * (0.18f + i * 0.25f);
                 float r = radius * (1f - i * 0.27f);
                 float h = height * (0.42f - i * 0.06f);
-                Frustum(b, needles, p + V(0, baseY, 0), r, 0f, h, 7, topFace: false, capBottom: true, Hash(i, seed) * 3f);
+                Frustum(b, needles, p + V(0, baseY, 0), r, 0f, h, 7, topCap: false, bottomCap: true, Hash(i, seed) * 3f);
                 // The snow cone starts at 55% of tier height and rises 46% of it, so its tip sits
                 // 1% above the tier tip. It shares the tier's turn so their seven sides line up.
                 if (snow)
-                    Frustum(b, SiegeMat.Snow, p + V(0, baseY + h * 0.55f, 0), r * 0.47f, 0f, h * 0.46f, 7, topFace: false, capBottom: false, Hash(i, seed) * 3f);
+                    Frustum(b, SiegeMat.Snow, p + V(0, baseY + h * 0.55f, 0), r * 0.47f, 0f, h * 0.46f, 7, topCap: false, bottomCap: false, Hash(i, seed) * 3f);
             }
         }
 
@@ -476,10 +476,10 @@ namespace TabsBannerlord.SiegePresentation
         {
             // The two staves meet at radius 0.42 at half height so the barrel bulges; only the
             // upper one is capped.
-            Frustum(b, SiegeMat.Planks, c, 0.38f, 0.42f, 0.5f);
-            Frustum(b, SiegeMat.Planks, c + V(0, 0.5f, 0), 0.42f, 0.38f, 0.5f, topFace: true);
-            Frustum(b, SiegeMat.Iron, c + V(0, 0.18f, 0), 0.4f, 0.41f, 0.07f);
-            Frustum(b, SiegeMat.Iron, c + V(0, ScaffoldHeight, 0), 0.41f, 0.39f, 0.07f);
+            Frustum(b, SiegeMat.Planks, c, 0.38f, 0.42f, 0.5f, 10);
+            Frustum(b, SiegeMat.Planks, c + V(0, 0.5f, 0), 0.42f, 0.38f, 0.5f, 10, topCap: true);
+            Frustum(b, SiegeMat.Iron, c + V(0, 0.18f, 0), 0.4f, 0.41f, 0.07f, 10);
+            Frustum(b, SiegeMat.Iron, c + V(0, ScaffoldHeight, 0), 0.41f, 0.39f, 0.07f, 10);
         }
 
         private void Well(Batch b, SiegeRect r)
@@ -506,7 +506,7 @@ namespace TabsBannerlord.SiegePresentation
                     // Log heights cycle through 1.1, 1.15 and 1.2 by i % 3.
                     float ang = (i + 0.5f) * Mathf.PI * 2f / wellSides;
                     var p = c + V(Mathf.Sin(ang), 0f, Mathf.Cos(ang)) * 1.24f;
-                    TabsLog(b, p, p + Vector3.up * (1.1f + (i % 3) * 0.05f), 0.33f, 9990 + i, 8, cap: false);
+                    TabsLog(b, p, p + Vector3.up * (1.1f + (i % 3) * 0.05f), 0.33f, 9990 + i, 8, false, false);
                 }
                 var sh = Pal(FortShadow);
                 for (var i = 0; i < wellSides; ++i)
@@ -524,8 +524,8 @@ namespace TabsBannerlord.SiegePresentation
                 }
                 foreach (float sx in new[] { -1f, 1f })
                     TabsTimber(b, Pal(FrameTone), c + V(sx * HallDado, ScaffoldHeight, 0), c + V(sx * HallDado, 3.1f, 0), 0.18f, 0.18f, Vector3.forward, bevel: 0.03f);
-                TabsLog(b, c + V(-1.4f, 2.7f, 0), c + V(StoneKeepWall, 2.7f, 0), 0.1f, 9999, 8, cap: true);
-                Roof(b, SiegeMat.Thatch, c + V(0, 3.05f, 0), 3.4f, 2.4f, 1.1f, hip: true, RoofSnow);
+                TabsLog(b, c + V(-1.4f, 2.7f, 0), c + V(StoneKeepWall, 2.7f, 0), 0.1f, 9999, 8, true, true);
+                Roof(b, SiegeMat.Thatch, c + V(0, 3.05f, 0), 3.4f, 2.4f, 1.1f, true, RoofSnow);
                 return;
             }
             var stone = SiegeMat.Stone;
@@ -552,7 +552,7 @@ namespace TabsBannerlord.SiegePresentation
             foreach (float sx in new[] { -1f, 1f })
                 Beam(b, SiegeMat.Timber, c + V(sx * HallDado, ScaffoldHeight, 0), c + V(sx * HallDado, 3.1f, 0), 0.18f, 0.18f);
             Log(b, SiegeMat.Timber, c + V(-1.4f, 2.7f, 0), c + V(StoneKeepWall, 2.7f, 0), 0.1f, 6);
-            Roof(b, SiegeMat.RoofTile, c + V(0, 3.05f, 0), 3.4f, 2.4f, 1.1f, hip: true, RoofSnow);
+            Roof(b, SiegeMat.RoofTile, c + V(0, 3.05f, 0), 3.4f, 2.4f, 1.1f, true, RoofSnow);
         }
 
         private static void Crates(Batch b, Vector3 p, int seed)

@@ -448,6 +448,32 @@ namespace TabsBannerlord.SiegePresentation
         }
 
         /// <summary>
+        /// The capping over the ridge of Tabs tiles: a half-round roll from z0 to z1 at ridgeY, laid
+        /// in pieces the size of a tile, each in a tone of the same set (snow tones when RoofSnow is set).
+        /// </summary>
+        private void TabsRidgeRoll(Batch b, float ridgeY, float z0, float z1, bool red, bool small, int seed)
+        {
+            Color[] tones = RoofSnow.HasValue ? RoofSnowTones : red ? TileTones : RoofTones;
+            float r = small ? 0.14f : 0.19f;
+            int pieces = Mathf.Max(1, Mathf.RoundToInt((z1 - z0) / (small ? 0.38f : 0.52f)));
+            float step = (z1 - z0) / pieces;
+            for (int i = 0; i < pieces; i++)
+            {
+                Vector2 tone = Pal(tones[(int)(SiegeTextures.Hash(i, seed, 133) * tones.Length) % tones.Length]);
+                float za = z0 + i * step, zb = za + step;
+                // Six facets over the upper half circle, each shading flat.
+                for (int k = 0; k < 6; k++)
+                {
+                    float a0 = Mathf.PI * k / 6f, a1 = Mathf.PI * (k + 1) / 6f;
+                    Vector3 p0 = V(Mathf.Cos(a0) * r, ridgeY + Mathf.Sin(a0) * r, 0f), p1 = V(Mathf.Cos(a1) * r, ridgeY + Mathf.Sin(a1) * r, 0f);
+                    Vector3 n = V(Mathf.Cos((a0 + a1) * 0.5f), Mathf.Sin((a0 + a1) * 0.5f), 0f);
+                    Facing(b, tone, p0 + V(0f, 0f, za), p0 + V(0f, 0f, zb), p1 + V(0f, 0f, zb), n);
+                    Facing(b, tone, p0 + V(0f, 0f, za), p1 + V(0f, 0f, zb), p1 + V(0f, 0f, za), n);
+                }
+            }
+        }
+
+        /// <summary>
         /// <para>A round turret's roof: a timber collar on the wall top, a conical
         /// cap over it and a finial at the peak.</para>
         /// </summary>

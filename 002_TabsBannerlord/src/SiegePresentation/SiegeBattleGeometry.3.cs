@@ -32,16 +32,16 @@ namespace TabsBannerlord.SiegePresentation {
                 var panelSeed = (royal ? 8800 : 8900) + i * 5;
                 if (Stone) ArenaBand(body, _seatMat, a0, a1, parapet, floor, facing, true);
                 else ArenaDeck(body, a0, a1, parapet, floor, facing, panelSeed);
-                ArenaWall(body, _trimMat, a0, a1, parapet, 3.85f, facing);
+                ArenaWall(body, _trimMat, a0, a1, parapet, 3.85f, facing, false);
                 ArenaBand(body, _wallMat, a0, a1, parapet, 0f, 3.85f);
-                ArenaWall(body, _trimMat, a0, a1, parapet, facing, facing + 1.1f);
+                ArenaWall(body, _trimMat, a0, a1, parapet, facing, facing + 1.1f, false);
                 ArenaWall(body, _trimMat, a0, a1, parapet + 0.3f, facing, facing + 1.1f, true);
                 ArenaBand(body, royal ? SiegeMat.Gold : _trimMat, a0, a1, parapet - 0.06f, parapet + 0.36f, facing + 1.1f, true);
                 if (royal) {
-                    ArenaWall(canopy, SiegeMat.Cloth, a0, a1, parapet - 0.05f, facing - 1f, facing + 1.06f);
-                    ArenaWall(canopy, SiegeMat.Gold, a0, a1, parapet - 0.06f, facing - 1.2f, facing - 1f);
+                    ArenaWall(canopy, SiegeMat.Cloth, a0, a1, parapet - 0.05f, facing - 1f, facing + 1.06f, false);
+                    ArenaWall(canopy, SiegeMat.Gold, a0, a1, parapet - 0.06f, facing - 1.2f, facing - 1f, false);
                 }
-                if (Stone) ArenaWall(body, _wallMat, a0, a1, floor, facing, wallTop + 0.6f);
+                if (Stone) ArenaWall(body, _wallMat, a0, a1, floor, facing, wallTop + 0.6f, false);
                 else ArenaBoards(body, a0, a1, floor, facing, wallTop + 0.6f, false, 0.12f, panelSeed + 1);
                 var fl = A(a0, parapet - 0.4f, wallTop);
                 var fr = A(a1, parapet - 0.4f, wallTop);
@@ -252,7 +252,7 @@ namespace TabsBannerlord.SiegePresentation {
                 var p0 = V(Mathf.Sin(a0), 0f, Mathf.Cos(a0));
                 var p1 = V(Mathf.Sin(a1), 0f, Mathf.Cos(a1));
                 var n = (p0 + p1).normalized;
-                var mat = i % 2 == 0 ? SiegeMat.Cloth : SiegeMat.Banner;
+                var mat = i % 2 == 0 ? SiegeMat.Cloth : SiegeMat.BannerCloth;
                 Face(b, mat, n, foot + p0 * radius, foot + p0 * radius + V(0f, rise, 0f), foot + p1 * radius + V(0f, rise, 0f), foot + p1 * radius);
                 // The eave reaches 0.3 past the wall and starts 0.05 below its top, so roof and
                 // wall overlap.
@@ -260,7 +260,7 @@ namespace TabsBannerlord.SiegePresentation {
                 var o1 = foot + p1 * (radius + 0.3f) + V(0f, rise - 0.05f, 0f);
                 Face(b, mat, (n + Vector3.up).normalized, o0, apexP, o1);
                 Face(b, mat, -(n + Vector3.up).normalized, o0, apexP, o1);
-                Face(b, mat == SiegeMat.Cloth ? SiegeMat.Banner : SiegeMat.Cloth, n, o0, o1, foot + n * (radius + 0.32f) + V(0f, rise - 0.6f, 0f));
+                Face(b, mat == SiegeMat.Cloth ? SiegeMat.BannerCloth : SiegeMat.Cloth, n, o0, o1, foot + n * (radius + 0.32f) + V(0f, rise - 0.6f, 0f));
             }
             var pd = door.normalized;
             var ps = Vector3.Cross(Vector3.up, pd);
@@ -336,6 +336,43 @@ namespace TabsBannerlord.SiegePresentation {
             Ladder(body, SiegeLayout.LadderLength + 0.25f, 0.45f);
             Emit("Ladder rails", body, lean.transform, true);
             Ladders[index] = lean.transform;
+        }
+
+        /// <summary>
+        /// A flank siege tower at the start of its lane (side -1 left, 1 right), for SiegeEngines to
+        /// roll to the wall: the frame, the drop bridge upright on the deck's front edge, and four
+        /// wheels on their own transforms so the rig can turn them.
+        /// </summary>
+        private void BuildSiegeTower(int side) {
+            var tower = Child(side < 0 ? "Siege tower left" : "Siege tower right", Root.transform);
+            tower.transform.localPosition = V(TowerLaneX(side), 0f, TowerStartCenter);
+            var body = new Batch();
+            var flag = new Batch();
+            TabsTowerFrame(body, flag);
+            Retint(Emit("Tower frame", body, tower.transform, true), body, m => PaletteMaterial);
+            Emit("Tower flag", flag, tower.transform, true, true);
+            // The bridge swings forward about its foot, from upright to lying on the wall walk.
+            var bridge = Child("Tower bridge", tower.transform);
+            bridge.transform.localPosition = V(0f, TowerPlatformY, TowerDepth * 0.5f);
+            var boards = new Batch();
+            TabsTowerBridge(boards);
+            Retint(Emit("Tower bridge boards", boards, bridge.transform, true), boards, m => PaletteMaterial);
+            BoxCollider("Tower bridge deck", V(0f, BridgeLength * 0.5f, 0.125f), V(5f, BridgeLength, 0.25f), bridge.transform);
+            const float radius = 0.85f;
+            var wheels = new Transform[4];
+            for (int k = 0; k < 4; k++) {
+                var wheel = Child("Tower wheel " + k, tower.transform);
+                wheel.transform.localPosition = V((k < 2 ? -1f : 1f) * (TowerHalfWidth + 0.2f), radius, k % 2 == 0 ? -2.4f : 2.4f);
+                var w = new Batch();
+                TabsWheel(w, Vector3.zero, radius, 0.3f);
+                Retint(Emit("Tower wheel", w, wheel.transform, true), w, m => PaletteMaterial);
+                wheels[k] = wheel.transform;
+            }
+            BoxCollider("Tower deck", V(0f, TowerPlatformY - 0.1f, 0f), V(TowerHalfWidth * 2f, 0.2f, TowerDepth), tower.transform);
+            KinematicBody(tower);
+            Towers[side < 0 ? 0 : 1] = new SiegeTowerRig {
+                Root = tower.transform, Bridge = bridge.transform, Wheels = wheels, WheelRadius = radius, Side = side
+            };
         }
 
         public bool IsField => _field != null;

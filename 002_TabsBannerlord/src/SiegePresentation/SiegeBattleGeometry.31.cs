@@ -201,7 +201,7 @@ namespace TabsBannerlord.SiegePresentation {
     public readonly List<Light> AlleyLights = new();
     public readonly List<TownSpot> TownAlleys = new();
     private readonly List<Mesh> _meshes = new();
-    private readonly Material[] _materials = new Material[51];
+    private readonly Material[] _materials = new Material[SiegeTextures.Count];
     private SiegeBuildOptions _options = new SiegeBuildOptions();
     private SiegeMat _ground = SiegeMat.Grass;
     public readonly SiegeTowerRig[] Towers = new SiegeTowerRig[2];
@@ -215,8 +215,8 @@ namespace TabsBannerlord.SiegePresentation {
       new(0, 0), new(0.55f, 0.14f), new(0.8f, 0.34f), new(0.62f, 0.58f), new(0.3f, 0.8f),
       new(0, 1f), new(-0.36f, 0.76f), new(-0.66f, 0.55f), new(-0.78f, 0.3f), new(-0.5f, 0.12f) };
     private static readonly float[] TownLanes = { -25f, 25f };
-    private static readonly Texture2D[] SharedTextures = new Texture2D[51];
-    private static readonly Texture2D[] GreyTextures = new Texture2D[51];
+    private static readonly Texture2D[] SharedTextures = new Texture2D[SiegeTextures.Count];
+    private static readonly Texture2D[] GreyTextures = new Texture2D[SiegeTextures.Count];
     private static readonly Color[] FlagstoneTones = { C(.76f, .78f, .84f), C(.72f, .74f, .81f), C(.79f, .80f, .86f), C(.74f, .75f, .80f) };
     private static readonly Color[] SettTones = { C(.60f, .62f, .70f), C(.57f, .59f, .67f), C(.63f, .64f, .71f) };
     private static readonly Color[] BoardTones = { C(.72f, .48f, .30f), C(.68f, .45f, .28f), C(.75f, .51f, .32f), C(.70f, .46f, .27f) };
@@ -257,10 +257,6 @@ namespace TabsBannerlord.SiegePresentation {
       V(Mathf.Sin(along) * 30f * across, 0.02f, Mathf.Cos(along) * 40f * across);
     internal static Vector3 FieldRing(float along, float united) =>
       V(Mathf.Sin(along) * 30f * united, 0.02f, Mathf.Cos(along) * 40f * united);
-    /// <summary>
-    /// Every material kind currently resolves to the one palette material.
-    /// </summary>
-    private UnityEngine.Material MaterialFor(SiegeMat m) => PaletteMaterial;
     private UnityEngine.Material DetailMaterialFor(SiegeMat m) => PaletteMaterial;
     private UnityEngine.Material TrimMaterialFor(SiegeMat m) => PaletteMaterial;
     private static Vector3 DockLaneDeck(int i, int j, ref DockLane a) => V(a.lines[i], a.heights[i, j], a.lines[j]);
@@ -338,5 +334,15 @@ namespace TabsBannerlord.SiegePresentation {
     private static Vector3 AtPoint(float x, float y, float z, ref AtFrame a) => a.at + a.X * x + a.Y * y + a.Z * z;
     private static void AtBox(Vector2 tone, float x, float y, float z, float hx, float hy, float hz,
       float bevel, ref AtFrame a) => BevelBox(a.b, tone, AtPoint(x, y, z, ref a), a.X, a.Y, a.Z, V(hx, hy, hz), bevel);
+    // The locals the helpers above read, carried by ref.
+    private struct DockLane { public float[] lines; public float[,] heights; }
+    private struct PaveSpan { public Batch b; }
+    private struct Bell { public int rings, sides; }
+    private struct Torus { public Vector3 centre, x, z, up; public float radius, thickness, yScale; public int segments, sides; }
+    private struct InKeepBuilding { public Vector3 foot; }
+    private struct Square { public Quaternion rotation; public float s; }
+    private struct Pew { public Batch b; public Vector3 wallFoot, right, up, n; }
+    private struct Tow { public Batch b; public Vector3 foot, X, Y, Z; }
+    private struct AtFrame { public Batch b; public Vector3 at, X, Y, Z; }
   }
 }

@@ -346,6 +346,9 @@ namespace TabsBannerlord.SiegePresentation
             return BaseHeight(x, RiverZ(x)) - 0.45f;
         }
 
+        /// <summary>A point on the river surface at x, <paramref name="across"/> off the river's centre line.</summary>
+        private Vector3 RiverAt(float x, float across) => V(x, RiverWater(x), RiverZ(x) + across);
+
         private Vector3 FieldNormal(float x, float z, float e = 1.2f)
         {
             float dx = FieldHeight(x + e, z) - FieldHeight(x - e, z);
@@ -399,6 +402,7 @@ namespace TabsBannerlord.SiegePresentation
                 }
             }
 
+            var lane = new DockLane { lines = lines, heights = heights };
             var hill = new Batch();   // distant world
             var rock = new Batch();   // the field itself
             for (int i = 0; i < n - 1; i++)
@@ -413,9 +417,9 @@ namespace TabsBannerlord.SiegePresentation
                     foreach (var t in new[] {
                         new[] { i, j, i, j + 1, i + 1, j + 1 }, new[] { i, j, i + 1, j + 1, i + 1, j } })
                     {
-                        var a = Point(t[0], t[1]);
-                        var b2 = Point(t[2], t[3]);
-                        var c = Point(t[4], t[5]);
+                        var a = DockLaneDeck(t[0], t[1], ref lane);
+                        var b2 = DockLaneDeck(t[2], t[3], ref lane);
+                        var c = DockLaneDeck(t[4], t[5], ref lane);
                         float up = (a.y + b2.y + c.y) / 3f;
                         var face = Vector3.Cross(b2 - a, c - a).normalized;
                         // keep the face normal pointing up whatever the winding
@@ -440,8 +444,8 @@ namespace TabsBannerlord.SiegePresentation
                     float mz = (lines[j] + lines[j + 1]) * 0.5f;
                     // Only cells within 200 m of the centre get collision.
                     if (Mathf.Abs(mx) > 200f || Mathf.Abs(mz) > 200f) continue;
-                    coarse.Tri(SiegeMat.Grass, P(i, j), P(i, j + 1), P(i + 1, j + 1));
-                    coarse.Tri(SiegeMat.Grass, P(i, j), P(i + 1, j + 1), P(i + 1, j));
+                    coarse.Tri(SiegeMat.Grass, LaneDeck(i, j, ref lane), LaneDeck(i, j + 1, ref lane), LaneDeck(i + 1, j + 1, ref lane));
+                    coarse.Tri(SiegeMat.Grass, LaneDeck(i, j, ref lane), LaneDeck(i + 1, j + 1, ref lane), LaneDeck(i + 1, j, ref lane));
                 }
             }
             GroundColliders.Add(MeshColliderFrom("Field ground collision", coarse, null));
@@ -457,7 +461,7 @@ namespace TabsBannerlord.SiegePresentation
                 float pz = (FR(200 + k) - 0.5f) * 2f * 104f;
                 float pq = (FR(260 + k) - 0.5f) * 2f * 104f;
                 if (NearRiver(pz, pq, 3f) || OnCoastSea(pz, pq)) continue;
-                var mat = k % 3 == 0 ? SiegeMat.Moss : SiegeMat.Bog;                // swamp only
+                var mat = k % 3 == 0 ? SiegeMat.Meadow : SiegeMat.Mud;                // swamp only
                 FieldPatch(ground, mat, pz, pq, 8f + FR(320 + k) * 12f, 6f + FR(380 + k) * 10f, 400 + k);
             }
             // re-paint the tracks' UVs over the ground
@@ -590,7 +594,7 @@ namespace TabsBannerlord.SiegePresentation
                         float s = 0.25f + FR(6200 + k) * 0.45f;
                         Boulder(stones, k % 3 == 0 ? l : d, OnField(bx, bz, s * 0.15f), V(s, s * 0.45f, s * 0.8f), 6300 + k);
                     }
-                    EmitPalette("Ford stones", stones);
+                    EmitPalette("Ford stones", stones, false);
                 }
             }
             foreach (var p in _fieldPools)

@@ -124,10 +124,10 @@ namespace TabsBannerlord.SiegePresentation
         private Material FlatMaterial(string name, Texture texture, Color tint, float smoothness)
         {
             Shader shader = _fieldShader;
-            // When no field shader is set, the Roman stone material's shader is borrowed.
-            if (shader == null && _materials[(int)SiegeMat.RomanStone] != null)
+            // When no field shader is set, the stone material's shader is borrowed.
+            if (shader == null && _materials[(int)SiegeMat.Stone] != null)
             {
-                shader = _materials[(int)SiegeMat.RomanStone].shader;
+                shader = _materials[(int)SiegeMat.Stone].shader;
             }
 
             Material material = new Material(shader) { name = name, hideFlags = HideFlags.DontSave };

@@ -421,9 +421,9 @@ public sealed partial class SiegeBattleGeometry : IDisposable
             Part? part = source.Parts[index];
             if (part is null) continue;
             // Vertices are read in threes, so every part must hold whole triangles. Part indices
-            // are SiegeMat values. Only WalkCat passes its own normals and UVs through.
+            // are SiegeMat values. Only Palette passes its own normals and UVs through.
             for (int i = 0; i < part.Vertices.Count; i += 3)
-                if (index == (int)SiegeMat.WalkCat)
+                if (index == (int)SiegeMat.Palette)
                     target.Tri((SiegeMat)index, offset + rotation * part.Vertices[i], offset + rotation * part.Vertices[i + 1], offset + rotation * part.Vertices[i + 2],
                         rotation * part.Normals[i], rotation * part.Normals[i + 1], rotation * part.Normals[i + 2],
                         part.Uvs[i], part.Uvs[i + 1], part.Uvs[i + 2]);

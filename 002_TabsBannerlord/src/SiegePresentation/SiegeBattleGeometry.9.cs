@@ -191,10 +191,10 @@ namespace TabsBannerlord.SiegePresentation
             {
                 Seed = seed,
                 Wall = lean ? SiegeMat.Boards : walls[(int)(H(seed, 3) * walls.Length) % walls.Length],
-                Windows = heightRoll < 0.4f ? WindowKind.Arched
+                Windows = heightRoll < 0.4f ? WindowKind.Round
                         : heightRoll < 0.62f ? WindowKind.Square : WindowKind.SquarePaned,
                 Shutters = H(seed, 5) < 0.45f,
-                ShutterMat = H(seed, 6) < 0.4f ? SiegeMat.OilPaintRed : SiegeMat.OilPaintBlue,
+                ShutterMat = H(seed, 6) < 0.4f ? SiegeMat.OilPaintRed : SiegeMat.PaintedBlue,
                 Boxes = H(seed, 7) < 0.35f,
                 Lantern = !lean && H(seed, 8) < 0.6f,
             };
@@ -228,7 +228,7 @@ namespace TabsBannerlord.SiegePresentation
                 HouseStyle lower = st;
                 // Cream plaster becomes WallStone and every other plaster WallStoneWarm. A stone
                 // ground storey gets no corner posts (frame = !quoins).
-                if (quoins) lower.Wall = st.Wall == SiegeMat.PlasterCream ? SiegeMat.WallStone : SiegeMat.WallStoneWarm;
+                if (quoins) lower.Wall = st.Wall == SiegeMat.PlasterCream ? SiegeMat.WallStone : SiegeMat.CastleStone;
                 Foundation(b, r, plinthH, seed);
                 Storey(b, r, 0f, r, h1, lower, true, !quoins);
                 if (quoins)

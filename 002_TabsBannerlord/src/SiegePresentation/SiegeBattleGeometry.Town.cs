@@ -274,7 +274,7 @@ namespace TabsBannerlord.SiegePresentation
         {
             Face(b, SiegeMat.Mud, Vector3.up, V(r.MinX + 0.2f, 0.05f, r.MinZ + 0.2f), V(r.MinX + 0.2f, 0.05f, r.MaxZ - 0.2f), V(r.MaxX - 0.2f, 0.05f, r.MaxZ - 0.2f), V(r.MaxX - 0.2f, 0.05f, r.MinZ + 0.2f));
             bool alongX = Hash(seed, 6) < 0.5f;
-            SiegeMat crop = _options.Snow ? SiegeMat.Frost : (Hash(seed, 7) < 0.5f ? SiegeMat.Leaves : SiegeMat.Grass);
+            SiegeMat crop = _options.Snow ? SiegeMat.Snow : (Hash(seed, 7) < 0.5f ? SiegeMat.Foliage : SiegeMat.Grass);
             if (VanillaProp != null && !_options.Snow)
             {
                 GardenCrops(b, r, alongX, crop, seed);

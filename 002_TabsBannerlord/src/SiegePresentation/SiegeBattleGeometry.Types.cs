@@ -127,10 +127,10 @@ public sealed partial class SiegeBattleGeometry : IDisposable
     {
         public int VertexCount;
         /// <summary>
-        /// Indexed by (int)SiegeMat, so material values must stay below 52. Slots stay null until a
+        /// Indexed by (int)SiegeMat, one slot per material. Slots stay null until a
         /// material gets its first triangle.
         /// </summary>
-        public readonly Part[] Parts = new Part[52];
+        public readonly Part[] Parts = new Part[SiegeTextures.Count];
         public readonly List<PropPlacement> Props = new List<PropPlacement>();
 
         public void Tri(SiegeMat m, Vector3 a, Vector3 b, Vector3 c)
@@ -298,5 +298,6 @@ public sealed partial class SiegeBattleGeometry : IDisposable
         Square = 0,
         Round = 1,
         Mixed = 2,
+        SquarePaned = 3,
     }
 }

@@ -240,10 +240,10 @@ namespace TabsBannerlord.SiegePresentation
             _ground = arena.Snow ? SiegeMat.Snow : SiegeMat.Grass;
             bool stone = arena.Style == SiegeStyle.StoneCastle;
             _wallMat = stone ? SiegeMat.Stone : SiegeMat.Planks;
-            _trimMat = stone ? SiegeMat.StoneTrim : SiegeMat.WoodDark;
-            _seatMat = stone ? SiegeMat.StoneTrim : SiegeMat.Wood;
-            _riserMat = stone ? SiegeMat.StonePale : SiegeMat.WoodDark;
-            _accentMat = stone ? SiegeMat.StonePale : SiegeMat.WoodStain;
+            _trimMat = stone ? SiegeMat.CastleStone : SiegeMat.Beam;
+            _seatMat = stone ? SiegeMat.CastleStone : SiegeMat.Timber;
+            _riserMat = stone ? SiegeMat.StoneLight : SiegeMat.Beam;
+            _accentMat = stone ? SiegeMat.StoneLight : SiegeMat.DoorWood;
             // Counters and seat lists are reset so they describe only this build.
             TriangleCount = 0;
             ArenaSeats.Clear();
@@ -354,11 +354,11 @@ namespace TabsBannerlord.SiegePresentation
                     {
                         // The first ring is a fan of triangles from the centre; the fourth point
                         // is null.
-                        Face(sand, SiegeMat.Sand, Vector3.up, SandPoint(0f, 0f), SandPoint(from, rings[1]), SandPoint(to, rings[1]), null);
+                        Face(sand, SiegeMat.Sand, Vector3.up, FieldPoint(0f, 0f), FieldPoint(from, rings[1]), FieldPoint(to, rings[1]), null);
                     }
                     else
                     {
-                        Face(sand, SiegeMat.Sand, Vector3.up, SandPoint(from, rings[ring]), SandPoint(from, rings[ring + 1]), SandPoint(to, rings[ring + 1]), SandPoint(to, rings[ring]));
+                        Face(sand, SiegeMat.Sand, Vector3.up, FieldPoint(from, rings[ring]), FieldPoint(from, rings[ring + 1]), FieldPoint(to, rings[ring + 1]), FieldPoint(to, rings[ring]));
                     }
                 }
             }
@@ -371,7 +371,7 @@ namespace TabsBannerlord.SiegePresentation
                 // gate openings.
                 if (ArenaLayout.InGate(from) || ArenaLayout.InGate(to))
                 {
-                    Face(sand, SiegeMat.Sand, Vector3.up, SandRimPoint(from, 1f), SandRimPoint(from, 1.05f), SandRimPoint(to, 1.05f), SandRimPoint(to, 1f));
+                    Face(sand, SiegeMat.Sand, Vector3.up, FieldRing(from, 1f), FieldRing(from, 1.05f), FieldRing(to, 1.05f), FieldRing(to, 1f));
                 }
             }
 
@@ -429,7 +429,7 @@ namespace TabsBannerlord.SiegePresentation
                 float to = ArenaLayout.SideAngle(side + 1);
                 // A paved square runs from just inside the facade out to 14 beyond it, in pale
                 // stone under snow.
-                ArenaBand(country, _options.Snow ? SiegeMat.StonePale : SiegeMat.Stone, from, to, ArenaLayout.FacadeOuter - 0.5f, outer, 0.015f, true);
+                ArenaBand(country, _options.Snow ? SiegeMat.StoneLight : SiegeMat.Stone, from, to, ArenaLayout.FacadeOuter - 0.5f, outer, 0.015f, true);
                 // The ground rings reach 520 past the square.
                 float[] bands = new float[] { outer, outer + 40f, outer + 110f, outer + 220f, outer + 520f };
                 for (int band = 0; band + 1 < bands.Length; band++)
@@ -441,7 +441,7 @@ namespace TabsBannerlord.SiegePresentation
             foreach (float end in new float[] { -1f, 1f })
             {
                 // One road leaves each end along z. The seeds come to 619 and 621.
-                Track(country, _options.Snow ? SiegeMat.SnowRoad : SiegeMat.Road, new Vector3[] { V(0f, 0f, end * (40f + outer - 1f)), V(end * 3f, 0f, end * (40f + outer + 40f)), V(-end * 6f, 0f, end * (40f + outer + 120f)), V(end * 4f, 0f, end * (40f + outer + 220f)) }, 7f, 620 + (int)end);
+                Track(country, _options.Snow ? SiegeMat.Slush : SiegeMat.Dirt, new Vector3[] { V(0f, 0f, end * (40f + outer - 1f)), V(end * 3f, 0f, end * (40f + outer + 40f)), V(-end * 6f, 0f, end * (40f + outer + 120f)), V(end * 4f, 0f, end * (40f + outer + 220f)) }, 7f, 620 + (int)end);
             }
 
             for (int patch = 0; patch < 50; patch++)
@@ -449,7 +449,7 @@ namespace TabsBannerlord.SiegePresentation
                 float angle = Hash(patch, 631) * Mathf.PI * 2f;
                 // 50 patches spread from 8 to 148 beyond the square.
                 float distance = outer + 8f + Hash(patch, 632) * 140f;
-                Patch(country, _options.Snow ? SiegeMat.SnowRoad : SiegeMat.Meadow, A(angle, distance, -0.02f), 6f + Hash(patch, 633) * 9f, 5f + Hash(patch, 634) * 8f, 640 + patch);
+                Patch(country, _options.Snow ? SiegeMat.Slush : SiegeMat.Meadow, A(angle, distance, -0.02f), 6f + Hash(patch, 633) * 9f, 5f + Hash(patch, 634) * 8f, 640 + patch);
             }
 
             EmitPaintedGround("Town square and country", country, false);
@@ -561,7 +561,7 @@ namespace TabsBannerlord.SiegePresentation
                 Beam(batch, SiegeMat.Iron, head, head + (head - butt).normalized * 0.45f, 0.13f, 0.03f);
             }
 
-            Disc(batch, painted ? SiegeMat.Heraldry : SiegeMat.Wood, SiegeMat.Iron, centre, forward, 0.62f, 12);
+            Disc(batch, painted ? SiegeMat.Heraldry : SiegeMat.Timber, SiegeMat.Iron, centre, forward, 0.62f, 12);
             RotatedBox(batch, SiegeMat.Gold, centre + forward * 0.07f, V(0.2f, 0.2f, 0.1f), Quaternion.LookRotation(forward));
         }
 

@@ -29,9 +29,11 @@ namespace TabsBannerlord.SiegePresentation
         Sand,
         Swamp,
         /// <summary>
-        /// Ash is the last value, after Swamp.
+        /// Ash follows Swamp.
         /// </summary>
-        Ash // Volcanic ground
+        Ash, // Volcanic ground
+        // Woodland ground; its river takes the medieval water (VanillaProps.Water).
+        Forest
     }
 
     public static class FieldLayout

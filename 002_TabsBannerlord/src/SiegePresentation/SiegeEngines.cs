@@ -46,6 +46,8 @@ namespace TabsBannerlord.SiegePresentation
 
         // Tower 0 is on side -1, tower 1 on side 1.
         public readonly Tower[] Towers = new Tower[2];
+        // Side 0 or more is the right tower, as in TowerRoute.
+        public Tower TowerOn(int side) => Towers[side >= 0 ? 1 : 0];
         public readonly Ladder[] Ladders = new Ladder[4];
 
         readonly Dictionary<int, Climber> _climbers = new Dictionary<int, Climber>();

@@ -277,6 +277,15 @@ namespace TabsBannerlord.SiegePresentation
             yield return new SiegeRect(RearGateHalfWidth, SideWallX, RearWallZ - RearWallHalf, MaxX);
         }
 
+        // The rubble piled at both edges of the breach on one side (-1 or 1): the fallen blocks
+        // lie up to 2.5 m in from each edge, across the wall line.
+        public static IEnumerable<SiegeRect> BreachRubble(int side)
+        {
+            float near = side * BreachCenter - BreachHalfWidth, far = side * BreachCenter + BreachHalfWidth;
+            yield return new SiegeRect(near - 0.5f, near + 2.5f, WallFront - 1.5f, WallBack + 1.5f);
+            yield return new SiegeRect(far - 2.5f, far + 0.5f, WallFront - 1.5f, WallBack + 1.5f);
+        }
+
         public static SiegeRect GateLeaf { get { return new SiegeRect(-GateHalfWidth, GateHalfWidth, GateLeafZ - GateLeafHalfDepth, GateLeafZ + GateLeafHalfDepth); } }
 
         // Keep-side stair: from the wall walk (z=2.5, 8 m up) down to the courtyard (z=20.5).

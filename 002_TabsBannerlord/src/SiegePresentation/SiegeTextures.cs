@@ -11,7 +11,7 @@ namespace TabsBannerlord.SiegePresentation
         /// Also used as the RoofTile seed in Sample, so changing this count changes the roof
         /// pattern.
         /// </summary>
-        public const int Count = 51;
+        public static readonly int Count = System.Enum.GetValues(typeof(SiegeMat)).Length;
 
         /// <summary>Tiling scale in wall-height units.</summary>
         public static float UvScale(SiegeMat mat)
@@ -377,6 +377,27 @@ namespace TabsBannerlord.SiegePresentation
                 case SiegeMat.PlasterRose:     c = Wash(u, v, new Color(0.78f, 0.36f, 0.39f), 575); break;
                 case SiegeMat.PlasterSage:     c = Wash(u, v, new Color(0.56f, 0.64f, 0.47f), 576); break;
                 case SiegeMat.PlasterSky:      c = Wash(u, v, new Color(0.50f, 0.61f, 0.78f), 577); break;
+
+                // Palette geometry draws with the palette material; its slot texture is plain.
+                case SiegeMat.Palette:         c = Color.white; break;
+                // Near white, so the banner tint shows true.
+                case SiegeMat.BannerCloth:     c = Color.white * (0.9f + 0.1f * Weave(px, py)); break;
+                case SiegeMat.Heraldry:        c = Wash(u, v, new Color(0.70f, 0.16f, 0.12f), 611); break;
+                case SiegeMat.Green:           c = new Color(0.18f, 0.42f, 0.22f) * (0.9f + 0.1f * Weave(px, py)); break;
+                case SiegeMat.Teal:            c = SmoothWall(u, v, new Color(0.36f, 0.60f, 0.58f), 612); break;
+                case SiegeMat.Pennant:         c = SmoothWall(u, v, new Color(0.72f, 0.56f, 0.30f), 613); break;
+                case SiegeMat.Bone:            c = Wash(u, v, new Color(0.86f, 0.82f, 0.70f), 614); break;
+                case SiegeMat.Slush:           c = Lerp(new Color(0.62f, 0.62f, 0.64f), new Color(0.86f, 0.88f, 0.92f), Fbm(u, v, 6, 3, 615)); break;
+                case SiegeMat.PaintedPlank:
+                    c = Boards(px, py, size, new Color(0.46f, 0.20f, 0.14f), new Color(0.54f, 0.25f, 0.17f), 6, 616);
+                    break;
+                case SiegeMat.OilPaintRed:
+                    c = Boards(px, py, size, new Color(0.55f, 0.16f, 0.12f), new Color(0.62f, 0.20f, 0.15f), 6, 617);
+                    break;
+                case SiegeMat.FlowerRed:       c = Wash(u, v, new Color(0.80f, 0.16f, 0.18f), 618); break;
+                case SiegeMat.FlowerYellow:    c = Wash(u, v, new Color(0.92f, 0.78f, 0.22f), 619); break;
+                case SiegeMat.StepDark:        c = Wash(u, v, new Color(0.42f, 0.24f, 0.52f), 620); break;
+                case SiegeMat.StepMid:         c = Wash(u, v, new Color(0.86f, 0.52f, 0.70f), 621); break;
 
                 // Any material without a case shows magenta, which makes it easy to spot.
                 default: c = Color.magenta; break;
