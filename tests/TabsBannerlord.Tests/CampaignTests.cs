@@ -107,6 +107,33 @@ namespace TabsBannerlord.Tests
         }
 
         [Fact]
+        public void RaidOnADefendedVillageIsFoughtThenBegins()
+        {
+            Campaign c = NewCampaign();
+            Party player = c.State.PlayerParty;
+            Settlement village = c.State.Settlements.Require(player.CurrentSettlementId);
+            c.State.SetStance(c.State.FactionOf(c.State.PlayerClan), c.State.FactionOf(c.State.Clans.Get(village.OwnerClanId)), Stance.War);
+            player.Troops.Add("medieval.squire", 60);
+            village.Militia = 4;
+            Assert.True(c.RaidVillage(village.Id).Ok);
+            for (int i = 0; i < 50 && c.PendingPlayerEncounter == null; i++) c.Tick(1);
+            Encounter enc = c.PendingPlayerEncounter;
+            Assert.Equal(EncounterKind.SettlementDefense, enc.Kind);
+            Assert.Equal(village.Id, enc.VillageId);
+            Assert.Equal(0, village.Militia);
+            Assert.Empty(InvariantChecker.Check(c));
+
+            var result = c.ChooseAutoResolve();
+            Assert.True(result.Success, result.Error);
+            Assert.True(result.Report.PlayerWon);
+            // The defenders go home and the raid begins.
+            Assert.Contains(result.Report.Lines, l => l.Contains("the raid begins"));
+            Assert.Equal(village.Id, player.ActiveRaid.SettlementId);
+            Assert.DoesNotContain(c.State.Parties, p => p.Kind == PartyKind.SiegeDefender);
+            Assert.Empty(InvariantChecker.Check(c));
+        }
+
+        [Fact]
         public void SaveAndLoadGiveBackAnEqualState()
         {
             Campaign c = NewCampaign();

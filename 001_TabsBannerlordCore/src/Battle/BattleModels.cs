@@ -161,6 +161,8 @@ namespace TabsBannerlord.Core.Battle
         public string SiegeStage = "";
         public string SortieSiegeId = "";
         public string Sortie = "";
+        public string VillageId = "", VillageMilitiaId = "", VillageGarrisonId = "", VillagersId = "";
+        public int VillagersAtStart;
         public BattleManifest Manifest;
         public bool MustFight;
         public SortedDictionary<string, int> SquadTroops = new SortedDictionary<string, int>(System.StringComparer.Ordinal);

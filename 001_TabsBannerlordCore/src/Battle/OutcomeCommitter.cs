@@ -515,6 +515,7 @@ namespace TabsBannerlord.Core.Battle
             campaign.CompleteSiegeSortie(enc, result, report);
             campaign.RecordContractBattle(enc, result, report);
             campaign.CompleteHideoutRaid(enc, result, report);
+            campaign.VillageBattlesSystem.CompleteVillageBattle(enc, result, report);
             campaign.RecordQuestBattle(enc, result, report);
             campaign.ReconcileCaravans();
             campaign.PruneEncounters();

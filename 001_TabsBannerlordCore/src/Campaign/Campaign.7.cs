@@ -831,6 +831,11 @@ namespace TabsBannerlord.Core.Campaign
             get { return _underworldSystem ?? (_underworldSystem = new UnderworldSystem(this)); }
         }
 
+        internal VillageBattlesSystem VillageBattlesSystem
+        {
+            get { return _villageBattlesSystem ?? (_villageBattlesSystem = new VillageBattlesSystem(this)); }
+        }
+
         internal VillageRecoverySystem VillageRecoverySystem
         {
             get { return _villageRecoverySystem ?? (_villageRecoverySystem = new VillageRecoverySystem(this)); }

@@ -288,7 +288,7 @@ namespace TabsBannerlord.Core.Campaign
             {
                 Party p = State.Parties.Get(pid);
                 // Parties that fought from inside the village are put back in it, at its position.
-                if (p != null && p.CurrentSettlementId == village.Id && (p.State == PartyState.Engaged || p.State == PartyState.TravelingToSettlement)) { p.State = PartyState.InSettlement; p.Position = village.Position; }
+                if (p != null && p.CurrentSettlementId == village.Id && (p.State == PartyState.Engaged || p.State == PartyState.Active)) { p.State = PartyState.InSettlement; p.Position = village.Position; }
             }
             State.Touch();
         }

@@ -657,6 +657,8 @@ namespace TabsBannerlord.Core.Campaign
 
         private UnderworldSystem _underworldSystem;
 
+        private VillageBattlesSystem _villageBattlesSystem;
+
         private VillageRecoverySystem _villageRecoverySystem;
 
         private WanderersSystem _wanderersSystem;

@@ -269,6 +269,7 @@ namespace TabsBannerlord.Core.Campaign
 
             if (!string.IsNullOrEmpty(enc.SortieSiegeId)) C.CancelSiegeSortie(enc);
             C.CancelHideoutEncounter(enc);
+            C.VillageBattlesSystem.CancelVillageBattle(enc);
             PruneEncounters();
             State.Touch();
         }

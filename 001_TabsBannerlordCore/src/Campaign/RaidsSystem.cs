@@ -170,6 +170,15 @@ namespace TabsBannerlord.Core.Campaign
         {
             string reason = RaidStartReason(party, settlement);
             if (reason.Length > 0) return CommandResult.Fail(reason);
+            return StartRaiding(party, settlement, true);
+        }
+
+        /// <summary>
+        /// Starts a raid already checked. recordPlayerRaid is false after a village battle, which
+        /// recorded the player's raid when the fight began.
+        /// </summary>
+        internal CommandResult StartRaiding(Party party, Settlement settlement, bool recordPlayerRaid)
+        {
             // The owner is recorded at the start so that RaidContinuationReason can cancel the
             // raid if the village changes hands.
             party.ActiveRaid = new RaidState
@@ -182,9 +191,12 @@ namespace TabsBannerlord.Core.Campaign
             };
             if (party.Id == State.PlayerPartyId)
             {
-                C.RecordPlayerVillageRaid(settlement);
-                NotableState notable = C.SettlementNotable(settlement.Id);
-                if (notable != null) C.AdjustNotableRelation(notable.Id, -10, "raiding their village");
+                if (recordPlayerRaid)
+                {
+                    C.RecordPlayerVillageRaid(settlement);
+                    NotableState notable = C.SettlementNotable(settlement.Id);
+                    if (notable != null) C.AdjustNotableRelation(notable.Id, -10, "raiding their village");
+                }
                 State.Player.Activity = PlayerActivity.Raiding;
             }
             State.AddLog(LogCategory.Battle, party.Name + " began raiding " + settlement.Name + ".",
@@ -228,9 +240,10 @@ namespace TabsBannerlord.Core.Campaign
         public void UpdateRaids(bool advanceProgress = true)
         {
             // Parties still marching are handled first. Those that fail the checks are cancelled;
-            // those that have arrived start raiding. Both loops work on a copied list because the
-            // loop body changes party state.
-            foreach (Party marching in State.Parties.Where(p => p.ActiveRaid == null && p.Order.Kind == OrderKind.Raid).ToList())
+            // those that have arrived start raiding, or fight the village first if it turns out.
+            // A raider in a fight is left alone until it ends. Both loops work on a copied list
+            // because the loop body changes party state.
+            foreach (Party marching in State.Parties.Where(p => p.ActiveRaid == null && p.Order.Kind == OrderKind.Raid && string.IsNullOrEmpty(p.EncounterId)).ToList())
             {
                 string reason = RaidPartyReason(marching, true);
                 Settlement target = State.Settlements.Get(marching.Order.TargetId);
@@ -238,7 +251,12 @@ namespace TabsBannerlord.Core.Campaign
                 if (reason.Length > 0)
                     CancelRaid(marching, reason, true);
                 else if (advanceProgress && !marching.Order.HasPath && Vec2.Distance(marching.Position, target.Position) <= 0.01)
-                    TryStartRaid(marching, target);
+                {
+                    // While the village's defence is still on the field, the raider waits.
+                    if (C.VillageBattlesSystem.LiveBattle(target.Id) != null) continue;
+                    if (C.VillageBattlesSystem.VillageTurnsOut(target)) C.VillageBattlesSystem.BeginVillageBattle(marching, target);
+                    else TryStartRaid(marching, target);
+                }
             }
 
             foreach (Party raider in State.Parties.Where(p => p.ActiveRaid != null).ToList())

@@ -296,11 +296,13 @@ namespace TabsBannerlord.Core.Diagnostics
                                " is not physically at its siege camp");
             }
             // Checked in the opposite direction: every siege-defender party and every besiege
-            // order must be claimed by a live siege.
+            // order must be claimed by a live siege, or by a live village battle that turned it out.
             foreach (var party in state.Parties)
             {
                 if (party.Kind == PartyKind.SiegeDefender &&
-                    !proxies.Contains(party.Id))
+                    !proxies.Contains(party.Id) &&
+                    !state.Encounters.Any(e => Live(e) && (e.VillageMilitiaId == party.Id ||
+                        e.VillageGarrisonId == party.Id || e.VillagersId == party.Id)))
                     errors.Add("siege defender " + party.Id +
                                " has no live assault lease");
                 var order = party.Order;
