@@ -492,6 +492,9 @@ public class Mount : MonoBehaviour
 
 public class MountPos : MonoBehaviour { }
 
+/// <summary>Marks a prop that protects (a shield); the plugin looks for it on shield donors.</summary>
+public class Armor : MonoBehaviour { }
+
 public class Holdable : MonoBehaviour
 {
     [SerializeField] private DataHandler holderData;

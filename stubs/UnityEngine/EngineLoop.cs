@@ -156,13 +156,6 @@ namespace UnityEngine
             catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException ?? ex); }
         }
 
-        /// <summary>Sends OnCollisionEnter to every behaviour on the object (for the physics stand-in).</summary>
-        public static void SendCollisionEnter(GameObject go, Collision collision)
-        {
-            foreach (var c in go._components.ToArray())
-                if (c is MonoBehaviour mb && mb.isActiveAndEnabled) Send(mb, Message.OnCollisionEnter, collision);
-        }
-
         internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
         {
             var co = new Coroutine(owner, routine);

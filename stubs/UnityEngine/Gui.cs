@@ -479,5 +479,6 @@ namespace UnityEngine
     public class Font : Object
     {
         public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font { name = fontname };
+        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new Font { name = fontnames.Length > 0 ? fontnames[0] : "" };
     }
 }

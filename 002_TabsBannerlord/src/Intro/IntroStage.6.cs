@@ -154,7 +154,7 @@ public sealed partial class IntroStage : System.IDisposable
             if (t < 61.62f) { where = Hop(ledge, slot, Seg(t, 61.00f, 61.62f), .5f); roll = Quaternion.Euler(0, 70, (t - 61.00f) * 720); }
             else if (t < 62.00f) { where = Hop(slot, mouth, Seg(t, 61.62f, 62.00f), .3f); roll = Quaternion.Euler(0, 70, 446 + (t - 61.62f) * 560); }
             else if (t < 64.05f) { where = mouth; roll = Quaternion.Euler(0, 70, 0); }
-            else { where = HandPoint(boy, 1); roll = Quaternion.LookRotation(boy.Body.rotation * Vector3.forward, Vector3.up) * Quaternion.Euler(0, 90, 60); }
+            else { where = HandPoint(boy, 1); roll = Quaternion.LookRotation((boy == null ? Quaternion.identity : boy.Body.rotation) * Vector3.forward, Vector3.up) * Quaternion.Euler(0, 90, 60); }
             On(_p.Stick, true); _p.Stick.localPosition = where; _p.Stick.localRotation = roll; _p.Stick.localScale = Vector3.one;
         }
 

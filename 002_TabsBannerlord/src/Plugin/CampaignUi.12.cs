@@ -38,7 +38,7 @@ namespace TabsBannerlord.Plugin
         internal long _councilReviewGold;
 
         // ---- Wardrobe ----
-        internal string _wardrobeHeroId;
+        internal string _wardrobeHeroId = "";
         internal ClothingSlot _wardrobeSlot;
         internal int _wardrobeLayer;
         internal bool _wardrobeBase, _wardrobeShop;
@@ -268,14 +268,14 @@ namespace TabsBannerlord.Plugin
         internal GUIStyle _devRowLabel;
 
         // ---- Character creation: the realm builder and its page-by-page review ----
-        internal string _creationPlace; // geography filter on the page places pick from
+        internal string _creationPlace = ""; // geography filter on the page places pick from
         internal Vector2 _creationPlaceScroll;
         internal WorldDef _creationWorld;
         internal string _creationWorldKey;
         // The generator runs on a worker; the result lands in _creationWorldResult.
         internal readonly object _creationWorldLock = new();
         internal WorldDef _creationWorldResult;
-        internal string _creationWorldResultKey, _creationWorldError;
+        internal string _creationWorldResultKey, _creationWorldError = "";
         internal bool _creationWorldRunning;
         internal Texture2D _creationMapTexture;
         internal WorldDef _creationMapWorld;
@@ -331,7 +331,7 @@ namespace TabsBannerlord.Plugin
         internal string _clanAllegianceReview;
         // The player's own hideout assault: the partyId under attack, and the troops the player picks to send,
         // keyed by unit id with the number sent.
-        internal string _hideoutAssaultId;
+        internal string _hideoutAssaultId = "";
         /// <summary>
         /// Sorted with the default string comparer, which follows the current culture, unlike the
         /// ordinal _shoppingList.
@@ -341,13 +341,13 @@ namespace TabsBannerlord.Plugin
         internal Vector2 _hideoutScroll;
         internal static readonly Color WarRed = new(0.78f, 0.36f, 0.30f, 1f);
         internal GUIStyle _mapEnemyTag;
-        internal string _meetPartyId;
+        internal string _meetPartyId = "";
 
-        internal string _meetingPartyId;
+        internal string _meetingPartyId = "";
         MeetingPanel _meetingPanel;
 
         // ---- Sieges ------------------------------------
-        internal string _councilDiplomacyReview;
+        internal string _councilDiplomacyReview = "";
         internal CampaignUi.SiegeReviewAction _siegeReviewAction;
         internal SiegeCapturePolicy _siegeReviewPolicy;
         internal string _siegeReviewId, _siegeReviewSettlement, _siegeReviewOwner;
@@ -360,7 +360,7 @@ namespace TabsBannerlord.Plugin
 
         internal string _caravanCompanionId, _caravanGuardId;
         internal Vector2 _caravanScroll;
-        internal string _peaceTarget, _callAlly, _callEnemy;
+        internal string _peaceTarget = "", _callAlly = "", _callEnemy = "";
         internal long _callPayment;
         internal bool _realmArmiesView;
         internal GUIStyle _centeredHeading, _centeredSmall;
@@ -412,7 +412,7 @@ namespace TabsBannerlord.Plugin
         internal Vector2 _underworldScroll;
 
         // ---- Encyclopedia -------------------------------------------------
-        internal string _namePromptLink;
+        internal string _namePromptLink = "";
         internal string _namePromptName;
         internal bool _encyclopediaReturnsToCharacters;
         internal bool _encyclopediaReturnRecruitment;
@@ -422,9 +422,9 @@ namespace TabsBannerlord.Plugin
         internal int _namePromptFrame;
 
         // ---- Story conversations ------------------------------------------
-        internal string _storyKind;
+        internal string _storyKind = "";
         internal string _storyId;
-        internal string _storyResult;
+        internal string _storyResult = "";
         internal string _storyResultTitle;
         internal Vector2 _storyScroll;
         internal GUIStyle _storyOption;
@@ -469,7 +469,7 @@ namespace TabsBannerlord.Plugin
 
         // ---- Character creation ------------------------------------------
         internal GUIStyle _startTitle, _startSub;
-        internal string _newName;
+        internal string _newName = "";
         internal int _newStart;
         internal int _newBudget;
         internal bool _newPeopleAge, _newOldAgeDeaths, _newBirths, _newLordsMarry, _newRebellions, _newRandomEvents;
@@ -482,7 +482,7 @@ namespace TabsBannerlord.Plugin
 
         // ---- Panels (campaign) ---------------------------------------------
         internal Vector2 _loadScroll, _settlementScroll, _partyScroll, _deployScroll, _enemyScroll, _reportScroll, _inspectorScroll;
-        internal string _rosterFilter;
+        internal string _rosterFilter = "";
         internal string _panelFeedback;
         internal float _panelFeedbackUntil;
         internal List<SaveInfo> _saveList;
@@ -516,7 +516,7 @@ namespace TabsBannerlord.Plugin
 
         // ---- Performance readout ----
         internal GUIStyle _perfText, _perfBase;
-        internal string _perfSource, _perfShown;
+        internal string _perfSource, _perfShown = "";
         internal float _perfHeight;
         internal const float PerfWidth = 560f;
 
@@ -600,7 +600,7 @@ namespace TabsBannerlord.Plugin
         internal string _creationStartId;
         internal string _creationColor;
         internal string _creationSymbol;
-        internal string _creationEmblemColor;
+        internal string _creationEmblemColor = "";
         internal HeroSex _creationSex = HeroSex.Male;
         internal Vector2 _creationCultureScroll, _creationArchetypeScroll;
         internal HeroPreview _creationPreview;
@@ -689,8 +689,8 @@ namespace TabsBannerlord.Plugin
         // ---- Weapons and siege engines ------------------------------------
         internal SmithyTab _smithyTab;
         internal string _smithHeroId;
-        internal string _smithName;
-        internal string _smithOrderId;
+        internal string _smithName = "";
+        internal string _smithOrderId = "";
         internal string _smithSmeltId;
         internal WeaponClass _smithClass = WeaponClass.OneHandedSword;
         internal PartSlot _smithPartSlot;
@@ -747,7 +747,7 @@ namespace TabsBannerlord.Plugin
         // ---- Kingdoms: founding, war, peace --------------------------------
         internal RealmAction _realmAction;
         internal bool _realmFoundingOpen;
-        internal string _realmKingdomName, _realmActionTarget, _realmActionFaction, _realmActionRuler;
+        internal string _realmKingdomName = "", _realmActionTarget, _realmActionFaction, _realmActionRuler;
         internal long _realmActionCost;
         internal Vector2 _realmDiplomacyScroll;
         // What the deployment queue buttons set: an order, an optional movement target, and lines
@@ -774,7 +774,7 @@ namespace TabsBannerlord.Plugin
         internal const string EncSearchControl = "EncSearch";
         internal const string EncListSearchControl = "EncListSearch";
         internal bool _encyclopediaOpen;
-        internal string _encAt;
+        internal string _encAt = "";
         /// <summary>
         /// Readonly, like _encForward below, so the history lists are cleared in place rather than
         /// replaced.
@@ -782,7 +782,7 @@ namespace TabsBannerlord.Plugin
         internal readonly List<string> _encBack = new();
         internal readonly List<string> _encForward = new();
         internal readonly Dictionary<EncyclopediaCategory, EncyclopediaQuery> _encQueries = new();
-        internal string _encSearch;
+        internal string _encSearch = "";
         internal Vector2 _encBodyScroll, _encFilterScroll, _encHomeScroll;
         internal GUIStyle _encLink, _encCell, _encCellMuted, _encRowTitle, _encValue, _encValueLink, _encRowLabel;
         internal long _encRevision;
@@ -823,8 +823,8 @@ namespace TabsBannerlord.Plugin
         // ---- Family --------------------------------------------------------
         internal bool _familyOpen;
         internal Vector2 _familyListScroll, _familySideScroll, _noblesScroll;
-        internal string _familyEducationChildId, _familyEducationStageId;
-        internal string _matchFor;
+        internal string _familyEducationChildId = "", _familyEducationStageId;
+        internal string _matchFor = "";
         internal FamilyOrigin _familyOrigin;
         internal Vector2 _heirScroll;
 
