@@ -95,7 +95,37 @@ public class LandfallContentDatabase
         unit.Entity.GUID = new DatabaseID(-1, id);
         unit.UnitCost = cost; unit.health = 50f + cost / 2f;
         unit.RightWeapon = Prefab(ranged ? "Bow" : "Sword", 10f + cost / 10f, ranged);
+        unit.UnitBase = Body;
         return unit;
+    }
+
+    private static GameObject _body;
+    /// <summary>
+    /// The standard human body every unit is built on, kept under an inactive holder out of the
+    /// scene's way: its Unit (human rig), and a rig with the team colour and a 1.8 m capsule mesh for its body.
+    /// </summary>
+    private static GameObject Body
+    {
+        get
+        {
+            if (_body != null) return _body;
+            var holder = new GameObject("Unit bases");
+            holder.SetActive(false);
+            UnityEngine.Object.DontDestroyOnLoad(holder);
+            _body = new GameObject("Humanoid_1");
+            _body.transform.SetParent(holder.transform, false);
+            _body.AddComponent<Unit>();
+            var rig = new GameObject("Rig");
+            rig.transform.SetParent(_body.transform, false);
+            rig.AddComponent<UnitRig>();
+            rig.AddComponent<TeamColor>();
+            var figure = GameObject.CreatePrimitive(PrimitiveType.Capsule);
+            figure.name = "Body";
+            figure.transform.SetParent(rig.transform, false);
+            figure.transform.localPosition = new Vector3(0f, 0.9f, 0f);
+            figure.transform.localScale = new Vector3(0.5f, 0.9f, 0.3f);
+            return _body;
+        }
     }
 
     /// <summary>A weapon prefab, kept inactive out of the scene's way: a sword, or a bow with its arrow.</summary>

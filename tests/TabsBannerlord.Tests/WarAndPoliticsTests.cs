@@ -42,9 +42,17 @@ namespace TabsBannerlord.Tests
         {
             Campaign c = NewCampaign();
             var s = c.State;
-            _out.WriteLine($"player clan {s.PlayerClanId} kingdom '{s.PlayerClan.KingdomId}' gold {s.PlayerClan.Gold} renown {s.PlayerClan.Renown}");
-            foreach (var k in s.Kingdoms) _out.WriteLine($"kingdom {k.Id} {k.Name} ruler {k.RulerClanId}");
-            foreach (var st in s.Settlements) _out.WriteLine($"settle {st.Id} {st.Type} owner {st.OwnerClanId}");
+            Party player = s.PlayerParty;
+            Assert.True(c.LeaveSettlement().Ok);
+            player.Troops.Add("medieval.squire", 100);
+            Assert.True(c.DeclareKingdomWar("kingdom.continent.medieval").Ok, c.DeclareKingdomWarReason("kingdom.continent.medieval"));
+            var v = s.Settlements.Require("village.medieval.brook");
+            var r = c.RaidVillage(v.Id);
+            Assert.True(r.Ok, r.Message);
+            for (int i = 0; i < 2000 && c.PendingPlayerEncounter == null && s.PlayerParty.EncounterId == ""; i++) c.Tick(1);
+            _out.WriteLine($"act {s.Player.Activity} pending '{s.Player.PendingEncounterId}' party enc '{player.EncounterId}' state {player.State} at {c.FormatTime(s.Clock.Minute)}");
+            var e = s.Encounters.Get(player.EncounterId);
+            _out.WriteLine($"enc {e?.Id} kind {e?.Kind} phase {e?.Phase} involved {e?.PlayerInvolved} att {string.Join(",", e?.AttackerParties)} def {string.Join(",", e?.DefenderParties)}");
         }
     }
 }

@@ -105,6 +105,7 @@ namespace TabsBannerlord.Core.Campaign
             // Companions count as noble only once they are family, as in-laws or kin in the
             // player's clan are.
             return h != null && (h.Occupation == HeroOccupation.Lord
+                || h.Occupation == HeroOccupation.Player
                 || (h.Occupation == HeroOccupation.Companion && h.IsFamily));
         }
 

@@ -97,6 +97,7 @@ namespace TabsBannerlord.Core.Campaign
             // Attitudes are recomputed once stances and service have both changed.
             C.OnDiplomacyChanged();
             C.TrainDiplomacy(100d);
+            C.CutScenesSystem.OnKingdomFounded(Realm);
             State.Touch();
             return CommandResult.Success(Realm.Name + " founded. You rule it; your wars and truces carry on.");
         }

@@ -101,6 +101,7 @@ namespace TabsBannerlord.Core.Campaign
             string kingdom = State.Kingdoms.Require(kingdomId).Name;
             State.AddLog(LogCategory.Politics, asVassal ? State.PlayerClan.Name + " swore vassalage to " + kingdom + "." : State.PlayerClan.Name + " entered " + 7 + " days of mercenary service for " + kingdom + ".", kingdomId, State.PlayerClanId);
             C.OnPlayerAllegianceChanged(); C.TrainDiplomacy(40d); State.Touch();
+            if (asVassal) C.CutScenesSystem.OnOath(State.Kingdoms.Require(kingdomId));
             return CommandResult.Success(asVassal ? "Oath sworn. Your clan now shares this kingdom's wars." : "Contract signed. Up to " + 50L + " denars per day, paid from the ruler's treasury.");
         }
 

@@ -123,6 +123,7 @@ namespace TabsBannerlord.Core.Campaign
             // The council is queued before the siege ends, while the siege record is still
             // present.
             C.QueueCapturedFiefCouncil(siege, besiegerClan, settlement);
+            C.CutScenesSystem.OnCapture(settlement, besiegerParty);
             C.EndSiege(siege, line);
             C.OnDiplomacyChanged();
             C.Raise(CampaignEventKind.Info, line, besiegerClan.Id == State.PlayerClanId, settlement.Id, besiegerClan.Id);

@@ -1047,6 +1047,7 @@ namespace TabsBannerlord.Core.Campaign
                 result.PlayerWon = champion.Kind == TournamentFighterKind.Player;
                 if (result.PlayerWon) {
                     lines.Add("You are the champion of " + townName + " and won " + t.Prize.Name + ".");
+                    C.CutScenesSystem.OnTournamentWon(town, t.Prize.Name);
                     // The payout is capped by the market's gold, and a negative market balance
                     // counts as 0.
                     if (run.BetPayout > 0 && town?.Market != null) {

@@ -127,7 +127,7 @@ namespace TabsBannerlord.Plugin
             || SiegeConfirmationOpen || TournamentPanelOpen || _scoutsOpen || ModWindowOpen || _cultureOpen || _familyOpen || SuccessionOpen
             || PlayerSexPromptOpen || _talk != null
             || CrimeGateOpen || _journalOpen || StoryOpen || MeetingOpen || HideoutAssaultOpen
-            || C != null && (C.EventPending || C.HideoutChiefPending.Length > 0 || C.State.Player.Activity == PlayerActivity.Captive
+            || C != null && (C.EventPending || C.HideoutChiefPending.Length > 0 || C.State.Player.Activity == PlayerActivity.InEncounter
             || !C.State.Player.LastReportSeen && C.State.Player.LastReport != null || SettlementMenuOpen));
 
         /// <summary>True while a mod has a window open.</summary>

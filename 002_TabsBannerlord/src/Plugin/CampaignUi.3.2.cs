@@ -190,7 +190,7 @@ namespace TabsBannerlord.Plugin
             if (_realmLeaveConfirmation) m |= 1024; if (C != null)
             {
                 if (SettlementMenuOpen) m |= 2048;
-                if (C.State.Player.Activity == TabsBannerlord.Core.State.PlayerActivity.Captive) m |= 4096;
+                if (C.State.Player.Activity == TabsBannerlord.Core.State.PlayerActivity.InEncounter) m |= 4096;
                 if (!C.State.Player.LastReportSeen && C.State.Player.LastReport != null) m |= 8192;
             }
             if (_smithyOpen) m |= 1 << 14;
@@ -332,8 +332,8 @@ namespace TabsBannerlord.Plugin
             Fill(new Rect(0, 0, w, h), Night);
             _mapRect = new Rect(12, 12, w - 24, h - 24);
             PrepareMapView();
-            // The area is non-empty only while Waiting. HandleMapInput ignores clicks inside it.
-            _captivityArea = C.State.Player.Activity == TabsBannerlord.Core.State.PlayerActivity.Waiting
+            // The area is non-empty only while captive. HandleMapInput ignores clicks inside it.
+            _captivityArea = C.State.Player.Activity == TabsBannerlord.Core.State.PlayerActivity.Captive
                 ? new Rect(w / 2f - 330f, 230f, 660f, 172f)
                 : new Rect();
             UpdateToastArea(w);
@@ -426,7 +426,7 @@ namespace TabsBannerlord.Plugin
             // surface wins. Reordering it changes which panel hides which.
             if (SuccessionOpen && !_saveOpen) DrawSuccession(w, h);
             else if (!C.State.Player.LastReportSeen && C.State.Player.LastReport != null) DrawReport(w, h);
-            else if (C.State.Player.Activity == TabsBannerlord.Core.State.PlayerActivity.Captive)
+            else if (C.State.Player.Activity == TabsBannerlord.Core.State.PlayerActivity.InEncounter)
             {
                 if (_talk != null && _talk.EncounterId.Length > 0) DrawConversation(w, h, false);
                 else DrawEncounter(w, h);
@@ -518,10 +518,10 @@ namespace TabsBannerlord.Plugin
                 else if (e.keyCode == KeyCode.Space) TogglePause();
                 // C centres the view on the player party (space = pause, C = centre)
                 else if (e.keyCode == KeyCode.C) CenterOnPlayer();
-                // speed keys: 1 normal, 2 fast, 3 wait (only while waiting)
+                // speed keys: 1 normal, 2 fast, 3 pass the days (only while captive)
                 else if (e.keyCode == KeyCode.Alpha1) ChooseSpeed(TabsBannerlord.Core.State.TimeSpeed.Normal);
                 else if (e.keyCode == KeyCode.Alpha2) ChooseSpeed(TabsBannerlord.Core.State.TimeSpeed.Fast);
-                else if (e.keyCode == KeyCode.Alpha3 && C.State.Player.Activity == TabsBannerlord.Core.State.PlayerActivity.Waiting)
+                else if (e.keyCode == KeyCode.Alpha3 && C.State.Player.Activity == TabsBannerlord.Core.State.PlayerActivity.Captive)
                     C.SetSpeed(TabsBannerlord.Core.State.TimeSpeed.Rapid);
                 else handled = false;
                 if (handled) e.Use();
@@ -584,7 +584,7 @@ namespace TabsBannerlord.Plugin
                 || _scoutsOpen || ModWindowOpen || _cultureOpen || _familyOpen || SuccessionOpen || PlayerSexPromptOpen || _talk != null || _journalOpen
                 || StoryOpen || MeetingOpen || HideoutAssaultOpen || CrimeGateOpen
                 || (C != null && (C.EventPending || C.HideoutChiefPending.Length > 0
-                                  || C.State.Player.Activity == TabsBannerlord.Core.State.PlayerActivity.Captive
+                                  || C.State.Player.Activity == TabsBannerlord.Core.State.PlayerActivity.InEncounter
                                   || (!C.State.Player.LastReportSeen && C.State.Player.LastReport != null)));
         }
 

@@ -46,12 +46,12 @@ namespace TabsBannerlord.Plugin {
             return found.Count > 0 ? found : fallback.Where(Humanoid).ToList();
         }
 
-        /// A unit with a smooth rig, or whose base carries no Unit component.
+        /// A unit with a human rig, or whose base carries no Unit component.
         private bool Humanoid(string unitId) {
             var bp = Blueprint(unitId);
             if (bp == null || bp.UnitBase == null) return false;
             var unit = bp.UnitBase.GetComponent<Landfall.TABS.Unit>();
-            return unit == null || unit.RigType == Stitcher.TransformCatalog.RigType.Smooth;
+            return unit == null || unit.RigType == Stitcher.TransformCatalog.RigType.Human;
         }
 
         private global::Landfall.TABS.UnitBlueprint Blueprint(string unitId) {
