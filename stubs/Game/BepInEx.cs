@@ -29,8 +29,6 @@ namespace BepInEx
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
-        public string Location { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
     }
 
     /// <summary>The loader's folders. The host sets them before it loads any plugin.</summary>
@@ -72,10 +70,8 @@ namespace BepInEx.Bootstrap
             {
                 var meta = type.GetCustomAttribute<BepInPlugin>();
                 if (meta == null) continue;
-                PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta, Location = assembly.Location };
-                var plugin = (BaseUnityPlugin)manager.AddComponent(type);
-                PluginInfos[meta.GUID].Instance = plugin;
-                loaded.Add(plugin);
+                PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta };
+                loaded.Add((BaseUnityPlugin)manager.AddComponent(type));
             }
             return loaded;
         }
@@ -117,13 +113,12 @@ namespace BepInEx.Configuration
 
     public class ConfigDescription
     {
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
-            Description = description ?? ""; AcceptableValues = acceptableValues; Tags = tags;
+            Description = description ?? ""; AcceptableValues = acceptableValues;
         }
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
     }
 
     public abstract class ConfigEntryBase

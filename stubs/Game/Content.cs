@@ -246,6 +246,7 @@ public class TABSSceneManager
         ServiceLocator.GetService<GameModeService>().CurrentGameMode = null;
         MapSettings.Instance = null; SceneSettings.Instance = null;
         _scene = scene;
+        UnityEngine.SceneManagement.SceneManager.LoadScene(scene);
     }
 
     private static GameObject Root(string name, params Type[] components)
@@ -430,8 +431,5 @@ namespace Stitcher
 namespace TFBGames
 {
     /// <summary>Which pool a spawned unit is taken from and returned to.</summary>
-    public struct UnitPoolInfo
-    {
-        public int PoolIndex;
-    }
+    public struct UnitPoolInfo { }
 }

@@ -473,7 +473,7 @@ namespace UnityEngine
         public static void End() { }
         public static void Color(Color c) { }
         public static void Vertex3(float x, float y, float z) { }
-        public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor) { }
+        public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor) { if (clearColor) RenderTexture.active?.Fill(backgroundColor); }
     }
 
     public class Font : Object

@@ -1,4 +1,4 @@
-// Stand-in for the game engine: vectors, quaternions, matrices, Mathf, Rect, Bounds, Ray and the seedable Random.
+// Stand-in for the game engine: vectors, quaternions, matrices, Mathf, Rect, Bounds, Ray and Random.
 // Left-handed, Y up, Z forward; Euler angles in degrees applied Z, then X, then Y.
 using System;
 
@@ -521,17 +521,10 @@ namespace UnityEngine
         public Vector3 GetPoint(float distance) => origin + _dir * distance;
     }
 
-    /// <summary>Seedable generator (xorshift128); the same seed gives the same run.</summary>
+    /// <summary>Generator (xorshift128) with a fixed start, so runs repeat.</summary>
     public static class Random
     {
         static uint _a = 123456789, _b = 362436069, _c = 521288629, _d = 88675123;
-
-        public static void InitState(int seed)
-        {
-            uint s = (uint)seed;
-            _a = s; _b = s * 1812433253u + 1; _c = _b * 1812433253u + 1; _d = _c * 1812433253u + 1;
-            if ((_a | _b | _c | _d) == 0) _d = 1;
-        }
 
         static uint Next()
         {

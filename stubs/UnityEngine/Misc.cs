@@ -148,6 +148,8 @@ namespace UnityEngine.SceneManagement
     {
         static Scene _active = new Scene(1, "Main");
         public static Scene GetActiveScene() => _active;
+        /// <summary>Makes the named scene the active one; each load is a new scene with its own handle.</summary>
+        public static void LoadScene(string sceneName) => _active = new Scene(_active.handle + 1, sceneName);
     }
 }
 
@@ -168,6 +170,8 @@ namespace UnityEngine.EventSystems
     public class EventSystem : MonoBehaviour
     {
         public static EventSystem current { get; set; }
+        void OnEnable() => current = this;
+        void OnDisable() { if (current == this) current = null; }
     }
 }
 

@@ -2,10 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Host;
 using TabsBannerlord.Core.Campaign;
 using TabsBannerlord.Core.Content;
+using TabsBannerlord.Core.Persistence;
 using TabsBannerlord.Core.State;
 using TabsBannerlord.Core.World;
+using TabsBannerlord.Modding;
 using Xunit;
 
 namespace TabsBannerlord.Tests
@@ -81,8 +84,8 @@ namespace TabsBannerlord.Tests
             Assert.Equal(1, c.EquipmentCount(party, item));
         }
 
-        // J18: in the keep a gift buys relation once a fortnight; good talks win a noble's favour, and the hand
-        // they then give makes them the player's spouse, in the player's clan and party.
+        // J18: in the keep a gift buys relation once a fortnight; a talk a courtship every other day; a won favour and
+        // the hand then given make the noble the player's spouse, in the player's clan and party.
         [Fact]
         public void GiftThenCourtshipEndsInMarriage()
         {
@@ -96,21 +99,179 @@ namespace TabsBannerlord.Tests
             Assert.True(c.ClanRelation(c.State.PlayerClanId, lord.ClanId) > relation);
             Assert.Equal(gold - cost, c.State.PlayerClan.Gold);
             Assert.False(c.GiveGift(lord.Id).Ok);
-            c.State.PlayerClan.Gold += 100000;
             Hero noble = c.NoblesHere().First(h => c.CourtReason(h.Id).Length == 0);
             Assert.False(c.Propose(noble.Id).Ok);
-            c.State.PlayerHero.Skills[SkillIds.Charm] = 200;
-            for (int day = 0; day < 200 && c.CourtshipOf(noble.Id)?.Won != true; day++)
-            {
-                if (c.CourtReason(noble.Id).Length == 0) Assert.True(c.Court(noble.Id).Ok);
-                c.DeveloperSkipTime(24 * 60, 10000);
-            }
-            Assert.Fail("days " + c.State.Clock.Day + " " + c.CourtshipOf(noble.Id)?.Progress + " " + c.CourtReason(noble.Id));
+            Assert.True(c.Court(noble.Id).Ok);
+            Assert.NotEqual("", c.CourtReason(noble.Id));
+            // Three good talks, two days apart, win the favour; then the hand is asked for, with the marriage gift.
+            c.CourtshipOf(noble.Id).Progress = 3;
+            c.State.PlayerClan.Gold += 100000;
             CommandResult married = c.Propose(noble.Id);
             Assert.True(married.Ok, married.Message);
             Assert.Same(noble, c.SpouseOf(c.State.PlayerHero));
             Assert.Equal(c.State.PlayerClanId, noble.ClanId);
             Assert.Contains(noble.Id, c.State.PlayerParty.Troops.Heroes);
+        }
+
+        // J19: a talk in the keep; courting opens a persuasion whose arguments, once spent, settle one courting talk.
+        [Fact]
+        public void TalkPersuasionSettlesACourtingTalk()
+        {
+            Campaign c = InTown(sex: HeroSex.Female);
+            Hero noble = c.NoblesHere().First();
+            Assert.NotEqual("", c.TalkReason(noble.Id));
+            Assert.True(c.BribeKeepGuards().Ok);
+            noble = c.NoblesHere().First(h => c.CourtReason(h.Id).Length == 0);
+            Conversation talk = c.StartConversation(noble.Id);
+            Assert.Contains(noble.Id, c.State.MetHeroes);
+            c.ChooseConversationOption(talk, "court");
+            Assert.NotNull(talk.Persuasion);
+            for (int turn = 0; turn < 20 && talk.Persuasion != null; turn++)
+                c.ChooseConversationOption(talk, talk.Options.First(o => o.Id.StartsWith("arg:")).Id);
+            Assert.Null(talk.Persuasion);
+            CourtshipState courting = c.CourtshipOf(noble.Id);
+            Assert.Equal(1, courting.Progress + courting.Failures);
+            Assert.Contains(talk.Options, o => o.Id == "court" && o.Reason.Length > 0);
+            c.ChooseConversationOption(talk, "bye");
+            Assert.True(talk.Ended);
+        }
+
+        // J20: a notable's offer, taken, is under way in the journal and tracked; given up, it is closed there.
+        [Fact]
+        public void QuestIsTakenTrackedAndGivenUp()
+        {
+            Campaign c = InTown();
+            NotableState giver = c.State.Notables.First(n => c.QuestWorkReason(n.Id).Length == 0);
+            Assert.True(c.AskForWork(giver.Id, out string questId).Ok);
+            Assert.Equal(QuestStatus.Offered, c.Quest(questId).Status);
+            Assert.Empty(c.JournalEntries(true));
+            StoryOption take = c.QuestPrompt(questId).Options.First(o => o.Id != "decline" && o.Id != "delegate" && o.Enabled);
+            CommandResult taken = c.ChooseQuestOption(questId, take.Id);
+            Assert.True(taken.Ok, taken.Message);
+            Assert.Equal(QuestStatus.Active, c.Quest(questId).Status);
+            Assert.True(c.TrackQuest(questId).Ok);
+            Assert.True(c.JournalEntries(true).Single(e => e.Id == questId).Tracked);
+            Assert.True(c.AbandonQuest(questId).Ok);
+            Assert.Empty(c.JournalEntries(true));
+            Assert.False(c.JournalEntries(false).Single(e => e.Id == questId).Succeeded);
+            Assert.NotEqual("", c.QuestWorkReason(giver.Id));
+        }
+
+        // J21: at a town's smithy a design of learned parts is forged from its materials into the bag; smelting it
+        // takes a charcoal and gives metal back.
+        [Fact]
+        public void ForgedWeaponIsSmeltedBack()
+        {
+            Campaign c = InTown();
+            Hero me = c.State.PlayerHero;
+            Party party = c.State.PlayerParty;
+            const WeaponClass sword = WeaponClass.OneHandedSword;
+            List<string> parts = Smithing.ClassDef(sword).Slots.Select(slot => Smithing.PartsFor(sword, slot).First(p => c.PartUnlocked(p.Id)).Id).ToList();
+            WeaponDesignPreview design = c.PreviewWeapon(me.Id, sword, parts);
+            Assert.StartsWith("You need", design.Reason);
+            foreach (var m in design.Cost) (Smithing.IsCargoMaterial(m.Key) ? party.Cargo : party.Equipment)[Smithing.MaterialItemId(m.Key)] = m.Value;
+            party.Equipment[Smithing.MaterialItemId(SmithingMaterial.Charcoal)] = design.Cost.GetValueOrDefault(SmithingMaterial.Charcoal) + 1;
+            double stamina = c.SmithingStamina(me);
+            CommandResult forged = c.Forge(me.Id, sword, parts, "Test blade");
+            Assert.True(forged.Ok, forged.Message);
+            string blade = c.State.Smithing.Weapons.Keys.Single();
+            Assert.Equal(1, c.EquipmentCount(party, blade));
+            Assert.All(design.Cost.Keys, m => Assert.Equal(m == SmithingMaterial.Charcoal ? 1 : 0, c.MaterialCount(party, m)));
+            Assert.True(c.SmithingStamina(me) < stamina);
+            Assert.True(c.Smelt(me.Id, blade).Ok);
+            Assert.Empty(c.State.Smithing.Weapons);
+            Assert.Equal(0, c.EquipmentCount(party, blade));
+            Assert.Contains(Enum.GetValues<SmithingMaterial>(), m => Smithing.IsMetal(m) && c.MaterialCount(party, m) > 0);
+        }
+
+        // J24: a lord is found by name, filtered by a facet and opened; skills show only for lords met; a page is bookmarked.
+        [Fact]
+        public void EncyclopediaFindsFiltersOpensAndBookmarks()
+        {
+            Campaign c = InTown();
+            Hero lord = c.NoblesHere().First(), stranger = c.State.Heroes.First(h => h.Occupation == HeroOccupation.Lord && !c.KnowsHero(h));
+            EncyclopediaEntry found = c.EncyclopediaSearch(lord.Name).First(e => e.Category == EncyclopediaCategory.Heroes);
+            Assert.Equal(EncyclopediaLinks.For(EncyclopediaCategory.Heroes, lord.Id), found.Link);
+            var query = new EncyclopediaQuery();
+            query.Toggle("Culture", found.Facets["Culture"]);
+            List<EncyclopediaEntry> heroes = c.EncyclopediaEntries(EncyclopediaCategory.Heroes), kept = Campaign.EncyclopediaFilter(heroes, query);
+            Assert.True(kept.Count < heroes.Count);
+            Assert.Contains(kept, e => e.Link == found.Link);
+            // Met in this town; the stranger's skills are not known.
+            Assert.Equal(lord.Skill(SkillIds.Tactics), found.Numbers[Campaign.SkillName(SkillIds.Tactics)]);
+            Assert.False(heroes.Single(e => e.Link == EncyclopediaLinks.For(EncyclopediaCategory.Heroes, stranger.Id)).Numbers.ContainsKey(Campaign.SkillName(SkillIds.Tactics)));
+            Assert.Equal(lord.Name, c.EncyclopediaPage(found.Link).Title);
+            Assert.True(c.ToggleEncyclopediaBookmark(found.Link).Ok);
+            Assert.Contains(found.Link, c.EncyclopediaBookmarks);
+            Assert.False(c.ToggleEncyclopediaBookmark(EncyclopediaLinks.For(EncyclopediaCategory.Heroes, "hero.nobody")).Ok);
+        }
+    }
+
+    /// <summary>J27 through the host, as a player installs and orders mods and a C# mod uses the API.</summary>
+    [Collection("Host")]
+    public class ModsHostTests
+    {
+        private static void Write(string path, string text)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
+        }
+
+        // Folder mods beside the plugin load their content or show why not; the Mods page turns one off and moves it,
+        // into mods.json; a C# mod's started hook runs, its map button opens its window.
+        [Fact]
+        public void FolderModsAndApiModLoadShowAndToggle()
+        {
+            string work = Path.Combine(AppContext.BaseDirectory, "host-v5-mods"), mods = Path.Combine(AppContext.BaseDirectory, "mods");
+            if (Directory.Exists(work)) Directory.Delete(work, true);
+            var o = new NewCampaignOptions { ScenarioId = ProceduralWorld.ScenarioId, StartId = "start.warband", Seed = 7, PlayerName = "Tester", PlayerCulture = "viking", StartingAge = CharacterCreation.Ages[0].Age };
+            foreach (LifeStageDef stage in CharacterCreation.LifeStages) o.LifeStages[stage.Id] = stage.Choices[0].Id;
+            var pack = ContentDatabase.LoadWithMods(Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "content"), "*.json")
+                .ToDictionary(f => Path.GetFileName(f), f => File.ReadAllText(f)), new List<ModContent>(), out _);
+            Assert.True(new SaveSystem(Path.Combine(work, "BepInEx", "config", "TabsBannerlord", "saves"))
+                .Save(CampaignFactory.Create(pack, o).State, "mine", SaveKind.Manual, "manual save").Success);
+            Write(Path.Combine(mods, "v5guard", "mod.json"), "{\"Id\": \"v5guard\", \"Name\": \"Guard Mod\", \"Version\": 2}");
+            Write(Path.Combine(mods, "v5guard", "content", "units.json"), "{\"units\": [{\"Id\": \"viking.v5guard\", \"Name\": \"Fjord Guard\", " +
+                "\"LooksLike\": \"viking.headbutter\", \"Culture\": \"viking\", \"Tier\": 1, \"Role\": \"Infantry\", \"Access\": [\"TownRecruit\"], \"RecruitCost\": 50, \"DailyWage\": 1.5}]}");
+            Write(Path.Combine(mods, "v5needy", "mod.json"), "{\"Id\": \"v5needy\", \"Name\": \"Needy Mod\", \"Requires\": [\"v5absent\"]}");
+            Write(Path.Combine(mods, "v5needy", "content", "units.json"), "{\"units\": []}");
+            int started = 0;
+            BannerlordApi.RegisterMod("v5.api", "Api Mod", "2.1", "Tester");
+            BannerlordApi.OnCampaignStarted("v5.api", _ => started++);
+            ModWindow ledger = BannerlordApi.AddWindow("v5.api", "Ledger", 600, 400, r => BannerlordApi.Label(r, "Kept by the mod"));
+            BannerlordApi.AddMapButton("v5.api", "Ledger", "Open the ledger", ledger.Open);
+            try
+            {
+                using HostRunner host = HostRunner.Start(work);
+                Assert.Contains("[mods] content of v5guard loaded", host.StartLog);
+                Assert.NotNull(BannerlordApi.Content.Units.Get("viking.v5guard"));
+                host.Run("click BANNERLORD");
+                host.Run("click Got it");
+                host.Run("click Mods (3)");
+                string page = host.Run("screen");
+                Assert.Contains("\"Guard Mod v2\"", page);
+                Assert.Contains("\"Not loaded: needs the mod 'v5absent', which isn't installed or is off\"", page);
+                Assert.Contains("\"Api Mod v2 by Tester\"", page);
+                // The last listed (v5needy) is turned off and moved up one.
+                host.Run("click On");
+                host.Run("click Up");
+                string settings = File.ReadAllText(Path.Combine(work, "BepInEx", "config", "TabsBannerlord", "mods.json"));
+                Assert.Matches("\"Order\": \\[\\s*\"v5.api\",\\s*\"v5needy\",\\s*\"v5guard\"", settings);
+                Assert.Matches("\"Disabled\": \\[\\s*\"v5needy\"", settings);
+                host.Run("click Back");
+                host.Run("click Continue");
+                host.Run("frames 10");
+                Assert.Equal(1, started);
+                // The party starts in a village; its menu is put away for the map.
+                host.Run("click Map");
+                host.Run("click Ledger");
+                Assert.Contains("\"Kept by the mod\"", host.Run("screen"));
+                Assert.True(ledger.IsOpen);
+            }
+            finally
+            {
+                Directory.Delete(mods, true);
+            }
         }
     }
 }

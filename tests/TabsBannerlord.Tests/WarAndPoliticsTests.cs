@@ -37,22 +37,45 @@ namespace TabsBannerlord.Tests
             return CampaignFactory.Create(Pack.Value, o);
         }
 
-        [Fact]
-        public void Explore()
+        // Lets campaign time run as the map does, resuming after the pauses the campaign forces, until done says stop.
+        private static void RunUntil(Campaign c, Func<bool> done, int hours = 72)
+        {
+            for (int i = 0; i < hours * 60 && !done(); i++)
+            {
+                if (c.State.Clock.Speed == TimeSpeed.Paused) c.SetSpeed(TimeSpeed.Normal);
+                c.Tick(1.0 / 60);
+            }
+        }
+
+        [Theory]
+        [InlineData(60)]
+        [InlineData(100)]
+        [InlineData(200)]
+        [InlineData(400)]
+        public void Explore(int troops)
         {
             Campaign c = NewCampaign();
             var s = c.State;
             Party player = s.PlayerParty;
             Assert.True(c.LeaveSettlement().Ok);
-            player.Troops.Add("medieval.squire", 100);
-            Assert.True(c.DeclareKingdomWar("kingdom.continent.medieval").Ok, c.DeclareKingdomWarReason("kingdom.continent.medieval"));
-            var v = s.Settlements.Require("village.medieval.brook");
-            var r = c.RaidVillage(v.Id);
+            player.Troops.Add("medieval.squire", troops);
+            player.Cargo.Add("good.grain", 200);
+            Assert.True(c.DeclareKingdomWar("kingdom.continent.medieval").Ok);
+            var town = s.Settlements.Require("castle.medieval");
+            var r = c.BesiegeSettlement(town.Id);
             Assert.True(r.Ok, r.Message);
-            for (int i = 0; i < 2000 && c.PendingPlayerEncounter == null && s.PlayerParty.EncounterId == ""; i++) c.Tick(1);
-            _out.WriteLine($"act {s.Player.Activity} pending '{s.Player.PendingEncounterId}' party enc '{player.EncounterId}' state {player.State} at {c.FormatTime(s.Clock.Minute)}");
-            var e = s.Encounters.Get(player.EncounterId);
-            _out.WriteLine($"enc {e?.Id} kind {e?.Kind} phase {e?.Phase} involved {e?.PlayerInvolved} att {string.Join(",", e?.AttackerParties)} def {string.Join(",", e?.DefenderParties)}");
+            RunUntil(c, () => c.PlayerSiege?.Stage == SiegeStage.Ready || c.PendingPlayerEncounter != null);
+            _out.WriteLine($"stage {c.PlayerSiege?.Stage} at {c.FormatTime(s.Clock.Minute)} enc {c.PendingPlayerEncounter?.Kind} defenders {c.SiegeDefenders(town)}");
+            r = c.AssaultSettlement(SiegeCapturePolicy.Occupy);
+            _out.WriteLine($"assault {r.Ok} {r.Message} reason {c.SiegeAssaultReason()}");
+            var res = c.ChooseAutoResolve();
+            _out.WriteLine($"auto {res.Success} {res.Error} won {res.Report?.PlayerWon} end {res.Report?.EndKind} owner {town.OwnerClanId}");
+            foreach (var l in res.Report?.Lines ?? new List<string>()) _out.WriteLine(l);
+            _out.WriteLine($"pending {c.PendingPlayerEncounter?.Id} keep {c.PendingPlayerEncounter?.IsKeepBattle}");
+            res = c.ChooseAutoResolve();
+            _out.WriteLine($"auto2 {res.Success} {res.Error} won {res.Report?.PlayerWon} end {res.Report?.EndKind} owner {town.OwnerClanId} siege {c.PlayerSiege?.Stage}");
+            foreach (var l in res.Report?.Lines ?? new List<string>()) _out.WriteLine(l);
+            Assert.Empty(InvariantChecker.Check(c));
         }
     }
 }

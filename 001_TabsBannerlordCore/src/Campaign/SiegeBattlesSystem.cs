@@ -396,11 +396,12 @@ namespace TabsBannerlord.Core.Campaign
             }
             State.Party besieger = State.Parties.Get(siege.BesiegerPartyId);
             State.Hero leader = besieger == null ? null : State.Heroes.Get(besieger.LeaderHeroId);
-            // A capture needs an attacker win by decisive end or surrender. The besieger must
-            // still be a free party with combatants, led by its living leader. Anything else
-            // counts as the defenders holding.
+            // A capture needs an attacker win by decisive end (the defenders wiped out or routed
+            // off the walls) or surrender. The besieger must still be a free party with
+            // combatants, led by its living leader. Anything else counts as the defenders holding.
             bool captured = (result.Winner == Battle.WinnerSide.Attacker &&
                 (result.EndKind == Battle.BattleEndKind.Victory ||
+                 result.EndKind == Battle.BattleEndKind.Retreat ||
                  result.EndKind == Battle.BattleEndKind.Surrender) &&
                 besieger != null && besieger.State == global::TabsBannerlord.Core.State.PartyState.Active &&
                 C.PartyCombatants(besieger) > 0 && leader != null &&

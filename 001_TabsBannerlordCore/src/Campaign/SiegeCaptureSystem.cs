@@ -22,15 +22,15 @@ namespace TabsBannerlord.Core.Campaign
         internal void CaptureSiegeSettlement(SiegeState siege, BattleReport report)
         {
             // Only a live siege in its assault stage, with no garrison or militia party left, and
-            // a committed encounter the attacker won by elimination or surrender can lead to
-            // capture. Anything else returns without changing state.
+            // a committed encounter the attacker won by elimination, by the defenders' rout or by
+            // surrender can lead to capture. Anything else returns without changing state.
             if (siege == null || !State.Sieges.Contains(siege)
                 || siege.Stage != SiegeStage.Assault
                 || !string.IsNullOrEmpty(siege.GarrisonPartyId)
                 || !string.IsNullOrEmpty(siege.MilitiaPartyId)
                 || report == null || !State.CommittedEncounters.Contains(report.EncounterId)
                 || report.Winner != WinnerSide.Attacker
-                || (report.EndKind != BattleEndKind.Victory
+                || (report.EndKind != BattleEndKind.Victory && report.EndKind != BattleEndKind.Retreat
                     && report.EndKind != BattleEndKind.Surrender))
             {
                 return;

@@ -47,9 +47,9 @@ namespace TabsBannerlord.Plugin
         public bool Draw(float w, float h, Action under)
         {
             if (_phase == Phase.Failed) return false;
-            // IMGUI calls Draw several times a frame; advancing only on the first Layout event of
-            // a frame keeps the scene stepping once per frame.
-            if (Event.current.type == EventType.Layout && _lastFrame != Time.frameCount)
+            // IMGUI calls Draw several times a frame; advancing only on the first event of a frame
+            // keeps the scene stepping once per frame (the plugin turns off the Layout event).
+            if (_lastFrame != Time.frameCount)
             {
                 _lastFrame = Time.frameCount;
                 try { Advance(); }

@@ -1,0 +1,170 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Host;
+using TabsBannerlord.Core.Battle;
+using TabsBannerlord.Core.Campaign;
+using TabsBannerlord.Core.Content;
+using TabsBannerlord.Core.Diagnostics;
+using TabsBannerlord.Core.State;
+using TabsBannerlord.Core.World;
+using Xunit;
+
+namespace TabsBannerlord.Tests
+{
+    /// <summary>
+    /// Battles fought in the game, tournaments and the developer tools through Core's commands as the battle session
+    /// and the panels call them; the sandbox maps through the host, where the screen itself is the job.
+    /// </summary>
+    [Collection("Host")]
+    public class BattleTests
+    {
+        private static Dictionary<string, string> PackFiles() =>
+            Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "content"), "*.json")
+                .ToDictionary(f => Path.GetFileName(f), f => File.ReadAllText(f));
+
+        private static readonly Lazy<ContentDatabase> Pack =
+            new Lazy<ContentDatabase>(() => ContentDatabase.LoadWithMods(PackFiles(), new List<ModContent>(), out _));
+
+        private static Campaign NewCampaign(bool developerTools = false)
+        {
+            var o = new NewCampaignOptions
+            {
+                ScenarioId = ProceduralWorld.ScenarioId, StartId = "start.warband", Seed = 7, PlayerName = "Tester",
+                PlayerCulture = "viking", StartingAge = CharacterCreation.Ages[0].Age, DeveloperTools = developerTools
+            };
+            foreach (LifeStageDef stage in CharacterCreation.LifeStages) o.LifeStages[stage.Id] = stage.Choices[0].Id;
+            return CampaignFactory.Create(Pack.Value, o);
+        }
+
+        // The player's party, strengthened, meets a bandit party and chooses "Deploy & fight": the battle is
+        // prepared with room for everyone and launched, as the encounter panel and LaunchBattle do.
+        private static (Campaign, Party, BattlePlan, ReinforcementScheduler) LaunchedFieldBattle()
+        {
+            Campaign c = NewCampaign();
+            Party player = c.State.PlayerParty, bandit = c.State.Parties.First(p => p.Kind == PartyKind.Bandit && p.HideoutGuardOf == "");
+            Assert.True(c.LeaveSettlement().Ok);
+            player.Troops.Add("medieval.squire", 30);
+            bandit.Position = player.Position;
+            c.StartEncounter(player, bandit);
+            BattlePlan plan = c.PrepareBattle(500);
+            // A combatant chosen twice is refused before anything starts.
+            Assert.Contains("twice", c.ValidateInitialSelection(plan, plan.SuggestedInitial.Concat(plan.SuggestedInitial.Take(1)).ToList()));
+            Assert.Equal("", c.ValidateInitialSelection(plan, plan.SuggestedInitial));
+            Assert.Equal(plan.Encounter.CurrentAttemptId, c.BeginBattle());
+            // The battle session's scheduler: both openings are placed on the field and the fight begins.
+            var scheduler = new ReinforcementScheduler(plan.Manifest, plan.Config, new List<EntryZoneState>());
+            scheduler.SelectInitial(plan.PlayerSide, plan.SuggestedInitial, plan.PlayerSideAllowance);
+            scheduler.SelectInitial(BattleSide.Defender, plan.EnemyInitial, plan.EnemySideAllowance);
+            foreach (SpawnRequest spawn in scheduler.TakeInitialSpawns()) scheduler.OnSpawned(spawn.CombatantId);
+            scheduler.StartCombat();
+            return (c, bandit, plan, scheduler);
+        }
+
+        private static CommitResult Submit(Campaign c, BattlePlan plan, ReinforcementScheduler scheduler, BattleEvaluation eval) =>
+            c.SubmitBattleResult(scheduler.BuildResult(c.State.CampaignId, plan.Encounter.Id, plan.Encounter.CurrentAttemptId,
+                plan.Encounter.ExpectedRevision, eval, 60));
+
+        [Fact]
+        public void FieldBattleWonInTheGameIsCommittedToTheCampaign()
+        {
+            var (c, bandit, plan, scheduler) = LaunchedFieldBattle();
+            Assert.Equal(PlayerActivity.InBattle, c.State.Player.Activity);
+            Assert.False(scheduler.Evaluate().Finished);
+            // The game reports every bandit down; the session evaluates and submits.
+            foreach (Combatant foe in plan.Manifest.OnSide(BattleSide.Defender)) scheduler.OnExited(foe.Id, CombatOutcome.Downed);
+            BattleEvaluation eval = scheduler.Evaluate();
+            Assert.True(eval.Finished);
+            Assert.Equal(WinnerSide.Attacker, eval.Winner);
+            CommitResult commit = Submit(c, plan, scheduler, eval);
+            Assert.True(commit.Success, commit.Error);
+            Assert.True(commit.Report.PlayerWon);
+            Assert.Equal(0, bandit.Troops.TotalHealthy);
+            Assert.True(c.State.PlayerParty.Prisoners.TotalTroops > 0);
+            Assert.NotEqual(PlayerActivity.InBattle, c.State.Player.Activity);
+            Assert.Empty(InvariantChecker.Check(c));
+        }
+
+        [Fact]
+        public void FullRetreatEndsTheBattleAsADefeatWithTheTroopsSaved()
+        {
+            var (c, _, plan, scheduler) = LaunchedFieldBattle();
+            int ours = c.State.PlayerParty.Troops.TotalHealthy;
+            scheduler.RetreatAll(plan.PlayerSide);
+            Assert.False(scheduler.Evaluate().Finished);
+            // Everyone reached the edge (or the retreat's time ran out).
+            scheduler.CompleteRetreat(plan.PlayerSide);
+            BattleEvaluation eval = scheduler.Evaluate();
+            Assert.Equal(BattleEndKind.Retreat, eval.EndKind);
+            CommitResult commit = Submit(c, plan, scheduler, eval);
+            Assert.True(commit.Success, commit.Error);
+            Assert.False(commit.Report.PlayerWon);
+            Assert.Equal(ours, c.State.PlayerParty.Troops.TotalHealthy);
+        }
+
+        [Fact]
+        public void InterruptedBattleGoesBackToTheDecisionAndRefusesItsLateResult()
+        {
+            var (c, _, plan, scheduler) = LaunchedFieldBattle();
+            string attempt = plan.Encounter.CurrentAttemptId;
+            c.AbortBattle("the game closed the battle");
+            Assert.Equal(EncounterPhase.AwaitingDecision, c.PendingPlayerEncounter.Phase);
+            Assert.Equal(PlayerActivity.InEncounter, c.State.Player.Activity);
+            foreach (Combatant foe in plan.Manifest.OnSide(BattleSide.Defender)) scheduler.OnExited(foe.Id, CombatOutcome.Downed);
+            BattleResult late = scheduler.BuildResult(c.State.CampaignId, plan.Encounter.Id, attempt, plan.Encounter.ExpectedRevision, scheduler.Evaluate(), 60);
+            Assert.False(c.SubmitBattleResult(late).Success);
+            // The encounter can be prepared and fought again.
+            Assert.NotEqual(attempt, c.PrepareBattle().Encounter.CurrentAttemptId);
+        }
+
+        [Fact]
+        public void TournamentMatchesAreFoughtRoundByRound()
+        {
+            Campaign c = NewCampaign(developerTools: true);
+            TournamentState t = c.ActiveTournaments.First();
+            Assert.True(c.DeveloperTeleport(t.TownId).Ok);
+            Assert.True(c.JoinTournament(t.TownId).Ok);
+            BattlePlan plan = c.PrepareTournamentMatch();
+            Assert.Equal(EncounterKind.Tournament, plan.Encounter.Kind);
+            string attempt = c.BeginTournamentMatch(plan);
+            Assert.Equal("Your match is under way.", c.TournamentFightReason());
+            Assert.False(c.CompleteTournamentMatch("stale#1", true, false).Success);
+            // The first round won: the player fights on in the next round.
+            Assert.True(c.CompleteTournamentMatch(attempt, true, false).Ok);
+            Assert.Equal(1, c.PlayerTournament.Run.Round);
+            Assert.Equal("", c.TournamentFightReason());
+            // The second round lost: the player watches from the stands.
+            Assert.True(c.CompleteTournamentMatch(c.BeginTournamentMatch(c.PrepareTournamentMatch()), false, true).Ok);
+            Assert.True(c.PlayerTournament.Run.Spectating);
+            Assert.Equal("You're out of the tournament.", c.TournamentFightReason());
+        }
+
+        [Fact]
+        public void CampaignCheatsNeedDeveloperToolsFromCreation()
+        {
+            Campaign plain = NewCampaign();
+            Assert.False(plain.DeveloperAddGold(1000).Ok);
+            Campaign dev = NewCampaign(developerTools: true);
+            long gold = dev.State.PlayerClan.Gold;
+            Assert.True(dev.DeveloperAddGold(1000).Ok);
+            Assert.Equal(gold + 1000, dev.State.PlayerClan.Gold);
+        }
+
+        [Fact]
+        public void SandboxMapOpensInTheGamesPlacementSandboxAndFights()
+        {
+            string work = Path.Combine(AppContext.BaseDirectory, "host-v2-maps");
+            if (Directory.Exists(work)) Directory.Delete(work, true);
+            using HostRunner host = HostRunner.Start(work);
+            host.Run("click BANNERLORD MAPS");
+            host.Run("click Arena");
+            Assert.Contains("built Arena", host.Run("click Play in sandbox") + host.Run("frames 150"));
+            // One unit on each side of the divider, then the game's own start key.
+            Assert.Contains("-> allowed", host.Run("clickat 800 600"));
+            Assert.Contains("-> allowed", host.Run("clickat 800 330"));
+            host.Run("key Space");
+            Assert.Contains("[game] battle decided", host.Run("frames 600"));
+        }
+    }
+}

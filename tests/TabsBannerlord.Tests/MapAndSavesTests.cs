@@ -1,0 +1,166 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Host;
+using TabsBannerlord.Core.Campaign;
+using TabsBannerlord.Core.Common;
+using TabsBannerlord.Core.Content;
+using TabsBannerlord.Core.Persistence;
+using TabsBannerlord.Core.State;
+using TabsBannerlord.Core.World;
+using Xunit;
+
+namespace TabsBannerlord.Tests
+{
+    /// <summary>
+    /// Saves, the campaign map, encounters, the tutorial and cut scenes, and the game's settings: through Core's
+    /// commands as the panels call them, and through the host where the screen itself is the job.
+    /// </summary>
+    [Collection("Host")]
+    public class MapAndSavesTests
+    {
+        private static Dictionary<string, string> PackFiles() =>
+            Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "content"), "*.json")
+                .ToDictionary(f => Path.GetFileName(f), f => File.ReadAllText(f));
+
+        private static readonly Lazy<ContentDatabase> Pack =
+            new Lazy<ContentDatabase>(() => ContentDatabase.LoadWithMods(PackFiles(), new List<ModContent>(), out _));
+
+        private static Campaign NewCampaign()
+        {
+            var o = new NewCampaignOptions
+            {
+                ScenarioId = ProceduralWorld.ScenarioId, StartId = "start.warband", Seed = 7, PlayerName = "Tester",
+                PlayerCulture = "viking", StartingAge = CharacterCreation.Ages[0].Age
+            };
+            foreach (LifeStageDef stage in CharacterCreation.LifeStages) o.LifeStages[stage.Id] = stage.Choices[0].Id;
+            return CampaignFactory.Create(Pack.Value, o);
+        }
+
+        // A fresh work folder for the host, as on a first start of the game; saves go in its save folder.
+        private static string Work(string name)
+        {
+            string work = Path.Combine(AppContext.BaseDirectory, "host-v1-" + name);
+            if (Directory.Exists(work)) Directory.Delete(work, true);
+            return work;
+        }
+
+        private static SaveSystem HostSaves(string work) =>
+            new SaveSystem(Path.Combine(work, "BepInEx", "config", "TabsBannerlord", "saves"));
+
+        // BANNERLORD opens the mode; the What's new window of a first start is closed.
+        private static HostRunner OpenMode(string work)
+        {
+            HostRunner host = HostRunner.Start(work);
+            host.Run("click BANNERLORD");
+            host.Run("click Got it");
+            return host;
+        }
+
+        [Fact]
+        public void SaveLoadsBackWithItsDifficultyAndAutosavesRotate()
+        {
+            Campaign c = NewCampaign();
+            Assert.True(c.SetDifficultyPreset("Hard").Ok);
+            SaveSystem saves = HostSaves(Work("saves"));
+            Assert.True(saves.Save(c.State, "mine", SaveKind.Manual, "manual save").Success);
+            LoadResult read = saves.Load("mine", Pack.Value);
+            Assert.True(read.Success, read.Error);
+            var loaded = new Campaign(Pack.Value, read.State);
+            Assert.Equal("Hard", loaded.DifficultyPreset);
+            Assert.Equal(c.State.PlayerParty.Position, loaded.State.PlayerParty.Position);
+            // The daily autosave takes the first free ring slot, then the oldest one.
+            Assert.Equal("mine-auto-1", saves.NextAutosaveSlot(2, "mine"));
+            Assert.True(saves.Save(c.State, "mine-auto-1", SaveKind.Autosave, "daily autosave").Success);
+            Assert.Equal("mine-auto-2", saves.NextAutosaveSlot(2, "mine"));
+        }
+
+        [Fact]
+        public void MapOrdersTravelToAPointAndFollowAParty()
+        {
+            Campaign c = NewCampaign();
+            Party me = c.State.PlayerParty;
+            Assert.True(c.LeaveSettlement().Ok);
+            Vec2 start = me.Position, goal = new Vec2(start.X + 3, start.Y);
+            Assert.True(c.MoveTo(goal).Ok);
+            c.SetSpeed(TimeSpeed.Normal);
+            long minute = c.State.Clock.Minute;
+            for (int i = 0; i < 200 && Vec2.Distance(me.Position, goal) > 0.01; i++) c.Tick(1);
+            Assert.True(Vec2.Distance(me.Position, goal) <= 0.01);
+            Assert.True(c.State.Clock.Minute > minute);
+            // Following a party that is not hostile keeps the party on its trail.
+            Party lord = c.State.Parties.First(p => p.Kind == PartyKind.Lord && !c.State.AreHostile(me, p) && p.State == PartyState.Active);
+            Assert.True(c.FollowParty(lord.Id).Ok);
+            for (int i = 0; i < 40; i++) c.Tick(1);
+            Assert.True(Vec2.Distance(me.Position, goal) > 0.01);
+        }
+
+        // The encounter window of a saved, pending encounter: surrender leads into captivity, and the days
+        // of captivity pass.
+        [Fact]
+        public void EncounterSurrenderLeadsIntoACaptivityThatPasses()
+        {
+            Campaign c = NewCampaign();
+            Party player = c.State.PlayerParty, bandit = c.State.Parties.First(p => p.Kind == PartyKind.Bandit && p.HideoutGuardOf == "");
+            Assert.True(c.LeaveSettlement().Ok);
+            bandit.Troops.Add(bandit.Troops.Stacks.First().UnitId, 30);
+            bandit.Position = player.Position;
+            c.StartEncounter(bandit, player);
+            string work = Work("encounter");
+            Assert.True(HostSaves(work).Save(c.State, "caught", SaveKind.Manual, "caught").Success);
+            using HostRunner host = OpenMode(work);
+            host.Run("click Continue");
+            string encounter = host.Run("screen");
+            Assert.Contains("label \"Auto-resolve\"", encounter);
+            Assert.Contains("label \"Surrender\"", encounter);
+            host.Run("click Surrender");
+            host.Run("click Continue to recovery");
+            string captive = host.Run("screen");
+            Assert.Contains("label \"You are a prisoner\"", captive);
+            host.Run("click Wait (fast)");
+            host.Run("frames 60");
+            Assert.NotEqual(Clock(captive), Clock(host.Run("screen")));
+        }
+
+        private static string Clock(string screen) => Regex.Match(screen, "label \"(Day \\d+, \\d\\d:\\d\\d)\"").Groups[1].Value;
+
+        [Fact]
+        public void SwearingFealtyQueuesItsCutScene()
+        {
+            Campaign c = NewCampaign();
+            Kingdom realm = c.State.Kingdoms.First(k => c.State.Settlements.Any(s =>
+                s.Type == SettlementType.Town && c.State.FactionOf(c.State.Clans.Get(s.OwnerClanId)) == k.Id));
+            Settlement town = c.State.Settlements.First(s => s.Type == SettlementType.Town && c.State.FactionOf(c.State.Clans.Get(s.OwnerClanId)) == realm.Id);
+            Assert.True(c.GoToSettlement(town.Id).Ok);
+            for (int i = 0; i < 2000 && c.State.PlayerParty.CurrentSettlementId != town.Id; i++) c.Tick(1);
+            c.State.PlayerClan.Renown = 100;
+            CommandResult oath = c.JoinKingdomService(realm.Id, true);
+            Assert.True(oath.Ok, oath.Message);
+            Assert.Equal(CutSceneKind.FealtySworn, c.PendingCutScene?.Kind);
+        }
+
+        // The siege behind the start screen is built, its troops cast from the game's units.
+        [Fact]
+        public void StartScreenShowsTheSiegeBackdrop()
+        {
+            using HostRunner host = OpenMode(Work("backdrop"));
+            string log = "";
+            for (int i = 0; i < 40 && !log.Contains("[menu]"); i++) log += host.Run("frames 60");
+            Assert.Contains("[menu] the siege backdrop was built", log);
+            Assert.DoesNotContain("left out", log);
+            Assert.Contains("texture \"Bannerlord menu siege\"", host.Run("screen"));
+        }
+
+        [Fact]
+        public void GameSettingsOpenTheGamesMenuAndEscapeReturns()
+        {
+            using HostRunner host = OpenMode(Work("settings"));
+            host.Run("click Game settings");
+            Assert.Contains("Back or Escape returns to your campaign", host.Run("screen"));
+            host.Run("key Escape");
+            Assert.Contains("label \"New campaign\"", host.Run("screen"));
+        }
+    }
+}
