@@ -122,6 +122,8 @@ namespace TabsBannerlord.Tests
         public void TournamentMatchesAreFoughtRoundByRound()
         {
             Campaign c = NewCampaign(developerTools: true);
+            // The first step of the campaign posts its first tournaments.
+            c.Step();
             TournamentState t = c.ActiveTournaments.First();
             Assert.True(c.DeveloperTeleport(t.TownId).Ok);
             Assert.True(c.JoinTournament(t.TownId).Ok);
@@ -129,7 +131,7 @@ namespace TabsBannerlord.Tests
             Assert.Equal(EncounterKind.Tournament, plan.Encounter.Kind);
             string attempt = c.BeginTournamentMatch(plan);
             Assert.Equal("Your match is under way.", c.TournamentFightReason());
-            Assert.False(c.CompleteTournamentMatch("stale#1", true, false).Success);
+            Assert.False(c.CompleteTournamentMatch("stale#1", true, false).Ok);
             // The first round won: the player fights on in the next round.
             Assert.True(c.CompleteTournamentMatch(attempt, true, false).Ok);
             Assert.Equal(1, c.PlayerTournament.Run.Round);
@@ -151,12 +153,42 @@ namespace TabsBannerlord.Tests
             Assert.Equal(gold + 1000, dev.State.PlayerClan.Gold);
         }
 
+        // A fresh work folder for the host, its plugin settings holding the given lines.
+        private static HostRunner StartHost(string name, string settings = "")
+        {
+            string work = Path.Combine(AppContext.BaseDirectory, "host-v2-" + name);
+            if (Directory.Exists(work)) Directory.Delete(work, true);
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(work, "BepInEx", "config")).FullName, "modauthor.tabsbannerlord.cfg"), settings);
+            return HostRunner.Start(work);
+        }
+
+        [Fact]
+        public void DeveloperFieldTestDeploysFightsAndEnds()
+        {
+            using HostRunner host = StartHost("field", "[Developer]\nEnableTools = true\n");
+            host.Run("click BANNERLORD");
+            host.Run("key F8");
+            host.Run("click Battlefield tests");
+            host.Run("click Armies");
+            // Your side (the first list): the first clan; the enemy: another; both filled with their usual mix.
+            host.Run("clickat 424 365");
+            host.Run("click Hollowmere Council");
+            host.Run("click 20");
+            Assert.Contains("disposable battlefield", host.Run("click Fight on this battlefield"));
+            Assert.Contains("placed 20 of our troops and 20 enemies", host.Run("frames 90"));
+            // Deployment: the infantry group in a shield wall, then the battle.
+            host.Run("click 1 · 15");
+            host.Run("clickat 918 799");
+            Assert.Contains("Battle on Open field: 20 vs 20 troops", host.Run("click Begin battle") + host.Run("frames 30"));
+            Assert.Contains("\"F5 · Charge\"", host.Run("screen"));
+            host.Run("key F9");
+            Assert.Contains("Battlefield test ended. Your campaign is unchanged.", host.Run("screen"));
+        }
+
         [Fact]
         public void SandboxMapOpensInTheGamesPlacementSandboxAndFights()
         {
-            string work = Path.Combine(AppContext.BaseDirectory, "host-v2-maps");
-            if (Directory.Exists(work)) Directory.Delete(work, true);
-            using HostRunner host = HostRunner.Start(work);
+            using HostRunner host = StartHost("maps");
             host.Run("click BANNERLORD MAPS");
             host.Run("click Arena");
             Assert.Contains("built Arena", host.Run("click Play in sandbox") + host.Run("frames 150"));

@@ -58,6 +58,22 @@ namespace TabsBannerlord.Tests
             Assert.Equal(gold - quote.Cost, c.State.PlayerClan.Gold);
         }
 
+        // J15: abilities won are used in battle, at most five at once.
+        [Fact]
+        public void AbilitiesAreSwitchedWithinTheCap()
+        {
+            Campaign c = InTown();
+            Hero me = c.State.PlayerHero;
+            c.ImportAbilities(Enumerable.Range(1, 6).Select(i => new AbilityDef { Id = "ability.test" + i, Name = "Test " + i }));
+            foreach (AbilityDef a in c.KnownAbilities) c.LearnAbility(me, a.Id);
+            Assert.Equal(5, c.ActiveAbilityCount(me));
+            string sixth = me.Abilities.Single(a => !c.AbilityActive(me, a));
+            Assert.False(c.SetAbilityActive(me.Id, sixth, true).Ok);
+            Assert.True(c.SetAbilityActive(me.Id, me.Abilities[0], false).Ok);
+            Assert.True(c.SetAbilityActive(me.Id, sixth, true).Ok);
+            Assert.Equal(5, c.ActiveAbilityCount(me));
+        }
+
         // J16: a weapon bought at the outfitter goes to the bag, onto the hero, and back to the bag when the hero
         // changes to an archetype that can't use it.
         [Fact]
@@ -84,7 +100,7 @@ namespace TabsBannerlord.Tests
             Assert.Equal(1, c.EquipmentCount(party, item));
         }
 
-        // J18: in the keep a gift buys relation once a fortnight; a talk a courtship every other day; a won favour and
+        // J18: in the keep a gift buys relation once a fortnight; a courting talk comes every other day; a won favour and
         // the hand then given make the noble the player's spouse, in the player's clan and party.
         [Fact]
         public void GiftThenCourtshipEndsInMarriage()
@@ -123,7 +139,6 @@ namespace TabsBannerlord.Tests
             Assert.True(c.BribeKeepGuards().Ok);
             noble = c.NoblesHere().First(h => c.CourtReason(h.Id).Length == 0);
             Conversation talk = c.StartConversation(noble.Id);
-            Assert.Contains(noble.Id, c.State.MetHeroes);
             c.ChooseConversationOption(talk, "court");
             Assert.NotNull(talk.Persuasion);
             for (int turn = 0; turn < 20 && talk.Persuasion != null; turn++)

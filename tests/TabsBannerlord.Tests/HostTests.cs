@@ -6,6 +6,7 @@ using Xunit;
 namespace TabsBannerlord.Tests
 {
     /// <summary>The start, through the host example as the user runs it: the game's menu, the loader, the script commands.</summary>
+    [Collection("Host")]
     public class HostTests
     {
         // Each test starts in a fresh work folder beside the tests (config, saves), as on a first start of the game.
