@@ -100,6 +100,32 @@ namespace TabsBannerlord.Tests
             Assert.Equal(1, c.EquipmentCount(party, item));
         }
 
+        // J16: the game's clothing, once read in, is sold by the outfitters; a piece bought is worn, recoloured and
+        // taken off again into the bag.
+        [Fact]
+        public void ClothingIsBoughtWornRecolouredAndTakenOff()
+        {
+            Campaign c = InTown();
+            Hero me = c.State.PlayerHero;
+            Party party = c.State.PlayerParty;
+            var catalogue = new WardrobeCatalogue();
+            foreach (ClothingSlot slot in Enum.GetValues<ClothingSlot>())
+                for (int i = 0; i < 3; i++)
+                    catalogue.Pieces.Add(new WardrobeCatalogue.Piece { Id = Wardrobe.PieceId("-1:" + (int)slot + i), Name = slot + " piece " + i, Slot = slot, WearerCost = 100, ColorChannels = 2 });
+            Assert.Equal(catalogue.Pieces.Count, c.ImportWardrobe(catalogue));
+            string piece = c.ClothingPieces.Select(p => p.Id).First(id => c.QuoteEquipmentTrade(id, true).Ok);
+            Assert.True(c.TradeEquipment(piece, true).Ok);
+            Assert.True(c.EquipClothing(me.Id, piece).Ok);
+            ClothingSlot worn = c.ClothingPiece(piece).Slot;
+            Assert.Equal(piece, c.WornClothing(me, worn).PieceId);
+            Assert.Equal(0, c.EquipmentCount(party, piece));
+            Assert.False(c.SetClothingColors(me.Id, worn, new[] { 1, 2, 3 }).Ok);
+            Assert.True(c.SetClothingColors(me.Id, worn, new[] { 4, 5 }).Ok);
+            Assert.Equal(new[] { 4, 5 }, c.WornClothing(me, worn).Colors);
+            Assert.True(c.ResetClothing(me.Id, worn).Ok);
+            Assert.Equal(1, c.EquipmentCount(party, piece));
+        }
+
         // J18: in the keep a gift buys relation once a fortnight; a courting talk comes every other day; a won favour and
         // the hand then given make the noble the player's spouse, in the player's clan and party.
         [Fact]

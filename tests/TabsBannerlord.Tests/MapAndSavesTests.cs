@@ -138,7 +138,11 @@ namespace TabsBannerlord.Tests
             c.State.PlayerClan.Renown = 100;
             CommandResult oath = c.JoinKingdomService(realm.Id, true);
             Assert.True(oath.Ok, oath.Message);
-            Assert.Equal(CutSceneKind.FealtySworn, c.PendingCutScene?.Kind);
+            CutSceneRequest scene = c.PendingCutScene;
+            Assert.Equal(CutSceneKind.FealtySworn, scene?.Kind);
+            // The plugin stages it as a scene in the town square.
+            Assert.Equal("", c.CeremonyReason(scene));
+            Assert.NotEmpty(c.PrepareCeremonyScene(scene).Manifest.Combatants);
         }
 
         // The siege behind the start screen is built, its troops cast from the game's units.

@@ -617,9 +617,11 @@ namespace TabsBannerlord.Plugin
 
             string[] parts = Mission.Split(':');
             // For an execution, the settlement id is read from the fourth field of the mission
-            // string, when there is one.
+            // string, when there is one; a ceremony ("ceremony:<kind>:<settlement>") is staged in
+            // its own settlement, which the party need not be inside.
             string settlementId = IsExecution && parts.Length > 3
                 ? parts[3]
+                : parts[0] == "ceremony" && parts.Length > 2 ? parts[2]
                 : _campaign.State.PlayerParty?.CurrentSettlementId ?? "";
             Settlement town = _campaign.State.Settlements.Get(settlementId);
             if (town == null)
