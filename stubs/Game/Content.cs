@@ -17,7 +17,10 @@ namespace DM
     {
         private static ContentDatabase _instance;
         private readonly List<UnitBlueprint> _userUnits = new List<UnitBlueprint>();
-        private readonly UnitEditorColorPalette _palette = new UnitEditorColorPalette();
+        private readonly UnitEditorColorPalette _palette = new UnitEditorColorPalette
+        {
+            Colors = Enumerable.Range(0, 12).Select(i => new ColorPaletteData(Color.HSVToRGB(i / 12f, 0.7f, 0.8f))).ToArray()
+        };
         public LandfallContentDatabase LandfallContentDatabase { get; } = new LandfallContentDatabase();
         public static ContentDatabase Instance() => _instance ??= new ContentDatabase();
 
@@ -25,11 +28,11 @@ namespace DM
         public IEnumerable<UnitBlueprint> GetAllUnitBlueprints() => LandfallContentDatabase.GetUnitBlueprints().Concat(_userUnits);
         public IEnumerable<UnitBlueprint> GetUserUnitBlueprints() => _userUnits;
         public UnitBlueprint GetUnitBlueprint(DatabaseID id) => GetAllUnitBlueprints().FirstOrDefault(u => u.Entity.GUID == id);
-        public IEnumerable<GameObject> GetAllCharacterProps() => Enumerable.Empty<GameObject>();
+        public IEnumerable<GameObject> GetAllCharacterProps() => LandfallContentDatabase.GetCharacterProps();
         public GameObject GetCharacterProp(DatabaseID id) => GetAllCharacterProps().FirstOrDefault(p => p.GetComponent<CharacterItem>()?.Entity.GUID == id);
         public IEnumerable<CharacterItem> GetEditorVisibleCharacterItemsOfType(UnitRig.GearType gearType)
             => GetAllCharacterProps().Select(p => p.GetComponent<CharacterItem>()).Where(i => i != null && i.GearT == gearType);
-        public IEnumerable<SpecialAbility> GetEditorVisibleSpecialAbilities() => Enumerable.Empty<SpecialAbility>();
+        public IEnumerable<SpecialAbility> GetEditorVisibleSpecialAbilities() => LandfallContentDatabase.GetSpecialAbilities();
         public IEnumerable<VoiceBundle> GetAllVoiceBundles() => Enumerable.Empty<VoiceBundle>();
         public UnitEditorColorPalette GetUnitEditorColorPalette() => _palette;
     }
@@ -55,13 +58,63 @@ public class LandfallContentDatabase
         "Evil|801 Darkling 70 M|802 Reaver 150 M;" +
         "Secret|1401 Chu Ko Nu 250 R|1402 Executioner 500 M";
     private static readonly string[] MapNames = { "00_Simulation_Day", "01_Simulation_Night" };
+    // The unit editor's clothing, two pieces for each gear slot in GearType order (Head .. Feet), and its special abilities.
+    private const string Clothing = "Hood|Helmet;Scarf|Amulet;Pauldrons|Cape;Tunic|Mail Shirt;Sleeves|Arm Guards;Bracers|Cuffs;Gloves|Gauntlets;"
+        + "Belt|Sash;Trousers|Greaves;Boots|Sandals";
+    private const string Abilities = "Dodge|Leap|Shield Bash|Battle Cry|Block|Charge";
 
     private List<Faction> _factions;
+    private List<GameObject> _props;
+    private List<SpecialAbility> _abilities;
     private List<MapAsset> _maps;
 
     public string GetVersion() => "stand-in 1.0";
-    public IEnumerable<Faction> GetFactions() => _factions ??= Roster.Split(';').Select(BuildFaction).ToList();
+    public IEnumerable<Faction> GetFactions()
+    {
+        if (_factions != null) return _factions;
+        _factions = Roster.Split(';').Select(BuildFaction).ToList();
+        GetCharacterProps();
+        return _factions;
+    }
     public IEnumerable<UnitBlueprint> GetUnitBlueprints() => GetFactions().SelectMany(f => f.Units);
+
+    /// <summary>Clothing props with their colour slots; each unit wears a hood or helmet, a tunic or mail and boots or sandals.</summary>
+    public List<GameObject> GetCharacterProps()
+    {
+        if (_props != null) return _props;
+        _props = Clothing.Split(';').SelectMany((pair, slot) => pair.Split('|').Select((name, k) =>
+            Item<CharacterItem>(name, 3000 + slot * 10 + k, (UnitRig.GearType)slot).gameObject)).ToList();
+        foreach (UnitBlueprint unit in GetUnitBlueprints())
+        {
+            int pick = unit.Entity.GUID.m_ID % 2;
+            unit.m_props = new[] { 0, 3, 9 }.Select(slot => _props[slot * 2 + pick]).ToArray();
+            unit.m_propData = unit.m_props.Select(p => p.GetComponent<CharacterItem>().PropData).ToArray();
+        }
+        return _props;
+    }
+
+    public List<SpecialAbility> GetSpecialAbilities() =>
+        _abilities ??= Abilities.Split('|').Select((name, i) => Item<SpecialAbility>(name, 3500 + i, UnitRig.GearType.Skins)).ToList();
+
+    /// <summary>An editor item kept inactive out of the scene's way: a small box with two default colours.</summary>
+    private static T Item<T>(string name, int id, UnitRig.GearType gear) where T : CharacterItem
+    {
+        var prop = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        prop.name = name;
+        prop.SetActive(false);
+        prop.transform.localScale = new Vector3(0.3f, 0.2f, 0.3f);
+        UnityEngine.Object.DontDestroyOnLoad(prop);
+        var item = prop.AddComponent<T>();
+        item.Entity.GUID = new DatabaseID(-1, id);
+        item.Entity.Name = name.ToUpperInvariant().Replace(' ', '_');
+        item.DisplayName = name;
+        item.GearT = gear;
+        item.DefaultColors = new[] { 0.1f, 0.6f }.Select(h => new CharacterItem.MaterialSlot
+        {
+            m_material = new Material(Shader.Find("Standard")) { color = Color.HSVToRGB((id % 7) / 7f, h + 0.2f, 0.7f) }
+        }).ToArray();
+        return item;
+    }
     public IEnumerable<MapAsset> GetMapAssetsOrdered() => _maps ??= MapNames.Select(n =>
     {
         var map = new MapAsset();
@@ -165,6 +218,7 @@ public class Faction : ScriptableObject
 public class ColorPaletteData
 {
     [SerializeField] private Color m_color;
+    public ColorPaletteData(Color color) { m_color = color; }
 }
 
 public class UnitEditorColorPalette : ScriptableObject

@@ -72,11 +72,12 @@ internal sealed class CharactersPanel
     {
         var party = C.State.PlayerParty;
         // Here && binds tighter than ||, so the player is always listed whatever their state.
-        // Other heroes must be lords of the player clan who are not inactive. The player sorts
-        // first, then by name, with the id as a tiebreak so the order stays stable.
+        // Other heroes must be lords (family) or hired companions of the player clan who are not
+        // inactive. The player sorts first, then by name, with the id as a tiebreak so the order
+        // stays stable.
         var heroes = C.State.Heroes.Where(hero =>
             hero.IsPlayer ||
-            hero.Occupation == HeroOccupation.Lord &&
+            (hero.Occupation == HeroOccupation.Lord || hero.Occupation == HeroOccupation.Companion) &&
             hero.ClanId == C.State.PlayerClanId &&
             hero.State != HeroState.Inactive)
             .OrderByDescending(hero => hero.IsPlayer)
@@ -291,7 +292,7 @@ internal sealed class CharactersPanel
         if (hero.Occupation == HeroOccupation.Lord && hero.IsFamily)
             Ui.IconValue(new Rect(334, 78, contentWidth - 334, 27), UiIcon.Family, "Family",
                 "Family work unpaid and can't be dismissed.");
-        else if (hero.Occupation == HeroOccupation.Lord)
+        else if (hero.Occupation == HeroOccupation.Companion)
         {
             Ui.IconValue(new Rect(334, 78, 110, 27), UiIcon.Gold, $"{hero.DailyWage}/d",
                 "Daily wage, in a party or as governor. Governor pay starts next dawn; bonuses need full pay and good health. Party wage bonuses only cut party wages.");
