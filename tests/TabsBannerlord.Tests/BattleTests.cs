@@ -20,23 +20,8 @@ namespace TabsBannerlord.Tests
     [Collection("Host")]
     public class BattleTests
     {
-        private static Dictionary<string, string> PackFiles() =>
-            Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "content"), "*.json")
-                .ToDictionary(f => Path.GetFileName(f), f => File.ReadAllText(f));
-
-        private static readonly Lazy<ContentDatabase> Pack =
-            new Lazy<ContentDatabase>(() => ContentDatabase.LoadWithMods(PackFiles(), new List<ModContent>(), out _));
-
-        private static Campaign NewCampaign(bool developerTools = false)
-        {
-            var o = new NewCampaignOptions
-            {
-                ScenarioId = ProceduralWorld.ScenarioId, StartId = "start.warband", Seed = 7, PlayerName = "Tester",
-                PlayerCulture = "viking", StartingAge = CharacterCreation.Ages[0].Age, DeveloperTools = developerTools
-            };
-            foreach (LifeStageDef stage in CharacterCreation.LifeStages) o.LifeStages[stage.Id] = stage.Choices[0].Id;
-            return CampaignFactory.Create(Pack.Value, o);
-        }
+        private static Campaign NewCampaign(bool developerTools = false) =>
+            CampaignFactory.Create(CampaignTests.Pack.Value, CampaignTests.Options(developerTools));
 
         // The player's party, strengthened, meets a bandit party and chooses "Deploy & fight": the battle is
         // prepared with room for everyone and launched, as the encounter panel and LaunchBattle do.

@@ -18,26 +18,26 @@ namespace TabsBannerlord.Tests
     public class CampaignTests
     {
         // Read as the plugin's LoadContent reads it: every top-level content/*.json by file name.
-        private static Dictionary<string, string> PackFiles() =>
+        internal static Dictionary<string, string> PackFiles() =>
             Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "content"), "*.json")
                 .ToDictionary(f => Path.GetFileName(f), f => File.ReadAllText(f));
 
-        private static readonly Lazy<ContentDatabase> Pack =
+        internal static readonly Lazy<ContentDatabase> Pack =
             new Lazy<ContentDatabase>(() => ContentDatabase.LoadWithMods(PackFiles(), new List<ModContent>(), out _));
 
         // A created character, as the plugin's character creation builds one: life story, age and culture.
-        private static NewCampaignOptions Options()
+        internal static NewCampaignOptions Options(bool developerTools = false)
         {
             var o = new NewCampaignOptions
             {
                 ScenarioId = ProceduralWorld.ScenarioId, StartId = "start.warband", Seed = 7, PlayerName = "Tester",
-                PlayerCulture = "viking", StartingAge = CharacterCreation.Ages[0].Age
+                PlayerCulture = "viking", StartingAge = CharacterCreation.Ages[0].Age, DeveloperTools = developerTools
             };
             foreach (LifeStageDef stage in CharacterCreation.LifeStages) o.LifeStages[stage.Id] = stage.Choices[0].Id;
             return o;
         }
 
-        private static Campaign NewCampaign(ContentDatabase content = null) => CampaignFactory.Create(content ?? Pack.Value, Options());
+        internal static Campaign NewCampaign(ContentDatabase content = null) => CampaignFactory.Create(content ?? Pack.Value, Options());
 
         private static string Json(CampaignState s) => new JsonSerializer().ToNode(s, typeof(CampaignState)).ToJson();
 

@@ -21,23 +21,7 @@ namespace TabsBannerlord.Tests
     [Collection("Host")]
     public class MapAndSavesTests
     {
-        private static Dictionary<string, string> PackFiles() =>
-            Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "content"), "*.json")
-                .ToDictionary(f => Path.GetFileName(f), f => File.ReadAllText(f));
-
-        private static readonly Lazy<ContentDatabase> Pack =
-            new Lazy<ContentDatabase>(() => ContentDatabase.LoadWithMods(PackFiles(), new List<ModContent>(), out _));
-
-        private static Campaign NewCampaign()
-        {
-            var o = new NewCampaignOptions
-            {
-                ScenarioId = ProceduralWorld.ScenarioId, StartId = "start.warband", Seed = 7, PlayerName = "Tester",
-                PlayerCulture = "viking", StartingAge = CharacterCreation.Ages[0].Age
-            };
-            foreach (LifeStageDef stage in CharacterCreation.LifeStages) o.LifeStages[stage.Id] = stage.Choices[0].Id;
-            return CampaignFactory.Create(Pack.Value, o);
-        }
+        private static Campaign NewCampaign() => CampaignTests.NewCampaign();
 
         // A fresh work folder for the host, as on a first start of the game; saves go in its save folder.
         private static string Work(string name)
@@ -66,9 +50,9 @@ namespace TabsBannerlord.Tests
             Assert.True(c.SetDifficultyPreset("Hard").Ok);
             SaveSystem saves = HostSaves(Work("saves"));
             Assert.True(saves.Save(c.State, "mine", SaveKind.Manual, "manual save").Success);
-            LoadResult read = saves.Load("mine", Pack.Value);
+            LoadResult read = saves.Load("mine", CampaignTests.Pack.Value);
             Assert.True(read.Success, read.Error);
-            var loaded = new Campaign(Pack.Value, read.State);
+            var loaded = new Campaign(CampaignTests.Pack.Value, read.State);
             Assert.Equal("Hard", loaded.DifficultyPreset);
             Assert.Equal(c.State.PlayerParty.Position, loaded.State.PlayerParty.Position);
             // The daily autosave takes the first free ring slot, then the oldest one.
