@@ -198,8 +198,8 @@ namespace TabsBannerlord.Tests
             Assert.NotEqual("", c.QuestWorkReason(giver.Id));
         }
 
-        // J21: at a town's smithy a design of learned parts is forged from its materials into the bag; smelting it
-        // takes a charcoal and gives metal back.
+        // J21: at a town's smithy a design of learned parts is forged at the anvil from its materials into the bag, as good
+        // as the work allows; smelting it takes a charcoal and gives metal back.
         [Fact]
         public void ForgedWeaponIsSmeltedBack()
         {
@@ -213,10 +213,14 @@ namespace TabsBannerlord.Tests
             foreach (var m in design.Cost) (Smithing.IsCargoMaterial(m.Key) ? party.Cargo : party.Equipment)[Smithing.MaterialItemId(m.Key)] = m.Value;
             party.Equipment[Smithing.MaterialItemId(SmithingMaterial.Charcoal)] = design.Cost.GetValueOrDefault(SmithingMaterial.Charcoal) + 1;
             double stamina = c.SmithingStamina(me);
-            CommandResult forged = c.Forge(me.Id, sword, parts, "Test blade");
+            // The anvil's work: a flawless heat, blows and quench, which must count every blow the design asks for.
+            var work = new ForgingWork { Heat = 1, StrikeOffsets = Enumerable.Repeat(0d, design.Forging.Strikes).ToList(), QuenchOffset = 0 };
+            Assert.False(c.Forge(me.Id, sword, parts, "Test blade", new ForgingWork { Heat = 1, StrikeOffsets = new List<double> { 0 } }).Ok);
+            CommandResult forged = c.Forge(me.Id, sword, parts, "Test blade", work);
             Assert.True(forged.Ok, forged.Message);
             string blade = c.State.Smithing.Weapons.Keys.Single();
             Assert.Equal(1, c.EquipmentCount(party, blade));
+            Assert.Equal(design.Forging.Ceiling, c.State.Smithing.Weapons[blade].Quality);
             Assert.All(design.Cost.Keys, m => Assert.Equal(m == SmithingMaterial.Charcoal ? 1 : 0, c.MaterialCount(party, m)));
             Assert.True(c.SmithingStamina(me) < stamina);
             Assert.True(c.Smelt(me.Id, blade).Ok);
@@ -259,7 +263,7 @@ namespace TabsBannerlord.Tests
         }
 
         // Folder mods beside the plugin load their content or show why not; the Mods page turns one off and moves it,
-        // into mods.json; a C# mod's started hook runs, its map button opens its window.
+        // into mods.json; a C# mod's started and hour hooks run, its map button opens its window.
         [Fact]
         public void FolderModsAndApiModLoadShowAndToggle()
         {
@@ -276,9 +280,10 @@ namespace TabsBannerlord.Tests
                 "\"LooksLike\": \"viking.headbutter\", \"Culture\": \"viking\", \"Tier\": 1, \"Role\": \"Infantry\", \"Access\": [\"TownRecruit\"], \"RecruitCost\": 50, \"DailyWage\": 1.5}]}");
             Write(Path.Combine(mods, "v5needy", "mod.json"), "{\"Id\": \"v5needy\", \"Name\": \"Needy Mod\", \"Requires\": [\"v5absent\"]}");
             Write(Path.Combine(mods, "v5needy", "content", "units.json"), "{\"units\": []}");
-            int started = 0;
+            int started = 0, hours = 0;
             BannerlordApi.RegisterMod("v5.api", "Api Mod", "2.1", "Tester");
             BannerlordApi.OnCampaignStarted("v5.api", _ => started++);
+            BannerlordApi.OnHourPassed("v5.api", _ => hours++);
             ModWindow ledger = BannerlordApi.AddWindow("v5.api", "Ledger", 600, 400, r => BannerlordApi.Label(r, "Kept by the mod"));
             BannerlordApi.AddMapButton("v5.api", "Ledger", "Open the ledger", ledger.Open);
             try
@@ -308,6 +313,12 @@ namespace TabsBannerlord.Tests
                 host.Run("click Ledger");
                 Assert.Contains("\"Kept by the mod\"", host.Run("screen"));
                 Assert.True(ledger.IsOpen);
+                host.Run("click Close");
+                Assert.False(ledger.IsOpen);
+                // Time runs on the map: the hour hook is called.
+                host.Run("key Space");
+                host.Run("frames 120");
+                Assert.True(hours > 0);
             }
             finally
             {

@@ -2,9 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Host;
 using TabsBannerlord.Core.Campaign;
 using TabsBannerlord.Core.Content;
 using TabsBannerlord.Core.Diagnostics;
+using TabsBannerlord.Core.Persistence;
 using TabsBannerlord.Core.State;
 using TabsBannerlord.Core.World;
 using Xunit;
@@ -30,9 +32,9 @@ namespace TabsBannerlord.Tests
             return CampaignFactory.Create(Pack.Value, o);
         }
 
-        private static Settlement Here(Campaign c) => c.State.Settlements.Get(c.State.PlayerParty.CurrentSettlementId);
+        internal static Settlement Here(Campaign c) => c.State.Settlements.Get(c.State.PlayerParty.CurrentSettlementId);
 
-        private static Campaign InTown(string town = "town.medieval")
+        internal static Campaign InTown(string town = "town.medieval")
         {
             Campaign c = NewCampaign();
             Assert.True(c.DeveloperTeleport(town).Ok);
@@ -122,6 +124,31 @@ namespace TabsBannerlord.Tests
             Assert.Equal(0, party.Troops.Find(stack.UnitId)?.Xp ?? 0);
             Assert.True(c.ReleaseTroops(path.To, 1).Ok);
             Assert.Null(party.Troops.Find(path.To));
+        }
+
+        // J8: troops a beaten party held captive wait in the battle report; they join for free until the report is acknowledged.
+        [Fact]
+        public void RescuedTroopsJoinFromTheReport()
+        {
+            Campaign c = NewCampaign();
+            Party player = c.State.PlayerParty, bandit = c.State.Parties.First(p => p.Kind == PartyKind.Bandit && p.HideoutGuardOf == "");
+            Assert.True(c.LeaveSettlement().Ok);
+            player.Troops.Add("medieval.squire", 20);
+            // A lone bandit is beaten outright (a party that routs takes its captives along).
+            bandit.Troops.Stacks.RemoveAll(st => st.UnitId != bandit.Troops.Stacks[0].UnitId);
+            bandit.Troops.Stacks[0].Healthy = 1;
+            bandit.Prisoners.Add("medieval.peasant", 3);
+            bandit.Position = player.Position;
+            c.StartEncounter(player, bandit);
+            var result = c.ChooseAutoResolve();
+            Assert.True(result.Report.PlayerWon, result.Error);
+            Assert.Equal(3, result.Report.RescuedTroops.TotalTroops);
+            int troops = player.Troops.TotalTroops;
+            var joined = c.RecruitRescuedTroops(result.Report.EncounterId, "medieval.peasant", 2);
+            Assert.True(joined.Ok, joined.Message);
+            Assert.Equal(troops + 2, player.Troops.TotalTroops);
+            c.AcknowledgeReport();
+            Assert.False(c.RecruitRescuedTroops(result.Report.EncounterId, "medieval.peasant", 1).Ok);
         }
 
         // J8: a hired companion takes a party role and its skill is the party's for that role.
@@ -254,6 +281,58 @@ namespace TabsBannerlord.Tests
             Assert.True(c.SellHorse(horse.Id).Ok);
             Assert.Equal("", c.State.PlayerHero.MountId);
             Assert.True(c.State.PlayerClan.Gold < 10000);
+        }
+    }
+
+    /// <summary>The settlement panels through the host, on a campaign saved in a town and continued from the Start screen.</summary>
+    [Collection("Host")]
+    public class SettlementHostTests
+    {
+        private static HostRunner Continue(string name, Campaign c)
+        {
+            string work = Path.Combine(AppContext.BaseDirectory, "host-v3-" + name);
+            if (Directory.Exists(work)) Directory.Delete(work, true);
+            Assert.True(new SaveSystem(Path.Combine(work, "BepInEx", "config", "TabsBannerlord", "saves")).Save(c.State, "town", SaveKind.Manual).Success);
+            HostRunner host = HostRunner.Start(work);
+            foreach (string line in new[] { "click BANNERLORD", "click Got it", "click Continue", "frames 10" }) host.Run(line);
+            return host;
+        }
+
+        // J8: a companion hired in the tavern is among Your heroes, with a companion's actions.
+        [Fact]
+        public void HiredCompanionIsListedAmongYourHeroes()
+        {
+            Campaign c = SettlementAndPartyTests.InTown();
+            string name = c.AvailableCompanions().First().Name;
+            using HostRunner host = Continue("companion", c);
+            host.Run("click Companions");
+            host.Run("click Hire");
+            string screen = host.Run("screen");
+            Assert.Contains("label \"" + name + "\"", screen);
+            Assert.Contains("label \"Dismiss\"", screen);
+        }
+
+        // J10: a lord's offer balanced with "What would it take?" is accepted as balanced.
+        [Fact]
+        public void BalancedBarterIsAccepted()
+        {
+            Campaign c = SettlementAndPartyTests.InTown();
+            c.State.PlayerParty.Cargo["good.grain"] = 10;
+            Assert.True(c.BribeKeepGuards().Ok);
+            List<Hero> nobles = c.NoblesHere();
+            int head = nobles.FindIndex(h => c.BarterReason(BarterKind.Trade, h.Id).Length == 0);
+            using HostRunner host = Continue("barter", c);
+            // The keep tab, its nobles' rows 78 apart, and the Talk button of the head of a house.
+            host.Run("click Keep (" + nobles.Count + ")");
+            host.Run("clickat 1047 " + (422 + 78 * head));
+            string trade = host.Run("screen").Split('\n').First(l => l.Contains("(Barter)"));
+            host.Run("click " + trade.Substring(trade.IndexOf('"') + 1, trade.LastIndexOf('"') - trade.IndexOf('"') - 1));
+            host.Run("click All");
+            // Their denars slider, a little way along; then the balance, and the offer.
+            host.Run("clickat 1180 172");
+            host.Run("click What would it take?");
+            host.Run("click Make the offer");
+            Assert.Contains("\"You traded 10 Grain for ", host.Run("screen"));
         }
     }
 }

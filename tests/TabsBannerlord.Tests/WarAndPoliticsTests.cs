@@ -6,19 +6,16 @@ using TabsBannerlord.Core.Battle;
 using TabsBannerlord.Core.Campaign;
 using TabsBannerlord.Core.Content;
 using TabsBannerlord.Core.Diagnostics;
+using TabsBannerlord.Core.Persistence;
 using TabsBannerlord.Core.State;
 using TabsBannerlord.Core.World;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace TabsBannerlord.Tests
 {
     /// <summary>War on the map, politics, armies and crime through Core's commands, as the plugin's panels call them.</summary>
     public class WarAndPoliticsTests
     {
-        private readonly ITestOutputHelper _out;
-        public WarAndPoliticsTests(ITestOutputHelper o) { _out = o; }
-
         private static Dictionary<string, string> PackFiles() =>
             Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "content"), "*.json")
                 .ToDictionary(f => Path.GetFileName(f), f => File.ReadAllText(f));
@@ -26,55 +23,153 @@ namespace TabsBannerlord.Tests
         private static readonly Lazy<ContentDatabase> Pack =
             new Lazy<ContentDatabase>(() => ContentDatabase.LoadWithMods(PackFiles(), new List<ModContent>(), out _));
 
+        // A created character on the shipped continent, starting in a Wobblemark village, as CampaignTests makes one.
         private static Campaign NewCampaign()
         {
             var o = new NewCampaignOptions
             {
                 ScenarioId = ProceduralWorld.ScenarioId, StartId = "start.warband", Seed = 7, PlayerName = "Tester",
-                PlayerCulture = "viking", StartingAge = CharacterCreation.Ages[0].Age
+                PlayerCulture = "viking", StartingAge = CharacterCreation.Ages[0].Age, DeveloperTools = true
             };
             foreach (LifeStageDef stage in CharacterCreation.LifeStages) o.LifeStages[stage.Id] = stage.Choices[0].Id;
             return CampaignFactory.Create(Pack.Value, o);
         }
 
-        // Lets campaign time run as the map does, resuming after the pauses the campaign forces, until done says stop.
-        private static void RunUntil(Campaign c, Func<bool> done, int hours = 72)
+        // Lets campaign time run as the map does (a frame at a time, resuming after the pauses the campaign forces) until done.
+        private static void RunUntil(Campaign c, Func<bool> done, int hours = 96)
         {
             for (int i = 0; i < hours * 60 && !done(); i++)
             {
                 if (c.State.Clock.Speed == TimeSpeed.Paused) c.SetSpeed(TimeSpeed.Normal);
                 c.Tick(1.0 / 60);
             }
+            Assert.True(done(), "the campaign never got there");
         }
 
-        [Theory]
-        [InlineData(60)]
-        [InlineData(100)]
-        [InlineData(200)]
-        [InlineData(400)]
-        public void Explore(int troops)
+        private static void GoTo(Campaign c, string settlementId)
+        {
+            Assert.True(c.GoToSettlement(settlementId).Ok);
+            RunUntil(c, () => c.State.PlayerParty.CurrentSettlementId == settlementId);
+        }
+
+        [Fact]
+        public void SiegeWithEnginesThenAssaultTakesWallsKeepAndTown()
         {
             Campaign c = NewCampaign();
-            var s = c.State;
-            Party player = s.PlayerParty;
-            Assert.True(c.LeaveSettlement().Ok);
-            player.Troops.Add("medieval.squire", troops);
-            player.Cargo.Add("good.grain", 200);
+            Settlement castle = c.State.Settlements.Require("castle.medieval");
+            c.State.PlayerParty.Troops.Add("medieval.squire", 100);
             Assert.True(c.DeclareKingdomWar("kingdom.continent.medieval").Ok);
-            var town = s.Settlements.Require("castle.medieval");
-            var r = c.BesiegeSettlement(town.Id);
-            Assert.True(r.Ok, r.Message);
-            RunUntil(c, () => c.PlayerSiege?.Stage == SiegeStage.Ready || c.PendingPlayerEncounter != null);
-            _out.WriteLine($"stage {c.PlayerSiege?.Stage} at {c.FormatTime(s.Clock.Minute)} enc {c.PendingPlayerEncounter?.Kind} defenders {c.SiegeDefenders(town)}");
-            r = c.AssaultSettlement(SiegeCapturePolicy.Occupy);
-            _out.WriteLine($"assault {r.Ok} {r.Message} reason {c.SiegeAssaultReason()}");
-            var res = c.ChooseAutoResolve();
-            _out.WriteLine($"auto {res.Success} {res.Error} won {res.Report?.PlayerWon} end {res.Report?.EndKind} owner {town.OwnerClanId}");
-            foreach (var l in res.Report?.Lines ?? new List<string>()) _out.WriteLine(l);
-            _out.WriteLine($"pending {c.PendingPlayerEncounter?.Id} keep {c.PendingPlayerEncounter?.IsKeepBattle}");
-            res = c.ChooseAutoResolve();
-            _out.WriteLine($"auto2 {res.Success} {res.Error} won {res.Report?.PlayerWon} end {res.Report?.EndKind} owner {town.OwnerClanId} siege {c.PlayerSiege?.Stage}");
-            foreach (var l in res.Report?.Lines ?? new List<string>()) _out.WriteLine(l);
+            Assert.True(c.BesiegeSettlement(castle.Id).Ok);
+            RunUntil(c, () => c.PlayerSiege?.Stage == SiegeStage.Ready);
+            Assert.True(c.BuildSiegeEngine(0, SiegeEngineKind.Catapult).Ok);
+            Assert.Equal(SiegeEngineKind.Catapult, c.PlayerSiege.Works.Attackers.Single(e => e.Slot == 0).Kind);
+
+            Assert.True(c.AssaultSettlement(SiegeCapturePolicy.Occupy).Ok);
+            Assert.Equal(EncounterKind.Siege, c.PendingPlayerEncounter.Kind);
+            // The walls first, then the keep the defenders fell back to; an auto-resolved win takes each.
+            Assert.True(c.ChooseAutoResolve().Report.PlayerWon);
+            Assert.True(c.PendingPlayerEncounter.IsKeepBattle);
+            CommitResult keep = c.ChooseAutoResolve();
+            Assert.True(keep.Report.PlayerWon);
+            Assert.Equal(c.State.PlayerClanId, castle.OwnerClanId);
+            Assert.Null(c.PlayerSiege);
+            Assert.Empty(InvariantChecker.Check(c));
+        }
+
+        [Fact]
+        public void HideoutSquadFightsTheGangAlone()
+        {
+            Campaign c = NewCampaign();
+            Assert.True(c.DeveloperRevealHideouts().Ok);
+            Settlement camp = c.State.Settlements.First(s => s.Type == SettlementType.Hideout && s.HideoutActive);
+            Assert.True(c.LeaveSettlement().Ok);
+            c.State.PlayerParty.Troops.Add("medieval.squire", 40);
+            c.State.PlayerParty.Position = camp.Position;
+            Assert.Equal(camp.Id, c.HideoutHere()?.Id);
+            // More than the squad limit is refused; the suggested squad goes in, the rest of the party stays out.
+            var all = new Dictionary<string, int> { ["medieval.squire"] = 40 };
+            Assert.False(c.StartHideoutAssault(camp.Id, all, new List<string>()).Ok);
+            c.SuggestHideoutSquad(out var units, out var heroes);
+            Assert.True(c.StartHideoutAssault(camp.Id, units, heroes).Ok);
+            BattlePlan plan = c.PrepareBattle();
+            Assert.Equal(units.Values.Sum() + heroes.Count,
+                plan.Manifest.Combatants.Count(x => x.PartyId == c.State.PlayerPartyId));
+            Assert.True(c.CancelPreparation().Ok);
+            Assert.True(c.ChooseLeave().Ok);
+            Assert.Empty(InvariantChecker.Check(c));
+        }
+
+        [Fact]
+        public void FoundedKingdomPassesALawByCouncilVote()
+        {
+            Campaign c = NewCampaign();
+            Settlement castle = c.State.Settlements.Require("castle.medieval");
+            c.ChangeSettlementOwner(castle, c.State.PlayerClanId);
+            GoTo(c, castle.Id);
+            Assert.Equal("Earn 200 renown before founding a kingdom.", c.FoundKingdomReason("Testmark"));
+            Assert.True(c.DeveloperAddRenown(250).Ok);
+            Assert.True(c.FoundKingdom("Testmark").Ok);
+            Kingdom realm = c.State.Kingdoms.Single(k => k.Name == "Testmark");
+            Assert.Equal(realm.Id, c.State.PlayerClan.KingdomId);
+
+            c.State.PlayerClan.Influence = 100;
+            Assert.True(c.ProposeLaw(KingdomLaw.RoadTolls, false).Ok);
+            KingdomDecision vote = c.State.Politics.Decisions.Single(d => d.KingdomId == realm.Id);
+            Assert.True(c.VoteCouncil(vote.Id, true, 0).Ok);
+            Assert.False(c.LawInForce(realm.Id, KingdomLaw.RoadTolls));
+            Assert.True(c.Wait(72).Ok);
+            RunUntil(c, () => vote.ResolvedMinute >= 0);
+            Assert.True(vote.Passed, vote.Result);
+            Assert.True(c.LawInForce(realm.Id, KingdomLaw.RoadTolls));
+            Assert.Empty(InvariantChecker.Check(c));
+        }
+
+        [Fact]
+        public void ClanArmyOfACompanionWarbandIsValidAndSaves()
+        {
+            Campaign c = NewCampaign();
+            GoTo(c, "town.medieval");
+            Hero companion = c.AvailableCompanions().First();
+            Assert.True(c.RecruitCompanion(companion.Id).Ok);
+            c.State.PlayerParty.Troops.Add("medieval.squire", 20);
+            Assert.True(c.LaunchMilitaryParty(companion.Id, "medieval.squire").Ok);
+            MilitaryPartyState band = c.State.MilitaryParties.Single();
+            Assert.True(c.SetMilitaryPartyBudget(band.Id, true, 30, 100, 20, 40, 500).Ok);
+            Assert.True(c.FormClanArmy(band.Id).Ok);
+            Assert.True(c.State.ClanArmy.Active);
+            Assert.Empty(InvariantChecker.Check(c));
+            // A save made with the army gathered loads back.
+            var saves = new SaveSystem(Path.Combine(Path.GetTempPath(), "tb-v4-" + Guid.NewGuid().ToString("N")));
+            Assert.True(saves.Save(c.State, "army", SaveKind.Manual).Success);
+            LoadResult read = saves.Load("army", Pack.Value);
+            Assert.True(read.Success, read.Error);
+            Assert.True(read.State.ClanArmy.Active);
+        }
+
+        [Fact]
+        public void WantedPlayerIsStoppedAtTheGateAndPaysToGoIn()
+        {
+            Campaign c = NewCampaign();
+            Settlement town = c.State.Settlements.Require("town.medieval");
+            string realm = c.CrimeFactionOf(town);
+            Assert.True(c.DeveloperAddCrime(town.Id, 40).Ok);
+            Assert.Equal(CrimeTier.Wanted, c.CrimeTierWith(town));
+            Assert.True(c.GoToSettlement(town.Id).Ok);
+            RunUntil(c, () => c.CrimeGate() == town);
+            Assert.Equal("", c.State.PlayerParty.CurrentSettlementId);
+            long gold = c.State.PlayerClan.Gold, fine = c.CrimeFine(realm, false);
+            Assert.Equal(820, fine);
+            Assert.True(c.PayCrimeFine(town).Ok);
+            Assert.Equal(gold - fine, c.State.PlayerClan.Gold);
+            Assert.Equal(town.Id, c.State.PlayerParty.CurrentSettlementId);
+            Assert.Equal(CrimeTier.None, c.CrimeTierWith(town));
+            // An outlaw is not dealt with at the gate.
+            Assert.True(c.LeaveSettlement().Ok);
+            Assert.True(c.DeveloperAddCrime(town.Id, 70).Ok);
+            Assert.True(c.GoToSettlement(town.Id).Ok);
+            RunUntil(c, () => c.CrimeGate() == town);
+            Assert.Equal("The gate guards won't deal with an outlaw. Get inside first.", c.PayCrimeFineReason(town));
+            Assert.Equal("", c.SneakInReason());
             Assert.Empty(InvariantChecker.Check(c));
         }
     }

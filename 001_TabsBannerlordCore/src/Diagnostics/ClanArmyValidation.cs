@@ -45,12 +45,12 @@ namespace TabsBannerlord.Core.Diagnostics
             Clan clan = state.Clans.Get(army.OwnerClanId);
             Party leaderPartyCandidate = state.Parties.Get(army.LeaderPartyId);
             // Once active, owner and leader are required, not just optional: both must match the
-            // player, and the leader party must be a lord party of that clan.
+            // player, and the leader party must be the player's warband (or a lord party) of that clan.
             if (string.IsNullOrEmpty(army.Id)
                 || army.OwnerClanId != state.PlayerClanId || clan == null
                 || clan.IsBandit
                 || army.LeaderPartyId != state.PlayerPartyId || leaderPartyCandidate == null
-                || leaderPartyCandidate.Kind != PartyKind.Lord
+                || (leaderPartyCandidate.Kind != PartyKind.Player && leaderPartyCandidate.Kind != PartyKind.Lord)
                 || leaderPartyCandidate.ClanId != army.OwnerClanId)
                 errors.Add("clan army has a bad commander id");
             // A full army runs on five others besides the commander: at most two their own parties and three

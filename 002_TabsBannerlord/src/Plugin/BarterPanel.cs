@@ -147,9 +147,10 @@ namespace TabsBannerlord.Plugin
                     // multiple of the step. For example, with 5230 the top value is 5230 and not
                     // 5200.
                     int snapped = v >= it.Max ? it.Max : (int)(Mathf.Round(v / step) * step);
-                    // The count is only set when the snapped value changes, so an idle slider
-                    // never sends an update.
-                    if (snapped != count) C.SetBarterCount(s, it.Kind, it.Id, it.FromPlayer, snapped);
+                    // The count is only set when the slider moved and the snapped value changes,
+                    // so an idle slider never sends an update (nor re-snaps an exact count that
+                    // "What would it take?" set).
+                    if (v != count && snapped != count) C.SetBarterCount(s, it.Kind, it.Id, it.FromPlayer, snapped);
                     GUI.Label(new Rect(cx + row - 104, rowR.y + 4, 104, 26), count.ToString("N0", CultureInfo.InvariantCulture), Ui._label);
                 } else if (it.Max == 1) {
                     if (Ui.Button(new Rect(cx + row - 140, rowR.y + 4, 140, 36), count > 0 ? "On the table" : "Add", true, count > 0))
