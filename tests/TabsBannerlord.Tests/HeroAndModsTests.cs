@@ -7,7 +7,6 @@ using TabsBannerlord.Core.Campaign;
 using TabsBannerlord.Core.Content;
 using TabsBannerlord.Core.Persistence;
 using TabsBannerlord.Core.State;
-using TabsBannerlord.Core.World;
 using TabsBannerlord.Modding;
 using Xunit;
 
@@ -17,21 +16,14 @@ namespace TabsBannerlord.Tests
     /// commands the plugin's panels call.</summary>
     public class HeroAndModsTests
     {
-        private static readonly Lazy<ContentDatabase> Pack = new Lazy<ContentDatabase>(() => ContentDatabase.LoadWithMods(
-            Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "content"), "*.json").ToDictionary(f => Path.GetFileName(f), f => File.ReadAllText(f)),
-            new List<ModContent>(), out _));
-
-        // A created character in a town of their own culture, as in SettlementAndPartyTests.
-        private static Campaign InTown(string town = "town.medieval", HeroSex sex = HeroSex.Male)
+        // A created character (CampaignTests.Options) in a town of their own culture, developer tools on for the teleport.
+        private static Campaign InTown(HeroSex sex = HeroSex.Male)
         {
-            var o = new NewCampaignOptions
-            {
-                ScenarioId = ProceduralWorld.ScenarioId, StartId = "start.warband", Seed = 7, PlayerName = "Tester",
-                PlayerCulture = "medieval", PlayerSex = sex, StartingAge = CharacterCreation.Ages[0].Age, DeveloperTools = true
-            };
-            foreach (LifeStageDef stage in CharacterCreation.LifeStages) o.LifeStages[stage.Id] = stage.Choices[0].Id;
-            Campaign c = CampaignFactory.Create(Pack.Value, o);
-            Assert.True(c.DeveloperTeleport(town).Ok);
+            NewCampaignOptions o = CampaignTests.Options(true);
+            o.PlayerCulture = "medieval";
+            o.PlayerSex = sex;
+            Campaign c = CampaignFactory.Create(CampaignTests.Pack.Value, o);
+            Assert.True(c.DeveloperTeleport("town.medieval").Ok);
             return c;
         }
 
@@ -269,12 +261,8 @@ namespace TabsBannerlord.Tests
         {
             string work = Path.Combine(AppContext.BaseDirectory, "host-v5-mods"), mods = Path.Combine(AppContext.BaseDirectory, "mods");
             if (Directory.Exists(work)) Directory.Delete(work, true);
-            var o = new NewCampaignOptions { ScenarioId = ProceduralWorld.ScenarioId, StartId = "start.warband", Seed = 7, PlayerName = "Tester", PlayerCulture = "viking", StartingAge = CharacterCreation.Ages[0].Age };
-            foreach (LifeStageDef stage in CharacterCreation.LifeStages) o.LifeStages[stage.Id] = stage.Choices[0].Id;
-            var pack = ContentDatabase.LoadWithMods(Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "content"), "*.json")
-                .ToDictionary(f => Path.GetFileName(f), f => File.ReadAllText(f)), new List<ModContent>(), out _);
             Assert.True(new SaveSystem(Path.Combine(work, "BepInEx", "config", "TabsBannerlord", "saves"))
-                .Save(CampaignFactory.Create(pack, o).State, "mine", SaveKind.Manual, "manual save").Success);
+                .Save(CampaignTests.NewCampaign().State, "mine", SaveKind.Manual, "manual save").Success);
             Write(Path.Combine(mods, "v5guard", "mod.json"), "{\"Id\": \"v5guard\", \"Name\": \"Guard Mod\", \"Version\": 2}");
             Write(Path.Combine(mods, "v5guard", "content", "units.json"), "{\"units\": [{\"Id\": \"viking.v5guard\", \"Name\": \"Fjord Guard\", " +
                 "\"LooksLike\": \"viking.headbutter\", \"Culture\": \"viking\", \"Tier\": 1, \"Role\": \"Infantry\", \"Access\": [\"TownRecruit\"], \"RecruitCost\": 50, \"DailyWage\": 1.5}]}");
@@ -308,15 +296,15 @@ namespace TabsBannerlord.Tests
                 host.Run("click Continue");
                 host.Run("frames 10");
                 Assert.Equal(1, started);
-                // The party starts in a village; its menu is put away for the map.
-                host.Run("click Map");
+                // The party starts in a village; it leaves for the map.
+                host.Run("click Leave");
                 host.Run("click Ledger");
                 Assert.Contains("\"Kept by the mod\"", host.Run("screen"));
                 Assert.True(ledger.IsOpen);
                 host.Run("click Close");
                 Assert.False(ledger.IsOpen);
-                // Time runs on the map: the hour hook is called.
-                host.Run("key Space");
+                // Time runs on the map at the time bar's fast speed: the hour hook is called.
+                host.Run("clickat 935 854");
                 host.Run("frames 120");
                 Assert.True(hours > 0);
             }

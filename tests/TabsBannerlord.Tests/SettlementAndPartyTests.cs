@@ -261,6 +261,8 @@ namespace TabsBannerlord.Tests
             Assert.Single(c.State.Caravans, x => x.OwnerClanId == c.State.PlayerClanId && x.IsActive);
             c.RunSteps(2 * 24 * 60 / c.Rules.StepMinutes);
             Assert.NotEqual("", c.State.Workshops.Single(w => w.OwnerClanId == c.State.PlayerClanId).Status);
+            // The day's expenses reach the ledger the Ledger tab lists.
+            Assert.Contains(c.State.Ledger, e => e.ClanId == c.State.PlayerClanId && e.Account == LedgerAccount.Wages && e.Amount < 0);
             Assert.Empty(InvariantChecker.Check(c));
         }
 

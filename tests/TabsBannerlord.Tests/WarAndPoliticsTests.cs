@@ -8,7 +8,6 @@ using TabsBannerlord.Core.Content;
 using TabsBannerlord.Core.Diagnostics;
 using TabsBannerlord.Core.Persistence;
 using TabsBannerlord.Core.State;
-using TabsBannerlord.Core.World;
 using Xunit;
 
 namespace TabsBannerlord.Tests
@@ -16,24 +15,8 @@ namespace TabsBannerlord.Tests
     /// <summary>War on the map, politics, armies and crime through Core's commands, as the plugin's panels call them.</summary>
     public class WarAndPoliticsTests
     {
-        private static Dictionary<string, string> PackFiles() =>
-            Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "content"), "*.json")
-                .ToDictionary(f => Path.GetFileName(f), f => File.ReadAllText(f));
-
-        private static readonly Lazy<ContentDatabase> Pack =
-            new Lazy<ContentDatabase>(() => ContentDatabase.LoadWithMods(PackFiles(), new List<ModContent>(), out _));
-
-        // A created character on the shipped continent, starting in a Wobblemark village, as CampaignTests makes one.
-        private static Campaign NewCampaign()
-        {
-            var o = new NewCampaignOptions
-            {
-                ScenarioId = ProceduralWorld.ScenarioId, StartId = "start.warband", Seed = 7, PlayerName = "Tester",
-                PlayerCulture = "viking", StartingAge = CharacterCreation.Ages[0].Age, DeveloperTools = true
-            };
-            foreach (LifeStageDef stage in CharacterCreation.LifeStages) o.LifeStages[stage.Id] = stage.Choices[0].Id;
-            return CampaignFactory.Create(Pack.Value, o);
-        }
+        private static Campaign NewCampaign() =>
+            CampaignFactory.Create(CampaignTests.Pack.Value, CampaignTests.Options(developerTools: true));
 
         // Lets campaign time run as the map does (a frame at a time, resuming after the pauses the campaign forces) until done.
         private static void RunUntil(Campaign c, Func<bool> done, int hours = 96)
@@ -141,7 +124,7 @@ namespace TabsBannerlord.Tests
             // A save made with the army gathered loads back.
             var saves = new SaveSystem(Path.Combine(Path.GetTempPath(), "tb-v4-" + Guid.NewGuid().ToString("N")));
             Assert.True(saves.Save(c.State, "army", SaveKind.Manual).Success);
-            LoadResult read = saves.Load("army", Pack.Value);
+            LoadResult read = saves.Load("army", CampaignTests.Pack.Value);
             Assert.True(read.Success, read.Error);
             Assert.True(read.State.ClanArmy.Active);
         }
@@ -171,6 +154,32 @@ namespace TabsBannerlord.Tests
             Assert.Equal("The gate guards won't deal with an outlaw. Get inside first.", c.PayCrimeFineReason(town));
             Assert.Equal("", c.SneakInReason());
             Assert.Empty(InvariantChecker.Check(c));
+        }
+
+        [Fact]
+        public void Explore3()
+        {
+            var o = new System.Text.StringBuilder();
+            void P(string what, CommandResult r) => o.AppendLine(what + ": " + r.Ok + " " + r.Message);
+            Campaign c = NewCampaign();
+            GoTo(c, "town.medieval");
+            Assert.True(c.DeveloperAddRenown(250).Ok);
+            P("vassal", c.JoinKingdomService("kingdom.continent.medieval", true));
+            P("war", c.DeveloperSetWar("kingdom.continent.tribal", true));
+            P("gather", c.DeveloperGatherArmies());
+            var armies = c.State.KingdomArmies?.Armies;
+            o.AppendLine("armies " + (armies == null ? "null" : string.Join(",", armies.Select(a => a.Id + ":" + a.KingdomId))));
+            P("goto", c.DeveloperGoToArmy());
+            foreach (var a in armies ?? new List<AiArmy>()) { o.AppendLine("join reason " + a.Id + " " + c.JoinAiArmyReason(a.Id)); }
+            var mine = armies?.FirstOrDefault(a => c.JoinAiArmyReason(a.Id) == "");
+            if (mine != null) P("join", c.JoinAiArmy(mine.Id));
+            o.AppendLine("inv " + string.Join(";", InvariantChecker.Check(c)));
+            for (int k = 0; k < 24 * 60; k++) { if (c.State.Clock.Speed == TimeSpeed.Paused) c.SetSpeed(TimeSpeed.Normal); c.Tick(1.0 / 60); if (c.PendingPlayerEncounter != null) { o.AppendLine("encounter " + c.PendingPlayerEncounter.Kind); break; } }
+            o.AppendLine("time " + c.FormatTime(c.State.Clock.Minute) + " act " + c.State.Player.Activity);
+            o.AppendLine("inv " + string.Join(";", InvariantChecker.Check(c)));
+            P("leave army", c.LeaveAiArmy());
+            o.AppendLine("inv " + string.Join(";", InvariantChecker.Check(c)));
+            Assert.Fail(o.ToString());
         }
     }
 }

@@ -150,6 +150,8 @@ namespace TabsBannerlord.Core.Campaign
             else if (quote.HoldingIds.Count > 0 && !string.IsNullOrEmpty(target.KingdomId)
                      && C.TruceDaysRemaining(target.KingdomId, quote.ToKingdomId) > 0)
                 quote.Reason = "Taking this landed clan would break your truce with its kingdom.";
+            else if (quote.StartsWar && C.Allied(target.KingdomId, quote.ToKingdomId))
+                quote.Reason = "Taking this landed clan would break your alliance with its kingdom.";
             else if (quote.Relation < quote.RequiredRelation && !ignoreRelation && !C.RecruitPersuaded(target.Id))
                 quote.Reason = "This clan requires " + quote.RequiredRelation + " relation with you (currently " + quote.Relation + ").";
             else if (State.PlayerClan.Gold < quote.GoldCost)
