@@ -16,20 +16,13 @@ namespace TabsBannerlord.Tests
     /// <summary>Settlements, party, prisoners, trade, economy and the stable, through the Campaign commands the plugin's panels call.</summary>
     public class SettlementAndPartyTests
     {
-        private static readonly Lazy<ContentDatabase> Pack = new Lazy<ContentDatabase>(() => ContentDatabase.LoadWithMods(
-            Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "content"), "*.json").ToDictionary(f => Path.GetFileName(f), f => File.ReadAllText(f)),
-            new List<ModContent>(), out _));
-
         // A created character, as in CampaignTests; developer tools on, so a test can move the party as the F8 World tab does.
         private static Campaign NewCampaign(string start = "start.warband")
         {
-            var o = new NewCampaignOptions
-            {
-                ScenarioId = ProceduralWorld.ScenarioId, StartId = start, Seed = 7, PlayerName = "Tester",
-                PlayerCulture = "medieval", StartingAge = CharacterCreation.Ages[0].Age, DeveloperTools = true
-            };
-            foreach (LifeStageDef stage in CharacterCreation.LifeStages) o.LifeStages[stage.Id] = stage.Choices[0].Id;
-            return CampaignFactory.Create(Pack.Value, o);
+            NewCampaignOptions o = CampaignTests.Options(true);
+            o.StartId = start;
+            o.PlayerCulture = "medieval";
+            return CampaignFactory.Create(CampaignTests.Pack.Value, o);
         }
 
         internal static Settlement Here(Campaign c) => c.State.Settlements.Get(c.State.PlayerParty.CurrentSettlementId);

@@ -82,10 +82,9 @@ namespace TabsBannerlord.Tests
             Assert.Empty(InvariantChecker.Check(c));
         }
 
-        [Fact]
-        public void FoundedKingdomPassesALawByCouncilVote()
+        // The player takes a castle of Wobblemark's, holds court there and founds a kingdom, as the realm panel does.
+        private static Kingdom FoundKingdomAtACastle(Campaign c)
         {
-            Campaign c = NewCampaign();
             Settlement castle = c.State.Settlements.Require("castle.medieval");
             c.ChangeSettlementOwner(castle, c.State.PlayerClanId);
             GoTo(c, castle.Id);
@@ -94,7 +93,14 @@ namespace TabsBannerlord.Tests
             Assert.True(c.FoundKingdom("Testmark").Ok);
             Kingdom realm = c.State.Kingdoms.Single(k => k.Name == "Testmark");
             Assert.Equal(realm.Id, c.State.PlayerClan.KingdomId);
+            return realm;
+        }
 
+        [Fact]
+        public void FoundedKingdomPassesALawByCouncilVote()
+        {
+            Campaign c = NewCampaign();
+            Kingdom realm = FoundKingdomAtACastle(c);
             c.State.PlayerClan.Influence = 100;
             Assert.True(c.ProposeLaw(KingdomLaw.RoadTolls, false).Ok);
             KingdomDecision vote = c.State.Politics.Decisions.Single(d => d.KingdomId == realm.Id);
@@ -104,6 +110,32 @@ namespace TabsBannerlord.Tests
             RunUntil(c, () => vote.ResolvedMinute >= 0);
             Assert.True(vote.Passed, vote.Result);
             Assert.True(c.LawInForce(realm.Id, KingdomLaw.RoadTolls));
+            Assert.Empty(InvariantChecker.Check(c));
+        }
+
+        [Fact]
+        public void RecruitedClanJoinsTheRealmAndItsLordAnswersTheArmyCall()
+        {
+            Campaign c = NewCampaign();
+            Kingdom realm = FoundKingdomAtACastle(c);
+            // Frostheim takes an alliance against a shared enemy.
+            Assert.True(c.DeclareKingdomWar("kingdom.continent.medieval").Ok);
+            Assert.True(c.ProposeAlliance("kingdom.continent.viking").Ok);
+            c.State.PlayerClan.Influence = 500;
+            c.State.PlayerClan.Gold = 20000;
+            foreach (string clan in new[] { "clan.continent.viking.wardens", "clan.continent.spooky.wardens" })
+                Assert.True(c.DeveloperAdjustRelation(clan, 40).Ok);
+            // A landed clan's old kingdom goes to war with yours: never an ally's.
+            Assert.Equal("Taking this landed clan would break your alliance with its kingdom.",
+                c.QuoteClanRecruitment("clan.continent.viking.wardens").Reason);
+            Assert.True(c.RecruitClan("clan.continent.spooky.wardens").Ok);
+            Assert.Equal(realm.Id, c.State.Clans.Require("clan.continent.spooky.wardens").KingdomId);
+            Assert.True(c.State.AtWar(realm.Id, "kingdom.continent.spooky"));
+
+            Party lord = c.State.Parties.First(p => p.Kind == PartyKind.Lord && p.ClanId == "clan.continent.spooky.wardens");
+            Assert.True(c.CallKingdomArmyParty(lord.Id).Ok);
+            Assert.True(c.State.ClanArmy.Active);
+            Assert.Contains(c.State.ClanArmy.Members, m => m.PartyId == lord.Id && m.KingdomCall);
             Assert.Empty(InvariantChecker.Check(c));
         }
 
@@ -154,32 +186,6 @@ namespace TabsBannerlord.Tests
             Assert.Equal("The gate guards won't deal with an outlaw. Get inside first.", c.PayCrimeFineReason(town));
             Assert.Equal("", c.SneakInReason());
             Assert.Empty(InvariantChecker.Check(c));
-        }
-
-        [Fact]
-        public void Explore3()
-        {
-            var o = new System.Text.StringBuilder();
-            void P(string what, CommandResult r) => o.AppendLine(what + ": " + r.Ok + " " + r.Message);
-            Campaign c = NewCampaign();
-            GoTo(c, "town.medieval");
-            Assert.True(c.DeveloperAddRenown(250).Ok);
-            P("vassal", c.JoinKingdomService("kingdom.continent.medieval", true));
-            P("war", c.DeveloperSetWar("kingdom.continent.tribal", true));
-            P("gather", c.DeveloperGatherArmies());
-            var armies = c.State.KingdomArmies?.Armies;
-            o.AppendLine("armies " + (armies == null ? "null" : string.Join(",", armies.Select(a => a.Id + ":" + a.KingdomId))));
-            P("goto", c.DeveloperGoToArmy());
-            foreach (var a in armies ?? new List<AiArmy>()) { o.AppendLine("join reason " + a.Id + " " + c.JoinAiArmyReason(a.Id)); }
-            var mine = armies?.FirstOrDefault(a => c.JoinAiArmyReason(a.Id) == "");
-            if (mine != null) P("join", c.JoinAiArmy(mine.Id));
-            o.AppendLine("inv " + string.Join(";", InvariantChecker.Check(c)));
-            for (int k = 0; k < 24 * 60; k++) { if (c.State.Clock.Speed == TimeSpeed.Paused) c.SetSpeed(TimeSpeed.Normal); c.Tick(1.0 / 60); if (c.PendingPlayerEncounter != null) { o.AppendLine("encounter " + c.PendingPlayerEncounter.Kind); break; } }
-            o.AppendLine("time " + c.FormatTime(c.State.Clock.Minute) + " act " + c.State.Player.Activity);
-            o.AppendLine("inv " + string.Join(";", InvariantChecker.Check(c)));
-            P("leave army", c.LeaveAiArmy());
-            o.AppendLine("inv " + string.Join(";", InvariantChecker.Check(c)));
-            Assert.Fail(o.ToString());
         }
     }
 }

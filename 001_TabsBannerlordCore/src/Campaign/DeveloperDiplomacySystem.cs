@@ -177,7 +177,7 @@ namespace TabsBannerlord.Core.Campaign
         {
             string why = C.DeveloperCampaignReason(); if (why.Length > 0) return CommandResult.Fail(why);
             int n = C.FormAiArmies(true);
-            return n <= 0 ? CommandResult.Fail("No realm at war has free lords for an army (or each already has one).") : CommandResult.Success("Developer: " + n + " army" + (n == 1 ? "" : "ies") + " gathered (see Realm → Army → Realm armies).");
+            return n <= 0 ? CommandResult.Fail("No realm at war has free lords for an army (or each already has one).") : CommandResult.Success("Developer: " + n + " arm" + (n == 1 ? "y" : "ies") + " gathered (see Realm → Army → Realm armies).");
         }
         public CommandResult DeveloperGoToArmy()
         {
