@@ -36,7 +36,7 @@ namespace TabsBannerlord.Tests
         }
 
         [Fact]
-        public void SiegeWithEnginesThenAssaultTakesWallsKeepAndTown()
+        public void SiegeWithEnginesThenAssaultTakesWallsKeepAndCastle()
         {
             Campaign c = NewCampaign();
             Settlement castle = c.State.Settlements.Require("castle.medieval");
