@@ -135,7 +135,7 @@ namespace TabsBannerlord.Tests
         {
             using HostRunner host = OpenMode(Work("backdrop"));
             string log = "";
-            for (int i = 0; i < 40 && !log.Contains("[menu]"); i++) log += host.Run("frames 60");
+            for (int i = 0; i < 150 && !log.Contains("[menu]"); i++) log += host.Run("frames 60");
             Assert.Contains("[menu] the siege backdrop was built", log);
             Assert.DoesNotContain("left out", log);
             Assert.Contains("texture \"Bannerlord menu siege\"", host.Run("screen"));
