@@ -3,6 +3,10 @@ using System.IO;
 using Host;
 using Xunit;
 
+// The host's engine is one per process, and the plugin's background work needs the thread pool that parallel
+// test classes would hold: the tests run one class at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace TabsBannerlord.Tests
 {
     /// <summary>The start, through the host example as the user runs it: the game's menu, the loader, the script commands.</summary>
