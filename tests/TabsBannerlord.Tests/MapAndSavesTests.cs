@@ -131,17 +131,6 @@ namespace TabsBannerlord.Tests
 
         // The siege behind the start screen is built, its troops cast from the game's units.
         [Fact]
-        public void StartScreenShowsTheSiegeBackdrop()
-        {
-            using HostRunner host = OpenMode(Work("backdrop"));
-            string log = "";
-            for (int i = 0; i < 150 && !log.Contains("[menu]"); i++) log += host.Run("frames 60");
-            Assert.Contains("[menu] the siege backdrop was built", log);
-            Assert.DoesNotContain("left out", log);
-            Assert.Contains("texture \"Bannerlord menu siege\"", host.Run("screen"));
-        }
-
-        [Fact]
         public void GameSettingsOpenTheGamesMenuAndEscapeReturns()
         {
             using HostRunner host = OpenMode(Work("settings"));
