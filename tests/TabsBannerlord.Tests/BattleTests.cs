@@ -28,8 +28,7 @@ namespace TabsBannerlord.Tests
         private static (Campaign, Party, BattlePlan, ReinforcementScheduler) LaunchedFieldBattle()
         {
             Campaign c = NewCampaign();
-            Party player = c.State.PlayerParty, bandit = c.State.Parties.First(p => p.Kind == PartyKind.Bandit && p.HideoutGuardOf == "");
-            Assert.True(c.LeaveSettlement().Ok);
+            var (player, bandit) = CampaignTests.OutWithABandit(c);
             player.Troops.Add("medieval.squire", 30);
             bandit.Position = player.Position;
             c.StartEncounter(player, bandit);

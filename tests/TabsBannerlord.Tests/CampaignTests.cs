@@ -39,6 +39,13 @@ namespace TabsBannerlord.Tests
 
         internal static Campaign NewCampaign(ContentDatabase content = null) => CampaignFactory.Create(content ?? Pack.Value, Options());
 
+        // The player's party, out of its settlement, and a roaming bandit party (not a hideout's guard).
+        internal static (Party player, Party bandit) OutWithABandit(Campaign c)
+        {
+            Assert.True(c.LeaveSettlement().Ok);
+            return (c.State.PlayerParty, c.State.Parties.First(p => p.Kind == PartyKind.Bandit && p.HideoutGuardOf == ""));
+        }
+
         private static string Json(CampaignState s) => new JsonSerializer().ToNode(s, typeof(CampaignState)).ToJson();
 
         private static SaveSystem Saves() =>
@@ -91,8 +98,7 @@ namespace TabsBannerlord.Tests
         public void AutoResolveChangesBothSides()
         {
             Campaign c = NewCampaign();
-            Party player = c.State.PlayerParty, bandit = c.State.Parties.First(p => p.Kind == PartyKind.Bandit && p.HideoutGuardOf == "");
-            Assert.True(c.LeaveSettlement().Ok);
+            var (player, bandit) = OutWithABandit(c);
             player.Troops.Add("medieval.squire", 30);
             bandit.Position = player.Position;
             c.StartEncounter(player, bandit);

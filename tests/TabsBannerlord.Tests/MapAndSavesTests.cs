@@ -87,8 +87,7 @@ namespace TabsBannerlord.Tests
         public void EncounterSurrenderLeadsIntoACaptivityThatPasses()
         {
             Campaign c = NewCampaign();
-            Party player = c.State.PlayerParty, bandit = c.State.Parties.First(p => p.Kind == PartyKind.Bandit && p.HideoutGuardOf == "");
-            Assert.True(c.LeaveSettlement().Ok);
+            var (player, bandit) = CampaignTests.OutWithABandit(c);
             bandit.Troops.Add(bandit.Troops.Stacks.First().UnitId, 30);
             bandit.Position = player.Position;
             c.StartEncounter(bandit, player);

@@ -124,8 +124,7 @@ namespace TabsBannerlord.Tests
         public void RescuedTroopsJoinFromTheReport()
         {
             Campaign c = NewCampaign();
-            Party player = c.State.PlayerParty, bandit = c.State.Parties.First(p => p.Kind == PartyKind.Bandit && p.HideoutGuardOf == "");
-            Assert.True(c.LeaveSettlement().Ok);
+            var (player, bandit) = CampaignTests.OutWithABandit(c);
             player.Troops.Add("medieval.squire", 20);
             // A lone bandit is beaten outright (a party that routs takes its captives along).
             bandit.Troops.Stacks.RemoveAll(st => st.UnitId != bandit.Troops.Stacks[0].UnitId);
