@@ -52,6 +52,8 @@ namespace Host
             host._manager = new GameObject("BepInEx_Manager");
             Object.DontDestroyOnLoad(host._manager);
             Chainloader.LoadPlugins(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "TabsBannerlord.dll")), host._manager);
+            // Then a second plugin installed beside it, the example mod (ExampleMod.cs): once a process, as what it registers with the mod API stays.
+            if (!Chainloader.PluginInfos.ContainsKey(ExampleMod.Guid)) Chainloader.LoadPlugins(typeof(ExampleMod).Assembly, host._manager);
             host.Frames(SettleFrames);
             lock (host._printed) host.StartLog = host._printed.ToString();
             return host;

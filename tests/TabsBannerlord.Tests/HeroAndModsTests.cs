@@ -244,7 +244,7 @@ namespace TabsBannerlord.Tests
         }
     }
 
-    /// <summary>J27 through the host, as a player installs and orders mods and a C# mod uses the API.</summary>
+    /// <summary>J27 through the host, as a player installs and orders mods and the host's example mod uses the API.</summary>
     [Collection("Host")]
     public class ModsHostTests
     {
@@ -255,7 +255,7 @@ namespace TabsBannerlord.Tests
         }
 
         // Folder mods beside the plugin load their content or show why not; the Mods page turns one off and moves it,
-        // into mods.json; a C# mod's started and hour hooks run, its map button opens its window.
+        // into mods.json; the example C# mod is listed, its map button opens its window, its hour count goes up.
         [Fact]
         public void FolderModsAndApiModLoadShowAndToggle()
         {
@@ -268,15 +268,14 @@ namespace TabsBannerlord.Tests
                 "\"LooksLike\": \"viking.headbutter\", \"Culture\": \"viking\", \"Tier\": 1, \"Role\": \"Infantry\", \"Access\": [\"TownRecruit\"], \"RecruitCost\": 50, \"DailyWage\": 1.5}]}");
             Write(Path.Combine(mods, "v5needy", "mod.json"), "{\"Id\": \"v5needy\", \"Name\": \"Needy Mod\", \"Requires\": [\"v5absent\"]}");
             Write(Path.Combine(mods, "v5needy", "content", "units.json"), "{\"units\": []}");
-            int started = 0, hours = 0;
-            BannerlordApi.RegisterMod("v5.api", "Api Mod", "2.1", "Tester");
-            BannerlordApi.OnCampaignStarted("v5.api", _ => started++);
-            BannerlordApi.OnHourPassed("v5.api", _ => hours++);
-            ModWindow ledger = BannerlordApi.AddWindow("v5.api", "Ledger", 600, 400, r => BannerlordApi.Label(r, "Kept by the mod"));
-            BannerlordApi.AddMapButton("v5.api", "Ledger", "Open the ledger", ledger.Open);
+            // The last session's order; the example mod, not in it, comes after.
+            Write(Path.Combine(work, "BepInEx", "config", "TabsBannerlord", "mods.json"), "{\"Order\": [\"v5guard\", \"v5needy\"]}");
+            int started = 0;
             try
             {
                 using HostRunner host = HostRunner.Start(work);
+                // The started hook, which the example does not use, by hand on its id.
+                BannerlordApi.OnCampaignStarted(ExampleMod.Guid, _ => started++);
                 Assert.Contains("[mods] content of v5guard loaded", host.StartLog);
                 Assert.NotNull(BannerlordApi.Content.Units.Get("viking.v5guard"));
                 host.Run("click BANNERLORD");
@@ -285,12 +284,12 @@ namespace TabsBannerlord.Tests
                 string page = host.Run("screen");
                 Assert.Contains("\"Guard Mod v2\"", page);
                 Assert.Contains("\"Not loaded: needs the mod 'v5absent', which isn't installed or is off\"", page);
-                Assert.Contains("\"Api Mod v2 by Tester\"", page);
-                // The last listed (v5needy) is turned off and moved up one.
+                Assert.Contains("\"Example Mod v1\"", page);
+                // v5needy is moved down below the example mod, then turned off.
+                host.Run("click Down");
                 host.Run("click On");
-                host.Run("click Up");
                 string settings = File.ReadAllText(Path.Combine(work, "BepInEx", "config", "TabsBannerlord", "mods.json"));
-                Assert.Matches("\"Order\": \\[\\s*\"v5.api\",\\s*\"v5needy\",\\s*\"v5guard\"", settings);
+                Assert.Matches("\"Order\": \\[\\s*\"v5guard\",\\s*\"tabsbannerlord.example\",\\s*\"v5needy\"", settings);
                 Assert.Matches("\"Disabled\": \\[\\s*\"v5needy\"", settings);
                 host.Run("click Back");
                 host.Run("click Continue");
@@ -298,20 +297,22 @@ namespace TabsBannerlord.Tests
                 Assert.Equal(1, started);
                 // The party starts in a village; it leaves for the map.
                 host.Run("click Leave");
-                host.Run("click Ledger");
-                Assert.Contains("\"Kept by the mod\"", host.Run("screen"));
-                Assert.True(ledger.IsOpen);
+                host.Run("click Example");
+                int hours = Hours(host.Run("screen"));
                 host.Run("click Close");
-                Assert.False(ledger.IsOpen);
                 // Time runs on the map at the time bar's fast speed: the hour hook is called.
                 host.Run("clickat 935 854");
                 host.Run("frames 120");
-                Assert.True(hours > 0);
+                host.Run("click Example");
+                Assert.True(Hours(host.Run("screen")) > hours);
             }
             finally
             {
                 Directory.Delete(mods, true);
             }
         }
+
+        // The count the example mod's window shows.
+        private static int Hours(string screen) => int.Parse(System.Text.RegularExpressions.Regex.Match(screen, "\"Hours counted: (\\d+)\"").Groups[1].Value);
     }
 }
