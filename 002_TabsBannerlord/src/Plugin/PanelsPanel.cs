@@ -147,10 +147,10 @@ namespace TabsBannerlord.Plugin {
             // saved" line.
             float menuH = continueSave == null ? 194f : 228f;
             float spectateH = CampaignDevTools ? 54f : 0f;  // room for the siege test tools button
-            // 462 is the height of the fixed rows and the footer below the first button. For
-            // example, with a continue save, developer tools and no notice, the panel is 228 + 462
-            // + 54 = 744 high.
-            Rect r = Center(w, h, 600f, menuH + 462 + spectateH + noticeStrip);
+            // 516 is the height of the fixed rows and the footer below the first button. For
+            // example, with a continue save, developer tools and no notice, the panel is 228 + 516
+            // + 54 = 798 high.
+            Rect r = Center(w, h, 600f, menuH + 516 + spectateH + noticeStrip);
             Ui.Document(r, PaperKind.Charter, UiSkin.Lapis);
             StartMasthead(r);
             if (continueSave != null) {
@@ -169,7 +169,8 @@ namespace TabsBannerlord.Plugin {
             // Tutorials start from here too, before any campaign exists; the
             // chooser offers the two things a tutorial attaches to.
             if (Ui.IconButton(new Rect(bx, by + 162f, 460f, 42f), UiIcon.Help, "Tutorial", "Optional guided parts (the basics, battles, sieges, kingdoms, the arena, horses, smithing and more), in a new campaign or your latest one.", enabled: true, accent: false)) { Ui.OpenTutorialChooser(); return; }
-            by += 54f; // the rows below move down one step
+            if (Ui.IconButton(new Rect(bx, by + 216f, 460f, 42f), UiIcon.Info, "What's new", "What each update added, newest first.", enabled: true, accent: false)) { Ui.OpenWhatsNew(); return; }
+            by += 108f; // the rows below move down two steps
             // When shown, the siege tools button takes the row that spectateH reserved. Every row
             // below is shifted by that same amount.
             if (CampaignDevTools && Ui.IconButton(new Rect(bx, by + 162f, 460f, 42f), UiIcon.Engineering, "Siege test tools", "Instant attacking and defending siege battles. [F8]", enabled: true, accent: false)) Ui.OpenDeveloperTools();
