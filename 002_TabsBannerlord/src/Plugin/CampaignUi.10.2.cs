@@ -233,6 +233,7 @@ namespace TabsBannerlord.Plugin
                 (SandboxMapKind.Siege, UiIcon.Siege, "A walled castle with its gatehouse, keep and town behind, siege towers, ram and ladders before it."),
                 (SandboxMapKind.Field, UiIcon.Map, "Open country: hills, woods, a river, a village or ruins, ringed by the far country."),
                 (SandboxMapKind.Arena, UiIcon.Crown, "The tournament arena, its stands full."),
+                (SandboxMapKind.Keep, UiIcon.Home, "The great hall inside a castle's keep."),
                 (SandboxMapKind.Town, UiIcon.Town, "A walled town's streets, square and market."),
                 (SandboxMapKind.Castle, UiIcon.Castle, "A castle's courtyard inside its walls.")
             };

@@ -281,7 +281,7 @@ namespace TabsBannerlord.Plugin
                 // 5 stays 5, and 0 stays 0.
                 n = (n + 4) / 5 * 5;
             }
-            // Every kind except Field gets materials and winter. Town then adds the siege mode,
+            // Every kind except Field gets materials and winter. Siege then adds the siege mode,
             // and other kinds get a layout button in that slot instead.
             if (o.Kind != SandboxMapKind.Field)
             {
@@ -290,7 +290,7 @@ namespace TabsBannerlord.Plugin
                 Option(UiIcon.Castle, "Stone", "Stone walls and houses, as in most realms.", false, ref o.Timber);
                 Option(UiIcon.Village, "Log fort", "Timber palisades and log houses, as in the northern realms.", true, ref o.Timber);
                 o.Snow = Toggle(UiIcon.Moon, "Winter", "Snow on the ground and roofs.", o.Snow);
-                if (o.Kind == SandboxMapKind.Town)
+                if (o.Kind == SandboxMapKind.Siege)
                 {
                     // Working siege and scenery only are two choices for the one bool,
                     // WorkingSiege, shown side by side.
@@ -300,8 +300,8 @@ namespace TabsBannerlord.Plugin
                 else if (TabButton(NextCell(), UiIcon.Play, "New layout", "Lay the streets and houses out afresh.", true, false))
                     o.Seed = o.Seed * 7919 + 13 & 0x7fff;
             }
-            // Town's siege pieces always start on their own row under the look options.
-            if (o.Kind == SandboxMapKind.Town)
+            // The siege pieces always start on their own row under the look options.
+            if (o.Kind == SandboxMapKind.Siege)
             {
                 NewRow();
                 o.LeftBreach = Toggle(UiIcon.Warning, "West breach", "The western wall is broken through.", o.LeftBreach);
@@ -330,10 +330,10 @@ namespace TabsBannerlord.Plugin
                 if (TabButton(NextCell(), UiIcon.Play, "New layout", "Lay the woods, rocks and features out afresh.", true, false))
                     o.Seed = o.Seed * 7919 + 13 & 0x7fff;
             }
-            // Light is offered only for Town and Field. Other kinds keep whatever Hour they
+            // Light is offered only for Siege and Field. Other kinds keep whatever Hour they
             // already have. An Hour other than 12, 19 or 23 leaves none of these buttons
             // highlighted.
-            if (o.Kind == SandboxMapKind.Town || o.Kind == SandboxMapKind.Field)
+            if (o.Kind == SandboxMapKind.Siege || o.Kind == SandboxMapKind.Field)
             {
                 NewRow();
                 Option(UiIcon.Sun, "Day", "Noon light.", 12, ref o.Hour);
@@ -341,9 +341,9 @@ namespace TabsBannerlord.Plugin
                 Option(UiIcon.Moon, "Night", "Night, torches lit.", 23, ref o.Hour);
             }
             string note = "Blue places at the south, red at the north. Troops find their way round walls and houses";
-            // The closing sentence depends on the kind and, for towns, on WorkingSiege, so it
+            // The closing sentence depends on the kind and, for sieges, on WorkingSiege, so it
             // matches the toggles above.
-            note += o.Kind == SandboxMapKind.Town ? (o.WorkingSiege ? "; blue climbs the ladders and towers and the ram breaks the gate." : ", through breaches only.") : ".";
+            note += o.Kind == SandboxMapKind.Siege ? (o.WorkingSiege ? "; blue climbs the ladders and towers and the ram breaks the gate." : ", through breaches only.") : ".";
             GUI.Label(new Rect(ox, r.yMax - 128f, pw, 26f), note, _small);
             // Notice may be null, so an empty fallback is passed instead.
             PanelFeedback(new Rect(r.x + 32f, r.yMax - 100f, r.width - 64f, 30f), _p.Notice ?? "");

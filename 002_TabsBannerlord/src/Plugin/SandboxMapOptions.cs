@@ -65,16 +65,16 @@ namespace TabsBannerlord.Plugin
                 {
                     parts.Add("winter");
                 }
-                if (Kind == SandboxMapKind.Castle || Kind == SandboxMapKind.Field)
+                if (Kind == SandboxMapKind.Siege || Kind == SandboxMapKind.Field)
                 {
                     // Hour is not range-checked. 7 gives "07:00".
                     parts.Add(Hour.ToString("00") + ":00");
                 }
-                if (Kind == SandboxMapKind.Castle)
+                if (Kind == SandboxMapKind.Siege)
                 {
                     parts.Add(WorkingSiege ? "working siege" : "scenery only");
                 }
-                // A stone castle at hour 12 with a working siege reads "Castle courtyard, stone,
+                // A stone castle at hour 12 with a working siege reads "Castle siege, stone,
                 // 12:00, working siege".
                 return string.Join(", ", parts.ToArray());
             }

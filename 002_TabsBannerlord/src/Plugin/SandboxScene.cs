@@ -467,7 +467,7 @@ namespace TabsBannerlord.Plugin
             Vector3 fogCenter = o.Kind == SandboxMapKind.Keep && _geometry.HasKeepHall
                 ? Origin + new Vector3(0f, 0f, _geometry.KeepHallRect.CenterZ)
                 : Origin;
-            _settings = SiegeSceneSettings.Create(fogCenter, _root.transform, true);
+            _settings = SiegeSceneSettings.Create(fogCenter, _root.transform, false);
 
             // The far country around the map.
             if (needsLighting)
