@@ -46,5 +46,15 @@ namespace TabsBannerlord.Tests
             Assert.Contains("texture \"Bannerlord.Icon.Party\"", screen);
             Assert.Contains("label \"8/35\"", screen);
         }
+
+        [Fact]
+        public void ClearingEveryRealmRefusesTheNewCampaign()
+        {
+            using var host = StartHost("no-realms");
+            foreach (string line in new[] { "click BANNERLORD", "click Got it", "click New campaign", "click Clear" }) host.Run(line);
+            string screen = host.Run("screen");
+            Assert.Contains("label \"A campaign needs at least 2 realms.\"", screen);
+            Assert.Contains("label (disabled) \"Next: Identity\"", screen);
+        }
     }
 }

@@ -306,9 +306,12 @@ internal sealed class CharacterCreationPanel
         // Options are rebuilt every frame so the validation message always reflects the current
         // draft.
         var options = CreationOptions(scenario, start);
-        // A clan always needs a name before the campaign's own checks are worth showing.
+        // A clan always needs a name before the campaign's own checks are worth showing. No realm
+        // ticked leaves the options' realms empty, which reads as the usual twelve, so the realms
+        // page's rule refuses it here.
         var error = string.IsNullOrWhiteSpace(_creationClan)
             ? "Enter a clan name."
+            : scenario.Id == "scenario.continent" && Ui.CreationRealmIds().Count == 0 ? TabsBannerlord.Core.World.ProceduralWorld.RealmsError(null)
             : CampaignFactory.ValidateOptions(_p.Content, options).FirstOrDefault() ?? "";
         Ui.PanelFooter(r);
         if (Ui.IconButton(new Rect(r.x + 24, r.yMax - 64, 180, 44), UiIcon.Back, "Back",

@@ -94,8 +94,9 @@ namespace TabsBannerlord.Plugin
 			var planOptions = new NewCampaignOptions { ScenarioId = "scenario.continent" };
 			AddToOptions(planOptions);
 			Ui._creationPlan = CampaignFactory.PlanRealms(_p.Content, planOptions, warnings);
-			// Only the first warning is shown. An empty string means no problem.
-			Ui._creationPlanError = warnings.FirstOrDefault() ?? "";
+			// Only the first warning is shown. An empty string means no problem. No realm ticked
+			// plans nothing (an empty list is the usual twelve), so the 2–20 rule is asked here.
+			Ui._creationPlanError = warnings.FirstOrDefault() ?? (ids.Count == 0 ? ProceduralWorld.RealmsError(null) : "");
 			return Ui._creationPlan;
 		}
 
