@@ -19,7 +19,8 @@ using Object = UnityEngine.Object;
 namespace Host
 {
     /// <summary>
-    /// Script commands: <c>click &lt;text&gt;</c>, <c>clickat &lt;x&gt; &lt;y&gt;</c>, <c>key &lt;KeyCode&gt;</c>,
+    /// Script commands: <c>click &lt;text&gt;</c>, <c>clickat &lt;x&gt; &lt;y&gt;</c>, <c>rightclickat &lt;x&gt; &lt;y&gt;</c>,
+    /// <c>scroll &lt;x&gt; &lt;y&gt; &lt;lines&gt;</c>, <c>key &lt;KeyCode&gt;</c>, <c>hold &lt;KeyCode&gt; &lt;frames&gt;</c>,
     /// <c>type &lt;text&gt;</c>, <c>frames &lt;n&gt;</c>, <c>screen</c>; a line starting with <c>#</c> is a comment.
     /// </summary>
     public sealed class HostRunner : IDisposable
@@ -74,15 +75,27 @@ namespace Host
                 {
                     case "click": Click(rest); break;
                     case "clickat":
+                    case "rightclickat":
                         string[] xy = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                        EngineLoop.QueueMouseClick(new Vector2(float.Parse(xy[0], CultureInfo.InvariantCulture), float.Parse(xy[1], CultureInfo.InvariantCulture)));
+                        EngineLoop.QueueMouseClick(new Vector2(float.Parse(xy[0], CultureInfo.InvariantCulture), float.Parse(xy[1], CultureInfo.InvariantCulture)), verb == "clickat" ? 0 : 1);
+                        Frames(SettleFrames);
+                        break;
+                    case "scroll":
+                        string[] at = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                        EngineLoop.QueueScroll(new Vector2(float.Parse(at[0], CultureInfo.InvariantCulture), float.Parse(at[1], CultureInfo.InvariantCulture)), float.Parse(at[2], CultureInfo.InvariantCulture));
                         Frames(SettleFrames);
                         break;
                     case "key": EngineLoop.QueueKey(Enum.Parse<KeyCode>(rest, true)); Frames(SettleFrames); break;
+                    case "hold":
+                        string[] held = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                        int count = int.Parse(held[1], CultureInfo.InvariantCulture);
+                        EngineLoop.QueueKeyHold(Enum.Parse<KeyCode>(held[0], true), count);
+                        Frames(count + SettleFrames);
+                        break;
                     case "type": EngineLoop.QueueText(rest); Frames(SettleFrames); break;
                     case "frames": Frames(int.Parse(rest, CultureInfo.InvariantCulture)); break;
                     case "screen": PrintScreen(); break;
-                    default: Console.WriteLine("Unknown command: " + verb + " (click, clickat, key, type, frames, screen, #)"); break;
+                    default: Console.WriteLine("Unknown command: " + verb + " (click, clickat, rightclickat, scroll, key, hold, type, frames, screen, #)"); break;
                 }
             }
             catch (Exception e) when (e is FormatException || e is ArgumentException || e is IndexOutOfRangeException)

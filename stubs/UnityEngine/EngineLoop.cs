@@ -44,10 +44,10 @@ namespace UnityEngine
         public static IReadOnlyList<DrawItem> LastFrame => _drawn;
         internal static List<DrawItem> Recording;
 
-        public static void QueueMouseClick(Vector2 position) => Pending.Enqueue(new List<Event>
+        public static void QueueMouseClick(Vector2 position, int button = 0) => Pending.Enqueue(new List<Event>
         {
-            new Event { type = EventType.MouseDown, ScreenMouse = position, button = 0 },
-            new Event { type = EventType.MouseUp, ScreenMouse = position, button = 0 },
+            new Event { type = EventType.MouseDown, ScreenMouse = position, button = button },
+            new Event { type = EventType.MouseUp, ScreenMouse = position, button = button },
         });
 
         public static void QueueKey(KeyCode key) => Pending.Enqueue(new List<Event>
@@ -56,11 +56,22 @@ namespace UnityEngine
             new Event { type = EventType.KeyUp, keyCode = key },
         });
 
+        /// <summary>The key goes down in the next frame, stays down for that many frames, and comes up in the frame after.</summary>
+        public static void QueueKeyHold(KeyCode key, int frames)
+        {
+            Pending.Enqueue(new List<Event> { new Event { type = EventType.KeyDown, keyCode = key } });
+            for (int i = 1; i < frames; i++) Pending.Enqueue(new List<Event>());
+            Pending.Enqueue(new List<Event> { new Event { type = EventType.KeyUp, keyCode = key } });
+        }
+
         public static void QueueText(string text)
         {
             var batch = new List<Event>();
             foreach (char ch in text)
+            {
                 batch.Add(new Event { type = EventType.KeyDown, character = ch, keyCode = ch == '\n' ? KeyCode.Return : KeyCode.None });
+                if (ch == '\n') batch.Add(new Event { type = EventType.KeyUp, keyCode = KeyCode.Return });
+            }
             Pending.Enqueue(batch);
         }
 
@@ -220,28 +231,30 @@ namespace UnityEngine
 
     public static class Input
     {
-        static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>();
-        static bool _mouseDown;
+        // Keys pressed in this frame; keys still down from an earlier frame (a KeyDown not yet followed by its KeyUp).
+        static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>(), Held = new HashSet<KeyCode>();
+        static readonly HashSet<int> MouseDown = new HashSet<int>();
         internal static Vector2 GuiMouse;
 
         internal static void BeginFrame(List<Event> inputs)
         {
             Down.Clear();
-            _mouseDown = false;
+            MouseDown.Clear();
             mouseScrollDelta = Vector2.zero;
             foreach (var e in inputs)
             {
-                if (e.type == EventType.KeyDown && e.keyCode != KeyCode.None) Down.Add(e.keyCode);
-                if (e.type == EventType.MouseDown) { _mouseDown = true; GuiMouse = e.ScreenMouse; }
+                if (e.type == EventType.KeyDown && e.keyCode != KeyCode.None) { Down.Add(e.keyCode); Held.Add(e.keyCode); }
+                if (e.type == EventType.KeyUp) Held.Remove(e.keyCode);
+                if (e.type == EventType.MouseDown) { MouseDown.Add(e.button); GuiMouse = e.ScreenMouse; }
                 if (e.type == EventType.ScrollWheel) { mouseScrollDelta = new Vector2(0f, -e.delta.y); GuiMouse = e.ScreenMouse; }
             }
         }
 
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
-        public static bool GetKey(KeyCode key) => Down.Contains(key);
-        public static bool GetMouseButtonDown(int button) => button == 0 && _mouseDown;
-        public static bool GetMouseButton(int button) => button == 0 && _mouseDown;
-        public static bool anyKeyDown => Down.Count > 0 || _mouseDown;
+        public static bool GetKey(KeyCode key) => Down.Contains(key) || Held.Contains(key);
+        public static bool GetMouseButtonDown(int button) => MouseDown.Contains(button);
+        public static bool GetMouseButton(int button) => MouseDown.Contains(button);
+        public static bool anyKeyDown => Down.Count > 0 || MouseDown.Count > 0;
         /// <summary>Pixels from the bottom-left corner, as the engine reports it.</summary>
         public static Vector3 mousePosition => new Vector3(GuiMouse.x, Screen.height - GuiMouse.y, 0f);
         public static Vector2 mouseScrollDelta { get; private set; }
