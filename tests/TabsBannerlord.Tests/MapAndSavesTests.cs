@@ -61,24 +61,42 @@ namespace TabsBannerlord.Tests
             Assert.Equal("mine-auto-2", saves.NextAutosaveSlot(2, "mine"));
         }
 
+        // A right-click on the map orders travel to that point; on a friendly party's marker, under its strength tag,
+        // it follows the party.
         [Fact]
         public void MapOrdersTravelToAPointAndFollowAParty()
         {
             Campaign c = NewCampaign();
             Party me = c.State.PlayerParty;
+            // An hour of waiting on the map brings the lords out of their settlements; one is put beside the party.
             Assert.True(c.LeaveSettlement().Ok);
-            Vec2 start = me.Position, goal = new Vec2(start.X + 3, start.Y);
-            Assert.True(c.MoveTo(goal).Ok);
+            Assert.True(c.WaitHere().Ok);
             c.SetSpeed(TimeSpeed.Normal);
-            long minute = c.State.Clock.Minute;
-            for (int i = 0; i < 200 && Vec2.Distance(me.Position, goal) > 0.01; i++) c.Tick(1);
-            Assert.True(Vec2.Distance(me.Position, goal) <= 0.01);
-            Assert.True(c.State.Clock.Minute > minute);
-            // Following a party that is not hostile keeps the party on its trail.
-            Party lord = c.State.Parties.First(p => p.Kind == PartyKind.Lord && !c.State.AreHostile(me, p) && p.State == PartyState.Active);
-            Assert.True(c.FollowParty(lord.Id).Ok);
-            for (int i = 0; i < 40; i++) c.Tick(1);
-            Assert.True(Vec2.Distance(me.Position, goal) > 0.01);
+            Func<Party, bool> friend = p => p.Kind == PartyKind.Lord && !c.State.AreHostile(me, p) && p.State == PartyState.Active;
+            for (int i = 0; i < 500 && !c.State.Parties.Any(friend); i++) c.Tick(1);
+            Party lord = c.State.Parties.First(friend);
+            lord.Position = new Vec2(me.Position.X + 1, me.Position.Y);
+            string work = Work("map");
+            Assert.True(HostSaves(work).Save(c.State, "out", SaveKind.Manual, "out").Success);
+            using HostRunner host = OpenMode(work);
+            host.Run("click Continue");
+            var (x, y) = Tag(host.Run("screen"), "You · \\d+");
+            host.Run("rightclickat " + (x + 200) + " " + (y + 100));
+            host.Run("frames 120");
+            string moved = host.Run("screen");
+            Assert.NotEqual((x, y), Tag(moved, "You · \\d+"));
+            (x, y) = Tag(moved, "~\\d+");
+            host.Run("rightclickat " + x + " " + (y + 27));
+            Assert.Contains("\"Following " + lord.Name + ".\"", host.Run("screen"));
+        }
+
+        // The centre of the label drawn with that text (a pattern).
+        private static (int x, int y) Tag(string screen, string text)
+        {
+            Match m = Regex.Match(screen, "label \"" + text + "\" \\[(\\d+),(\\d+) (\\d+)x(\\d+)\\]");
+            Assert.True(m.Success, text);
+            int At(int i) => int.Parse(m.Groups[i].Value);
+            return (At(1) + At(3) / 2, At(2) + At(4) / 2);
         }
 
         // The encounter window of a saved, pending encounter: surrender leads into captivity, and the days
