@@ -109,23 +109,37 @@ namespace TabsBannerlord.Tests
 
         private static string Clock(string screen) => Regex.Match(screen, "label \"(Day \\d+, \\d\\d:\\d\\d)\"").Groups[1].Value;
 
+        // Sworn in a town of the realm, the oath is staged there as a ceremony under its own title, and ends with its
+        // closing text, not with a crime mission's outcome.
         [Fact]
         public void SwearingFealtyQueuesItsCutScene()
         {
             Campaign c = NewCampaign();
-            Kingdom realm = c.State.Kingdoms.First(k => c.State.Settlements.Any(s =>
+            // The first realm on the Kingdoms page that holds a town, so that its card is in view.
+            Kingdom realm = c.State.Kingdoms.OrderBy(k => k.Name).First(k => c.State.Settlements.Any(s =>
                 s.Type == SettlementType.Town && c.State.FactionOf(c.State.Clans.Get(s.OwnerClanId)) == k.Id));
             Settlement town = c.State.Settlements.First(s => s.Type == SettlementType.Town && c.State.FactionOf(c.State.Clans.Get(s.OwnerClanId)) == realm.Id);
             Assert.True(c.GoToSettlement(town.Id).Ok);
             for (int i = 0; i < 2000 && c.State.PlayerParty.CurrentSettlementId != town.Id; i++) c.Tick(1);
             c.State.PlayerClan.Renown = 100;
-            CommandResult oath = c.JoinKingdomService(realm.Id, true);
-            Assert.True(oath.Ok, oath.Message);
-            CutSceneRequest scene = c.PendingCutScene;
-            Assert.Equal(CutSceneKind.FealtySworn, scene?.Kind);
-            // The plugin stages it as a scene in the town square.
-            Assert.Equal("", c.CeremonyReason(scene));
-            Assert.NotEmpty(c.PrepareCeremonyScene(scene).Manifest.Combatants);
+            string work = Work("fealty");
+            Assert.True(HostSaves(work).Save(c.State, "oath", SaveKind.Manual, "oath").Success);
+            using HostRunner host = OpenMode(work);
+            host.Run("click Continue");
+            host.Run("click Map");
+            host.Run("key K");
+            // The one Swear vassalage that is not greyed out is on that realm's card.
+            Match swear = Regex.Match(host.Run("screen"), "label \"Swear vassalage\" \\[(\\d+),(\\d+) ");
+            host.Run("clickat " + (int.Parse(swear.Groups[1].Value) + 20) + " " + (int.Parse(swear.Groups[2].Value) + 10));
+            host.Run("key Escape");
+            host.Run("frames 300");
+            string scene = host.Run("screen");
+            Assert.Contains("The oath of " + c.State.PlayerClan.Name + " — ", scene);
+            Assert.DoesNotContain("Find the gang in the alley.", scene);
+            host.Run("key Tab");
+            string back = host.Run("screen");
+            Assert.Contains(c.State.PlayerClan.Name + " is now a vassal of " + realm.Name + ".", back);
+            Assert.DoesNotContain("Nothing happened.", back);
         }
 
         // The siege behind the start screen is built, its troops cast from the game's units.

@@ -1139,10 +1139,11 @@ namespace TabsBannerlord.Plugin
             var battle = ActiveBattle;
             // The failure reason is read before Close, which may change the battle's state.
             string developerFailure = IsDeveloperSiege && battle.Phase == BattlePhase.Failed ? battle.FailureReason : "";
-            string crimeMessage = "";
+            // A ceremony ends with its closing text and records no crime outcome.
+            string crimeMessage = ActiveCutScene?.Closing ?? "";
             // A crime mission's outcome counts only once it was fought (or is an
             // execution); cancelling it at deployment does not.
-            if (Campaign is not null && battle.IsCrimeMission && (battle.Phase == BattlePhase.Fighting || battle.IsExecution))
+            if (Campaign is not null && ActiveCutScene is null && battle.IsCrimeMission && (battle.Phase == BattlePhase.Fighting || battle.IsExecution))
                 try { crimeMessage = Campaign.CompleteCrimeMission(battle.Mission, battle.MissionResult()).Message ?? ""; Log.LogInfo("[crime] " + battle.Mission + ": " + crimeMessage); }
                 catch (System.Exception e) { Log.LogError("[crime] the mission's outcome could not be recorded: " + e); }
             try { battle.Close(); }

@@ -326,7 +326,10 @@ namespace TabsBannerlord.Plugin
         internal void DrawCrimeMissionHud(BattleSession b, Rect bar, float w, float h)
         {
             string goal;
-            if (b.MissionHeroDown) goal = "You are down.";
+            // A ceremony shows its own title and opening instead of a crime goal.
+            var scene = _p.ActiveCutScene;
+            if (scene != null) goal = scene.Opening;
+            else if (b.MissionHeroDown) goal = "You are down.";
             else if (b.IsPrisonBreak) goal = b.PrisonerFreed
                 ? (b.PrisonerDown ? b.PrisonerName + " has fallen. Get out!" : "Lead " + b.PrisonerName + " out through the gate.")
                 : (b.AlarmRaised ? "The alarm is up!" : "Unseen. Find " + b.PrisonerName + "'s cell in the gaol.");
@@ -335,7 +338,7 @@ namespace TabsBannerlord.Plugin
             Rect goalBar = new Rect(bar.x, bar.yMax + 6f, bar.width, 34f);
             Ui.Board(goalBar);
             GUI.Label(new Rect(goalBar.x + 16f, goalBar.y + 7f, goalBar.width - 32f, 22f),
-                b.MissionTitle + " — " + goal, b.AlarmRaised && !b.GangBeaten ? _heading : _label);
+                (scene?.Title ?? b.MissionTitle) + " — " + goal, b.AlarmRaised && !b.GangBeaten ? _heading : _label);
 
             // A negative progress means there is no lock being picked, so no bar is drawn.
             if (b.LockpickProgress >= 0f)
