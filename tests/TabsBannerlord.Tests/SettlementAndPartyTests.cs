@@ -224,6 +224,23 @@ namespace TabsBannerlord.Tests
             Assert.Equal(0, c.CargoCount(party, "good.grain"));
         }
 
+        // J10: "What would it take?" on an empty tribute table asks the beaten bandits for what they would pay.
+        [Fact]
+        public void BanditsPayTheTributeItTakes()
+        {
+            Campaign c = NewCampaign();
+            var (player, bandit) = CampaignTests.OutWithABandit(c);
+            player.Troops.Add("medieval.squire", 30);
+            bandit.Position = player.Position;
+            c.StartEncounter(player, bandit);
+            BarterSession s = c.StartBarter(BarterKind.Tribute, "", bandit.Id);
+            var balanced = c.BalanceBarter(s);
+            Assert.True(balanced.Ok, balanced.Message);
+            long gold = c.State.PlayerClan.Gold;
+            Assert.True(c.OfferBarter(s).Ok);
+            Assert.True(c.State.PlayerClan.Gold > gold);
+        }
+
         // J11: a local supply contract pays its reward when the goods are brought.
         [Fact]
         public void SupplyContractPaysOnDelivery()

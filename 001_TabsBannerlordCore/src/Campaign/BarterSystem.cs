@@ -514,14 +514,21 @@ namespace TabsBannerlord.Core.Campaign
         }
 
         /// <summary>
-        /// Close the shortfall — the "Balance" button. First asks less of their gold, then
+        /// Close the shortfall — the "Balance" button. An empty tribute table first asks for
+        /// their gold, up to what the tribute is worth. Then it asks less of their gold, then
         /// adds the player's own gold, never more than the player's clan holds.
         /// </summary>
         internal CommandResult Balance(BarterSession s)
         {
             var eval = Evaluate(s);
             if (eval.Acceptable) return CommandResult.Success("They would already accept this.");
+            if (s.Kind == BarterKind.Tribute && s.Offer.Count == 0)
+            {
+                SetCount(s, BarterItemKind.Gold, "gold", false, (int)Math.Min(int.MaxValue, eval.DealValue));
+                eval = Evaluate(s);
+            }
             long need = eval.Shortfall;
+            bool broke = false;
             // First, ask for less of their gold…
             var cheap = s.Offer.FirstOrDefault(x => x.Kind == BarterItemKind.Gold && !x.FromPlayer);
             // Their gold is lowered one denar per denar of shortfall, which matches its value of
@@ -536,12 +543,13 @@ namespace TabsBannerlord.Core.Campaign
                 var max = Stock(s, true).First(x => x.Kind == BarterItemKind.Gold).Max;
                 // The amount is clamped to what the clan holds, so a large shortfall can be left
                 // only partly closed. The re-evaluation below reports that.
+                broke = (pay?.Count ?? 0) + need > max;
                 SetCount(s, BarterItemKind.Gold, "gold", true, (int)Math.Min(max, (pay?.Count ?? 0) + need));
             }
             // …and say what's actually true now.
             var after = Evaluate(s);
             return after.Acceptable ? CommandResult.Success("That would do it.")
-                : CommandResult.Fail($"Even all your gold isn't enough: {after.Why}");
+                : CommandResult.Fail(broke ? $"Even all your gold isn't enough: {after.Why}" : after.Why);
         }
 
         internal CommandResult Offer(BarterSession s)
