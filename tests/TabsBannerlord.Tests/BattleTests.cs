@@ -135,6 +135,11 @@ namespace TabsBannerlord.Tests
             long gold = dev.State.PlayerClan.Gold;
             Assert.True(dev.DeveloperAddGold(1000).Ok);
             Assert.Equal(gold + 1000, dev.State.PlayerClan.Gold);
+            // A ruler's death opens an election; Close votes decides it now, on the campaign's first day too.
+            Assert.Contains(dev.State.Kingdoms, k => dev.DeveloperRulerDies(k.Id).Message.Contains("votes for two days"));
+            Assert.Equal("Developer: 1 council vote decided.", dev.DeveloperCloseCouncilVotes().Message);
+            Assert.DoesNotContain(dev.State.Politics.Decisions, d => d.Status == KingdomDecisionStatus.Voting);
+            Assert.Empty(InvariantChecker.Check(dev));
         }
 
         // A fresh work folder for the host, its plugin settings holding the given lines.

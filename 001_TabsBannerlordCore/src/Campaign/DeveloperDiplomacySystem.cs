@@ -147,23 +147,22 @@ namespace TabsBannerlord.Core.Campaign
         public CommandResult DeveloperCloseCouncilVotes()
         {
             string why = C.DeveloperCampaignReason(); if (why.Length > 0) return CommandResult.Fail(why);
-            int n = 0;
-            foreach (KingdomDecision d in State.Politics.Decisions.Where(d => d.Status == KingdomDecisionStatus.Voting))
+            var voting = State.Politics.Decisions.Where(d => d.Status == KingdomDecisionStatus.Voting).ToList();
+            foreach (KingdomDecision d in voting)
             {
                 d.ClosesMinute = State.Clock.Minute;
-                // Rebuilds a full 2880-minute window that ends now, so the vote reads as having
-                // run its course. Example: at minute 1000 the window becomes 0 to 2880, because
-                // the opening is clamped at zero and the close is recomputed from it; early in a
-                // campaign the close can therefore lie after the current minute.
-                d.OpenedMinute = Math.Max(0L, d.ClosesMinute - 2880L); d.ClosesMinute = d.OpenedMinute + 2880L;
+                // Rebuilds a window of up to 2880 minutes that ends now, so the vote reads as
+                // having run its course. Example: at minute 1000 the window becomes 0 to 1000,
+                // because the opening is clamped at zero.
+                d.OpenedMinute = Math.Max(0L, d.ClosesMinute - 2880L);
                 // Keeps the creation minute no later than the new opening, so the decision never
                 // seems created after it opened.
                 d.CreatedMinute = Math.Min(d.CreatedMinute, d.OpenedMinute);
-                n++;
             }
             // Runs the council step after every voting decision has been moved, so all of them are
-            // handled in the same pass.
+            // handled in the same pass. Only the votes it resolved are counted.
             C.DailyCouncil(); State.Touch();
+            int n = voting.Count(d => d.Status == KingdomDecisionStatus.Resolved);
             return CommandResult.Success("Developer: " + n + " council vote" + (n == 1 ? "" : "s") + " decided.");
         }
         public CommandResult DeveloperRunAiDiplomacy()

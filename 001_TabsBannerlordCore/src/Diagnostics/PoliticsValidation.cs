@@ -215,7 +215,7 @@ namespace TabsBannerlord.Core.Diagnostics
                 }
                 else if (decision.OpenedMinute < decision.CreatedMinute ||
                     decision.OpenedMinute > state.Clock.Minute || decision.OpenedMinute > long.MaxValue - 2880 ||
-                    decision.ClosesMinute != decision.OpenedMinute + 2880)
+                    decision.ClosesMinute < decision.OpenedMinute || decision.ClosesMinute > decision.OpenedMinute + 2880)
                     errors.Add(where + " has an invalid voting window");
                 if (decision.Kind == KingdomDecisionKind.RulerElection)
                 {
