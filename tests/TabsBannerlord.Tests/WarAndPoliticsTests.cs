@@ -74,6 +74,11 @@ namespace TabsBannerlord.Tests
             Assert.False(c.StartHideoutAssault(camp.Id, all, new List<string>()).Ok);
             c.SuggestHideoutSquad(out var units, out var heroes);
             Assert.True(c.StartHideoutAssault(camp.Id, units, heroes).Ok);
+            // The encounter's figures count the squad too: more troops left outside change nothing.
+            EncounterOptions options = c.GetEncounterOptions();
+            Assert.Equal(units.Values.Sum() + heroes.Count, options.FriendlyTroops);
+            c.State.PlayerParty.Troops.Add("medieval.squire", 40);
+            Assert.Equal(options.WinEstimate, c.GetEncounterOptions().WinEstimate);
             BattlePlan plan = c.PrepareBattle();
             Assert.Equal(units.Values.Sum() + heroes.Count,
                 plan.Manifest.Combatants.Count(x => x.PartyId == c.State.PlayerPartyId));

@@ -214,6 +214,8 @@ namespace TabsBannerlord.Core.Battle
             double ours = 0, theirs = 0;
             foreach (string p in enc.AttackerParties) { ours += campaign.PartyStrength(campaign.State.Parties.Get(p)); }
             foreach (string p in enc.DefenderParties) { theirs += campaign.PartyStrength(campaign.State.Parties.Get(p)); }
+            // In a hideout raid the attackers are the squad that goes in, as the battle's manifest has them.
+            if (enc.Kind == EncounterKind.HideoutRaid) { ours = ManifestBuilder.Build(campaign, enc, 0).OnSide(BattleSide.Attacker).Sum(c => c.IsHero ? campaign.HeroPower(campaign.State.Heroes.Get(c.HeroId)) : campaign.UnitPower(c.UnitId)); }
             double s = side == BattleSide.Attacker ? ours : theirs;
             double o = side == BattleSide.Attacker ? theirs : ours;
             // With no strength on either side the odds are even.

@@ -691,7 +691,9 @@ namespace TabsBannerlord.Core.Campaign
             Party party = State.PlayerParty;
             BattleSide side = enc.PlayerSide;
             BattleSide foe = side == BattleSide.Attacker ? BattleSide.Defender : BattleSide.Attacker;
-            opts.FriendlyTroops = enc.PartiesOn(side).Sum(id => C.PartyCombatants(State.Parties.Get(id)));
+            // In a hideout raid only the squad goes in, so it is counted as the battle's manifest has it.
+            opts.FriendlyTroops = enc.Kind == EncounterKind.HideoutRaid ? ManifestBuilder.Build(C, enc, 0).OnSide(side).Count()
+                : enc.PartiesOn(side).Sum(id => C.PartyCombatants(State.Parties.Get(id)));
             // The enemy count shown is an estimate from Campaign.EstimateCount, not the exact
             // combatant total.
             opts.EnemyEstimate = Campaign.EstimateCount(enc.PartiesOn(foe).Sum(id => C.PartyCombatants(State.Parties.Get(id))));
