@@ -188,6 +188,11 @@ namespace TabsBannerlord.Tests
             Assert.Empty(c.JournalEntries(true));
             Assert.False(c.JournalEntries(false).Single(e => e.Id == questId).Succeeded);
             Assert.NotEqual("", c.QuestWorkReason(giver.Id));
+            // A lord's letter for someone never sighted: the journal puts them far away.
+            Assert.Contains(c.NoblesHere(), h => c.DeveloperOfferQuest("lord.letter", h.Id, out questId).Ok);
+            Assert.True(c.ChooseQuestOption(questId, "carry").Ok);
+            Assert.Equal("Whereabouts unknown", c.HeroWhereabouts(c.State.Heroes.Get(c.Quest(questId).TargetHeroId), out _));
+            Assert.EndsWith("(they are somewhere far from here)", c.JournalEntries(true).Single(e => e.Id == questId).Objectives.First().Text);
         }
 
         // J21: at a town's smithy a design of learned parts is forged at the anvil from its materials into the bag, as good

@@ -853,7 +853,7 @@ namespace TabsBannerlord.Core.Campaign
         {
             string where = C.HeroWhereabouts(other, out mapTarget);
             // Unknown or empty places read as far away, so the sentence still makes sense.
-            if (string.IsNullOrEmpty(where) || where == "Unknown" || where == "Away") return "somewhere far from here";
+            if (string.IsNullOrEmpty(where) || where == "Unknown" || where == "Whereabouts unknown" || where == "Away") return "somewhere far from here";
             if (where == "Dead") return "dead, I'm afraid";
             if (where == "In your party") return "riding with you";
             // Other places are lowered to run on after "was".
