@@ -1,7 +1,8 @@
 // Stand-in for the game's battle mode: the game mode with its state, time, budget and team layouts,
 // the placement brush, and the unit parts a battle uses (data, health, weapons, team holders).
-// A battle steps every living unit toward its nearest foe, lets it strike when in reach, and
-// reports a winner once one team has no units left.
+// A battle steps every living unit toward its nearest foe (the possessed one by the player's
+// W/A/S/D and left click), lets it strike when in reach, and reports a winner once one team has
+// no units left.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -93,6 +94,8 @@ namespace Landfall.TABS.GameMode
         protected PlacementUI PlacementUI { get; private set; }
         /// <summary>Seconds of battle fought, at the time service's scale.</summary>
         internal static float BattleClock;
+        /// <summary>A left click since the last battle step: the possessed unit swings.</summary>
+        private bool _swing;
         /// <summary>The team the battle was decided for, once it is.</summary>
         public Team? Winner { get; private set; }
         public string WinnerText { get; private set; } = "";
@@ -113,6 +116,7 @@ namespace Landfall.TABS.GameMode
         {
             if (GameStateManager.GameState == State.PlacementState) PlacementStateUpdate();
             UpdateForEnterExitBattle();
+            _swing |= GameStateManager.GameState == State.BattleState && Input.GetMouseButtonDown(0);
         }
 
         protected virtual void FixedUpdate()
@@ -163,8 +167,9 @@ namespace Landfall.TABS.GameMode
         protected void ExitFreeLook() { SandboxPlacementCamera.InFreeLook = false; }
 
         /// <summary>
-        /// One AI step: each living unit that is not possessed is given its nearest foe, a heading
-        /// and a speed through its UnitAPI, moves by what the API then holds, and strikes when told to.
+        /// One step: each living unit that is not possessed is given its nearest foe, a heading
+        /// and a speed through its UnitAPI; the possessed one takes them from the player's controls.
+        /// Each then moves by what the API holds, and strikes when told to.
         /// </summary>
         private void StepUnits(float dt)
         {
@@ -172,7 +177,7 @@ namespace Landfall.TABS.GameMode
             foreach (var unit in units)
             {
                 UnitAPI api = unit.api;
-                if (unit.dead || api.IsPossessed) continue;
+                if (unit.dead) continue;
                 Vector3 at = unit.data.mainRig.position;
                 Unit foe = null; float best = float.MaxValue;
                 foreach (var other in units)
@@ -181,15 +186,19 @@ namespace Landfall.TABS.GameMode
                     float d = (other.data.mainRig.position - at).sqrMagnitude;
                     if (d < best) { best = d; foe = other; }
                 }
-                if (foe == null) { api.SetMovementSpeed(0f); continue; }
-                Vector3 foeAt = foe.data.mainRig.position, toward = foeAt - at;
+                Vector3 foeAt = foe != null ? foe.data.mainRig.position : at, toward = foeAt - at;
                 toward.y = 0f;
                 float distance = toward.magnitude;
-                bool inReach = distance <= api.GetAttackRange();
-                var target = new TargetData { DistanceToTarget = distance, TargetInAttackRange = inReach ? 1 : 0, TargetInPreferredRange = distance <= api.GetPrefferedRange() ? 1 : 0 };
-                api.SetAttackTarget(foeAt, foe.data.mainRig, foe.data, target, true, inReach);
-                api.SetLookDirection(distance > 0.01f ? toward / distance : unit.transform.forward);
-                api.SetMovementSpeed(inReach ? 0f : 1f);
+                bool inReach = foe != null && distance <= api.GetAttackRange();
+                if (api.IsPossessed) Control(api, foe, foeAt, inReach);
+                else if (foe == null) { api.SetMovementSpeed(0f); continue; }
+                else
+                {
+                    var target = new TargetData { DistanceToTarget = distance, TargetInAttackRange = inReach ? 1 : 0, TargetInPreferredRange = distance <= api.GetPrefferedRange() ? 1 : 0 };
+                    api.SetAttackTarget(foeAt, foe.data.mainRig, foe.data, target, true, inReach);
+                    api.SetLookDirection(distance > 0.01f ? toward / distance : unit.transform.forward);
+                    api.SetMovementSpeed(inReach ? 0f : 1f);
+                }
                 Vector3 heading = api.Heading; heading.y = 0f;
                 if (heading.sqrMagnitude > 0.0001f)
                 {
@@ -200,7 +209,25 @@ namespace Landfall.TABS.GameMode
                 }
                 if (api.StartAttack) unit.GetComponent<WeaponHandler>()?.Attack(api.TargetPosition);
             }
+            _swing = false;
         }
+
+        /// <summary>
+        /// The possession controls in place of the AI: W/A/S/D, while held, walk the unit on the ground
+        /// relative to the main camera's heading, and a left click swings at the nearest foe in reach.
+        /// </summary>
+        private void Control(UnitAPI api, Unit foe, Vector3 foeAt, bool inReach)
+        {
+            Vector3 forward = Camera.main != null ? Camera.main.transform.forward : api.transform.forward;
+            forward.y = 0f; forward.Normalize();
+            Vector3 walk = forward * (Held(KeyCode.W) - Held(KeyCode.S)) + Vector3.Cross(Vector3.up, forward) * (Held(KeyCode.D) - Held(KeyCode.A));
+            api.Speed = walk.sqrMagnitude > 0.0001f ? 1f : 0f;
+            if (api.Speed > 0f) api.Heading = walk;
+            api.TargetPosition = foeAt; api.TargetData = foe != null ? foe.data : null;
+            api.StartAttack = _swing && inReach;
+        }
+
+        private static float Held(KeyCode key) => Input.GetKey(key) ? 1f : 0f;
     }
 }
 
