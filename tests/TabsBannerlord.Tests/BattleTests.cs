@@ -7,6 +7,7 @@ using TabsBannerlord.Core.Battle;
 using TabsBannerlord.Core.Campaign;
 using TabsBannerlord.Core.Content;
 using TabsBannerlord.Core.Diagnostics;
+using TabsBannerlord.Core.Persistence;
 using TabsBannerlord.Core.State;
 using TabsBannerlord.Core.World;
 using Xunit;
@@ -15,7 +16,7 @@ namespace TabsBannerlord.Tests
 {
     /// <summary>
     /// Battles fought in the game, tournaments and the developer tools through Core's commands as the battle session
-    /// and the panels call them; the sandbox maps through the host, where the screen itself is the job.
+    /// and the panels call them; a tournament's final and the sandbox maps through the host, where the screen itself is the job.
     /// </summary>
     [Collection("Host")]
     public class BattleTests
@@ -120,10 +121,19 @@ namespace TabsBannerlord.Tests
             Assert.True(c.CompleteTournamentMatch(attempt, true, false).Ok);
             Assert.Equal(1, c.PlayerTournament.Run.Round);
             Assert.Equal("", c.TournamentFightReason());
-            // The second round lost: the player watches from the stands.
-            Assert.True(c.CompleteTournamentMatch(c.BeginTournamentMatch(c.PrepareTournamentMatch()), false, true).Ok);
-            Assert.True(c.PlayerTournament.Run.Spectating);
-            Assert.Equal("You're out of the tournament.", c.TournamentFightReason());
+            // The next two rounds won as well; the final is fought in the game, with a bet on it: the hero, walked at
+            // the opponent and swinging on each click, wins it, and the prize, the renown and the bet are paid.
+            for (int round = 1; round < 3; round++) Assert.True(c.CompleteTournamentMatch(c.BeginTournamentMatch(c.PrepareTournamentMatch()), true, false).Ok);
+            string work = Path.Combine(AppContext.BaseDirectory, "host-v2-tournament");
+            if (Directory.Exists(work)) Directory.Delete(work, true);
+            Assert.True(new SaveSystem(Path.Combine(work, "BepInEx", "config", "TabsBannerlord", "saves")).Save(c.State, "final", SaveKind.Manual, "final").Success);
+            using HostRunner host = HostRunner.Start(work);
+            foreach (string line in new[] { "click BANNERLORD", "click Got it", "click Continue", "click Bet 150", "click Fight your match", "frames 120", "hold W 150" }) host.Run(line);
+            string screen = "";
+            for (int i = 0; i < 40 && !(screen = host.Run("screen")).Contains("You won the final!"); i++) { host.Run("clickat 800 450"); host.Run("frames 20"); }
+            Assert.Contains("You are the champion of " + c.State.Settlements.Get(t.TownId).Name + " and won " + t.Prize.Name + ".", screen);
+            Assert.Contains("Your bets paid ", screen);
+            Assert.Contains("Your clan gained 3 renown.", screen);
         }
 
         [Fact]

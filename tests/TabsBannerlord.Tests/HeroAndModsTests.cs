@@ -13,7 +13,7 @@ using Xunit;
 namespace TabsBannerlord.Tests
 {
     /// <summary>Hero development, equipment, family, talk, quests, smithing, the encyclopedia and mods, through the Campaign
-    /// commands the plugin's panels call.</summary>
+    /// commands the plugin's panels call; the walk round a town and the mods through the host.</summary>
     public class HeroAndModsTests
     {
         // A created character (CampaignTests.Options) in a town of their own culture, developer tools on for the teleport.
@@ -167,6 +167,23 @@ namespace TabsBannerlord.Tests
             Assert.Contains(talk.Options, o => o.Id == "court" && o.Reason.Length > 0);
             c.ChooseConversationOption(talk, "bye");
             Assert.True(talk.Ended);
+        }
+
+        // J19: on a walk round the town, the player's hero, walked on with W, comes up to someone and talks to them with F.
+        [Fact]
+        public void TownVisitWalksUpToSomeoneAndTalks()
+        {
+            string work = Path.Combine(AppContext.BaseDirectory, "host-v5-town");
+            if (Directory.Exists(work)) Directory.Delete(work, true);
+            Assert.True(new SaveSystem(Path.Combine(work, "BepInEx", "config", "TabsBannerlord", "saves")).Save(InTown().State, "town", SaveKind.Manual, "town").Success);
+            using HostRunner host = HostRunner.Start(work);
+            foreach (string line in new[] { "click BANNERLORD", "click Got it", "click Continue", "click Walk in town", "frames 120" }) host.Run(line);
+            string screen = "";
+            for (int i = 0; i < 60 && !(screen = host.Run("screen")).Contains("\"Talk to "); i++) host.Run("hold W 30");
+            string name = System.Text.RegularExpressions.Regex.Match(screen, "\"Talk to ([^\"]+)\"").Groups[1].Value;
+            Assert.NotEqual("", name);
+            host.Run("key F");
+            Assert.Contains("label \"" + name + "\"", host.Run("screen"));
         }
 
         // J20: a notable's offer, taken, is under way in the journal and tracked; given up, it is closed there.
