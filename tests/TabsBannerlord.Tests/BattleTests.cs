@@ -103,15 +103,22 @@ namespace TabsBannerlord.Tests
             Assert.NotEqual(attempt, c.PrepareBattle().Encounter.CurrentAttemptId);
         }
 
-        [Fact]
-        public void TournamentMatchesAreFoughtRoundByRound()
+        // A campaign whose player has joined the first tournament posted, in its town.
+        private static Campaign JoinedTournament(out TournamentState t)
         {
             Campaign c = NewCampaign(developerTools: true);
             // The first step of the campaign posts its first tournaments.
             c.Step();
-            TournamentState t = c.ActiveTournaments.First();
+            t = c.ActiveTournaments.First();
             Assert.True(c.DeveloperTeleport(t.TownId).Ok);
             Assert.True(c.JoinTournament(t.TownId).Ok);
+            return c;
+        }
+
+        [Fact]
+        public void TournamentMatchesAreFoughtRoundByRound()
+        {
+            Campaign c = JoinedTournament(out _);
             BattlePlan plan = c.PrepareTournamentMatch();
             Assert.Equal(EncounterKind.Tournament, plan.Encounter.Kind);
             string attempt = c.BeginTournamentMatch(plan);
@@ -121,9 +128,19 @@ namespace TabsBannerlord.Tests
             Assert.True(c.CompleteTournamentMatch(attempt, true, false).Ok);
             Assert.Equal(1, c.PlayerTournament.Run.Round);
             Assert.Equal("", c.TournamentFightReason());
-            // The next two rounds won as well; the final is fought in the game, with a bet on it: the hero, walked at
-            // the opponent and swinging on each click, wins it, and the prize, the renown and the bet are paid.
-            for (int round = 1; round < 3; round++) Assert.True(c.CompleteTournamentMatch(c.BeginTournamentMatch(c.PrepareTournamentMatch()), true, false).Ok);
+            // The second round lost: the player watches from the stands.
+            Assert.True(c.CompleteTournamentMatch(c.BeginTournamentMatch(c.PrepareTournamentMatch()), false, true).Ok);
+            Assert.True(c.PlayerTournament.Run.Spectating);
+            Assert.Equal("You're out of the tournament.", c.TournamentFightReason());
+        }
+
+        // The first three rounds won; the final is fought in the game, with a bet on it: the hero, walked at the
+        // opponent and swinging on each click, wins it, and the prize, the renown and the bet are paid.
+        [Fact]
+        public void TournamentFinalFoughtByTheHeroPaysThePrizeRenownAndBets()
+        {
+            Campaign c = JoinedTournament(out TournamentState t);
+            for (int round = 0; round < 3; round++) Assert.True(c.CompleteTournamentMatch(c.BeginTournamentMatch(c.PrepareTournamentMatch()), true, false).Ok);
             string work = Path.Combine(AppContext.BaseDirectory, "host-v2-tournament");
             if (Directory.Exists(work)) Directory.Delete(work, true);
             Assert.True(new SaveSystem(Path.Combine(work, "BepInEx", "config", "TabsBannerlord", "saves")).Save(c.State, "final", SaveKind.Manual, "final").Success);
