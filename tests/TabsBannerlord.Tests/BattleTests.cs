@@ -7,7 +7,6 @@ using TabsBannerlord.Core.Battle;
 using TabsBannerlord.Core.Campaign;
 using TabsBannerlord.Core.Content;
 using TabsBannerlord.Core.Diagnostics;
-using TabsBannerlord.Core.Persistence;
 using TabsBannerlord.Core.State;
 using TabsBannerlord.Core.World;
 using Xunit;
@@ -141,11 +140,8 @@ namespace TabsBannerlord.Tests
         {
             Campaign c = JoinedTournament(out TournamentState t);
             for (int round = 0; round < 3; round++) Assert.True(c.CompleteTournamentMatch(c.BeginTournamentMatch(c.PrepareTournamentMatch()), true, false).Ok);
-            string work = Path.Combine(AppContext.BaseDirectory, "host-v2-tournament");
-            if (Directory.Exists(work)) Directory.Delete(work, true);
-            Assert.True(new SaveSystem(Path.Combine(work, "BepInEx", "config", "TabsBannerlord", "saves")).Save(c.State, "final", SaveKind.Manual, "final").Success);
-            using HostRunner host = HostRunner.Start(work);
-            foreach (string line in new[] { "click BANNERLORD", "click Got it", "click Continue", "click Bet 150", "click Fight your match", "frames 120", "hold W 150" }) host.Run(line);
+            using HostRunner host = SettlementHostTests.Continue("tournament", c);
+            foreach (string line in new[] { "click Bet 150", "click Fight your match", "frames 120", "hold W 150" }) host.Run(line);
             string screen = "";
             for (int i = 0; i < 40 && !(screen = host.Run("screen")).Contains("You won the final!"); i++) { host.Run("clickat 800 450"); host.Run("frames 20"); }
             Assert.Contains("You are the champion of " + c.State.Settlements.Get(t.TownId).Name + " and won " + t.Prize.Name + ".", screen);

@@ -173,11 +173,8 @@ namespace TabsBannerlord.Tests
         [Fact]
         public void TownVisitWalksUpToSomeoneAndTalks()
         {
-            string work = Path.Combine(AppContext.BaseDirectory, "host-v5-town");
-            if (Directory.Exists(work)) Directory.Delete(work, true);
-            Assert.True(new SaveSystem(Path.Combine(work, "BepInEx", "config", "TabsBannerlord", "saves")).Save(InTown().State, "town", SaveKind.Manual, "town").Success);
-            using HostRunner host = HostRunner.Start(work);
-            foreach (string line in new[] { "click BANNERLORD", "click Got it", "click Continue", "click Walk in town", "frames 120" }) host.Run(line);
+            using HostRunner host = SettlementHostTests.Continue("town-walk", InTown());
+            foreach (string line in new[] { "click Walk in town", "frames 120" }) host.Run(line);
             string screen = "";
             for (int i = 0; i < 60 && !(screen = host.Run("screen")).Contains("\"Talk to "); i++) host.Run("hold W 30");
             string name = System.Text.RegularExpressions.Regex.Match(screen, "\"Talk to ([^\"]+)\"").Groups[1].Value;

@@ -299,7 +299,8 @@ namespace TabsBannerlord.Tests
     [Collection("Host")]
     public class SettlementHostTests
     {
-        private static HostRunner Continue(string name, Campaign c)
+        // A fresh work folder holding the campaign's save, continued from the Start screen.
+        internal static HostRunner Continue(string name, Campaign c)
         {
             string work = Path.Combine(AppContext.BaseDirectory, "host-v3-" + name);
             if (Directory.Exists(work)) Directory.Delete(work, true);
