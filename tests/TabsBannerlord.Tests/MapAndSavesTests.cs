@@ -76,10 +76,7 @@ namespace TabsBannerlord.Tests
             for (int i = 0; i < 500 && !c.State.Parties.Any(friend); i++) c.Tick(1);
             Party lord = c.State.Parties.First(friend);
             lord.Position = new Vec2(me.Position.X + 1, me.Position.Y);
-            string work = Work("map");
-            Assert.True(HostSaves(work).Save(c.State, "out", SaveKind.Manual, "out").Success);
-            using HostRunner host = OpenMode(work);
-            host.Run("click Continue");
+            using HostRunner host = SettlementHostTests.Continue("map", c);
             var (x, y) = Tag(host.Run("screen"), "You · \\d+");
             host.Run("rightclickat " + (x + 200) + " " + (y + 100));
             host.Run("frames 120");
@@ -109,10 +106,7 @@ namespace TabsBannerlord.Tests
             bandit.Troops.Add(bandit.Troops.Stacks.First().UnitId, 30);
             bandit.Position = player.Position;
             c.StartEncounter(bandit, player);
-            string work = Work("encounter");
-            Assert.True(HostSaves(work).Save(c.State, "caught", SaveKind.Manual, "caught").Success);
-            using HostRunner host = OpenMode(work);
-            host.Run("click Continue");
+            using HostRunner host = SettlementHostTests.Continue("encounter", c);
             string encounter = host.Run("screen");
             Assert.Contains("label \"Auto-resolve\"", encounter);
             Assert.Contains("label \"Surrender\"", encounter);
@@ -140,10 +134,7 @@ namespace TabsBannerlord.Tests
             Assert.True(c.GoToSettlement(town.Id).Ok);
             for (int i = 0; i < 2000 && c.State.PlayerParty.CurrentSettlementId != town.Id; i++) c.Tick(1);
             c.State.PlayerClan.Renown = 100;
-            string work = Work("fealty");
-            Assert.True(HostSaves(work).Save(c.State, "oath", SaveKind.Manual, "oath").Success);
-            using HostRunner host = OpenMode(work);
-            host.Run("click Continue");
+            using HostRunner host = SettlementHostTests.Continue("fealty", c);
             host.Run("click Map");
             host.Run("key K");
             // The one Swear vassalage that is not greyed out is on that realm's card.
