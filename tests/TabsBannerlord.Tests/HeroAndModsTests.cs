@@ -147,6 +147,19 @@ namespace TabsBannerlord.Tests
             Assert.Contains(noble.Id, c.State.PlayerParty.Troops.Heroes);
         }
 
+        // Issue 15: a child of the player's clan reaching an upbringing stage is told of it once, on the day.
+        [Fact]
+        public void UpbringingIsAnnouncedOnce()
+        {
+            Campaign c = InTown();
+            c.State.Heroes.Add(new Hero { Id = "hero.test.child", Name = "Test Child", ClanId = c.State.PlayerClanId, Sex = HeroSex.Female,
+                                          State = HeroState.Inactive, BornDay = c.State.Clock.Day + 1 - 5 * 84 });
+            int told = 0;
+            c.EventRaised += (_, e) => told += e.Text.StartsWith("Test Child is 5:") ? 1 : 0;
+            c.RunSteps(3 * 24 * 60 / c.Rules.StepMinutes);
+            Assert.Equal(1, told);
+        }
+
         // J19: a talk in the keep; courting opens a persuasion whose arguments, once spent, settle one courting talk.
         [Fact]
         public void TalkPersuasionSettlesACourtingTalk()

@@ -479,7 +479,7 @@ namespace TabsBannerlord.Core.Campaign
                     {
                         // Announced on the day they reach the stage; the choice then
                         // waits in the family screen.
-                        if (age - stage.Age < 1.0 / 84) C.Raise(CampaignEventKind.Family,
+                        if (Math.Round(age * 84) == stage.Age * 84) C.Raise(CampaignEventKind.Family,
                             string.Format("{0} is {1}: choose their upbringing in the family screen.", child.Name, stage.Age), forcePause: false, child.Id);
                     }
                     else child.Education[stage.StageId] = rng.Pick(Families.EducationStage(stage.StageId).Choices).Id;
