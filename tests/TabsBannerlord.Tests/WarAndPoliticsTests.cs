@@ -60,6 +60,27 @@ namespace TabsBannerlord.Tests
         }
 
         [Fact]
+        public void PlayerWhoTookTheBesiegersSideFightsBesideThemWhenTheyStorm()
+        {
+            Campaign c = NewCampaign();
+            Settlement castle = c.State.Settlements.Require("castle.viking");
+            // A Wobblemark lord, with the men and food to see it through, besieges a Frostheim castle.
+            Party lord = c.State.Parties.First(p => p.Kind == PartyKind.Lord && p.ClanId == "clan.continent.medieval.wardens");
+            lord.Troops.Add("medieval.squire", 100);
+            lord.Food += 500;
+            lord.Position = castle.Position;
+            Assert.True(c.OrderSiege(lord, castle).Ok);
+            Assert.True(c.LeaveSettlement().Ok);
+            c.State.PlayerParty.Position = castle.Position;
+            Assert.True(c.TakeAidSide(castle.Id, AidSide.Attackers).Ok);
+            Assert.True(c.Wait(96).Ok);
+            RunUntil(c, () => c.PendingPlayerEncounter != null);
+            Assert.Equal(EncounterKind.Siege, c.PendingPlayerEncounter.Kind);
+            Assert.Contains(c.State.PlayerPartyId, c.PendingPlayerEncounter.AttackerParties);
+            Assert.Empty(InvariantChecker.Check(c));
+        }
+
+        [Fact]
         public void HideoutSquadFightsTheGangAlone()
         {
             Campaign c = NewCampaign();

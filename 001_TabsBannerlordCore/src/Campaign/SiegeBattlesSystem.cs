@@ -159,13 +159,14 @@ namespace TabsBannerlord.Core.Campaign
                 }
                 // Allies of the besieger that are hostile to the owner join the attackers. The
                 // owner's faction members that are hostile to the besieger join the defenders.
-                // Everyone else stays out.
-                if (State.AreAllied(party, besieger) && State.AreHostile(clan, ownerClan))
+                // The player's party joins the side it has taken. Everyone else stays out.
+                AidSide? aid = party.Id == State.PlayerPartyId ? C.AidingSiege(settlement.Id) : null;
+                if (aid == AidSide.Attackers || (State.AreAllied(party, besieger) && State.AreHostile(clan, ownerClan)))
                 {
                     encounter.AttackerParties.Add(party.Id);
                 }
-                else if (State.FactionOf(clan) == State.FactionOf(ownerClan) &&
-                         State.AreHostile(party, besieger))
+                else if (aid == AidSide.Defenders || (State.FactionOf(clan) == State.FactionOf(ownerClan) &&
+                         State.AreHostile(party, besieger)))
                 {
                     encounter.DefenderParties.Add(party.Id);
                 }
