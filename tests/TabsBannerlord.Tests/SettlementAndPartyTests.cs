@@ -324,6 +324,19 @@ namespace TabsBannerlord.Tests
             Assert.Contains("label \"Dismiss\"", screen);
         }
 
+        // Resting in a town keeps the party waiting inside it; Enter settlement in the selection panel stops the rest
+        // and opens the town, as the toolbar's Open settlement does.
+        [Fact]
+        public void EnterSettlementFromTheSelectionStopsARest()
+        {
+            using HostRunner host = Continue("rest", SettlementAndPartyTests.InTown());
+            host.Run("click Rest 1 day");
+            // Beside the town's marker, off the party standing on it.
+            host.Run("clickat 813 448");
+            host.Run("click Enter settlement");
+            Assert.Contains("label \"Walk in town\"", host.Run("screen"));
+        }
+
         // J10: a lord's offer balanced with "What would it take?" is accepted as balanced.
         [Fact]
         public void BalancedBarterIsAccepted()

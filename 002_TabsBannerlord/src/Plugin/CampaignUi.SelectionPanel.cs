@@ -216,9 +216,9 @@ internal sealed class SelectionPanel
         bool openHere = Ui.IconButton(new Rect(x, y, bw, 38f), hostile ? UiIcon.Sword : (inSettlement ? SelectionSettlementIcon(s.Type) : UiIcon.Travel), hostile ? "Hostile territory" : inSettlement ? "Enter settlement" : "Travel here", hostile ? "Closed to you while its owner is hostile." : (inSettlement ? "Open " + s.Name : "Travel to " + s.Name + (C.BesiegedAgainst(me, s) ? ". It's under siege: you'll have to break in." : "")), !hostile, true);
         if (openHere)
         {
-            // Already inside: clearing the dismissed flag lets the settlement screen show again,
-            // and no travel order is issued.
-            if (inSettlement) Ui._settlementDismissed = false;
+            // Already inside: a wait there is stopped first, as the toolbar's button does, and clearing
+            // the dismissed flag lets the settlement screen show again; no travel order is issued.
+            if (inSettlement) { if (C.WaitingInSettlement) C.Stop(); Ui._settlementDismissed = false; }
             else NotifyCommand(C.GoToSettlement(s.Id));
         }
 
