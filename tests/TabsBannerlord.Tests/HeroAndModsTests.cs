@@ -147,7 +147,7 @@ namespace TabsBannerlord.Tests
             Assert.Contains(noble.Id, c.State.PlayerParty.Troops.Heroes);
         }
 
-        // Issue 15: a child of the player's clan reaching an upbringing stage is told of it once, on the day.
+        // J18: a child of the player's clan reaching an upbringing stage is told of it once, on the day.
         [Fact]
         public void UpbringingIsAnnouncedOnce()
         {
