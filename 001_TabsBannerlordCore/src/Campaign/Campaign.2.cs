@@ -35,10 +35,10 @@ namespace TabsBannerlord.Core.Campaign
         /// Per-settlement militia factor, fixed by the settlement id alone, so every call and every
         /// reload gives the same value without storing it. The "militia|" prefix keeps this hash
         /// separate from any other hash taken of the same id. The remainder lies in 0..1000, so the
-        /// factor starts at 0.75 and rises by at most 0.5 * 1000 / PoliticalInfluenceLimit.
+        /// factor starts at 0.75 and rises by at most 0.5.
         /// </summary>
         public static double MilitiaTradition(string settlementId)
-            => .75 + .5 * (StableHash.Fnv1a64("militia|" + settlementId) % 1001) / PoliticalInfluenceLimit;
+            => .75 + .5 * (StableHash.Fnv1a64("militia|" + settlementId) % 1001) / 1000.0;
         /// <summary>
         /// Villages always start with 10 militia, and types other than town, castle or village
         /// start with 30. Towns get prosperity / 10 and castles prosperity / 9, each scaled by
