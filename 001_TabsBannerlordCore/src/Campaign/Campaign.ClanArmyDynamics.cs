@@ -218,7 +218,7 @@ namespace TabsBannerlord.Core.Campaign
             var assembled = AssembledArmyParties().ToList();
             ShareArmyFood(assembled);
             var gathered = new HashSet<string>(assembled.Select(p => p.Id), StringComparer.Ordinal);
-            var absent = army.Members.Count(m => !gathered.Contains(m.PartyId));
+            var absent = army.Members?.Count(m => !gathered.Contains(m.PartyId)) ?? 0;
             var unpaid = ArmyUnpaidForecast();
             // Every army party counts here, not just the gathered ones: a band is miserable when
             // it holds less than a day's food, has invalid food, or is forecast unpaid.

@@ -376,7 +376,7 @@ internal sealed class ClanArmySystem
         }
         // If every member has left, the army ends. The early return skips the summary log, because
         // EndClanArmy logs and touches state itself.
-        if (army.Members.Count == 0)
+        if (army.Members != null && army.Members.Count == 0)
         {
             EndClanArmy("No supporting warbands remain.");
             return;

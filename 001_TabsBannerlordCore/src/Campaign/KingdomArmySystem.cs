@@ -274,7 +274,7 @@ namespace TabsBannerlord.Core.Campaign
                 return;
             // Reconciling may end the army, hence the second Active check.
             C.ReconcileClanArmy();
-            if (!state.Active) return;
+            if (!state.Active || state.Members == null) return;
             var members = state.Members.Where(m => m.KingdomCall && m.LastSupportDay < State.Clock.Day).ToList();
             if (members.Count == 0) return;
             // The cost is charged in full or not at all. A shortfall dismisses every kingdom call,
