@@ -548,11 +548,11 @@ namespace TabsBannerlord.Core.Campaign
             var settlement = C.CurrentSettlement()!;
             var party = State.PlayerParty;
             var forged = info.Kind == OwnedItemKind.CraftedWeapon;
-            // A sold forged weapon leaves the forge's records with it.
+            // A sold forged weapon's record leaves the forge once none is left in the bag.
             SetEquipmentCount(party.Equipment!, info.Id, EquipmentCount(party, info.Id) + (buying ? 1 : -1));
-            // Forged weapons are removed from the smithing records instead of going into outfitter
-            // stock. This matches the quote, which never lets them be bought back.
-            if (forged) State.Smithing.Weapons.Remove(info.Id);
+            // Forged weapons never go into outfitter stock; their smithing record is removed once
+            // the last one is sold. This matches the quote, which never lets them be bought back.
+            if (forged) { if (EquipmentCount(party, info.Id) == 0) State.Smithing.Weapons.Remove(info.Id); }
             // Materials never go into the outfitter's stock.
             else if (info.Kind != OwnedItemKind.Material)
             {
