@@ -463,7 +463,8 @@ namespace TabsBannerlord.Core.Campaign
     case OrderKind.Follow:
     {
      var target = State.Parties.Get(o.TargetId);
-     if (o.TargetLost)
+     if (o.TargetLost && !(target != null && target.State == PartyState.InSettlement
+      && Vec2.Distance(p.Position, target.Position) <= Rules.SettlementEnterRadius + 0.01))
      {
       if (p.Id == State.PlayerPartyId)
        C.Raise(CampaignEventKind.TargetLost, "No trace of " + (target?.Name ?? "the target") + " at its last known position.", true, o.TargetId);
