@@ -301,9 +301,9 @@ namespace TabsBannerlord.Core.Campaign
             long gold = Math.Min((long)Math.Round(100.0 * (1.0 + Math.Max(0.0, C.PartyPerk(party, PerkEffect.RaidLoot, null)))),
                 Math.Min(Math.Max(0L, settlement.Market.Gold), long.MaxValue - clan.Gold));
             double foodAvailable = Math.Min(20.0, C.SettlementFood(settlement));
-            // The result is at most 20 food. Any value that is infinite, NaN, negative or above
-            // what the village has becomes zero.
-            double food = party.Food + foodAvailable - party.Food;
+            // The result is at most 20 food. A value above what the village has is lowered to it;
+            // any value that is infinite, NaN or negative becomes zero.
+            double food = Math.Min(foodAvailable, party.Food + foodAvailable - party.Food);
             if (double.IsInfinity(food) || double.IsNaN(food) || food < 0.0 || food > foodAvailable) food = 0.0;
             string goodId = C.PrimaryVillageGood(settlement);
             TradeGoodDef good = TradeGoods.All.First(g => g.Id == goodId);
