@@ -175,7 +175,7 @@ namespace TabsBannerlord.Core.Campaign
                     // Retainer is capped at 50 per day, by the ruler's non-negative gold, and by
                     // the room left below long.MaxValue in the player's purse so the credit can't
                     // overflow. Example: ruler holds 30, so 30 is sent and 20 is logged as lost.
-                    long sent = Math.Min(50L, Math.Min(Math.Max(0L, ruler.Gold), long.MaxValue - State.PlayerClan.Gold));
+                    long sent = Math.Min(50L, Math.Min(Math.Max(0L, ruler.Gold), long.MaxValue - Math.Max(0L, State.PlayerClan.Gold)));
                     if (sent > 0)
                     {
                         State.Transact(ruler, -sent, LedgerAccount.Other, "Mercenary retainer: " + State.PlayerClan.Name, false); State.Transact(State.PlayerClan, sent, LedgerAccount.Other, "Mercenary retainer: " + State.Kingdoms.Require(kingdomId).Name, false);
