@@ -109,7 +109,7 @@ namespace TabsBannerlord.Core.Campaign
             long cost = QueuedProjectCost(s, id);
             // Work starts at once only when nothing owned is being built. Otherwise the project
             // waits for dawn.
-            if (!OwnsProject(s) && StartNextQueuedProject(s)) started = " Work starts at once.";
+            if (!OwnsProject(s) && StartNextQueuedProject(s) && OwnsProject(s) && management.ProjectId == id) started = " Work starts at once.";
             State.AddLog(LogCategory.Economy, C.ProjectName(id) + " queued at " + s.Name + "." + started, s.Id);
             State.Touch();
             return CommandResult.Success(string.IsNullOrEmpty(started)
