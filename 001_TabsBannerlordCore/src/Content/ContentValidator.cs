@@ -83,10 +83,10 @@ namespace TabsBannerlord.Core.Content {
             foreach (var unit in db.Units.Where(x => string.IsNullOrEmpty(x.LooksLike))) {
                 // A unit with an empty TabsUnitId still enters the map here, so two such units
                 // also report a shared id on top of the missing-id error.
-                if (tabsOwners.TryGetValue(unit.TabsUnitId, out var other))
+                if (tabsOwners.TryGetValue(unit.TabsUnitId ?? "", out var other))
                     errors.Add("units " + other + " and " + unit.Id + " share TabsUnitId " + unit.TabsUnitId
                                + "; to reuse a TABS unit, give the new troop \"LooksLike\": \"" + other + "\" instead");
-                else tabsOwners[unit.TabsUnitId] = unit.Id;
+                else tabsOwners[unit.TabsUnitId ?? ""] = unit.Id;
             }
 
             foreach (var c in db.Cultures) {
