@@ -20,7 +20,7 @@ namespace TabsBannerlord.Core.Content
             var frontier = new List<UnitDef> { basic };
             // Walks at most four upgrade steps from the basic troop, so the line reaches tier five
             // at most.
-            for (int depth = 0; depth < 4 && frontier.Count > 0; depth++)
+            for (int depth = 0; depth < 5 && frontier.Count > 0; depth++)
             {
                 var next = new List<UnitDef>();
                 foreach (UnitDef u in frontier)
