@@ -25,10 +25,11 @@ namespace TabsBannerlord.Core.Diagnostics
             if (!politics.Initialized)
             {
                 // A never-initialized block must be empty: influence day stays at -1 and the
-                // policy, decision and relation lists hold nothing, with a null list counting as
+                // policy, law, decision and relation lists hold nothing, with a null list counting as
                 // empty.
                 if (politics.LastInfluenceDay != -1 || (politics.Decisions?.Count ?? 0) != 0 ||
-                    (politics.KingdomPolicies?.Count ?? 0) != 0 || (politics.Relations?.Count ?? 0) != 0)
+                    (politics.KingdomPolicies?.Count ?? 0) != 0 || (politics.Relations?.Count ?? 0) != 0 ||
+                    (politics.Laws?.Count ?? 0) != 0)
                     errors.Add("politics was never set up but has data in it");
                 return errors;
             }
