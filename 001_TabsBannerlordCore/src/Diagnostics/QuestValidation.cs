@@ -53,8 +53,8 @@ namespace TabsBannerlord.Core.Diagnostics
                 {
                     if (quest.AcceptedMinute < 0 || quest.AcceptedMinute > state.Clock.Minute)
                         problems.Add(where + " was accepted at an impossible time");
-                    // This assumes Result is never null on an active quest.
-                    if (quest.EndedMinute >= 0 || quest.Result.Length > 0)
+                    // Result may be null on an active quest.
+                    if (quest.EndedMinute >= 0 || !string.IsNullOrEmpty(quest.Result))
                         problems.Add(where + " is under way but has an ending");
                     if (!string.IsNullOrEmpty(quest.GiverHeroId) && !state.Heroes.Contains(quest.GiverHeroId))
                         problems.Add(where + " names an unknown giver " + quest.GiverHeroId);
