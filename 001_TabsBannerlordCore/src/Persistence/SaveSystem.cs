@@ -493,7 +493,7 @@ namespace TabsBannerlord.Core.Persistence {
                 r.Success = false;
                 r.Error = "This campaign has incompatible equipment: "
                     + string.Join("; ", EquipmentValidation.Check(s, content).Take(5).ToArray()) + ". The save was not modified.";
-            } else if (s.Content.Hash != content.Manifest.Hash) r.Notices.Add("Campaign content or balance has changed since this save was created; existing troops keep their identities.");
+            } else if (s.Content?.Hash != content.Manifest.Hash) r.Notices.Add("Campaign content or balance has changed since this save was created; existing troops keep their identities.");
             void addMissingGood(string id) {
                 if (!TradeGoods.All.Any(x => x.Id == id)) missing.Add("trade good " + (id ?? "<missing>"));
             }
