@@ -305,7 +305,7 @@ namespace TabsBannerlord.Core.Serialization
             if (typeof(IDictionary).IsAssignableFrom(t))
             {
                 var dict = (IDictionary)Activator.CreateInstance(t);
-                var keyType = t.IsGenericType ? t.GetGenericArguments()[0] : typeof(string);
+                var keyType = DictionaryKeyType(t);
                 var valueType = DictionaryValueType(t);
                 var obj = node.AsObject;
                 foreach (var key in obj.Keys)
@@ -386,7 +386,7 @@ namespace TabsBannerlord.Core.Serialization
             {
                 // The in-place path assigns string keys back verbatim; a non-string
                 // key dictionary would lose its key conversion, so it is re-created instead.
-                if ((t.IsGenericType ? t.GetGenericArguments()[0] : typeof(string)) != typeof(string)) return false;
+                if (DictionaryKeyType(t) != typeof(string)) return false;
                 var valueType = DictionaryValueType(t);
                 // Clearing first means entries placed by the constructor do not survive unless the
                 // save has them too.
@@ -427,6 +427,15 @@ namespace TabsBannerlord.Core.Serialization
                 if (cur.IsGenericType && cur.GetGenericArguments().Length == 2)
                     return cur.GetGenericArguments()[1];
             return typeof(object);
+        }
+
+        private static Type DictionaryKeyType(Type t)
+        {
+            // Walks base types the same way as DictionaryValueType and yields K.
+            for (var cur = t; cur != null; cur = cur.BaseType)
+                if (cur.IsGenericType && cur.GetGenericArguments().Length == 2)
+                    return cur.GetGenericArguments()[0];
+            return typeof(string);
         }
 
         private static Type EnumerableElementType(Type t)
