@@ -498,8 +498,20 @@ namespace TabsBannerlord.Plugin
                 var mesh = skin.sharedMesh;
                 if (!SkinOnCpu(skin, toRoot, out var vertices, out var normals) && !SkinWithUnity(skin, root, out vertices, out normals))
                     _skippedParts++;
-                else
+                else if (mesh.isReadable)
                     AddParts(v, skin, mesh, vertices, normals);
+                else
+                {
+                    // An unreadable mesh gives no triangles; a baked copy carries the same submeshes and is readable.
+                    // Being posed, the copy gives no unposed winding to compare against.
+                    var readable = new Mesh { hideFlags = HideFlags.HideAndDontSave };
+                    try
+                    {
+                        skin.BakeMesh(readable);
+                        AddParts(v, skin, readable, vertices, normals, false);
+                    }
+                    finally { UnityEngine.Object.Destroy(readable); }
+                }
             }
             foreach (var renderer in level.Meshes)
             {
@@ -614,7 +626,7 @@ namespace TabsBannerlord.Plugin
 
         // One part per submesh with a material, holding only the vertices it uses; a part the bake has turned inside out
         // (a mirrored bone) has its winding turned back.
-        private void AddParts(Variant v, Renderer renderer, Mesh mesh, Vector3[] vertices, Vector3[] normals)
+        private void AddParts(Variant v, Renderer renderer, Mesh mesh, Vector3[] vertices, Vector3[] normals, bool unposed = true)
         {
             var materials = renderer.sharedMaterials;
             var uvList = new List<Vector2>();
@@ -630,7 +642,7 @@ namespace TabsBannerlord.Plugin
                 if (uvList.Count == vertices.Length) moreUvs[set] = uvList.ToArray();
             }
             Vector3[] bindVertices = null, bindNormals = null;
-            if (mesh.isReadable)
+            if (unposed && mesh.isReadable)
             {
                 bindVertices = mesh.vertices;
                 bindNormals = mesh.normals;
