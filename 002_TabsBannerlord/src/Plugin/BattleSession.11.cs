@@ -35,6 +35,7 @@ namespace TabsBannerlord.Plugin
                     // A unit inside with nothing to hunt holds the nearest way in. A hunter that
                     // is outside falls through to normal planning.
                     if (AttackerInside(u)) { HoldInside(u, gateOpen); continue; }
+                    if (hunting) SetJob(u, SiegeJob.Native, 0, 0);
                 }
                 var held = TaskOf(u.C);
                 if (!SiegeRouteAllowed(u, held.Job, held.Target)) SetJob(u, SiegeJob.Native, 0, 0);
@@ -176,7 +177,7 @@ namespace TabsBannerlord.Plugin
             var taken = new HashSet<int>(crew.Select(u => TaskOf(u.C).Slot));
             // Crews are drawn from plain infantry when any exists, otherwise from any unit that is
             // not large. The nearest candidates fill the crew first.
-            foreach (var u in (infantry.Count > 0 ? infantry : free.Where(u => !u.Large).ToList()).Where(u => { var t = TaskOf(u.C); return t.Job != job || t.Target != target; }).ToList().Where(u => SiegeRouteAllowed(u, job, target)).OrderBy(u => (u.P - at).magnitude))
+            foreach (var u in (infantry.Count > 0 ? infantry : free.Where(u => !u.Large).ToList()).Where(u => { var t = TaskOf(u.C); return t.Job != SiegeJob.RamCrew && t.Job != SiegeJob.GateCrew && t.Job != SiegeJob.TowerCrew; }).ToList().Where(u => SiegeRouteAllowed(u, job, target)).OrderBy(u => (u.P - at).magnitude))
             {
                 if (crew.Count >= size) return;
                 // Gives each new member the lowest seat number not already held by the current
