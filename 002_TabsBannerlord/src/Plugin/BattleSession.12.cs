@@ -107,8 +107,8 @@ namespace TabsBannerlord.Plugin {
 				float w = SiegeLayout.LadderXs[i];
 				sites.Add((SiegeJob.LadderGuard, i,
 					lad.State == LadderState.Raised ? 3 : pressed ? 2 : LiftThreshold,
-					new List<Vector3> { SiegeWorld(w, 8f, 0.2f), SiegeWorld(w - WedgedSeconds, 8f, 0.7f),
-						SiegeWorld(w + WedgedSeconds, 8f, 0.7f), SiegeWorld(w, 8f, 1.4f) }));
+					new List<Vector3> { SiegeWorld(w, 8f, 0.2f), SiegeWorld(w - 1.5f, 8f, 0.7f),
+						SiegeWorld(w + 1.5f, 8f, 0.7f), SiegeWorld(w, 8f, 1.4f) }));
 			}
 
 			// Whoever is not placed elsewhere holds the courtyard.

@@ -150,8 +150,8 @@ namespace TabsBannerlord.Plugin
                     Vector3[] ladder =
                     {
                         new Vector3(lx,                 8f, 0.2f),
-                        new Vector3(lx - WedgedSeconds, 8f, 0.7f),
-                        new Vector3(lx + WedgedSeconds, 8f, 0.7f),
+                        new Vector3(lx - 1.5f,          8f, 0.7f),
+                        new Vector3(lx + 1.5f,          8f, 0.7f),
                         new Vector3(lx,                 8f, 1.4f)
                     };
                     // Slot wraps modulo the spot count, so a fifth ladder guard shares the first
