@@ -98,7 +98,7 @@ internal sealed partial class BattleSession
             // actor collections being enumerated. Distinct keeps a group with several actors from
             // being removed twice.
             foreach (int id in _actors.Keys.Select(id => _actorOwners[id])
-                         .Where(c => c.Side == Plan.PlayerSide)
+                         .Where(c => c is not null && c.Side == Plan.PlayerSide)
                          .Select(c => c.Id).Distinct().ToList())
                 RemoveGroup(id, CombatOutcome.Fled);
             Scheduler.CompleteRetreat(Plan.PlayerSide);
@@ -201,7 +201,7 @@ internal sealed partial class BattleSession
         foreach (var (id, unit) in _actors)
         {
             var owner = _actorOwners[id];
-            if (owner.Side == Plan.PlayerSide) Orders.Track(unit, owner);
+            if (owner is not null && owner.Side == Plan.PlayerSide) Orders.Track(unit, owner);
         }
         Orders.RetreatEverything();
         EntryChoicePending = StalemateChoicePending = false;
