@@ -543,7 +543,7 @@ internal sealed partial class CampaignUi
     internal void DrawCulturePanel(float w, float h)
     {
         // Without C there is nothing to draw, so the panel shuts itself rather than stay open.
-        if (C == null) { _cultureOpen = false; return; }
+        if (C == null || C.State.PlayerClan == null) { _cultureOpen = false; return; }
         Dim(w, h);
         Rect box = Center(w, h, 1000f, 720f);
         Document(box, PaperKind.Charter,

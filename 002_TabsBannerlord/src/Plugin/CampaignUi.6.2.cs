@@ -507,9 +507,9 @@ namespace TabsBannerlord.Plugin
 
         internal void DrawCulturePanel(float w, float h)
         {
-            // With no campaign there is nothing to show, so the panel closes itself instead of
-            // drawing.
-            if (C == null)
+            // With no campaign or no player clan there is nothing to show, so the panel closes
+            // itself instead of drawing.
+            if (C == null || C.State.PlayerClan == null)
             {
                 _cultureOpen = false;
                 return;
