@@ -131,7 +131,7 @@ internal sealed partial class CampaignUi
             int current = option.IndexOf(C.Settings);
             // Choice buttons share the width right of the 300-pixel label column, less the spacing
             // between them; the buttons are placed 12 pixels apart.
-            float bw = (iw - 300 - DeveloperSkipStepsPerFrame * (option.Values.Length - 1)) / option.Values.Length;
+            float bw = (iw - 300 - 12 * (option.Values.Length - 1)) / option.Values.Length;
             for (int i = 0; i < option.Values.Length; i++)
             {
                 var br = new Rect(x + 300 + i * (bw + 12), y, bw, 40);
