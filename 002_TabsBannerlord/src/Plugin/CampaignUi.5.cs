@@ -419,7 +419,7 @@ internal sealed partial class CampaignUi
 		// The panel height follows the wrapped prompt at the 600 px text width, and the buttons
 		// sit 26 px below the text.
 		float bodyH = _label.CalcHeight(new GUIContent(prompt), 600f);
-		Rect panel = Center(w, h, 680f, 132f + bodyH + SmithModelHeight);
+		Rect panel = Center(w, h, 680f, 132f + bodyH + 150f);
 		Document(panel, PaperKind.Missive);
 		PanelHeading(panel, "Optional", "Would you like a tutorial?", "Short guided parts: choose only the ones you want.");
 		GUI.Label(new Rect(panel.x + 40f, panel.y + 132f, 600f, bodyH), prompt, _label);
