@@ -217,7 +217,7 @@ internal sealed partial class CampaignUi
             o.TierCap == 0 ? "any tier" : "tier " + o.TierCap,
             mine ? "The highest tier a soldier is promoted to. Keeps wages down." : why,
             mine && o.TierCap != 1, mine && o.TierCap != 0,
-            () => CommandFeedback(C.SetGarrisonTierCap(StepInt(Campaign.GarrisonTierCapSteps, o.TierCap, -1))),
+            () => CommandFeedback(C.SetGarrisonTierCap(StepInt(Campaign.GarrisonTierCapSteps.Where(t => t != 0).ToArray(), o.TierCap == 0 ? int.MaxValue : o.TierCap, -1))),
             () => CommandFeedback(C.SetGarrisonTierCap(StepInt(Campaign.GarrisonTierCapSteps, o.TierCap, +1))));
         StepperCell(new Rect(x0 + 3 * (col + gap), 0, col, 34), "Recruit up to",
             o.Target == 0 ? "no target" : o.Target + " soldiers",

@@ -82,7 +82,7 @@ namespace TabsBannerlord.Plugin
             // raising stops at "any tier".
             StepperCell(Cell(2, 0), "Promote up to", orders.TierCap == 0 ? "any tier" : "tier " + orders.TierCap,
                 canEdit ? "The highest tier a soldier is promoted to. Keeps wages down." : editReason,
-                canEdit && orders.TierCap != 1, canEdit && orders.TierCap != 0, () => CommandFeedback(C.SetGarrisonTierCap(StepInt(Campaign.GarrisonTierSteps, orders.TierCap, -1))), () => CommandFeedback(C.SetGarrisonTierCap(StepInt(Campaign.GarrisonTierSteps, orders.TierCap, 1))));
+                canEdit && orders.TierCap != 1, canEdit && orders.TierCap != 0, () => CommandFeedback(C.SetGarrisonTierCap(StepInt(Campaign.GarrisonTierSteps.Where(t => t != 0).ToArray(), orders.TierCap == 0 ? int.MaxValue : orders.TierCap, -1))), () => CommandFeedback(C.SetGarrisonTierCap(StepInt(Campaign.GarrisonTierSteps, orders.TierCap, 1))));
             // A target of 0 means no target; the raise button stops at the largest step.
             StepperCell(Cell(3, 0), "Recruit up to", orders.Target == 0 ? "no target" : orders.Target + " soldiers",
                 canEdit ? "The size the garrison recruits to (volunteers and prisoners). With no target, only the wage limit (Manage tab) stops it." : editReason,
