@@ -353,7 +353,11 @@ namespace TabsBannerlord.Plugin
                 "Field battles, bandit ambushes and hideout raids are fought on the maps switched on here, each where the ground suits it. Sieges, tournaments and town visits keep their own battlefields.", _small);
             if (IconButton(new Rect(area.xMax - 404f, area.y + 2f, 196f, 40f), UiIcon.Back, "Defaults",
                 "Every map as it comes: all on but the simulation arenas.", true, false))
-                _newAdvanced = new CampaignSettings();
+            {
+                CampaignSettings fresh = new CampaignSettings();
+                foreach (BattleMapDef map in maps)
+                    BattleMapChoice.Set(_newAdvanced, map, BattleMapChoice.IsOn(fresh, map));
+            }
             if (IconButton(new Rect(area.xMax - 196f, area.y + 2f, 196f, 40f), UiIcon.Plus, "All on",
                 "Switch every map on, the simulation arenas too.", true, false))
             {
