@@ -172,6 +172,11 @@ namespace UnityEngine
         public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable) => tex != null && data != null && tex.Decode(data);
     }
 
+    public static class Graphics
+    {
+        public static void DrawTexture(Rect screenRect, Texture texture, Material mat) { }
+    }
+
     public class RenderTexture : Texture
     {
         Color32[] _pixels;

@@ -58,6 +58,7 @@ namespace TabsBannerlord.Plugin {
       // repaint that shows its result can land on neighbouring frames.
       if (!panel.Valid || now >= panel.NextRefresh || !Equals(panel.Version, version) ||
           _hudInputFrame >= Time.frameCount - 1) {
+        ClearHudArea(rect);
         RenderIntoHud(draw);
         panel.Valid       = true;
         panel.Version     = version;
@@ -222,6 +223,29 @@ namespace TabsBannerlord.Plugin {
         RenderTexture.active = saved;
         UiSkin.SuppressShadows = false;
         GUI.color = savedTint;
+      }
+    }
+
+    private static Material _hudClearMaterial;
+
+    /// <summary>Overwrites the panel's cache area, including the one-unit blit margin, with
+    /// transparent pixels so a new render starts from an empty area.</summary>
+    private void ClearHudArea(Rect rect) {
+      if (_hudClearMaterial == null) {
+        _hudClearMaterial = new Material(Shader.Find("Hidden/Internal-Colored")) { hideFlags = HideFlags.HideAndDontSave };
+        _hudClearMaterial.SetInt("_SrcBlend", (int)UnityEngine.Rendering.BlendMode.One);
+        _hudClearMaterial.SetInt("_DstBlend", (int)UnityEngine.Rendering.BlendMode.Zero);
+        _hudClearMaterial.SetInt("_Cull", (int)UnityEngine.Rendering.CullMode.Off);
+        _hudClearMaterial.SetInt("_ZWrite", 0);
+        _hudClearMaterial.SetColor("_Color", Color.clear);
+      }
+      RenderTexture saved = RenderTexture.active;
+      try {
+        RenderTexture.active = _hudTexture;
+        Graphics.DrawTexture(new Rect(rect.x - 1f, rect.y - 1f, rect.width + 2f, rect.height + 2f),
+                             Texture2D.whiteTexture, _hudClearMaterial);
+      } finally {
+        RenderTexture.active = saved;
       }
     }
 
