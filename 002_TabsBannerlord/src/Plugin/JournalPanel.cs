@@ -547,19 +547,19 @@ namespace TabsBannerlord.Plugin
             }
 
             List<string> templates = Campaign.QuestTemplateIds.ToList();
-            // Bring the template index back into 0..Count-1 before it is used, since the arrows
-            // below step it freely either way. Plain % keeps the sign of a negative left side, so
+            // Bring the template index back into 0..Count-1 before it is used, since the ">" arrow
+            // below steps it freely. Plain % keeps the sign of a negative left side, so
             // adding Count and taking % again wraps it: with 5 templates, -1 becomes ((-1 % 5) +
             // 5) % 5 = 4, and 7 becomes 2. A click on an arrow only shows up after this wrap on
             // the next frame's draw.
             R._journalDevTemplate = ((_journalDevTemplate % templates.Count) + templates.Count) % templates.Count;
             if (R.Button(new Rect(x, r.y + 4f, 36f, 36f), "<"))
             {
-                R._journalDevTemplate--;
+                R._journalDevTemplate = (_journalDevTemplate + templates.Count - 1) % templates.Count;
             }
 
             // This line is drawn before the ">" button, so it still reads the index wrapped above;
-            // an index pushed past the end by "<" or ">" this frame is never used as a list
+            // an index pushed past the end by ">" this frame is never used as a list
             // position here.
             GUI.Label(new Rect(x + 42f, r.y + 10f, 170f, 24f), templates[_journalDevTemplate], _small);
             if (R.Button(new Rect(x + 212f, r.y + 4f, 36f, 36f), ">"))
@@ -570,8 +570,7 @@ namespace TabsBannerlord.Plugin
             if (R.Button(new Rect(x + 256f, r.y + 4f, 200f, 36f), "Offer it here"))
             {
                 // This can run in the same frame as an arrow click. An arrow click moves the index
-                // by only one from a wrapped value, but that step can still land at -1 or at
-                // Count.
+                // by only one from a wrapped value, but the ">" step can still land at Count.
                 DeveloperOfferHere(templates[_journalDevTemplate]);
             }
         }
