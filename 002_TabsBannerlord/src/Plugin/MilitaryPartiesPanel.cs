@@ -233,7 +233,7 @@ internal sealed class MilitaryPartiesPanel
         var disbandReason = C.MilitaryPartyActionReason(record.Id, "disband");
         if (Ui.IconButton(new Rect(r.x + 74 + width * 5, r.y + 112, width, 32), UiIcon.Party, "Disband", disbandReason.Length == 0 ? "Meet up here and take back the captain, survivors, prisoners, food and cargo. You need room for all of it." : disbandReason, disbandReason.Length == 0))
             Ui.CommandFeedback(C.DisbandMilitaryParty(record.Id));
-        if (record.IsActive && record.Id == _militaryTransferPartyId && r.height > 156)
+        if (live && record.Id == _militaryTransferPartyId && r.height > 156)
             DrawMilitaryTransfers(new Rect(r.x + 14, r.y + 160, r.width - 28, 84), record, party);
         else if (record.IsActive && record.Id == _militaryBudgetPartyId && r.height > 156)
             Ui.DrawMilitaryBudget(new Rect(r.x + 14, r.y + 160, r.width - 28, 84), record);
