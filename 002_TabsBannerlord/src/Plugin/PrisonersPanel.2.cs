@@ -105,11 +105,10 @@ namespace TabsBannerlord.Plugin
             float buttonY = r.y + 50;
             string releaseReason = C.NamedPrisonerActionReason(heroId, inDungeon);
             if (Ui.IconButton(new Rect(r.x + 16, buttonY, 160, 38), UiIcon.Retreat, "Release", releaseReason.Length > 0 ? releaseReason : "Let them go for nothing. They head back to their refuge.", releaseReason.Length == 0)) Ui.CommandFeedback(C.ReleasePrisonerHero(heroId, inDungeon));
-            // Ransom availability and hint come from this quote; the button label is fixed text
-            // and does not use the quote total.
+            // Ransom availability, hint and the button label's amount come from this quote.
             var ransom = C.HeroRansomQuote(heroId, false, inDungeon);
             string ransomReason = ransom.Ok ? "Release them for " + string.Format("{0:N0} denars from their clan, through a friendly town.", ransom.Total) : ransom.Reason;
-            if (Ui.IconButton(new Rect(r.x + 188, buttonY, 220, 38), UiIcon.Gold, string.Format("Ransom {0:N0}", 300L), ransomReason, ransom.Ok)) Ui.CommandFeedback(C.RansomPrisonerHero(heroId, inDungeon));
+            if (Ui.IconButton(new Rect(r.x + 188, buttonY, 220, 38), UiIcon.Gold, string.Format("Ransom {0:N0}", ransom.Total), ransomReason, ransom.Ok)) Ui.CommandFeedback(C.RansomPrisonerHero(heroId, inDungeon));
             if (dungeon != null) {
                 // The target is the opposite side: from the dungeon into the warband, or the other
                 // way.
