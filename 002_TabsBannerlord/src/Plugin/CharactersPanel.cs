@@ -669,7 +669,7 @@ internal sealed class CharactersPanel
             var hint = "Pay the captor 300 denars through a friendly town. They go back to their refuge; find them there to rejoin.";
             if (Ui.IconButton(new Rect(r.x + 16, r.yMax - 88, 242, 38), UiIcon.Gold, "Pay ransom", quote.Ok ? hint : quote.Reason + "\n" + hint, quote.Ok, true))
                 Ui.CommandFeedback(C.RansomClanHero(hero.Id));
-            Ui.IconValue(new Rect(r.x + 284, r.yMax - 81, 230, 27), UiIcon.Gold, "300", hint, Ui.Brass);
+            Ui.IconValue(new Rect(r.x + 284, r.yMax - 81, 230, 27), UiIcon.Gold, $"{quote.Total:N0}", hint, Ui.Brass);
             CharacterActionStatus(new Rect(r.x + 16, r.yMax - 42, r.width - 32, 28), quote.Reason, "Returns to refuge", "Once released, find them at their refuge and choose Rejoin. They keep their health, XP and clan place.");
         }
         else if (!hero.IsPlayer)

@@ -121,7 +121,7 @@ namespace TabsBannerlord.Plugin
             if (Ui.IconButton(new Rect(r.x + 16, y, 160, 38), UiIcon.Retreat, "Release", why.Length > 0 ? why : "Let them go for nothing. They head back to their refuge.", why.Length == 0)) Ui.CommandFeedback(C.ReleasePrisonerHero(heroId, inDungeon));
             TradeQuote hero = C.HeroRansomQuote(heroId, false, inDungeon);
             string heroWhy = hero.Ok ? string.Format("Release them for {0:N0} denars from their clan, through a friendly town.", hero.Total) : hero.Reason;
-            if (Ui.IconButton(new Rect(r.x + 188, y, 220, 38), UiIcon.Gold, string.Format("Ransom {0:N0}", 300L), heroWhy, hero.Ok)) Ui.CommandFeedback(C.RansomPrisonerHero(heroId, inDungeon));
+            if (Ui.IconButton(new Rect(r.x + 188, y, 220, 38), UiIcon.Gold, string.Format("Ransom {0:N0}", hero.Total), heroWhy, hero.Ok)) Ui.CommandFeedback(C.RansomPrisonerHero(heroId, inDungeon));
             if (dungeon != null)
             {
                 // The flag is the destination: true sends the captive to the dungeon, false brings
