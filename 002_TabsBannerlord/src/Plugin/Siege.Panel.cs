@@ -124,7 +124,8 @@ namespace TabsBannerlord.Plugin
             var control = GUIUtility.GetControlID(FocusType.Passive);
             switch (evt.GetTypeForControl(control))
             {
-                case EventType.MouseDown when view.Contains(evt.mousePosition):
+                case EventType.MouseDown when view.Contains(evt.mousePosition) &&
+                                              !new Rect(view.xMax - 40f, view.y + 6f, 34f, 30f).Contains(evt.mousePosition):
                     GUIUtility.hotControl = control; evt.Use(); break;
                 case EventType.MouseDrag when GUIUtility.hotControl == control:
                     // The horizontal drag turns faster than the vertical one. A 100-pixel drag
