@@ -126,7 +126,7 @@ public bool IsWalkable(Vector3 world,float clearance=1)
     if(!Finite(local.x)||!Finite(local.y)||!Finite(local.z)||!Finite(clearance)||clearance<0)return false;
     // Clearance of 2.5 or more uses the large patch set, which is ground only. The patch whose
     // height is nearest, within 2, wins.
-    float best=float.MaxValue;bool result=false;foreach(var patch in Patches(Math.Max(clearance,.01f),clearance>=2.5f,_layout)){if(!patch.Area.Contains(local.x,local.z))continue;if(patch.Link!=Links.Static&&!IsOpen(patch.Link))continue;float h=Height(patch,local.x,local.z),delta=Math.Abs(local.y-h);if(delta>2||delta>=best)continue;best=delta;result=patch.Level!=Level.Ground||!Blocked(local.x,local.z,clearance,_layout);}return result;
+    float best=float.MaxValue;bool result=false;foreach(var patch in Patches(Math.Max(clearance,.01f),clearance>=2.5f,_layout)){if(!patch.Area.Contains(local.x,local.z))continue;int link=patch.Level==Level.Ground?GroundLink(local.x,local.z,Math.Max(clearance,.01f),_layout):patch.Link;if(link!=Links.Static&&!IsOpen(link))continue;float h=Height(patch,local.x,local.z),delta=Math.Abs(local.y-h);if(delta>2||delta>=best)continue;best=delta;result=patch.Level!=Level.Ground||!Blocked(local.x,local.z,clearance,_layout);}return result;
 }
 public float SurfaceHeight(Vector3 world)
 {
