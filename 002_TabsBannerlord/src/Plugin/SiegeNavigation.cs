@@ -510,7 +510,8 @@ namespace TabsBannerlord.Plugin
 				// kept.
 				if (distance > 2f || distance >= best) continue;
 				best = distance;
-				walkable = patch.Level != Level.Ground || !Blocked(local.x, local.z, clearance, _layout);
+				walkable = patch.Level != Level.Ground || !Blocked(local.x, local.z, clearance, _layout) &&
+				    IsOpen(GroundLink(local.x, local.z, clearance, _layout));
 			}
 			return walkable;
 		}
