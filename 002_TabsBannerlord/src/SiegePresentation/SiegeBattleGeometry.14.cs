@@ -50,7 +50,7 @@ namespace TabsBannerlord.SiegePresentation
                     {
                         Ball(b, SiegeMat.Iron, V(y * 2.08f, 7f, 0f), V(0.08f, 0.22f, 0.22f), 4, 8, null, 0f, 0);
                     }
-                    Log(b, SiegeMat.Beam, V(SeaLevel, 1.1f, -3.5f), V(ArchRise, 1.1f, -3.5f), 0.2f, 8, true, SiegeMat.BeamEnd);
+                    Log(b, SiegeMat.Beam, V(-2.1f, 1.1f, -3.5f), V(2.1f, 1.1f, -3.5f), 0.2f, 8, true, SiegeMat.BeamEnd);
                     foreach (float ringX in new float[]
                     {
                         -1.1f, 1.1f
