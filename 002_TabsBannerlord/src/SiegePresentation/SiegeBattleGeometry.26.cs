@@ -31,8 +31,8 @@ namespace TabsBannerlord.SiegePresentation
             for (int i = 0; i < 8; i++)
             {
                 float a = i * Mathf.PI / 4f;
-                Rock(b, SiegeMat.Rock, p + V(Mathf.Cos(a) * ScaffoldHeight, 0.12f,
-                    Mathf.Sin(a) * ScaffoldHeight),
+                Rock(b, SiegeMat.Rock, p + V(Mathf.Cos(a) * 0.8f, 0.12f,
+                    Mathf.Sin(a) * 0.8f),
                     V(0.22f, 0.15f, 0.20f), i + seed);
             }
             for (int i = 0; i < 4; i++)
