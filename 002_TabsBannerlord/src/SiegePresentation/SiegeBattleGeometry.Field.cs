@@ -301,10 +301,10 @@ namespace TabsBannerlord.SiegePresentation
                     float x0 = (lines[i] + lines[i + 1]) * 0.5f;
                     float z0 = (lines[j] + lines[j + 1]) * 0.5f;
                     if (Mathf.Abs(x0) > 200f || Mathf.Abs(z0) > 200f) continue;
-                    var a = V(lines[i], 0f, lines[j]);
-                    var b = V(lines[i], 0f, lines[j + 1]);
-                    var c = V(lines[i + 1], 0f, lines[j + 1]);
-                    var d = V(lines[i + 1], 0f, lines[j]);
+                    var a = wr(i, j);
+                    var b = wr(i, j + 1);
+                    var c = wr(i + 1, j + 1);
+                    var d = wr(i + 1, j);
                     flat.Tri(SiegeMat.Grass, a, b, c);
                     flat.Tri(SiegeMat.Grass, a, c, d);
                 }
