@@ -140,6 +140,24 @@ namespace TabsBannerlord.Tests
         }
 
         [Fact]
+        public void RaidLootsTheVillagesFoodWhateverThePartyCarries()
+        {
+            Campaign c = NewCampaign();
+            Party player = c.State.PlayerParty;
+            Settlement village = c.State.Settlements.Require(player.CurrentSettlementId);
+            c.State.SetStance(c.State.FactionOf(c.State.PlayerClan), c.State.FactionOf(c.State.Clans.Get(village.OwnerClanId)), Stance.War);
+            player.Troops.Add("medieval.squire", 60);
+            village.Militia = 0;
+            Assert.True(c.RaidVillage(village.Id).Ok);
+            for (int i = 0; i < 50 && player.ActiveRaid == null; i++) c.Tick(1);
+            // A fractional store, as a day's eating leaves it; the raid ends before the next meal.
+            player.Food = 12.2;
+            c.RunSteps(player.ActiveRaid.RequiredMinutes / c.Rules.StepMinutes + 1);
+            Assert.Null(player.ActiveRaid);
+            Assert.Equal(32.2, player.Food, 6);
+        }
+
+        [Fact]
         public void SaveAndLoadGiveBackAnEqualState()
         {
             Campaign c = NewCampaign();
