@@ -86,6 +86,19 @@ namespace TabsBannerlord.Tests
             Assert.Equal("", castle.Management.ProjectId);
         }
 
+        // J7: a project queued while the treasury is short waits for the money, and the answer says so.
+        [Fact]
+        public void QueuedProjectWaitsWhileTheTreasuryIsShort()
+        {
+            Campaign c = NewCampaign("start.commander");
+            Settlement castle = Here(c);
+            c.State.PlayerClan.Gold = c.QueuedProjectCost(castle, "project.watchtower") - 1;
+            CommandResult queued = c.QueueSettlementProject("project.watchtower");
+            Assert.True(queued.Ok);
+            Assert.Equal("", castle.Management.ProjectId);
+            Assert.Equal("Watchtower queued. It is paid for when work starts.", queued.Message);
+        }
+
         // J7: the Stats tab's prosperity forecast is what the next dawn applies (dawn's own security step moves it a little).
         [Fact]
         public void ProsperityForecastIsWhatDawnApplies()
