@@ -87,6 +87,33 @@ namespace TabsBannerlord.Tests
             Assert.Contains("\"Following " + lord.Name + ".\"", host.Run("screen"));
         }
 
+        // A followed party that goes into a settlement is named when the party reaches the gate, not reported lost.
+        [Fact]
+        public void FollowedPartyThatGoesIntoASettlementIsNamedAtTheGate()
+        {
+            Campaign c = NewCampaign();
+            Party me = c.State.PlayerParty;
+            Assert.True(c.LeaveSettlement().Ok);
+            Assert.True(c.WaitHere().Ok);
+            c.SetSpeed(TimeSpeed.Normal);
+            Func<Party, bool> friend = p => p.Kind == PartyKind.Lord && !c.State.AreHostile(me, p) && p.State == PartyState.Active;
+            for (int i = 0; i < 500 && !c.State.Parties.Any(friend); i++) c.Tick(1);
+            Party lord = c.State.Parties.First(friend);
+            lord.Position = me.Position;
+            Settlement town = c.State.Settlements.Require("town.medieval");
+            Assert.True(c.SetMoveOrder(lord, OrderKind.GoToSettlement, town.Position, town.Id));
+            Assert.True(c.FollowParty(lord.Id).Ok);
+            var told = new List<string>();
+            c.EventRaised += (_, e) => told.Add(e.Text);
+            for (int i = 0; i < 3000 && me.Order.Kind != OrderKind.None; i++)
+            {
+                if (c.State.Clock.Speed == TimeSpeed.Paused) c.SetSpeed(TimeSpeed.Normal);
+                c.Tick(1.0 / 60);
+            }
+            Assert.Equal(PartyState.InSettlement, lord.State);
+            Assert.Contains(lord.Name + " went into " + c.State.Settlements.Require(lord.CurrentSettlementId).Name + ".", told);
+        }
+
         // The centre of the label drawn with that text (a pattern).
         private static (int x, int y) Tag(string screen, string text)
         {
