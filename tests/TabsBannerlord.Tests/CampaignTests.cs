@@ -170,6 +170,19 @@ namespace TabsBannerlord.Tests
             Assert.Empty(InvariantChecker.Check(new Campaign(Pack.Value, read.State)));
         }
 
+        // A save that holds no content record loads, and says the content has changed since.
+        [Fact]
+        public void SaveWithNoContentRecordLoads()
+        {
+            Campaign c = NewCampaign();
+            c.State.Content = null;
+            SaveSystem saves = Saves();
+            Assert.True(saves.Save(c.State, "slot", SaveKind.Manual).Success);
+            LoadResult read = saves.Load("slot", Pack.Value);
+            Assert.True(read.Success, read.Error);
+            Assert.Contains(read.Notices, n => n.Contains("content or balance has changed"));
+        }
+
         [Fact]
         public void AlteredSaveIsRecoveredFromBackupOrRefused()
         {
