@@ -5,6 +5,7 @@ using System.Linq;
 using Host;
 using TabsBannerlord.Core.Campaign;
 using TabsBannerlord.Core.Content;
+using TabsBannerlord.Core.Diagnostics;
 using TabsBannerlord.Core.Persistence;
 using TabsBannerlord.Core.State;
 using TabsBannerlord.Modding;
@@ -220,6 +221,19 @@ namespace TabsBannerlord.Tests
             Assert.True(c.ChooseQuestOption(questId, "carry").Ok);
             Assert.Equal("Whereabouts unknown", c.HeroWhereabouts(c.State.Heroes.Get(c.Quest(questId).TargetHeroId), out _));
             Assert.EndsWith("(they are somewhere far from here)", c.JournalEntries(true).Single(e => e.Id == questId).Objectives.First().Text);
+        }
+
+        // A quest under way whose result text came back empty (null) from a save is checked, not thrown on.
+        [Fact]
+        public void ActiveQuestWithNoResultTextPassesTheChecks()
+        {
+            Campaign c = InTown();
+            NotableState giver = c.State.Notables.First(n => c.QuestWorkReason(n.Id).Length == 0);
+            Assert.True(c.AskForWork(giver.Id, out string questId).Ok);
+            StoryOption take = c.QuestPrompt(questId).Options.First(o => o.Id != "decline" && o.Id != "delegate" && o.Enabled);
+            Assert.True(c.ChooseQuestOption(questId, take.Id).Ok);
+            c.Quest(questId).Result = null;
+            Assert.Empty(QuestValidation.Check(c.State));
         }
 
         // J21: at a town's smithy a design of learned parts is forged at the anvil from its materials into the bag, as good
