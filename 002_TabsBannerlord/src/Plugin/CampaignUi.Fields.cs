@@ -287,7 +287,7 @@ namespace TabsBannerlord.Plugin
         /// describes the same formation. Adding, removing or moving an entry in one means doing the
         /// same in the other three, or names, icons and hints drift onto the wrong formation.
         /// </summary>
-        internal static readonly DeploymentFormation[] DeploymentFormations;  // the table is assigned in the static constructor (CampaignUi.10.2.cs)
+        internal static readonly DeploymentFormation[] DeploymentFormations;  // the table is assigned in the static constructor (CampaignUi.Tables.cs)
         /// <summary>
         /// Icons repeat: Bow stands for Skirmish, Archer and Horse archer, and Cavalry for both
         /// Cavalry and Horse skirmish. An icon therefore doesn't identify a formation; go from the
@@ -505,11 +505,11 @@ namespace TabsBannerlord.Plugin
         /// The widths add up to 572 before spacing. The labels differ from the order names: Retreat
         /// shows "Fall back" and Attack shows "Pick target".
         /// </summary>
-        internal static readonly (GroupOrder Order, UiIcon Icon, string Label, float W, string Hint)[] BattleMovementOrders;  // the table is assigned in the static constructor (CampaignUi.10.2.cs)
+        internal static readonly (GroupOrder Order, UiIcon Icon, string Label, float W, string Hint)[] BattleMovementOrders;  // the table is assigned in the static constructor (CampaignUi.Tables.cs)
         /// <summary>
         /// The widths add up to 500 before spacing. Assailant and Defender share the 184 width.
         /// </summary>
-        internal static readonly (SiegeRoutes Route, UiIcon Icon, string Label, float W, string Hint)[] BattleSiegeRoutes;  // the table is assigned in the static constructor (CampaignUi.10.2.cs)
+        internal static readonly (SiegeRoutes Route, UiIcon Icon, string Label, float W, string Hint)[] BattleSiegeRoutes;  // the table is assigned in the static constructor (CampaignUi.Tables.cs)
 
         // Wrapped-text heights; several panels ask for them every frame, so wrap once.
         internal readonly Dictionary<string, float> _feedHeights = new();
@@ -577,7 +577,7 @@ namespace TabsBannerlord.Plugin
         internal string _selectedRecruitId;
         internal Vector2 _characterListScroll, _characterProfileScroll;
         internal Vector2 _companionRecruitScroll, _companionProfileScroll;
-        internal static readonly PartyRole[] CharacterRoles;  // the table is assigned in the static constructor (CampaignUi.10.2.cs)
+        internal static readonly PartyRole[] CharacterRoles;  // the table is assigned in the static constructor (CampaignUi.Tables.cs)
         internal string _characterPerkSkill;
         internal bool _tournamentOpen;
         internal bool _tournamentWithdrawConfirm;
@@ -726,7 +726,7 @@ namespace TabsBannerlord.Plugin
 
         // Sandbox options for starting a new campaign on the main menu.
         internal SandboxMapOptions _sandboxOptions = new SandboxMapOptions();
-        static readonly (SandboxMapKind Kind, UiIcon Icon, string Label)[] SandboxKinds;  // the table is assigned in the static constructor (CampaignUi.10.2.cs)
+        static readonly (SandboxMapKind Kind, UiIcon Icon, string Label)[] SandboxKinds;  // the table is assigned in the static constructor (CampaignUi.Tables.cs)
         SandboxMapPreview _sandboxPreview;
 
         // ---- Options menu --------------------------------------------------
@@ -752,7 +752,7 @@ namespace TabsBannerlord.Plugin
         internal Vector2 _realmDiplomacyScroll;
         // What the deployment queue buttons set: an order, an optional movement target, and lines
         // for the toast.
-        internal static readonly (GroupOrder Order, UiIcon Icon, string Label, float W, string Hint)[] DeploymentQueueOrders;  // the table is assigned in the static constructor (CampaignUi.10.2.cs)
+        internal static readonly (GroupOrder Order, UiIcon Icon, string Label, float W, string Hint)[] DeploymentQueueOrders;  // the table is assigned in the static constructor (CampaignUi.Tables.cs)
         /// <summary>
         /// The F-keys named here match the Hint prefixes in DeploymentQueueOrders; change both
         /// together.
