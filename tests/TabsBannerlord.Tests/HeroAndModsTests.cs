@@ -28,7 +28,7 @@ namespace TabsBannerlord.Tests
             return c;
         }
 
-        // J15: focus raises a skill's learning limit, a perk closes its pair, and retraining in a town refunds both for its price.
+        // Focus raises a skill's learning limit, a perk closes its pair, and retraining in a town refunds both for its price.
         [Fact]
         public void FocusAndPerksAreSpentThenRetrained()
         {
@@ -51,7 +51,7 @@ namespace TabsBannerlord.Tests
             Assert.Equal(gold - quote.Cost, c.State.PlayerClan.Gold);
         }
 
-        // J15: abilities won are used in battle, at most five at once.
+        // Abilities won are used in battle, at most five at once.
         [Fact]
         public void AbilitiesAreSwitchedWithinTheCap()
         {
@@ -67,7 +67,7 @@ namespace TabsBannerlord.Tests
             Assert.Equal(5, c.ActiveAbilityCount(me));
         }
 
-        // J16: a weapon bought at the outfitter goes to the bag, onto the hero, and back to the bag when the hero
+        // A weapon bought at the outfitter goes to the bag, onto the hero, and back to the bag when the hero
         // changes to an archetype that can't use it.
         [Fact]
         public void BoughtWeaponIsEquippedAndReturnedOnArchetypeChange()
@@ -93,7 +93,7 @@ namespace TabsBannerlord.Tests
             Assert.Equal(1, c.EquipmentCount(party, item));
         }
 
-        // J16: the game's clothing, once read in, is sold by the outfitters; a piece bought is worn, recoloured and
+        // The game's clothing, once read in, is sold by the outfitters; a piece bought is worn, recoloured and
         // taken off again into the bag.
         [Fact]
         public void ClothingIsBoughtWornRecolouredAndTakenOff()
@@ -119,7 +119,7 @@ namespace TabsBannerlord.Tests
             Assert.Equal(1, c.EquipmentCount(party, piece));
         }
 
-        // J18: in the keep a gift buys relation once a fortnight; a courting talk comes every other day; a won favour and
+        // In the keep a gift buys relation once a fortnight; a courting talk comes every other day; a won favour and
         // the hand then given make the noble the player's spouse, in the player's clan and party.
         [Fact]
         public void GiftThenCourtshipEndsInMarriage()
@@ -148,7 +148,7 @@ namespace TabsBannerlord.Tests
             Assert.Contains(noble.Id, c.State.PlayerParty.Troops.Heroes);
         }
 
-        // J18: a child of the player's clan reaching an upbringing stage is told of it once, on the day.
+        // A child of the player's clan reaching an upbringing stage is told of it once, on the day.
         [Fact]
         public void UpbringingIsAnnouncedOnce()
         {
@@ -161,7 +161,7 @@ namespace TabsBannerlord.Tests
             Assert.Equal(1, told);
         }
 
-        // J19: a talk in the keep; courting opens a persuasion whose arguments, once spent, settle one courting talk.
+        // A talk in the keep; courting opens a persuasion whose arguments, once spent, settle one courting talk.
         [Fact]
         public void TalkPersuasionSettlesACourtingTalk()
         {
@@ -183,7 +183,7 @@ namespace TabsBannerlord.Tests
             Assert.True(talk.Ended);
         }
 
-        // J19: on a walk round the town, the player's hero, walked on with W, comes up to someone and talks to them with F.
+        // On a walk round the town, the player's hero, walked on with W, comes up to someone and talks to them with F.
         [Fact]
         public void TownVisitWalksUpToSomeoneAndTalks()
         {
@@ -197,7 +197,7 @@ namespace TabsBannerlord.Tests
             Assert.Contains("label \"" + name + "\"", host.Run("screen"));
         }
 
-        // J20: a notable's offer, taken, is under way in the journal and tracked; given up, it is closed there.
+        // A notable's offer, taken, is under way in the journal and tracked; given up, it is closed there.
         [Fact]
         public void QuestIsTakenTrackedAndGivenUp()
         {
@@ -236,7 +236,7 @@ namespace TabsBannerlord.Tests
             Assert.Empty(QuestValidation.Check(c.State));
         }
 
-        // J21: at a town's smithy a design of learned parts is forged at the anvil from its materials into the bag, as good
+        // At a town's smithy a design of learned parts is forged at the anvil from its materials into the bag, as good
         // as the work allows; smelting it takes a charcoal and gives metal back.
         [Fact]
         public void ForgedWeaponIsSmeltedBack()
@@ -267,7 +267,7 @@ namespace TabsBannerlord.Tests
             Assert.Contains(Enum.GetValues<SmithingMaterial>(), m => Smithing.IsMetal(m) && c.MaterialCount(party, m) > 0);
         }
 
-        // J24: a lord is found by name, filtered by a facet and opened; skills show only for lords met; a page is bookmarked.
+        // A lord is found by name, filtered by a facet and opened; skills show only for lords met; a page is bookmarked.
         [Fact]
         public void EncyclopediaFindsFiltersOpensAndBookmarks()
         {
@@ -290,7 +290,7 @@ namespace TabsBannerlord.Tests
         }
     }
 
-    /// <summary>J27 through the host, as a player installs and orders mods and the host's example mod uses the API.</summary>
+    /// <summary>Mods through the host, as a player installs and orders mods and the host's example mod uses the API.</summary>
     [Collection("Host")]
     public class ModsHostTests
     {

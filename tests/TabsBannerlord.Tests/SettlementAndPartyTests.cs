@@ -35,7 +35,7 @@ namespace TabsBannerlord.Tests
             return c;
         }
 
-        // J7: a volunteer is hired once from a slot, for its price.
+        // A volunteer is hired once from a slot, for its price.
         [Fact]
         public void RecruitHiresAVolunteerOnce()
         {
@@ -51,7 +51,7 @@ namespace TabsBannerlord.Tests
             Assert.False(c.Recruit(slot).Ok);
         }
 
-        // J7: a companion left as governor of the player's castle draws pay from the next dawn and raises its taxes.
+        // A companion left as governor of the player's castle draws pay from the next dawn and raises its taxes.
         [Fact]
         public void GovernorOfAnOwnedCastleIsPaidAndRaisesTaxes()
         {
@@ -70,7 +70,7 @@ namespace TabsBannerlord.Tests
             Assert.Empty(InvariantChecker.Check(c));
         }
 
-        // J7: a queued project at a castle is paid at once (materials bought from outside) and built after its days.
+        // A queued project at a castle is paid at once (materials bought from outside) and built after its days.
         [Fact]
         public void QueuedWatchtowerIsPaidThenBuilt()
         {
@@ -86,7 +86,7 @@ namespace TabsBannerlord.Tests
             Assert.Equal("", castle.Management.ProjectId);
         }
 
-        // J7: a project queued while the treasury is short waits for the money, and the answer says so.
+        // A project queued while the treasury is short waits for the money, and the answer says so.
         [Fact]
         public void QueuedProjectWaitsWhileTheTreasuryIsShort()
         {
@@ -99,7 +99,7 @@ namespace TabsBannerlord.Tests
             Assert.Equal("Watchtower queued. It is paid for when work starts.", queued.Message);
         }
 
-        // J7: the Stats tab's prosperity forecast is what the next dawn applies (dawn's own security step moves it a little).
+        // The Stats tab's prosperity forecast is what the next dawn applies (dawn's own security step moves it a little).
         [Fact]
         public void ProsperityForecastIsWhatDawnApplies()
         {
@@ -113,7 +113,7 @@ namespace TabsBannerlord.Tests
             Assert.NotNull(c.VillageProduct(c.State.Settlements.Require("village.medieval.fields")));
         }
 
-        // J8: troops upgrade with their stack's XP and the price; release sends them home.
+        // Troops upgrade with their stack's XP and the price; release sends them home.
         [Fact]
         public void TroopsUpgradeWithXpAndRelease()
         {
@@ -132,7 +132,7 @@ namespace TabsBannerlord.Tests
             Assert.Null(party.Troops.Find(path.To));
         }
 
-        // J8: troops a beaten party held captive wait in the battle report; they join for free until the report is acknowledged.
+        // Troops a beaten party held captive wait in the battle report; they join for free until the report is acknowledged.
         [Fact]
         public void RescuedTroopsJoinFromTheReport()
         {
@@ -156,7 +156,7 @@ namespace TabsBannerlord.Tests
             Assert.False(c.RecruitRescuedTroops(result.Report.EncounterId, "medieval.peasant", 1).Ok);
         }
 
-        // J8: a hired companion takes a party role and its skill is the party's for that role.
+        // A hired companion takes a party role and its skill is the party's for that role.
         [Fact]
         public void HiredCompanionTakesAPartyRole()
         {
@@ -169,7 +169,7 @@ namespace TabsBannerlord.Tests
             Assert.False(c.AssignPartyRole(PartyRole.Surgeon, scout.Id).Ok);
         }
 
-        // J8: a scout hired in a tavern brings a report back from a foreign castle.
+        // A scout hired in a tavern brings a report back from a foreign castle.
         [Fact]
         public void HiredScoutReportsBack()
         {
@@ -183,7 +183,7 @@ namespace TabsBannerlord.Tests
             Assert.NotNull(c.ScoutReport(target.Id));
         }
 
-        // J9: prisoners taken in battle ransom for denars in a town, or join once they have settled.
+        // Prisoners taken in battle ransom for denars in a town, or join once they have settled.
         [Fact]
         public void PrisonersAreRansomedOrRecruited()
         {
@@ -201,7 +201,7 @@ namespace TabsBannerlord.Tests
             Assert.Equal(0, party.Prisoners.TotalTroops);
         }
 
-        // J10: goods bought at a market sell back for less, and the stock moves both ways.
+        // Goods bought at a market sell back for less, and the stock moves both ways.
         [Fact]
         public void GoodsBoughtSellBackForLess()
         {
@@ -218,7 +218,7 @@ namespace TabsBannerlord.Tests
             Assert.False(c.TradeGoods("good.grain", 1, false).Ok);
         }
 
-        // J10: a lord takes goods for denars in a barter once the deal is fair to him.
+        // A lord takes goods for denars in a barter once the deal is fair to him.
         [Fact]
         public void LordBartersDenarsForGoods()
         {
@@ -237,7 +237,7 @@ namespace TabsBannerlord.Tests
             Assert.Equal(0, c.CargoCount(party, "good.grain"));
         }
 
-        // J10: "What would it take?" on an empty tribute table asks the beaten bandits for what they would pay.
+        // "What would it take?" on an empty tribute table asks the beaten bandits for what they would pay.
         [Fact]
         public void BanditsPayTheTributeItTakes()
         {
@@ -254,7 +254,7 @@ namespace TabsBannerlord.Tests
             Assert.True(c.State.PlayerClan.Gold > gold);
         }
 
-        // J11: a local supply contract pays its reward when the goods are brought.
+        // A local supply contract pays its reward when the goods are brought.
         [Fact]
         public void SupplyContractPaysOnDelivery()
         {
@@ -269,7 +269,7 @@ namespace TabsBannerlord.Tests
             Assert.Equal(0, c.CargoCount(c.State.PlayerParty, contract.GoodId));
         }
 
-        // J11: a workshop and a caravan are bought, then each day's income and expenses reach the ledger.
+        // A workshop and a caravan are bought, then each day's income and expenses reach the ledger.
         [Fact]
         public void WorkshopAndCaravanRunDaily()
         {
@@ -288,7 +288,7 @@ namespace TabsBannerlord.Tests
             Assert.Empty(InvariantChecker.Check(c));
         }
 
-        // J17: a horse bought at a market is ridden by the player, and dismounted when sold.
+        // A horse bought at a market is ridden by the player, and dismounted when sold.
         [Fact]
         public void HorseIsBoughtRiddenAndSold()
         {
@@ -323,7 +323,7 @@ namespace TabsBannerlord.Tests
             return host;
         }
 
-        // J8: a companion hired in the tavern is among Your heroes, with a companion's actions.
+        // A companion hired in the tavern is among Your heroes, with a companion's actions.
         [Fact]
         public void HiredCompanionIsListedAmongYourHeroes()
         {
@@ -350,7 +350,7 @@ namespace TabsBannerlord.Tests
             Assert.Contains("label \"Walk in town\"", host.Run("screen"));
         }
 
-        // J10: a lord's offer balanced with "What would it take?" is accepted as balanced.
+        // A lord's offer balanced with "What would it take?" is accepted as balanced.
         [Fact]
         public void BalancedBarterIsAccepted()
         {

@@ -10,7 +10,7 @@ using TabsBannerlord.Core.World;
 namespace TabsBannerlord.Core.Content
 {
     /// <summary>
-    /// All game data, loaded from JSON so no gameplay number lives in code (PLAN.md part 1).
+    /// All game data, loaded from JSON so no gameplay number lives in code.
     /// A database is built from the base content and then from every enabled mod — base
     /// first, in a fixed order — with each mod's files able to add, change or remove entries.
     /// Everything that can be wrong with a file is reported as a <see cref="ContentException"/>
@@ -27,7 +27,7 @@ namespace TabsBannerlord.Core.Content
         public readonly EntityTable<BattleMapDef> BattleMaps = new EntityTable<BattleMapDef>();
         public readonly Dictionary<string, WorldDef> Worlds = new Dictionary<string, WorldDef>(StringComparer.Ordinal);
 
-        /// <summary>What the loaded files add up to — hashed into a campaign (PLAN.md part 7).</summary>
+        /// <summary>What the loaded files add up to — hashed into a campaign.</summary>
         public ContentManifest Manifest = new ContentManifest();
 
         /// <summary>The troop naming applied to Units; null when names are TABS's own.</summary>
@@ -163,11 +163,11 @@ namespace TabsBannerlord.Core.Content
                 Hash = StableHash.Fnv1a64(manifest.ToString()).ToString("x16"),
             };
 
-            // A unit that looks like another takes its tens from it (PLAN.md part 1).
+            // A unit that looks like another takes its tens from it.
             ResolveLooks(db);
 
             // A battle map with a prefab but no map to match is matched to the simulation
-            // day map (PLAN.md part 4).
+            // day map.
             foreach (BattleMapDef map in db.BattleMaps)
                 if (!string.IsNullOrEmpty(map.Prefab) && map.TabsMapMatch.Count == 0)
                     map.TabsMapMatch.Add("00_simulation_day");
@@ -182,7 +182,7 @@ namespace TabsBannerlord.Core.Content
 
         /// <summary>
         /// A unit that is the same thing as another in its tens takes those tens from it, so
-        /// the two cannot drift apart as the tens are tuned (PLAN.md part 1).
+        /// the two cannot drift apart as the tens are tuned.
         /// </summary>
         private static void ResolveLooks(ContentDatabase db)
         {
@@ -280,7 +280,7 @@ namespace TabsBannerlord.Core.Content
             }
 
             // A file that is valid JSON but not of this game is not quietly ignored — a typo
-            // in a key is how a mod silently does nothing (PLAN.md part 12).
+            // in a key is how a mod silently does nothing.
             foreach (string warning in ser.Warnings)
                 throw new ContentException(file + ": " + warning);
         }
