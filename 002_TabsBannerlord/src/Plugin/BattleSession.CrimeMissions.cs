@@ -34,12 +34,12 @@ namespace TabsBannerlord.Plugin
                 return this.PlaceExecutionPerson(person, walk, taken);
             }
             SiegeBattleGeometry sg = this._townGeometry;
-            string text = person.Role;
+            string role = person.Role;
             SiegePresentation.TownSpot townSpot;
-            UnityEngine.Vector3 vector;
-            UnityEngine.Vector3 vector2;
-            UnityEngine.Vector3 vector3;
-            switch (text)
+            UnityEngine.Vector3 gathering;
+            UnityEngine.Vector3 post;
+            UnityEngine.Vector3 facing;
+            switch (role)
             {
                 case "visit.prisoner":
                     {
@@ -56,18 +56,18 @@ namespace TabsBannerlord.Plugin
                 case "visit.follower":
                     {
                         person.Follower = true;
-                        UnityEngine.Vector3 vector4;
-                        UnityEngine.Vector3 start = this.MissionHeroStart(out vector4) ? vector4 : SiegePresentation.TownLayout.Arrival(this._townCastle);
+                        UnityEngine.Vector3 heroStart;
+                        UnityEngine.Vector3 start = this.MissionHeroStart(out heroStart) ? heroStart : SiegePresentation.TownLayout.Arrival(this._townCastle);
                         // Counts placements already level with or behind the start (within 0.75
                         // along z) so followers alternate sides: an even count goes left at x
                         // -1.4, an odd count right at x +1.4, both 1.6 behind.
-                        int num = taken.Count((UnityEngine.Vector3 _t) => _t.z <= start.z + 0.75f);
-                        UnityEngine.Vector3 vector5 = start + new UnityEngine.Vector3((float)(num % 2 == 0 ? -1 : 1) * 1.4f, 0f, -1.6f);
+                        int alongside = taken.Count((UnityEngine.Vector3 _t) => _t.z <= start.z + 0.75f);
+                        UnityEngine.Vector3 spot = start + new UnityEngine.Vector3((float)(alongside % 2 == 0 ? -1 : 1) * 1.4f, 0f, -1.6f);
                         // If the side slot is blocked, fall back to a single file straight behind
                         // the start: the third follower (count 2) lands 5.4 behind.
-                        if (walk != null && !walk.Clear(vector5)) { vector5 = start + new UnityEngine.Vector3(0f, 0f, -1.8f * (float)(num + 1)); }
-                        taken.Add(vector5);
-                        person.Spawn = BattleSession.TownOrigin + vector5;
+                        if (walk != null && !walk.Clear(spot)) { spot = start + new UnityEngine.Vector3(0f, 0f, -1.8f * (float)(alongside + 1)); }
+                        taken.Add(spot);
+                        person.Spawn = BattleSession.TownOrigin + spot;
                         person.SpawnFacing = UnityEngine.Vector3.forward;
                         return true;
                     }
@@ -83,8 +83,8 @@ namespace TabsBannerlord.Plugin
             townSpot = sg.TownAlleys[UnityEngine.Mathf.Clamp(this._alleyIndex, 0, sg.TownAlleys.Count - 1)];
             // The gathering point sits 1.3 behind the alley spot, against its facing; the gang
             // leader stands on the spot itself.
-            vector = townSpot.Position - townSpot.Facing * 1.3f;
-            vector2 = townSpot.Position;
+            gathering = townSpot.Position - townSpot.Facing * 1.3f;
+            post = townSpot.Position;
             if (person.Role == "visit.gang")
             {
                 // Up to 40 random tries on a ring 1.4 to 3.6 from the gathering point, needing
@@ -92,23 +92,23 @@ namespace TabsBannerlord.Plugin
                 // every try fails the member stands on the alley spot.
                 for (int k = 0; k < 40; k++)
                 {
-                    float num2 = (float)this._townRandom.NextDouble() * 3.1415927f * 2f;
-                    float num3 = 1.4f + (float)this._townRandom.NextDouble() * 2.2f;
-                    UnityEngine.Vector3 vector6 = vector + new UnityEngine.Vector3(UnityEngine.Mathf.Sin(num2) * num3, 0f, UnityEngine.Mathf.Cos(num2) * num3);
-                    if (walk.Clear(vector6) && !taken.Any((UnityEngine.Vector3 t) => (t - vector6).sqrMagnitude < 1.44f))
-                    { vector2 = vector6;
+                    float angle = (float)this._townRandom.NextDouble() * 3.1415927f * 2f;
+                    float radius = 1.4f + (float)this._townRandom.NextDouble() * 2.2f;
+                    UnityEngine.Vector3 candidate = gathering + new UnityEngine.Vector3(UnityEngine.Mathf.Sin(angle) * radius, 0f, UnityEngine.Mathf.Cos(angle) * radius);
+                    if (walk.Clear(candidate) && !taken.Any((UnityEngine.Vector3 t) => (t - candidate).sqrMagnitude < 1.44f))
+                    { post = candidate;
  break; }
                 }
             }
-            taken.Add(vector2);
+            taken.Add(post);
             // Members face the gathering point; one standing on it has no direction, so it takes
             // the alley facing instead.
-            vector3 = vector - vector2;
-            vector3.y = 0f;
-            if (vector3.sqrMagnitude < 0.01f) { vector3 = townSpot.Facing; }
+            facing = gathering - post;
+            facing.y = 0f;
+            if (facing.sqrMagnitude < 0.01f) { facing = townSpot.Facing; }
             person.HasPost = true;
-            person.Post = BattleSession.TownOrigin + vector2;
-            person.PostFacing = vector3.normalized;
+            person.Post = BattleSession.TownOrigin + post;
+            person.PostFacing = facing.normalized;
             person.Spawn = person.Post;
             person.SpawnFacing = person.PostFacing;
             return true;
@@ -121,7 +121,7 @@ namespace TabsBannerlord.Plugin
             Unit unit = this.TournamentHeroUnit;
             // While the hero is missing or down, the person's own position stands in for the hero,
             // so sight checks and following see a target at zero distance.
-            Vector3 vector = (unit != null && !ActorDown(unit)) ? TabsAdapter.Position(unit) : position;
+            Vector3 heroAt = (unit != null && !ActorDown(unit)) ? TabsAdapter.Position(unit) : position;
             if (person.Hostile)
             {
                 // Native people are left to the game's own AI; this session no longer steers them.
@@ -132,12 +132,12 @@ namespace TabsBannerlord.Plugin
                     // A calm guard glances aside every 4 to 9 seconds by up to ±1.2 radians (about
                     // ±69°) for 2 to 4 seconds, then looks back along its post.
                     person.NextGlance = this.BattleSeconds + 4f + (float)this._townRandom.NextDouble() * 5f;
-                    float num = ((float)this._townRandom.NextDouble() - 0.5f) * 2.4f;
-                    person.Look = Quaternion.Euler(0f, num * 57.29578f, 0f) * person.PostFacing;
+                    float glance = ((float)this._townRandom.NextDouble() - 0.5f) * 2.4f;
+                    person.Look = Quaternion.Euler(0f, glance * 57.29578f, 0f) * person.PostFacing;
                     person.LookUntil = this.BattleSeconds + 2f + (float)this._townRandom.NextDouble() * 2f;
                 }
                 if (this.BattleSeconds > person.LookUntil && !person.Walking) { person.Look = person.PostFacing; }
-                this.Notice(person, position, vector);
+                this.Notice(person, position, heroAt);
                 return true;
             }
             if (person.Prisoner)
@@ -151,7 +151,7 @@ namespace TabsBannerlord.Plugin
                     return true;
                 }
                 if (person.Native) { return true; }
-                this.FollowHero(person, position, vector, walk, 1.8f);
+                this.FollowHero(person, position, heroAt, walk, 1.8f);
                 return true;
             }
             if (person.Follower)
@@ -160,7 +160,7 @@ namespace TabsBannerlord.Plugin
                 // Once the alarm is raised followers stop trailing and are handed to the game's AI
                 // to fight.
                 if (this.AlarmRaised) { person.Native = true; return true; }
-                this.FollowHero(person, position, vector, walk, 2.2f);
+                this.FollowHero(person, position, heroAt, walk, 2.2f);
                 return true;
             }
             return false;
@@ -169,40 +169,40 @@ namespace TabsBannerlord.Plugin
         private void Notice(TownPerson person, Vector3 position, Vector3 heroAt)
         {
             if (person.Native) { return; }
-            bool flag = this.Sees(person, position, heroAt);
+            bool seen = this.Sees(person, position, heroAt);
             // Anyone who can see the freed prisoner sees the crime.
-            if (!flag && this.PrisonerFreed)
+            if (!seen && this.PrisonerFreed)
             {
                 TownPerson townPerson = this._townPeople.Values.FirstOrDefault((TownPerson p) => p.Prisoner);
                 if ((townPerson != null ? townPerson.Unit : null) != null && !ActorDown(townPerson.Unit))
-                { flag = Sees(person, position, TabsAdapter.Position(townPerson.Unit)); }
+                { seen = Sees(person, position, TabsAdapter.Position(townPerson.Unit)); }
             }
             // In an alley fight, anyone close by is a witness.
-            if (!flag && this.IsAlleyFight && (heroAt - position).magnitude < 9f) { flag = true; }
+            if (!seen && this.IsAlleyFight && (heroAt - position).magnitude < 9f) { seen = true; }
             // Suspicion rises 0.15 per check while seen and falls 0.05 while not, never below
             // zero. Five checks in a row (0.75) reach the 0.7 alert threshold; the fourth reaches
             // only 0.6.
-            person.Suspicion = (flag ? (person.Suspicion + 0.15f) : Mathf.Max(0f, person.Suspicion - 0.05f));
+            person.Suspicion = (seen ? (person.Suspicion + 0.15f) : Mathf.Max(0f, person.Suspicion - 0.05f));
             if (person.Suspicion >= 0.7f) { this.Alert(person, this.IsAlleyFight ? "The gang goes for you!" : "You have been seen! The guards are coming."); }
         }
 
         private bool Sees(TownPerson person, Vector3 from, Vector3 target)
         {
-            UnityEngine.Vector3 vector = target - from;
-            vector.y = 0f;
-            float num = vector.magnitude;
+            UnityEngine.Vector3 toTarget = target - from;
+            toTarget.y = 0f;
+            float distance = toTarget.magnitude;
             // Anyone closer than Touching is seen whatever the facing or walls.
-            if (num < Touching) { return true; }
-            bool flag = this._townGeometry.InsideGaol(from - BattleSession.TownOrigin);
+            if (distance < Touching) { return true; }
+            bool inGaol = this._townGeometry.InsideGaol(from - BattleSession.TownOrigin);
             // Sight range is 6 inside the gaol and 7.5 outside.
-            if (num > (flag ? 6f : 7.5f)) { return false; }
+            if (distance > (inGaol ? 6f : 7.5f)) { return false; }
             // The target must lie within about 57° of where the person looks (cosine 0.55).
-            if (UnityEngine.Vector3.Dot(person.Look.normalized, vector / num) < 0.55f) { return false; }
-            UnityEngine.Vector3 vector2 = from + UnityEngine.Vector3.up * 1.6f;
-            UnityEngine.Vector3 vector3 = target + UnityEngine.Vector3.up * 1.2f - vector2;
+            if (UnityEngine.Vector3.Dot(person.Look.normalized, toTarget / distance) < 0.55f) { return false; }
+            UnityEngine.Vector3 eye = from + UnityEngine.Vector3.up * 1.6f;
+            UnityEngine.Vector3 sightLine = target + UnityEngine.Vector3.up * 1.2f - eye;
             // The ray runs from eye height 1.6 to chest height 1.2 on the target. Any collider not
             // under a Unit blocks sight; other bodies do not.
-            foreach (RaycastHit raycastHit in Physics.RaycastAll(vector2, vector3.normalized, vector3.magnitude, -1, QueryTriggerInteraction.Ignore))
+            foreach (RaycastHit raycastHit in Physics.RaycastAll(eye, sightLine.normalized, sightLine.magnitude, -1, QueryTriggerInteraction.Ignore))
             {
                 if (raycastHit.collider != null && raycastHit.collider.GetComponentInParent<Unit>() == null) { return false; }
             }
@@ -224,12 +224,12 @@ namespace TabsBannerlord.Plugin
                 this._alarmAt = this.BattleSeconds;
                 this.Log(why);
             }
-            UnityEngine.Vector3 vector = ((person.Unit != null) ? TabsAdapter.Position(person.Unit) : person.Post);
+            UnityEngine.Vector3 alertAt = ((person.Unit != null) ? TabsAdapter.Position(person.Unit) : person.Post);
             foreach (TownPerson townPerson in this._townPeople.Values)
             {
                 // Calm hostiles within 16 of the alerting person join in at once; the rest wait
                 // for the escalation.
-                if (townPerson.Hostile && !townPerson.Native && !(townPerson.Unit == null) && (TabsAdapter.Position(townPerson.Unit) - vector).magnitude < 16f)
+                if (townPerson.Hostile && !townPerson.Native && !(townPerson.Unit == null) && (TabsAdapter.Position(townPerson.Unit) - alertAt).magnitude < 16f)
                 {
                     townPerson.Native = true;
                     townPerson.Speed = 0f;
@@ -240,28 +240,28 @@ namespace TabsBannerlord.Plugin
         private void FollowHero(TownPerson person, Vector3 position, Vector3 heroAt, TownWalkGrid walk, float close)
         {
             SiegeBattleGeometry sg = this._townGeometry;
-            UnityEngine.Vector3 vector = position - BattleSession.TownOrigin;
+            UnityEngine.Vector3 local = position - BattleSession.TownOrigin;
             UnityEngine.Vector3 vector2 = heroAt;
             // A freed prisoner first walks to the cell exit at 0.7 speed and only follows the hero
             // once within 0.8 of it.
             if (person.Prisoner && !person.OutOfCell)
             {
-                UnityEngine.Vector3 vector3 = BattleSession.TownOrigin + sg.GaolCellExit - position;
-                vector3.y = 0f;
-                if (vector3.magnitude < 0.8f) { person.OutOfCell = true; }
-                else { person.Look = vector3.normalized; person.Speed = 0.7f; return; }
+                UnityEngine.Vector3 toExit = BattleSession.TownOrigin + sg.GaolCellExit - position;
+                toExit.y = 0f;
+                if (toExit.magnitude < 0.8f) { person.OutOfCell = true; }
+                else { person.Look = toExit.normalized; person.Speed = 0.7f; return; }
             }
-            UnityEngine.Vector3 vector4 = vector2 - position;
-            vector4.y = 0f;
-            float magnitude = vector4.magnitude;
+            UnityEngine.Vector3 toHero = vector2 - position;
+            toHero.y = 0f;
+            float magnitude = toHero.magnitude;
             if (magnitude < close)
             {
                 person.Speed = 0f;
                 person.Walking = false;
-                if (magnitude > 0.1f) { person.Look = vector4 / magnitude; }
+                if (magnitude > 0.1f) { person.Look = toHero / magnitude; }
                 return;
             }
-            if (walk != null && !walk.LineClear(vector, vector2 - BattleSession.TownOrigin))
+            if (walk != null && !walk.LineClear(local, vector2 - BattleSession.TownOrigin))
             {
                 // Replan when not walking, when there has been no progress for 1.5 seconds, or
                 // when the route is used up.
@@ -276,7 +276,7 @@ namespace TabsBannerlord.Plugin
             // Reached when the line is clear or route following gave up: walk straight at the
             // hero, at full speed beyond 6.
             person.Walking = false;
-            person.Look = vector4 / magnitude;
+            person.Look = toHero / magnitude;
             person.Speed = ((magnitude > 6f) ? 1f : 0.75f);
         }
 
@@ -285,7 +285,7 @@ namespace TabsBannerlord.Plugin
             if (!this.IsCrimeMission) { return; }
             if (this.IsExecution) { this.UpdateExecution(); return; }
             Unit unit = this.TournamentHeroUnit;
-            SiegeBattleGeometry siegeBattleGeometry = this._townGeometry;
+            SiegeBattleGeometry sg = this._townGeometry;
             if (unit != null && ActorDown(unit) && !this.MissionHeroDown)
             {
                 this.MissionHeroDown = true;
@@ -309,32 +309,32 @@ namespace TabsBannerlord.Plugin
             }
             if (this.IsPrisonBreak)
             {
-                TownPerson townPerson2 = this._townPeople.Values.FirstOrDefault((TownPerson p) => p.Prisoner);
+                TownPerson prisoner = this._townPeople.Values.FirstOrDefault((TownPerson p) => p.Prisoner);
                 // Only a prisoner who was freed and then falls counts as down, and the message is
                 // logged once.
-                if ((townPerson2 != null ? townPerson2.Unit : null) != null && this.PrisonerFreed && !this.PrisonerDown && ActorDown(townPerson2.Unit))
+                if ((prisoner != null ? prisoner.Unit : null) != null && this.PrisonerFreed && !this.PrisonerDown && ActorDown(prisoner.Unit))
                 { this.PrisonerDown = true; this.Log(this.PrisonerName + " has fallen. Get out while you can."); }
                 // A negative LockpickProgress means no pick is under way. It takes 2.5 seconds of
                 // staying within 2.8 of the cell exit, and walking away resets it.
                 if (this.LockpickProgress >= 0f && unit != null)
                 {
-                    UnityEngine.Vector3 vector = BattleSession.TownOrigin + siegeBattleGeometry.GaolCellExit;
-                    UnityEngine.Vector3 vector2 = TabsAdapter.Position(unit) - vector; vector2.y = 0f;
-                    if (vector2.magnitude > 2.8000002f) { this.LockpickProgress = -1f; this.Log("You leave the lock."); }
+                    UnityEngine.Vector3 cellExit = BattleSession.TownOrigin + sg.GaolCellExit;
+                    UnityEngine.Vector3 fromExit = TabsAdapter.Position(unit) - cellExit; fromExit.y = 0f;
+                    if (fromExit.magnitude > 2.8000002f) { this.LockpickProgress = -1f; this.Log("You leave the lock."); }
                     else
                     {
                         this.LockpickProgress += UnityEngine.Time.deltaTime / 2.5f;
                         if (this.LockpickProgress >= 1f) { this.LockpickProgress = -1f; this.PrisonerFreed = true; this.Log("The lock gives. " + this.PrisonerName + " is free: lead them out through the gate."); }
                     }
                 }
-                if (this.PrisonerFreed && siegeBattleGeometry.GaolCellOpen < 1f) { siegeBattleGeometry.SetGaolCellDoor(UnityEngine.Mathf.MoveTowards(siegeBattleGeometry.GaolCellOpen, 1f, UnityEngine.Time.deltaTime * 1.2f)); }
+                if (this.PrisonerFreed && sg.GaolCellOpen < 1f) { sg.SetGaolCellDoor(UnityEngine.Mathf.MoveTowards(sg.GaolCellOpen, 1f, UnityEngine.Time.deltaTime * 1.2f)); }
             }
             if (this.IsAlleyFight && !this.GangBeaten)
             {
-                List<TownPerson> list = this._townPeople.Values.Where((TownPerson p) => p.Role == "visit.gang" || p.Role == "visit.gangleader").ToList<TownPerson>();
+                List<TownPerson> gang = this._townPeople.Values.Where((TownPerson p) => p.Role == "visit.gang" || p.Role == "visit.gangleader").ToList<TownPerson>();
                 // Every gang member must have a unit and be down; with no gang members the fight
                 // is never won.
-                if (list.Count > 0 && list.All((TownPerson p) => (Object)p.Unit != (Object)null && ActorDown(p.Unit)))
+                if (gang.Count > 0 && gang.All((TownPerson p) => (Object)p.Unit != (Object)null && ActorDown(p.Unit)))
                 { this.GangBeaten = true; this.Log("The gang is beaten. The alley is yours: walk away, or press Tab."); }
             }
         }
@@ -342,21 +342,21 @@ namespace TabsBannerlord.Plugin
         private bool LockpickTarget(Vector3 heroAt)
         {
             if (!this.IsPrisonBreak || this.PrisonerFreed || this.LockpickProgress >= 0f) { return false; }
-            UnityEngine.Vector3 vector = heroAt - (BattleSession.TownOrigin + this._townGeometry.GaolCellExit);
-            vector.y = 0f;
+            UnityEngine.Vector3 fromExit = heroAt - (BattleSession.TownOrigin + this._townGeometry.GaolCellExit);
+            fromExit.y = 0f;
             // Picking can start within 2.4, but it only breaks off beyond 2.8, so small steps
             // during the pick do not cancel it.
-            return vector.magnitude < 2.4f;
+            return fromExit.magnitude < 2.4f;
         }
 
         private void StartLockpick() { this.LockpickProgress = 0f; this.Log("You set to work on the lock…"); }
 
         private float PrisonerDistance(Vector3 heroAt)
         {
-            TownPerson townPerson = this._townPeople.Values.FirstOrDefault((TownPerson p) => p.Prisoner);
-            if (((townPerson != null) ? townPerson.Unit : null) == null || ActorDown(townPerson.Unit)) { return float.MaxValue; }
-            UnityEngine.Vector3 vector = TabsAdapter.Position(townPerson.Unit) - heroAt; vector.y = 0f;
-            return vector.magnitude;
+            TownPerson prisoner = this._townPeople.Values.FirstOrDefault((TownPerson p) => p.Prisoner);
+            if (((prisoner != null) ? prisoner.Unit : null) == null || ActorDown(prisoner.Unit)) { return float.MaxValue; }
+            UnityEngine.Vector3 toPrisoner = TabsAdapter.Position(prisoner.Unit) - heroAt; toPrisoner.y = 0f;
+            return toPrisoner.magnitude;
         }
 
         private bool MissionSucceededOnLeaving(Vector3 heroAt)
@@ -370,7 +370,7 @@ namespace TabsBannerlord.Plugin
         public CrimeMissionResult MissionResult()
         {
             // Counts downed guards and watch; the result reports them only for a prison break.
-            int num = this._townPeople.Values.Count((TownPerson p) => (p.Role == "visit.gaolguard" || p.Role == "visit.watch") && p.Unit != null && ActorDown(p.Unit));
+            int downed = this._townPeople.Values.Count((TownPerson p) => (p.Role == "visit.gaolguard" || p.Role == "visit.watch") && p.Unit != null && ActorDown(p.Unit));
             bool success = this.IsAlleyFight
                 ? (this.GangBeaten && !this.MissionHeroDown)
                 : (this._missionLeftTown && !this.MissionHeroDown);
@@ -379,7 +379,7 @@ namespace TabsBannerlord.Plugin
                 Success = success,
                 Alarm = this.AlarmRaised,
                 HeroDown = this.MissionHeroDown,
-                GuardsDowned = (this.IsPrisonBreak ? num : 0)
+                GuardsDowned = (this.IsPrisonBreak ? downed : 0)
             };
         }
 
@@ -426,23 +426,23 @@ namespace TabsBannerlord.Plugin
             int instanceID = source.GetInstanceID();
             // The hero check and person lookup are cached per source instance, so the parent
             // search runs once per source.
-            if (!this._heroHandlers.TryGetValue(instanceID, out bool flag))
+            if (!this._heroHandlers.TryGetValue(instanceID, out bool isHero))
             {
                 Unit unit = source.GetComponentInParent<Unit>(); Unit heroUnit = this.TournamentHeroUnit;
-                flag = (unit != null && heroUnit != null && (Object)unit == (Object)heroUnit);
-                this._heroHandlers[instanceID] = flag;
-                if (!flag && unit != null && unit.api != null && this._townPeopleByApi.TryGetValue(unit.api.GetInstanceID(), out TownPerson cached)) { this._peopleByHandler[instanceID] = cached; }
+                isHero = (unit != null && heroUnit != null && (Object)unit == (Object)heroUnit);
+                this._heroHandlers[instanceID] = isHero;
+                if (!isHero && unit != null && unit.api != null && this._townPeopleByApi.TryGetValue(unit.api.GetInstanceID(), out TownPerson cached)) { this._peopleByHandler[instanceID] = cached; }
             }
-            if (flag)
+            if (isHero)
             {
-                Unit unit2 = this.TournamentHeroUnit;
-                if (unit2 != null)
+                Unit hero = this.TournamentHeroUnit;
+                if (hero != null)
                 {
-                    UnityEngine.Vector3 vector = TabsAdapter.Position(unit2);
+                    UnityEngine.Vector3 heroAt = TabsAdapter.Position(hero);
                     foreach (TownPerson townPerson in this._townPeople.Values)
                     {
                         // A hero attack rouses every calm hostile within 4.5 of the hero.
-                        if (townPerson.Hostile && !townPerson.Native && townPerson.Unit != null && (TabsAdapter.Position(townPerson.Unit) - vector).magnitude < 4.5f)
+                        if (townPerson.Hostile && !townPerson.Native && townPerson.Unit != null && (TabsAdapter.Position(townPerson.Unit) - heroAt).magnitude < 4.5f)
                         { this.Alert(townPerson, "You strike! The guards are roused."); }
                     }
                 }
