@@ -998,7 +998,7 @@ namespace TabsBannerlord.Core.Campaign
         {
             var p = State.PlayerParty;
             // A unit with no definition counts as tier 1.
-            return p == null ? 0 : p.Troops.Stacks.Where(s => (C.UnitDef(s.UnitId)?.Tier ?? 1) >= minTier).Sum(s => (int)s.Healthy);
+            return p == null ? 0 : p.Troops.Stacks.Where(s => (C.UnitDef(s.UnitId)?.Tier ?? 1) >= minTier).Sum(s => s.Healthy);
         }
 
         // Takes up to count healthy troops at or above a tier from the player's
@@ -1013,7 +1013,7 @@ namespace TabsBannerlord.Core.Campaign
                 .OrderBy(s => C.UnitDef(s.UnitId)?.Tier ?? 1).ThenBy(s => s.UnitId, StringComparer.Ordinal).ToList())
             {
                 if (count <= 0) break;
-                var take = Math.Min(count, (int)stack.Healthy);
+                var take = Math.Min(count, stack.Healthy);
                 if (take <= 0) continue;
                 // Only healthy troops are taken. The stack's wounded stay with the player.
                 p.Troops.RemoveHealthy(stack.UnitId, take);

@@ -334,7 +334,7 @@ namespace TabsBannerlord.Plugin
                 List<TownPerson> gang = this._townPeople.Values.Where((TownPerson p) => p.Role == "visit.gang" || p.Role == "visit.gangleader").ToList<TownPerson>();
                 // Every gang member must have a unit and be down; with no gang members the fight
                 // is never won.
-                if (gang.Count > 0 && gang.All((TownPerson p) => (Object)p.Unit != (Object)null && ActorDown(p.Unit)))
+                if (gang.Count > 0 && gang.All((TownPerson p) => p.Unit != null && ActorDown(p.Unit)))
                 { this.GangBeaten = true; this.Log("The gang is beaten. The alley is yours: walk away, or press Tab."); }
             }
         }
@@ -429,7 +429,7 @@ namespace TabsBannerlord.Plugin
             if (!this._heroHandlers.TryGetValue(instanceID, out bool isHero))
             {
                 Unit unit = source.GetComponentInParent<Unit>(); Unit heroUnit = this.TournamentHeroUnit;
-                isHero = (unit != null && heroUnit != null && (Object)unit == (Object)heroUnit);
+                isHero = (unit != null && heroUnit != null && unit == heroUnit);
                 this._heroHandlers[instanceID] = isHero;
                 if (!isHero && unit != null && unit.api != null && this._townPeopleByApi.TryGetValue(unit.api.GetInstanceID(), out TownPerson cached)) { this._peopleByHandler[instanceID] = cached; }
             }
