@@ -866,8 +866,7 @@ namespace TabsBannerlord.Core.Campaign
 
             BattleManifest manifest = BeginAttempt(encounter, 0);
             BattleResult simulated = AutoResolver.Resolve(C, encounter, manifest);
-            CommitResult committed = OutcomeCommitter.Commit(C, simulated);
-            return committed;
+            return OutcomeCommitter.Commit(C, simulated);
         }
 
         /// <summary>

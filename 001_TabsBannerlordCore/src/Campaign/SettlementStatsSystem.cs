@@ -107,8 +107,7 @@ internal sealed class SettlementStatsSystem
         if (s == null) return 0;
         // Militia and wounded militia eat one each; garrison troops eat by their unit's food use,
         // 1 when the unit is unknown.
-        double used = (long)s.Militia + (long)s.WoundedMilitia + s.Garrison.Stacks.Sum(st => st.Total * (C.UnitDef(st.UnitId)?.FoodUse ?? 1));
-        return used;
+        return (long)s.Militia + (long)s.WoundedMilitia + s.Garrison.Stacks.Sum(st => st.Total * (C.UnitDef(st.UnitId)?.FoodUse ?? 1));
     }
 
     /// <summary>

@@ -34,12 +34,11 @@ namespace TabsBannerlord.Plugin
                 return this.PlaceExecutionPerson(person, walk, taken);
             }
             SiegeBattleGeometry sg = this._townGeometry;
-            string role = person.Role;
             SiegePresentation.TownSpot townSpot;
             UnityEngine.Vector3 gathering;
             UnityEngine.Vector3 post;
             UnityEngine.Vector3 facing;
-            switch (role)
+            switch (person.Role)
             {
                 case "visit.prisoner":
                     {
@@ -241,7 +240,6 @@ namespace TabsBannerlord.Plugin
         {
             SiegeBattleGeometry sg = this._townGeometry;
             UnityEngine.Vector3 local = position - BattleSession.TownOrigin;
-            UnityEngine.Vector3 vector2 = heroAt;
             // A freed prisoner first walks to the cell exit at 0.7 speed and only follows the hero
             // once within 0.8 of it.
             if (person.Prisoner && !person.OutOfCell)
@@ -251,7 +249,7 @@ namespace TabsBannerlord.Plugin
                 if (toExit.magnitude < 0.8f) { person.OutOfCell = true; }
                 else { person.Look = toExit.normalized; person.Speed = 0.7f; return; }
             }
-            UnityEngine.Vector3 toHero = vector2 - position;
+            UnityEngine.Vector3 toHero = heroAt - position;
             toHero.y = 0f;
             float magnitude = toHero.magnitude;
             if (magnitude < close)
@@ -261,7 +259,7 @@ namespace TabsBannerlord.Plugin
                 if (magnitude > 0.1f) { person.Look = toHero / magnitude; }
                 return;
             }
-            if (walk != null && !walk.LineClear(local, vector2 - BattleSession.TownOrigin))
+            if (walk != null && !walk.LineClear(local, heroAt - BattleSession.TownOrigin))
             {
                 // Replan when not walking, when there has been no progress for 1.5 seconds, or
                 // when the route is used up.
@@ -269,7 +267,7 @@ namespace TabsBannerlord.Plugin
                 {
                     // At most three routes are planned per frame across everyone, so the rest keep
                     // their old route or walk straight until a later frame.
-                    if (this._routesThisFrame < 3) { this._routesThisFrame++; this.SetRoute(person, position, vector2, walk); }
+                    if (this._routesThisFrame < 3) { this._routesThisFrame++; this.SetRoute(person, position, heroAt, walk); }
                 }
                 if (person.Walking && this.FollowRoute(person, position, (magnitude > 8f) ? 1f : 0.8f)) { return; }
             }
