@@ -91,7 +91,7 @@ namespace TabsBannerlord.Plugin
                 // every try fails the member stands on the alley spot.
                 for (int k = 0; k < 40; k++)
                 {
-                    float angle = (float)this._townRandom.NextDouble() * 3.1415927f * 2f;
+                    float angle = (float)this._townRandom.NextDouble() * UnityEngine.Mathf.PI * 2f;
                     float radius = 1.4f + (float)this._townRandom.NextDouble() * 2.2f;
                     UnityEngine.Vector3 candidate = gathering + new UnityEngine.Vector3(UnityEngine.Mathf.Sin(angle) * radius, 0f, UnityEngine.Mathf.Cos(angle) * radius);
                     if (walk.Clear(candidate) && !taken.Any((UnityEngine.Vector3 t) => (t - candidate).sqrMagnitude < 1.44f))

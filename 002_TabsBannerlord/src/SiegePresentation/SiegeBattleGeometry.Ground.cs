@@ -20,7 +20,7 @@ namespace TabsBannerlord.SiegePresentation {
 			for (int i = 0; i <= count; i++) {
 				// i runs through count inclusive, so count+1 stones span the full half circle from
 				// 0 to π.
-				float angle = 3.1415927f * i / count;
+				float angle = Mathf.PI * i / count;
 				Vector3 fore = x * Mathf.Cos(angle) + y * Mathf.Sin(angle);
 				Vector3 up = y * Mathf.Cos(angle) - x * Mathf.Sin(angle);
 				// The keystone is only marked when count is even. It is then thickened to 1.3
@@ -29,7 +29,7 @@ namespace TabsBannerlord.SiegePresentation {
 				float t = thick * (voussoir ? 1.3f : 0.9f + 0.2f * H(seed, i));
 				// This is the arc length per stone at the mid radius, scaled by 0.86 to leave
 				// mortar gaps between stones.
-				float width = (radius + t * 0.5f) * 3.1415927f / count * 0.86f;
+				float width = (radius + t * 0.5f) * Mathf.PI / count * 0.86f;
 				OBox(b, m, c + fore * (radius + t * 0.5f) + n * (0.07f + 0.03f * H(seed, i + 20)), up, fore, n, V(width, t, 0.22f + 0.06f * H(seed, i + 40)), false);
 			}
 		}
@@ -44,8 +44,8 @@ namespace TabsBannerlord.SiegePresentation {
 			Face(b, glass, n, sill - d + o, sill + d + o, sill + d + y * spring + o, new Vector3?(sill - d + y * spring + o));
 			Vector3 hub = sill + y * spring;
 			for (int s = 0; s < 8; s++) {
-				float a = 3.1415927f * s / 8f;
-				float next = 3.1415927f * (s + 1) / 8f;
+				float a = Mathf.PI * s / 8f;
+				float next = Mathf.PI * (s + 1) / 8f;
 				Face(b, glass, n, hub + o, hub + o + (x * Mathf.Cos(a) + y * Mathf.Sin(a)) * half, hub + o + (x * Mathf.Cos(next) + y * Mathf.Sin(next)) * half, null);
 			}
 			if (glass == SiegeMat.Glow) {
@@ -70,8 +70,8 @@ namespace TabsBannerlord.SiegePresentation {
 			Vector3 hub = foot + y * spring;
 			Face(b, SiegeMat.DoorWood, n, foot - x * half + o, foot + x * half + o, hub + x * half + o, new Vector3?(hub - x * half + o));
 			for (int s = 0; s < 10; s++) {
-				float a = 3.1415927f * s / 10f;
-				float next = 3.1415927f * (s + 1) / 10f;
+				float a = Mathf.PI * s / 10f;
+				float next = Mathf.PI * (s + 1) / 10f;
 				Face(b, SiegeMat.DoorWood, n, hub + o, hub + o + (x * Mathf.Cos(a) + y * Mathf.Sin(a)) * half, hub + o + (x * Mathf.Cos(next) + y * Mathf.Sin(next)) * half, null);
 			}
 			OBox(b, SiegeMat.Shadow, foot + y * ((spring + half) * 0.5f) + n * 0.055f, x, y, n, V(0.05f, spring + half - 0.1f, 0.03f), false);
@@ -310,8 +310,8 @@ namespace TabsBannerlord.SiegePresentation {
 			// Patches with different seeds also stack at slightly different heights.
 			Vector3 lifted = center + new Vector3(0f, 0.04f + (float)(seed % 5) * 0.002f, 0f);
 			for (int s = 0; s < 14; s++) {
-				float a = (float)s * 3.1415927f * 2f / 14f;
-				float next = (float)(s + 1) * 3.1415927f * 2f / 14f;
+				float a = (float)s * Mathf.PI * 2f / 14f;
+				float next = (float)(s + 1) * Mathf.PI * 2f / 14f;
 				float ra = 0.7f + 0.3f * Hash(s, seed);
 				// Wrapping to slice 0 reuses the first radius, so the ragged outline closes
 				// without a seam.
@@ -486,7 +486,7 @@ namespace TabsBannerlord.SiegePresentation {
 
 		private static void GrassTuft(SiegeBattleGeometry.Batch b, Vector3 p, float height, int seed, SiegeMat m) {
 			for (int i = 0; i < 7; i++) {
-				float angle = ((float)i + SiegeBattleGeometry.Hash(i, seed)) * 3.1415927f * 2f / 7f;
+				float angle = ((float)i + SiegeBattleGeometry.Hash(i, seed)) * Mathf.PI * 2f / 7f;
 				Vector3 dir = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
 				Vector3 half = Vector3.Cross(Vector3.up, dir) * 0.045f;
 				Vector3 root = p + dir * (0.05f + SiegeBattleGeometry.Hash(i, seed + 1) * 0.12f);

@@ -320,8 +320,8 @@ namespace TabsBannerlord.SiegePresentation
                 // the cone's foot.
                 float num10 = ((i == 0) ? -0.025f : (num8 - (num9 - num8) * 0.35f));
                 float num11 = radius * (1f - (num8 + num9) * 0.5f);
-                int num12 = Mathf.Max(6, Mathf.RoundToInt(2f * 3.1415927f * num11 / num));
-                float num13 = 2f * 3.1415927f / (float)num12;
+                int num12 = Mathf.Max(6, Mathf.RoundToInt(2f * Mathf.PI * num11 / num));
+                float num13 = 2f * Mathf.PI / (float)num12;
                 float num14 = (float)(i % 2) * num13 * 0.5f;
                 // This is the gap each side of a tile, in radians: about 0.035 units of arc,
                 // capped at 12% of a tile so short courses keep their tiles. The 0.3 floor on the
@@ -527,7 +527,7 @@ namespace TabsBannerlord.SiegePresentation
             Vector3[] array = new Vector3[sides];
             for (int i = 0; i < sides; i++)
             {
-                float num = spin + (float)i * 2f * 3.1415927f / (float)sides;
+                float num = spin + (float)i * 2f * Mathf.PI / (float)sides;
                 array[i] = normalized * Mathf.Cos(num) + normalized2 * Mathf.Sin(num);
             }
             return array;
@@ -549,7 +549,7 @@ namespace TabsBannerlord.SiegePresentation
                 Vector2 vector3 = tone ?? FortLog(seed);
                 // The spin is at most one side's angle, so logs differ in facet placement while
                 // keeping the same outline.
-                Vector3[] array = LogRing(vector2, sides, Hash(seed, 43) * 2f * 3.1415927f / (float)sides);
+                Vector3[] array = LogRing(vector2, sides, Hash(seed, 43) * 2f * Mathf.PI / (float)sides);
                 for (int i = 0; i < sides; i++)
                 {
                     Vector3 vector4 = array[i];
@@ -598,7 +598,7 @@ namespace TabsBannerlord.SiegePresentation
             Vector2 barkTone = FortLog(seed);
             Vector2 secondColour = Pal(SiegeBattleGeometry.LogEnd);
             // π/4 is one side of eight, so the spin turns the facets without changing the outline.
-            Vector3[] array = LogRing(Vector3.up, 8, Hash(seed, 43) * 3.1415927f / 4f);
+            Vector3[] array = LogRing(Vector3.up, 8, Hash(seed, 43) * Mathf.PI / 4f);
             Vector3 vector = V(foot.x, top, foot.z);
             // The tip moves off centre by up to radius × (0.15 + split) in x and in z, from hashes
             // mapped to −1..1. Example: radius 0.2 with split 0 keeps it within ±0.03.

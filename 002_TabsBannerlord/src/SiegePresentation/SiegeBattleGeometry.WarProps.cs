@@ -67,7 +67,7 @@ namespace TabsBannerlord.SiegePresentation
                         {
                             // Four spokes 90° apart, each 0.55 long, in the plane across the
                             // x-axis roller.
-                            float a = (float)k * 3.14159274f / 2f;
+                            float a = (float)k * Mathf.PI / 2f;
                             BevelBeam(b, SiegeMat.Beam, V(post * 1.9f, 1.1f, -3.5f), V(post * 1.9f, 1.1f + Mathf.Sin(a) * 0.55f, -3.5f + Mathf.Cos(a) * 0.55f), 0.09f, 0.09f, Vector3.right, 0.02f);
                         }
                     }
@@ -246,7 +246,7 @@ namespace TabsBannerlord.SiegePresentation
                 Frustum(b, SiegeMat.Meadow, V(0f, 1f, 0f), 7f, 2.6f, 1.3f, 20, true, false, 0.1f);
                 for (int l = 0; l < 9; l++)
                 {
-                    float angle = (float)l * 3.14159274f * 2f / 9f + H(l, 31);
+                    float angle = (float)l * Mathf.PI * 2f / 9f + H(l, 31);
                     float radius = 3.5f + 6f * H(l, 32);
                     // Puts each rock on the slope. On the upper tier the height climbs from 1.0 at
                     // radius 7 to 2.3 at radius 2.6. Example: radius 4.8 gives 1 + 1.3·2.2/4.4 =
@@ -469,15 +469,15 @@ namespace TabsBannerlord.SiegePresentation
             }
             for (int l = 0; l < sides; l++)
             {
-                float angle0 = phase + (float)l * 3.14159274f * 2f / (float)sides;
-                float angle1 = phase + (float)(l + 1) * 3.14159274f * 2f / (float)sides;
+                float angle0 = phase + (float)l * Mathf.PI * 2f / (float)sides;
+                float angle1 = phase + (float)(l + 1) * Mathf.PI * 2f / (float)sides;
                 Vector3 dir0 = right * Mathf.Cos(angle0) + forward * Mathf.Sin(angle0);
                 Vector3 dir1 = right * Mathf.Cos(angle1) + forward * Mathf.Sin(angle1);
                 // u is arc length at the widest radius for every ring, so narrower rings squeeze
                 // the same texture span. Example: 8 sides at maxRadius 0.5 gives 2π·0.5/8 ≈ 0.39
                 // units per side before uvFactor.
-                float uStart = (float)l * maxRadius * 3.14159274f * 2f / (float)sides * uvFactor;
-                float uEnd = (float)(l + 1) * maxRadius * 3.14159274f * 2f / (float)sides * uvFactor;
+                float uStart = (float)l * maxRadius * Mathf.PI * 2f / (float)sides * uvFactor;
+                float uEnd = (float)(l + 1) * maxRadius * Mathf.PI * 2f / (float)sides * uvFactor;
                 for (int j = 0; j < count - 1; j++)
                 {
                     Vector2 lower = profile[j];
