@@ -301,77 +301,77 @@ namespace TabsBannerlord.SiegePresentation
                 new Vector2(radius, 0f),
                 new Vector2(0f, height),
             }, 18);
-            float num = 0.62f * size;
-            float num2 = 0.11f * size;
-            float num3 = 0.035f * size;
-            float num4 = 0.07f * size;
-            float num5 = Mathf.Sqrt(radius * radius + height * height);
+            float tileWidth = 0.62f * size;
+            float buttLift = 0.11f * size;
+            float headLift = 0.035f * size;
+            float tileThick = 0.07f * size;
+            float slant = Mathf.Sqrt(radius * radius + height * height);
             // The courses cover 0.88 of the slant, one per 0.6 × size, with at least six. Example:
             // radius 3, height 4 and size 1 give a slant of 5, and 5 × 0.88 / 0.6 ≈ 7.3, so 7
             // courses.
-            int num6 = Mathf.Max(6, Mathf.RoundToInt(num5 * 0.88f / (0.6f * size)));
-            int num7 = 0;
-            for (int i = 0; i < num6; i++)
+            int courses = Mathf.Max(6, Mathf.RoundToInt(slant * 0.88f / (0.6f * size)));
+            int tileIndex = 0;
+            for (int i = 0; i < courses; i++)
             {
-                float num8 = 0.88f * (float)i / (float)num6;
-                float num9 = 0.88f * (float)(i + 1) / (float)num6;
+                float courseFoot = 0.88f * (float)i / (float)courses;
+                float courseTop = 0.88f * (float)(i + 1) / (float)courses;
                 // Each course reaches down 35% of its own height over the course below, so no
                 // underlayer shows between courses. The eave course instead starts a little below
                 // the cone's foot.
-                float num10 = ((i == 0) ? -0.025f : (num8 - (num9 - num8) * 0.35f));
-                float num11 = radius * (1f - (num8 + num9) * 0.5f);
-                int num12 = Mathf.Max(6, Mathf.RoundToInt(2f * Mathf.PI * num11 / num));
-                float num13 = 2f * Mathf.PI / (float)num12;
-                float num14 = (float)(i % 2) * num13 * 0.5f;
+                float courseLow = ((i == 0) ? -0.025f : (courseFoot - (courseTop - courseFoot) * 0.35f));
+                float courseRadius = radius * (1f - (courseFoot + courseTop) * 0.5f);
+                int tiles = Mathf.Max(6, Mathf.RoundToInt(2f * Mathf.PI * courseRadius / tileWidth));
+                float tileAngle = 2f * Mathf.PI / (float)tiles;
+                float stagger = (float)(i % 2) * tileAngle * 0.5f;
                 // This is the gap each side of a tile, in radians: about 0.035 units of arc,
                 // capped at 12% of a tile so short courses keep their tiles. The 0.3 floor on the
                 // radius stops it growing without bound near the apex.
-                float num15 = Mathf.Min(num13 * 0.12f, 0.035f / Mathf.Max(0.3f, num11));
+                float gap = Mathf.Min(tileAngle * 0.12f, 0.035f / Mathf.Max(0.3f, courseRadius));
                 // Snow odds rise with height: none below 0.2 of the cone, certain from 0.5.
-                float num16 = Mathf.Clamp01(((num8 + num9) * 0.5f - 0.2f) / 0.3f);
-                for (int j = 0; j < num12; j++)
+                float snowOdds = Mathf.Clamp01(((courseFoot + courseTop) * 0.5f - 0.2f) / 0.3f);
+                for (int j = 0; j < tiles; j++)
                 {
-                    float num17 = num14 + (float)j * num13 + num15;
-                    float num18 = num14 + (float)(j + 1) * num13 - num15;
-                    float a = (num17 + num18) * 0.5f;
-                    // num7 counts tiles across all courses, so each tile draws its own hash. Salts
+                    float angleStart = stagger + (float)j * tileAngle + gap;
+                    float angleEnd = stagger + (float)(j + 1) * tileAngle - gap;
+                    float a = (angleStart + angleEnd) * 0.5f;
+                    // tileIndex counts tiles across all courses, so each tile draws its own hash. Salts
                     // 117 and 118 keep the snow draw and the tone draw apart.
-                    Color[] array = ((snow && SiegeTextures.Hash(num7, seed, 117) < num16) ? SiegeBattleGeometry.RoofSnowTones : foundRoofTones);
-                    Vector2 tone = Pal(array[(int)(SiegeTextures.Hash(num7, seed, 118) * (float)array.Length) % array.Length]);
-                    // The lower edge stands num2 off the surface and the upper edge num3, so each
+                    Color[] palette = ((snow && SiegeTextures.Hash(tileIndex, seed, 117) < snowOdds) ? SiegeBattleGeometry.RoofSnowTones : foundRoofTones);
+                    Vector2 tone = Pal(palette[(int)(SiegeTextures.Hash(tileIndex, seed, 118) * (float)palette.Length) % palette.Length]);
+                    // The lower edge stands buttLift off the surface and the upper edge headLift, so each
                     // tile tilts out at its butt, and the inner points give it thickness. Only the
                     // face, the butt and the two sides are built; the back lies against the
                     // underlayer.
-                    Vector3 vector = At(num17, num10) + Out(num17) * num2;
-                    Vector3 vector2 = At(num18, num10) + Out(num18) * num2;
-                    Vector3 vector3 = At(num17, num9) + Out(num17) * num3;
-                    Vector3 vector4 = At(num18, num9) + Out(num18) * num3;
-                    Vector3 vector5 = vector - Out(num17) * num4;
-                    Vector3 vector6 = vector2 - Out(num18) * num4;
-                    Vector3 vector7 = vector3 - Out(num17) * num3;
-                    Vector3 vector8 = vector4 - Out(num18) * num3;
-                    Vector3 vector9 = (At(a, num8) - At(a, num9)).normalized;
-                    Facing(b, tone, vector, vector2, vector4, Out(a));
-                    Facing(b, tone, vector, vector4, vector3, Out(a));
-                    Facing(b, tone, vector5, vector6, vector2, vector9);
-                    Facing(b, tone, vector5, vector2, vector, vector9);
-                    Facing(b, tone, vector, vector3, vector7, -Round(num17));
-                    Facing(b, tone, vector, vector7, vector5, -Round(num17));
-                    Facing(b, tone, vector2, vector6, vector8, Round(num18));
-                    Facing(b, tone, vector2, vector8, vector4, Round(num18));
-                    num7++;
+                    Vector3 buttStart = At(angleStart, courseLow) + Out(angleStart) * buttLift;
+                    Vector3 buttEnd = At(angleEnd, courseLow) + Out(angleEnd) * buttLift;
+                    Vector3 headStart = At(angleStart, courseTop) + Out(angleStart) * headLift;
+                    Vector3 headEnd = At(angleEnd, courseTop) + Out(angleEnd) * headLift;
+                    Vector3 innerButtStart = buttStart - Out(angleStart) * tileThick;
+                    Vector3 innerButtEnd = buttEnd - Out(angleEnd) * tileThick;
+                    Vector3 innerHeadStart = headStart - Out(angleStart) * headLift;
+                    Vector3 innerHeadEnd = headEnd - Out(angleEnd) * headLift;
+                    Vector3 buttNormal = (At(a, courseFoot) - At(a, courseTop)).normalized;
+                    Facing(b, tone, buttStart, buttEnd, headEnd, Out(a));
+                    Facing(b, tone, buttStart, headEnd, headStart, Out(a));
+                    Facing(b, tone, innerButtStart, innerButtEnd, buttEnd, buttNormal);
+                    Facing(b, tone, innerButtStart, buttEnd, buttStart, buttNormal);
+                    Facing(b, tone, buttStart, headStart, innerHeadStart, -Round(angleStart));
+                    Facing(b, tone, buttStart, innerHeadStart, innerButtStart, -Round(angleStart));
+                    Facing(b, tone, buttEnd, innerButtEnd, innerHeadEnd, Round(angleEnd));
+                    Facing(b, tone, buttEnd, innerHeadEnd, headEnd, Round(angleEnd));
+                    tileIndex++;
                 }
             }
             // The cap starts at 0.85 of the height, under the top course, which ends at 0.88. It
             // is 0.13 × size wider than the cone there so it covers that course's upper edge.
-            float num19 = 0.85f;
-            float num20 = radius * (1f - num19) + 0.13f * size;
+            float capFoot = 0.85f;
+            float capRadius = radius * (1f - capFoot) + 0.13f * size;
             // In snow the cap always takes the first snow tone, over any cap passed in.
-            Lathe(b, Pal(snow ? SiegeBattleGeometry.RoofSnowTones[0] : (cap ?? SiegeBattleGeometry.RoofCap)), foot + Vector3.up * (height * num19 - 0.05f * size), Vector3.up, new Vector2[]
+            Lathe(b, Pal(snow ? SiegeBattleGeometry.RoofSnowTones[0] : (cap ?? SiegeBattleGeometry.RoofCap)), foot + Vector3.up * (height * capFoot - 0.05f * size), Vector3.up, new Vector2[]
             {
-                new Vector2(num20 + 0.05f * size, 0f),
-                new Vector2(num20, 0.12f * size),
-                new Vector2(0f, height * (1f - num19) + 0.2f * size),
+                new Vector2(capRadius + 0.05f * size, 0f),
+                new Vector2(capRadius, 0.12f * size),
+                new Vector2(0f, height * (1f - capFoot) + 0.2f * size),
             }, 12);
         }
 
