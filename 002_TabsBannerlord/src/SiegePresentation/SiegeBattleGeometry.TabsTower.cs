@@ -20,21 +20,21 @@ namespace TabsBannerlord.SiegePresentation
             const float bj = bd - 1.6f;
             // Deck boards start 1.6 in from the −z face, leaving the opening that the ladder at z
             // = −c + 0.35 climbs into.
-            float num = -c + 1.6f;
-            Vector2 vector = Pal(SiegeBattleGeometry.FrameTone);
-            Vector2 vector2 = Pal(SiegeBattleGeometry.FrameToneDark);
-            Vector2 v = Pal(IronDark);
-            Vector2 v2 = Pal(IronLight);
+            float deckStart = -c + 1.6f;
+            Vector2 frame = Pal(SiegeBattleGeometry.FrameTone);
+            Vector2 frameDark = Pal(SiegeBattleGeometry.FrameToneDark);
+            Vector2 ironDark = Pal(IronDark);
+            Vector2 ironLight = Pal(IronLight);
             Vector3 up = Vector3.up;
             Vector3 right = Vector3.right;
             Vector3 forward = Vector3.forward;
-            foreach (float num2 in new float[]
+            foreach (float sideX in new float[]
                      {
                          -1f,
                          1f,
                      })
             {
-                foreach (float num3 in new float[]
+                foreach (float sideZ in new float[]
                          {
                              -1f,
                              1f,
@@ -42,36 +42,36 @@ namespace TabsBannerlord.SiegePresentation
                 {
                     // Posts are inset by half their 0.56 width, so their outer faces sit flush
                     // with ±e and ±c.
-                    Vector3 vector3 = V(num2 * (e - 0.28f), 0f, num3 * (c - 0.28f));
-                    TabsTimber(b, vector, vector3 + V(0f, 0.3f, 0f), vector3 + V(0f, bd - 0.1f, 0f), 0.56f, 0.56f, forward, 0.07f);
-                    BevelBox(b, vector2, vector3 + V(0f, bd - 0.02f, 0f), right, up, forward, V(0.35f, 0.09f, 0.35f), 0.05f);
+                    Vector3 post = V(sideX * (e - 0.28f), 0f, sideZ * (c - 0.28f));
+                    TabsTimber(b, frame, post + V(0f, 0.3f, 0f), post + V(0f, bd - 0.1f, 0f), 0.56f, 0.56f, forward, 0.07f);
+                    BevelBox(b, frameDark, post + V(0f, bd - 0.02f, 0f), right, up, forward, V(0.35f, 0.09f, 0.35f), 0.05f);
                 }
             }
-            foreach (float num4 in new float[]
+            foreach (float side in new float[]
                      {
                          -1f,
                          1f,
                      })
             {
-                Vector3 vector4 = V(num4, 0f, 0f);
-                float num5 = num4 * (e - 0.12f);
-                TabsTimber(b, vector, V(num4 * (e - 0.25f), 0.72f, -c + 0.06f), V(num4 * (e - 0.25f), 0.72f, c - 0.06f), 0.46f, 0.42f, up, 0.06f);
-                TabsBoardWall(b, V(num5, (0.9f + bj) * 0.5f, 0f), forward, vector4, 6.1f, bj - 0.9f, 0.1f, (num4 < 0f) ? 831 : 833);
-                foreach (float num6 in new float[]
+                Vector3 outward = V(side, 0f, 0f);
+                float wallX = side * (e - 0.12f);
+                TabsTimber(b, frame, V(side * (e - 0.25f), 0.72f, -c + 0.06f), V(side * (e - 0.25f), 0.72f, c - 0.06f), 0.46f, 0.42f, up, 0.06f);
+                TabsBoardWall(b, V(wallX, (0.9f + bj) * 0.5f, 0f), forward, outward, 6.1f, bj - 0.9f, 0.1f, (side < 0f) ? 831 : 833);
+                foreach (float railY in new float[]
                          {
                              1.15f,
                              4.4f,
                              bc,
                          })
                 {
-                    TabsTimber(b, vector, V(num4 * (e - 0.02f), num6, -c + 0.4f), V(num4 * (e - 0.02f), num6, c - 0.4f), 0.28f, 0.26f, vector4, 0.06f);
+                    TabsTimber(b, frame, V(side * (e - 0.02f), railY, -c + 0.4f), V(side * (e - 0.02f), railY, c - 0.4f), 0.28f, 0.26f, outward, 0.06f);
                 }
-                TabsTimber(b, vector2, V(num5, bj + 0.02f, -c + 0.4f), V(num5, bj + 0.02f, c - 0.4f), 0.36f, 0.18f, up, 0.05f);
+                TabsTimber(b, frameDark, V(wallX, bj + 0.02f, -c + 0.4f), V(wallX, bj + 0.02f, c - 0.4f), 0.36f, 0.18f, up, 0.05f);
                 // Two braces zig-zag between the rails: up from 1.3 to 4.25, then back from 4.55
                 // to 7.85.
-                TabsTimber(b, vector2, V(num4 * (e - 0.03f), 1.3f, -c + 0.6f), V(num4 * (e - 0.03f), 4.25f, c - 0.6f), 0.26f, 0.18f, vector4, 0.05f);
-                TabsTimber(b, vector2, V(num4 * (e - 0.03f), 4.55f, c - 0.6f), V(num4 * (e - 0.03f), bc - 0.15f, -c + 0.6f), 0.26f, 0.18f, vector4, 0.05f);
-                foreach (float num7 in new float[]
+                TabsTimber(b, frameDark, V(side * (e - 0.03f), 1.3f, -c + 0.6f), V(side * (e - 0.03f), 4.25f, c - 0.6f), 0.26f, 0.18f, outward, 0.05f);
+                TabsTimber(b, frameDark, V(side * (e - 0.03f), 4.55f, c - 0.6f), V(side * (e - 0.03f), bc - 0.15f, -c + 0.6f), 0.26f, 0.18f, outward, 0.05f);
+                foreach (float merlonZ in new float[]
                          {
                              -2.35f,
                              -0.05f,
@@ -79,19 +79,19 @@ namespace TabsBannerlord.SiegePresentation
                              2.55f,
                          })
                 {
-                    BevelBox(b, vector, V(num5, bj + 0.5f, num7), right, up, forward, V(0.16f, 0.4f, 0.475f), 0.07f);
+                    BevelBox(b, frame, V(wallX, bj + 0.5f, merlonZ), right, up, forward, V(0.16f, 0.4f, 0.475f), 0.07f);
                 }
-                foreach (float num8 in new float[]
+                foreach (float barZ in new float[]
                          {
                              -2.4f,
                              2.4f,
                          })
                 {
-                    TabsTimber(b, v, V(num4 * (e - 0.3f), 1.15f, num8), V(num4 * (e + 0.5f), 1.15f, num8), 0.18f, 0.18f, up, 0.03f);
+                    TabsTimber(b, ironDark, V(side * (e - 0.3f), 1.15f, barZ), V(side * (e + 0.5f), 1.15f, barZ), 0.18f, 0.18f, up, 0.03f);
                 }
             }
-            TabsTimber(b, vector, V(-e + 0.06f, 0.82f, c - 0.3f), V(e - 0.06f, 0.82f, c - 0.3f), 0.4f, 0.36f, up, 0.06f);
-            foreach (float num9 in new float[]
+            TabsTimber(b, frame, V(-e + 0.06f, 0.82f, c - 0.3f), V(e - 0.06f, 0.82f, c - 0.3f), 0.4f, 0.36f, up, 0.06f);
+            foreach (float side in new float[]
                      {
                          -1f,
                          1f,
@@ -99,12 +99,12 @@ namespace TabsBannerlord.SiegePresentation
             {
                 // The −z sill is split and stops at ±0.75, so the ladder legs at ±0.42 stand clear
                 // of it.
-                TabsTimber(b, vector, V(num9 * (e - 0.06f), 0.82f, -c + 0.3f), V(num9 * 0.75f, 0.82f, -c + 0.3f), 0.4f, 0.36f, up, 0.06f);
+                TabsTimber(b, frame, V(side * (e - 0.06f), 0.82f, -c + 0.3f), V(side * 0.75f, 0.82f, -c + 0.3f), 0.4f, 0.36f, up, 0.06f);
             }
             // Hides cover the +z face from 0.9 to just under the deck: centre (0.9 + 7.98)/2 =
             // 4.44, height 7.08, width 6.1.
             TabsHides(b, V(0f, (0.9f + bc - 0.02f) * 0.5f, c - 0.12f), right, up, forward, e * 2f - 0.9f, bc - 0.02f - 0.9f, 4, 0.1f);
-            foreach (float num10 in new float[]
+            foreach (float studY in new float[]
                      {
                          2.3f,
                          3.4f,
@@ -116,40 +116,40 @@ namespace TabsBannerlord.SiegePresentation
                 {
                     // Four studs per row sit 1.3 apart, at the same x positions as the bridge's
                     // studs.
-                    BevelBox(b, v2, V(-1.95f + (float)k * 1.3f, num10, c - 0.03f), right, up, forward, V(0.075f, 0.075f, 0.04f), 0.025f);
+                    BevelBox(b, ironLight, V(-1.95f + (float)k * 1.3f, studY, c - 0.03f), right, up, forward, V(0.075f, 0.075f, 0.04f), 0.025f);
                 }
             }
-            foreach (float num11 in new float[]
+            foreach (float railY in new float[]
                      {
                          1.2f,
                          4.4f,
                          bc - 0.2f,
                      })
             {
-                TabsTimber(b, vector, V(-e + 0.4f, num11, c - 0.03f), V(e - 0.4f, num11, c - 0.03f), 0.28f, 0.22f, forward, 0.06f);
+                TabsTimber(b, frame, V(-e + 0.4f, railY, c - 0.03f), V(e - 0.4f, railY, c - 0.03f), 0.28f, 0.22f, forward, 0.06f);
             }
             // On −z, boards are built only between the deck and the wall top, from 8 to 10.6.
             TabsBoardWall(b, V(0f, (bc + bj) * 0.5f, -c + 0.12f), right, Vector3.back, e * 2f - 0.9f, bj - bc, 0.1f, 835);
-            TabsTimber(b, vector2, V(-e + 0.4f, bj + 0.02f, -c + 0.12f), V(e - 0.4f, bj + 0.02f, -c + 0.12f), 0.36f, 0.18f, up, 0.05f);
-            foreach (float num12 in new float[]
+            TabsTimber(b, frameDark, V(-e + 0.4f, bj + 0.02f, -c + 0.12f), V(e - 0.4f, bj + 0.02f, -c + 0.12f), 0.36f, 0.18f, up, 0.05f);
+            foreach (float merlonX in new float[]
                      {
                          -1.6f,
                          0f,
                          1.6f,
                      })
             {
-                BevelBox(b, vector, V(num12, bj + 0.5f, -c + 0.12f), right, up, forward, V(0.475f, 0.4f, 0.16f), 0.07f);
+                BevelBox(b, frame, V(merlonX, bj + 0.5f, -c + 0.12f), right, up, forward, V(0.475f, 0.4f, 0.16f), 0.07f);
             }
             float bp = c - 0.03f;
             float z = e * 2f - 0.24f;
             // Thirteen boards span 6.76, each 0.52 wide with 0.03 between them. Tones step by 3
             // and odd boards rise 0.008.
-            float num13 = z / 13f;
+            float boardWidth = z / 13f;
             for (int l = 0; l < 13; l++)
             {
-                BevelBox(b, Pal(SiegeBattleGeometry.BoardTones[(l * 3 + 1) % SiegeBattleGeometry.BoardTones.Length]), V(-z * 0.5f + ((float)l + 0.5f) * num13, bc - 0.075f + (float)(l % 2) * 0.008f, (num + bp) * 0.5f), right, up, forward, V(num13 * 0.5f - 0.015f, 0.075f, (bp - num) * 0.5f), 0.025f);
+                BevelBox(b, Pal(SiegeBattleGeometry.BoardTones[(l * 3 + 1) % SiegeBattleGeometry.BoardTones.Length]), V(-z * 0.5f + ((float)l + 0.5f) * boardWidth, bc - 0.075f + (float)(l % 2) * 0.008f, (deckStart + bp) * 0.5f), right, up, forward, V(boardWidth * 0.5f - 0.015f, 0.075f, (bp - deckStart) * 0.5f), 0.025f);
             }
-            foreach (float num14 in new float[]
+            foreach (float side in new float[]
                      {
                          -1f,
                          1f,
@@ -157,9 +157,9 @@ namespace TabsBannerlord.SiegePresentation
             {
                 // Canopy posts at z = −0.95 carry a hide roof over z −3.65..−0.75. It is 7.5 wide,
                 // so it hangs 0.25 past each side.
-                TabsTimber(b, vector, V(num14 * (e - 0.12f), bj + 0.1f, -c + 2.55f), V(num14 * (e - 0.12f), bd - 0.05f, -c + 2.55f), 0.28f, 0.28f, forward, 0.05f);
+                TabsTimber(b, frame, V(side * (e - 0.12f), bj + 0.1f, -c + 2.55f), V(side * (e - 0.12f), bd - 0.05f, -c + 2.55f), 0.28f, 0.28f, forward, 0.05f);
             }
-            TabsTimber(b, vector2, V(-e - 0.05f, bd - 0.02f, -c + 2.55f), V(e + 0.05f, bd - 0.02f, -c + 2.55f), 0.26f, 0.2f, up, 0.05f);
+            TabsTimber(b, frameDark, V(-e - 0.05f, bd - 0.02f, -c + 2.55f), V(e + 0.05f, bd - 0.02f, -c + 2.55f), 0.26f, 0.2f, up, 0.05f);
             TabsHides(b, V(0f, bd + 0.14f, -c + 1.3f), right, forward, up, e * 2f + 0.5f, 2.9f, 3, 0.12f);
             if (_options.Snow)
             {
@@ -167,20 +167,20 @@ namespace TabsBannerlord.SiegePresentation
                 // hide edges still show.
                 BevelBox(b, Pal(SiegeBattleGeometry.SnowTone), V(0f, bd + 0.27f, -c + 1.3f), right, forward, up, V(e + 0.1f, 1.3f, 0.04f), 0.03f);
             }
-            float size = -c + 0.35f;
-            foreach (float num15 in new float[]
+            float ladderZ = -c + 0.35f;
+            foreach (float legX in new float[]
                      {
                          -0.42f,
                          0.42f,
                      })
             {
-                BevelLeg(b, vector, V(num15, 0f, size), V(num15, bc + 0.3f, size), 0.12f, forward, 0.02f);
+                BevelLeg(b, frame, V(legX, 0f, ladderZ), V(legX, bc + 0.3f, ladderZ), 0.12f, forward, 0.02f);
             }
             // A rung goes every 0.36 from 0.35 while below 8.2, giving 22 rungs with the last near
             // 7.91, under the deck.
-            for (float num16 = 0.35f; num16 < bc + 0.2f; num16 += 0.36f)
+            for (float rungY = 0.35f; rungY < bc + 0.2f; rungY += 0.36f)
             {
-                TabsTimber(b, vector2, V(-0.42f, num16, size), V(0.42f, num16, size), 0.08f, 0.08f, up, 0.015f);
+                TabsTimber(b, frameDark, V(-0.42f, rungY, ladderZ), V(0.42f, rungY, ladderZ), 0.08f, 0.08f, up, 0.015f);
             }
             // The flag stands over the (−x, −z) corner post and goes into its own batch.
             FlagPole(flag, V(-e + 0.28f, bd + 0.2f, -c + 0.28f), 2.8f, 1.1f, Vector3.back);
@@ -194,24 +194,24 @@ namespace TabsBannerlord.SiegePresentation
         {
             // e is the bridge's length along y. Nine boards of 5/9 span x from −2.5 to 2.5.
             const float e = 2.6f;
-            Vector2 vector = Pal(FrameTone);
-            Vector2 vector2 = Pal(FrameToneDark);
+            Vector2 frame = Pal(FrameTone);
+            Vector2 frameDark = Pal(FrameToneDark);
             Vector2 tone = Pal(IronLight);
             Vector3 up = Vector3.up;
             Vector3 right = Vector3.right;
             Vector3 forward = Vector3.forward;
-            Vector3 vector3 = Vector3.back;
+            Vector3 back = Vector3.back;
             // The backing lies within the boards' depth (0.025..0.225 against 0..0.25), so it
             // shows only through the 0.028 gaps.
-            BevelBox(b, vector2, V(0f, e * 0.5f, 0.125f), right, up, forward, V(2.48f, e * 0.5f - 0.02f, 0.1f), 0.02f);
-            float num = 0.5555556f;
+            BevelBox(b, frameDark, V(0f, e * 0.5f, 0.125f), right, up, forward, V(2.48f, e * 0.5f - 0.02f, 0.1f), 0.02f);
+            float boardWidth = 0.5555556f;
             for (int i = 0; i < 9; i++)
             {
                 // Odd boards step 0.01 toward −z. The modulo keeps the index in range even if the
                 // hash reaches 1.
-                BevelBox(b, Pal(SiegeBattleGeometry.BoardTones[(int)(Hash(i, 841) * (float)SiegeBattleGeometry.BoardTones.Length) % SiegeBattleGeometry.BoardTones.Length]), V(-2.5f + ((float)i + 0.5f) * num, e * 0.5f, 0.125f - (float)(i % 2) * 0.01f), right, up, forward, V(num * 0.5f - 0.014f, e * 0.5f, 0.125f), 0.025f);
+                BevelBox(b, Pal(SiegeBattleGeometry.BoardTones[(int)(Hash(i, 841) * (float)SiegeBattleGeometry.BoardTones.Length) % SiegeBattleGeometry.BoardTones.Length]), V(-2.5f + ((float)i + 0.5f) * boardWidth, e * 0.5f, 0.125f - (float)(i % 2) * 0.01f), right, up, forward, V(boardWidth * 0.5f - 0.014f, e * 0.5f, 0.125f), 0.025f);
             }
-            foreach (float num2 in new float[]
+            foreach (float postX in new float[]
                      {
                          -2.1f,
                          0f,
@@ -220,26 +220,26 @@ namespace TabsBannerlord.SiegePresentation
             {
                 // Posts and rails lie on the −z side. The hides go on the +z face at 0.26, just
                 // past the boards, with the studs over them.
-                TabsTimber(b, vector, V(num2, 0.06f, -0.06f), V(num2, e - 0.06f, -0.06f), 0.24f, 0.16f, vector3, 0.03f);
+                TabsTimber(b, frame, V(postX, 0.06f, -0.06f), V(postX, e - 0.06f, -0.06f), 0.24f, 0.16f, back, 0.03f);
             }
-            foreach (float num3 in new float[]
+            foreach (float railY in new float[]
                      {
                          0.5f,
                          e - 0.5f,
                      })
             {
-                TabsTimber(b, vector2, V(-2.35f, num3, -0.035f), V(2.35f, num3, -0.035f), 0.2f, 0.17f, vector3, 0.03f);
+                TabsTimber(b, frameDark, V(-2.35f, railY, -0.035f), V(2.35f, railY, -0.035f), 0.2f, 0.17f, back, 0.03f);
             }
             TabsHides(b, V(0f, (0.3f + e - 0.1f) * 0.5f, 0.26f), right, up, forward, 5.2f, e - 0.4f, 4, 0.08f);
             for (int j = 0; j < 4; j++)
             {
-                foreach (float num4 in new float[]
+                foreach (float studY in new float[]
                          {
                              0.75f,
                              e - 0.55f,
                          })
                 {
-                    BevelBox(b, tone, V(-1.95f + (float)j * 1.3f, num4, 0.33f), right, up, forward, V(0.07f, 0.07f, 0.04f), 0.025f);
+                    BevelBox(b, tone, V(-1.95f + (float)j * 1.3f, studY, 0.33f), right, up, forward, V(0.07f, 0.07f, 0.04f), 0.025f);
                 }
             }
         }
