@@ -387,62 +387,62 @@ namespace TabsBannerlord.SiegePresentation
                 return ridge + u * by + v * bz + n * lift;
             }
 
-            Color[] array = ((!red) ? SiegeBattleGeometry.RoofTones : SiegeBattleGeometry.TileTones);
+            Color[] roofTones = ((!red) ? SiegeBattleGeometry.RoofTones : SiegeBattleGeometry.TileTones);
             Vector2 under = Pal(red ? SiegeBattleGeometry.TileUnder : SiegeBattleGeometry.RoofUnder);
             Facing(b, under, P(z0, 0f, 0f), P(z1, 0f, 0f), P(z1, down, 0f), n);
             Facing(b, under, P(z0, 0f, 0f), P(z1, down, 0f), P(z0, down, 0f), n);
-            float num = (small ? 0.4f : 0.55f);
-            float num2 = (small ? 0.38f : 0.52f);
-            float num3 = (small ? 0.06f : 0.085f);
-            float num4 = (small ? 0.045f : 0.06f);
+            float courseDepth = (small ? 0.4f : 0.55f);
+            float tileWidth = (small ? 0.38f : 0.52f);
+            float buttLift = (small ? 0.06f : 0.085f);
+            float tileThick = (small ? 0.045f : 0.06f);
             // Snow here follows RoofSnow having a value, not the snow option that the thatch
             // reads.
-            bool flag = RoofSnow.HasValue;
+            bool snowy = RoofSnow.HasValue;
             // Courses stop 0.12 short of the ridge, with at least two. Example: down 3 with large
             // tiles gives (3 − 0.12)/0.55 ≈ 5.2, so 5 courses of 0.576.
-            int num5 = Mathf.Max(2, Mathf.RoundToInt((down - 0.12f) / num));
-            float num6 = (down - 0.12f) / (float)num5;
-            float num7 = z0 + 0.02f;
-            float num8 = z1 - 0.02f;
-            int num9 = Mathf.Max(1, Mathf.RoundToInt((num8 - num7) / num2));
-            float num10 = (num8 - num7) / (float)num9;
-            int num11 = 0;
-            for (int i = 0; i < num5; i++)
+            int courses = Mathf.Max(2, Mathf.RoundToInt((down - 0.12f) / courseDepth));
+            float courseHeight = (down - 0.12f) / (float)courses;
+            float rowStart = z0 + 0.02f;
+            float rowEnd = z1 - 0.02f;
+            int tiles = Mathf.Max(1, Mathf.RoundToInt((rowEnd - rowStart) / tileWidth));
+            float tileStep = (rowEnd - rowStart) / (float)tiles;
+            int tileIndex = 0;
+            for (int i = 0; i < courses; i++)
             {
-                float num12 = down - (float)i * num6;
-                float num13 = num12 - num6;
+                float rowLow = down - (float)i * courseHeight;
+                float rowHigh = rowLow - courseHeight;
                 // Rows run from the eaves up. The eave row hangs 0.06 past the eave, and each
                 // later row laps 30% of a course over the row below.
-                float num14 = ((i != 0) ? (num12 + num6 * 0.3f) : (down + 0.06f));
+                float buttAt = ((i != 0) ? (rowLow + courseHeight * 0.3f) : (down + 0.06f));
                 // Snow odds are zero from the eaves to 0.2 of the way up and full from 0.55.
-                float num15 = Mathf.Clamp01((1f - (num12 + num13) * 0.5f / down - 0.2f) / 0.35f);
-                float num16 = (float)(i % 2) * num10 * 0.5f;
+                float snowOdds = Mathf.Clamp01((1f - (rowLow + rowHigh) * 0.5f / down - 0.2f) / 0.35f);
+                float stagger = (float)(i % 2) * tileStep * 0.5f;
                 // 0.0175 each side leaves a 0.035 gap between neighbouring tiles.
-                float num17 = 0.0175f;
+                float halfGap = 0.0175f;
                 // j starts at −1 so the half-tile shift of odd rows still covers the start of the
                 // face. Pieces clipped at the ends to under 0.08 are dropped.
-                for (int j = -1; j < num9; j++)
+                for (int j = -1; j < tiles; j++)
                 {
-                    float num18 = Mathf.Max(num7, num7 + num16 + (float)j * num10 + num17);
-                    float num19 = Mathf.Min(num8, num7 + num16 + (float)(j + 1) * num10 - num17);
-                    if (!(num19 - num18 < 0.08f))
+                    float tileStart = Mathf.Max(rowStart, rowStart + stagger + (float)j * tileStep + halfGap);
+                    float tileEnd = Mathf.Min(rowEnd, rowStart + stagger + (float)(j + 1) * tileStep - halfGap);
+                    if (!(tileEnd - tileStart < 0.08f))
                     {
-                        Color[] array2 = ((flag && SiegeTextures.Hash(num11, seed, 131) < num15) ? SiegeBattleGeometry.RoofSnowTones : array);
-                        Vector2 tone = Pal(array2[(int)(SiegeTextures.Hash(num11, seed, 132) * (float)array2.Length) % array2.Length]);
-                        Vector3 vector = P(num18, num14, num3);
-                        Vector3 vector2 = P(num19, num14, num3);
-                        Vector3 vector3 = P(num18, num13, 0.025f);
-                        Vector3 vector4 = P(num19, num13, 0.025f);
-                        Vector3 vector5 = vector - n * num4;
-                        Vector3 vector6 = vector2 - n * num4;
-                        Facing(b, tone, vector, vector2, vector4, n);
-                        Facing(b, tone, vector, vector4, vector3, n);
-                        Facing(b, tone, vector5, vector6, vector2, v);
-                        Facing(b, tone, vector5, vector2, vector, v);
+                        Color[] palette = ((snowy && SiegeTextures.Hash(tileIndex, seed, 131) < snowOdds) ? SiegeBattleGeometry.RoofSnowTones : roofTones);
+                        Vector2 tone = Pal(palette[(int)(SiegeTextures.Hash(tileIndex, seed, 132) * (float)palette.Length) % palette.Length]);
+                        Vector3 buttStart = P(tileStart, buttAt, buttLift);
+                        Vector3 buttEnd = P(tileEnd, buttAt, buttLift);
+                        Vector3 headStart = P(tileStart, rowHigh, 0.025f);
+                        Vector3 headEnd = P(tileEnd, rowHigh, 0.025f);
+                        Vector3 innerButtStart = buttStart - n * tileThick;
+                        Vector3 innerButtEnd = buttEnd - n * tileThick;
+                        Facing(b, tone, buttStart, buttEnd, headEnd, n);
+                        Facing(b, tone, buttStart, headEnd, headStart, n);
+                        Facing(b, tone, innerButtStart, innerButtEnd, buttEnd, v);
+                        Facing(b, tone, innerButtStart, buttEnd, buttStart, v);
                     }
                     // The counter also advances for dropped tiles, so a tile's hash depends only
                     // on its place.
-                    num11++;
+                    tileIndex++;
                 }
             }
         }
@@ -487,18 +487,18 @@ namespace TabsBannerlord.SiegePresentation
             }, 16);
             // The cone is 2.3 × radius high and sits on the collar's top edge at 1.3 × radius, so
             // the two meet. Size 0.72 shrinks the courses and tiles.
-            float num = radius * 2.3f;
-            Vector3 foot2 = foot + V(0f, top + 0.26f, 0f);
+            float coneHeight = radius * 2.3f;
+            Vector3 coneFoot = foot + V(0f, top + 0.26f, 0f);
             if (red)
             {
-                TabsConeRoof(b, foot2, radius * 1.3f, num, seed, _options.Snow, SiegeBattleGeometry.TileTones, SiegeBattleGeometry.TileUnder, SiegeBattleGeometry.TileTones[1], 0.72f);
+                TabsConeRoof(b, coneFoot, radius * 1.3f, coneHeight, seed, _options.Snow, SiegeBattleGeometry.TileTones, SiegeBattleGeometry.TileUnder, SiegeBattleGeometry.TileTones[1], 0.72f);
             }
             else
             {
-                TabsConeRoof(b, foot2, radius * 1.3f, num, seed, _options.Snow, null, null, null, 0.72f);
+                TabsConeRoof(b, coneFoot, radius * 1.3f, coneHeight, seed, _options.Snow, null, null, null, 0.72f);
             }
             // The finial starts 0.12 below the apex, so its foot sinks into the cap.
-            Lathe(b, Pal(SiegeBattleGeometry.FinialGold), foot2 + V(0f, num - 0.12f, 0f), Vector3.up, new Vector2[]
+            Lathe(b, Pal(SiegeBattleGeometry.FinialGold), coneFoot + V(0f, coneHeight - 0.12f, 0f), Vector3.up, new Vector2[]
             {
                 new Vector2(0.07f, 0f),
                 new Vector2(0.07f, 0.25f),
