@@ -522,15 +522,15 @@ namespace TabsBannerlord.SiegePresentation
             // A cross with up degenerates when dir is near vertical, so forward is used once |y|
             // passes 0.95. dir must be unit length, or the second axis is not unit and the ring
             // becomes an ellipse.
-            Vector3 normalized = Vector3.Cross(dir, Mathf.Abs(dir.y) > 0.95f ? Vector3.forward : Vector3.up).normalized;
-            Vector3 normalized2 = Vector3.Cross(normalized, dir);
-            Vector3[] array = new Vector3[sides];
+            Vector3 axisA = Vector3.Cross(dir, Mathf.Abs(dir.y) > 0.95f ? Vector3.forward : Vector3.up).normalized;
+            Vector3 axisB = Vector3.Cross(axisA, dir);
+            Vector3[] ring = new Vector3[sides];
             for (int i = 0; i < sides; i++)
             {
-                float num = spin + (float)i * 2f * Mathf.PI / (float)sides;
-                array[i] = normalized * Mathf.Cos(num) + normalized2 * Mathf.Sin(num);
+                float angle = spin + (float)i * 2f * Mathf.PI / (float)sides;
+                ring[i] = axisA * Mathf.Cos(angle) + axisB * Mathf.Sin(angle);
             }
-            return array;
+            return ring;
         }
 
         /// <summary>
@@ -539,34 +539,34 @@ namespace TabsBannerlord.SiegePresentation
         /// </summary>
         private void TabsLog(Batch b, Vector3 from, Vector3 to, float radius, int seed, int sides = 8, bool capFrom = false, bool capTo = false, Vector2? tone = null)
         {
-            Vector3 vector = to - from;
-            float magnitude = vector.magnitude;
+            Vector3 span = to - from;
+            float length = span.magnitude;
             // Logs shorter than 0.001 produce nothing, since their direction could not be
             // normalised.
-            if (!(magnitude < 0.001f))
+            if (!(length < 0.001f))
             {
-                Vector3 vector2 = vector / magnitude;
-                Vector2 vector3 = tone ?? FortLog(seed);
+                Vector3 dir = span / length;
+                Vector2 bark = tone ?? FortLog(seed);
                 // The spin is at most one side's angle, so logs differ in facet placement while
                 // keeping the same outline.
-                Vector3[] array = LogRing(vector2, sides, Hash(seed, 43) * 2f * Mathf.PI / (float)sides);
+                Vector3[] ring = LogRing(dir, sides, Hash(seed, 43) * 2f * Mathf.PI / (float)sides);
                 for (int i = 0; i < sides; i++)
                 {
-                    Vector3 vector4 = array[i];
-                    Vector3 vector5 = array[(i + 1) % sides];
+                    Vector3 edge = ring[i];
+                    Vector3 nextEdge = ring[(i + 1) % sides];
                     // Each side's normal is the mid-direction of its two ring vectors, so the
                     // sides shade flat.
-                    Vector3 normalized = (vector4 + vector5).normalized;
-                    Facing(b, vector3, from + vector4 * radius, to + vector4 * radius, to + vector5 * radius, normalized);
-                    Facing(b, vector3, from + vector4 * radius, to + vector5 * radius, from + vector5 * radius, normalized);
+                    Vector3 normal = (edge + nextEdge).normalized;
+                    Facing(b, bark, from + edge * radius, to + edge * radius, to + nextEdge * radius, normal);
+                    Facing(b, bark, from + edge * radius, to + nextEdge * radius, from + nextEdge * radius, normal);
                 }
                 if (capFrom)
                 {
-                    CutLogEnd(b, from, -vector2, array, radius, vector3);
+                    CutLogEnd(b, from, -dir, ring, radius, bark);
                 }
                 if (capTo)
                 {
-                    CutLogEnd(b, to, vector2, array, radius, vector3);
+                    CutLogEnd(b, to, dir, ring, radius, bark);
                 }
             }
         }
@@ -576,18 +576,18 @@ namespace TabsBannerlord.SiegePresentation
         private void CutLogEnd(Batch b, Vector3 at, Vector3 outward, Vector3[] ring, float radius, Vector2 bark)
         {
             Vector2 tone = Pal(SiegeBattleGeometry.LogEnd);
-            int num = ring.Length;
-            for (int i = 0; i < num; i++)
+            int sides = ring.Length;
+            for (int i = 0; i < sides; i++)
             {
-                Facing(b, bark, at, at + ring[i] * radius, at + ring[(i + 1) % num] * radius, outward);
+                Facing(b, bark, at, at + ring[i] * radius, at + ring[(i + 1) % sides] * radius, outward);
             }
             // The heart disc sits 0.015 outward at 0.74 of the radius, so it does not fight the
             // bark disc for depth and a bark rim shows.
-            Vector3 vector = at + outward * 0.015f;
-            float num2 = radius * 0.74f;
-            for (int j = 0; j < num; j++)
+            Vector3 heartAt = at + outward * 0.015f;
+            float heartRadius = radius * 0.74f;
+            for (int j = 0; j < sides; j++)
             {
-                Facing(b, tone, vector, vector + ring[j] * num2, vector + ring[(j + 1) % num] * num2, outward);
+                Facing(b, tone, heartAt, heartAt + ring[j] * heartRadius, heartAt + ring[(j + 1) % sides] * heartRadius, outward);
             }
         }
 
@@ -598,23 +598,23 @@ namespace TabsBannerlord.SiegePresentation
             Vector2 barkTone = FortLog(seed);
             Vector2 secondColour = Pal(SiegeBattleGeometry.LogEnd);
             // π/4 is one side of eight, so the spin turns the facets without changing the outline.
-            Vector3[] array = LogRing(Vector3.up, 8, Hash(seed, 43) * Mathf.PI / 4f);
-            Vector3 vector = V(foot.x, top, foot.z);
+            Vector3[] ring = LogRing(Vector3.up, 8, Hash(seed, 43) * Mathf.PI / 4f);
+            Vector3 shoulder = V(foot.x, top, foot.z);
             // The tip moves off centre by up to radius × (0.15 + split) in x and in z, from hashes
             // mapped to −1..1. Example: radius 0.2 with split 0 keeps it within ±0.03.
-            float num = radius * (0.15f + split);
-            Vector3 vector2 = vector + V((Hash(seed, 44) - 0.5f) * 2f * num, point, (Hash(seed, 45) - 0.5f) * 2f * num);
+            float tipShift = radius * (0.15f + split);
+            Vector3 tip = shoulder + V((Hash(seed, 44) - 0.5f) * 2f * tipShift, point, (Hash(seed, 45) - 0.5f) * 2f * tipShift);
             for (int i = 0; i < 8; i++)
             {
-                Vector3 vector3 = array[i];
-                Vector3 vector4 = array[(i + 1) % 8];
-                Vector3 normalized = (vector3 + vector4).normalized;
-                Facing(b, barkTone, foot + vector3 * radius, vector + vector3 * radius, vector + vector4 * radius, normalized);
-                Facing(b, barkTone, foot + vector3 * radius, vector + vector4 * radius, foot + vector4 * radius, normalized);
+                Vector3 edge = ring[i];
+                Vector3 nextEdge = ring[(i + 1) % 8];
+                Vector3 normal = (edge + nextEdge).normalized;
+                Facing(b, barkTone, foot + edge * radius, shoulder + edge * radius, shoulder + nextEdge * radius, normal);
+                Facing(b, barkTone, foot + edge * radius, shoulder + nextEdge * radius, foot + nextEdge * radius, normal);
                 // The point's normal is left unnormalised as point outward plus radius up. That is
                 // the same ratio as a cone's slant normal, so each facet leans by the point's
                 // steepness.
-                Facing(b, secondColour, vector + vector3 * radius, vector + vector4 * radius, vector2, normalized * point + Vector3.up * radius);
+                Facing(b, secondColour, shoulder + edge * radius, shoulder + nextEdge * radius, tip, normal * point + Vector3.up * radius);
             }
         }
 
@@ -629,22 +629,22 @@ namespace TabsBannerlord.SiegePresentation
             Vector3 forward = Vector3.forward;
             // The frame is inset 0.03 and tops out 0.02 below the boards.
             BevelBox(b, Pal(SiegeBattleGeometry.FrameToneDark), V((x0 + x1) * 0.5f, y - thick * 0.5f - 0.02f, (z0 + z1) * 0.5f), right, up, forward, V((x1 - x0) * 0.5f - 0.03f, thick * 0.5f, (z1 - z0) * 0.5f - 0.03f), 0.02f);
-            float num = (alongZ ? (x1 - x0) : (z1 - z0));
+            float span = (alongZ ? (x1 - x0) : (z1 - z0));
             // Boards laid along z are counted across x, and the other way round, with at least
             // one. Example: a 3.2 span with board 0.5 gives 6 boards of 0.533, 0.024 apart.
-            int num2 = Mathf.Max(1, Mathf.RoundToInt(num / board));
-            float num3 = num / (float)num2;
-            for (int i = 0; i < num2; i++)
+            int boards = Mathf.Max(1, Mathf.RoundToInt(span / board));
+            float boardWidth = span / (float)boards;
+            for (int i = 0; i < boards; i++)
             {
                 Vector2 tone = Pal(SiegeBattleGeometry.BoardTones[(int)(Hash(i, seed) * (float)SiegeBattleGeometry.BoardTones.Length) % SiegeBattleGeometry.BoardTones.Length]);
-                float num4 = (float)(i % 2) * 0.008f;
+                float rise = (float)(i % 2) * 0.008f;
                 if (alongZ)
                 {
-                    BevelBox(b, tone, V(x0 + ((float)i + 0.5f) * num3, y - thick * 0.5f + num4, (z0 + z1) * 0.5f), right, up, forward, V(num3 * 0.5f - 0.012f, thick * 0.5f, (z1 - z0) * 0.5f), 0.025f);
+                    BevelBox(b, tone, V(x0 + ((float)i + 0.5f) * boardWidth, y - thick * 0.5f + rise, (z0 + z1) * 0.5f), right, up, forward, V(boardWidth * 0.5f - 0.012f, thick * 0.5f, (z1 - z0) * 0.5f), 0.025f);
                 }
                 else
                 {
-                    BevelBox(b, tone, V((x0 + x1) * 0.5f, y - thick * 0.5f + num4, z0 + ((float)i + 0.5f) * num3), right, up, forward, V((x1 - x0) * 0.5f, thick * 0.5f, num3 * 0.5f - 0.012f), 0.025f);
+                    BevelBox(b, tone, V((x0 + x1) * 0.5f, y - thick * 0.5f + rise, z0 + ((float)i + 0.5f) * boardWidth), right, up, forward, V((x1 - x0) * 0.5f, thick * 0.5f, boardWidth * 0.5f - 0.012f), 0.025f);
                 }
             }
         }
@@ -656,7 +656,7 @@ namespace TabsBannerlord.SiegePresentation
         /// </summary>
         private void TabsLogCrib(Batch b, float x, float z, float half, float top, float radius, int seed)
         {
-            foreach (float num in new float[]
+            foreach (float side in new float[]
                      {
                          -1f,
                          1f,
@@ -664,7 +664,7 @@ namespace TabsBannerlord.SiegePresentation
             {
                 // The sills take seed + 997 and seed + 998, set apart from the courses' seed + 4n
                 // + k.
-                TabsLog(b, V(x + num * half, 0.01f, z - half - 0.35f), V(x + num * half, 0.01f, z + half + 0.35f), radius, seed + 997 + ((!(num < 0f)) ? 1 : 0), 8, true, true);
+                TabsLog(b, V(x + side * half, 0.01f, z - half - 0.35f), V(x + side * half, 0.01f, z + half + 0.35f), radius, seed + 997 + ((!(side < 0f)) ? 1 : 0), 8, true, true);
             }
             LogCore(b, new Vector3[]
             {
@@ -673,22 +673,22 @@ namespace TabsBannerlord.SiegePresentation
                 V(x + half, 0f, z + half),
                 V(x - half, 0f, z + half),
             }, top - 0.05f);
-            int num2 = 0;
+            int course = 0;
             // A course goes every 0.58 from 0.3 while below top. The z logs sit 0.29 above the x
             // logs, so the two alternate at the corners. Example: top 3 gives courses at 0.3 to
             // 2.62, five in all.
-            for (float num3 = 0.3f; num3 < top; num3 += 0.58f)
+            for (float courseY = 0.3f; courseY < top; courseY += 0.58f)
             {
-                float num4 = 0.35f;
+                float overhang = 0.35f;
                 // Odd courses shift the x logs by 0.2, front and back in opposite directions, and
                 // every end runs 0.35 past the corners.
-                float num5 = (float)(num2 % 2) * 0.2f;
-                int num6 = seed + num2 * 4;
-                TabsLog(b, V(x - half - num4 + num5, num3, z - half), V(x + half + num4 + num5, num3, z - half), radius, num6, 8, true, true);
-                TabsLog(b, V(x - half - num4 - num5, num3, z + half), V(x + half + num4 - num5, num3, z + half), radius, num6 + 1, 8, true, true);
-                TabsLog(b, V(x - half, num3 + 0.29f, z - half - num4), V(x - half, num3 + 0.29f, z + half + num4), radius, num6 + 2, 8, true, true);
-                TabsLog(b, V(x + half, num3 + 0.29f, z - half - num4), V(x + half, num3 + 0.29f, z + half + num4), radius, num6 + 3, 8, true, true);
-                num2++;
+                float shift = (float)(course % 2) * 0.2f;
+                int courseSeed = seed + course * 4;
+                TabsLog(b, V(x - half - overhang + shift, courseY, z - half), V(x + half + overhang + shift, courseY, z - half), radius, courseSeed, 8, true, true);
+                TabsLog(b, V(x - half - overhang - shift, courseY, z + half), V(x + half + overhang - shift, courseY, z + half), radius, courseSeed + 1, 8, true, true);
+                TabsLog(b, V(x - half, courseY + 0.29f, z - half - overhang), V(x - half, courseY + 0.29f, z + half + overhang), radius, courseSeed + 2, 8, true, true);
+                TabsLog(b, V(x + half, courseY + 0.29f, z - half - overhang), V(x + half, courseY + 0.29f, z + half + overhang), radius, courseSeed + 3, 8, true, true);
+                course++;
             }
         }
 
@@ -728,61 +728,61 @@ namespace TabsBannerlord.SiegePresentation
                 return top + u * (bk * Hw(bp)) + v * bp + n * lift;
             }
 
-            Vector2 vector = Pal(SiegeBattleGeometry.ThatchUnder);
+            Vector2 undercoat = Pal(SiegeBattleGeometry.ThatchUnder);
             // With a pointed top the upper triangle would be degenerate, so only the lower one is
             // drawn.
             if (hwTop > 0.01f)
             {
-                Facing(b, vector, P(-1f, 0f, 0f), P(1f, 0f, 0f), P(1f, down, 0f), n);
+                Facing(b, undercoat, P(-1f, 0f, 0f), P(1f, 0f, 0f), P(1f, down, 0f), n);
             }
-            Facing(b, vector, P(-1f, 0f, 0f), P(1f, down, 0f), P(-1f, down, 0f), n);
+            Facing(b, undercoat, P(-1f, 0f, 0f), P(1f, down, 0f), P(-1f, down, 0f), n);
 
             var snow = _options.Snow;
-            int num = Mathf.Max(2, Mathf.RoundToInt((down - 0.25f) / 0.55f));
-            float num2 = (down - 0.25f) / (float)num;
-            int num3 = 0;
-            for (int i = 0; i < num; i++)
+            int courses = Mathf.Max(2, Mathf.RoundToInt((down - 0.25f) / 0.55f));
+            float courseHeight = (down - 0.25f) / (float)courses;
+            int bundleIndex = 0;
+            for (int i = 0; i < courses; i++)
             {
-                float num4 = down - (float)i * num2;
-                float num5 = num4 - num2;
-                float num6 = ((i != 0) ? (num4 + num2 * 0.35f) : (down + 0.12f));
+                float courseLow = down - (float)i * courseHeight;
+                float courseHigh = courseLow - courseHeight;
+                float buttAt = ((i != 0) ? (courseLow + courseHeight * 0.35f) : (down + 0.12f));
                 // This is the half width at mid-course, floored at 0.05 so the gap below never
                 // divides by nearly zero.
-                float num7 = Mathf.Max(0.05f, Hw((num4 + num5) * 0.5f));
-                // There is one bundle per about 1.15 units of width, and num9 is a bundle's width
-                // on the −1..1 scale. Example: half width 2.3 gives 4 bundles with num9 = 0.5.
-                int num8 = Mathf.Max(1, Mathf.RoundToInt(2f * num7 / 1.15f));
-                float num9 = 2f / (float)num8;
-                float num10 = (float)(i % 2) * num9 * 0.5f;
+                float halfWidth = Mathf.Max(0.05f, Hw((courseLow + courseHigh) * 0.5f));
+                // There is one bundle per about 1.15 units of width, and bundleWidth is a bundle's width
+                // on the −1..1 scale. Example: half width 2.3 gives 4 bundles with bundleWidth = 0.5.
+                int bundles = Mathf.Max(1, Mathf.RoundToInt(2f * halfWidth / 1.15f));
+                float bundleWidth = 2f / (float)bundles;
+                float stagger = (float)(i % 2) * bundleWidth * 0.5f;
                 // This turns a 0.015-unit gap into the −1..1 scale.
-                float num11 = 0.015f / num7;
+                float gap = 0.015f / halfWidth;
                 // Snow odds are zero up to 0.15 of the way from eaves to top and full from 0.5.
-                float num12 = Mathf.Clamp01((1f - (num4 + num5) * 0.5f / down - 0.15f) / 0.35f);
-                for (int j = -1; j < num8; j++)
+                float snowOdds = Mathf.Clamp01((1f - (courseLow + courseHigh) * 0.5f / down - 0.15f) / 0.35f);
+                for (int j = -1; j < bundles; j++)
                 {
-                    float num13 = Mathf.Max(-1f, -1f + num10 + (float)j * num9 + num11 * 0.5f);
-                    float num14 = Mathf.Min(1f, -1f + num10 + (float)(j + 1) * num9 - num11 * 0.5f);
+                    float bundleStart = Mathf.Max(-1f, -1f + stagger + (float)j * bundleWidth + gap * 0.5f);
+                    float bundleEnd = Mathf.Min(1f, -1f + stagger + (float)(j + 1) * bundleWidth - gap * 0.5f);
                     // Bundles clipped to under 0.12 units wide are dropped, but the counter still
                     // advances.
-                    if (!((num14 - num13) * num7 < 0.12f))
+                    if (!((bundleEnd - bundleStart) * halfWidth < 0.12f))
                     {
-                        Color[] array = ((snow && SiegeTextures.Hash(num3, seed, 141) < num12) ? SiegeBattleGeometry.RoofSnowTones : SiegeBattleGeometry.ThatchTones);
-                        Vector2 tone = Pal(array[(int)(SiegeTextures.Hash(num3, seed, 142) * (float)array.Length) % array.Length]);
+                        Color[] palette = ((snow && SiegeTextures.Hash(bundleIndex, seed, 141) < snowOdds) ? SiegeBattleGeometry.RoofSnowTones : SiegeBattleGeometry.ThatchTones);
+                        Vector2 tone = Pal(palette[(int)(SiegeTextures.Hash(bundleIndex, seed, 142) * (float)palette.Length) % palette.Length]);
                         // The upper edge is jittered by ±0.08, or ±0.04 on the eave course. Salts
                         // 141–143 keep the snow, tone and jitter draws apart.
-                        float num15 = num6 + (SiegeTextures.Hash(num3, seed, 143) - 0.5f) * ((i == 0) ? 0.08f : 0.16f);
-                        Vector3 vector2 = P(num13, num15, 0.23f);
-                        Vector3 vector3 = P(num14, num15, 0.23f);
-                        Vector3 vector4 = P(num13, num5, 0.05f);
-                        Vector3 vector5 = P(num14, num5, 0.05f);
-                        Vector3 vector6 = vector2 - n * 0.2f;
-                        Vector3 vector7 = vector3 - n * 0.2f;
-                        Facing(b, tone, vector2, vector3, vector5, n);
-                        Facing(b, tone, vector2, vector5, vector4, n);
-                        Facing(b, tone, vector6, vector7, vector3, v);
-                        Facing(b, tone, vector6, vector3, vector2, v);
+                        float jitteredButt = buttAt + (SiegeTextures.Hash(bundleIndex, seed, 143) - 0.5f) * ((i == 0) ? 0.08f : 0.16f);
+                        Vector3 buttStart = P(bundleStart, jitteredButt, 0.23f);
+                        Vector3 buttEnd = P(bundleEnd, jitteredButt, 0.23f);
+                        Vector3 headStart = P(bundleStart, courseHigh, 0.05f);
+                        Vector3 headEnd = P(bundleEnd, courseHigh, 0.05f);
+                        Vector3 innerButtStart = buttStart - n * 0.2f;
+                        Vector3 innerButtEnd = buttEnd - n * 0.2f;
+                        Facing(b, tone, buttStart, buttEnd, headEnd, n);
+                        Facing(b, tone, buttStart, headEnd, headStart, n);
+                        Facing(b, tone, innerButtStart, innerButtEnd, buttEnd, v);
+                        Facing(b, tone, innerButtStart, buttEnd, buttStart, v);
                     }
-                    num3++;
+                    bundleIndex++;
                 }
             }
         }
