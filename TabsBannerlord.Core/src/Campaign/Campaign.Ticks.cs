@@ -77,8 +77,8 @@ namespace TabsBannerlord.Core.Campaign
             DailyCouncil();
 
             ReconcileMilitaryParties();
-            // DailyTick also calls DailyClanArmy in this same step, so on a day boundary it runs
-            // twice.
+            // DailyTick calls DailyClanArmy again in this same step; the day's stamp makes that a
+            // retry of a day skipped here, not a second run.
             if (clock.Minute >= clock.NextDayMinute) DailyClanArmy();
 
             UpdatePlayerTimeStates();
