@@ -419,23 +419,18 @@ namespace TabsBannerlord.Core.Serialization
             return false;
         }
 
-        private static Type DictionaryValueType(Type t)
+        private static Type DictionaryValueType(Type t) => DictionaryBase(t)?.GetGenericArguments()[1] ?? typeof(object);
+
+        private static Type DictionaryKeyType(Type t) => DictionaryBase(t)?.GetGenericArguments()[0] ?? typeof(string);
+
+        private static Type DictionaryBase(Type t)
         {
             // The method walks base types so that a class derived from Dictionary<K,V> still
-            // yields V. The first generic base with two arguments is taken.
+            // yields K and V. The first generic base with two arguments is taken.
             for (var cur = t; cur != null; cur = cur.BaseType)
                 if (cur.IsGenericType && cur.GetGenericArguments().Length == 2)
-                    return cur.GetGenericArguments()[1];
-            return typeof(object);
-        }
-
-        private static Type DictionaryKeyType(Type t)
-        {
-            // Walks base types the same way as DictionaryValueType and yields K.
-            for (var cur = t; cur != null; cur = cur.BaseType)
-                if (cur.IsGenericType && cur.GetGenericArguments().Length == 2)
-                    return cur.GetGenericArguments()[0];
-            return typeof(string);
+                    return cur;
+            return null;
         }
 
         private static Type EnumerableElementType(Type t)
