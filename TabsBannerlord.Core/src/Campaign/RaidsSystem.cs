@@ -304,7 +304,7 @@ namespace TabsBannerlord.Core.Campaign
             // The result is at most 20 food. A value above what the village has is lowered to it;
             // any value that is infinite, NaN or negative becomes zero.
             double food = Math.Min(foodAvailable, party.Food + foodAvailable - party.Food);
-            if (double.IsInfinity(food) || double.IsNaN(food) || food < 0.0 || food > foodAvailable) food = 0.0;
+            if (double.IsInfinity(food) || double.IsNaN(food) || food < 0.0) food = 0.0;
             string goodId = C.PrimaryVillageGood(settlement);
             TradeGoodDef good = TradeGoods.All.First(g => g.Id == goodId);
             int carried = C.CargoCount(party, goodId);
