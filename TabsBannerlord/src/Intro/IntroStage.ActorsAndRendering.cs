@@ -67,7 +67,7 @@ namespace TabsBannerlord.Intro
                 positions.Add(p - right + up);
                 // Both triangles are wound so the quad faces the origin, matching the normals
                 // below.
-                indices.AddRange(new[] { b, b + 2, b + 1, b, b + 3, b + 2 });
+                indices.AddRange(new[] { b, b + 1, b + 2, b, b + 2, b + 3 });
                 normals.Add(-p.normalized); normals.Add(-p.normalized); normals.Add(-p.normalized); normals.Add(-p.normalized);
             }
             var mesh = new Mesh { name = "Intro stars" };
