@@ -1963,7 +1963,7 @@ namespace TabsBannerlord.Plugin
                         {
                             g.Box(origin + outward * face * 0.62f,
                                 new Vector3(face * 0.4f, L * 0.42f, 0.006f + face * 0.05f),
-                                Quaternion.Euler(0, -az, 0), Metal);
+                                Quaternion.Euler(0, az, 0), Metal);
                         }
                     }
                     if (spiked)
